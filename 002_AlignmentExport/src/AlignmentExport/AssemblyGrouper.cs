@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+
+namespace AlignmentExport
+{
+    /// <summary>
+    /// Splits an ordered run of sections into groups of consecutive sections that share the same
+    /// left and right layout.
+    /// </summary>
+    public class AssemblyGrouper
+    {
+        private readonly string prefix;
+
+        public AssemblyGrouper(string a = "TT_ASSM_")
+        {
+            // Passing null explicitly falls back to the default prefix.
+            prefix = a ?? "TT_ASSM_";
+        }
+
+        /// <summary>
+        /// Returns the groups in input order plus the set of every distinct sides key seen. Because
+        /// only adjacent sections merge, a layout that recurs after a different one starts a new
+        /// group, so several groups can share a sides key.
+        /// </summary>
+        public (List<ExportGroup>, HashSet<string>) GroupAssemblies(List<SectionResult> a)
+        {
+            var b = new List<ExportGroup>();
+            var c = new HashSet<string>();
+
+            if (a == null || a.Count == 0)
+                return (b, c);
+
+            ExportGroup d = null;
+
+            foreach (var e in a)
+            {
+                string f = KeyBuilder.BuildSidesKey(e.Left, e.Right);
+                // Collected for every section, so the set can hold fewer keys than there are
+                // groups.
+                c.Add(f);
+
+                if (d == null || d.SidesKey != f)
+                {
+                    if (d != null) b.Add(d);
+
+                    string g = KeyBuilder.HashShort(f);
+                    string h = KeyBuilder.BuildCountKey(e.Left, e.Right);
+                    // Example: hash "A1B2C3D4" with two left and three right placements gives
+                    // "TT_ASSM_A1B2C3D4_L2R3".
+                    string k = prefix + g + "_" + h;
+
+                    d = new ExportGroup
+                    {
+                        StartStation = e.Station,
+                        EndStation = e.Station,
+                        SidesKey = f,
+                        ShortHash = g,
+                        CountKey = h,
+                        GroupKey = k,
+                        Count = 1,
+                        Left = new List<SubassemblyPlacement>(e.Left),
+                        Right = new List<SubassemblyPlacement>(e.Right)
+                    };
+                }
+                else
+                {
+                    d.EndStation = e.Station;
+                    d.Count++;
+                }
+            }
+
+            // The last open group is only added after the loop ends.
+            if (d != null) b.Add(d);
+            return (b, c);
+        }
+    }
+}

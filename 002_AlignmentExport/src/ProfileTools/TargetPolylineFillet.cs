@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.Civil.DatabaseServices;
+using Newtonsoft.Json;
+using AlignmentExport;
+
+namespace ProfileTools
+{
+    /// <summary>
+    /// Fillet target pairs back EXACTLY to R=0 polyline endpoint/tangent junctions (pairs with
+    /// join_target_polylines). Shared gap analysis with join preview; apply joins the paired vertices
+    /// at their intersection.
+    /// </summary>
+    public static class TargetPolylineFillet
+    {
+        public static string Execute(Transaction aTr, Database aDb, CommandRequest2 aP)
+        {
+            var body = PolylineJoiner.ParseRequestBody(aP);
+            string alignmentName = (aP.AlignmentName ?? PolylineJoiner.GetStringValue(body, "alignmentName", "")).Trim();
+            if (alignmentName.Length == 0)
+            {
+                return Fail("alignmentName is required.");
+            }
+
+            var layerNames = PolylineJoiner.GetLayerNames(aP, body);
+            if (layerNames.Count == 0)
+            {
+                return Fail("Provide layerName or layerNames.");
+            }
+
+            string side = PolylineJoiner.GetStringValue(body, "side", "both").Trim().ToLowerInvariant();
+            double? radius = PolylineJoiner.GetDoubleValue(body, "radius");
+            double tolerance = PolylineJoiner.GetDoubleValue(body, "tolerance") ?? 0.05;
+            double maxReach = PolylineJoiner.GetDoubleValue(body, "maxReach") ?? 15;
+            bool preview = PolylineJoiner.GetBoolValue(body, "preview") ?? false;
+            bool splitBySide = PolylineJoiner.GetBoolValue(body, "splitBySide") ?? true;
+            bool includeLines = PolylineJoiner.GetBoolValue(body, "includeLines") ?? false;
+
+            // Any radius other than 0, within 1e-06, is rejected; a missing radius counts as 0.
+            if (Math.Abs(radius ?? 0) > 1e-06)
+            {
+                return Fail("Only radius 0 is supported for corridor target cleanup. Use radius: 0.");
+            }
+
+            ObjectId objectId = PolylineJoiner.FindAlignmentId(aTr, alignmentName);
+            if (!objectId.IsValid)
+            {
+                return Fail("Alignment '" + alignmentName + "' not found.");
+            }
+
+            Alignment alignment = aTr.GetObject(objectId, OpenMode.ForRead) as Alignment;
+            if (alignment == null)
+            {
+                return Fail("Alignment '" + alignmentName + "' could not be opened.");
+            }
+
+            // The body's station values override the request's, which override the alignment's
+            // full range; a reversed range is swapped.
+            double cellStart = PolylineJoiner.GetDoubleValue(body, "stationStart") ?? aP.StationStart ?? alignment.StartingStation;
+            double cellEnd = PolylineJoiner.GetDoubleValue(body, "stationEnd") ?? aP.StationEnd ?? alignment.EndingStation;
+            if (cellStart > cellEnd)
+            {
+                (cellStart, cellEnd) = (cellEnd, cellStart);
+            }
+
+            var layers = new List<object>();
+            var allWarnings = new List<string>();
+            int totalFilleted = 0;
+            int totalCandidates = 0;
+
+            foreach (var layer in layerNames)
+            {
+                var polylines = PolylineJoiner.CollectTargetSegments(aTr, aDb, layer, alignment, cellStart, cellEnd, includeLines, allWarnings);
+                var groups = PolylineJoiner.GroupBySide(polylines, side, splitBySide);
+                var filletPlan = new List<object>();
+
+                foreach (var group in groups)
+                {
+                    var (sideLabel, pls) = group;
+                    // Gaps are only searched between polylines on the same side group, so a group
+                    // with fewer than 2 polylines is skipped.
+                    if (pls.Count < 2)
+                    {
+                        continue;
+                    }
+
+                    var candidates = PolylineJoiner.FindJoinGaps(pls, tolerance, maxReach);
+                    totalCandidates += candidates.Count;
+
+                    foreach (var join in candidates)
+                    {
+                        if (preview)
+                        {
+                            // Preview only lists each gap; nothing is resolved or changed.
+                            filletPlan.Add(new PreviewEntry<string, bool, string, string, double, int>(
+                                sideLabel, true, join.FirstHandle, join.SecondHandle, join.Distance, 0));
+                            continue;
+                        }
+
+                        if (!long.TryParse(join.FirstHandle, NumberStyles.HexNumber, null, out var ha) ||
+                            !long.TryParse(join.SecondHandle, NumberStyles.HexNumber, null, out var hb))
+                        {
+                            allWarnings.Add($"Invalid handles {join.FirstHandle}/{join.SecondHandle}.");
+                            continue;
+                        }
+
+                        // Handles from FindJoinGaps are resolved again here so that one bad pair
+                        // only adds a warning and does not stop the loop.
+                        ObjectId idA = aDb.GetObjectId(false, new Handle(ha), 0);
+                        ObjectId idB = aDb.GetObjectId(false, new Handle(hb), 0);
+                        if (!idA.IsValid || !idB.IsValid)
+                        {
+                            allWarnings.Add($"Could not resolve handles {join.FirstHandle}/{join.SecondHandle}.");
+                            continue;
+                        }
+
+                        if (PolylineJoiner.JoinVerticesAtIntersection(aTr, idA, join.FirstVertexIndex, idB, join.SecondVertexIndex))
+                        {
+                            totalFilleted++;
+                            filletPlan.Add(new FilletEntry<string, string, string, double, int, bool>(
+                                sideLabel, join.FirstHandle, join.SecondHandle, join.Distance, 0, true));
+                        }
+                        else
+                        {
+                            allWarnings.Add($"Fillet R=0 failed for {join.FirstHandle} ↔ {join.SecondHandle} (gap {join.Distance} m).");
+                            filletPlan.Add(new FilletEntry<string, string, string, double, int, bool>(
+                                sideLabel, join.FirstHandle, join.SecondHandle, join.Distance, 0, false));
+                        }
+                    }
+                }
+
+                layers.Add(new TargetResult<string, object[]>(layer, filletPlan.ToArray()));
+            }
+
+            return JsonConvert.SerializeObject(new TargetCommandResponse<bool, string, string, double, double, int, double, double, bool, int, int, string, string, object[], string[]>(
+                totalFilleted > 0 || preview || totalCandidates == 0,
+                "fillet_target_polylines",
+                alignmentName,
+                cellStart,
+                cellEnd,
+                0,
+                tolerance,
+                maxReach,
+                preview,
+                totalFilleted,
+                totalCandidates,
+                totalFilleted > 0 && !preview
+                    ? "c3d.corridor.join_target_polylines"
+                    : null,
+                totalFilleted > 0 && !preview
+                    ? "Re-run join_target_polylines — endpoints should now meet after R=0 fillet."
+                    : preview && totalCandidates > 0
+                        ? "Pass preview:false to apply fillets, then join_target_polylines."
+                        : null,
+                layers.ToArray(),
+                allWarnings.ToArray()));
+        }
+
+        private static string Fail(string aError)
+        {
+            return JsonConvert.SerializeObject(new ErrorResult2<bool, string, string[]>(false, "fillet_target_polylines", new[] { aError }));
+        }
+    }
+}

@@ -1,0 +1,63 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+
+namespace PipeNetworkTools
+{
+    public static class LinePipeCreator
+    {
+        /// <summary>
+        /// Adds one straight pipe from StartPoint to EndPoint into the named network. Lookup
+        /// failures come back as JSON failure results rather than exceptions.
+        /// </summary>
+        public static string CreateLinePipe(Autodesk.AutoCAD.DatabaseServices.Transaction tr, Autodesk.AutoCAD.DatabaseServices.Database db, NetworkRequest request)
+        {
+            try {
+                var startPoint = ParsePoint(request.StartPoint);
+                var endPoint = ParsePoint(request.EndPoint);
+                var civilDoc = Autodesk.Civil.ApplicationServices.CivilDocument.GetCivilDocument(db);
+                var network = Civil3DBridge.CivilLookup.FindNetworkByName(tr, civilDoc, request.NetworkName);
+                if (network == null)
+                    return JsonConvert.SerializeObject(new FailureResult<bool, string>(false, $"Network '{request.NetworkName}' not found."));
+                var familyId = Civil3DBridge.CivilLookup.FindPartIdInDomain(tr, civilDoc, request.PipeFamily, Autodesk.Civil.DatabaseServices.DomainType.Pipe);
+                var sizeId = Civil3DBridge.CivilLookup.GetPartIdFromFamily(tr, familyId, request.PipeSize);
+                // The size is looked up before the family is checked, so the size lookup may run
+                // on an invalid family id.
+                if (!familyId.IsValid || !sizeId.IsValid)
+                    return JsonConvert.SerializeObject(new FailureResult<bool, string>(false, $"Part family '{request.PipeFamily}' or size '{request.PipeSize}' not found."));
+                var line = new Autodesk.AutoCAD.Geometry.LineSegment3d(startPoint, endPoint);
+                // The network is opened for read by the lookup and must be opened for write before
+                // a pipe can be added.
+                network.UpgradeOpen();
+                var pipeId = Autodesk.AutoCAD.DatabaseServices.ObjectId.Null;
+                network.AddLinePipe(familyId, sizeId, line, ref pipeId, true);
+                // AddLinePipe reports its result through pipeId, so a Null id means no pipe was
+                // created.
+                if (!pipeId.IsValid)
+                    return JsonConvert.SerializeObject(new FailureResult<bool, string>(false, "AddLinePipe failed."));
+                var pipe = tr.GetObject(pipeId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Pipe;
+                // The id is returned as the decimal form of the handle, which stays the same
+                // across sessions, unlike the ObjectId.
+                return JsonConvert.SerializeObject(new PipeResult<bool, string, string>(true, pipeId.Handle.Value.ToString(), pipe?.Name));
+            } catch (System.Exception ex) {
+                return JsonConvert.SerializeObject(new FailureResult<bool, string>(false, ex.Message));
+            }
+        }
+
+        /// <summary>
+        /// Missing or non-object tokens and missing axes default to 0. For example, {"x":5} gives
+        /// (5,0,0). A value that is not numeric throws, and the caller reports it as a failure.
+        /// </summary>
+        private static Autodesk.AutoCAD.Geometry.Point3d ParsePoint(JToken token)
+        {
+            double x = 0, y = 0, z = 0;
+            var obj = token as JObject;
+            if (obj != null) {
+                if (obj["x"] != null) x = (double)obj["x"];
+                if (obj["y"] != null) y = (double)obj["y"];
+                if (obj["z"] != null) z = (double)obj["z"];
+            }
+            return new Autodesk.AutoCAD.Geometry.Point3d(x, y, z);
+        }
+    }
+}

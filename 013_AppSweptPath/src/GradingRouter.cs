@@ -1,0 +1,63 @@
+using System;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.ApplicationServices.Core;
+using Autodesk.Civil.DatabaseServices;
+using Autodesk.Civil.ApplicationServices;
+using Autodesk.Civil.DataShortcuts;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace App.SweptPath
+{
+    /// <summary>
+    /// Router for Tier 1 grading actions.
+    /// </summary>
+    public sealed class GradingRouter
+    {
+        /// <summary>
+        /// Unknown actions propagate as UnknownActionException; all other failures become error
+        /// envelopes.
+        /// </summary>
+        public string Execute(string jsonRequest)
+        {
+            try
+            {
+                JObject jobject = JObject.Parse(jsonRequest);
+                string text = JsonArgs.asz(jobject, "action");
+                if (string.IsNullOrWhiteSpace(text))
+                {
+                    return JsonArgs.asz("Missing 'action' field", null);
+                }
+                object value;
+                // Only two actions; anything else throws so CommandRouter can fall back to the
+                // automation loader.
+                switch (text)
+                {
+                    case "analyze_cut_fill":
+                        value = cutFill.AnalyzeCutFill(jobject);
+                        break;
+                    case "optimize_grading":
+                        value = cutFill.OptimizeGrading(jobject);
+                        break;
+                    default:
+                        throw new UnknownActionException(text, "grading");
+                }
+                return JsonArgs.asz(value);
+            }
+            catch (UnknownActionException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                return JsonArgs.asz(ex.Message, null);
+            }
+        }
+
+        private readonly CutFillAnalysis cutFill = new CutFillAnalysis();
+    }
+}
