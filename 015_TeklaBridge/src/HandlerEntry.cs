@@ -1,14 +1,14 @@
-namespace TeklaBridge
+namespace JalraRel.Tekla.Handler
 {
-    public static class StringUtilities
+    public static class HandlerEntry
     {
         /// <summary>
         /// The text is passed unchanged to the dispatcher, and the dispatcher's reply is returned
         /// as is.
         /// </summary>
-        public static string ProcessText(string name)
+        public static string Handle(string name)
         {
-            return RequestDispatcher.HandleRequest(name);
+            return TeklaBridge.RequestDispatcher.HandleRequest(name);
         }
     }
 }
