@@ -3,17 +3,17 @@ using System.Reflection;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
 
-namespace Automation.Bridge
+namespace JalraRel.C3D.Automation.Geometry
 {
     /// <summary>
     /// Station/offset to point on an alignment. Prefers a three-argument <c>PointLocation</c>
     /// overload returning <see cref="Point3d"/> when the running Civil 3D version offers one.
     /// </summary>
-    internal static class AlignmentPointLocator
+    internal static class AlignmentPointHelper
     {
         private static readonly MethodInfo PointLocationMethod;
 
-        static AlignmentPointLocator()
+        static AlignmentPointHelper()
         {
             foreach (MethodInfo m in typeof(Alignment).GetMethods(BindingFlags.Instance | BindingFlags.Public))
             {
@@ -33,7 +33,7 @@ namespace Automation.Bridge
         /// <summary>
         /// With no suitable overload, this falls back to easting/northing by ref and returns Z = 0.
         /// </summary>
-        public static Point3d GetPointAtStation(Alignment alignment, double station, double offset = 0d)
+        public static Point3d GetPoint(Alignment alignment, double station, double offset = 0d)
         {
             if (PointLocationMethod != null)
             {

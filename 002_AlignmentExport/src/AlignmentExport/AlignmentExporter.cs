@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Text.Unicode;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -16,26 +15,33 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 
-namespace AlignmentExport;
+using JalraRel.C3D.Automation.Assemblies;
+using JalraRel.C3D.Automation.Config;
+using JalraRel.C3D.Automation.Corridors;
+using JalraRel.C3D.Automation.Geometry;
+using JalraRel.C3D.Automation.Reporting;
+using JalraRel.C3D.Automation.Signatures;
+
+namespace JalraRel.C3D.Automation.Engine;
 
 /// <summary>
 /// Finds the configured alignment and profile, samples stations, groups crossing sections into
 /// assemblies and, unless this is a dry run, builds assemblies and corridor regions, returning a
 /// JSON report either way.
 /// </summary>
-public class AlignmentExporter
+public class AutomationEngine
 {
-	private readonly CorridorConfig config;
+	private readonly AutomationConfig config;
 
-	public AlignmentExporter(CorridorConfig config)
+	public AutomationEngine(AutomationConfig config)
 	{
 		// A null config is rejected here so every later member can read it without checks.
 		this.config = config ?? throw new ArgumentNullException("config");
 	}
 
-	public string ExportAlignment(Transaction transaction, Database database)
+	public string Run(Transaction transaction, Database database)
 	{
-		ReportBuilder report = new ReportBuilder(config, config.DryRun);
+		JsonReportWriter report = new JsonReportWriter(config, config.DryRun);
 		// Any exception ends the run as a failed report rather than escaping, so callers always
 		// get JSON back.
 		try
@@ -50,12 +56,12 @@ public class AlignmentExporter
 			{
 				throw new InvalidOperationException("No usable profile found on alignment '" + config.AlignmentName + "'.");
 			}
-			var frames = new StationSampler(alignment, config.StationInterval).SampleFrames();
+			var frames = new SectionSampler(alignment, config.StationInterval).Sample();
 			report.SetStationsScanned(frames.Count);
-			IntersectionScanner scanner = new IntersectionScanner(transaction, database, config);
-			var sections = scanner.BuildSections(frames);
-			report.AddMessages(sections);
-			report.AddMessages(scanner.Warnings());
+			SectionScanner scanner = new SectionScanner(transaction, database, config);
+			var sections = scanner.ScanAll(frames);
+			report.AddStationResults(sections);
+			report.AddGlobalWarnings(scanner.GlobalWarnings);
 			var (groups, signatures) = new AssemblyGrouper(config.AssemblyPrefix).GroupAssemblies(sections);
 			report.SetSignatures(signatures, groups);
 			// A dry run stops after grouping, so the report lists signatures and groups but no
@@ -63,22 +69,22 @@ public class AlignmentExporter
 			if (config.DryRun)
 			{
 				report.AddWarning("DRY RUN: no drawing objects were created or modified.");
-				report.MarkSucceeded();
+				report.MarkSuccess();
 				return report.ToJson(true);
 			}
-			ObjectIdCache cache = new ObjectIdCache();
-			AssemblyBuilder assemblyBuilder = new AssemblyBuilder(transaction, database, cache, config);
+			AssemblyCache cache = new AssemblyCache();
+			AssemblyFactory assemblyBuilder = new AssemblyFactory(transaction, database, cache, config);
 			// Every group must have its assembly resolved before the corridor is built, because
 			// the corridor builder reads assemblies from this builder.
-			foreach (ExportGroup group in groups)
+			foreach (StationRegion group in groups)
 			{
-				assemblyBuilder.ResolveAssembly(group);
+				assemblyBuilder.GetOrCreateAssembly(group);
 			}
 			report.AddAssemblyResults(assemblyBuilder);
-			CorridorBuilder corridorBuilder = new CorridorBuilder(transaction, database, config, assemblyBuilder);
-			corridorBuilder.BuildCorridor(groups, alignmentId, profileId);
-			report.AddRegionResults(corridorBuilder);
-			report.MarkSucceeded();
+			CorridorUpdater corridorBuilder = new CorridorUpdater(transaction, database, config, assemblyBuilder);
+			corridorBuilder.ApplyRegions(groups, alignmentId, profileId);
+			report.AddCorridorResults(corridorBuilder);
+			report.MarkSuccess();
 		}
 		catch (Exception ex)
 		{

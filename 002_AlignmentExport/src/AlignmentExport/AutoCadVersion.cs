@@ -8,13 +8,13 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace AlignmentExport;
+namespace JalraRel.C3D.Automation.Commands;
 
-internal static class AutoCadVersion
+internal static class AutomationVersionInfo
 {
-	public const string SupportedYear = "2025";
+	public const string SupportedYear = "2024";
 
-	public static string GetYearLabel()
+	public static string DetectLiveYear()
 	{
 		try
 		{
@@ -41,10 +41,10 @@ internal static class AutoCadVersion
 		}
 	}
 
-	public static bool IsNonCurrentYear(string year)
+	public static bool IsMismatch(string year)
 	{
 		// Unknown labels, including read failures, are never flagged, so only a recognised year
-		// other than 2025 counts.
-		return !year.StartsWith("unknown") && year != "2025";
+		// other than SupportedYear counts.
+		return !year.StartsWith("unknown") && year != SupportedYear;
 	}
 }

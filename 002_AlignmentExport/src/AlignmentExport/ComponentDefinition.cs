@@ -1,13 +1,13 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
-namespace AlignmentExport
+namespace JalraRel.C3D.Automation.Config
 {
     /// <summary>
     /// Serializable component description using camelCase JSON names. Properties absent from the
     /// JSON keep the initializer defaults shown here.
     /// </summary>
-    public class ComponentDefinition
+    public class LayerRule
     {
         [JsonProperty("layer")]
         public string Layer { get; set; }

@@ -3,8 +3,9 @@ using System.Linq;
 using System;
 using System.Text;
 using System.Security.Cryptography;
+using JalraRel.C3D.Automation.Config;
 
-namespace AlignmentExport
+namespace JalraRel.C3D.Automation.Engine
 {
     public static class KeyBuilder
     {
@@ -13,7 +14,7 @@ namespace AlignmentExport
         /// treated as the same layout. A null and an empty side both give an empty segment, e.g.
         /// "L:;R:x".
         /// </summary>
-        public static string BuildSidesKey(IEnumerable<SubassemblyPlacement> a, IEnumerable<SubassemblyPlacement> b)
+        public static string BuildSidesKey(IEnumerable<ComponentSpec> a, IEnumerable<ComponentSpec> b)
         {
             string c = JoinPlacements(a);
             string d = JoinPlacements(b);
@@ -36,7 +37,7 @@ namespace AlignmentExport
         /// <summary>
         /// A null side counts as zero.
         /// </summary>
-        public static string BuildCountKey(IEnumerable<SubassemblyPlacement> a, IEnumerable<SubassemblyPlacement> b)
+        public static string BuildCountKey(IEnumerable<ComponentSpec> a, IEnumerable<ComponentSpec> b)
         {
             int c = a != null ? a.Count() : 0;
             int d = b != null ? b.Count() : 0;
@@ -46,14 +47,14 @@ namespace AlignmentExport
         /// <summary>
         /// Builds the same key AssemblyGrouper builds inline, so the two must stay in step.
         /// </summary>
-        public static string BuildGroupKey(string a, IEnumerable<SubassemblyPlacement> b, IEnumerable<SubassemblyPlacement> c, string d = "TT_ASSM_")
+        public static string BuildGroupKey(string a, IEnumerable<ComponentSpec> b, IEnumerable<ComponentSpec> c, string d = "TT_ASSM_")
         {
             string e = HashShort(a);
             string f = BuildCountKey(b, c);
             return d + e + "_" + f;
         }
 
-        private static string JoinPlacements(IEnumerable<SubassemblyPlacement> a)
+        private static string JoinPlacements(IEnumerable<ComponentSpec> a)
         {
             if (a == null) return string.Empty;
             var b = a.ToList();

@@ -1,13 +1,13 @@
 using System;
-using AlignmentExport;
+using JalraRel.C3D.Automation.Pipes;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 
-namespace ProfileTools
+namespace JalraRel.C3D.Automation.Commands
 {
     // Refreshes the drawing view after a change: a full regen or a lighter
     // screen update, decided by environment overrides or the request.
-    internal static class ViewRegen
+    internal static class GraphicsRefresh
     {
         private static readonly bool AlwaysRegen = IsEnvFlagSet("JALRAREL_C3D_ALWAYS_REGEN");
         private static readonly bool NeverRegen = IsEnvFlagSet("JALRAREL_C3D_NEVER_REGEN");
@@ -19,12 +19,12 @@ namespace ProfileTools
             return !string.IsNullOrEmpty(value) && value != "0";
         }
 
-        public static void RegenIfNeeded(Document doc, CommandRequest2 request)
+        public static void AfterEntityEdit(Document doc, PipeRequest request)
         {
             Refresh(doc, ShouldRegen(request, false));
         }
 
-        public static void RegenByDefault(Document doc, CommandRequest2 request)
+        public static void AfterDerivedEdit(Document doc, PipeRequest request)
         {
             Refresh(doc, ShouldRegen(request, true));
         }
@@ -33,7 +33,7 @@ namespace ProfileTools
         /// The environment overrides beat the request, and NEVER beats ALWAYS when both are set.
         /// The request's Regen applies only when neither is set.
         /// </summary>
-        private static bool ShouldRegen(CommandRequest2 request, bool defaultValue)
+        private static bool ShouldRegen(PipeRequest request, bool defaultValue)
         {
             if (NeverRegen)
             {

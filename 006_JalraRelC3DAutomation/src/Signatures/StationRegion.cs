@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using JalraRel.C3D.Automation.Config;
-using JalraRel.C3D.Automation.Json;
 namespace JalraRel.C3D.Automation.Signatures
 {
     // ============================================================================
