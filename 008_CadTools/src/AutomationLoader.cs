@@ -306,7 +306,7 @@ namespace CadTools
                 string pointer = File.ReadAllText(pointerFile).Trim();
                 // "stamp|Name" selects automation-stamp\Name.dll. Any other content is treated as
                 // a bare stamp pointing to the default DLL name.
-                string[] parts = pointer.Split('|', StringSplitOptions.None);
+                string[] parts = pointer.Split(new[] { '|' }, StringSplitOptions.None);
                 if (parts.Length == 2)
                 {
                     string stamp = parts[0].Trim();

@@ -384,7 +384,7 @@ namespace CadTools
                     using var server = new System.IO.Pipes.NamedPipeServerStream(_pipeName, System.IO.Pipes.PipeDirection.InOut,
                         System.IO.Pipes.NamedPipeServerStream.MaxAllowedServerInstances,
                         System.IO.Pipes.PipeTransmissionMode.Byte,
-                        System.IO.Pipes.PipeOptions.Asynchronous | System.IO.Pipes.PipeOptions.CurrentUserOnly);
+                        System.IO.Pipes.PipeOptions.Asynchronous);
                     server.WaitForConnection();
                     HandleClient(server);
                 }
@@ -488,8 +488,8 @@ namespace CadTools
                     "create_layer" => _drafting2.CreateLayer(payload),
                     "set_current_layer" => _drafting2.SetCurrentLayer(payload),
                     "set_layer_on_off" => _drafting2.SetLayerOnOff(payload),
-                    "freeze_layer" => _drafting2.SetLayerFrozen(payload),
-                    "lock_layer" => _drafting2.SetLayerLocked(payload),
+                    "freeze_layer" => _drafting2.FreezeLayer(payload),
+                    "lock_layer" => _drafting2.LockLayer(payload),
                     "list_linetypes" => _drafting2.ListLinetypes(),
                     "set_linetype" => _drafting2.SetLinetype(payload),
                     "measure_distance" => _drafting7.MeasureDistance(payload),
@@ -513,8 +513,8 @@ namespace CadTools
                     "import_layout_sample" => _drafting8.ImportLayoutSample(payload),
                     "list_alignments" => _drafting5.ListAlignments(),
                     "draw_lane_polylines" => _drafting5.DrawLanePolylines(payload),
-                    "find_alignment_intersection" => _drafting4.DrawIntersectionTurn(payload),
-                    "draw_approach_lane_edges" => _drafting4.DrawApproachLegAlias(payload),
+                    "find_alignment_intersection" => _drafting4.FindAlignmentIntersection(payload),
+                    "draw_approach_lane_edges" => _drafting4.DrawApproachLegHandler(payload),
                     "draw_approach_leg" => _drafting4.DrawApproachLeg(payload),
                     "draw_tapered_leg" => _drafting4.DrawTaperedLeg(payload),
                     "draw_curb_return" => _drafting4.DrawCurbReturn(payload),

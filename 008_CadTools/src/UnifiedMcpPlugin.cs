@@ -2,6 +2,9 @@ using System;
 using System.IO.Pipes;
 using System.Threading;
 
+[assembly: Autodesk.AutoCAD.Runtime.ExtensionApplication(typeof(JalraRel.C3D.UnifiedMcp.UnifiedMcpPlugin))]
+[assembly: Autodesk.AutoCAD.Runtime.CommandClass(typeof(JalraRel.C3D.UnifiedMcp.UnifiedMcpPlugin))]
+
 namespace CadTools
 {
     /// <summary>

@@ -7,7 +7,7 @@ using System;
 using System.Collections.Generic;
 using AcDb = Autodesk.AutoCAD.DatabaseServices;
 
-namespace App.SweptPath
+namespace CadTools
 {
     /// <summary>
     /// Intersection channelized geometry tools.
@@ -49,7 +49,7 @@ namespace App.SweptPath
             double curbRadius     = JsonArgs.Dbl(x, "curbRadiusM") ?? 10.0;
             double sampleInterval = JsonArgs.Dbl(x, "sampleIntervalM") ?? 2.0;
 
-            using var tx = DrawingContext.GetDatabase().TransactionManager.StartTransaction();
+            using var tx = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction();
 
             var align1 = FindAlignment(tx, alName1)
                 ?? throw new InvalidOperationException($"Alignment not found: {alName1}");
@@ -181,7 +181,7 @@ namespace App.SweptPath
             double staMin = Math.Min(stationFrom, stationTo);
             double staMax = Math.Max(stationFrom, stationTo);
 
-            var db    = DrawingContext.GetDatabase();
+            var db    = AcadHelpers.ActiveDatabase();
             var tm    = db.TransactionManager;
             using var tx = tm.StartTransaction();
 
@@ -205,7 +205,7 @@ namespace App.SweptPath
             if (drawCenter)
             {
                 var centerLine = SampleAlignment(align, 0.0, staMin, staMax, sampleInterval);
-                string clH = DrawingContext.ToHandleString(CreatePolyline(tx, ms, centerLine, centerLayer));
+                string clH = AcadHelpers.HandleFromId(CreatePolyline(tx, ms, centerLine, centerLayer));
                 handlesCreated["centerlineHandle"] = clH;
             }
 
@@ -215,8 +215,8 @@ namespace App.SweptPath
                 // calls.
                 var leftEdge  = SampleAlignment(align, -leftOffset.Value, staMin, staMax, sampleInterval);
                 var rightEdge = SampleAlignment(align, +rightOffset.Value, staMin, staMax, sampleInterval);
-                string leftH  = DrawingContext.ToHandleString(CreatePolyline(tx, ms, leftEdge,  edgeLayer));
-                string rightH = DrawingContext.ToHandleString(CreatePolyline(tx, ms, rightEdge, edgeLayer));
+                string leftH  = AcadHelpers.HandleFromId(CreatePolyline(tx, ms, leftEdge,  edgeLayer));
+                string rightH = AcadHelpers.HandleFromId(CreatePolyline(tx, ms, rightEdge, edgeLayer));
                 handlesCreated["leftEdgeHandle"]  = leftH;
                 handlesCreated["rightEdgeHandle"] = rightH;
 
@@ -302,7 +302,7 @@ namespace App.SweptPath
             double staMin = Math.Min(stationFrom, stationTo);
             double staMax = Math.Max(stationFrom, stationTo);
 
-            var db = DrawingContext.GetDatabase();
+            var db = AcadHelpers.ActiveDatabase();
             var tm = db.TransactionManager;
             using var tx = tm.StartTransaction();
 
@@ -333,7 +333,7 @@ namespace App.SweptPath
                     // alignment the edge is a chord, not an offset curve.
                     PointAt(align, staMin, -leftFrom.Value, out X0, out Y0);
                     PointAt(align, staMax, -leftTo.Value,   out X1, out Y1);
-                    string leftH = DrawingContext.ToHandleString(CreateLine(tx, ms, X0, Y0, X1, Y1, layer));
+                    string leftH = AcadHelpers.HandleFromId(CreateLine(tx, ms, X0, Y0, X1, Y1, layer));
                     created["leftEdgeHandle"] = leftH;
                 }
                 else
@@ -341,7 +341,7 @@ namespace App.SweptPath
                     // The offset signs match DrawApproachLeg: left is negative, right is positive.
                     var leftPl = SampleTaperedAlignment(align, -leftFrom.Value, -leftTo.Value,
                                                          staMin, staMax, sampleInterval);
-                    string leftH = DrawingContext.ToHandleString(CreatePolyline(tx, ms, leftPl, layer));
+                    string leftH = AcadHelpers.HandleFromId(CreatePolyline(tx, ms, leftPl, layer));
                     created["leftEdgeHandle"] = leftH;
                 }
             }
@@ -355,14 +355,14 @@ namespace App.SweptPath
                     double X0, Y0, X1, Y1;
                     PointAt(align, staMin, rightFrom.Value, out X0, out Y0);
                     PointAt(align, staMax, rightTo.Value,   out X1, out Y1);
-                    string rightH = DrawingContext.ToHandleString(CreateLine(tx, ms, X0, Y0, X1, Y1, layer));
+                    string rightH = AcadHelpers.HandleFromId(CreateLine(tx, ms, X0, Y0, X1, Y1, layer));
                     created["rightEdgeHandle"] = rightH;
                 }
                 else
                 {
                     var rightPl = SampleTaperedAlignment(align, rightFrom.Value, rightTo.Value,
                                                           staMin, staMax, sampleInterval);
-                    string rightH = DrawingContext.ToHandleString(CreatePolyline(tx, ms, rightPl, layer));
+                    string rightH = AcadHelpers.HandleFromId(CreatePolyline(tx, ms, rightPl, layer));
                     created["rightEdgeHandle"] = rightH;
                 }
             }
@@ -402,7 +402,7 @@ namespace App.SweptPath
             string layer      = JsonArgs.Str(x, "layer") ?? "C-ROAD-EP";
             string cornerLabel= JsonArgs.Str(x, "cornerLabel") ?? "corner";
 
-            var db     = DrawingContext.GetDatabase();
+            var db     = AcadHelpers.ActiveDatabase();
             var tm     = db.TransactionManager;
             using var tx = tm.StartTransaction();
 
@@ -411,9 +411,9 @@ namespace App.SweptPath
 
             // Any curve type is accepted as an EP line, including polylines, lines and arcs drawn
             // by the other tools.
-            var ep1Curve = tx.GetObject(DrawingContext.FromHandle(ep1H), OpenMode.ForRead) as Curve
+            var ep1Curve = tx.GetObject(AcadHelpers.IdFromHandle(ep1H), OpenMode.ForRead) as Curve
                 ?? throw new InvalidOperationException($"ep1Handle {ep1H} is not a curve.");
-            var ep2Curve = tx.GetObject(DrawingContext.FromHandle(ep2H), OpenMode.ForRead) as Curve
+            var ep2Curve = tx.GetObject(AcadHelpers.IdFromHandle(ep2H), OpenMode.ForRead) as Curve
                 ?? throw new InvalidOperationException($"ep2Handle {ep2H} is not a curve.");
 
             // Start or end point of each EP line — pick closest to the other EP line
@@ -457,7 +457,7 @@ namespace App.SweptPath
             var arc = new AcDb.Arc(center, curbRadius, startAngle, endAngle);
             var arcId = ms.AppendEntity(arc);
             tx.AddNewlyCreatedDBObject(arc, true);
-            DrawingContext.AssignLayer(arc, layer, tx);
+            AcadHelpers.AssignLayer(arc, layer, tx);
 
             tx.Commit();
 
@@ -466,7 +466,7 @@ namespace App.SweptPath
                 success        = true,
                 command        = "draw_curb_return",
                 cornerLabel    = cornerLabel,
-                handle         = DrawingContext.ToHandleString(arcId),
+                handle         = AcadHelpers.HandleFromId(arcId),
                 center         = new { x = Math.Round(center.X, 3), y = Math.Round(center.Y, 3) },
                 radius         = curbRadius,
                 tangentPoint1  = new { x = Math.Round(tangentPoint1.X, 3), y = Math.Round(tangentPoint1.Y, 3) },
@@ -500,7 +500,7 @@ namespace App.SweptPath
             // Apply setback: pull stop line back from curb return tangent point
             station -= setbackFromCurbReturn;
 
-            var db    = DrawingContext.GetDatabase();
+            var db    = AcadHelpers.ActiveDatabase();
             var tm    = db.TransactionManager;
             using var tx = tm.StartTransaction();
 
@@ -523,7 +523,7 @@ namespace App.SweptPath
                 new Point3d(sx1, sy1, 0));
             var lineId = ms.AppendEntity(stopLine);
             tx.AddNewlyCreatedDBObject(stopLine, true);
-            DrawingContext.AssignLayer(stopLine, layer, tx);
+            AcadHelpers.AssignLayer(stopLine, layer, tx);
             tx.Commit();
 
             return new
@@ -532,7 +532,7 @@ namespace App.SweptPath
                 command       = "draw_stop_line",
                 alignmentName = alName,
                 station       = Math.Round(station, 3),
-                handle        = DrawingContext.ToHandleString(lineId),
+                handle        = AcadHelpers.HandleFromId(lineId),
                 start         = new { x = Math.Round(sx0, 3), y = Math.Round(sy0, 3) },
                 end           = new { x = Math.Round(sx1, 3), y = Math.Round(sy1, 3) },
                 layer
@@ -572,7 +572,7 @@ namespace App.SweptPath
             if (!(step > 0) || stationEnd + step <= stationEnd || station + step <= station)
                 throw new ArgumentException("stripeWidthM + stripeGapM must be a positive distance");
 
-            var db    = DrawingContext.GetDatabase();
+            var db    = AcadHelpers.ActiveDatabase();
             var tm    = db.TransactionManager;
             using var tx = tm.StartTransaction();
 
@@ -613,8 +613,8 @@ namespace App.SweptPath
                 stripe.Closed = true;
                 var stripId = ms.AppendEntity(stripe);
                 tx.AddNewlyCreatedDBObject(stripe, true);
-                DrawingContext.AssignLayer(stripe, layer, tx);
-                handles.Add(DrawingContext.ToHandleString(stripId));
+                AcadHelpers.AssignLayer(stripe, layer, tx);
+                handles.Add(AcadHelpers.HandleFromId(stripId));
 
                 staPos += step;
             }
@@ -657,7 +657,7 @@ namespace App.SweptPath
             double islandLeft  = side == "left" ? -(leftEdge + islandWidth) : rightEdge;
             double islandRight = side == "left" ? -leftEdge : rightEdge + islandWidth;
 
-            var db    = DrawingContext.GetDatabase();
+            var db    = AcadHelpers.ActiveDatabase();
             var tm    = db.TransactionManager;
             using var tx = tm.StartTransaction();
 
@@ -708,7 +708,7 @@ namespace App.SweptPath
             polyline.Closed = true;
             var polyId = ms.AppendEntity(polyline);
             tx.AddNewlyCreatedDBObject(polyline, true);
-            DrawingContext.AssignLayer(polyline, layer, tx);
+            AcadHelpers.AssignLayer(polyline, layer, tx);
             tx.Commit();
 
             return new
@@ -720,7 +720,7 @@ namespace App.SweptPath
                 stationTip      = Math.Round(stationTip, 3),
                 stationBase     = Math.Round(stationBase, 3),
                 islandWidthM    = islandWidth,
-                handle          = DrawingContext.ToHandleString(polyId),
+                handle          = AcadHelpers.HandleFromId(polyId),
                 layer,
                 note            = "Island outline drawn. Add hatching with create_hatch on the island handle."
             };
@@ -1145,7 +1145,7 @@ namespace App.SweptPath
             var line = new Line(new Point3d(x0, y0, 0), new Point3d(x1, y1, 0));
             ObjectId id = ms.AppendEntity(line);
             tx.AddNewlyCreatedDBObject(line, true);
-            DrawingContext.AssignLayer(line, layer, tx);
+            AcadHelpers.AssignLayer(line, layer, tx);
             return id;
         }
 
@@ -1157,7 +1157,7 @@ namespace App.SweptPath
         {
             ObjectId id = ms.AppendEntity(pl);
             tx.AddNewlyCreatedDBObject(pl, true);
-            DrawingContext.AssignLayer(pl, layer, tx);
+            AcadHelpers.AssignLayer(pl, layer, tx);
             return id;
         }
     }

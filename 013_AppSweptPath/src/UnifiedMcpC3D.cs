@@ -6,16 +6,16 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Colors;
 using Newtonsoft.Json.Linq;
 
-namespace App.SweptPath
+namespace CadTools
 {
     internal sealed class LayerCommands
     {
         public object ListLayers()
         {
             List<object> list = new List<object>();
-            using (Transaction tr = DrawingContext.GetDatabase().TransactionManager.StartTransaction())
+            using (Transaction tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction())
             {
-                foreach (ObjectId id in (SymbolTable)tr.GetObject(DrawingContext.GetDatabase().LayerTableId, OpenMode.ForRead))
+                foreach (ObjectId id in (SymbolTable)tr.GetObject(AcadHelpers.ActiveDatabase().LayerTableId, OpenMode.ForRead))
                 {
                     LayerTableRecord l = (LayerTableRecord)tr.GetObject(id, OpenMode.ForRead);
                     list.Add(new { name = l.Name, color = l.Color.ColorIndex, isFrozen = l.IsFrozen,
@@ -25,8 +25,8 @@ namespace App.SweptPath
                 // "0" is used as the reported current layer if Clayer is not valid. Every drawing
                 // contains layer 0.
                 string cur = "0";
-                if (DrawingContext.GetDatabase().Clayer.IsValid)
-                    cur = ((LayerTableRecord)tr.GetObject(DrawingContext.GetDatabase().Clayer, OpenMode.ForRead)).Name;
+                if (AcadHelpers.ActiveDatabase().Clayer.IsValid)
+                    cur = ((LayerTableRecord)tr.GetObject(AcadHelpers.ActiveDatabase().Clayer, OpenMode.ForRead)).Name;
                 tr.Commit();
                 return new { ok = true, layers = list, current = cur, suggestedNextAction = "list_layers" };
             }
@@ -37,9 +37,9 @@ namespace App.SweptPath
             string name = JsonArgs.GetString(p, "name") ?? throw new ArgumentException("name required");
             int color = JsonArgs.GetInt(p, "color").GetValueOrDefault(7);
             string lt = JsonArgs.GetString(p, "linetype") ?? "Continuous";
-            using (Transaction tr = DrawingContext.GetDatabase().TransactionManager.StartTransaction())
+            using (Transaction tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction())
             {
-                LayerTable lt2 = (LayerTable)tr.GetObject(DrawingContext.GetDatabase().LayerTableId, OpenMode.ForRead);
+                LayerTable lt2 = (LayerTable)tr.GetObject(AcadHelpers.ActiveDatabase().LayerTableId, OpenMode.ForRead);
                 // Names are checked up front so that a duplicate reports a clear error before the
                 // table is opened for write.
                 if (lt2.Has(name)) throw new InvalidOperationException("Layer '" + name + "' already exists.");
@@ -50,7 +50,7 @@ namespace App.SweptPath
                 // index for white/black.
                 newLayer.Color = Color.FromColorIndex(ColorMethod.ByAci, (short)color);
                 EnsureLt(tr, lt);
-                LinetypeTable ltt = (LinetypeTable)tr.GetObject(DrawingContext.GetDatabase().LinetypeTableId, OpenMode.ForRead);
+                LinetypeTable ltt = (LinetypeTable)tr.GetObject(AcadHelpers.ActiveDatabase().LinetypeTableId, OpenMode.ForRead);
                 // If the linetype could not be loaded, the new layer keeps its default linetype
                 // instead of failing.
                 if (ltt.Has(lt)) newLayer.LinetypeObjectId = ltt[lt];
@@ -66,11 +66,11 @@ namespace App.SweptPath
         public object SetCurrentLayer(JObject p)
         {
             string name = JsonArgs.GetString(p, "name") ?? throw new ArgumentException("name required");
-            using (Transaction tr = DrawingContext.GetDatabase().TransactionManager.StartTransaction())
+            using (Transaction tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction())
             {
-                LayerTable lt = (LayerTable)tr.GetObject(DrawingContext.GetDatabase().LayerTableId, OpenMode.ForRead);
+                LayerTable lt = (LayerTable)tr.GetObject(AcadHelpers.ActiveDatabase().LayerTableId, OpenMode.ForRead);
                 if (!lt.Has(name)) throw new InvalidOperationException("Layer '" + name + "' not found.");
-                DrawingContext.GetDatabase().Clayer = lt[name];
+                AcadHelpers.ActiveDatabase().Clayer = lt[name];
                 tr.Commit();
                 return new { ok = true, name, suggestedNextAction = "set_current_layer" };
             }
@@ -103,9 +103,9 @@ namespace App.SweptPath
         public object ListLinetypes()
         {
             List<string> lts = new List<string>();
-            using (Transaction tr = DrawingContext.GetDatabase().TransactionManager.StartTransaction())
+            using (Transaction tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction())
             {
-                foreach (ObjectId id in (SymbolTable)tr.GetObject(DrawingContext.GetDatabase().LinetypeTableId, OpenMode.ForRead))
+                foreach (ObjectId id in (SymbolTable)tr.GetObject(AcadHelpers.ActiveDatabase().LinetypeTableId, OpenMode.ForRead))
                 {
                     LinetypeTableRecord lt = (LinetypeTableRecord)tr.GetObject(id, OpenMode.ForRead);
                     lts.Add(lt.Name);
@@ -118,13 +118,13 @@ namespace App.SweptPath
         public object SetLinetype(JObject p)
         {
             string ltName = JsonArgs.GetString(p, "linetype") ?? throw new ArgumentException("linetype required");
-            List<ObjectId> ids = DrawingContext.CollectSelection(p);
-            using (Transaction tr = DrawingContext.GetDatabase().TransactionManager.StartTransaction())
+            List<ObjectId> ids = AcadHelpers.CollectSelection(p);
+            using (Transaction tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction())
             {
                 // The linetype is loaded inside this transaction before lookup, so the check just
                 // below covers both the already-present and the just-loaded cases.
                 EnsureLt(tr, ltName);
-                LinetypeTable lt = (LinetypeTable)tr.GetObject(DrawingContext.GetDatabase().LinetypeTableId, OpenMode.ForRead);
+                LinetypeTable lt = (LinetypeTable)tr.GetObject(AcadHelpers.ActiveDatabase().LinetypeTableId, OpenMode.ForRead);
                 if (!lt.Has(ltName)) throw new InvalidOperationException("Linetype '" + ltName + "' not loaded.");
                 ObjectId ltId = lt[ltName];
                 foreach (ObjectId id in ids)
@@ -143,9 +143,9 @@ namespace App.SweptPath
 
         private static void ModifyL(string name, Action<LayerTableRecord> act)
         {
-            using (Transaction tr = DrawingContext.GetDatabase().TransactionManager.StartTransaction())
+            using (Transaction tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction())
             {
-                LayerTable lt = (LayerTable)tr.GetObject(DrawingContext.GetDatabase().LayerTableId, OpenMode.ForRead);
+                LayerTable lt = (LayerTable)tr.GetObject(AcadHelpers.ActiveDatabase().LayerTableId, OpenMode.ForRead);
                 if (!lt.Has(name)) throw new InvalidOperationException("Layer '" + name + "' not found.");
                 // The record is opened for write only after the existence check, so an unknown
                 // name throws before anything is modified.
@@ -156,11 +156,11 @@ namespace App.SweptPath
 
         private static void EnsureLt(Transaction tr, string name)
         {
-            LinetypeTable lt = (LinetypeTable)tr.GetObject(DrawingContext.GetDatabase().LinetypeTableId, OpenMode.ForRead);
+            LinetypeTable lt = (LinetypeTable)tr.GetObject(AcadHelpers.ActiveDatabase().LinetypeTableId, OpenMode.ForRead);
             // The linetype is loaded from the standard acad.lin file only when it is absent. If
             // that file does not define the name, the table still lacks it, and callers check Has
             // again afterwards.
-            if (!lt.Has(name)) DrawingContext.GetDatabase().LoadLineTypeFile(name, "acad.lin");
+            if (!lt.Has(name)) AcadHelpers.ActiveDatabase().LoadLineTypeFile(name, "acad.lin");
         }
     }
 
@@ -174,9 +174,9 @@ namespace App.SweptPath
             string pattern = JsonArgs.GetString(p, "layerPattern");
             JObject window = p["window"] as JObject;
             List<object> results = new List<object>();
-            using (Transaction tr = DrawingContext.GetDatabase().TransactionManager.StartTransaction())
+            using (Transaction tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction())
             {
-                BlockTable bt = (BlockTable)tr.GetObject(DrawingContext.GetDatabase().BlockTableId, OpenMode.ForRead);
+                BlockTable bt = (BlockTable)tr.GetObject(AcadHelpers.ActiveDatabase().BlockTableId, OpenMode.ForRead);
                 foreach (ObjectId id in (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead))
                 {
                     // The limit is checked before each entity is read, so at most maxResults are
@@ -209,7 +209,7 @@ namespace App.SweptPath
                 throw new ArgumentException("handle or handles required");
             int maxVertices = JsonArgs.GetInt(p, "maxVertices").GetValueOrDefault(200);
             List<object> results = new List<object>();
-            using (Transaction tr = DrawingContext.GetDatabase().TransactionManager.StartTransaction())
+            using (Transaction tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction())
             {
                 foreach (string handle in handles)
                 {
@@ -217,7 +217,7 @@ namespace App.SweptPath
                     // non-entity is also skipped, so count can be smaller than the number of
                     // handles sent.
                     if (string.IsNullOrWhiteSpace(handle)) continue;
-                    ObjectId id = DrawingContext.FromHandle(handle);
+                    ObjectId id = AcadHelpers.IdFromHandle(handle);
                     Entity e = tr.GetObject(id, OpenMode.ForRead) as Entity;
                     if (e == null) continue;
                     results.Add(EntityGeometry.DescribeEntity(e, id, true, maxVertices));
@@ -235,13 +235,13 @@ namespace App.SweptPath
             string pattern = JsonArgs.GetString(p, "layerPattern");
             string[] typeFilter = JsonArgs.GetStringArray(p, "entityTypes");
             JObject window = p["window"] as JObject;
-            CoordinatePoint? near = JsonArgs.GetPoint(p, "nearPoint");
+            JsonPoint? near = JsonArgs.GetPoint(p, "nearPoint");
             double? radius = JsonArgs.GetDouble(p, "radius");
             int maxResults = JsonArgs.GetInt(p, "maxResults").GetValueOrDefault(100);
             List<object> results = new List<object>();
-            using (Transaction tr = DrawingContext.GetDatabase().TransactionManager.StartTransaction())
+            using (Transaction tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction())
             {
-                BlockTable bt = (BlockTable)tr.GetObject(DrawingContext.GetDatabase().BlockTableId, OpenMode.ForRead);
+                BlockTable bt = (BlockTable)tr.GetObject(AcadHelpers.ActiveDatabase().BlockTableId, OpenMode.ForRead);
                 foreach (ObjectId id in (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead))
                 {
                     // The limit counts accepted results only. Entities that fail the text or
@@ -266,7 +266,7 @@ namespace App.SweptPath
                     if (near.HasValue && radius.HasValue)
                     {
                         Point3d center = EntityGeometry.GetAnchorPoint(e);
-                        Point3d target = DrawingContext.ToPoint3d(near.Value);
+                        Point3d target = AcadHelpers.ToPoint3d(near.Value);
                         double dist = center.DistanceTo(target);
                         if (dist > radius.Value) continue;
                     }
@@ -313,7 +313,7 @@ namespace App.SweptPath
             try { ext = e.GeometricExtents; } catch { ext = new Extents3d(c, c); }
             var item = new Dictionary<string, object>
             {
-                ["handle"] = DrawingContext.ToHandleString(id), ["type"] = e.GetType().Name,
+                ["handle"] = AcadHelpers.HandleFromId(id), ["type"] = e.GetType().Name,
                 ["layer"] = e.Layer, ["color"] = e.Color.ColorIndex,
                 ["bounds"] = new { minX = ext.MinPoint.X, minY = ext.MinPoint.Y, maxX = ext.MaxPoint.X, maxY = ext.MaxPoint.Y },
                 ["x"] = c.X, ["y"] = c.Y, ["z"] = c.Z

@@ -1,0 +1,88 @@
+// Stand-in for the AutoCAD .NET API (Editor.Command): not the real product.
+// The commands the stand-in knows, run on the active drawing with their prompt answers:
+//   FILLET ["R" radius] [options] handle1 handle2   - two lines meet with a tangent arc (radius 0: a corner)
+//   CHAMFER ["D" distance] [options] handle1 handle2 - two lines meet with a bevel line at that distance
+// Each line keeps its part away from where the two meet. Anything else is echoed as unknown.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+
+namespace Autodesk.AutoCAD.EditorInput
+{
+    internal static class StandInCommands
+    {
+        public static void Run(Editor ed, object[] args)
+        {
+            if (args == null || args.Length == 0) return;
+            string name = Convert.ToString(args[0], CultureInfo.InvariantCulture).TrimStart('_', '.').ToUpperInvariant();
+            ed.WriteMessage("\nCommand: " + string.Join(" ", Array.ConvertAll(args, a => Convert.ToString(a, CultureInfo.InvariantCulture))));
+            double size = 0;
+            var picked = new List<Line>();
+            var db = ed.Document.Database;
+            for (int i = 1; i < args.Length; i++)
+            {
+                string token = Convert.ToString(args[i], CultureInfo.InvariantCulture);
+                if ((token.Equals("R", StringComparison.OrdinalIgnoreCase) || token.Equals("D", StringComparison.OrdinalIgnoreCase)) && i + 1 < args.Length)
+                {
+                    size = Convert.ToDouble(args[++i], CultureInfo.InvariantCulture);
+                    continue;
+                }
+                if (token.Length > 1 && long.TryParse(token, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long h))
+                {
+                    try { if (db.GetObjectId(false, new Handle(h), 0).Obj is Line line && !line.IsErased) picked.Add(line); else { ed.WriteMessage("\n*Invalid selection* " + token); return; } }
+                    catch (Runtime.Exception) { ed.WriteMessage("\n*Invalid selection* " + token); return; }
+                }
+            }
+            if (name != "FILLET" && name != "CHAMFER") { ed.WriteMessage("\nUnknown command \"" + name + "\"."); return; }
+            if (picked.Count != 2) { ed.WriteMessage("\n*Invalid selection*: select two lines."); return; }
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var a = (Line)tr.GetObject(picked[0].ObjectId, OpenMode.ForWrite);
+                var b = (Line)tr.GetObject(picked[1].ObjectId, OpenMode.ForWrite);
+                var hits = new Point3dCollection();
+                a.IntersectWith(b, Intersect.ExtendBoth, hits, IntPtr.Zero, IntPtr.Zero);
+                if (hits.Count == 0) { ed.WriteMessage("\nLines are parallel."); return; }
+                var x = hits[0];
+                var ua = Away(a, x); var ub = Away(b, x);
+                double half = Math.Acos(Math.Max(-1, Math.Min(1, ua.DotProduct(ub)))) / 2;
+                Entity added = null;
+                if (name == "FILLET")
+                {
+                    double t = size / Math.Tan(half);
+                    Point3d ta = x + ua * t, tb = x + ub * t;
+                    Trim(a, x, ta); Trim(b, x, tb);
+                    if (size > 0)
+                    {
+                        var c = x + (ua + ub).GetNormal() * (size / Math.Sin(half));
+                        double a1 = Math.Atan2(ta.Y - c.Y, ta.X - c.X), a2 = Math.Atan2(tb.Y - c.Y, tb.X - c.X);
+                        added = StandInCurveMath.Norm(a2 - a1) <= Math.PI ? new Arc(c, size, a1, a2) : new Arc(c, size, a2, a1);
+                    }
+                }
+                else
+                {
+                    Point3d ca = x + ua * size, cb = x + ub * size;
+                    Trim(a, x, ca); Trim(b, x, cb);
+                    if (size > 0) added = new Line(ca, cb);
+                }
+                if (added != null)
+                {
+                    added.CopyPropertiesFrom(a);
+                    ((BlockTableRecord)tr.GetObject(a.OwnerId, OpenMode.ForWrite)).AppendEntity(added);
+                    tr.AddNewlyCreatedDBObject(added, true);
+                }
+                tr.Commit();
+            }
+        }
+
+        /// <summary>Unit vector from the meeting point along the part of the line that is kept (towards its far end).</summary>
+        private static Vector3d Away(Line l, Point3d x) =>
+            (l.StartPoint.DistanceTo(x) > l.EndPoint.DistanceTo(x) ? l.StartPoint - x : l.EndPoint - x).GetNormal();
+
+        private static void Trim(Line l, Point3d x, Point3d to)
+        {
+            if (l.StartPoint.DistanceTo(x) > l.EndPoint.DistanceTo(x)) l.EndPoint = to; else l.StartPoint = to;
+        }
+    }
+}
