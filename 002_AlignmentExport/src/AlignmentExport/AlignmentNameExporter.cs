@@ -4,15 +4,15 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 
-namespace AlignmentExport
+namespace JalraRel.C3D.Automation.Commands
 {
     /// <summary>
     /// Collects alignment names from model space and returns JSON of the form {success, alignments,
     /// error}.
     /// </summary>
-    public static class AlignmentNameExporter
+    public static class ListAlignmentsCommand
     {
-        public static string ListAlignmentNames(Transaction transaction, Database database)
+        public static string Run(Transaction transaction, Database database)
         {
             List<string> list = new List<string>();
             try

@@ -8,20 +8,21 @@ using Autodesk.AutoCAD.Geometry;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace AlignmentExport
+using JalraRel.C3D.Automation.Pipes;
+namespace JalraRel.C3D.Automation.Commands
 {
     /// <summary>
     /// Executors for text, dimension, leader and hatch annotation actions.
     /// </summary>
-    internal static class AnnotationTools
+    internal static class AnnotationCommands
     {
         // ----------------------------------------------------- entity dispatch
 
-        public static string ExecuteAnnotation(Document document, Database database, CommandRequest2 p)
+        public static string Run(Document document, Database database, PipeRequest p)
         {
             // Data is used when present. Otherwise the raw JSON is parsed, and an absent body
             // becomes an empty object, so every field reads as missing.
-            var v = p.Data ?? JObject.Parse(p.GetRawJson() ?? "{}");
+            var v = p.Data ?? JObject.Parse(p.RawJson ?? "{}");
             string action = p.Action;
             string space = v["layout"]?.ToString()?.Trim();
 

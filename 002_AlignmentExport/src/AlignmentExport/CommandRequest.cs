@@ -1,6 +1,6 @@
 using Newtonsoft.Json.Linq;
 
-namespace AlignmentExport
+namespace JalraRel.C3D.Automation.Pipes
 {
     /// <summary>
     /// A request decoded from JSON; any field absent from the payload stays null.

@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.Geometry;
 
-namespace AlignmentExport
+namespace JalraRel.C3D.Automation.Commands
 {
     /// <summary>
     /// 2-D planner for curb returns at intersection corners.
     /// Output is pure data the AutoCAD layer translates into an arc.
     /// </summary>
-    public static class CurbReturns
+    public static class CurbReturnCornerSolver
     {
         public const string EdgePointKey = "ep";
         public const string CurbFaceKey = "curbFace";
@@ -16,7 +16,7 @@ namespace AlignmentExport
         public const string SwOuterKey = "swOuter";
 
         /// <summary>Side keys used for pairing major and minor line specs.</summary>
-        public static readonly string[] SideKeys =
+        public static readonly string[] DefaultCornerFamilies =
         {
             "ep",
             "curbFace",
@@ -41,7 +41,7 @@ namespace AlignmentExport
             IReadOnlyDictionary<string, CurbSpec> lineSpecs)
         {
             var pairs = new List<ReturnPair>();
-            foreach (string slot in SideKeys)
+            foreach (string slot in DefaultCornerFamilies)
             {
                 CurbSpec nearDn, minWest;
                 if (TryGetRequired(lineSpecs, "maj_dn_near_" + slot, out nearDn) &&
@@ -90,7 +90,7 @@ namespace AlignmentExport
         /// <param name="preferOutsideCorner">
         ///   Optional point on the expected side; a centre on the opposite side is rejected.
         /// </param>
-        public static CurbReturnResult ComputeCurbReturn(
+        public static CurbReturnResult SolveSimpleRadius(
             Point3d keepCorner,
             Vector3d dirToPeer,
             Vector3d dirToIp,
@@ -312,7 +312,7 @@ namespace AlignmentExport
         /// <summary>
         /// Point reflection through center, so the result is 2·center − point. Z is always 0.
         /// </summary>
-        public static Point3d Reflect(Point3d center, Point3d point)
+        public static Point3d OutsideCornerHint(Point3d center, Point3d point)
         {
             return new Point3d(
                 2 * center.X - point.X,

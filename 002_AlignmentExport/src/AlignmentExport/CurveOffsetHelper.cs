@@ -1,4 +1,4 @@
-namespace AlignmentExport
+namespace JalraRel.C3D.Automation.Commands
 {
     using Autodesk.AutoCAD.DatabaseServices;
     using Autodesk.AutoCAD.Geometry;
@@ -7,9 +7,9 @@ namespace AlignmentExport
     /// Geometry helpers that cut a centerline to a distance range, offset it to either side and
     /// trim existing offset lines, using a 0.01 drawing-unit tolerance for range ends.
     /// </summary>
-    internal static class CurveOffsetHelper
+    internal static class PolylineOffsetHelper
     {
-        public static double GetCurveLength(Curve curve)
+        public static double CurveLength(Curve curve)
         {
             // A curve whose distance lookup throws reports length 0, so callers treat it as too
             // short rather than failing.
@@ -27,14 +27,14 @@ namespace AlignmentExport
         {
             // Both distances are clamped into [0, length] and the end is kept at least 0.01 past
             // the start, so a reversed or empty range still yields a short piece.
-            double length = CurveOffsetHelper.GetCurveLength(curve);
+            double length = PolylineOffsetHelper.CurveLength(curve);
             startDistance = System.Math.Max(0d, System.Math.Min(startDistance, length));
             endDistance = System.Math.Max(startDistance + 0.01, System.Math.Min(endDistance, length));
             // A range covering the whole curve within 0.01 at both ends returns a copy instead of
             // splitting, since splitting at an endpoint may yield no usable pieces.
             if (startDistance <= 0.01 && endDistance >= length - 0.01)
             {
-                return (Curve)((Autodesk.AutoCAD.Runtime.RXObject)curve).Clone();
+                return (Curve)curve.Clone();
             }
             bool startsAtBeginning = startDistance <= 0.01;
             bool endsAtEnd = endDistance >= length - 0.01;
@@ -124,7 +124,7 @@ namespace AlignmentExport
 
             // The chosen piece is cloned before every piece is disposed, so the returned curve
             // stays valid and the caller owns it.
-            Curve result = (Curve)((Autodesk.AutoCAD.Runtime.RXObject)bestPiece).Clone();
+            Curve result = (Curve)bestPiece.Clone();
             foreach (Curve pieceCurve in pieceCurves)
             {
                 pieceCurve.Dispose();
@@ -155,18 +155,18 @@ namespace AlignmentExport
         /// </summary>
         public static (string LeftHandle, string RightHandle) CreateOffsetPair(Transaction transaction, BlockTableRecord space, Curve centerline, double startDistance, double endDistance, double leftOffset, double rightOffset, string layerName, string secondaryLayer)
         {
-            using (Curve range = CurveOffsetHelper.TrimCurveRange(centerline, startDistance, endDistance))
+            using (Curve range = PolylineOffsetHelper.TrimCurveRange(centerline, startDistance, endDistance))
             {
                 string leftHandle = null;
                 string rightHandle = null;
                 if (leftOffset > 0.001)
                 {
-                    leftHandle = CurveOffsetHelper.OffsetAndAppend(transaction, space, range, -leftOffset, layerName);
+                    leftHandle = PolylineOffsetHelper.OffsetAndAppend(transaction, space, range, -leftOffset, layerName);
                 }
 
                 if (rightOffset > 0.001)
                 {
-                    rightHandle = CurveOffsetHelper.OffsetAndAppend(transaction, space, range, rightOffset, layerName);
+                    rightHandle = PolylineOffsetHelper.OffsetAndAppend(transaction, space, range, rightOffset, layerName);
                 }
 
                 return (leftHandle, rightHandle);
@@ -182,9 +182,9 @@ namespace AlignmentExport
                 return null;
             }
 
-            using (Curve range = CurveOffsetHelper.TrimCurveRange(centerline, startDistance, endDistance))
+            using (Curve range = PolylineOffsetHelper.TrimCurveRange(centerline, startDistance, endDistance))
             {
-                return CurveOffsetHelper.OffsetAndAppend(transaction, space, range, offset, layerName);
+                return PolylineOffsetHelper.OffsetAndAppend(transaction, space, range, offset, layerName);
             }
         }
 
@@ -206,7 +206,7 @@ namespace AlignmentExport
 
                 ObjectId id = space.AppendEntity(offsetCurve);
                 transaction.AddNewlyCreatedDBObject(offsetCurve, true);
-                CurveOffsetHelper.ApplyLayer(offsetCurve, layerName);
+                PolylineOffsetHelper.ApplyLayer(offsetCurve, layerName);
                 return ProfileTools.HandleConverter.ToHandleString(id);
             }
 
@@ -218,7 +218,7 @@ namespace AlignmentExport
         /// reference point is the one removed. The return value is the original handle when nothing
         /// is replaced, and the handle of a new entity when the curve is split and rebuilt.
         /// </summary>
-        public static string TrimEntityToPoint(Transaction transaction, Database database, string handle, Point3d trimPoint, Point3d referencePoint)
+        public static string TrimCurveTipToPoint(Transaction transaction, Database database, string handle, Point3d trimPoint, Point3d referencePoint)
         {
             if (string.IsNullOrWhiteSpace(handle))
             {
@@ -255,7 +255,7 @@ namespace AlignmentExport
             Point3d farEnd = startIsNear ? endPoint : startPoint;
             // Curves under 0.05 long are left as they are, since trimming them could collapse them
             // to a point.
-            double length = CurveOffsetHelper.GetCurveLength(curve);
+            double length = PolylineOffsetHelper.CurveLength(curve);
             if (length < 0.05)
             {
                 return handle;
@@ -289,11 +289,11 @@ namespace AlignmentExport
             {
                 if (startIsNear)
                 {
-                    CurveOffsetHelper.MoveStartPoint(curve, trimPoint);
+                    PolylineOffsetHelper.MoveStartPoint(curve, trimPoint);
                 }
                 else
                 {
-                    CurveOffsetHelper.MoveEndPoint(curve, trimPoint);
+                    PolylineOffsetHelper.MoveEndPoint(curve, trimPoint);
                 }
 
                 return handle;
@@ -325,11 +325,11 @@ namespace AlignmentExport
                 {
                     if (startIsNear)
                     {
-                        CurveOffsetHelper.MoveStartPoint(curve, trimPoint);
+                        PolylineOffsetHelper.MoveStartPoint(curve, trimPoint);
                     }
                     else
                     {
-                        CurveOffsetHelper.MoveEndPoint(curve, trimPoint);
+                        PolylineOffsetHelper.MoveEndPoint(curve, trimPoint);
                     }
 
                     return handle;
@@ -343,11 +343,11 @@ namespace AlignmentExport
                 {
                     if (startIsNear)
                     {
-                        CurveOffsetHelper.MoveStartPoint(curve, trimPoint);
+                        PolylineOffsetHelper.MoveStartPoint(curve, trimPoint);
                     }
                     else
                     {
-                        CurveOffsetHelper.MoveEndPoint(curve, trimPoint);
+                        PolylineOffsetHelper.MoveEndPoint(curve, trimPoint);
                     }
 
                     return handle;
@@ -384,7 +384,7 @@ namespace AlignmentExport
                     double longestLength = -1d;
                     foreach (Curve candidate in pieceCurves)
                     {
-                        double pieceLength = CurveOffsetHelper.GetCurveLength(candidate);
+                        double pieceLength = PolylineOffsetHelper.CurveLength(candidate);
                         if (pieceLength > longestLength)
                         {
                             longestLength = pieceLength;
@@ -395,7 +395,7 @@ namespace AlignmentExport
 
                 // A kept piece under 1 long is too short to keep, so the endpoint is moved on the
                 // original instead.
-                if (keptPiece == null || CurveOffsetHelper.GetCurveLength(keptPiece) < 1d)
+                if (keptPiece == null || PolylineOffsetHelper.CurveLength(keptPiece) < 1d)
                 {
                     foreach (Curve pieceCurve in pieceCurves)
                     {
@@ -404,11 +404,11 @@ namespace AlignmentExport
 
                     if (startIsNear)
                     {
-                        CurveOffsetHelper.MoveStartPoint(curve, trimPoint);
+                        PolylineOffsetHelper.MoveStartPoint(curve, trimPoint);
                     }
                     else
                     {
-                        CurveOffsetHelper.MoveEndPoint(curve, trimPoint);
+                        PolylineOffsetHelper.MoveEndPoint(curve, trimPoint);
                     }
 
                     return handle;
@@ -418,11 +418,11 @@ namespace AlignmentExport
                 // so the cut lands exactly there rather than at the projected split point.
                 if (keptPiece.StartPoint.DistanceTo(referencePoint) <= keptPiece.EndPoint.DistanceTo(referencePoint))
                 {
-                    CurveOffsetHelper.MoveStartPoint(keptPiece, trimPoint);
+                    PolylineOffsetHelper.MoveStartPoint(keptPiece, trimPoint);
                 }
                 else
                 {
-                    CurveOffsetHelper.MoveEndPoint(keptPiece, trimPoint);
+                    PolylineOffsetHelper.MoveEndPoint(keptPiece, trimPoint);
                 }
 
                 // The replacement always goes to model space, whatever space the original was in,
@@ -430,8 +430,8 @@ namespace AlignmentExport
                 BlockTable blockTable = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForRead);
                 BlockTableRecord modelSpace = (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
                 string layer = curve.Layer;
-                Curve replacement = (Curve)((Autodesk.AutoCAD.Runtime.RXObject)keptPiece).Clone();
-                CurveOffsetHelper.ApplyLayer(replacement, layer);
+                Curve replacement = (Curve)keptPiece.Clone();
+                PolylineOffsetHelper.ApplyLayer(replacement, layer);
                 ObjectId replacementId = modelSpace.AppendEntity(replacement);
                 transaction.AddNewlyCreatedDBObject(replacement, true);
                 // The original is erased only after the replacement is appended, so a failure
@@ -527,8 +527,8 @@ namespace AlignmentExport
             }
 
             // A side needs at least two points to form a polyline; otherwise its handle is null.
-            string leftHandle = leftPoints.Count >= 2 ? CurveOffsetHelper.AppendPolyline(transaction, space, leftPoints, layerName) : null;
-            string rightHandle = rightPoints.Count >= 2 ? CurveOffsetHelper.AppendPolyline(transaction, space, rightPoints, layerName) : null;
+            string leftHandle = leftPoints.Count >= 2 ? PolylineOffsetHelper.AppendPolyline(transaction, space, leftPoints, layerName) : null;
+            string rightHandle = rightPoints.Count >= 2 ? PolylineOffsetHelper.AppendPolyline(transaction, space, rightPoints, layerName) : null;
             return (leftHandle, rightHandle);
         }
 
@@ -542,7 +542,7 @@ namespace AlignmentExport
 
             ObjectId id = space.AppendEntity(polyline);
             transaction.AddNewlyCreatedDBObject(polyline, true);
-            CurveOffsetHelper.ApplyLayer(polyline, layerName);
+            PolylineOffsetHelper.ApplyLayer(polyline, layerName);
             return ProfileTools.HandleConverter.ToHandleString(id);
         }
 

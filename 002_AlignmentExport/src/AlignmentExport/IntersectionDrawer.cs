@@ -7,15 +7,16 @@ using Autodesk.AutoCAD.Geometry;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace AlignmentExport;
+using JalraRel.C3D.Automation.Pipes;
+namespace JalraRel.C3D.Automation.Roads;
 
-internal static class IntersectionDrawer
+internal static class DrawIntersectionCommand
 {
-    public static string RunFromRequest(Document doc, Database db, CommandRequest2 p)
+    public static string Run(Document doc, Database db, PipeRequest p)
     {
         // A missing body is treated as an empty object, so it fails later on the missing-layerMap
         // check rather than here.
-        var json = p.GetRawJson() != null ? JObject.Parse(p.GetRawJson()) : new JObject();
+        var json = p.RawJson != null ? JObject.Parse(p.RawJson) : new JObject();
 
         if (json["probe"]?.Value<bool>() == true)
             return Probe(db);
@@ -43,7 +44,7 @@ internal static class IntersectionDrawer
         layers.Sort(StringComparer.OrdinalIgnoreCase);
 
         // Group into likely categories so the LLM doesn't need to guess
-        var groups = IntersectionDrawer.Group(layers);
+        var groups = DrawIntersectionCommand.Group(layers);
 
         return JsonConvert.SerializeObject(new
         {

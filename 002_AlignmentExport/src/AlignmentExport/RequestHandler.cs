@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 using Newtonsoft.Json;
 
-namespace AlignmentExport
+namespace JalraRel.C3D.Automation.Pipes
 {
     public static class RequestHandler
     {
@@ -20,7 +20,7 @@ namespace AlignmentExport
             // Ping is checked first and needs no transaction work, so a caller can probe liveness
             // cheaply.
             if (a.IsPing)
-                return JsonConvert.SerializeObject(new JsonResponse<bool, string>(true, "pong"));
+                return JsonConvert.SerializeObject(new { success = true, message = "pong" });
             if (a.IsListObjects)
                 return ListObjects(a.ObjectType, b, c);
             if (a.IsListStyles)
@@ -158,7 +158,7 @@ namespace AlignmentExport
                 }
 
                 // Names are returned in enumeration order with duplicates kept.
-                return JsonConvert.SerializeObject(new ListResponse<bool, List<string>>(true, d));
+                return JsonConvert.SerializeObject(new { success = true, names = d });
             }
             catch (Exception ex)
             {
@@ -199,7 +199,7 @@ namespace AlignmentExport
                         return Fail("Unknown objectType '" + a + "'.");
                 }
 
-                return JsonConvert.SerializeObject(new ListResponse<bool, List<string>>(true, d));
+                return JsonConvert.SerializeObject(new { success = true, names = d });
             }
             catch (Exception ex)
             {
@@ -415,12 +415,12 @@ namespace AlignmentExport
 
         private static string Success(string a)
         {
-            return JsonConvert.SerializeObject(new JsonResponse<bool, string>(true, a));
+            return JsonConvert.SerializeObject(new { success = true, message = a });
         }
 
         private static string Fail(string a)
         {
-            return JsonConvert.SerializeObject(new JsonResponse<bool, string>(false, a));
+            return JsonConvert.SerializeObject(new { success = false, message = a });
         }
     }
 }

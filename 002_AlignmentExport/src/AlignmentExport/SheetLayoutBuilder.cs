@@ -1,11 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-namespace AlignmentExport;
-internal static class SheetLayoutBuilder
+using JalraRel.C3D.Automation.Pipes;
+namespace JalraRel.C3D.Automation.Sheets;
+internal static class CreatePPLayoutCommand
 {
     // ── Sheet size table (landscape width, height) in inches ─────────────────
     // ANSI / Architectural and ISO sheet sizes (landscape orientation).
@@ -34,7 +38,7 @@ internal static class SheetLayoutBuilder
             ["A1"] = ["ISO_A1_(594.00_x_841.00_MM)", "ISO_A1"],
             ["A0"] = ["ISO_A0_(841.00_x_1189.00_MM)", "ISO_A0"],
         };
-    public static string CreateLayoutSheet(Document doc, Database db, CommandRequest2 p)
+    public static string Run(Document doc, Database db, PipeRequest p)
     {
         string step = "init";
         // The step label is written as each phase starts, so a failure message names the phase it
@@ -43,14 +47,14 @@ internal static class SheetLayoutBuilder
         try { return CreateLayoutSheet(doc, db, p, ref step); }
         catch (Exception ex) { throw new Exception($"[step:{step}] {ex.Message}", ex); }
     }
-    private static string CreateLayoutSheet(Document doc, Database db, CommandRequest2 p, ref string step)
+    private static string CreateLayoutSheet(Document doc, Database db, PipeRequest p, ref string step)
     {
         // ── 1. Parse params ──────────────────────────────────────────────────
         step = "parse-params";
         var sheetName = p.SheetName ?? throw new ArgumentException("sheetName is required.");
         var viewFrameHandle = p.ViewFrameHandle?.Trim() ?? throw new ArgumentException("viewFrameHandle is required.");
         var sheetSizeName = p.Scale ?? "ARCH D";
-        var paramsJObj = JObject.Parse(p.GetRawJson() ?? "{}");
+        var paramsJObj = JObject.Parse(p.RawJson ?? "{}");
         // A sheetSize key in the raw JSON replaces the earlier value. If that key is absent this
         // throws, so a sheet size must always come from the raw JSON. The lookup below ignores
         // case, so "arch d" matches "ARCH D".
@@ -632,6 +636,6 @@ internal static class SheetLayoutBuilder
         // "Sta 1+00_2+00".
         foreach (var ch in forbidden) name = name.Replace(ch, '_');
         // Names longer than 255 characters are cut to the first 255.
-        return name.Length > 255 ? name[..255] : name;
+        return name.Length > 255 ? name.Substring(0, 255) : name;
     }
 }

@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 
-namespace AlignmentTools
+namespace JalraRel.C3D.Automation.Commands.AssemblyCmds
 {
     /// <summary>
     /// Master-demand "assembly name" label: MText using the drawing <strong>Name</strong> FIELD

@@ -3,16 +3,15 @@ using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
-using AlignmentExport;
-using ProfileTools;
 using Newtonsoft.Json.Linq;
 
-namespace AlignmentTools
+using JalraRel.C3D.Automation.Pipes;
+namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
 {
     /// <summary>Channelized island via offset curb faces + triangle + optional fillet (FHWA offset/extend pattern).</summary>
-    internal static class ChannelizedIslandTool
+    internal static class DrawChannelizedIslandCommand
     {
-        public static string DrawChannelizedIsland(Transaction tr, Database db, CommandRequest2 ph)
+        public static string DrawChannelizedIsland(Transaction tr, Database db, PipeRequest ph)
         {
             JObject p = ph.Data ?? new JObject();
             string method = ((string)p["method"] ?? "offset_extend_triangle_fillet").Trim();

@@ -1,16 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AlignmentExport;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
 using Exception = System.Exception;
 using Newtonsoft.Json.Linq;
-using ProfileTools;
 using Transaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
 
-namespace AlignmentTools;
+using JalraRel.C3D.Automation.Pipes;
+namespace JalraRel.C3D.Automation.Commands.AlignmentCmds;
 
 /// <summary>
 /// Left-turn lane pocket drawing along an alignment
@@ -24,9 +23,9 @@ namespace AlignmentTools;
 /// <para>Receive side (optional): one Line per receiving lane, with an optional straight
 /// taper of length <c>receiveTaperLengthM</c> at the end.</para>
 /// </summary>
-internal static class LeftTurnPocketBuilder
+internal static class DrawLeftTurnPocketCommand
 {
-    public static string BuildPocketJson(Transaction tx, Database db, CommandRequest2 request)
+    public static string DrawLeftTurnPocket(Transaction tx, Database db, PipeRequest request)
     {
         JObject ind = request.Data ?? new JObject();
         string alignName = ind["alignmentName"]?.Value<string>()

@@ -10,15 +10,14 @@ using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using AlignmentExport;
-using AlignmentTools;
 using Assembly = Autodesk.Civil.DatabaseServices.Assembly;
 using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 using Exception = System.Exception;
 
-namespace ProfileTools
+using JalraRel.C3D.Automation.Pipes;
+namespace JalraRel.C3D.Automation.Commands.AssemblyCmds
 {
-    internal static class AssemblyBuilder
+    internal static class AssemblyCommand
     {
         /// <summary>
         /// create_assembly — creates or rebuilds an assembly in Civil 3D.
@@ -35,7 +34,7 @@ namespace ProfileTools
         ///
         /// Side values: "right", "left", "both" (default: "both")
         /// </summary>
-        public static string CreateAssemblyJson( Transaction a, Database b, CommandRequest2 c )
+        public static string CreateAssembly( Transaction a, Database b, PipeRequest c )
         {
             JObject d = string.IsNullOrEmpty( c.GetRawJson () ) ? null : JObject.Parse ( c.GetRawJson () );
             // The name is taken from the raw JSON first, then from the request data, then from
@@ -1355,7 +1354,7 @@ namespace ProfileTools
 
         // Maps AI/alias code → civToken + stockKey. Keys are case-insensitive.
         // Entries missing from this map get a diagnostic note and are skipped.
-        internal static (string civToken, string stockKey)? LookupSubassemblyMapping(string a) => GetSubassemblyMapping(a);
+        internal static (string civToken, string stockKey)? MapStockPublic(string a) => GetSubassemblyMapping(a);
 
         /// <summary>
         /// Codes are lowered before matching. Several aliases share a target, and cycle tracks

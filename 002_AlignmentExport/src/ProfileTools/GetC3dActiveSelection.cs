@@ -3,17 +3,17 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 
-namespace ProfileTools
+namespace JalraRel.C3D.Automation.Commands.Params
 {
     /// <summary>
     /// Reports handle, type, name and layer for each object in the pickfirst selection.
     /// </summary>
-    internal static class GetC3dActiveSelection
+    internal static class GetActiveSelectionCommand
     {
         /// <summary>
         /// Return the objects in the current implied (pickfirst) selection.
         /// </summary>
-        public static string CollectSelection(Document doc, Database db)
+        public static string Run(Document doc, Database db)
         {
             var selected = new List<object>();
             // Any failure, including no implied selection, gives success with an empty list.

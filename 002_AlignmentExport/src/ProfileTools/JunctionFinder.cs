@@ -1,20 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AlignmentExport;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace ProfileTools
+using JalraRel.C3D.Automation.Pipes;
+namespace JalraRel.C3D.Automation.Commands
 {
     /// <summary>
     /// Reports plan junctions between alignment pairs as JSON: true crossings ("cross") and places
     /// where the start or end of one alignment lies on the other ("tip_on").
     /// </summary>
-    public static class JunctionFinder
+    public static class FindPlanJunctionsCommand
     {
         private const double DefaultToleranceM = 2.0;
         private const double MergeDistance = 1.0;
@@ -26,7 +26,7 @@ namespace ProfileTools
 
         // Plan discovery only: finds where alignments cross each other and where
         // the start or end of one alignment lies on another within the tolerance.
-        public static string BuildJunctionReport(Transaction tr, Database db, CommandRequest2 request)
+        public static string Run(Transaction tr, Database db, PipeRequest request)
         {
             UnitDetector.LengthUnit unit = UnitDetector.GetLengthUnit(db);
             // The 2.0 m default is converted to drawing units, but a tolerance given in the
@@ -36,7 +36,7 @@ namespace ProfileTools
             // values are ignored as well.
             try
             {
-                JObject parsedRequest = JObject.Parse(request.GetRawJson() ?? "{}");
+                JObject parsedRequest = JObject.Parse(request.RawJson ?? "{}");
                 double? requestedTolerance = parsedRequest["tipOnToleranceM"]?.Value<double?>()
                     ?? parsedRequest["junctionToleranceM"]?.Value<double?>()
                     ?? parsedRequest["data"]?["tipOnToleranceM"]?.Value<double?>();

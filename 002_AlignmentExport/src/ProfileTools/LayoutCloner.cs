@@ -8,15 +8,15 @@ using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using Newtonsoft.Json;
 
-namespace ProfileTools
+namespace JalraRel.C3D.Automation.Commands
 {
     /// <summary>
     /// Copies one layout under a new name, replacing any existing layout with that name, and
     /// reports the outcome as JSON.
     /// </summary>
-    public static class LayoutCloner
+    public static class CloneLayoutCommand
     {
-        public static string CloneLayout(string sourceName, string targetName)
+        public static string Run(string sourceName, string targetName)
         {
             sourceName = NormalizeLayoutName(sourceName);
             targetName = NormalizeLayoutName(targetName);

@@ -1,13 +1,12 @@
 using System;
-using AlignmentExport;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.DatabaseServices;
 using Newtonsoft.Json;
 
-namespace ProfileTools
+namespace JalraRel.C3D.Automation.Commands
 {
 /// <summary>Profile traversal, read, and listing operations.</summary>
-public static class ProfileExport
+public static class ListProfilesCommand
 {
     private static double Round3(double value) => Math.Round(value, 3);
 
@@ -42,7 +41,7 @@ public static class ProfileExport
         ("topo", -40), ("survey", -35),
     };
 
-    public static String ExportProfileData(Transaction transaction, Database database, String[] alignmentNames)
+    public static String Run(Transaction transaction, Database database, String[] alignmentNames)
     {
         String units = UnitDetector.UnitName(UnitDetector.GetLengthUnit(database));
         var items = new System.Collections.Generic.List<Object>();

@@ -10,14 +10,14 @@ using Autodesk.Civil.DatabaseServices.Styles;
 using Newtonsoft.Json;
 using autocad = Autodesk.AutoCAD.ApplicationServices.Application;
 
-namespace ProfileTools
+namespace JalraRel.C3D.Automation.Commands
 {
-    public static class ProfileFromSurfaceBuilder
+    public static class AddSurfacesToProfileViewCommand
     {
         /// <summary>
         /// Create surface profiles for given alignments from given surfaces.
         /// </summary>
-        public static string CreateSurfaceProfiles(Autodesk.AutoCAD.DatabaseServices.Transaction t, Database db, string[] alignmentNames, string[] surfaceNames, bool replaceExisting = false)
+        public static string Run(Autodesk.AutoCAD.DatabaseServices.Transaction t, Database db, string[] alignmentNames, string[] surfaceNames, bool replaceExisting = false)
         {
             var created = new List<string>();
             var failed = new List<string>();

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using AlignmentExport;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.ApplicationServices;
@@ -9,15 +8,16 @@ using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.DatabaseServices.Styles;
 using Newtonsoft.Json;
 
-namespace ProfileTools
+using JalraRel.C3D.Automation.Pipes;
+namespace JalraRel.C3D.Automation.Commands
 {
     /// <summary>
     /// Assigns one profile label-set style to the same-named profile on each requested alignment
     /// and always returns a JSON result rather than throwing.
     /// </summary>
-    public static class ProfileLabelSetAssigner
+    public static class SetProfileLabelSetStyleCommand
     {
-        public static string AssignLabelSetToProfiles(Transaction tr, Database db, CommandRequest2 request)
+        public static string Run(Transaction tr, Database db, PipeRequest request)
         {
             List<string> applied = new();
             List<string> errors = new();

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using AlignmentExport;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.ApplicationServices;
@@ -15,7 +14,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CivilSurface = Autodesk.Civil.DatabaseServices.Surface;
 
-namespace ProfileTools
+using JalraRel.C3D.Automation.Pipes;
+namespace JalraRel.C3D.Automation.Commands
 {
     /// <summary>
     /// Builds terrain-following (or flat) layout profiles for a set of alignments.
@@ -24,7 +24,7 @@ namespace ProfileTools
     /// with symmetric vertical curves. Falls back to a polyline (and best-fit
     /// from that polyline) when layout profile creation fails.
     /// </summary>
-    public static class ProfileLayoutBuilder
+    public static class CreateProposedProfileCommand
     {
         /// <summary>
         /// Stations closer than this (1 mm) are treated as equal when checking whether a station
@@ -69,7 +69,7 @@ namespace ProfileTools
             return Math.Max(start + 0.001, end - 0.001);
         }
 
-        public static string BuildProfilesJson(Transaction tr, Database db, CommandRequest2 request)
+        public static string Run(Transaction tr, Database db, PipeRequest request)
         {
             var created = new List<string>();
             var errors = new List<string>();
@@ -945,7 +945,7 @@ namespace ProfileTools
                 // A profile style is required. A missing label set only adds a warning to error
                 // while still returning a profile.
                 ObjectId styleId = FindProfileStyleId(tr, db);
-                ObjectId labelSetId = FindLabelSetStyleId(tr, db);
+                ObjectId labelSetId = GetOrCreateFirstProfileLabelSetId(tr, db);
                 if (!styleId.IsValid)
                 {
                     error = "No profile style found in document.";
@@ -1029,7 +1029,7 @@ namespace ProfileTools
         /// An existing label set style is preferred. Only when none is found is a new one named
         /// "Standard" added.
         /// </summary>
-        internal static ObjectId FindLabelSetStyleId(Transaction tr, Database db)
+        internal static ObjectId GetOrCreateFirstProfileLabelSetId(Transaction tr, Database db)
         {
             ObjectId existing = FindExistingLabelSetStyleId(tr, db);
             if (existing.IsValid)
@@ -1522,7 +1522,7 @@ namespace ProfileTools
             {
                 Type profileType = typeof(Profile);
                 ObjectId styleId = FindProfileStyleId(tr, db);
-                ObjectId labelSetId = FindLabelSetStyleId(tr, db);
+                ObjectId labelSetId = GetOrCreateFirstProfileLabelSetId(tr, db);
                 // Any public static Profile method returning ObjectId whose name mentions BestFit,
                 // Entity or Polyline is a candidate. They are sorted by name so the same one is
                 // tried first every time.

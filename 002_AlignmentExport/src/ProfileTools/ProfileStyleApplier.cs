@@ -1,21 +1,21 @@
 using System;
 using System.Collections.Generic;
-using AlignmentExport;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using Newtonsoft.Json;
 
-namespace ProfileTools
+using JalraRel.C3D.Automation.Pipes;
+namespace JalraRel.C3D.Automation.Commands
 {
-public static class ProfileStyleApplier
+public static class SetProfileStyleCommand
 {
     /// <summary>
     /// Inputs are checked in order: alignments, then profile, then style. Only the first missing
     /// input is reported, and nothing is changed.
     /// </summary>
-    public static String ApplyProfileStyle(Transaction transaction, Database database, CommandRequest2 request)
+    public static String Run(Transaction transaction, Database database, PipeRequest request)
     {
         var applied = new List<String>();
         var errors = new List<String>();
@@ -71,7 +71,7 @@ public static class ProfileStyleApplier
                     // The profile must be opened for write before its style can be set. It is
                     // committed or discarded together with the caller's transaction.
                     profile.UpgradeOpen();
-                    ((Autodesk.Aec.DatabaseServices.Entity)profile).StyleId = styleId;
+                    profile.StyleId = styleId;
                     applied.Add(alignmentName + "/" + profile.Name + " -> style '" + styleName + "'");
                     found = true;
                     // Only the first profile whose name matches, ignoring case, is restyled on

@@ -7,17 +7,17 @@ using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.DatabaseServices.Styles;
 using Newtonsoft.Json;
 using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
-using Surface = Autodesk.Civil.DatabaseServices.Surface;
+using CivilSurface = Autodesk.Civil.DatabaseServices.Surface;
 
-namespace ProfileTools
+namespace JalraRel.C3D.Automation.Commands
 {
     /// <summary>
     /// Creates surface profiles and profile views from the existing surface for each named alignment,
     /// and reports where the alignments intersect each other.
     /// </summary>
-    public static class ProfileViewBuilder
+    public static class CreateProfilesCommand
     {
-        public static string CreateProfilesAndViews(Transaction transaction, Database database, string[] alignmentNames, string options = null)
+        public static string Run(Transaction transaction, Database database, string[] alignmentNames, string options = null)
         {
             List<string> created = new List<string>();
             List<string> errors = new List<string>();
@@ -31,7 +31,7 @@ namespace ProfileTools
                 ObjectId surfaceId = FindSurfaceId(transaction, database);
                 if (surfaceId.IsValid)
                 {
-                    Surface surf = transaction.GetObject(surfaceId, OpenMode.ForRead) as Surface;
+                    CivilSurface surf = transaction.GetObject(surfaceId, OpenMode.ForRead) as CivilSurface;
                     if (surf != null)
                         surfaceName = surf.Name;
                 }
@@ -282,10 +282,10 @@ namespace ProfileTools
             // extensions. Alignments that cross more than once add one row per crossing.
             alignA.IntersectWith(alignB, Intersect.OnBothOperands, intersectPts, IntPtr.Zero, IntPtr.Zero);
 
-            Surface surf = null;
+            CivilSurface surf = null;
             if (surfaceId.IsValid)
             {
-                try { surf = transaction.GetObject(surfaceId, OpenMode.ForRead) as Surface; }
+                try { surf = transaction.GetObject(surfaceId, OpenMode.ForRead) as CivilSurface; }
                 catch { }
             }
 

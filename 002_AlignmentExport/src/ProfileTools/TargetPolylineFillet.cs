@@ -5,18 +5,18 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
 using Newtonsoft.Json;
-using AlignmentExport;
 
-namespace ProfileTools
+using JalraRel.C3D.Automation.Pipes;
+namespace JalraRel.C3D.Automation.Commands
 {
     /// <summary>
     /// Fillet target pairs back EXACTLY to R=0 polyline endpoint/tangent junctions (pairs with
     /// join_target_polylines). Shared gap analysis with join preview; apply joins the paired vertices
     /// at their intersection.
     /// </summary>
-    public static class TargetPolylineFillet
+    public static class FilletTargetPolylinesCommand
     {
-        public static string Execute(Transaction aTr, Database aDb, CommandRequest2 aP)
+        public static string Run(Transaction aTr, Database aDb, PipeRequest aP)
         {
             var body = PolylineJoiner.ParseRequestBody(aP);
             string alignmentName = (aP.AlignmentName ?? PolylineJoiner.GetStringValue(body, "alignmentName", "")).Trim();

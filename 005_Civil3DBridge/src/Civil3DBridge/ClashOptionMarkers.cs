@@ -4,13 +4,13 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace Civil3DBridge;
+namespace JalraRel.C3D.Automation.Commands.PipeNetwork;
 
-public static class ClashOptionMarkers
+public static class ClearMitigationOptionsCommand
 {
     // Erases non-chosen option markers (their index doesn't match
     // chosenIndex) and moves the chosen one onto layer TT_CLASH_CHOSEN.
-    public static string RemoveOptionMarkers(Transaction tr, Database db, int chosenIndex, JArray options)
+    public static string Run(Transaction tr, Database db, int chosenIndex, JArray options)
     {
         try
         {

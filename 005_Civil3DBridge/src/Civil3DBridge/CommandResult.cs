@@ -8,17 +8,17 @@ using System.Linq;
 using System.Reflection;
 using DataType = Autodesk.Aec.PropertyData.DataType;
 
-namespace Civil3DBridge
+namespace JalraRel.C3D.Automation.Commands.Params
 {
     /// <summary>
     /// Static helpers shared by the bridge commands: handle lookup, reflection-based property
     /// reads, property set listing, value conversion, extension data storage and JSON results.
     /// </summary>
-    internal static class CommandResult
+    internal static partial class ParamsHelper
     {
         private const string DataDictionaryName = "JalraRel_Data";
 
-        public static ObjectId GetObjectIdByHandle(Database database, string handleText)
+        public static ObjectId ParseHandle(Database database, string handleText)
         {
             // Handle text is parsed as hexadecimal, so "1A3F" becomes 6719. Non-hex text throws
             // FormatException, and a well-formed handle absent from the database throws
@@ -32,7 +32,7 @@ namespace Civil3DBridge
             return objectId;
         }
 
-        public static string HandleToString(ObjectId objectId)
+        public static string HandleStr(ObjectId objectId)
         {
             // Writes uppercase hex with no prefix or padding, matching what GetObjectIdByHandle
             // parses. For example, 6719 gives "1A3F".
@@ -152,7 +152,7 @@ namespace Civil3DBridge
         /// plus the exception message. If enumerating the sets fails, whatever has been collected
         /// so far is returned.
         /// </summary>
-        public static List<object> GetPropertySetRecords(Transaction transaction, Entity entity, string filter)
+        public static List<object> ReadPropertySets(Transaction transaction, Entity entity, string filter)
         {
             List<object> results = new List<object>();
             try
@@ -311,7 +311,7 @@ namespace Civil3DBridge
         /// <summary>
         /// Public access to the same definition lookup used for listing.
         /// </summary>
-        public static ObjectId GetDefinitionId(Transaction transaction, PropertySet propertySet)
+        public static ObjectId ResolveDefinitionIdPublic(Transaction transaction, PropertySet propertySet)
         {
             return FindDefinitionId(transaction, propertySet);
         }
@@ -514,7 +514,7 @@ namespace Civil3DBridge
             }
         }
 
-        public static string SerializeToJson(object value)
+        public static string Ok(object value)
         {
             return JsonConvert.SerializeObject(value);
         }
@@ -522,7 +522,7 @@ namespace Civil3DBridge
         /// <summary>
         /// Builds a failure result: success is false and the message is the only error.
         /// </summary>
-        public static string SerializeStringResult(string message)
+        public static string Fail(string message)
         {
             return JsonConvert.SerializeObject(new
             {

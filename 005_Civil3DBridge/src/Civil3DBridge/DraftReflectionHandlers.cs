@@ -1,5 +1,5 @@
 using Autodesk.AutoCAD.DatabaseServices;
-using CommandDispatch;
+using JalraRel.C3D.Automation.Pipes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -7,45 +7,45 @@ using System.Linq;
 using System.Reflection;
 using ObjectId = Autodesk.AutoCAD.DatabaseServices.ObjectId;
 
-namespace Civil3DBridge
+namespace JalraRel.C3D.Automation.Commands.Params
 {
-    internal static class ObjectParameterCommands
+    internal static class GetObjectParametersCommand
     {
-        public static string GetObjectParameters(
+        public static string Run(
             Transaction transaction,
             Database doc,
-            CommandRequest? payload
+            PipeRequest? payload
         )
         {
-            ObjectId entityId = CommandResult.GetObjectId(doc, payload!.ObjectId!);
+            ObjectId entityId = ParamsHelper.ParseHandle(doc, payload!.Handle!);
             DBObject dbObj = transaction.GetObject(entityId, OpenMode.ForRead);
             // PropertyName is passed through as given; GetParameters decides how a null name is
             // handled.
-            var parameters = CommandResult.GetParameters(dbObj, payload.PropertyName);
+            var parameters = ParamsHelper.GetPropertyRecords(dbObj, payload.ParamName);
 
-            return CommandResult.SerializePayload(
+            return ParamsHelper.Ok(
                 new
                 {
                     success = true,
                     action = "get_object_parameters",
-                    objectId = payload.ObjectId,
+                    objectId = payload.Handle,
                     entityType = dbObj.GetType().Name,
-                    handle = CommandResult.GetHandle(dbObj),
+                    handle = ParamsHelper.HandleStr(dbObj.ObjectId),
                     parameters,
                 }
             );
         }
     }
 
-    internal static class SetParameterCommand
+    internal static class SetObjectParameterCommand
     {
-        public static string SetObjectParameter(
+        public static string Run(
             Transaction transaction,
             Database doc,
-            CommandRequest? payload
+            PipeRequest? payload
         )
         {
-            ObjectId entityId = CommandResult.GetObjectId(doc, payload!.ObjectId!);
+            ObjectId entityId = ParamsHelper.ParseHandle(doc, payload!.Handle!);
             // Opened for write before the property is found, so an unknown property still needs a
             // writable object and fails through the exception below.
             DBObject dbObj = transaction.GetObject(entityId, OpenMode.ForWrite);
@@ -60,7 +60,7 @@ namespace Civil3DBridge
                         candidate =>
                             string.Equals(
                                 candidate.Name,
-                                payload.PropertyName,
+                                payload.ParamName,
                                 StringComparison.OrdinalIgnoreCase
                             )
                             && candidate.CanWrite
@@ -72,7 +72,7 @@ namespace Civil3DBridge
                 // Thrown rather than returned as JSON, so the dispatcher's error handling produces
                 // the reply.
                 throw new ArgumentException(
-                    $"Writable property '{payload.PropertyName}' not found on {dbObj.GetType().Name}"
+                    $"Writable property '{payload.ParamName}' not found on {dbObj.GetType().Name}"
                 );
             }
 
@@ -84,13 +84,13 @@ namespace Civil3DBridge
             property.SetValue(dbObj, converted);
 
             // Reports the raw string from the request, not the value read back after conversion.
-            return CommandResult.SerializePayload(
+            return ParamsHelper.Ok(
                 new
                 {
                     success = true,
                     action = "set_object_parameter",
-                    objectId = payload.ObjectId,
-                    property = payload.PropertyName,
+                    objectId = payload.Handle,
+                    property = payload.ParamName,
                     value = payload.Value?.ToString(),
                 }
             );

@@ -1,34 +1,34 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using ObjectId = Autodesk.AutoCAD.DatabaseServices.ObjectId;
-using CommandDispatch;
+using JalraRel.C3D.Automation.Pipes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Linq;
 
-namespace Civil3DBridge
+namespace JalraRel.C3D.Automation.Commands.Params
 {
     // Generic metadata read/write: reads and stamps category:tag custom data on any entity.
-    internal static class EntityDataCommands
+    internal static class EntityDataCommand
     {
         /// <summary>
         /// Read generic custom data (category:tag) from any entity.
         /// </summary>
-        public static string GetEntityData(Transaction transaction, Database doc, CommandRequest? payload)
+        public static string Get(Transaction transaction, Database doc, PipeRequest? payload)
         {
             // The object id in the payload is required; the null-forgiving operators mean a
             // missing id fails inside the lookup rather than here.
-            ObjectId entityId = CommandResult.GetObjectId(doc, payload!.ObjectId!);
+            ObjectId entityId = ParamsHelper.ParseHandle(doc, payload!.Handle!);
             DBObject obj = transaction.GetObject(entityId, OpenMode.ForRead);
 
             // Categories narrows which category:tag entries come back; how a null list is treated
             // is up to GetCustomData.
-            var data = CommandResult.GetCustomData(transaction, obj, payload.Categories);
+            var data = ParamsHelper.ReadExtensionData(transaction, obj, payload.Keys);
 
-            return CommandResult.SerializePayload(new
+            return ParamsHelper.Ok(new
             {
                 success = true,
                 action = "get_entity_data",
-                entityId = payload.ObjectId,
+                entityId = payload.Handle,
                 categories = data
             });
         }
@@ -36,9 +36,9 @@ namespace Civil3DBridge
         /// <summary>
         /// Write generic custom data (category:tag) to any entity.
         /// </summary>
-        public static string SetEntityData(Transaction transaction, Database doc, CommandRequest? payload)
+        public static string Set(Transaction transaction, Database doc, PipeRequest? payload)
         {
-            ObjectId entityId = CommandResult.GetObjectId(doc, payload!.ObjectId!);
+            ObjectId entityId = ParamsHelper.ParseHandle(doc, payload!.Handle!);
             // Opened for read only; SetCustomData is handed the transaction and must upgrade or
             // reopen the object itself if writing needs it.
             DBObject obj = transaction.GetObject(entityId, OpenMode.ForRead);
@@ -50,13 +50,13 @@ namespace Civil3DBridge
 
             // A JSON null value was already turned into an empty string above, so every key is
             // written with a string.
-            CommandResult.SetCustomData(transaction, obj, data);
+            ParamsHelper.WriteExtensionData(transaction, obj, data);
 
-            return CommandResult.SerializePayload(new
+            return ParamsHelper.Ok(new
             {
                 success = true,
                 action = "set_entity_data",
-                entityId = payload.ObjectId,
+                entityId = payload.Handle,
                 set = data.Keys.ToArray()
             });
         }

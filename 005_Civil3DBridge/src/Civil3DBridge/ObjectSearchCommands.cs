@@ -2,7 +2,7 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
-using CommandDispatch;
+using JalraRel.C3D.Automation.Pipes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -11,26 +11,26 @@ using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 using Line = Autodesk.AutoCAD.DatabaseServices.Line;
 using ObjectId = Autodesk.AutoCAD.DatabaseServices.ObjectId;
 
-namespace Civil3DBridge
+namespace JalraRel.C3D.Automation.Commands.Params
 {
-    internal static class ObjectSearchCommands
+    internal static class FindObjectsCommand
     {
-        public static string FindObjects(
+        public static string Run(
             Transaction transaction,
             Database doc,
-            CommandRequest? payload
+            PipeRequest? payload
         )
         {
             // All filters are lowercased once here and matched as substrings, so the comparison is
             // case-insensitive. A null filter means no filtering on that field.
-            string name = payload!.Name?.ToLowerInvariant();
+            string name = payload!.ObjectType?.ToLowerInvariant();
             // Despite its name, PropertyValue filters on the object handle, not on a property
             // value.
-            string propertyFilter = payload.PropertyValue?.ToLowerInvariant();
-            string layer = payload.Layer?.ToLowerInvariant();
+            string propertyFilter = payload.ObjectName?.ToLowerInvariant();
+            string layer = payload.LayerFilter?.ToLowerInvariant();
             // Limit counts results across model space and all Civil collections together, not per
             // source. Zero or less returns nothing.
-            int limit = payload.Limit ?? 200;
+            int limit = payload.MaxResults ?? 200;
 
             var results = new List<object>();
 
@@ -64,7 +64,7 @@ namespace Civil3DBridge
                         continue;
                     }
 
-                    string handle = CommandResult.GetHandle(dbObj);
+                    string handle = ParamsHelper.HandleStr(dbObj.ObjectId);
                     string entityLayer = (dbObj as Entity)?.Layer ?? "";
 
                     if (name != null && !typeName.ToLowerInvariant().Contains(name))
@@ -83,14 +83,14 @@ namespace Civil3DBridge
                     // Only profile views carry an AlignmentName; every other type reports null.
                     string alignmentName =
                         typeName.IndexOf("ProfileView", StringComparison.OrdinalIgnoreCase) >= 0
-                            ? CommandResult.GetStringProperty(dbObj, "AlignmentName")
+                            ? ParamsHelper.GetNamedPropertyValue(dbObj, "AlignmentName")
                             : null;
-                    var construction = CommandResult.GetConstructionFlags(dbObj);
+                    var construction = ParamsHelper.GetConstructionFlags(dbObj);
 
                     results.Add(
                         new
                         {
-                            ObjectId = CommandResult.GetId(id),
+                            ObjectId = ParamsHelper.GetId(id),
                             entityType = typeName,
                             handle,
                             layer = entityLayer,
@@ -131,7 +131,7 @@ namespace Civil3DBridge
                 // Never allow Civil search enumeration to break the base query.
             }
 
-            return CommandResult.SerializePayload(
+            return ParamsHelper.Ok(
                 new
                 {
                     success = true,
@@ -173,7 +173,7 @@ namespace Civil3DBridge
                     {
                         var alignment = transaction.GetObject(id, OpenMode.ForRead);
                         string typeName = alignment.GetType().Name;
-                        string handle = CommandResult.GetHandle(alignment);
+                        string handle = ParamsHelper.HandleStr(alignment.ObjectId);
                         string entityLayer = (alignment as Entity)?.Layer ?? "";
 
                         if (typeFilter != null && !typeName.ToLowerInvariant().Contains(typeFilter))
@@ -189,12 +189,12 @@ namespace Civil3DBridge
                             continue;
                         }
 
-                        var construction = CommandResult.GetConstructionFlags(alignment);
+                        var construction = ParamsHelper.GetConstructionFlags(alignment);
 
                         results.Add(
                             new
                             {
-                                ObjectId = CommandResult.GetId(id),
+                                ObjectId = ParamsHelper.GetId(id),
                                 entityType = typeName,
                                 handle,
                                 layer = entityLayer,
@@ -229,7 +229,7 @@ namespace Civil3DBridge
                     {
                         var surface = transaction.GetObject(id, OpenMode.ForRead);
                         string typeName = surface.GetType().Name;
-                        string handle = CommandResult.GetHandle(surface);
+                        string handle = ParamsHelper.HandleStr(surface.ObjectId);
 
                         if (typeFilter != null && !typeName.ToLowerInvariant().Contains(typeFilter))
                         {
@@ -246,12 +246,12 @@ namespace Civil3DBridge
                             continue;
                         }
 
-                        var construction = CommandResult.GetConstructionFlags(surface);
+                        var construction = ParamsHelper.GetConstructionFlags(surface);
 
                         results.Add(
                             new
                             {
-                                ObjectId = CommandResult.GetId(id),
+                                ObjectId = ParamsHelper.GetId(id),
                                 entityType = typeName,
                                 handle,
                                 layer = "",
@@ -387,7 +387,7 @@ namespace Civil3DBridge
                         continue;
                     }
 
-                    string handle = CommandResult.GetHandle(subEntity);
+                    string handle = ParamsHelper.HandleStr(subEntity.ObjectId);
                     string entityLayer = (subEntity as Entity)?.Layer ?? "";
 
                     if (typeFilter != null && !actual.ToLowerInvariant().Contains(typeFilter))
@@ -408,7 +408,7 @@ namespace Civil3DBridge
                     results.Add(
                         new
                         {
-                            ObjectId = CommandResult.GetId(id),
+                            ObjectId = ParamsHelper.GetId(id),
                             entityType = actual,
                             handle,
                             layer = entityLayer,

@@ -1,19 +1,20 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
-using PipeNetworkTools;
 
-namespace Civil3DBridge;
+using JalraRel.C3D.Automation.Commands.Params;
+
+namespace JalraRel.C3D.Automation.Commands.PipeNetwork;
 
 // Sets a gravity pipe's inverts explicitly, or holds one end and applies a
 // slope through the native Pipe.SetSlopeHoldStart/End.
-public static class PipeSlopeAdjuster
+public static class SetInvertElevationsCommand
 {
     /// <summary>
     /// Returns a JSON string in every case, with success=true or false; failures are reported in
     /// the payload instead of being thrown.
     /// </summary>
-    public static string SetPipeSlope(Transaction tr, Database db, NetworkRequest r)
+    public static string Run(Transaction tr, Database db, PipeNetworkRequest r)
     {
         try
         {
@@ -35,7 +36,7 @@ public static class PipeSlopeAdjuster
                 return Err($"anchorEnd must be 'start' or 'end' (got '{r.AnchorEnd}').");
 
             ObjectId pipeId;
-            try { pipeId = HandleLookup.ResolveHandle(db, r.PipeHandle); }
+            try { pipeId = ParamsHelper.ParseHandle(db, r.PipeHandle); }
             catch (System.Exception ex) { return Err("pipeHandle: " + ex.Message); }
 
             DBObject obj;
@@ -123,7 +124,7 @@ public static class PipeSlopeAdjuster
                 dryRun,
                 method,
                 networkName = r.NetworkName,
-                pipeHandle = HandleLookup.FormatHandle(pipeId),
+                pipeHandle = ParamsHelper.HandleStr(pipeId),
                 structureName = TryGetPartName(pipe),
                 beforeStart = P(before),
                 beforeEnd = P(beforeEnd),

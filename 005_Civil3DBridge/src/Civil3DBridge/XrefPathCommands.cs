@@ -1,6 +1,6 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using CommandDispatch;
+using JalraRel.C3D.Automation.Pipes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -9,14 +9,14 @@ using System.IO;
 using DocumentServices = Autodesk.AutoCAD.ApplicationServices;
 using ObjectId = Autodesk.AutoCAD.DatabaseServices.ObjectId;
 
-namespace Civil3DBridge
+namespace JalraRel.C3D.Automation.Commands
 {
     internal static class XrefPathCommands
     {
         public static string FixXrefPaths(
             DocumentServices.Document doc,
             Database sourceDatabase,
-            CommandRequest? payload
+            PipeRequest? payload
         )
         {
             if (doc == null)

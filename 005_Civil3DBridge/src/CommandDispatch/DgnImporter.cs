@@ -8,8 +8,9 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using DocApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using JalraRel.C3D.Automation.Pipes;
 
-namespace CommandDispatch
+namespace JalraRel.C3D.Automation.Commands
 {
     /// <summary>
     /// DGN import through the native <c>-DGNIMPORT</c> command, run with
@@ -24,7 +25,7 @@ namespace CommandDispatch
         /// Returns a JSON string in every case: early failures go through E, everything else
         /// through the full report at the end.
         /// </summary>
-        public static string ImportDgn(Document doc, Database db, CommandRequest action)
+        public static string ImportDgn(Document doc, Database db, PipeRequest action)
         {
             if (doc == null) return E("No active document.");
 

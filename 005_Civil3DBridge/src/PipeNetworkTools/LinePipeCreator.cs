@@ -2,29 +2,29 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 
-namespace PipeNetworkTools
+namespace JalraRel.C3D.Automation.Commands.PipeNetwork
 {
-    public static class LinePipeCreator
+    public static class AddPipeCommand
     {
         /// <summary>
         /// Adds one straight pipe from StartPoint to EndPoint into the named network. Lookup
         /// failures come back as JSON failure results rather than exceptions.
         /// </summary>
-        public static string CreateLinePipe(Autodesk.AutoCAD.DatabaseServices.Transaction tr, Autodesk.AutoCAD.DatabaseServices.Database db, NetworkRequest request)
+        public static string Run(Autodesk.AutoCAD.DatabaseServices.Transaction tr, Autodesk.AutoCAD.DatabaseServices.Database db, PipeNetworkRequest request)
         {
             try {
                 var startPoint = ParsePoint(request.StartPoint);
                 var endPoint = ParsePoint(request.EndPoint);
                 var civilDoc = Autodesk.Civil.ApplicationServices.CivilDocument.GetCivilDocument(db);
-                var network = Civil3DBridge.CivilLookup.FindNetworkByName(tr, civilDoc, request.NetworkName);
+                var network = PipeNetworkHelper.FindNetwork(tr, civilDoc, request.NetworkName);
                 if (network == null)
-                    return JsonConvert.SerializeObject(new FailureResult<bool, string>(false, $"Network '{request.NetworkName}' not found."));
-                var familyId = Civil3DBridge.CivilLookup.FindPartIdInDomain(tr, civilDoc, request.PipeFamily, Autodesk.Civil.DatabaseServices.DomainType.Pipe);
-                var sizeId = Civil3DBridge.CivilLookup.GetPartIdFromFamily(tr, familyId, request.PipeSize);
+                    return JsonConvert.SerializeObject(new { success = false, error = $"Network '{request.NetworkName}' not found." });
+                var familyId = PipeNetworkHelper.FindPartFamily(tr, civilDoc, request.PipeFamily, Autodesk.Civil.DatabaseServices.DomainType.Pipe);
+                var sizeId = PipeNetworkHelper.FindPartSize(tr, familyId, request.PipeSize);
                 // The size is looked up before the family is checked, so the size lookup may run
                 // on an invalid family id.
                 if (!familyId.IsValid || !sizeId.IsValid)
-                    return JsonConvert.SerializeObject(new FailureResult<bool, string>(false, $"Part family '{request.PipeFamily}' or size '{request.PipeSize}' not found."));
+                    return JsonConvert.SerializeObject(new { success = false, error = $"Part family '{request.PipeFamily}' or size '{request.PipeSize}' not found." });
                 var line = new Autodesk.AutoCAD.Geometry.LineSegment3d(startPoint, endPoint);
                 // The network is opened for read by the lookup and must be opened for write before
                 // a pipe can be added.
@@ -34,13 +34,13 @@ namespace PipeNetworkTools
                 // AddLinePipe reports its result through pipeId, so a Null id means no pipe was
                 // created.
                 if (!pipeId.IsValid)
-                    return JsonConvert.SerializeObject(new FailureResult<bool, string>(false, "AddLinePipe failed."));
+                    return JsonConvert.SerializeObject(new { success = false, error = "AddLinePipe failed." });
                 var pipe = tr.GetObject(pipeId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Pipe;
                 // The id is returned as the decimal form of the handle, which stays the same
                 // across sessions, unlike the ObjectId.
-                return JsonConvert.SerializeObject(new PipeResult<bool, string, string>(true, pipeId.Handle.Value.ToString(), pipe?.Name));
+                return JsonConvert.SerializeObject(new { success = true, pipe_id = pipeId.Handle.Value.ToString(), pipe_name = pipe?.Name });
             } catch (System.Exception ex) {
-                return JsonConvert.SerializeObject(new FailureResult<bool, string>(false, ex.Message));
+                return JsonConvert.SerializeObject(new { success = false, error = ex.Message });
             }
         }
 

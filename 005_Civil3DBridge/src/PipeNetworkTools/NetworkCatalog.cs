@@ -5,16 +5,16 @@ using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.AutoCAD.DatabaseServices;
 
-using Civil3DBridge;
+using JalraRel.C3D.Automation.Commands.Params;
 using Newtonsoft.Json;
 
-namespace PipeNetworkTools
+namespace JalraRel.C3D.Automation.Commands.PipeNetwork
 {
     /// <summary>
     /// Lists every named network with its handle and type flags, without reading any pipe or
     /// structure.
     /// </summary>
-    public static class NetworkCatalog
+    public static class ListPipeNetworksCommand
     {
         /// <summary>
         /// List every pipe network (gravity + pressure) in the drawing with its NETWORK-level handle
@@ -22,7 +22,7 @@ namespace PipeNetworkTools
         /// (GetPipeNetworkIds / CivilDocumentPressurePipesExtension.GetPressurePipeNetworkIds) only.
         /// Returns JSON: { success, names, networks, error }
         /// </summary>
-        public static string ListAllNetworks(Transaction actrans, Database db)
+        public static string Run(Transaction actrans, Database db)
         {
             // Declared outside the try block so a late failure still returns what was listed so
             // far.
@@ -48,11 +48,11 @@ namespace PipeNetworkTools
                             // GetNetworkFlags leaves the name in names with no matching entry in
                             // networks.
                             names.Add(net.Name);
-                            CommandResult.NetworkStateFlags flags = CommandResult.GetNetworkFlags(net);
+                            ParamsHelper.NetworkStateFlags flags = ParamsHelper.GetNetworkFlags(net);
                             networks.Add(new
                             {
                                 name = net.Name,
-                                network_handle = CommandResult.HandleToString(netId),
+                                network_handle = ParamsHelper.HandleStr(netId),
                                 network_type = "gravity",
                                 is_storm_network = flags.IsStormNetwork,
                                 is_storm_lateral_network = flags.IsStormLateralNetwork,
@@ -80,11 +80,11 @@ namespace PipeNetworkTools
                             // Names are not deduplicated. A gravity and a pressure network sharing
                             // a name both appear.
                             names.Add(pressureNet.Name);
-                            CommandResult.NetworkStateFlags flags = CommandResult.GetNetworkFlags(pressureNet);
+                            ParamsHelper.NetworkStateFlags flags = ParamsHelper.GetNetworkFlags(pressureNet);
                             networks.Add(new
                             {
                                 name = pressureNet.Name,
-                                network_handle = CommandResult.HandleToString(pressureId),
+                                network_handle = ParamsHelper.HandleStr(pressureId),
                                 network_type = "pressure",
                                 is_storm_network = flags.IsStormNetwork,
                                 is_storm_lateral_network = flags.IsStormLateralNetwork,

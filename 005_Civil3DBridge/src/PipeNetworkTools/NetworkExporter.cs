@@ -5,16 +5,16 @@ using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.AutoCAD.DatabaseServices;
 
-using Civil3DBridge;
+using JalraRel.C3D.Automation.Commands.Params;
 using Newtonsoft.Json;
 
-namespace PipeNetworkTools
+namespace JalraRel.C3D.Automation.Commands.PipeNetwork
 {
     /// <summary>
     /// Looks up one pipe network by name and serializes it as JSON. Every outcome, including
     /// failure, is returned as a JSON string rather than thrown.
     /// </summary>
-    public static class NetworkExporter
+    public static class GetNetworkPartsCommand
     {
         /// <summary>
         /// Enumerate the pipes and structures of a named pipe network. Gravity networks are searched first,
@@ -23,7 +23,7 @@ namespace PipeNetworkTools
         ///     is_storm_lateral_network, is_storm_main_network, is_gravity_network, is_sewer_network, error }
         /// Uses GetPipeIds()/GetStructureIds() only.
         /// </summary>
-        public static string SerializeNetworkByName(Transaction actrans, Database db, NetworkRequest request)
+        public static string Run(Transaction actrans, Database db, PipeNetworkRequest request)
         {
             // Created before the try block so the catch can still return the parts gathered before
             // the failure.
@@ -41,7 +41,7 @@ namespace PipeNetworkTools
                         Network net = actrans.GetObject(netId, OpenMode.ForRead) as Network;
                         // Names are compared ignoring case, and the first match is taken. A
                         // gravity network therefore shadows a pressure network of the same name.
-                        if (net == null || !string.Equals(net.Name, request.NetworkName(), StringComparison.OrdinalIgnoreCase))
+                        if (net == null || !string.Equals(net.Name, request.NetworkName, StringComparison.OrdinalIgnoreCase))
                             continue;
 
                         return SerializeGravityNetwork(actrans, net, netId, pipes, structures);
@@ -58,7 +58,7 @@ namespace PipeNetworkTools
                     foreach (ObjectId pressureId in pressureNetIds)
                     {
                         PressurePipeNetwork pressureNet = actrans.GetObject(pressureId, OpenMode.ForRead) as PressurePipeNetwork;
-                        if (pressureNet == null || !string.Equals(pressureNet.Name, request.NetworkName(), StringComparison.OrdinalIgnoreCase))
+                        if (pressureNet == null || !string.Equals(pressureNet.Name, request.NetworkName, StringComparison.OrdinalIgnoreCase))
                             continue;
 
                         return SerializePressureNetwork(pressureNet, pressureId);
@@ -70,7 +70,7 @@ namespace PipeNetworkTools
                 return JsonConvert.SerializeObject(new
                 {
                     success = false,
-                    error = "Pipe network '" + request.NetworkName() + "' not found."
+                    error = "Pipe network '" + request.NetworkName + "' not found."
                 });
             }
             catch (System.Exception ex)
@@ -152,7 +152,7 @@ namespace PipeNetworkTools
 
             // Flags come from the network itself, not from its parts, so they are set even when
             // both lists are empty.
-            CommandResult.NetworkStateFlags direction = CommandResult.GetNetworkFlags(net);
+            ParamsHelper.NetworkStateFlags direction = ParamsHelper.GetNetworkFlags(net);
             // Sewer is taken as the negation of storm. An unknown storm flag stays null rather
             // than becoming false, and the inverted value is not emitted as true.
             bool? isSewerNetwork = (direction.IsStormNetwork == null) ? (bool?)null : !direction.IsStormNetwork.Value;
@@ -161,7 +161,7 @@ namespace PipeNetworkTools
                 success = true,
                 name = net.Name,
                 network_type = "gravity",
-                network_handle = CommandResult.HandleToString(netId),
+                network_handle = ParamsHelper.HandleStr(netId),
                 pipes = pipes,
                 structures = structures,
                 is_storm_network = direction.IsStormNetwork,
@@ -179,7 +179,7 @@ namespace PipeNetworkTools
         private static string SerializePressureNetwork(PressurePipeNetwork net, ObjectId netId)
         {
             // Network type classification only; the parts of a pressure network are not read here.
-            CommandResult.NetworkStateFlags direction = CommandResult.GetNetworkFlags(net);
+            ParamsHelper.NetworkStateFlags direction = ParamsHelper.GetNetworkFlags(net);
             // Uses the same null-preserving inversion as the gravity branch, so both branches give
             // the same shape.
             bool? isSewerNetwork = (direction.IsStormNetwork == null) ? (bool?)null : !direction.IsStormNetwork.Value;
@@ -188,7 +188,7 @@ namespace PipeNetworkTools
                 success = true,
                 name = net.Name,
                 network_type = "pressure",
-                network_handle = CommandResult.HandleToString(netId),
+                network_handle = ParamsHelper.HandleStr(netId),
                 pipes = new List<object>(),
                 structures = new List<object>(),
                 is_storm_network = direction.IsStormNetwork,

@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 using JalraRel.C3D.Automation.Geometry;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -402,7 +402,7 @@ namespace JalraRel.C3D.Automation.Commands
             // 1. 沿区间等距采样原始地面高程
             int samples = Math.Max(20, (int)((s1 - s0) / 2.0));
             var ground = new List<(double sta, double el)>();
-            var dtm = surface as Surface;
+            var dtm = surface as Autodesk.Civil.DatabaseServices.Surface;
             for (int s = 0; s <= samples; s++)
             {
                 double t = s0 + (s1 - s0) * s / samples;
@@ -971,7 +971,7 @@ namespace JalraRel.C3D.Automation.Commands
                 {
                     try
                     {
-                        var s = tr.GetObject(eid, OpenMode.ForRead) as Surface;
+                        var s = tr.GetObject(eid, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Surface;
                         if (s is not null && string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase))
                         {
                             return eid;

@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
-using CivArc = Autodesk.Civil.DatabaseServices.Arc;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 using JalraRel.C3D.Automation.Pipes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
+using Assembly = System.Reflection.Assembly;
 using JalraRel.C3D.Automation.Pipes;
 using Newtonsoft.Json;
 

@@ -8,6 +8,7 @@ using System.Windows.Forms;
 
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Environment = System.Environment;
+using Exception = System.Exception;
 
 namespace JalraRel.C3D.Automation.Pipes
 {

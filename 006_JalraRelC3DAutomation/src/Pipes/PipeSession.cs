@@ -15,6 +15,7 @@ using JalraRel.C3D.Automation.Commands;
 using JalraRel.C3D.Automation.Commands.PipeNetwork;
 using JalraRel.C3D.Automation.Config;
 using JalraRel.C3D.Automation.Engine;
+using Exception = System.Exception;
 
 namespace JalraRel.C3D.Automation.Pipes
 {
@@ -1438,7 +1439,7 @@ namespace JalraRel.C3D.Automation.Pipes
         /// JSON. The byte order of the prefix is whatever BitConverter uses on this machine, so
         /// both ends must agree on it.
         /// </summary>
-        private static string ReadMessage(Stream stream, CancellationToken ct)
+        internal static string ReadMessage(Stream stream, CancellationToken ct)
         {
             byte[] header = new byte[4];
             ReadExact(stream, header, 0, 4, ct);
@@ -1461,7 +1462,7 @@ namespace JalraRel.C3D.Automation.Pipes
         /// Writes the same framing that ReadMessage expects: a 4-byte length, then the UTF-8 bytes.
         /// The length is the byte count, not the character count. Those differ for non-ASCII text.
         /// </summary>
-        private static void WriteMessage(Stream stream, string json)
+        internal static void WriteMessage(Stream stream, string json)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(json);
             byte[] len = BitConverter.GetBytes(bytes.Length);

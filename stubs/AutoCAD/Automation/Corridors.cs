@@ -1,0 +1,31 @@
+// Stand-in for the Civil 3D .NET API (corridors, baselines, regions, targets, assemblies and
+// subassemblies): not the real product. Corridors are not solved: the stand-in keeps what is set.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+
+namespace Autodesk.Civil.DatabaseServices
+{
+    public sealed partial class Corridor : Entity
+    {
+    }
+
+    public sealed partial class Baseline
+    {
+    }
+
+    public sealed partial class BaselineRegion
+    {
+    }
+
+    public sealed partial class SubassemblyTargetInfo
+    {
+    }
+
+    public sealed partial class Assembly : Entity
+    {
+    }
+}
