@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using JalraRel.C3D.Automation.Pipes;
+using JalraRel.C3D.Automation.Roads;
 namespace JalraRel.C3D.Automation.Commands
 {
     /// <summary>
@@ -35,7 +36,7 @@ namespace JalraRel.C3D.Automation.Commands
 
                 string layer = v["layer"]?.ToString();
                 if (!string.IsNullOrWhiteSpace(layer))
-                    PolylineHelpers.GetOrCreateLayer(tr, database, layer, 7);
+                    RoadGeomHelper.EnsureLayer(tr, database, layer, 7);
 
                 Entity ent;
                 var extra = new Dictionary<string, object>();
@@ -82,7 +83,7 @@ namespace JalraRel.C3D.Automation.Commands
                 tr.Commit();
 
                 // Regen runs only after Commit, so it sees the new entity.
-                ProfileTools.ViewRegen.RegenIfNeeded(document, p);
+                GraphicsRefresh.AfterEntityEdit(document, p);
                 return Ok(action, id.Handle.ToString(), space, extra);
             }
         }
@@ -453,7 +454,7 @@ namespace JalraRel.C3D.Automation.Commands
         {
             // Errors come back as a serialized response with false and a one-element message
             // array, never as an exception.
-            return JsonConvert.SerializeObject(new ErrorResponse<bool, string[]>(false, new[] { message }));
+            return JsonConvert.SerializeObject(new { success = false, errors = new[] { message } });
         }
     }
 }

@@ -2,6 +2,7 @@ namespace JalraRel.C3D.Automation.Commands
 {
     using Autodesk.AutoCAD.DatabaseServices;
     using Autodesk.AutoCAD.Geometry;
+    using JalraRel.C3D.Automation.Commands.Params;
 
     /// <summary>
     /// Geometry helpers that cut a centerline to a distance range, offset it to either side and
@@ -207,7 +208,7 @@ namespace JalraRel.C3D.Automation.Commands
                 ObjectId id = space.AppendEntity(offsetCurve);
                 transaction.AddNewlyCreatedDBObject(offsetCurve, true);
                 PolylineOffsetHelper.ApplyLayer(offsetCurve, layerName);
-                return ProfileTools.HandleConverter.ToHandleString(id);
+                return ParamsHelper.HandleStr(id);
             }
 
             return null;
@@ -442,7 +443,7 @@ namespace JalraRel.C3D.Automation.Commands
                     pieceCurve.Dispose();
                 }
 
-                return ProfileTools.HandleConverter.ToHandleString(replacementId);
+                return ParamsHelper.HandleStr(replacementId);
             }
             catch
             {
@@ -543,7 +544,7 @@ namespace JalraRel.C3D.Automation.Commands
             ObjectId id = space.AppendEntity(polyline);
             transaction.AddNewlyCreatedDBObject(polyline, true);
             PolylineOffsetHelper.ApplyLayer(polyline, layerName);
-            return ProfileTools.HandleConverter.ToHandleString(id);
+            return ParamsHelper.HandleStr(id);
         }
 
         private static void ApplyLayer(Entity entity, string layerName)

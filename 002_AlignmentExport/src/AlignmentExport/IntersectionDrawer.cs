@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using JalraRel.C3D.Automation.Pipes;
+using JalraRel.C3D.Automation.Roads;
 namespace JalraRel.C3D.Automation.Roads;
 
 internal static class DrawIntersectionCommand
@@ -137,12 +138,12 @@ internal static class DrawIntersectionCommand
             double dist1 = pl1.GetDistAtPoint(pl1.GetClosestPointTo(ixPt, false));
             double dist2 = pl2.GetDistAtPoint(pl2.GetClosestPointTo(ixPt, false));
 
-            Vector3d dir1 = PolylineHelpers.GetNormalAtDistance(pl1, dist1);
-            Vector3d dir2 = PolylineHelpers.GetNormalAtDistance(pl2, dist2);
+            Vector3d dir1 = RoadGeomHelper.TangentAtDistance(pl1, dist1);
+            Vector3d dir2 = RoadGeomHelper.TangentAtDistance(pl2, dist2);
 
             // Left-perpendicular is used for "left side of travel" corners
-            Vector3d perp1 = PolylineHelpers.GetLeftNormalAtDistance(pl1, dist1);
-            Vector3d perp2 = PolylineHelpers.GetLeftNormalAtDistance(pl2, dist2);
+            Vector3d perp1 = RoadGeomHelper.LeftNormalAtDistance(pl1, dist1);
+            Vector3d perp2 = RoadGeomHelper.LeftNormalAtDistance(pl2, dist2);
 
             // Four corners of the intersection square
             var corners = new[]
@@ -179,14 +180,14 @@ internal static class DrawIntersectionCommand
 
                         // A null arc means no fillet could be built. That corner is skipped
                         // silently; only thrown exceptions are logged.
-                        var arc = PolylineHelpers.CreateFilletArc(pt1, pc, pt2, crRadius, out _, out _);
+                        var arc = RoadGeomHelper.FilletArc(pt1, pc, pt2, crRadius, out _, out _);
                         if (arc != null)
                         {
                             arc.Layer = crLayer;
                             // Colour index 256 is ByLayer, so every entity takes the colour of the
                             // layer picked in layerMap.
                             arc.ColorIndex = 256;
-                            entities.Add(PolylineHelpers.AppendToModelSpace(tr, db, arc).ToString());
+                            entities.Add(RoadGeomHelper.AppendToModelSpace(tr, db, arc).ToString());
                         }
                     }
                     catch (Exception ex)
@@ -268,7 +269,7 @@ internal static class DrawIntersectionCommand
                 var line = new Line(b1, b2);
                 line.Layer = layer;
                 line.ColorIndex = 256;
-                ents.Add(PolylineHelpers.AppendToModelSpace(tr, db, line).ToString());
+                ents.Add(RoadGeomHelper.AppendToModelSpace(tr, db, line).ToString());
             }
             catch (Exception ex)
             {
@@ -328,7 +329,7 @@ internal static class DrawIntersectionCommand
                     pl.Closed = true;
                     pl.Layer = layer;
                     pl.ColorIndex = 256;
-                    ents.Add(PolylineHelpers.AppendToModelSpace(tr, db, pl).ToString());
+                    ents.Add(RoadGeomHelper.AppendToModelSpace(tr, db, pl).ToString());
                     count++;
                 }
                 log.Add($"{name}: {count} stripes on '{layer}'");
@@ -384,7 +385,7 @@ internal static class DrawIntersectionCommand
                 pl.Closed = true;
                 pl.Layer = layer;
                 pl.ColorIndex = 256;
-                ents.Add(PolylineHelpers.AppendToModelSpace(tr, db, pl).ToString());
+                ents.Add(RoadGeomHelper.AppendToModelSpace(tr, db, pl).ToString());
             }
             catch (Exception ex)
             {
@@ -417,7 +418,7 @@ internal static class DrawIntersectionCommand
         Point3d? best = null;
         for (double t = 0; t <= a.Length; t += a.Length / 50.0)
         {
-            var p = PolylineHelpers.GetPointAtDistance(a, t);
+            var p = RoadGeomHelper.PointAlongPolyline(a, t);
             var c = b.GetClosestPointTo(p, false);
             double d = p.DistanceTo(c);
             if (d < minDist)

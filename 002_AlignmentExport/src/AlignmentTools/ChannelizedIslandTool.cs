@@ -6,6 +6,9 @@ using Autodesk.Civil.DatabaseServices;
 using Newtonsoft.Json.Linq;
 
 using JalraRel.C3D.Automation.Pipes;
+using JalraRel.C3D.Automation.Commands.Params;
+using JalraRel.C3D.Automation.Geometry;
+using JalraRel.C3D.Automation.Roads;
 namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
 {
     /// <summary>Channelized island via offset curb faces + triangle + optional fillet (FHWA offset/extend pattern).</summary>
@@ -102,7 +105,7 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
                     $"Channelized island triangle too small (area={area:F3} m²) — check offsetFromCurbFaceM / curb offsets.");
 
             // Far corner closer to the IP than the extended corners: outbound signs point inward, so flip them.
-            Point3d ipWorld = AlignmentPointLocator.LocatePoint(aMajor, stationMajor, 0.0);
+            Point3d ipWorld = AlignmentPointHelper.GetPoint(aMajor, stationMajor, 0.0);
             Point2d ip = new Point2d(ipWorld.X, ipWorld.Y);
             Point2d legMid = new Point2d((pMajorExtend.X + pMinorExtend.X) * 0.5, (pMajorExtend.Y + pMinorExtend.Y) * 0.5);
             // If the far corner lies closer to the IP than the midpoint of the two extended
@@ -132,7 +135,7 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
                 btFillet[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
 
             // Colour index 8 is applied only if the layer has to be created.
-            PolylineHelpers.GetOrCreateLayer(tr, db, layer, (short)8);
+            RoadGeomHelper.EnsureLayer(tr, db, layer, (short)8);
 
             Point2d[] tri = { pMajorExtend, pFar, pMinorExtend };
             string handle;
@@ -156,7 +159,7 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
                 "Prefer this tool over draw_channelizing_island (v1 CL band) for FHWA porkchop / slip-lane islands."
             };
 
-            return HandleConverter.ToJson(new
+            return ParamsHelper.Ok(new
             {
                 ok = true,
                 skill = "draw_channelized_island",
@@ -248,8 +251,8 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
 
             // Only the two end points are used, so each curb is treated as a straight chord
             // between them; a curved alignment is approximated across the span.
-            Point3d w0 = AlignmentPointLocator.LocatePoint(a, start, edgeOffset);
-            Point3d w1 = AlignmentPointLocator.LocatePoint(a, end, edgeOffset);
+            Point3d w0 = AlignmentPointHelper.GetPoint(a, start, edgeOffset);
+            Point3d w1 = AlignmentPointHelper.GetPoint(a, end, edgeOffset);
             return (new Point2d(w0.X, w0.Y), new Point2d(w1.X, w1.Y));
         }
 
@@ -361,7 +364,7 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
             pline.Layer = layerName;
             ObjectId id = ms.AppendEntity(pline);
             tr.AddNewlyCreatedDBObject(pline, true);
-            return HandleConverter.ToHandle(id);
+            return ParamsHelper.HandleStr(id);
         }
 
         private static JObject Corner(Point2d pt, string role) => new JObject

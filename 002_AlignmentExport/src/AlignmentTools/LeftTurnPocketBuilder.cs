@@ -9,6 +9,9 @@ using Newtonsoft.Json.Linq;
 using Transaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
 
 using JalraRel.C3D.Automation.Pipes;
+using JalraRel.C3D.Automation.Commands.Params;
+using JalraRel.C3D.Automation.Geometry;
+using JalraRel.C3D.Automation.Roads;
 namespace JalraRel.C3D.Automation.Commands.AlignmentCmds;
 
 /// <summary>
@@ -169,7 +172,7 @@ internal static class DrawLeftTurnPocketCommand
             foreach (var lane in layout.Where(l => l.DrawOnSend))
             {
                 string pavementLayer = ResolvePavementLayer(lane.Role, laneLayer, ltLayer, epLayer, curbLayer, swLayer);
-                PolylineHelpers.GetOrCreateLayer(tx, db, pavementLayer, ColorForPocketRole(lane.Role));
+                RoadGeomHelper.EnsureLayer(tx, db, pavementLayer, ColorForPocketRole(lane.Role));
                 if (lane.IsLeftTurn)
                 {
                     // Left-turn edges get only the storage Line at their developed offset, with no
@@ -222,7 +225,7 @@ internal static class DrawLeftTurnPocketCommand
             foreach (var lane in layout.Where(l => l.DrawOnReceive))
             {
                 string pavementLayer = ResolvePavementLayer(lane.Role, laneLayer, ltLayer, epLayer, curbLayer, swLayer);
-                PolylineHelpers.GetOrCreateLayer(tx, db, pavementLayer, ColorForPocketRole(lane.Role));
+                RoadGeomHelper.EnsureLayer(tx, db, pavementLayer, ColorForPocketRole(lane.Role));
 
                 string handle = DrawLineAtOffset(
                     tx, space, alignment,
@@ -270,7 +273,7 @@ internal static class DrawLeftTurnPocketCommand
         int totalLanes = leftTurnLanes + throughLaneCount;
         // Only through lanes continue past the junction, so the receive count equals N.
         int receiveLanes = throughLaneCount;
-        return HandleConverter.gyk(new
+        return ParamsHelper.Ok(new
         {
             success = true,
             feature = "draw_left_turn_pocket",
@@ -641,11 +644,11 @@ internal static class DrawLeftTurnPocketCommand
         out Vector3d travelDir,
         out Vector3d normal)
     {
-        basePt = AlignmentPointLocator.LocatePoint(alignment, station, 0.0);
-        Point3d p0 = AlignmentPointLocator.LocatePoint(alignment, station - 0.5, 0.0);
+        basePt = AlignmentPointHelper.GetPoint(alignment, station, 0.0);
+        Point3d p0 = AlignmentPointHelper.GetPoint(alignment, station - 0.5, 0.0);
         // The tangent is estimated from points 0.5 station either side. If those coincide it falls
         // back to the forward half, and then to the X axis, so GetNormal never sees a zero vector.
-        Point3d p1 = AlignmentPointLocator.LocatePoint(alignment, station + 0.5, 0.0);
+        Point3d p1 = AlignmentPointHelper.GetPoint(alignment, station + 0.5, 0.0);
         travelDir = (p1 - p0);
         if (travelDir.LengthSqrd < 1e-12) travelDir = p1 - basePt;
         if (travelDir.LengthSqrd < 1e-12) travelDir = Vector3d.XAxis;
@@ -721,8 +724,8 @@ internal static class DrawLeftTurnPocketCommand
                 // LocatePoint rather than the local tangent frame. This keeps it on curved
                 // alignments.
                 segments.Add(DrawLinePath(tx, space,
-                    AlignmentPointLocator.LocatePoint(alignment, stationFrom, offsetFrom),
-                    AlignmentPointLocator.LocatePoint(alignment, stationTo, offsetTo),
+                    AlignmentPointHelper.GetPoint(alignment, stationFrom, offsetFrom),
+                    AlignmentPointHelper.GetPoint(alignment, stationTo, offsetTo),
                     layer));
             }
             else if (taperLower == "reverse_curves" && reverseR.HasValue && reverseR.Value > Math.Abs(dOffset) / 2.0)
@@ -739,8 +742,8 @@ internal static class DrawLeftTurnPocketCommand
         }
 
         segments.Add(DrawLinePath(tx, space,
-            AlignmentPointLocator.LocatePoint(alignment, stationTo, offsetTo),
-            AlignmentPointLocator.LocatePoint(alignment, stationEnd, offsetTo),
+            AlignmentPointHelper.GetPoint(alignment, stationTo, offsetTo),
+            AlignmentPointHelper.GetPoint(alignment, stationEnd, offsetTo),
             layer));
         return segments;
     }
@@ -811,8 +814,8 @@ internal static class DrawLeftTurnPocketCommand
         string layer)
     {
         return DrawLinePath(tx, space,
-            AlignmentPointLocator.LocatePoint(alignment, stationFrom, offset),
-            AlignmentPointLocator.LocatePoint(alignment, stationTo, offset),
+            AlignmentPointHelper.GetPoint(alignment, stationFrom, offset),
+            AlignmentPointHelper.GetPoint(alignment, stationTo, offset),
             layer).Handle;
     }
 
@@ -831,7 +834,7 @@ internal static class DrawLeftTurnPocketCommand
         var ln = new Line(p1, p2) { Layer = layer };
         var id = space.AppendEntity(ln);
         tx.AddNewlyCreatedDBObject(ln, true);
-        return new CreatedEntity { EntityType = "line", Handle = HandleConverter.gyk(id) };
+        return new CreatedEntity { EntityType = "line", Handle = ParamsHelper.HandleStr(id) };
     }
 
     private static CreatedEntity DrawArcPath(
@@ -875,7 +878,7 @@ internal static class DrawLeftTurnPocketCommand
         var arc = new Arc(center, r, startA, endA) { Layer = layer };
         var id = space.AppendEntity(arc);
         tx.AddNewlyCreatedDBObject(arc, true);
-        return new CreatedEntity { EntityType = "arc", Handle = HandleConverter.gyk(id) };
+        return new CreatedEntity { EntityType = "arc", Handle = ParamsHelper.HandleStr(id) };
     }
 
     private static double NormalizeSweep(double a)

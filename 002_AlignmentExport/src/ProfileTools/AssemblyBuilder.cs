@@ -56,7 +56,7 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyCmds
                 c.AlignmentName = sep[ 2 ].Trim ();
                 c.AssemblyNames = new[] { sep[ 3 ].Trim () };
                 c.ProfileName = sep[ 4 ].Trim ();
-                return CorridorActions.ExecuteCorridorAction ( a, b, c );
+                return CorridorWizardCommand.Run ( a, b, c );
             }
             JArray f = d?[ "components" ] as JArray ?? ( c.Data?[ "components" ] as JArray ) ??
                        throw new Exception ( "components array required" );

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
+using JalraRel.C3D.Automation.Commands.Params;
 
 namespace JalraRel.C3D.Automation.Commands.Params
 {
@@ -33,9 +34,9 @@ namespace JalraRel.C3D.Automation.Commands.Params
                                 var obj = tr.GetObject(so.ObjectId, OpenMode.ForRead) as DBObject;
                                 selected.Add(new
                                 {
-                                    handle = HandleConverter.GetHandle(so.ObjectId),
+                                    handle = ParamsHelper.HandleStr(so.ObjectId),
                                     type = obj.GetType().Name,
-                                    name = HandleConverter.GetObjectName(obj),
+                                    name = ParamsHelper.GetObjectName(obj),
                                     layer = (obj as Entity)?.Layer ?? ""
                                 });
                             }
@@ -48,7 +49,7 @@ namespace JalraRel.C3D.Automation.Commands.Params
             }
             catch { /* empty selection */ }
 
-            return HandleConverter.Ok(new
+            return ParamsHelper.Ok(new
             {
                 success = true,
                 action = "get_c3d_active_selection",

@@ -28,10 +28,10 @@ namespace JalraRel.C3D.Automation.Commands
         // the start or end of one alignment lies on another within the tolerance.
         public static string Run(Transaction tr, Database db, PipeRequest request)
         {
-            UnitDetector.LengthUnit unit = UnitDetector.GetLengthUnit(db);
+            DrawingUnitsHelper.UnitType unit = DrawingUnitsHelper.GetUnitType(db);
             // The 2.0 m default is converted to drawing units, but a tolerance given in the
             // request is used as given, with no unit conversion.
-            double tolerance = UnitDetector.ToMeters(DefaultToleranceM, unit);
+            double tolerance = DrawingUnitsHelper.Scale(DefaultToleranceM, unit);
             // A malformed request body leaves the default tolerance in place; zero or negative
             // values are ignored as well.
             try
@@ -171,7 +171,7 @@ namespace JalraRel.C3D.Automation.Commands
             {
                 success = errors.Count == 0 || sortedRows.Count > 0,
                 action = "find_plan_junctions",
-                units = UnitDetector.UnitName(unit),
+                units = DrawingUnitsHelper.Label(unit),
                 toleranceModelM = Round(tolerance),
                 alignmentsResolved = alignments.Count,
                 junctionCandidates = sortedRows.Count,

@@ -50,12 +50,14 @@ namespace JalraRel.C3D.Automation.Commands
             }
 
             manager.CopyLayout(sourceName, targetName);
-            return JsonConvert.SerializeObject(new LayoutResult<bool, string, string, string, string>(
-                true,
-                "clone_layout",
-                sourceName,
-                targetName,
-                string.Format(CultureInfo.InvariantCulture, "Cloned layout '{0}' → '{1}'.", sourceName, targetName)));
+            return JsonConvert.SerializeObject(new
+            {
+                success = true,
+                action = "clone_layout",
+                source = sourceName,
+                target = targetName,
+                message = string.Format(CultureInfo.InvariantCulture, "Cloned layout '{0}' → '{1}'.", sourceName, targetName)
+            });
         }
 
         private static string NormalizeLayoutName(string name)
@@ -67,7 +69,7 @@ namespace JalraRel.C3D.Automation.Commands
 
         private static string Fail(string message)
         {
-            return JsonConvert.SerializeObject(new ErrorResult2<bool, string, string[]>(false, "clone_layout", new[] { message }));
+            return JsonConvert.SerializeObject(new { success = false, action = "clone_layout", errors = new[] { message } });
         }
     }
 }

@@ -43,7 +43,7 @@ public static class ListProfilesCommand
 
     public static String Run(Transaction transaction, Database database, String[] alignmentNames)
     {
-        String units = UnitDetector.UnitName(UnitDetector.GetLengthUnit(database));
+        String units = DrawingUnitsHelper.Label(DrawingUnitsHelper.GetUnitType(database));
         var items = new System.Collections.Generic.List<Object>();
         var warnings = new System.Collections.Generic.List<String>();
 

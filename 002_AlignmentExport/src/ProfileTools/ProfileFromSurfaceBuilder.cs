@@ -307,7 +307,7 @@ namespace JalraRel.C3D.Automation.Commands
             _dumpedOnce = true;
             try
             {
-                AlignmentExport.PipeListener.Log(DescribeRuntimeObject(t, stylesRoot));
+                JalraRel.C3D.Automation.Pipes.PipeServer.Log(DescribeRuntimeObject(t, stylesRoot));
             }
             catch { }
         }

@@ -28,17 +28,17 @@ namespace JalraRel.C3D.Automation.Commands
             // the drawing untouched.
             if (alignmentNames.Length == 0)
             {
-                return JsonConvert.SerializeObject(new ApplyResult<bool, List<string>, string[]>(false, applied, new string[] { "alignmentNames is required." }));
+                return JsonConvert.SerializeObject(new { ok = false, applied = applied, errors = new string[] { "alignmentNames is required." } });
             }
 
             if (profileName.Length == 0)
             {
-                return JsonConvert.SerializeObject(new ApplyResult<bool, List<string>, string[]>(false, applied, new string[] { "profileName is required." }));
+                return JsonConvert.SerializeObject(new { ok = false, applied = applied, errors = new string[] { "profileName is required." } });
             }
 
             if (styleName.Length == 0)
             {
-                return JsonConvert.SerializeObject(new ApplyResult<bool, List<string>, string[]>(false, applied, new string[] { "styleName (label set style name) is required." }));
+                return JsonConvert.SerializeObject(new { ok = false, applied = applied, errors = new string[] { "styleName (label set style name) is required." } });
             }
 
             // The style is resolved once up front; if it is missing, no alignment is touched and
@@ -46,7 +46,7 @@ namespace JalraRel.C3D.Automation.Commands
             ObjectId styleId = FindProfileLabelSetStyle(tr, db, styleName);
             if (!styleId.IsValid)
             {
-                return JsonConvert.SerializeObject(new ApplyResult<bool, List<string>, string[]>(false, applied, new string[] { "Profile label set style '" + styleName + "' not found." }));
+                return JsonConvert.SerializeObject(new { ok = false, applied = applied, errors = new string[] { "Profile label set style '" + styleName + "' not found." } });
             }
 
             foreach (string rawName in alignmentNames)
@@ -115,7 +115,7 @@ namespace JalraRel.C3D.Automation.Commands
 
             // Success requires at least one assignment and no errors; an all-blank name list gives
             // false with empty applied and error lists.
-            return JsonConvert.SerializeObject(new ApplyResult<bool, List<string>, string[]>(applied.Count > 0 && errors.Count == 0, applied, errors.Count > 0 ? errors.ToArray() : Array.Empty<string>()));
+            return JsonConvert.SerializeObject(new { ok = applied.Count > 0 && errors.Count == 0, applied = applied, errors = errors.Count > 0 ? errors.ToArray() : Array.Empty<string>() });
         }
 
         /// <summary>

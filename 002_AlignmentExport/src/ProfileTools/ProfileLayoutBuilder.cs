@@ -329,7 +329,7 @@ namespace JalraRel.C3D.Automation.Commands
                 {
                     // Failures here are ignored. The range widening done per view further below
                     // still runs.
-                    ProfileViewElevations.ApplyElevationRanges(tr, db, alignmentIds.Keys.ToArray(), pvisByAlignment);
+                    FixProfileViewElevationRangeCommand.Run(tr, db, alignmentIds.Keys.ToArray(), pvisByAlignment);
                 }
                 catch
                 {
@@ -509,7 +509,7 @@ namespace JalraRel.C3D.Automation.Commands
                                     // The view is reopened for read so that later lookups in
                                     // profileViews see the updated range.
                                     profileViews[name] = tr.GetObject(view.ObjectId, OpenMode.ForRead) as ProfileView ?? view;
-                                    viewRanges[name] = new ElevationRange<double, double>(low, high);
+                                    viewRanges[name] = new { low, high };
                                 }
                             }
                         }
@@ -788,24 +788,26 @@ namespace JalraRel.C3D.Automation.Commands
 
                 // The response holds the final PVI lists for every alignment, whichever method
                 // produced the profile.
-                return JsonConvert.SerializeObject(new ProfileResponse<bool, List<string>, string[], string[], string[], double, Dictionary<string, string>, Dictionary<string, string[]>, Dictionary<string, object>, string, Dictionary<string, ElevationPoint<double, double>[]>>(
-                    created.Count > 0,
+                return JsonConvert.SerializeObject(new
+                {
+                    success = created.Count > 0,
                     created,
-                    errors.Count > 0 ? errors.ToArray() : Array.Empty<string>(),
-                    profileViews.Keys.ToArray(),
-                    diagnostics.ToArray(),
+                    errors = errors.Count > 0 ? errors.ToArray() : Array.Empty<string>(),
+                    profileViews = profileViews.Keys.ToArray(),
+                    diagnostics = diagnostics.ToArray(),
                     offsetM,
-                    methods.Count > 0 ? methods : null,
+                    methods = methods.Count > 0 ? methods : null,
                     existingProfiles,
-                    viewRanges.Count > 0 ? viewRanges : null,
-                    "LayoutProfile = editable design profile (raise/lower, change grade, etc.). Polyline = fallback, not a Civil 3D profile.",
-                    pvisByAlignment.ToDictionary(p => p.Key, p => p.Value.Select(v => new ElevationPoint<double, double>(v.Station, v.Elevation)).ToArray())));
+                    viewRanges = viewRanges.Count > 0 ? viewRanges : null,
+                    note = "LayoutProfile = editable design profile (raise/lower, change grade, etc.). Polyline = fallback, not a Civil 3D profile.",
+                    pvis = pvisByAlignment.ToDictionary(p => p.Key, p => p.Value.Select(v => new { station = v.Station, elevation = v.Elevation }).ToArray())
+                });
             }
             catch (Exception ex)
             {
                 // The error list and offset gathered so far are kept in the failure response.
                 errors.Add("Unhandled: " + ex.GetType().Name + ": " + ex.Message);
-                return JsonConvert.SerializeObject(new FailureResponse<bool, List<string>, string[], double, string, string>(false, created, errors.ToArray(), offsetM, ex.GetType().Name, ex.Message));
+                return JsonConvert.SerializeObject(new { success = false, created, errors = errors.ToArray(), offsetM, exception = ex.GetType().Name, message = ex.Message });
             }
         }
 
@@ -1979,8 +1981,10 @@ namespace JalraRel.C3D.Automation.Commands
 
         private static string ResultJson(bool success, List<string> created, List<string> errors, string message)
         {
-            return JsonConvert.SerializeObject(new ResultResponse<bool, List<string>, List<string>, string>(
-                success, created ?? new List<string>(), errors ?? new List<string>(), message));
+            return JsonConvert.SerializeObject(new
+            {
+                success, created = created ?? new List<string>(), errors = errors ?? new List<string>(), message
+            });
         }
     }
 }

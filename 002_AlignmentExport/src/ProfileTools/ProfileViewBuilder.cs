@@ -312,14 +312,16 @@ namespace JalraRel.C3D.Automation.Commands
                     catch { }
                 }
 
-                results.Add(new IntersectionRow<string, string, double, double, double, double, double?>(
-                    labelA,
-                    labelB,
-                    Math.Round(pt.X, 3),
-                    Math.Round(pt.Y, 3),
-                    Math.Round(stationA, 3),
-                    Math.Round(stationB, 3),
-                    elevation));
+                results.Add(new
+                {
+                    alignmentA = labelA,
+                    alignmentB = labelB,
+                    x = Math.Round(pt.X, 3),
+                    y = Math.Round(pt.Y, 3),
+                    stationA = Math.Round(stationA, 3),
+                    stationB = Math.Round(stationB, 3),
+                    elevation
+                });
             }
         }
 
@@ -855,7 +857,7 @@ namespace JalraRel.C3D.Automation.Commands
             // Errors is always serialized as an array, empty when there were none. Null lists
             // become empty lists.
             return Newtonsoft.Json.JsonConvert.SerializeObject(
-                new ProfileExportResult<bool, string, List<string>, List<object>, string[]>(success, surfaceName, created ?? new List<string>(), intersections ?? new List<object>(), errors != null && errors.Count > 0 ? errors.ToArray() : Array.Empty<string>()));
+                new { success, surface = surfaceName, created = created ?? new List<string>(), intersections = intersections ?? new List<object>(), errors = errors != null && errors.Count > 0 ? errors.ToArray() : Array.Empty<string>() });
         }
     }
 }

@@ -18,26 +18,26 @@ namespace JalraRel.C3D.Automation.Commands
     {
         public static string Run(Transaction aTr, Database aDb, PipeRequest aP)
         {
-            var body = PolylineJoiner.ParseRequestBody(aP);
-            string alignmentName = (aP.AlignmentName ?? PolylineJoiner.GetStringValue(body, "alignmentName", "")).Trim();
+            var body = TargetPolylineLayerHelper.ParseRequest(aP);
+            string alignmentName = (aP.AlignmentName ?? TargetPolylineLayerHelper.JsonString(body, "alignmentName", "")).Trim();
             if (alignmentName.Length == 0)
             {
                 return Fail("alignmentName is required.");
             }
 
-            var layerNames = PolylineJoiner.GetLayerNames(aP, body);
+            var layerNames = TargetPolylineLayerHelper.ResolveLayers(aP, body);
             if (layerNames.Count == 0)
             {
                 return Fail("Provide layerName or layerNames.");
             }
 
-            string side = PolylineJoiner.GetStringValue(body, "side", "both").Trim().ToLowerInvariant();
-            double? radius = PolylineJoiner.GetDoubleValue(body, "radius");
-            double tolerance = PolylineJoiner.GetDoubleValue(body, "tolerance") ?? 0.05;
-            double maxReach = PolylineJoiner.GetDoubleValue(body, "maxReach") ?? 15;
-            bool preview = PolylineJoiner.GetBoolValue(body, "preview") ?? false;
-            bool splitBySide = PolylineJoiner.GetBoolValue(body, "splitBySide") ?? true;
-            bool includeLines = PolylineJoiner.GetBoolValue(body, "includeLines") ?? false;
+            string side = TargetPolylineLayerHelper.JsonString(body, "side", "both").Trim().ToLowerInvariant();
+            double? radius = TargetPolylineLayerHelper.JsonDouble(body, "radius");
+            double tolerance = TargetPolylineLayerHelper.JsonDouble(body, "tolerance") ?? 0.05;
+            double maxReach = TargetPolylineLayerHelper.JsonDouble(body, "maxReach") ?? 15;
+            bool preview = TargetPolylineLayerHelper.JsonBool(body, "preview") ?? false;
+            bool splitBySide = TargetPolylineLayerHelper.JsonBool(body, "splitBySide") ?? true;
+            bool includeLines = TargetPolylineLayerHelper.JsonBool(body, "includeLines") ?? false;
 
             // Any radius other than 0, within 1e-06, is rejected; a missing radius counts as 0.
             if (Math.Abs(radius ?? 0) > 1e-06)
@@ -45,7 +45,7 @@ namespace JalraRel.C3D.Automation.Commands
                 return Fail("Only radius 0 is supported for corridor target cleanup. Use radius: 0.");
             }
 
-            ObjectId objectId = PolylineJoiner.FindAlignmentId(aTr, alignmentName);
+            ObjectId objectId = TargetPolylineLayerHelper.FindAlignmentByName(aTr, alignmentName);
             if (!objectId.IsValid)
             {
                 return Fail("Alignment '" + alignmentName + "' not found.");
@@ -59,8 +59,8 @@ namespace JalraRel.C3D.Automation.Commands
 
             // The body's station values override the request's, which override the alignment's
             // full range; a reversed range is swapped.
-            double cellStart = PolylineJoiner.GetDoubleValue(body, "stationStart") ?? aP.StationStart ?? alignment.StartingStation;
-            double cellEnd = PolylineJoiner.GetDoubleValue(body, "stationEnd") ?? aP.StationEnd ?? alignment.EndingStation;
+            double cellStart = TargetPolylineLayerHelper.JsonDouble(body, "stationStart") ?? aP.StationStart ?? alignment.StartingStation;
+            double cellEnd = TargetPolylineLayerHelper.JsonDouble(body, "stationEnd") ?? aP.StationEnd ?? alignment.EndingStation;
             if (cellStart > cellEnd)
             {
                 (cellStart, cellEnd) = (cellEnd, cellStart);
@@ -73,8 +73,8 @@ namespace JalraRel.C3D.Automation.Commands
 
             foreach (var layer in layerNames)
             {
-                var polylines = PolylineJoiner.CollectTargetSegments(aTr, aDb, layer, alignment, cellStart, cellEnd, includeLines, allWarnings);
-                var groups = PolylineJoiner.GroupBySide(polylines, side, splitBySide);
+                var polylines = TargetPolylineLayerHelper.CollectSegments(aTr, aDb, layer, alignment, cellStart, cellEnd, includeLines, allWarnings);
+                var groups = TargetPolylineLayerHelper.BuildWorkSets(polylines, side, splitBySide);
                 var filletPlan = new List<object>();
 
                 foreach (var group in groups)
@@ -87,7 +87,7 @@ namespace JalraRel.C3D.Automation.Commands
                         continue;
                     }
 
-                    var candidates = PolylineJoiner.FindJoinGaps(pls, tolerance, maxReach);
+                    var candidates = TargetPolylineLayerHelper.FindJoinGaps(pls, tolerance, maxReach);
                     totalCandidates += candidates.Count;
 
                     foreach (var join in candidates)
@@ -95,8 +95,10 @@ namespace JalraRel.C3D.Automation.Commands
                         if (preview)
                         {
                             // Preview only lists each gap; nothing is resolved or changed.
-                            filletPlan.Add(new PreviewEntry<string, bool, string, string, double, int>(
-                                sideLabel, true, join.FirstHandle, join.SecondHandle, join.Distance, 0));
+                            filletPlan.Add(new
+                            {
+                                side = sideLabel, preview = true, firstHandle = join.FirstHandle, secondHandle = join.SecondHandle, gap = join.Distance, radius = 0
+                            });
                             continue;
                         }
 
@@ -117,51 +119,57 @@ namespace JalraRel.C3D.Automation.Commands
                             continue;
                         }
 
-                        if (PolylineJoiner.JoinVerticesAtIntersection(aTr, idA, join.FirstVertexIndex, idB, join.SecondVertexIndex))
+                        if (TargetPolylineLayerHelper.JoinVerticesAtIntersection(aTr, idA, join.FirstVertexIndex, idB, join.SecondVertexIndex))
                         {
                             totalFilleted++;
-                            filletPlan.Add(new FilletEntry<string, string, string, double, int, bool>(
-                                sideLabel, join.FirstHandle, join.SecondHandle, join.Distance, 0, true));
+                            filletPlan.Add(new
+                            {
+                                side = sideLabel, firstHandle = join.FirstHandle, secondHandle = join.SecondHandle, gap = join.Distance, radius = 0, filleted = true
+                            });
                         }
                         else
                         {
                             allWarnings.Add($"Fillet R=0 failed for {join.FirstHandle} ↔ {join.SecondHandle} (gap {join.Distance} m).");
-                            filletPlan.Add(new FilletEntry<string, string, string, double, int, bool>(
-                                sideLabel, join.FirstHandle, join.SecondHandle, join.Distance, 0, false));
+                            filletPlan.Add(new
+                            {
+                                side = sideLabel, firstHandle = join.FirstHandle, secondHandle = join.SecondHandle, gap = join.Distance, radius = 0, filleted = false
+                            });
                         }
                     }
                 }
 
-                layers.Add(new TargetResult<string, object[]>(layer, filletPlan.ToArray()));
+                layers.Add(new { layer, fillets = filletPlan.ToArray() });
             }
 
-            return JsonConvert.SerializeObject(new TargetCommandResponse<bool, string, string, double, double, int, double, double, bool, int, int, string, string, object[], string[]>(
-                totalFilleted > 0 || preview || totalCandidates == 0,
-                "fillet_target_polylines",
-                alignmentName,
-                cellStart,
-                cellEnd,
-                0,
+            return JsonConvert.SerializeObject(new
+            {
+                success = totalFilleted > 0 || preview || totalCandidates == 0,
+                action = "fillet_target_polylines",
+                alignment = alignmentName,
+                stationStart = cellStart,
+                stationEnd = cellEnd,
+                radius = 0,
                 tolerance,
                 maxReach,
                 preview,
-                totalFilleted,
-                totalCandidates,
-                totalFilleted > 0 && !preview
+                filleted = totalFilleted,
+                candidates = totalCandidates,
+                recommendedNextTool = totalFilleted > 0 && !preview
                     ? "c3d.corridor.join_target_polylines"
                     : null,
-                totalFilleted > 0 && !preview
+                hint = totalFilleted > 0 && !preview
                     ? "Re-run join_target_polylines — endpoints should now meet after R=0 fillet."
                     : preview && totalCandidates > 0
                         ? "Pass preview:false to apply fillets, then join_target_polylines."
                         : null,
-                layers.ToArray(),
-                allWarnings.ToArray()));
+                layers = layers.ToArray(),
+                warnings = allWarnings.ToArray()
+            });
         }
 
         private static string Fail(string aError)
         {
-            return JsonConvert.SerializeObject(new ErrorResult2<bool, string, string[]>(false, "fillet_target_polylines", new[] { aError }));
+            return JsonConvert.SerializeObject(new { success = false, action = "fillet_target_polylines", errors = new[] { aError } });
         }
     }
 }
