@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using JalraRel.C3D.Automation.Config;
+using JalraRel.C3D.Automation.Engine;
 
 namespace JalraRel.C3D.Automation.Commands
 {

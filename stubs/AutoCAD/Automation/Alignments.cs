@@ -1,5 +1,8 @@
 // Stand-in for the Civil 3D .NET API (alignments, profiles, profile views and their styles): not the
-// real product. What the automation assembly reads and writes on them, kept in memory.
+// real product. Alignment geometry comes from the core's alignment (lines and arcs, stationed along
+// its length); profiles are PVI lists (tangents between them, symmetric parabolas where a curve
+// length is set); a profile view maps station/elevation linearly to drawing X/Y from its location.
+// Styles are named objects in per-kind collections; a new drawing has one "Standard" of each kind.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -7,38 +10,445 @@ using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
+using Autodesk.Civil.DatabaseServices.Styles;
 using AcRuntimeException = Autodesk.AutoCAD.Runtime.Exception;
+
+namespace Autodesk.Civil.ApplicationServices
+{
+    public sealed partial class CivilDocument
+    {
+        public static CivilDocument GetCivilDocument(Database database) => Of(database);
+
+        private StylesRoot _styles;
+        public StylesRoot Styles => _styles ?? (_styles = new StylesRoot(Database));
+    }
+}
 
 namespace Autodesk.Civil.DatabaseServices
 {
+    public enum AlignmentSubEntityType { Line = 1, Arc = 2, Spiral = 3 }
+    public enum AlignmentEntityType { Line = 257, Arc = 258, Spiral = 259 }
+    public enum ElevationRangeType { Automatic = 0, UserSpecified = 1 }
+
+    public abstract partial class Entity
+    {
+        public ObjectId StyleId { get; set; }
+    }
+
+    public sealed partial class Alignment
+    {
+        /// <summary>One entity per line or arc of the alignment, numbered from 1.</summary>
+        public AlignmentEntityCollection Entities
+        {
+            get
+            {
+                var list = new List<AlignmentEntity>();
+                double sta = StartingStation;
+                int id = 1;
+                foreach (var s in StandInSegs)
+                {
+                    list.Add(s is StandInArcSeg a ? (AlignmentEntity)new AlignmentArc(id++, sta, a) : new AlignmentLine(id++, sta, (StandInLineSeg)s));
+                    sta += s.Length;
+                }
+                return new AlignmentEntityCollection(list);
+            }
+        }
+    }
+
+    public partial class AlignmentEntityCollection : IEnumerable
+    {
+        private readonly List<AlignmentEntity> _items;
+        internal AlignmentEntityCollection(List<AlignmentEntity> items) { _items = items; }
+        public int Count => _items.Count;
+        public AlignmentEntity this[int index] => _items[index];
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    /// <summary>One element of an alignment; the stand-in's elements are simple (one sub-entity each).</summary>
+    public abstract partial class AlignmentEntity
+    {
+        internal AlignmentEntity(int id, AlignmentEntityType type) { EntityId = id; EntityType = type; }
+        public int EntityId { get; }
+        public AlignmentEntityType EntityType { get; }
+        public int SubEntityCount => 1;
+        public AlignmentSubEntity this[int index] => index == 0 ? Sub() : throw new AcRuntimeException(ErrorStatus.OutOfRange);
+        internal abstract AlignmentSubEntity Sub();
+    }
+
+    public abstract partial class AlignmentSubEntity
+    {
+        public abstract AlignmentSubEntityType SubEntityType { get; }
+    }
+
+    public partial class AlignmentLine : AlignmentEntity
+    {
+        private readonly StandInLineSeg _s;
+        internal AlignmentLine(int id, double startStation, StandInLineSeg s) : base(id, AlignmentEntityType.Line) { _s = s; StartStation = startStation; }
+        public double StartStation { get; }
+        public double EndStation => StartStation + Length;
+        public double Length => _s.Length;
+        public Point2d StartPoint => _s.P0.Convert2d();
+        public Point2d EndPoint => _s.P1.Convert2d();
+        /// <summary>Direction of travel, radians from the X axis.</summary>
+        public double Direction => Math.Atan2(_s.P1.Y - _s.P0.Y, _s.P1.X - _s.P0.X);
+        internal override AlignmentSubEntity Sub() => new AlignmentSubEntityLine(this);
+    }
+
+    public partial class AlignmentArc : AlignmentEntity
+    {
+        private readonly StandInArcSeg _s;
+        internal AlignmentArc(int id, double startStation, StandInArcSeg s) : base(id, AlignmentEntityType.Arc) { _s = s; StartStation = startStation; }
+        public double StartStation { get; }
+        public double EndStation => StartStation + Length;
+        public double Length => _s.Length;
+        public double Radius => _s.Radius;
+        public bool Clockwise => _s.Sweep < 0;
+        /// <summary>Total turn, radians.</summary>
+        public double Delta => Math.Abs(_s.Sweep);
+        public bool GreaterThan180 => Delta > Math.PI;
+        public Point2d StartPoint => _s.Start.Convert2d();
+        public Point2d EndPoint => _s.End.Convert2d();
+        public Point2d CenterPoint => _s.Center.Convert2d();
+        public double StartDirection { get { var d = _s.Derivative(0); return Math.Atan2(d.Y, d.X); } }
+        public double EndDirection { get { var d = _s.Derivative(1); return Math.Atan2(d.Y, d.X); } }
+        public double ChordLength => _s.Start.DistanceTo(_s.End);
+        public double ChordDirection => Math.Atan2(_s.End.Y - _s.Start.Y, _s.End.X - _s.Start.X);
+        public double MidOrdinate => Radius * (1 - Math.Cos(Delta / 2));
+        public double ExternalTangent => Radius * Math.Tan(Delta / 2);
+        /// <summary>Station of the point where the two tangents meet.</summary>
+        public double PIStation => StartStation + ExternalTangent;
+        internal override AlignmentSubEntity Sub() => new AlignmentSubEntityArc(this);
+    }
+
+    /// <summary>Spirals: the stand-in never makes one (its alignments are lines and arcs).</summary>
+    public partial class AlignmentSpiral : AlignmentEntity
+    {
+        private AlignmentSpiral() : base(0, AlignmentEntityType.Spiral) { }
+        public double StartStation => 0; public double EndStation => 0; public double Length => 0;
+        public Point2d StartPoint => Point2d.Origin; public Point2d EndPoint => Point2d.Origin;
+        public double A => 0; public double K => 0; public double P => 0; public double RadiusIn => 0; public double RadiusOut => 0;
+        public double Delta => 0; public double Direction => 0; public double StartDirection => 0; public double EndDirection => 0;
+        public bool Compound => false; public string SpiralDefinition => "Clothoid";
+        internal override AlignmentSubEntity Sub() => new AlignmentSubEntitySpiral();
+    }
+
+    public partial class AlignmentSubEntityLine : AlignmentSubEntity
+    {
+        private readonly AlignmentLine _e;
+        internal AlignmentSubEntityLine(AlignmentLine e) { _e = e; }
+        public override AlignmentSubEntityType SubEntityType => AlignmentSubEntityType.Line;
+        public double StartStation => _e.StartStation; public double EndStation => _e.EndStation; public double Length => _e.Length;
+        public Point2d StartPoint => _e.StartPoint; public Point2d EndPoint => _e.EndPoint; public double Direction => _e.Direction;
+    }
+
+    public partial class AlignmentSubEntityArc : AlignmentSubEntity
+    {
+        private readonly AlignmentArc _e;
+        internal AlignmentSubEntityArc(AlignmentArc e) { _e = e; }
+        public override AlignmentSubEntityType SubEntityType => AlignmentSubEntityType.Arc;
+        public double StartStation => _e.StartStation; public double EndStation => _e.EndStation; public double Length => _e.Length;
+        public Point2d StartPoint => _e.StartPoint; public Point2d EndPoint => _e.EndPoint; public Point2d CenterPoint => _e.CenterPoint;
+        public double Radius => _e.Radius; public bool Clockwise => _e.Clockwise; public double Delta => _e.Delta; public bool GreaterThan180 => _e.GreaterThan180;
+        public double StartDirection => _e.StartDirection; public double EndDirection => _e.EndDirection; public double ChordLength => _e.ChordLength;
+        public double ChordDirection => _e.ChordDirection; public double MidOrdinate => _e.MidOrdinate; public double ExternalTangent => _e.ExternalTangent; public double PIStation => _e.PIStation;
+    }
+
+    public partial class AlignmentSubEntitySpiral : AlignmentSubEntity
+    {
+        public override AlignmentSubEntityType SubEntityType => AlignmentSubEntityType.Spiral;
+        public double StartStation => 0; public double EndStation => 0; public double Length => 0;
+        public Point2d StartPoint => Point2d.Origin; public Point2d EndPoint => Point2d.Origin;
+        public double A => 0; public double K => 0; public double P => 0; public double RadiusIn => 0; public double RadiusOut => 0;
+        public double Delta => 0; public double Direction => 0; public double StartDirection => 0; public double EndDirection => 0;
+        public bool Compound => false; public string SpiralDefinition => "Clothoid";
+    }
+
+    public sealed partial class Profile
+    {
+        // Curve length per PVI station (a symmetric parabola centred on the PVI); 0 = no curve.
+        internal Dictionary<double, double> CurveLengths = new Dictionary<double, double>();
+
+        public double StartingStation => Points.Count == 0 ? 0 : Points[0].Station;
+        public double EndingStation => Points.Count == 0 ? 0 : Points[Points.Count - 1].Station;
+
+        /// <summary>Elevation on the tangents, or on the parabola of a PVI whose curve spans the station.</summary>
+        public double ElevationAt(double station)
+        {
+            if (Points.Count == 0 || station < StartingStation - 1e-6 || station > EndingStation + 1e-6)
+                throw new AcRuntimeException(ErrorStatus.OutOfRange, $"Station {station} is outside profile '{Name}'.");
+            for (int i = 1; i + 1 < Points.Count; i++)
+            {
+                double l = CurveLengths.TryGetValue(Points[i].Station, out var cl) ? cl : 0;
+                if (l <= 0 || Math.Abs(station - Points[i].Station) > l / 2) continue;
+                double g1 = Grade(i - 1), g2 = Grade(i), bvc = Points[i].Station - l / 2;
+                double x = station - bvc, eBvc = Points[i].Elevation - g1 * l / 2;
+                return eBvc + g1 * x + (g2 - g1) / (2 * l) * x * x;
+            }
+            return Tangent(station);
+        }
+
+        private double Grade(int i) => (Points[i + 1].Elevation - Points[i].Elevation) / Math.Max(Points[i + 1].Station - Points[i].Station, 1e-12);
+
+        private double Tangent(double station)
+        {
+            if (Points.Count == 1) return Points[0].Elevation;
+            int i = 0;
+            while (i < Points.Count - 2 && station > Points[i + 1].Station) i++;
+            return Points[i].Elevation + Grade(i) * (station - Points[i].Station);
+        }
+
+        /// <summary>The tangents between consecutive PVIs.</summary>
+        public ProfileEntityCollection Entities =>
+            new ProfileEntityCollection(Enumerable.Range(0, Math.Max(0, Points.Count - 1)).Select(i => new ProfileEntity(Points[i], Points[i + 1])).ToList());
+
+        /// <summary>An empty layout profile of the alignment.</summary>
+        public static ObjectId CreateByLayout(string profileName, ObjectId alignmentId, ObjectId layerId, ObjectId styleId, ObjectId labelSetId)
+        {
+            if (!(alignmentId.Obj is Alignment a)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "alignmentId is not an alignment.");
+            var p = new Profile(profileName, alignmentId) { StyleId = styleId, Layer = layerId.Obj is LayerTableRecord l ? l.Name : a.Layer };
+            return a.Database.Register(p, alignmentId);
+        }
+
+        /// <summary>The existing-ground profile: the surface's elevation at the alignment's vertices and
+        /// every 10 units of station, where the surface is under the alignment.</summary>
+        public static ObjectId CreateFromSurface(string profileName, ObjectId alignmentId, ObjectId surfaceId, ObjectId layerId, ObjectId styleId, ObjectId labelSetId)
+        {
+            if (!(alignmentId.Obj is Alignment a)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "alignmentId is not an alignment.");
+            if (!(surfaceId.Obj is Surface s)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "surfaceId is not a surface.");
+            var stations = new SortedSet<double>();
+            for (double st = a.StartingStation; st < a.EndingStation; st += 10) stations.Add(st);
+            foreach (var e in a.Entities.Cast<AlignmentEntity>()) stations.Add(e is AlignmentLine l ? l.StartStation : ((AlignmentArc)e).StartStation);
+            stations.Add(a.EndingStation);
+            var p = new Profile(profileName, alignmentId) { StyleId = styleId, Layer = layerId.Obj is LayerTableRecord lr ? lr.Name : a.Layer };
+            foreach (var st in stations)
+            {
+                double e = 0, n = 0;
+                a.PointLocation(st, 0, ref e, ref n);
+                try { p.Points.Add((st, s.FindElevationAtXY(e, n))); } catch (AcRuntimeException) { }
+            }
+            return a.Database.Register(p, alignmentId);
+        }
+    }
+
+    public sealed partial class ProfilePVICollection
+    {
+        public ProfilePVI AddPVI(double station, double elevation)
+        {
+            if (_profile.Points.Any(p => Math.Abs(p.Station - station) < 1e-9)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "A PVI already stands at station " + station + ".");
+            _profile.Points.Add((station, elevation));
+            _profile.Points.Sort((a, b) => a.Station.CompareTo(b.Station));
+            return new ProfilePVI(_profile, _profile.Points.FindIndex(p => p.Station == station));
+        }
+
+        /// <summary>A PVI with a symmetric parabola of the given length centred on it.</summary>
+        public ProfilePVI AddPVISymParabola(double station, double elevation, double curveLength)
+        {
+            var pvi = AddPVI(station, elevation);
+            _profile.CurveLengths[station] = curveLength;
+            return pvi;
+        }
+    }
+
+    public sealed partial class ProfileEntityCollection : IEnumerable
+    {
+        private readonly List<ProfileEntity> _items;
+        internal ProfileEntityCollection(List<ProfileEntity> items) { _items = items; }
+        public int Count => _items.Count;
+        public ProfileEntity this[int index] => _items[index];
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    /// <summary>One tangent of a profile.</summary>
+    public partial class ProfileEntity
+    {
+        internal ProfileEntity((double Station, double Elevation) a, (double Station, double Elevation) b)
+        { StartStation = a.Station; StartElevation = a.Elevation; EndStation = b.Station; EndElevation = b.Elevation; }
+        public double StartStation { get; }
+        public double EndStation { get; }
+        public double StartElevation { get; }
+        public double EndElevation { get; }
+        public double Length => EndStation - StartStation;
+        public double Grade => Length > 0 ? (EndElevation - StartElevation) / Length : 0;
+    }
+
+    /// <summary>A profile view: the grid at Location shows StationStart..StationEnd across (1 unit per
+    /// station unit) and ElevationMin..ElevationMax up (1 unit per elevation unit).</summary>
     public sealed partial class ProfileView : Entity
     {
+        private double? _elevMin, _elevMax;
+
+        public ObjectId AlignmentId { get; internal set; }
+        public string AlignmentName => (AlignmentId.Obj as Alignment)?.Name ?? "";
+        public Point3d Location { get; set; }
+        public double StationStart { get; set; }
+        public double StationEnd { get; set; }
+        public ElevationRangeType ElevationRangeMode { get; set; }
+        public bool SplitProfileView { get; set; }
+
+        /// <summary>Automatic range: the lowest and highest elevation of the alignment's profiles (0..10 without any).</summary>
+        public double ElevationMin { get => ElevationRangeMode == ElevationRangeType.UserSpecified && _elevMin.HasValue ? _elevMin.Value : AutoRange().Item1; set { _elevMin = value; } }
+        public double ElevationMax { get => ElevationRangeMode == ElevationRangeType.UserSpecified && _elevMax.HasValue ? _elevMax.Value : AutoRange().Item2; set { _elevMax = value; } }
+
+        private Tuple<double, double> AutoRange()
+        {
+            var elevs = (AlignmentId.Obj as Alignment)?.GetProfileIds().Cast<ObjectId>().SelectMany(id => ((Profile)id.Obj).Points.Select(p => p.Elevation)).ToList() ?? new List<double>();
+            return elevs.Count == 0 ? Tuple.Create(0.0, 10.0) : Tuple.Create(Math.Floor(elevs.Min()), Math.Ceiling(elevs.Max()));
+        }
+
+        public bool FindXYAtStationAndElevation(double station, double elevation, ref double x, ref double y)
+        {
+            x = Location.X + (station - StationStart);
+            y = Location.Y + (elevation - ElevationMin);
+            return station >= StationStart - 1e-6 && station <= StationEnd + 1e-6;
+        }
+
+        public bool FindStationAndElevationAtXY(double x, double y, ref double station, ref double elevation)
+        {
+            station = StationStart + (x - Location.X);
+            elevation = ElevationMin + (y - Location.Y);
+            return station >= StationStart - 1e-6 && station <= StationEnd + 1e-6;
+        }
+
+        public override Extents3d GeometricExtents =>
+            new Extents3d(Location, new Point3d(Location.X + (StationEnd - StationStart), Location.Y + (ElevationMax - ElevationMin), Location.Z));
+
+        public override void TransformBy(Matrix3d transform) => Location = Location.TransformBy(transform);
+
+        /// <summary>A view of the alignment's whole station range at the given point, in model space.</summary>
+        public static ObjectId Create(ObjectId alignmentId, Point3d insertionPoint, string name, ObjectId bandSetId, ObjectId styleId)
+        {
+            if (!(alignmentId.Obj is Alignment a)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "alignmentId is not an alignment.");
+            var pv = new ProfileView { Name = name ?? "", AlignmentId = alignmentId, Location = insertionPoint, StationStart = a.StartingStation, StationEnd = a.EndingStation, StyleId = styleId, Layer = a.Layer };
+            return ApplicationServices.CivilDocument.ModelSpace(a.Database).AppendEntity(pv);
+        }
     }
 
-    public partial class AlignmentEntity
-    {
-    }
-
-    public partial class AlignmentSubEntity
-    {
-    }
-
-    public partial class ProfileEntity
+    public sealed partial class ProfileProjectionLabel : Entity
     {
     }
 }
 
 namespace Autodesk.Civil.DatabaseServices.Styles
 {
+    /// <summary>The drawing's styles, by kind; each collection starts with a "Standard" style.</summary>
+    public sealed partial class StylesRoot
+    {
+        private readonly Database _db;
+        private readonly Dictionary<string, object> _collections = new Dictionary<string, object>();
+        internal StylesRoot(Database db) { _db = db; }
+
+        internal T Get<T>(string kind, Func<Database, T> make) where T : class
+        {
+            lock (_collections)
+            {
+                if (!_collections.TryGetValue(kind, out var c)) _collections[kind] = c = make(_db);
+                return (T)c;
+            }
+        }
+
+        public AlignmentStyleCollection AlignmentStyles => Get("AlignmentStyles", d => new AlignmentStyleCollection(d));
+        public ProfileStyleCollection ProfileStyles => Get("ProfileStyles", d => new ProfileStyleCollection(d));
+        public ProfileViewStyleCollection ProfileViewStyles => Get("ProfileViewStyles", d => new ProfileViewStyleCollection(d));
+        public ProfileViewBandSetStyleCollection ProfileViewBandSetStyles => Get("ProfileViewBandSetStyles", d => new ProfileViewBandSetStyleCollection(d));
+        public SurfaceStyleCollection SurfaceStyles => Get("SurfaceStyles", d => new SurfaceStyleCollection(d));
+        public PointStyleCollection PointStyles => Get("PointStyles", d => new PointStyleCollection(d));
+        public LabelSetStylesRoot LabelSetStyles => Get("LabelSetStyles", d => new LabelSetStylesRoot(this));
+    }
+
+    public sealed partial class LabelSetStylesRoot
+    {
+        private readonly StylesRoot _root;
+        internal LabelSetStylesRoot(StylesRoot root) { _root = root; }
+        public AlignmentLabelSetStyleCollection AlignmentLabelSetStyles => _root.Get("AlignmentLabelSetStyles", d => new AlignmentLabelSetStyleCollection(d));
+        public ProfileLabelSetStyleCollection ProfileLabelSetStyles => _root.Get("ProfileLabelSetStyles", d => new ProfileLabelSetStyleCollection(d));
+    }
+
+    /// <summary>Named styles of one kind, in the order added; names compare without case.</summary>
+    public abstract partial class StyleCollection<T> : IEnumerable where T : StyleBase, new()
+    {
+        private readonly Database _db;
+        private readonly List<T> _styles = new List<T>();
+        internal StyleCollection(Database db) { _db = db; Add("Standard"); }
+
+        public int Count => _styles.Count(s => !s.IsErased);
+        public ObjectId this[int index] => _styles.Where(s => !s.IsErased).ElementAt(index).ObjectId;
+        public ObjectId this[string name] => Find(name)?.ObjectId ?? throw new ArgumentException("Style '" + name + "' not found.");
+        public bool Contains(string name) => Find(name) != null;
+        public bool Contains(ObjectId id) => _styles.Any(s => s.ObjectId == id && !s.IsErased);
+
+        public ObjectId Add(string name)
+        {
+            if (Contains(name)) throw new ArgumentException("A style named '" + name + "' already exists.");
+            var style = new T { Name = name };
+            var id = _db.Register(style, ObjectId.Null);
+            _styles.Add(style);
+            style.Owner = this;
+            return id;
+        }
+
+        internal ObjectId AddCopy(T source, string name)
+        {
+            var id = Add(name);
+            ((T)id.Obj).CopyFrom(source);
+            return id;
+        }
+
+        public IEnumerator GetEnumerator() => _styles.Where(s => !s.IsErased).Select(s => s.ObjectId).ToList().GetEnumerator();
+        private T Find(string name) => _styles.FirstOrDefault(s => !s.IsErased && string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
+    }
+
+    public sealed partial class AlignmentStyleCollection : StyleCollection<AlignmentStyle> { internal AlignmentStyleCollection(Database db) : base(db) { } }
+    public sealed partial class ProfileStyleCollection : StyleCollection<ProfileStyle> { internal ProfileStyleCollection(Database db) : base(db) { } }
+    public sealed partial class ProfileViewStyleCollection : StyleCollection<ProfileViewStyle> { internal ProfileViewStyleCollection(Database db) : base(db) { } }
+    public sealed partial class ProfileViewBandSetStyleCollection : StyleCollection<ProfileViewBandSetStyle> { internal ProfileViewBandSetStyleCollection(Database db) : base(db) { } }
+    public sealed partial class SurfaceStyleCollection : StyleCollection<SurfaceStyle> { internal SurfaceStyleCollection(Database db) : base(db) { } }
+    public sealed partial class PointStyleCollection : StyleCollection<PointStyle> { internal PointStyleCollection(Database db) : base(db) { } }
+    public sealed partial class AlignmentLabelSetStyleCollection : StyleCollection<AlignmentLabelSetStyle> { internal AlignmentLabelSetStyleCollection(Database db) : base(db) { } }
+    public sealed partial class ProfileLabelSetStyleCollection : StyleCollection<ProfileLabelSetStyle> { internal ProfileLabelSetStyleCollection(Database db) : base(db) { } }
+
     /// <summary>Every Civil style: a named object of the drawing.</summary>
-    public abstract partial class StyleBase : Autodesk.AutoCAD.DatabaseServices.DBObject
+    public abstract partial class StyleBase : DBObject
     {
         public string Name { get; set; } = "";
+        internal object Owner;
+        internal virtual void CopyFrom(StyleBase source) { }
+    }
+
+    public sealed partial class AlignmentStyle : StyleBase { }
+    public sealed partial class ProfileStyle : StyleBase { }
+    public sealed partial class SurfaceStyle : StyleBase { }
+    public sealed partial class PointStyle : StyleBase { }
+    public sealed partial class ProfileViewBandSetStyle : StyleBase { }
+    public sealed partial class AlignmentLabelSetStyle : StyleBase { }
+    public sealed partial class ProfileLabelSetStyle : StyleBase { }
+
+    /// <summary>A profile view style: its four axes and their tick intervals.</summary>
+    public sealed partial class ProfileViewStyle : StyleBase
+    {
+        public AxisStyle TopAxis { get; private set; } = new AxisStyle();
+        public AxisStyle BottomAxis { get; private set; } = new AxisStyle();
+        public AxisStyle LeftAxis { get; private set; } = new AxisStyle();
+        public AxisStyle RightAxis { get; private set; } = new AxisStyle();
+
+        /// <summary>A copy of this style under a new name, in the same collection.</summary>
+        public ObjectId CopyAsSibling(string newName) => ((ProfileViewStyleCollection)Owner).AddCopy(this, newName);
+
+        internal override void CopyFrom(StyleBase source)
+        {
+            var s = (ProfileViewStyle)source;
+            TopAxis = s.TopAxis.Copy(); BottomAxis = s.BottomAxis.Copy(); LeftAxis = s.LeftAxis.Copy(); RightAxis = s.RightAxis.Copy();
+        }
     }
 
     public sealed partial class AxisStyle
     {
+        public TickStyle MajorTickStyle { get; private set; } = new TickStyle { Interval = 100 };
+        public TickStyle MinorTickStyle { get; private set; } = new TickStyle { Interval = 10 };
+        internal AxisStyle Copy() => new AxisStyle { MajorTickStyle = new TickStyle { Interval = MajorTickStyle.Interval }, MinorTickStyle = new TickStyle { Interval = MinorTickStyle.Interval } };
+    }
+
+    public sealed partial class TickStyle
+    {
+        public double Interval { get; set; }
     }
 }
-
-

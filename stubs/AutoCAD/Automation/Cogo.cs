@@ -29,3 +29,11 @@ namespace Autodesk.Civil.Settings
     {
     }
 }
+
+namespace Autodesk.Civil.DatabaseServices
+{
+    public sealed partial class TinVolumeSurface : Surface
+    {
+        public override double FindElevationAtXY(double x, double y) => throw new Autodesk.AutoCAD.Runtime.Exception(Autodesk.AutoCAD.Runtime.ErrorStatus.PointNotOnEntity);
+    }
+}

@@ -71,3 +71,148 @@ namespace Autodesk.AutoCAD.EditorInput
         public ObjectId[] StandInImpliedSelection => _implied;
     }
 }
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public enum LineWeight { ByLayer = -1, ByBlock = -2, ByLineWeightDefault = -3, LineWeight000 = 0, LineWeight005 = 5, LineWeight009 = 9, LineWeight013 = 13, LineWeight015 = 15, LineWeight018 = 18, LineWeight020 = 20, LineWeight025 = 25, LineWeight030 = 30, LineWeight035 = 35, LineWeight040 = 40, LineWeight050 = 50, LineWeight053 = 53, LineWeight060 = 60, LineWeight070 = 70, LineWeight080 = 80, LineWeight090 = 90, LineWeight100 = 100 }
+    public enum AttachmentPoint { TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6, BottomLeft = 7, BottomCenter = 8, BottomRight = 9 }
+    public enum Poly3dType { SimplePoly = 0, QuadSplinePoly = 1, CubicSplinePoly = 2 }
+
+    /// <summary>The host's services for the working database.</summary>
+    public static partial class HostApplicationServices
+    {
+        public static Database WorkingDatabase
+        {
+            get => _working ?? Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database;
+            set => _working = value;
+        }
+        private static Database _working;
+    }
+
+    public static partial class SymbolUtilityServices
+    {
+    }
+
+    /// <summary>A dictionary of named objects owned by the database or by another object.</summary>
+    public partial class DBDictionary : DBObject, System.Collections.IEnumerable
+    {
+        private readonly System.Collections.Generic.List<(string Key, DBObject Value)> _entries = new System.Collections.Generic.List<(string, DBObject)>();
+        public System.Collections.IEnumerator GetEnumerator() { foreach (var e in _entries.ToArray()) if (!e.Value.IsErased) yield return new DBDictionaryEntry(e.Key, e.Value.ObjectId); }
+    }
+
+    public partial struct DBDictionaryEntry
+    {
+        public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
+        public string Key { get; }
+        public ObjectId Value { get; }
+    }
+
+    public sealed partial class Xrecord : DBObject
+    {
+        public ResultBuffer Data { get; set; }
+    }
+
+    public sealed partial class Polyline2d : Curve
+    {
+    }
+
+    public sealed partial class Polyline3d : Curve
+    {
+    }
+
+    public sealed partial class AttributeReference : Entity
+    {
+    }
+
+    public sealed partial class AttributeDefinition : Entity
+    {
+    }
+
+    public sealed partial class TextStyleTable : SymbolTable { }
+
+    public partial class ObjectContext
+    {
+    }
+
+    public partial class ObjectContextCollection : System.Collections.IEnumerable
+    {
+        private readonly System.Collections.Generic.List<ObjectContext> _items = new System.Collections.Generic.List<ObjectContext>();
+        public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public partial class AnnotationScale : ObjectContext
+    {
+    }
+
+    public partial struct ResultBufferEnumerator
+    {
+    }
+}
+
+namespace Autodesk.AutoCAD.Geometry
+{
+    public partial struct CoordinateSystem3d
+    {
+        public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis) { Origin = origin; Xaxis = xAxis; Yaxis = yAxis; }
+        public Point3d Origin { get; }
+        public Vector3d Xaxis { get; }
+        public Vector3d Yaxis { get; }
+    }
+
+    public partial class LineSegment3d
+    {
+        public LineSegment3d(Point3d startPoint, Point3d endPoint) { StartPoint = startPoint; EndPoint = endPoint; }
+        public Point3d StartPoint { get; }
+        public Point3d EndPoint { get; }
+        public double Length => StartPoint.DistanceTo(EndPoint);
+    }
+
+    public partial class CircularArc2d
+    {
+    }
+}
+
+namespace Autodesk.AutoCAD.EditorInput
+{
+    public enum PromptStatus { None = 5000, Modeless = 5027, Keyword = -5005, Cancel = -5002, OK = 5100, Error = -5001, Other = 5028 }
+
+    public partial class PromptResult
+    {
+        public PromptStatus Status { get; internal set; }
+        public string StringResult { get; internal set; }
+    }
+
+    public partial class PromptStringOptions
+    {
+    }
+
+    public partial class PromptSelectionResult
+    {
+        public PromptStatus Status { get; internal set; }
+        public SelectionSet Value { get; internal set; }
+    }
+
+    /// <summary>A set of picked objects.</summary>
+    public abstract partial class SelectionSet : System.Collections.IEnumerable
+    {
+        public abstract ObjectId[] GetObjectIds();
+        public int Count => GetObjectIds().Length;
+        public System.Collections.IEnumerator GetEnumerator()
+        {
+            foreach (var id in GetObjectIds()) yield return new SelectedObject { ObjectId = id };
+        }
+        public static SelectionSet FromObjectIds(ObjectId[] ids) => new StandInSelectionSet(ids);
+    }
+
+    internal sealed class StandInSelectionSet : SelectionSet
+    {
+        private readonly ObjectId[] _ids;
+        public StandInSelectionSet(ObjectId[] ids) { _ids = ids ?? new ObjectId[0]; }
+        public override ObjectId[] GetObjectIds() => (ObjectId[])_ids.Clone();
+    }
+
+    public partial class SelectedObject
+    {
+        public ObjectId ObjectId { get; internal set; }
+    }
+}

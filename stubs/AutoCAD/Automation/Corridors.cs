@@ -29,3 +29,32 @@ namespace Autodesk.Civil.DatabaseServices
     {
     }
 }
+
+namespace Autodesk.Civil
+{
+    public enum AssemblyType { Undivided = 1, Divided = 2 }
+}
+
+namespace Autodesk.Civil.DatabaseServices
+{
+    public sealed partial class Site : Autodesk.AutoCAD.DatabaseServices.DBObject
+    {
+        public string Name { get; set; } = "";
+    }
+
+    public sealed partial class SubassemblyTargetInfoCollection : IEnumerable
+    {
+        private readonly List<SubassemblyTargetInfo> _items = new List<SubassemblyTargetInfo>();
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public sealed partial class AssemblyGroup : Autodesk.AutoCAD.DatabaseServices.DBObject
+    {
+    }
+
+    public sealed partial class AssemblyGroupCollection : IEnumerable
+    {
+        private readonly List<AssemblyGroup> _items = new List<AssemblyGroup>();
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+}

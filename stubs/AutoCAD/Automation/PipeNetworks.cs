@@ -43,3 +43,21 @@ namespace Autodesk.Civil.DatabaseServices
     {
     }
 }
+
+namespace Autodesk.Civil.DatabaseServices
+{
+    public sealed partial class PressureFitting : PressurePart { }
+    public sealed partial class PressureAppurtenance : PressurePart { }
+
+    public sealed partial class PartFamily : Autodesk.AutoCAD.DatabaseServices.DBObject
+    {
+    }
+
+    public sealed partial class PartsList : Autodesk.AutoCAD.DatabaseServices.DBObject
+    {
+    }
+
+    public static partial class CivilDocumentPressurePipesExtension
+    {
+    }
+}

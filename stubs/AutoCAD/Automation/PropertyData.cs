@@ -21,3 +21,18 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
     {
     }
 }
+
+namespace Autodesk.Aec.PropertyData.DatabaseServices
+{
+    public static partial class PropertyDataServices
+    {
+    }
+
+    public sealed partial class PropertyDefinition
+    {
+    }
+
+    public sealed partial class DictionaryPropertySetDefinitions
+    {
+    }
+}

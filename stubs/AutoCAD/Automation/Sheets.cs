@@ -20,3 +20,29 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
     }
 }
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
+    public enum StandardScaleType { ScaleToFit = 0, CustomScale = 1 }
+
+    public sealed partial class LayoutManager
+    {
+    }
+
+    public partial class PlotSettings : DBObject
+    {
+    }
+
+    public sealed partial class PlotSettingsValidator
+    {
+    }
+
+    public sealed partial class RasterImage : Entity
+    {
+    }
+
+    public sealed partial class RasterImageDef : DBObject
+    {
+    }
+}
