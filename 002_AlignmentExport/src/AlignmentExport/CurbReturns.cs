@@ -103,14 +103,14 @@ namespace JalraRel.C3D.Automation.Commands
 
             var result = new CurbReturnResult
             {
-                IsValid = false,
+                Success = false,
                 Origin = keepCorner,
                 Radius = radiusM,
             };
 
             if (radiusM < DRILL_MIN_RADIUS_M)
             {
-                result.Reason = "radiusM too small";
+                result.RejectReason = "radiusM too small";
                 return result;
             }
 
@@ -118,7 +118,7 @@ namespace JalraRel.C3D.Automation.Commands
             Vector2d dirKeepToIp = new Vector2d(dirToIp.X, dirToIp.Y);
             if (dirKeepToPeer.Length < 1e-9 || dirKeepToIp.Length < 1e-9)
             {
-                result.Reason = "keep directions degenerate";
+                result.RejectReason = "keep directions degenerate";
                 return result;
             }
             dirKeepToPeer = dirKeepToPeer.GetNormal();
@@ -130,7 +130,7 @@ namespace JalraRel.C3D.Automation.Commands
             // tangent points toward infinity.
             if (splayAngle < 0.0873 || splayAngle > 3.0543)
             {
-                result.Reason = $"corner angle invalid ({splayAngle * 180.0 / Math.PI:F1}°)";
+                result.RejectReason = $"corner angle invalid ({splayAngle * 180.0 / Math.PI:F1}°)";
                 return result;
             }
 
@@ -140,7 +140,7 @@ namespace JalraRel.C3D.Automation.Commands
                 ipPoint.Y - keepCorner.Y);
             if (cornerToThroat.Length < 1e-9)
             {
-                result.Reason = "vertex coincides with IP — wrong pair or wrong corner";
+                result.RejectReason = "vertex coincides with IP — wrong pair or wrong corner";
                 return result;
             }
             Vector2d keepPerpToPeer = new Vector2d(-dirKeepToPeer.Y, dirKeepToPeer.X);
@@ -166,7 +166,7 @@ namespace JalraRel.C3D.Automation.Commands
                    offsetVertexCenterXY, dirKeepToIp,
                    out arcCenterXY))
             {
-                result.Reason = "offset-leg intersection failed (parallel edges)";
+                result.RejectReason = "offset-leg intersection failed (parallel edges)";
                 return result;
             }
 
@@ -178,7 +178,7 @@ namespace JalraRel.C3D.Automation.Commands
             // arc would not touch the keep edges going outward.
             if (peerRunM < DRILL_MIN_RADIUS_M || ipRunM < DRILL_MIN_RADIUS_M)
             {
-                result.Reason = "tangent distances not outbound along keep dirs (likely reverse quadrant)";
+                result.RejectReason = "tangent distances not outbound along keep dirs (likely reverse quadrant)";
                 return result;
             }
 
@@ -192,9 +192,9 @@ namespace JalraRel.C3D.Automation.Commands
             // so the arc would bulge into the intersection.
             if (arcCenterToIpM + TANGENT_PEER_INTRUSION_TOL_M < cornerToIpM)
             {
-                result.Reason = "REJECT reverse: arc center closer to IP than vertex (center in throat)";
+                result.RejectReason = "REJECT reverse: arc center closer to IP than vertex (center in throat)";
                 result.Center = arcCenter;
-                result.HasGeometry = false;
+                result.CenterOutside = false;
                 return result;
             }
 
@@ -211,7 +211,7 @@ namespace JalraRel.C3D.Automation.Commands
                 if (chordMidToPrefer.LengthSqrd > 1e-6 && chordMidToCenter.LengthSqrd > 1e-6
                     && chordMidToPrefer.DotProduct(chordMidToCenter) < 0)
                 {
-                    result.Reason = "REJECT: center opposite preferOutsideCorner (wrong quadrant / pair)";
+                    result.RejectReason = "REJECT: center opposite preferOutsideCorner (wrong quadrant / pair)";
                     result.Center = arcCenter;
                     return result;
                 }
@@ -223,7 +223,7 @@ namespace JalraRel.C3D.Automation.Commands
                 // correctly placed centres. Any point within 0.5 m of it is refused.
                 if (preferOutsideCorner.Value.DistanceTo(ipPoint) < 0.5)
                 {
-                    result.Reason = "preferOutsideCorner must not be the IP — use outer-corner mirror / stem-outer point";
+                    result.RejectReason = "preferOutsideCorner must not be the IP — use outer-corner mirror / stem-outer point";
                     return result;
                 }
             }
@@ -273,14 +273,14 @@ namespace JalraRel.C3D.Automation.Commands
             // for display.
             if (!(apexArcDist <= apexChordDist + CHORD_TOL))
             {
-                result.Reason = "REJECT reverse bulge: arc mid farther from IP than chord (concave wrong way)";
+                result.RejectReason = "REJECT reverse bulge: arc mid farther from IP than chord (concave wrong way)";
                 result.Center = arcCenter;
-                result.StartPoint = new Point3d(peerTangentXY.X, peerTangentXY.Y, 0);
-                result.EndPoint = new Point3d(ipTangentXY.X, ipTangentXY.Y, 0);
+                result.TangentSource = new Point3d(peerTangentXY.X, peerTangentXY.Y, 0);
+                result.TangentDest = new Point3d(ipTangentXY.X, ipTangentXY.Y, 0);
                 result.MidDistance = apexArcDist;
                 result.ChordDistance = apexChordDist;
-                result.IsAccepted = false;
-                result.HasGeometry = true;
+                result.ArcBulgesIntoThroat = false;
+                result.CenterOutside = true;
                 return result;
             }
 
@@ -289,23 +289,23 @@ namespace JalraRel.C3D.Automation.Commands
             double minApexDist = Math.Max(1.0, 0.35 * cornerToIpM);
             if (apexArcDist < minApexDist * 0.5 && cornerToIpM > 2.0)
             {
-                result.Reason = "REJECT: arc mid too close to IP (crosses throat / CL)";
+                result.RejectReason = "REJECT: arc mid too close to IP (crosses throat / CL)";
                 result.Center = arcCenter;
                 return result;
             }
 
             return new CurbReturnResult
             {
-                IsValid = true,
+                Success = true,
                 Origin = keepCorner,
-                StartPoint = new Point3d(peerTangentXY.X, peerTangentXY.Y, 0),
-                EndPoint = new Point3d(ipTangentXY.X, ipTangentXY.Y, 0),
+                TangentSource = new Point3d(peerTangentXY.X, peerTangentXY.Y, 0),
+                TangentDest = new Point3d(ipTangentXY.X, ipTangentXY.Y, 0),
                 Center = arcCenter,
                 Radius = radiusM,
                 MidDistance = apexArcDist,
                 ChordDistance = apexChordDist,
-                HasGeometry = true,
-                IsAccepted = true,
+                CenterOutside = true,
+                ArcBulgesIntoThroat = true,
             };
         }
 
@@ -355,17 +355,17 @@ namespace JalraRel.C3D.Automation.Commands
         /// <summary>Returned value of <see cref="ComputeCurbReturn"/>.</summary>
         public sealed class CurbReturnResult
         {
-            public bool IsValid;
-            public string Reason;
+            public bool Success;
+            public string RejectReason;
             public Point3d Origin;
-            public Point3d StartPoint;
-            public Point3d EndPoint;
+            public Point3d TangentSource;
+            public Point3d TangentDest;
             public Point3d Center;
             public double Radius;
             public double MidDistance;
             public double ChordDistance;
-            public bool HasGeometry;
-            public bool IsAccepted;
+            public bool CenterOutside;
+            public bool ArcBulgesIntoThroat;
         }
 
         public enum ReturnKind

@@ -259,10 +259,10 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyCmds
                 return null;
             }
             List<TypedValue> values = new List<TypedValue>();
-            ResultBufferEnumerator enumerator = buffer.GetEnumerator();
+            var enumerator = buffer.GetEnumerator();
             while (enumerator.MoveNext())
             {
-                TypedValue value = enumerator.Current;
+                TypedValue value = (TypedValue)enumerator.Current;
                 values.Add(value);
             }
             // The first value is the 1001 application name; the handle payload is the second

@@ -36,7 +36,7 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyCmds
         /// </summary>
         public static string CreateAssembly( Transaction a, Database b, PipeRequest c )
         {
-            JObject d = string.IsNullOrEmpty( c.GetRawJson () ) ? null : JObject.Parse ( c.GetRawJson () );
+            JObject d = string.IsNullOrEmpty( c.RawJson ) ? null : JObject.Parse ( c.RawJson );
             // The name is taken from the raw JSON first, then from the request data, then from
             // AlignmentName. It throws only when all three are missing.
             string e = d?[ "assemblyName" ]?.Value <string> () ??
@@ -1246,7 +1246,7 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyCmds
                 try {
                     // The fallback creates the point without running any constructor, so only the
                     // two fields that are set here hold values.
-                    object pt = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(pointClrType);
+                    object pt = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(pointClrType);
                     fieldX.SetValue(pt, Convert.ChangeType(x, fieldX.FieldType));
                     fieldY.SetValue(pt, Convert.ChangeType(y, fieldY.FieldType));
                     return pt;

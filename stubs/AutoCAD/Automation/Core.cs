@@ -143,10 +143,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class AnnotationScale : ObjectContext
     {
     }
-
-    public partial struct ResultBufferEnumerator
-    {
-    }
 }
 
 namespace Autodesk.AutoCAD.Geometry

@@ -17,7 +17,7 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
     {
         // P1: read serverBestFit segments from request. Supports both {segments:[...]} nested
         // and legacy {serverSegments:[...]} wrappers. Returns null if absent/invalid.
-        private static List<(bool isCurve, int start, int end, double radius)> ReadServerBestFitSegments(PipeRequest req)
+        private static List<(bool isCurve, int startIdx, int endIdx, double r)> ReadServerBestFitSegments(PipeRequest req)
         {
             // Nested data is checked first, "serverSegments" before "segments"; the raw JSON is
             // parsed only when neither key gives an array.
