@@ -535,7 +535,7 @@ namespace JalraRel.C3D.Automation.Commands.Params
         /// A null field means the object does not expose that property as a bool, or reading it
         /// failed.
         /// </summary>
-        public sealed class NetworkStateFlags
+        public sealed partial class NetworkStateFlags
         {
             public bool? IsReferenceObject;
             public bool? IsReadOnlyReferenceObject;

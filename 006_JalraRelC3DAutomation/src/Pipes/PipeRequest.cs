@@ -428,6 +428,25 @@ namespace JalraRel.C3D.Automation.Pipes
         [JsonProperty("handles")]
         public string[] Handles { get; set; }
 
+        // ---------- fix_xref_paths / dgn_import (005's XrefPathCommands, DgnImporter) ----------
+        [JsonProperty("xrefMappings")]
+        public JArray XrefMappings { get; set; }
+
+        [JsonProperty("reload")]
+        public bool? Reload { get; set; }
+
+        [JsonProperty("filePath")]
+        public string FilePath { get; set; }
+
+        [JsonProperty("timeoutMs")]
+        public int? TimeoutMs { get; set; }
+
+        // PHASE A PLACEHOLDER (issue 14): the DGN model, mapping setup and units answers of
+        // dgn_import; which request keys carry them is decided with that job.
+        public string SourceName { get; set; }
+        public string TargetName { get; set; }
+        public string TextValue { get; set; }
+
         /// <summary>true for find_objects</summary>
         public bool IsFindObjects => Action == "find_objects";
 
@@ -700,9 +719,13 @@ namespace JalraRel.C3D.Automation.Pipes
             req.MaxY = (double?)(jo["maxY"]);
             req.LayerPattern = (string)(jo["layerPattern"]);
 
-            // Keys not read above, including "regen", are never copied; Regen therefore stays null
-            // after Parse even when the client sends it. The unread fields are still available
-            // through RawJson.
+            req.XrefMappings = jo["xrefMappings"] as JArray;
+            req.Reload = (bool?)jo["reload"];
+            req.FilePath = (string)jo["filePath"];
+            req.TimeoutMs = (int?)jo["timeoutMs"];
+            req.Regen = (bool?)jo["regen"];
+
+            // Keys not read above are never copied; they are still available through RawJson.
             return req;
         }
 
