@@ -50,18 +50,31 @@ namespace Autodesk.Civil.DatabaseServices
                     list.Add(s is StandInArcSeg a ? (AlignmentEntity)new AlignmentArc(id++, sta, a) : new AlignmentLine(id++, sta, (StandInLineSeg)s));
                     sta += s.Length;
                 }
-                return new AlignmentEntityCollection(list);
+                return new AlignmentEntityCollection(this, list);
             }
+        }
+
+        /// <summary>Adds a straight piece; it continues the chain from its last point (a gap is closed by a straight join).</summary>
+        internal AlignmentEntity StandInAppendLine(Point3d start, Point3d end)
+        {
+            Database?.TransactionManager.Touch(this);
+            if (_vertices.Count == 0 || Math.Abs(_vertices[_vertices.Count - 1].X - start.X) > 1e-9 || Math.Abs(_vertices[_vertices.Count - 1].Y - start.Y) > 1e-9)
+                _vertices.Add((start.X, start.Y, 0));
+            _vertices.Add((end.X, end.Y, 0));
+            return Entities[Entities.Count - 1];
         }
     }
 
-    public partial class AlignmentEntityCollection : IEnumerable
+    public partial class AlignmentEntityCollection : IEnumerable<AlignmentEntity>
     {
+        private readonly Alignment _owner;
         private readonly List<AlignmentEntity> _items;
-        internal AlignmentEntityCollection(List<AlignmentEntity> items) { _items = items; }
+        internal AlignmentEntityCollection(Alignment owner, List<AlignmentEntity> items) { _owner = owner; _items = items; }
+        public AlignmentLine AddFixedLine(Point3d startPoint, Point3d endPoint) => (AlignmentLine)_owner.StandInAppendLine(startPoint, endPoint);
         public int Count => _items.Count;
         public AlignmentEntity this[int index] => _items[index];
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        public IEnumerator<AlignmentEntity> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>One element of an alignment; the stand-in's elements are simple (one sub-entity each).</summary>
@@ -249,13 +262,14 @@ namespace Autodesk.Civil.DatabaseServices
         }
     }
 
-    public sealed partial class ProfileEntityCollection : IEnumerable
+    public sealed partial class ProfileEntityCollection : IEnumerable<ProfileEntity>
     {
         private readonly List<ProfileEntity> _items;
         internal ProfileEntityCollection(List<ProfileEntity> items) { _items = items; }
         public int Count => _items.Count;
         public ProfileEntity this[int index] => _items[index];
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        public IEnumerator<ProfileEntity> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>One tangent of a profile.</summary>
@@ -364,7 +378,7 @@ namespace Autodesk.Civil.DatabaseServices.Styles
     }
 
     /// <summary>Named styles of one kind, in the order added; names compare without case.</summary>
-    public abstract partial class StyleCollection<T> : IEnumerable where T : StyleBase, new()
+    public abstract partial class StyleCollection<T> : IEnumerable<ObjectId> where T : StyleBase, new()
     {
         private readonly Database _db;
         private readonly List<T> _styles = new List<T>();
@@ -393,7 +407,8 @@ namespace Autodesk.Civil.DatabaseServices.Styles
             return id;
         }
 
-        public IEnumerator GetEnumerator() => _styles.Where(s => !s.IsErased).Select(s => s.ObjectId).ToList().GetEnumerator();
+        public IEnumerator<ObjectId> GetEnumerator() => _styles.Where(s => !s.IsErased).Select(s => s.ObjectId).ToList().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         private T Find(string name) => _styles.FirstOrDefault(s => !s.IsErased && string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
     }
 

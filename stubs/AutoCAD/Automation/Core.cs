@@ -227,7 +227,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>The attributes of one block reference.</summary>
-    public sealed partial class AttributeCollection : System.Collections.IEnumerable
+    public sealed partial class AttributeCollection : IEnumerable<ObjectId>
     {
         private readonly BlockReference _owner;
         private List<ObjectId> _ids = new List<ObjectId>();
@@ -241,7 +241,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _owner.Database.TransactionManager.OnUndo(() => _ids.Remove(id));
             return id;
         }
-        public System.Collections.IEnumerator GetEnumerator() => _ids.Where(i => !i.IsErased).ToList().GetEnumerator();
+        public IEnumerator<ObjectId> GetEnumerator() => _ids.Where(i => !i.IsErased).ToList().GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>Text of an attribute: the placement fields of single-line text plus its tag.</summary>
@@ -285,7 +286,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>A dictionary of named objects owned by the database or by another object.</summary>
-    public partial class DBDictionary : DBObject, System.Collections.IEnumerable
+    public partial class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
     {
         private List<(string Key, DBObject Value)> _entries = new List<(string, DBObject)>();
 
@@ -311,7 +312,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _entries.RemoveAll(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
         }
 
-        public System.Collections.IEnumerator GetEnumerator() { foreach (var e in Live().ToList()) yield return new DBDictionaryEntry(e.Key, e.Value.ObjectId); }
+        public IEnumerator<DBDictionaryEntry> GetEnumerator() { foreach (var e in Live().ToList()) yield return new DBDictionaryEntry(e.Key, e.Value.ObjectId); }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
         internal void SetKept(string key, DBObject value)
         {
@@ -526,14 +528,15 @@ namespace Autodesk.AutoCAD.EditorInput
     }
 
     /// <summary>A set of picked objects.</summary>
-    public abstract partial class SelectionSet : System.Collections.IEnumerable
+    public abstract partial class SelectionSet : IEnumerable<SelectedObject>
     {
         public abstract ObjectId[] GetObjectIds();
         public int Count => GetObjectIds().Length;
-        public System.Collections.IEnumerator GetEnumerator()
+        public IEnumerator<SelectedObject> GetEnumerator()
         {
             foreach (var id in GetObjectIds()) yield return new SelectedObject(id);
         }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
         public static SelectionSet FromObjectIds(ObjectId[] ids) => new StandInSelectionSet(ids);
     }
 

@@ -275,7 +275,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectContextCollection GetContextCollection(string collectionName) => _collections.TryGetValue(collectionName ?? "", out var c) ? c : null;
     }
 
-    public partial class ObjectContextCollection : IEnumerable
+    public partial class ObjectContextCollection : IEnumerable<ObjectContext>
     {
         private readonly List<ObjectContext> _items = new List<ObjectContext>();
         internal ObjectContextCollection(string name) { Name = name; }
@@ -287,7 +287,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (HasContext(context.Name)) throw new Runtime.Exception(ErrorStatus.DuplicateRecordName, "eDuplicateRecordName: " + context.Name);
             _items.Add(context);
         }
-        public IEnumerator GetEnumerator() => _items.ToList().GetEnumerator();
+        public IEnumerator<ObjectContext> GetEnumerator() => _items.ToList().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class ObjectContext
