@@ -163,7 +163,7 @@ internal static class CreatePPLayoutCommand
         {
             var ms = (BlockTableRecord)tr.GetObject(
                 SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-            foreach (var eid in ms)
+            foreach (ObjectId eid in ms)
             {
                 Autodesk.AutoCAD.DatabaseServices.Entity? ent;
                 try { ent = tr.GetObject(eid, OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Entity; }

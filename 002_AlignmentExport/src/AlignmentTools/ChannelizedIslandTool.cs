@@ -77,9 +77,9 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
             double nearOffMaj = offCfMajor + oMaj * wayWidth;  // far offset curb on major
             double nearOffMin = offCfMinor + oMin * wayWidth;  // far offset curb on minor
 
-            Alignment aMajor = AlignmentCommands.FindAlignmentByName(tr, db, major)
+            Alignment aMajor = AlignmentCommands.ResolveAlignment(tr, db, major)
                                ?? throw new InvalidOperationException("Alignment not found: " + major);
-            Alignment aMinor = AlignmentCommands.FindAlignmentByName(tr, db, minor)
+            Alignment aMinor = AlignmentCommands.ResolveAlignment(tr, db, minor)
                                ?? throw new InvalidOperationException("Alignment not found: " + minor);
 
             var spanMajCf = ResolveSpanAroundStation(aMajor, stationMajor, approachSpan, offCfMajor);

@@ -116,7 +116,7 @@ internal static class DrawLeftTurnPocketCommand
         string curbLayer = ind["curbFaceLayer"]?.Value<string>() ?? "C-ROAD-CURB-FACE";
         string swLayer = ind["sidewalkLayer"]?.Value<string>() ?? "C-ROAD-SWLK";
 
-        var alignment = AlignmentCommands.FindAlignmentByName(tx, db, alignName)
+        var alignment = AlignmentCommands.ResolveAlignment(tx, db, alignName)
             ?? throw new InvalidOperationException("Alignment not found: " + alignName);
 
         BlockTable bt = (BlockTable)tx.GetObject(db.BlockTableId, OpenMode.ForRead);

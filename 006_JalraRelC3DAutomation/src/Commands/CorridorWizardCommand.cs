@@ -1762,7 +1762,7 @@ namespace JalraRel.C3D.Automation.Commands
             {
                 using (var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))
                 {
-                    foreach (var btrId in bt)
+                    foreach (ObjectId btrId in bt)
                     {
                         // Only external-reference block definitions are scanned, and the filter
                         // matches part of the xref block name. Entity coordinates are read from

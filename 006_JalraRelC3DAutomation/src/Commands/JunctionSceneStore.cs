@@ -326,7 +326,7 @@ public static class JunctionSceneStore
     }
 
     /// <summary>Expand an element id into dependents/children that should move with it.</summary>
-    public static HashSet<string> ExpandInvalidates(JObject scene, IEnumerable<string> roots, bool includeDependentsForRemove = false)
+    public static HashSet<string> ExpandInvalidates(JObject scene, IEnumerable<string> roots, bool followDependsOn = false)
     {
         var elements = (scene?["elements"] as JArray) ?? new JArray();
         var result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -346,7 +346,7 @@ public static class JunctionSceneStore
             }
             // Remove mode also follows reverse dependsOn edges, so pieces that depend on a removed
             // piece are removed too. Plain invalidation follows only forward invalidates edges.
-            if (includeDependentsForRemove)
+            if (followDependsOn)
             {
                 // anything that depends on this id should also go
                 foreach (var other in elements.OfType<JObject>())

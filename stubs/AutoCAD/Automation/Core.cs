@@ -149,6 +149,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (!(id.Obj is BlockTableRecord b) || !b.IsFromExternalReference) throw new Runtime.Exception(ErrorStatus.InvalidInput, "Not an external reference.");
         }
 
+        public void ReadDwgFile(string fileName, System.IO.FileShare fileSharing, bool allowCPConversion, string password) =>
+            ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, allowCPConversion, password);
+
         internal void RaiseSaveComplete() => SaveComplete?.Invoke(this, new DatabaseIOEventArgs());
 
         /// <summary>Registers an object that belongs to the drawing from its start (not undone with a transaction).</summary>
