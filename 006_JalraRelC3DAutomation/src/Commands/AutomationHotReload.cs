@@ -32,8 +32,9 @@ namespace JalraRel.C3D.Automation.Commands
                 var dllPath = stamped.Path;
                 if (string.IsNullOrEmpty(dllPath))
                 {
-                    PipeServer.Log("AutomationHotReload: no JalraRel.C3D.Automation.*.dll found — run build-automation.ps1");
-                    return "{\"success\":false,\"message\":\"Run build-automation.ps1 — no stamped JalraRel.C3D.Automation.*.dll found.\"}";
+                    // Without a stamped build the request is left to the session's own dispatch.
+                    PipeServer.Log("AutomationHotReload: no JalraRel.C3D.Automation.*.dll found — handled in process");
+                    return null;
                 }
 
                 // Loads again only when the resolved path changes, so a new stamp on disk is

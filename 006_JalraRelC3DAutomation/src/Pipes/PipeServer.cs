@@ -154,9 +154,10 @@ namespace JalraRel.C3D.Automation.Pipes
         /// </summary>
         public void Stop()
         {
-            // Cancelling alone does not wake a thread blocked in WaitForConnection; the loop sees
-            // the token only after a client connects or an error occurs.
+            // Cancelling alone does not wake a thread blocked in WaitForConnection, so a client
+            // connects once: the loop then sees the token and releases the pipe.
             _cts?.Cancel();
+            try { using (var poke = new NamedPipeClientStream(".", PipeName)) poke.Connect(200); } catch { }
         }
     }
 }

@@ -69,10 +69,11 @@ namespace JalraRel.C3D.Automation.Pipes
                         return;
                     }
 
-                    // Hot reload gets the first look at every request. A non-null reply from it
-                    // ends dispatch.
+                    // Hot reload gets the first look at every request. A reply from it ends dispatch,
+                    // unless its dispatcher has no handler for the action: the typed dispatch below
+                    // still serves the actions only it routes.
                     var reload = Commands.AutomationHotReload.TryHandle(liveDoc, json, _mainThreadControl);
-                    if (reload != null)
+                    if (reload != null && !reload.Contains("DISPATCH-20260806 no handler"))
                     {
                         response = reload;
                     }
@@ -310,7 +311,9 @@ namespace JalraRel.C3D.Automation.Pipes
                         else
                         {
                             // The last resort: the whole request is treated as an AutomationConfig
-                            // and run through the engine.
+                            // and run through the engine. A request the dispatcher already refused
+                            // keeps that reply.
+                            if (reload != null) { response = reload; return; }
                             AutomationConfig config;
                             try
                             {
