@@ -281,8 +281,6 @@ namespace Autodesk.Civil.DatabaseServices
         public double EndStation { get; }
         public double StartElevation { get; }
         public double EndElevation { get; }
-        public double Length => EndStation - StartStation;
-        public double Grade => Length > 0 ? (EndElevation - StartElevation) / Length : 0;
     }
 
     /// <summary>A profile view: the grid at Location shows StationStart..StationEnd across (1 unit per
@@ -313,13 +311,6 @@ namespace Autodesk.Civil.DatabaseServices
         {
             x = Location.X + (station - StationStart);
             y = Location.Y + (elevation - ElevationMin);
-            return station >= StationStart - 1e-6 && station <= StationEnd + 1e-6;
-        }
-
-        public bool FindStationAndElevationAtXY(double x, double y, ref double station, ref double elevation)
-        {
-            station = StationStart + (x - Location.X);
-            elevation = ElevationMin + (y - Location.Y);
             return station >= StationStart - 1e-6 && station <= StationEnd + 1e-6;
         }
 

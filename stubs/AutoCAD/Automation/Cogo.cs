@@ -129,7 +129,6 @@ namespace Autodesk.Civil.DatabaseServices
         internal List<Point3d> Points = new List<Point3d>();
         public ObjectId SiteId { get; internal set; }
         public double Length2D { get { double l = 0; for (int i = 1; i < Points.Count; i++) l += new Point2d(Points[i - 1].X, Points[i - 1].Y).GetDistanceTo(new Point2d(Points[i].X, Points[i].Y)); return l; } }
-        public double Length3D { get { double l = 0; for (int i = 1; i < Points.Count; i++) l += Points[i - 1].DistanceTo(Points[i]); return l; } }
 
         /// <summary>Each point takes the surface's elevation under it (points off the surface keep theirs).</summary>
         public void AssignElevationsFromSurface(ObjectId surfaceId, bool insertIntermediateGradeBreakPoints)

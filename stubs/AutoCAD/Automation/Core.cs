@@ -272,8 +272,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed partial class AttributeDefinition : AttributeText
     {
         public bool Invisible { get; set; }
-        public bool Constant { get; set; }
-        public string Prompt { get; set; } = "";
     }
 
     public sealed partial class AttributeReference : AttributeText
@@ -369,7 +367,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public static partial class SymbolUtilityServices
     {
         public static ObjectId GetBlockModelSpaceId(Database db) => ((BlockTable)db.BlockTableId.Obj)[BlockTableRecord.ModelSpace];
-        public static ObjectId GetBlockPaperSpaceId(Database db) => ((BlockTable)db.BlockTableId.Obj)[BlockTableRecord.PaperSpace];
     }
 
     /// <summary>The host's services for the working database.</summary>
@@ -393,24 +390,14 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
         public static Point2d operator +(Point2d p, Vector2d v) => new Point2d(p.X + v.X, p.Y + v.Y);
         public static Point2d operator -(Point2d p, Vector2d v) => new Point2d(p.X - v.X, p.Y - v.Y);
-        public Vector2d GetVectorTo(Point2d p) => p - this;
-        public Point2d Add(Vector2d v) => this + v;
-        public bool IsEqualTo(Point2d p) => GetDistanceTo(p) < 1e-10;
     }
 
     public partial struct Vector2d
     {
-        public static Vector2d XAxis => new Vector2d(1, 0);
-        public static Vector2d YAxis => new Vector2d(0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y);
         public double LengthSqrd => X * X + Y * Y;
-        /// <summary>Angle from the X axis, 0..2π.</summary>
-        public double Angle { get { double a = Math.Atan2(Y, X); return a < 0 ? a + 2 * Math.PI : a; } }
         public Vector2d GetNormal() { double l = Length; return l < 1e-300 ? this : new Vector2d(X / l, Y / l); }
         public double DotProduct(Vector2d v) => X * v.X + Y * v.Y;
-        public Vector2d GetPerpendicularVector() => new Vector2d(-Y, X);
-        public Vector2d Negate() => new Vector2d(-X, -Y);
-        public double GetAngleTo(Vector2d v) => Math.Acos(Math.Max(-1, Math.Min(1, GetNormal().DotProduct(v.GetNormal()))));
         public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
         public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
         public static Vector2d operator -(Vector2d a) => new Vector2d(-a.X, -a.Y);
@@ -469,7 +456,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d Origin { get; }
         public Vector3d Xaxis { get; }
         public Vector3d Yaxis { get; }
-        public Vector3d Zaxis => Xaxis.CrossProduct(Yaxis);
     }
 
     public partial class LineSegment3d
@@ -492,15 +478,9 @@ namespace Autodesk.AutoCAD.Geometry
             double uy = ((ax * ax + ay * ay) * (cx - bx) + (bx * bx + by * by) * (ax - cx) + (cx * cx + cy * cy) * (bx - ax)) / d;
             Center = new Point2d(ux, uy);
             Radius = Center.GetDistanceTo(startPoint);
-            StartPoint = startPoint;
-            EndPoint = endPoint;
-            IsClockWise = d < 0;
         }
         public Point2d Center { get; }
         public double Radius { get; }
-        public Point2d StartPoint { get; }
-        public Point2d EndPoint { get; }
-        public bool IsClockWise { get; }
     }
 }
 
@@ -520,7 +500,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptStringOptions(string message) { Message = message; }
         public string Message { get; set; }
         public bool AllowSpaces { get; set; }
-        public string DefaultValue { get; set; } = "";
     }
 
     public partial class PromptSelectionResult

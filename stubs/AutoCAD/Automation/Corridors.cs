@@ -27,8 +27,6 @@ namespace Autodesk.Civil.ApplicationServices
         public AssemblyCollection AssemblyCollection => _assemblies ?? (_assemblies = new AssemblyCollection(Database));
         public SubassemblyCollection SubassemblyCollection => _subassemblies ?? (_subassemblies = new SubassemblyCollection(Database));
 
-        public ObjectIdCollection GetCorridorIds() => ModelSpaceIds<Corridor>();
-
         public ObjectIdCollection GetSiteIds()
         {
             var ids = new ObjectIdCollection();
@@ -188,7 +186,6 @@ namespace Autodesk.Civil.DatabaseServices
         public string StockKey { get; internal set; } = "";
         public ObjectId AssemblyId { get; internal set; }
         public Point3d Origin { get; set; }
-        public Dictionary<string, object> StandInParameters { get; } = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         public override Extents3d GeometricExtents => new Extents3d(Origin, Origin);
         public override void TransformBy(Matrix3d transform) => Origin = Origin.TransformBy(transform);
     }

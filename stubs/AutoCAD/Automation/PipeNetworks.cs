@@ -197,8 +197,6 @@ namespace Autodesk.Civil.DatabaseServices
         internal List<ObjectId> Sizes = new List<ObjectId>();
         public string Name { get; set; } = "";
         public DomainType Domain { get; internal set; }
-        public int PartSizeCount => Sizes.Count;
-        public ObjectId this[int index] => Sizes[index];
         public ObjectId this[string sizeName] => Sizes.FirstOrDefault(s => string.Equals(((PartSize)s.Obj).Name, sizeName, StringComparison.OrdinalIgnoreCase)) is var id && !id.IsNull ? id : throw new ArgumentException("No size '" + sizeName + "'.");
     }
 

@@ -37,7 +37,6 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
             if (record is PropertySetDefinition d) d.Name = name;
             Dict().SetAt(name, record);
         }
-        public ObjectIdCollection Records => new ObjectIdCollection(Dict().Select(e => e.Value).ToArray());
     }
 
     public sealed partial class PropertySetDefinition : DBObject
@@ -47,7 +46,6 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
         public string Description { get; set; } = "";
         public PropertyDefinitionCollection Definitions { get; }
         public System.Collections.Specialized.StringCollection AppliesToFilter { get; private set; } = new System.Collections.Specialized.StringCollection();
-        public bool AppliesToAll => AppliesToFilter.Count == 0 || AppliesToFilter.Contains("AcDbEntity");
 
         public PropertySetDefinition() { Definitions = new PropertyDefinitionCollection(this); }
         public void SetToStandard(Database db) { }
@@ -95,7 +93,6 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
     {
         private Dictionary<int, object> _values = new Dictionary<int, object>();
         public ObjectId PropertySetDefinition { get; internal set; }
-        public string PropertySetDefinitionName => (PropertySetDefinition.Obj as PropertySetDefinition)?.Name ?? "";
         private PropertySetDefinition Def => PropertySetDefinition.Obj as PropertySetDefinition ?? throw new AcRuntimeException(ErrorStatus.NullObjectId, "The definition is gone.");
 
         public int PropertyNameToId(string name) =>

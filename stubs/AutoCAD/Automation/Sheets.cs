@@ -49,7 +49,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public PlotSettings(bool modelType) { ModelType = modelType; }
         public bool ModelType { get; internal set; }
-        public string PlotSettingsName { get; set; } = "";
         public string PlotConfigurationName { get; internal set; } = "None";
         public string CanonicalMediaName { get; internal set; } = "ANSI_B_(11.00_x_17.00_Inches)";
         /// <summary>Paper width and height in millimetres.</summary>
@@ -190,17 +189,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             layout.Erase();
             Dict(db).Remove(delname);
         }
-
-        public void RenameLayout(string oldName, string newName)
-        {
-            var d = Dict(Db);
-            var id = GetLayoutId(oldName);
-            if (id.IsNull) throw new Runtime.Exception(ErrorStatus.KeyNotFound, "Layout '" + oldName + "' not found.");
-            var layout = (Layout)id.Obj;
-            d.Remove(oldName);
-            layout.LayoutName = newName;
-            d.SetAt(newName, layout);
-        }
     }
 
     /// <summary>A paper space viewport: a window (center, width, height on the sheet) onto model space
@@ -280,11 +268,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<ObjectContext> _items = new List<ObjectContext>();
         internal ObjectContextCollection(string name) { Name = name; }
         public string Name { get; }
-        public bool HasContext(string contextName) => GetContext(contextName) != null;
-        public ObjectContext GetContext(string contextName) => _items.FirstOrDefault(c => string.Equals(c.Name, contextName, StringComparison.OrdinalIgnoreCase));
         public void AddContext(ObjectContext context)
         {
-            if (HasContext(context.Name)) throw new Runtime.Exception(ErrorStatus.DuplicateRecordName, "eDuplicateRecordName: " + context.Name);
+            if (_items.Any(c => string.Equals(c.Name, context.Name, StringComparison.OrdinalIgnoreCase))) throw new Runtime.Exception(ErrorStatus.DuplicateRecordName, "eDuplicateRecordName: " + context.Name);
             _items.Add(context);
         }
         public IEnumerator<ObjectContext> GetEnumerator() => _items.ToList().GetEnumerator();
@@ -301,19 +287,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public double PaperUnits { get; set; } = 1;
         public double DrawingUnits { get; set; } = 1;
-        public double Scale => DrawingUnits > 0 ? PaperUnits / DrawingUnits : 0;
     }
 
     /// <summary>An image file shown in the drawing (the stand-in keeps its name and placement only).</summary>
     public sealed partial class RasterImageDef : DBObject
     {
         public string SourceFileName { get; set; } = "";
-        public bool IsLoaded { get; private set; }
         /// <summary>Loading only checks that the file exists; the stand-in reads no pixels.</summary>
         public void Load()
         {
             if (!System.IO.File.Exists(SourceFileName)) throw new Runtime.Exception(ErrorStatus.FileNotFound, "Image file not found: " + SourceFileName);
-            IsLoaded = true;
         }
         public static ObjectId GetImageDictionary(Database db)
         {
