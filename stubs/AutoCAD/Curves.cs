@@ -127,6 +127,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     double t0 = Math.Max(u - k, 0), t1 = Math.Min(v - k, 1);
                     if (t1 - t0 > 1e-12) piece.Add(s.Sub(t0, t1));
                 }
+                if (piece.Count == 0) continue;
                 var c = FromSegs(piece, false);
                 c.CopyPropertiesFrom(this);
                 result.Add(c);

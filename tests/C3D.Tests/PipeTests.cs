@@ -19,11 +19,12 @@ namespace C3D.Tests
         {
             var stop = new ManualResetEvent(false);
             System.Exception failure = null;
+            Document doc = null;
             var main = new Thread(() =>
             {
                 try
                 {
-                    StandInHost.OpenDrawing("Pipe.dwg", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "c3d-drawing.json"));
+                    doc = StandInHost.OpenDrawing("Pipe.dwg", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "c3d-drawing.json"));
                     var entry = typeof(UnifiedMcpPlugin).Assembly.GetCustomAttribute<ExtensionApplicationAttribute>();
                     var app = (IExtensionApplication)Activator.CreateInstance(entry.Type);
                     app.Initialize();
@@ -36,6 +37,8 @@ namespace C3D.Tests
             main.Start();
             try
             {
+                // The start banner is written once both pipes and the main thread's hidden form are up.
+                for (int i = 0; i < 200 && (doc == null || !doc.Editor.StandInMessages.Contains("Commands: PELVOVEL_C3D")); i++) Thread.Sleep(50);
                 var line = JObject.Parse(PipeClient.Send(UnifiedMcpPlugin.MainPipeName, "{\"domain\":\"drafting\",\"action\":\"draw_line\",\"start\":{\"x\":0,\"y\":0},\"end\":{\"x\":6,\"y\":8}}"));
                 var geometry = JObject.Parse(PipeClient.Send(UnifiedMcpPlugin.SheetPipeName, "{\"domain\":\"drafting\",\"action\":\"get_object_geometry\",\"handle\":\"" + line["entityId"] + "\"}"));
                 Assert.Equal(10.0, (double)geometry["entities"][0]["length"], 9);
