@@ -2,10 +2,13 @@
 // The commands the stand-in knows, run on the active drawing with their prompt answers:
 //   FILLET ["R" radius] [options] handle1 handle2   - two lines meet with a tangent arc (radius 0: a corner)
 //   CHAMFER ["D" distance] [options] handle1 handle2 - two lines meet with a bevel line at that distance
-// Each line keeps its part away from where the two meet. Anything else is echoed as unknown.
+// Each line keeps its part away from where the two meet. Any other name runs the [CommandMethod]
+// of that name in the loaded assemblies' [CommandClass] types, as the host runs a plug-in's command;
+// a name nothing defines is echoed as unknown.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 
@@ -18,6 +21,13 @@ namespace Autodesk.AutoCAD.EditorInput
             if (args == null || args.Length == 0) return;
             string name = Convert.ToString(args[0], CultureInfo.InvariantCulture).TrimStart('_', '.').ToUpperInvariant();
             ed.WriteMessage("\nCommand: " + string.Join(" ", Array.ConvertAll(args, a => Convert.ToString(a, CultureInfo.InvariantCulture))));
+            if (name != "FILLET" && name != "CHAMFER")
+            {
+                var command = FindCommand(name);
+                if (command == null) { ed.WriteMessage("\nUnknown command \"" + name + "\"."); return; }
+                command.Invoke(command.IsStatic ? null : Activator.CreateInstance(command.DeclaringType), null);
+                return;
+            }
             double size = 0;
             var picked = new List<Line>();
             var db = ed.Document.Database;
@@ -35,7 +45,6 @@ namespace Autodesk.AutoCAD.EditorInput
                     catch (Runtime.Exception) { ed.WriteMessage("\n*Invalid selection* " + token); return; }
                 }
             }
-            if (name != "FILLET" && name != "CHAMFER") { ed.WriteMessage("\nUnknown command \"" + name + "\"."); return; }
             if (picked.Count != 2) { ed.WriteMessage("\n*Invalid selection*: select two lines."); return; }
             using (var tr = db.TransactionManager.StartTransaction())
             {
@@ -74,6 +83,16 @@ namespace Autodesk.AutoCAD.EditorInput
                 }
                 tr.Commit();
             }
+        }
+
+        private static MethodInfo FindCommand(string name)
+        {
+            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+                foreach (Runtime.CommandClassAttribute cc in asm.GetCustomAttributes(typeof(Runtime.CommandClassAttribute), false))
+                    foreach (var m in cc.Type.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance))
+                        foreach (Runtime.CommandMethodAttribute a in m.GetCustomAttributes(typeof(Runtime.CommandMethodAttribute), false))
+                            if (string.Equals(a.GlobalName, name, StringComparison.OrdinalIgnoreCase)) return m;
+            return null;
         }
 
         /// <summary>Unit vector from the meeting point along the part of the line that is kept (towards its far end).</summary>

@@ -20,6 +20,7 @@ namespace C3D.Tests
             var stop = new ManualResetEvent(false);
             System.Exception failure = null;
             Document doc = null;
+            int restart = 0;
             var main = new Thread(() =>
             {
                 try
@@ -28,6 +29,8 @@ namespace C3D.Tests
                     var entry = typeof(UnifiedMcpPlugin).Assembly.GetCustomAttribute<ExtensionApplicationAttribute>();
                     var app = (IExtensionApplication)Activator.CreateInstance(entry.Type);
                     app.Initialize();
+                    // The manual start command, typed at the command line on the main thread when the test asks for it.
+                    Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += (s, e) => { if (Interlocked.Exchange(ref restart, 0) == 1) doc.Editor.Command("PELVOVEL_C3D"); };
                     StandInHost.RunMainLoop(stop);
                     app.Terminate();
                 }
@@ -48,6 +51,9 @@ namespace C3D.Tests
                 Assert.True((bool)JObject.Parse(PipeClient.Send(UnifiedMcpPlugin.MainPipeName, "{\"action\":\"__shutdown__\"}"))["shuttingDown"]);
                 Thread.Sleep(1500);
                 Assert.ThrowsAny<System.Exception>(() => PipeClient.Send(UnifiedMcpPlugin.MainPipeName, "{\"action\":\"ping\"}", timeoutMs: 500));
+                Interlocked.Exchange(ref restart, 1);
+                var layers = JObject.Parse(PipeClient.Send(UnifiedMcpPlugin.SheetPipeName, "{\"domain\":\"drafting\",\"action\":\"list_layers\"}"));
+                Assert.Equal("0", (string)layers["current"]);
             }
             finally
             {
