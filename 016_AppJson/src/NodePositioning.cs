@@ -91,7 +91,7 @@ namespace App.Json
                 _cursors[ws.Guid] = cursor;
             }
 
-            var position = GridToPosition(cursor.Row, cursor.Column);
+            var position = GridToPosition(cursor.Column, cursor.Row);
             cursor.Column++;
             if (cursor.Column > 0 && cursor.Column % 12 == 0)
             {
