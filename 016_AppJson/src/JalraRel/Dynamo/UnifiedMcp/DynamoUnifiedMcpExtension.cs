@@ -24,7 +24,6 @@ namespace JalraRel.Dynamo.UnifiedMcp
             ModelHost.Fill(viewModel.Model, viewModel, viewModel.Model.HostName);
             // Loaded runs on the UI thread; without a UI context, Send runs the call on the pipe's thread.
             _ui = SynchronizationContext.Current ?? new SynchronizationContext();
-            _server?.Dispose();
             _server = new PipeServer(PipeName, Handle);
         }
 
