@@ -23,9 +23,12 @@ namespace HostStart
             }
             var bytes = new byte[32];
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes);
-            string token = BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
-            File.WriteAllText(TokenFile, token);
-            return token;
+            // Written beside it, then moved in: when several clients start at once, the first move wins and all read it.
+            string fresh = TokenFile + "." + Guid.NewGuid().ToString("N");
+            File.WriteAllText(fresh, BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant());
+            try { File.Move(fresh, TokenFile); }
+            catch (IOException) { File.Delete(fresh); }
+            return File.ReadAllText(TokenFile).Trim();
         }
 
         /// <summary>Sends one request with the session token added and returns the reply ("" when the server closes without one).</summary>
