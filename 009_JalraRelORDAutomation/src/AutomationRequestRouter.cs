@@ -515,7 +515,11 @@ namespace JalraRel.ORD.Automation
                     // Sections are taken only when the field is a JSON array. Any other type, or a
                     // missing field, leaves sections null instead of failing.
                     if (sectionsToken != null && sectionsToken.Type == JTokenType.Array)
-                        sections = sectionsToken.ToObject<object[]>();
+                        sections = sectionsToken.Select(s => (object)new
+                        {
+                            hits = (s["hits"] as JArray ?? new JArray())
+                                .Select(h => new { offsetM = (double?)h["offsetM"] ?? 0, side = (string)h["side"] ?? "" }).ToArray()
+                        }).ToArray();
                     return JsonHelpers.Ok(_roadLayout.InferTemplateMatch(
                         alignmentName,
                         sections,
@@ -954,8 +958,8 @@ namespace JalraRel.ORD.Automation
                     // maxResults defaults to 200 here, 2000 for read_scene and 100 for
                     // select_elements.
                     return JsonHelpers.Ok(_draftQuery.ScanElements(
-                        levelFilter:     JsonHelpers.GetString(req, "levelName"),
-                        typeFilter:      JsonHelpers.GetString(req, "elementType"),
+                        levelName:       JsonHelpers.GetString(req, "levelName"),
+                        elementType:     JsonHelpers.GetString(req, "elementType"),
                         maxResults:      (int)(JsonHelpers.GetDouble(req, "maxResults") ?? 200)));
 
                 case "read_scene":
@@ -975,8 +979,8 @@ namespace JalraRel.ORD.Automation
 
                 case "select_elements":
                     return JsonHelpers.Ok(_draftQuery.SelectElements(
-                        levelFilter: JsonHelpers.GetString(req, "levelName"),
-                        typeFilter:  JsonHelpers.GetString(req, "elementType"),
+                        levelName:   JsonHelpers.GetString(req, "levelName"),
+                        elementType: JsonHelpers.GetString(req, "elementType"),
                         maxResults:  (int)(JsonHelpers.GetDouble(req, "maxResults") ?? 100)));
 
                 case "get_element_info":

@@ -301,7 +301,7 @@ namespace JalraRel.ORD.Automation.Services
             // When targets are not read, drops are read through a separate lighter path, so
             // templateDrops is never left unset.
             IReadOnlyList<object> templateDrops = targetResult?.TemplateDrops
-                                                  ?? CorridorSafeReader.ReadTemplateDrops(corridor, _session);
+                                                  ?? CorridorSafeReader.ReadTemplateDrops(corridor, _session, includeTargets: false);
 
             var clippingReferences = new List<object>();
             if (includeClippingReferences)
@@ -1201,13 +1201,13 @@ namespace JalraRel.ORD.Automation.Services
                 object dropIndex = type.GetProperty("dropIndex")?.GetValue(dropObj);
                 // The drop's description field is reported as templateName.
                 string templateName = type.GetProperty("description")?.GetValue(dropObj) as string ?? "";
-                object startStation = type.GetProperty("startStation")?.GetValue(dropObj);
-                object endStation = type.GetProperty("endStation")?.GetValue(dropObj);
+                object startStation = type.GetProperty("startDistance")?.GetValue(dropObj);
+                object endStation = type.GetProperty("endDistance")?.GetValue(dropObj);
                 var targetCountVal = type.GetProperty("targetCount")?.GetValue(dropObj);
                 // The count is 0 unless the property holds a boxed int. A long or a string count
                 // would show the drop as having no targets.
                 int targetCount = targetCountVal is int ? (int)targetCountVal : 0;
-                string note = type.GetProperty("note")?.GetValue(dropObj) as string ?? "";
+                string note = type.GetProperty("diagnostics")?.GetValue(dropObj) as string ?? "";
                 object targets = type.GetProperty("targets")?.GetValue(dropObj);
 
                 dropSummaries.Add(new

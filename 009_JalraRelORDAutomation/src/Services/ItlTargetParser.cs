@@ -37,8 +37,8 @@ namespace JalraRel.ORD.Automation.Services
             var targets = CorridorTargetReader.ParseTargetsFromText(
                 section,
                 source: "itl-file",
-                sourcePath: itlPath,
-                template: templateHint);
+                libraryPath: itlPath,
+                templateHint: templateHint);
             return targets;
         }
 

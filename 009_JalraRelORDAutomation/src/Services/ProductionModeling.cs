@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Bentley.CifNET.GeometryModel.SDK;
-using Bentley.CifNET.GeometryModel.SDK.Alignment;
 
 namespace JalraRel.ORD.Automation.Services
 {

@@ -5,7 +5,6 @@ using System.Reflection;
 using Bentley.CifNET.GeometryModel.SDK;
 using Bentley.CifNET.LinearGeometry;
 using Bentley.GeometryNET;
-using JalraRel.ORD.Automation.Models;
 
 namespace JalraRel.ORD.Automation.Services
 {
