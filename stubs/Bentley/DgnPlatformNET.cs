@@ -25,6 +25,13 @@ namespace Bentley.DgnPlatformNET
     public class ModelInfo
     {
         public double UorPerMaster { get; internal set; } = 1.0;
+        /// <summary>Read only by reflection (its Label) in the code.</summary>
+        public UnitDefinition MasterUnit { get; } = new UnitDefinition();
+    }
+
+    public class UnitDefinition
+    {
+        public string Label { get; internal set; } = "m";
     }
 
     public class DgnModelRef

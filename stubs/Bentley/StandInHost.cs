@@ -95,6 +95,7 @@ namespace Bentley.MstnPlatformNET
             var file = new DgnFile(fileName);
             var model = new DgnModel(file, (string?)s["model"] ?? "Default");
             double uor = model.Info.UorPerMaster = (double?)s["uorPerMaster"] ?? 1.0;
+            model.Info.MasterUnit.Label = (string?)s["masterUnit"] ?? "m";
             foreach (var level in s["levels"] ?? new JArray()) file.Levels.CreateLevel((string)level!);
             foreach (JObject e in s["elements"] ?? new JArray()) AddElement(model, e, uor);
 
