@@ -19,7 +19,7 @@ namespace NavisworksBridge
         {
             // Every handler reads the clash part of whichever document is active at call time, so
             // results follow a document switch between calls.
-            return DocumentAccess.GetActiveDocument().GetClash();
+            return DocumentAccess.Active().GetClash();
         }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace NavisworksBridge
         /// </summary>
         public static string GetClashTestsSummary()
         {
-            Document document = DocumentAccess.GetActiveDocument();
+            Document document = DocumentAccess.Active();
             DocumentClash clash = document.GetClash();
             var (unitName, unitSymbol) = UnitsHelper.GetUnitNames(document);
 
@@ -84,7 +84,7 @@ namespace NavisworksBridge
         /// </summary>
         public static string GetClashResults(JObject msg)
         {
-            Document document = DocumentAccess.GetActiveDocument();
+            Document document = DocumentAccess.Active();
             DocumentClash clash = document.GetClash();
             var (unitName, unitSymbol) = UnitsHelper.GetUnitNames(document);
 
@@ -259,7 +259,7 @@ namespace NavisworksBridge
         /// </summary>
         public static string CreateClashTest(JObject msg)
         {
-            Document doc = DocumentAccess.GetActiveDocument();
+            Document doc = DocumentAccess.Active();
             DocumentClash clash = GetClash();
 
             string name = msg["name"]?.ToString();
@@ -482,7 +482,7 @@ namespace NavisworksBridge
         /// </summary>
         public static string IsolateClashItems(JObject msg)
         {
-            Document document = DocumentAccess.GetActiveDocument();
+            Document document = DocumentAccess.Active();
             DocumentClash clash = GetClash();
             string clashGuid = msg["clashGuid"]?.ToString();
             if (string.IsNullOrWhiteSpace(clashGuid))

@@ -25,7 +25,7 @@ namespace NavisworksBridge
             {
                 string clashResult = SpatialTools.ZoomToClash(p);
                 JObject clashProbe = JObject.Parse(clashResult);
-                JToken successToken = clashProbe["success"];
+                JToken successToken = clashProbe["ok"];
                 bool clashSucceeded = successToken != null && successToken.Value<bool>();
                 if (!clashSucceeded)
                     return clashResult;
@@ -37,7 +37,7 @@ namespace NavisworksBridge
                 clashGuid = null;
             }
 
-            Document doc = DocumentAccess.GetActiveDocument();
+            Document doc = DocumentAccess.Active();
             View view = doc.ActiveView;
 
             if (view == null)
@@ -141,7 +141,7 @@ namespace NavisworksBridge
 
         public static string ExecuteSwitchBack(JObject p)
         {
-            Document doc = DocumentAccess.GetActiveDocument();
+            Document doc = DocumentAccess.Active();
             ItemLookupState lookup;
             ModelItem item = ResolveSwitchbackItem(doc, p, out lookup);
             if (item == null)
@@ -177,7 +177,7 @@ namespace NavisworksBridge
                     success = false,
                     toolId = "switchback",
                     invoked = false,
-                    switchBackAvailable = NativeSwitchBack.IsAvailable(),
+                    switchBackAvailable = NativeSwitchBack.IsAvailable,
                     targetApplication = application,
                     inferredApplication = inferred,
                     applicationHint = inferred,
@@ -191,19 +191,19 @@ namespace NavisworksBridge
                     trackback = BuildOmTrackbackPayload(),
                     error = innerError,
                     events = eventRows,
-                    note = NativeSwitchBack.IsAvailable()
+                    note = NativeSwitchBack.IsAvailable
                         ? NativeFailureNote(inferred, hasIds)
-                        : NativeSwitchBack.UnavailableMessage() + " Use navisworks.correlation.relate_item to reach the element in Civil 3D or Revit instead."
+                        : NativeSwitchBack.UnavailableMessage + " Use navisworks.correlation.relate_item to reach the element in Civil 3D or Revit instead."
                 });
             }
 
-            bool hasErrors = results.Any(r => r.IsError());
+            bool hasErrors = results.Any(r => r.IsError);
             string warning = null;
             if (application != "auto" && !string.Equals(application, inferred, StringComparison.OrdinalIgnoreCase) && inferred != "unknown")
                 warning = "application hint '" + application + "' does not match the item's inferred source '" + inferred + "'. Native SwitchBack has no app-target parameter; it follows the selected item's source file.";
 
             string firstError = hasErrors
-                ? results.First(r => r.IsError()).Message ?? results.First(r => r.IsError()).ExtendedMessage
+                ? results.First(r => r.IsError).Message ?? results.First(r => r.IsError).ExtendedMessage
                 : null;
 
             return JsonConvert.SerializeObject(new

@@ -38,7 +38,7 @@ namespace NavisworksBridge
         /// </summary>
         public static string SerializeItemDetails(JObject jObj)
         {
-            var doc = DocumentAccess.GetActiveDocument();
+            var doc = DocumentAccess.Active();
 
             var item = ResolveItem(doc, jObj);
             if (item == null)
@@ -73,7 +73,7 @@ namespace NavisworksBridge
         /// </summary>
         public static string SerializeItemWithCorrelation(JObject jObj)
         {
-            var doc = DocumentAccess.GetActiveDocument();
+            var doc = DocumentAccess.Active();
 
             var item = ResolveItem(doc, jObj);
             if (item == null)
@@ -121,7 +121,7 @@ namespace NavisworksBridge
         /// </summary>
         public static string SerializeClashResult(JObject jObj)
         {
-            var doc = DocumentAccess.GetActiveDocument();
+            var doc = DocumentAccess.Active();
             var clashMatrix = Autodesk.Navisworks.Api.Clash.DocumentExtensions.GetClash(doc);
 
             var clashGuidStr = jObj["clashGuid"]?.ToString();

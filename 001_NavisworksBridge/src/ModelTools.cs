@@ -330,7 +330,7 @@ namespace NavisworksBridge
 
             // Refuse to save while preview offsets are still applied, unless explicitly allowed.
             var allowPreviewTransforms = args["allowPreviewTransforms"]?.Value<bool>() ?? false;
-            if (TransformOverrides.PreviewCount() > 0 && !allowPreviewTransforms)
+            if (TransformOverrides.PreviewCount > 0 && !allowPreviewTransforms)
             {
                 return JsonConvert.SerializeObject(new
                 {
@@ -338,7 +338,7 @@ namespace NavisworksBridge
                     saved = false,
                     path = filePath,
                     displacedItems = TransformOverrides.GetPreviewedOffsets(),
-                    error = $"{TransformOverrides.PreviewCount()} item(s) are still displaced by navisworks.clearance.preview_move. " +
+                    error = $"{TransformOverrides.PreviewCount} item(s) are still displaced by navisworks.clearance.preview_move. " +
                             "Publishing now would save that temporary override into the NWD as though it were the real design. " +
                             "Call navisworks.clearance.reset_transform with resetPreviewed:true first. " +
                             "Pass allowPreviewTransforms:true only if the moved model is deliberately what you want to issue.",
@@ -351,7 +351,7 @@ namespace NavisworksBridge
                 success = true,
                 saved = true,
                 path = filePath,
-                previewTransformsIncluded = TransformOverrides.PreviewCount() > 0,
+                previewTransformsIncluded = TransformOverrides.PreviewCount > 0,
                 displacedItems = TransformOverrides.GetPreviewedOffsets(),
                 note = "Saved coordination model to '" + filePath + "'.",
             });

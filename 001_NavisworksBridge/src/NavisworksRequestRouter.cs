@@ -40,7 +40,7 @@ namespace NavisworksBridge
                     {
                         success = true,
                         message = "JalraRel Navisworks Handler is loaded.",
-                        documentOpen = DocumentAccess.TryGetOpenDocument(out noOpDocument)
+                        documentOpen = DocumentAccess.TryGetActive(out noOpDocument)
                     });
                 }
 

@@ -16,7 +16,7 @@ namespace NavisworksBridge
 
         public static string FindModelItems(JObject p)
         {
-            Document doc = DocumentAccess.GetActiveDocument();
+            Document doc = DocumentAccess.Active();
             Search search = new Search();
             JArray conditions = p["conditions"] as JArray;
             if (conditions != null)
@@ -64,7 +64,7 @@ namespace NavisworksBridge
 
         public static string ListSelectionSets()
         {
-            Document doc = DocumentAccess.GetActiveDocument();
+            Document doc = DocumentAccess.Active();
             var sets = new List<object>();
             foreach (SavedItem item in EnumerateSelectionSets(doc))
             {
@@ -86,7 +86,7 @@ namespace NavisworksBridge
 
         public static string ApplySelectionSet(JObject p)
         {
-            Document doc = DocumentAccess.GetActiveDocument();
+            Document doc = DocumentAccess.Active();
             string name = p["name"]?.ToString();
             string guid = p["guid"]?.ToString();
             SelectionSet found = null;
@@ -117,7 +117,7 @@ namespace NavisworksBridge
 
         public static string SaveSelectionSet(JObject p)
         {
-            Document doc = DocumentAccess.GetActiveDocument();
+            Document doc = DocumentAccess.Active();
             string name = p["name"]?.ToString();
             if (string.IsNullOrWhiteSpace(name))
                 return JsonConvert.SerializeObject(new { success = false, error = "name is required." });

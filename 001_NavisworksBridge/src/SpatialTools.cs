@@ -18,7 +18,7 @@ namespace NavisworksBridge
     {
         public static string GetItemInfo(JObject p)
         {
-            var doc = DocumentAccess.GetActiveDocument();
+            var doc = DocumentAccess.Active();
             var item = FindItem(doc, p);
             if (item == null)
             {
@@ -43,7 +43,7 @@ namespace NavisworksBridge
 
         public static string GetClashResultInfo(JObject p)
         {
-            var doc = DocumentAccess.GetActiveDocument();
+            var doc = DocumentAccess.Active();
             if (!TryFindClash(doc, p["clashGuid"]?.ToString(), out var clash, out var test))
             {
                 return JsonConvert.SerializeObject(new { ok = false, error = "Clash result not found." });
@@ -81,7 +81,7 @@ namespace NavisworksBridge
 
         public static string GetDropScreening(JObject p)
         {
-            var doc = DocumentAccess.GetActiveDocument();
+            var doc = DocumentAccess.Active();
             var item = ResolveItem(doc, p);
             if (item == null)
             {
@@ -139,7 +139,7 @@ namespace NavisworksBridge
 
         public static string GetOffsetScreening(JObject p)
         {
-            var doc = DocumentAccess.GetActiveDocument();
+            var doc = DocumentAccess.Active();
             var item = ResolveItem(doc, p);
             if (item == null)
             {
@@ -208,7 +208,7 @@ namespace NavisworksBridge
 
         public static string GetPositionScreening(JObject p)
         {
-            var doc = DocumentAccess.GetActiveDocument();
+            var doc = DocumentAccess.Active();
             // Only instanceId is considered here, not clashGuid. When no item is found, the method
             // falls back to explicit x,y,z coordinates.
             var item = FindItem(doc, p);
@@ -277,7 +277,7 @@ namespace NavisworksBridge
 
         public static string SelectClashItems(JObject p)
         {
-            var doc = DocumentAccess.GetActiveDocument();
+            var doc = DocumentAccess.Active();
             if (!TryFindClash(doc, p["clashGuid"]?.ToString(), out var clash, out _))
             {
                 return JsonConvert.SerializeObject(new { ok = false, error = "Clash result not found." });
@@ -305,7 +305,7 @@ namespace NavisworksBridge
 
         public static string ZoomToClash(JObject p)
         {
-            var doc = DocumentAccess.GetActiveDocument();
+            var doc = DocumentAccess.Active();
             if (!TryFindClash(doc, p["clashGuid"]?.ToString(), out var clash, out _))
             {
                 return JsonConvert.SerializeObject(new { ok = false, error = "Clash result not found." });

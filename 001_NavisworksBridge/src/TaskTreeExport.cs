@@ -10,7 +10,7 @@ namespace NavisworksBridge
     {
         public static string ExportTasksJson()
         {
-            var timeliner = Autodesk.Navisworks.Api.Timeliner.TimelinerDocumentExtensions.GetTimeliner(DocumentAccess.GetActiveDocument());
+            var timeliner = Autodesk.Navisworks.Api.Timeliner.TimelinerDocumentExtensions.GetTimeliner(DocumentAccess.Active());
             var tasks = new System.Collections.Generic.List<object>();
             // A document with no task collection yields an empty list, so the response still
             // reports found = true with count 0.

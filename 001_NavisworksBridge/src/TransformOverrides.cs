@@ -49,7 +49,7 @@ namespace NavisworksBridge
 
         public static string SetPreviewOffset(JObject arguments)
         {
-            var document = DocumentAccess.GetActiveDocument();
+            var document = DocumentAccess.Active();
             var target = SpatialTools.ResolveItem(document, arguments);
             if (target == null)
                 return ChangeFail("Provide instanceId or clashGuid (+ optional side 1|2).");
@@ -158,7 +158,7 @@ namespace NavisworksBridge
 
         public static string ResetTransform(JObject arguments)
         {
-            var document = DocumentAccess.GetActiveDocument();
+            var document = DocumentAccess.Active();
             bool resetAll = arguments["resetAll"]?.Value<bool>() ?? false;
             bool resetPreviewed = arguments["resetPreviewed"]?.Value<bool>() ?? false;
             var (unitsEnum, unitsName) = UnitsHelper.GetUnitNames(document);

@@ -18,7 +18,7 @@ namespace NavisworksBridge
 
         public static string ListViewpoints()
         {
-            var document = DocumentAccess.GetActiveDocument();
+            var document = DocumentAccess.Active();
             var items = new List<object>();
             foreach (var item in WalkSavedItems(document))
             {
@@ -34,7 +34,7 @@ namespace NavisworksBridge
 
         public static string GoToViewpoint(JObject arguments)
         {
-            var document = DocumentAccess.GetActiveDocument();
+            var document = DocumentAccess.Active();
             string name = arguments["name"]?.ToString();
             string guid = arguments["guid"]?.ToString();
             SavedViewpoint match = null;
@@ -57,7 +57,7 @@ namespace NavisworksBridge
 
         public static string SaveViewpoint(JObject arguments)
         {
-            var document = DocumentAccess.GetActiveDocument();
+            var document = DocumentAccess.Active();
             string name = arguments["name"]?.ToString();
             if (string.IsNullOrWhiteSpace(name))
                 return JsonConvert.SerializeObject(new { found = false, error = "name is required." });
@@ -71,7 +71,7 @@ namespace NavisworksBridge
 
         public static string GetCurrentViewpoint()
         {
-            var document = DocumentAccess.GetActiveDocument();
+            var document = DocumentAccess.Active();
             var viewpoint = document.CurrentViewpoint.Value;
             return JsonConvert.SerializeObject(new
             {
