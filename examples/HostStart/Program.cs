@@ -16,6 +16,7 @@ namespace HostStart
                     return 0;
                 case "tekla": return TeklaStart.Run(args);
                 case "dynamo": return DynamoStart.Run(args);
+                case "navisworks": return NavisworksStart.Run(args);
             }
             Console.Error.WriteLine("usage: HostStart <tekla> [args]  |  HostStart send <pipe> '<json>'");
             return 2;
