@@ -147,15 +147,13 @@ namespace Autodesk.Navisworks.Api
     public enum ViewRedrawRequests { All }
     public enum ImageGenerationStyle { ScenePlusOverlay }
 
-    /// <summary>The view has no renderer: a redraw request is only counted, an image is a plain background.</summary>
+    /// <summary>The view has no renderer: a redraw request has nothing to redraw, an image is a plain background.</summary>
     public class View
     {
         internal View(int width, int height) { Width = width; Height = height; }
         public int Width { get; }
         public int Height { get; }
-        internal int RedrawRequests { get; private set; }
-
-        public void RequestDelayedRedraw(ViewRedrawRequests requests) => RedrawRequests++;
+        public void RequestDelayedRedraw(ViewRedrawRequests requests) { }
 
         public Bitmap GenerateImage(ImageGenerationStyle style, int width, int height, bool _)
         {
