@@ -17,6 +17,7 @@ namespace HostStart
                 case "tekla": return TeklaStart.Run(args);
                 case "dynamo": return DynamoStart.Run(args);
                 case "ord": return OrdStart.Run(args);
+                case "navisworks": return NavisworksStart.Run(args);
             }
             Console.Error.WriteLine("usage: HostStart <tekla> [args]  |  HostStart send <pipe> '<json>'");
             return 2;
