@@ -30,7 +30,7 @@ namespace RhinoBridge
                 // disjoint or a later service would never see a shared alias.
                 if (CommandDomains.Contains(domain))    return commandService.Execute(payload, action);
                 if (CPlaneDomains.Contains(domain))     return cplaneService.Execute(payload, action);
-                if (VisibilityDomains.Contains(domain)) return visibilityService.Handle(payload, action);
+                if (VisibilityDomains.Contains(domain)) return visibilityService.Execute(payload, action);
                 if (MeasureDomains.Contains(domain))    return measureService.Execute(payload, action);
                 if (SelectionDomains.Contains(domain))  return selectionService.Dispatch(payload, action);
                 if (AttributeDomains.Contains(domain))  return userTextService.Execute(payload, action);
@@ -45,7 +45,7 @@ namespace RhinoBridge
                 if (CurveDomains.Contains(domain))      return curveService.Execute(payload, action);
                 if (ObjectDomains.Contains(domain))     return objectService.Execute(payload, action);
                 if (LayerDomains.Contains(domain))      return layerService.Dispatch(payload, action);
-                if (ViewDomains.Contains(domain))       return viewService.Handle(payload, action);
+                if (ViewDomains.Contains(domain))       return viewService.Execute(payload, action);
                 if (DocumentDomains.Contains(domain))   return documentService.DispatchAction(payload, action);
 
                 // This list of names is written by hand and must be kept in step with the alias

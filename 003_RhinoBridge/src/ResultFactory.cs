@@ -124,4 +124,32 @@ internal static class ResultFactory
 
         return points;
     }
+
+    // The names the services call, each the helper above that does the job.
+    public static string Err(string message, string? action = null) => Error(message, action);
+    public static string Fail(string message, string? action = null) => Error(message, action);
+    public static string ToJson(object payload) => Ok(payload);
+    public static string Normalize(object payload) => Ok(payload);
+    public static string Serialize(object payload) => Ok(payload);
+    public static string? GetString(JObject root, string key) => String(root, key);
+    public static string? Str(JObject root, string key) => String(root, key);
+    public static string? RequireStringParam(JObject root, string key) => String(root, key);
+    public static string? Optional(JObject root, string key) => String(root, key);
+    public static bool Optional(JObject root, string key, bool fallback) => Bool(root, key, fallback);
+    public static Point3d Optional(JObject root, string key, Point3d fallback) => Point(root, key, fallback);
+    public static double? GetDouble(JObject root, string key) => Double(root, key);
+    public static int? GetInt(JObject root, string key) => Int(root, key);
+    public static int? OptionalInt(JObject root, string key) => Int(root, key);
+    public static bool GetBool(JObject root, string key, bool fallback = false) => Bool(root, key, fallback);
+    public static bool RequireBoolParam(JObject root, string key, bool fallback = false) => Bool(root, key, fallback);
+    public static string[] GetStringArray(JObject root, string key) => StringArray(root, key);
+    public static string[] CollectStringArray(JObject root, string key) => StringArray(root, key);
+    public static string[] ParseStringArray(JObject root, string key) => StringArray(root, key);
+    public static string[] RequireStringArray(JObject root, string key) => StringArray(root, key);
+    public static string[] OptionalStringArray(JObject root, string key) => StringArray(root, key);
+    public static Point3d GetPoint3d(JObject root, string key, Point3d fallback = default) => Point(root, key, fallback);
+    public static Point3d Pt3(JObject root, string key) => Point(root, key);
+    public static Point3d[] GetPoint3dArray(JObject root, string key) => PointArray(root, key);
+    public static Point3d[] ParseArrayPts(JObject root, string key) => PointArray(root, key);
+    public static System.Collections.Generic.List<Point3d> GetPoint3dList(JObject root, string key) => new System.Collections.Generic.List<Point3d>(PointArray(root, key));
 }

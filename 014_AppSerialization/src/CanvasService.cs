@@ -235,7 +235,7 @@ namespace App.Serialization
 
         /// <summary>
         /// Returns the text of the first item in the first branch, or null when there is no data,
-        /// the item is not a GH_Goo&lt;object&gt;, or reading fails.
+        /// the item is not goo, or reading fails.
         /// </summary>
         private static object GetParamPreview(IGH_Param param)
         {
@@ -248,9 +248,7 @@ namespace App.Serialization
                 if (firstPath == null) return null;
                 var branch = data.get_Branch(firstPath);
                 if (branch == null || branch.Count == 0) return null;
-                // Items that are not GH_Goo<object> fail this cast and yield null, so many typed
-                // values show no preview.
-                var first = branch[0] as GH_Goo<object>;
+                var first = branch[0] as IGH_Goo;
                 return first?.ToString();
             }
             catch

@@ -95,7 +95,8 @@ namespace App.Serialization
             param.ClearData();
             var treeObj = treeToken as JObject;
             if (treeObj == null) return;
-            var paths = treeObj["paths"] as JArray;
+            // "branches" is the name get_tree writes the same list under.
+            var paths = (treeObj["paths"] ?? treeObj["branches"]) as JArray;
             if (paths == null) return;
             foreach (var pathToken in paths)
             {

@@ -18,6 +18,7 @@ namespace HostStart
                 case "dynamo": return DynamoStart.Run(args);
                 case "ord": return OrdStart.Run(args);
                 case "navisworks": return NavisworksStart.Run(args);
+                case "rhino": return RhinoStart.Run(args);
             }
             Console.Error.WriteLine("usage: HostStart <tekla> [args]  |  HostStart send <pipe> '<json>'");
             return 2;

@@ -151,6 +151,12 @@ namespace RhinoMcp.Internal
 
         private static PipeSecurity CreatePipeSecurity()
         {
+            // Mono on Unix has no pipe ACLs and refuses any PipeSecurity: there the pipe (a socket in
+            // the user's temp folder) is opened without one.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return null;
+            }
             PipeSecurity security = new PipeSecurity();
             using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
             {
