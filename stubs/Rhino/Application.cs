@@ -107,6 +107,13 @@ namespace Rhino
             return RhinoDoc.ActiveDoc;
         }
 
+        /// <summary>Closes the document and the Grasshopper canvas: no document is active.</summary>
+        public static void CloseDocument()
+        {
+            RhinoDoc.ActiveDoc = null;
+            Grasshopper.Instances.ActiveCanvas = null;
+        }
+
         public static LoadReturnCode LoadPlugIn(PlugIn plugIn, out string errorMessage)
         {
             errorMessage = "";

@@ -200,21 +200,23 @@ namespace Grasshopper.Kernel
     public class GH_Param : GH_ActiveObject, IGH_Param, IGH_BakeAwareObject
     {
         internal GH_Structure Data = new GH_Structure();
+        /// <summary>The data set while nothing is wired in: what the parameter holds again once unwired.</summary>
+        internal GH_Structure Own;
         internal GH_ActiveObject Component;
-        public GH_Param(string name, string nickName) : base(name, nickName) { }
+        public GH_Param(string name, string nickName) : base(name, nickName) { Own = Data; }
         public IList<IGH_Param> Sources { get; } = new List<IGH_Param>();
         public void AddSource(IGH_Param source) { if (!Sources.Contains(source)) Sources.Add(source); }
         public void RemoveSource(IGH_Param source) => Sources.Remove(source);
         public void RemoveAllSources() => Sources.Clear();
-        public void ClearData() => Data = new GH_Structure();
+        public void ClearData() { Data = new GH_Structure(); if (Sources.Count == 0) Own = Data; }
         public IGH_Structure VolatileData => Data;
         public int VolatileDataCount => Data.DataCount;
-        public void AddVolatileData(GH_Path path, int index, object data) => Data.Set(path, index, data as IGH_Goo);
+        public void AddVolatileData(GH_Path path, int index, object data) { Data.Set(path, index, data as IGH_Goo); if (Sources.Count == 0) Own = Data; }
 
-        /// <summary>Gathers the sources' data, branch by branch, in wire order.</summary>
+        /// <summary>Gathers the sources' data, branch by branch, in wire order (its own data when nothing is wired in).</summary>
         public void CollectData()
         {
-            if (Sources.Count == 0) return;
+            if (Sources.Count == 0) { Data = Own; return; }
             var d = new GH_Structure();
             foreach (var s in Sources)
                 foreach (var p in s.VolatileData.Paths)
