@@ -38,7 +38,7 @@ namespace Rhino.Geometry
     {
         internal Plane Plane;
         internal List<Point3d> Points = new List<Point3d>();
-        public string PlainText { get; set; } = "";
+        internal string PlainText = "";
         internal override IEnumerable<Point3d> BoxPoints() => Points;
         internal T CopyTo<T>(T a, Transform x) where T : AnnotationBase
         {
@@ -72,7 +72,7 @@ namespace Rhino.Geometry
             Points = new[] { extensionLine1End, extensionLine2End, pointOnDimensionLine }.Select(p => dimensionPlane.PointAt(p.X, p.Y)).ToList();
             PlainText = NumericValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
-        public double NumericValue => Points[0].DistanceTo(Points[1]);
+        internal double NumericValue => Points[0].DistanceTo(Points[1]);
         internal override GeometryBase Transformed(Transform x) => CopyTo(new LinearDimension(), x);
     }
 
@@ -84,7 +84,7 @@ namespace Rhino.Geometry
             Plane = plane; Points = new List<Point3d> { centerPoint, radiusPoint, dimensionLinePoint };
             PlainText = "R" + NumericValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
-        public double NumericValue => Points[0].DistanceTo(Points[1]);
+        internal double NumericValue => Points[0].DistanceTo(Points[1]);
         internal override GeometryBase Transformed(Transform x) => CopyTo(new RadialDimension(), x);
     }
 

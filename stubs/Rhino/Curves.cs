@@ -412,7 +412,6 @@ namespace Rhino.Geometry
         public Point3d From { get; set; }
         public Point3d To { get; set; }
         public Line(Point3d from, Point3d to) { From = from; To = to; }
-        public double Length => From.DistanceTo(To);
         public Vector3d Direction => To - From;
     }
 
@@ -421,7 +420,6 @@ namespace Rhino.Geometry
         public Plane Plane { get; set; }
         public double Radius { get; set; }
         public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
-        public Point3d Center => Plane.Origin;
         public NurbsCurve ToNurbsCurve() => new NurbsCurve { Segs = { Seg.Arc(Plane.Origin, Plane.XAxis * Radius, Plane.YAxis * Radius, 0, 2 * Math.PI) } };
     }
 

@@ -494,7 +494,6 @@ namespace Rhino.Display
     public class RhinoPageView : RhinoView
     {
         public string PageName { get; internal set; }
-        public double PageWidth { get; internal set; }
-        public double PageHeight { get; internal set; }
+        internal double PageWidth, PageHeight;
     }
 }

@@ -26,7 +26,6 @@ namespace Rhino.Geometry
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public static Point3d Origin => new Point3d(0, 0, 0);
         public static Point3d Unset => new Point3d(double.NaN, double.NaN, double.NaN);
-        public bool IsValid => !double.IsNaN(X) && !double.IsNaN(Y) && !double.IsNaN(Z);
         public double DistanceTo(Point3d other) => (this - other).Length;
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d a, Vector3d v) => new Point3d(a.X + v.X, a.Y + v.Y, a.Z + v.Z);
