@@ -19,6 +19,7 @@ namespace HostStart
                 case "ord": return OrdStart.Run(args);
                 case "navisworks": return NavisworksStart.Run(args);
                 case "rhino": return RhinoStart.Run(args);
+                case "c3d": return C3dStart.Run(args);
             }
             Console.Error.WriteLine("usage: HostStart <tekla> [args]  |  HostStart send <pipe> '<json>'");
             return 2;
