@@ -21,7 +21,7 @@ namespace HostStart
                 case "rhino": return RhinoStart.Run(args);
                 case "c3d": return C3dStart.Run(args);
             }
-            Console.Error.WriteLine("usage: HostStart <tekla> [args]  |  HostStart send <pipe> '<json>'");
+            Console.Error.WriteLine("usage: HostStart <tekla|navisworks|rhino|revit|dynamo|ord|c3d> [args]  |  HostStart send <pipe> '<json>'");
             return 2;
         }
 
