@@ -83,10 +83,9 @@ namespace CadTools
             Point2 vertex = IntersectLines(first, second);
             Point2 normalA = PickNormalTowards(first, vertex, towards);
             Point2 normalB = PickNormalTowards(second, vertex, towards);
-            // The centre is offset by radius along both normals, not by radius / sin(half-angle);
-            // only for perpendicular lines is it exactly radius from each line (e.g. 90° corner,
-            // R=10 gives a centre 10 from each line).
-            Point2 apex = vertex + normalA * radius + normalB * radius;
+            // The centre lies on the bisector, radius from each line: the sum of the two normals
+            // reaches 1 + nA·nB along either of them (e.g. 90° corner, R=10 gives a centre 10 from each line).
+            Point2 apex = vertex + (normalA + normalB) * (radius / (1 + normalA.Dot(normalB)));
             Point2 pointA = ProjectOntoLine(apex, first);
             Point2 pointB = ProjectOntoLine(apex, second);
             double angleStart = Math.Atan2(pointA.Y - apex.Y, pointA.X - apex.X);
