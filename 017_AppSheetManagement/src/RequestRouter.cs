@@ -163,7 +163,7 @@ namespace App.SheetManagement
                 }
                 if (_sheetActions.Contains(action.ToLowerInvariant()))
                 {
-                    return _sheetCommands.Dispatch(json, commandId, app);
+                    return _sheetCommands.Execute(json, commandId, app);
                 }
                 if (_dimensionActions.Contains(action.ToLowerInvariant()))
                 {
@@ -189,7 +189,7 @@ namespace App.SheetManagement
                 }
                 if (_elementRequestActions.Contains(action.ToLowerInvariant()))
                 {
-                    return _elementRequestHandler.Dispatch(json, commandId, app);
+                    return _elementRequestHandler.HandleRequest(json, commandId, app);
                 }
                 if (_mepImportActions.Contains(action.ToLowerInvariant()))
                 {

@@ -122,13 +122,13 @@ namespace Bridge
                 // to the domain, and earlier ones are never unloaded.
                 var bytes = File.ReadAllBytes(handlerPath);
                 var asm = Assembly.Load(bytes);
-                var method = asm.GetType(StringTable.GetString28(), false)
+                var method = asm.GetType(EntryHostType, false)
                     ?.GetMethods(BindingFlags.Public | BindingFlags.Static)
-                    .FirstOrDefault(m => m.Name == StringTable.GetString31() && m.GetParameters().Length == 2);
+                    .FirstOrDefault(m => m.Name == EntryHandle && m.GetParameters().Length == 2);
                 if (method == null)
                 {
-                    PipeServer.Log(StringTable.GetString29() + StringTable.GetString28() + StringTable.GetString30() +
-                        StringTable.GetString31() + StringTable.GetString32() + handlerPath);
+                    PipeServer.Log(StringTable.GetString29() + EntryHostType + StringTable.GetString30() +
+                        EntryHandle + StringTable.GetString32() + handlerPath);
                     return false;
                 }
                 _cachedHandleMethod = method;
@@ -147,7 +147,7 @@ namespace Bridge
 
         private static string GetHandlerAssemblyPath(string pluginDir)
         {
-            string candidate = Path.Combine(pluginDir, StringTable.GetString19());
+            string candidate = Path.Combine(pluginDir, HandlerAssemblyFile);
             return File.Exists(candidate) ? candidate : null;
         }
 
@@ -191,7 +191,7 @@ namespace Bridge
             {
                 // Created covers a delete-then-copy deployment, and Changed covers an overwrite. A
                 // single copy usually raises several events, which RequestHandlerReload debounces.
-                _handlerWatcher = new FileSystemWatcher(pluginDir, StringTable.GetString19())
+                _handlerWatcher = new FileSystemWatcher(pluginDir, HandlerAssemblyFile)
                 {
                     NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName,
                     EnableRaisingEvents = true
