@@ -360,8 +360,8 @@ namespace App.SheetManagement
                 JObject pair = entry as JObject ?? JObject.FromObject(entry);
                 tagPairs.Add(new
                 {
-                    originalId = pair[StringTable.dvs()]?.ToObject<long>() ?? 0L,
-                    newId = pair[StringTable.dvt()]?.ToObject<long>() ?? 0L
+                    originalId = pair["originalId"]?.ToObject<long>() ?? 0L,
+                    newId = pair["newId"]?.ToObject<long>() ?? 0L
                 });
             }
 
@@ -1165,9 +1165,9 @@ namespace App.SheetManagement
                         JObject pair = entry as JObject ?? JObject.FromObject(entry);
                         // Pairs are read back through JObject because they come in as anonymous
                         // objects.
-                        if (!long.TryParse(pair[StringTable.dvs()]?.ToString(), out long originalId))
+                        if (!long.TryParse(pair["originalId"]?.ToString(), out long originalId))
                             continue;
-                        if (!long.TryParse(pair[StringTable.dvt()]?.ToString(), out long newId))
+                        if (!long.TryParse(pair["newId"]?.ToString(), out long newId))
                             continue;
 
                         Element newElement = doc.GetElement(new ElementId(newId));

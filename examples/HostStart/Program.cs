@@ -15,6 +15,7 @@ namespace HostStart
                     Console.WriteLine(PipeClient.Send(args[1], args[2]));
                     return 0;
                 case "tekla": return TeklaStart.Run(args);
+                case "revit": return RevitStart.Run(args);
             }
             Console.Error.WriteLine("usage: HostStart <tekla> [args]  |  HostStart send <pipe> '<json>'");
             return 2;

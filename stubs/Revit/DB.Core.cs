@@ -244,7 +244,8 @@ namespace Autodesk.Revit.DB
         public Document Document { get; internal set; } = null!;
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public string UniqueId => $"{Document?.Guid ?? Guid.Empty}-{Id.Value:x8}";
-        public virtual string Name { get => _name; set => _name = value ?? ""; }
+        /// <summary>An element with no name of its own goes by its type's name.</summary>
+        public virtual string Name { get => _name.Length == 0 && TypeId != ElementId.InvalidElementId ? Document?.GetElement(TypeId)?.Name ?? "" : _name; set => _name = value ?? ""; }
         public Category? Category => Document?.Settings.Categories.Find(CategoryValue);
         internal BuiltInCategory CategoryValue { get; set; } = BuiltInCategory.INVALID;
         public virtual Location? Location { get; internal set; }

@@ -151,7 +151,9 @@ namespace Autodesk.Revit.DB
     public class Family : Element
     {
         internal readonly List<ElementId> SymbolIds = new List<ElementId>();
-        public Category? FamilyCategory => Category;
+        /// <summary>The family's category; the family element itself has none, so it is no instance of it.</summary>
+        public Category? FamilyCategory => Document.Settings.Categories.Find(FamilyCategoryValue);
+        internal BuiltInCategory FamilyCategoryValue { get; set; } = BuiltInCategory.INVALID;
         public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(SymbolIds);
     }
 

@@ -164,7 +164,7 @@ namespace Autodesk.Revit.StandIn
             var category = categoryToken.Type == JTokenType.Integer ? (BuiltInCategory)(long)categoryToken : (BuiltInCategory)Enum.Parse(typeof(BuiltInCategory), (string)categoryToken!);
             var types = (content["types"] as JArray ?? new JArray()).Where(t => onlySymbol == null || (string?)t["name"] == onlySymbol).ToList();
             if (types.Count == 0 || document.All<Family>().Any(f => f.Name == name)) return null;
-            var family = document.Add(new Family { CategoryValue = category });
+            var family = document.Add(new Family { FamilyCategoryValue = category });
             family.Name = name;
             foreach (var t in types)
             {
