@@ -20,6 +20,7 @@ namespace HostStart
                 case "navisworks": return NavisworksStart.Run(args);
                 case "rhino": return RhinoStart.Run(args);
                 case "c3d": return C3dStart.Run(args);
+                case "revit": return RevitStart.Run(args);
             }
             Console.Error.WriteLine("usage: HostStart <tekla|navisworks|rhino|revit|dynamo|ord|c3d> [args]  |  HostStart send <pipe> '<json>'");
             return 2;
