@@ -15,9 +15,14 @@ namespace HostStart
                     Console.WriteLine(PipeClient.Send(args[1], args[2]));
                     return 0;
                 case "tekla": return TeklaStart.Run(args);
+                case "dynamo": return DynamoStart.Run(args);
+                case "ord": return OrdStart.Run(args);
+                case "navisworks": return NavisworksStart.Run(args);
+                case "rhino": return RhinoStart.Run(args);
                 case "c3d": return C3dStart.Run(args);
+                case "revit": return RevitStart.Run(args);
             }
-            Console.Error.WriteLine("usage: HostStart <tekla> [args]  |  HostStart send <pipe> '<json>'");
+            Console.Error.WriteLine("usage: HostStart <tekla|navisworks|rhino|revit|dynamo|ord|c3d> [args]  |  HostStart send <pipe> '<json>'");
             return 2;
         }
 
