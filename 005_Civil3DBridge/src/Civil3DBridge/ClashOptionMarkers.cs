@@ -26,8 +26,9 @@ public static class ClearMitigationOptionsCommand
                 // label) are moved to the chosen layer; every other option's
                 // objects are erased.
                 var handles = new List<string>();
-                var ptHandle = opt["polyline_handle"]?.Value<string>();
-                var lblHandle = opt["label_handle"]?.Value<string>();
+                // show_mitigation_options writes them as entityHandle / labelHandle.
+                var ptHandle = (opt["polyline_handle"] ?? opt["entityHandle"])?.Value<string>();
+                var lblHandle = (opt["label_handle"] ?? opt["labelHandle"])?.Value<string>();
                 if (!string.IsNullOrEmpty(ptHandle)) handles.Add(ptHandle);
                 if (!string.IsNullOrEmpty(lblHandle)) handles.Add(lblHandle);
 

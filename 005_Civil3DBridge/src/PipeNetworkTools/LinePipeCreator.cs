@@ -36,9 +36,9 @@ namespace JalraRel.C3D.Automation.Commands.PipeNetwork
                 if (!pipeId.IsValid)
                     return JsonConvert.SerializeObject(new { success = false, error = "AddLinePipe failed." });
                 var pipe = tr.GetObject(pipeId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Pipe;
-                // The id is returned as the decimal form of the handle, which stays the same
-                // across sessions, unlike the ObjectId.
-                return JsonConvert.SerializeObject(new { success = true, pipe_id = pipeId.Handle.Value.ToString(), pipe_name = pipe?.Name });
+                // The id is returned as the handle (hex), which stays the same across sessions,
+                // unlike the ObjectId.
+                return JsonConvert.SerializeObject(new { success = true, pipe_id = pipeId.Handle.ToString(), pipe_name = pipe?.Name });
             } catch (System.Exception ex) {
                 return JsonConvert.SerializeObject(new { success = false, error = ex.Message });
             }

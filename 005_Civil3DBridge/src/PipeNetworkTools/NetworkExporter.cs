@@ -107,16 +107,16 @@ namespace JalraRel.C3D.Automation.Commands.PipeNetwork
                         try { pipeFamily = pipe.PartFamilyName; } catch { }
                         try { pipeSize = pipe.PartSizeName; } catch { }
 
-                        // Handles are written as decimal strings of Handle.Value. An end that is
-                        // not connected to a structure gives a null handle rather than an error.
+                        // Handles are written as hex, the form the handle parser reads. An end that
+                        // is not connected to a structure gives a null handle rather than an error.
                         pipes.Add(new
                         {
-                            handle = pipe.Handle.Value.ToString(),
+                            handle = pipe.Handle.ToString(),
                             name = pipe.Name,
                             part_family = pipeFamily,
                             part_size = pipeSize,
-                            start_structure_handle = pipe.StartStructureId.IsValid ? pipe.StartStructureId.Handle.Value.ToString() : null,
-                            end_structure_handle = pipe.EndStructureId.IsValid ? pipe.EndStructureId.Handle.Value.ToString() : null
+                            start_structure_handle = pipe.StartStructureId.IsValid ? pipe.StartStructureId.Handle.ToString() : null,
+                            end_structure_handle = pipe.EndStructureId.IsValid ? pipe.EndStructureId.Handle.ToString() : null
                         });
                     }
                     catch { /* skip one bad part; keep enumerating the rest */ }
@@ -140,7 +140,7 @@ namespace JalraRel.C3D.Automation.Commands.PipeNetwork
 
                         structures.Add(new
                         {
-                            handle = structure.Handle.Value.ToString(),
+                            handle = structure.Handle.ToString(),
                             name = structure.Name,
                             part_family = structFamily,
                             part_size = structSize

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -709,7 +710,9 @@ namespace JalraRel.C3D.Automation.Pipes
 
             // ---------- Stage H: export_params_report ----------
             req.OutputPath = (string)(jo["outputPath"]);
-            req.Handles    = (jo["handles"] as JArray)?.ToObject<string[]>();
+            // clear_mitigation_options sends option objects under this key (its own parser reads
+            // them); only plain values are handles here.
+            req.Handles    = (jo["handles"] as JArray)?.OfType<JValue>().Select(v => (string)v).ToArray();
 
             // ---------- Stage H: sheet_manager_v2 ----------
             req.SurfaceDescription = (string)(jo["surfaceDescription"]);

@@ -10,7 +10,7 @@ namespace JalraRel.C3D.Automation.Commands.Params
 {
     internal static partial class ParamsHelper
     {
-        public static NetworkStateFlags GetNetworkFlags(object network) => throw new NotImplementedException("phase B, issue 13");
+        public static NetworkStateFlags GetNetworkFlags(object network) => new NetworkStateFlags { IsStormNetwork = GetBoolProperty(network, "IsStormNetwork"), IsStormLateralNetwork = GetBoolProperty(network, "IsStormLateralNetwork"), IsStormMainNetwork = GetBoolProperty(network, "IsStormMainNetwork"), IsGravityNetwork = GetBoolProperty(network, "IsGravityNetwork") };
         public static ConstructionFlags GetConstructionFlags(DBObject obj) => throw new NotImplementedException("phase B, issue 15");
         public static string GetId(ObjectId id) => throw new NotImplementedException("phase B, issue 15");
 

@@ -172,7 +172,7 @@ namespace JalraRel.C3D.Automation.Commands.PipeNetwork
             }
         }
 
-        private static ObjectId FindProfileView(Transaction tr, Database db, string nameOrAlignment)
+        internal static ObjectId FindProfileView(Transaction tr, Database db, string nameOrAlignment)
         {
             if (string.IsNullOrWhiteSpace(nameOrAlignment))
             {

@@ -53,7 +53,7 @@ namespace JalraRel.C3D.Automation.Commands.PipeNetwork
                 return JsonConvert.SerializeObject(new
                 {
                     success = true,
-                    structure_id = newId.Handle.Value.ToString(),
+                    structure_id = newId.Handle.ToString(),
                     structure_name = structure != null ? structure.Name : null
                 });
             }
