@@ -43,13 +43,16 @@ namespace Autodesk.Civil.DatabaseServices
     public sealed partial class Network : Entity
     {
         /// <summary>A new, empty gravity network of that name in model space (names are unique among networks).</summary>
-        public static ObjectId Create(Database database, string networkName)
+        public static ObjectId Create(Database database, string networkName) => AddNamed(database, new Network { Name = networkName });
+
+        /// <summary>Appends a new gravity or pressure network to model space unless its name is blank or taken.</summary>
+        internal static ObjectId AddNamed(Database database, Entity network)
         {
-            if (string.IsNullOrWhiteSpace(networkName)) throw new ArgumentException("A network name is required.");
+            if (string.IsNullOrWhiteSpace(network.Name)) throw new ArgumentException("A network name is required.");
             var ms = ApplicationServices.CivilDocument.ModelSpace(database);
-            if (ms.Entities.Any(e => (e is Network || e is PressurePipeNetwork) && string.Equals(((Entity)e).Name, networkName, StringComparison.OrdinalIgnoreCase)))
-                throw new ArgumentException("A network named '" + networkName + "' already exists.");
-            return ms.AppendEntity(new Network { Name = networkName });
+            if (ms.Entities.Any(e => (e is Network || e is PressurePipeNetwork) && string.Equals(((Entity)e).Name, network.Name, StringComparison.OrdinalIgnoreCase)))
+                throw new ArgumentException("A network named '" + network.Name + "' already exists.");
+            return ms.AppendEntity(network);
         }
 
         private IEnumerable<Part> Parts => ApplicationServices.CivilDocument.ModelSpace(Database).Entities.OfType<Part>().Where(p => p.NetworkId == ObjectId);
@@ -148,14 +151,7 @@ namespace Autodesk.Civil.DatabaseServices
     public sealed partial class PressurePipeNetwork : Entity
     {
         /// <summary>A new, empty pressure network of that name in model space (names are unique among networks).</summary>
-        public static ObjectId Create(Database database, string networkName)
-        {
-            if (string.IsNullOrWhiteSpace(networkName)) throw new ArgumentException("A network name is required.");
-            var ms = ApplicationServices.CivilDocument.ModelSpace(database);
-            if (ms.Entities.Any(e => (e is Network || e is PressurePipeNetwork) && string.Equals(((Entity)e).Name, networkName, StringComparison.OrdinalIgnoreCase)))
-                throw new ArgumentException("A network named '" + networkName + "' already exists.");
-            return ms.AppendEntity(new PressurePipeNetwork { Name = networkName });
-        }
+        public static ObjectId Create(Database database, string networkName) => Network.AddNamed(database, new PressurePipeNetwork { Name = networkName });
 
         /// <summary>A straight pressure pipe along the line; each end that meets a free end of another
         /// pipe of the network (within 1 mm) is joined to it.</summary>
