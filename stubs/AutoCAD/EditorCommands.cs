@@ -3,8 +3,9 @@
 //   FILLET ["R" radius] [options] handle1 handle2   - two lines meet with a tangent arc (radius 0: a corner)
 //   CHAMFER ["D" distance] [options] handle1 handle2 - two lines meet with a bevel line at that distance
 // Each line keeps its part away from where the two meet. Any other name runs the [CommandMethod]
-// of that name in the loaded assemblies' [CommandClass] types, as the host runs a plug-in's command;
-// a name nothing defines is echoed as unknown.
+// of that name in the loaded assemblies' [CommandClass] types, as the host runs a plug-in's command
+// (the stand-in's own host commands read their prompt answers from Running); a name nothing defines
+// is echoed as unknown.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,6 +17,9 @@ namespace Autodesk.AutoCAD.EditorInput
 {
     internal static class StandInCommands
     {
+        /// <summary>The editor and arguments (prompt answers) of the [CommandMethod] running on this thread.</summary>
+        [ThreadStatic] internal static Tuple<Editor, object[]> Running;
+
         public static void Run(Editor ed, object[] args)
         {
             if (args == null || args.Length == 0) return;
@@ -25,7 +29,9 @@ namespace Autodesk.AutoCAD.EditorInput
             {
                 var command = FindCommand(name);
                 if (command == null) { ed.WriteMessage("\nUnknown command \"" + name + "\"."); return; }
-                command.Invoke(command.IsStatic ? null : Activator.CreateInstance(command.DeclaringType), null);
+                Running = Tuple.Create(ed, args);
+                try { command.Invoke(command.IsStatic ? null : Activator.CreateInstance(command.DeclaringType), null); }
+                finally { Running = null; }
                 return;
             }
             double size = 0;

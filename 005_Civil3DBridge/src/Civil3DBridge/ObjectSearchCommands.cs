@@ -24,8 +24,8 @@ namespace JalraRel.C3D.Automation.Commands.Params
             // All filters are lowercased once here and matched as substrings, so the comparison is
             // case-insensitive. A null filter means no filtering on that field.
             string name = payload!.ObjectType?.ToLowerInvariant();
-            // Despite its name, PropertyValue filters on the object handle, not on a property
-            // value.
+            // Despite its name, ObjectName ("objectName") filters on the object handle, not on
+            // the object's name.
             string propertyFilter = payload.ObjectName?.ToLowerInvariant();
             string layer = payload.LayerFilter?.ToLowerInvariant();
             // Limit counts results across model space and all Civil collections together, not per

@@ -1,15 +1,22 @@
-// Stand-in for the Civil 3D .NET API (COGO points, point groups, feature lines, TIN surface edits,
-// the document's settings): not the real product. Points are numbered from 1 in the order added;
-// a point group lists the point numbers it includes; surfaces take added vertices into their
-// triangulation; a feature line is a 3-D polyline whose elevations can be taken from a surface.
+// Stand-in for the Civil 3D .NET API (COGO points, point groups, feature lines, projections of
+// objects into profile views, the document's settings): not the real product. Points are numbered
+// from 1 in the order added and a number is used once; a point group holds the points its query
+// includes (listed numbers and ranges, and descriptions matching its wildcard patterns); a feature
+// line is a 3-D chain of points (PIs) in a site whose elevations can be taken from a surface; the
+// host command AECCPROJECTOBJECTSTOPROF puts one projection of each picked COGO point in the
+// picked profile view, at the point's station and elevation. TIN surface edits: CogoSurfaces.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using AcRuntimeException = Autodesk.AutoCAD.Runtime.Exception;
+
+[assembly: CommandClass(typeof(Autodesk.Civil.StandInCivilCommands))]
 
 namespace Autodesk.Civil.ApplicationServices
 {
@@ -40,7 +47,19 @@ namespace Autodesk.Civil.DatabaseServices
     /// <summary>A COGO point of model space.</summary>
     public sealed partial class CogoPoint : Entity
     {
-        public uint PointNumber { get; set; }
+        private uint _number;
+
+        /// <summary>A number another point of the drawing has is refused.</summary>
+        public uint PointNumber
+        {
+            get => _number;
+            set
+            {
+                if (Database != null && ApplicationServices.CivilDocument.ModelSpace(Database).Entities.OfType<CogoPoint>().Any(p => p != this && p.PointNumber == value))
+                    throw new ArgumentException("Point number " + value + " is already in use.");
+                _number = value;
+            }
+        }
         public string PointName { get; set; } = "";
         public double Easting { get; set; }
         public double Northing { get; set; }
@@ -79,17 +98,24 @@ namespace Autodesk.Civil.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>A named group of COGO points: the point numbers it includes.</summary>
+    /// <summary>A named group of COGO points: those its query includes.</summary>
     public sealed partial class PointGroup : Autodesk.AutoCAD.DatabaseServices.DBObject
     {
+        internal string RawMatch = "", FullMatch = "";
+        internal bool UseRawMatch, UseFullMatch;
+
         public string Name { get; set; } = "";
         public ObjectId PointStyleId { get; set; }
         /// <summary>Included point numbers as a list of numbers and ranges, e.g. "1-3,7".</summary>
         public string IncludeNumbers { get; set; } = "";
+        /// <summary>The group's query (its settings are the group's own).</summary>
+        public PointGroupQuery Query => new PointGroupQuery(this);
         public int StandInUpdateCount { get; private set; }
         public void Update() => StandInUpdateCount++;
 
-        /// <summary>The numbers of the existing points the group includes.</summary>
+        public uint[] PointNumbers => GetPointNumbers();
+
+        /// <summary>The numbers of the existing points the query includes, in order.</summary>
         public uint[] GetPointNumbers()
         {
             var wanted = new HashSet<uint>();
@@ -100,8 +126,27 @@ namespace Autodesk.Civil.DatabaseServices
                 else if (r.Length == 2 && uint.TryParse(r[0].Trim(), out var lo) && uint.TryParse(r[1].Trim(), out var hi))
                     for (uint n = lo; n <= hi && n >= lo; n++) wanted.Add(n);
             }
-            return ApplicationServices.CivilDocument.ModelSpace(Database).Entities.OfType<CogoPoint>().Select(p => p.PointNumber).Where(wanted.Contains).OrderBy(n => n).ToArray();
+            return ApplicationServices.CivilDocument.ModelSpace(Database).Entities.OfType<CogoPoint>()
+                .Where(p => wanted.Contains(p.PointNumber) || (UseRawMatch && Matches(p.RawDescription, RawMatch)) || (UseFullMatch && Matches(p.FullDescription, FullMatch)))
+                .Select(p => p.PointNumber).OrderBy(n => n).ToArray();
         }
+
+        /// <summary>Comma-separated wildcard patterns ('*' any text, '?' one character), without case.</summary>
+        private static bool Matches(string text, string patterns) =>
+            (patterns ?? "").Split(',').Select(p => p.Trim()).Where(p => p.Length > 0)
+                .Any(p => Regex.IsMatch(text ?? "", "^" + Regex.Escape(p).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase));
+    }
+
+    /// <summary>What a point group includes: point numbers, and points whose raw or full description matches.</summary>
+    public sealed partial class PointGroupQuery
+    {
+        private readonly PointGroup _group;
+        internal PointGroupQuery(PointGroup group) { _group = group; }
+        public string IncludeNumbers { get => _group.IncludeNumbers; set => _group.IncludeNumbers = value ?? ""; }
+        public string RawDescriptionMatchString { get => _group.RawMatch; set => _group.RawMatch = value ?? ""; }
+        public string FullDescriptionMatchString { get => _group.FullMatch; set => _group.FullMatch = value ?? ""; }
+        public bool UseRawDescriptionMatch { get => _group.UseRawMatch; set => _group.UseRawMatch = value; }
+        public bool UseFullDescriptionMatch { get => _group.UseFullMatch; set => _group.UseFullMatch = value; }
     }
 
     public sealed partial class PointGroupCollection : IEnumerable<ObjectId>
@@ -123,68 +168,132 @@ namespace Autodesk.Civil.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>A feature line: a 3-D chain of points in a site.</summary>
+    /// <summary>A feature line: a 3-D chain of points (PIs) in a site.</summary>
     public sealed partial class FeatureLine : Entity
     {
         internal List<Point3d> Points = new List<Point3d>();
         public ObjectId SiteId { get; internal set; }
         public double Length2D { get { double l = 0; for (int i = 1; i < Points.Count; i++) l += new Point2d(Points[i - 1].X, Points[i - 1].Y).GetDistanceTo(new Point2d(Points[i].X, Points[i].Y)); return l; } }
+        public int PICount => Points.Count;
 
-        /// <summary>Each point takes the surface's elevation under it (points off the surface keep theirs).</summary>
+        /// <summary>A feature line without points in the site, in model space.</summary>
+        public static ObjectId Create(string featureLineName, ObjectId siteId, ObjectId styleId)
+        {
+            if (!(siteId.Obj is Site site) || site.IsErased) throw new AcRuntimeException(ErrorStatus.InvalidInput, "siteId is not a site.");
+            return ApplicationServices.CivilDocument.ModelSpace(site.Database).AppendEntity(new FeatureLine { Name = featureLineName ?? "", SiteId = siteId, StyleId = styleId });
+        }
+
+        /// <summary>Adds a point at the end.</summary>
+        public void AddPI(Point3d point) { Database?.TransactionManager.Touch(this); Points.Add(point); }
+
+        public double GetElevationAt(int index) { Check(index); return Points[index].Z; }
+
+        public void SetElevationAt(int index, double elevation)
+        {
+            Check(index);
+            Database?.TransactionManager.Touch(this);
+            Points[index] = new Point3d(Points[index].X, Points[index].Y, elevation);
+        }
+
+        /// <summary>Each point takes the surface's elevation under it (points off the surface keep theirs);
+        /// asked to, points are first added where the line crosses the edges of a TIN surface's triangles.</summary>
         public void AssignElevationsFromSurface(ObjectId surfaceId, bool insertIntermediateGradeBreakPoints)
         {
             if (!(surfaceId.Obj is Surface s)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "Not a surface.");
             Database?.TransactionManager.Touch(this);
+            if (insertIntermediateGradeBreakPoints && s is TinSurface tin) Points = tin.StandInAddEdgeCrossings(Points);
             for (int i = 0; i < Points.Count; i++)
                 try { Points[i] = new Point3d(Points[i].X, Points[i].Y, s.FindElevationAtXY(Points[i].X, Points[i].Y)); } catch (AcRuntimeException) { }
+        }
+
+        private void Check(int index)
+        {
+            if (index < 0 || index >= Points.Count) throw new AcRuntimeException(ErrorStatus.OutOfRange, "No point " + index + " on the feature line.");
         }
 
         public override Extents3d GeometricExtents => Extents3d.Of(Points);
         public override void TransformBy(Matrix3d transform) => Points = Points.Select(p => p.TransformBy(transform)).ToList();
     }
 
-    public sealed partial class TinSurface
+    /// <summary>An object shown in a profile view at its station along the view's alignment and its elevation.</summary>
+    public sealed partial class ProfileProjection : Entity
     {
-        public void AddVertices(Point3dCollection points)
-        {
-            Database?.TransactionManager.Touch(this);
-            foreach (Point3d p in points) AddPoint(p.X, p.Y, p.Z);
-        }
-
-        public SurfaceDefinitionBreaklines BreaklinesDefinition => new SurfaceDefinitionBreaklines(this);
-        internal int StandInTriangleCount => Triangles().Count;
-    }
-
-    public abstract partial class Surface
-    {
-        /// <summary>The triangles of a TIN surface (none for other kinds).</summary>
-        public TinSurfaceTriangleCollection Triangles => new TinSurfaceTriangleCollection(this is TinSurface t ? t.StandInTriangleCount : 0);
-    }
-
-    /// <summary>The breaklines of a TIN surface: their vertices join the surface.</summary>
-    public sealed partial class SurfaceDefinitionBreaklines
-    {
-        private readonly TinSurface _surface;
-        internal SurfaceDefinitionBreaklines(TinSurface surface) { _surface = surface; }
-        public int Count { get; private set; }
-    }
-
-    public sealed partial class TinSurfaceTriangleCollection
-    {
-        internal TinSurfaceTriangleCollection(int count) { Count = count; }
-        public int Count { get; }
-    }
-
-    public sealed partial class TinVolumeSurface : Surface
-    {
-        public override double FindElevationAtXY(double x, double y) => throw new AcRuntimeException(ErrorStatus.PointNotOnEntity);
+        public ObjectId SourceId { get; internal set; }
+        public ObjectId ProfileViewId { get; internal set; }
+        public double Station { get; internal set; }
+        public double Elevation { get; internal set; }
+        /// <summary>The style name the command's settings held when the projection was made.</summary>
+        public string StyleName { get; internal set; } = "";
+        public Point3d Location { get; internal set; }
+        public override Extents3d GeometricExtents => new Extents3d(Location, Location);
+        public override void TransformBy(Matrix3d transform) => Location = Location.TransformBy(transform);
     }
 }
 
 namespace Autodesk.Civil.Settings
 {
-    /// <summary>The settings of the "project objects to profile" command (looked up by name).</summary>
+    /// <summary>The settings of the "project objects to profile" command (looked up by name): the styles it gives.</summary>
     public sealed partial class SettingsCmdProjectObjectsToProf
     {
+        public SettingsCmdProjectObjectsToProfStyles Styles { get; } = new SettingsCmdProjectObjectsToProfStyles();
+    }
+
+    public sealed partial class SettingsCmdProjectObjectsToProfStyles
+    {
+        public SettingsProperty<string> ProjectionStyle { get; } = new SettingsProperty<string> { Value = "Standard" };
+        public SettingsProperty<string> ProjectionLabelStyle { get; } = new SettingsProperty<string> { Value = "Standard" };
+    }
+
+    public sealed partial class SettingsProperty<T>
+    {
+        public T Value { get; set; }
+    }
+}
+
+namespace Autodesk.Civil
+{
+    /// <summary>The host's own Civil commands that the stand-in runs (see StandInCommands).</summary>
+    internal static class StandInCivilCommands
+    {
+        /// <summary>Projects the picked COGO points (the implied selection, or objects among the answers)
+        /// into the picked profile view: one projection each, at the point's station and elevation, with
+        /// the style of the command's settings. Points off the view's alignment or its station range are
+        /// left out. The implied selection is used up.</summary>
+        [CommandMethod("AECCPROJECTOBJECTSTOPROF")]
+        public static void ProjectObjectsToProfile()
+        {
+            var (ed, args) = (StandInCommands.Running.Item1, StandInCommands.Running.Item2);
+            var picked = new List<ObjectId>(ed.StandInImpliedSelection);
+            ed.SetImpliedSelection(new ObjectId[0]);
+            foreach (var a in args.Skip(1))
+                if (a is ObjectId id) picked.Add(id);
+                else if (a is SelectionSet ss) picked.AddRange(ss.GetObjectIds());
+            var points = picked.Where(id => id.Obj is DatabaseServices.CogoPoint && !id.IsErased).Distinct().ToList();
+            var view = picked.Select(id => id.Obj).OfType<DatabaseServices.ProfileView>().LastOrDefault(v => !v.IsErased);
+            if (points.Count == 0 || view == null) { ed.WriteMessage("\n*Invalid selection*: select COGO points, then a profile view."); return; }
+
+            var db = ed.Document.Database;
+            var alignment = view.AlignmentId.Obj as DatabaseServices.Alignment;
+            string style = ApplicationServices.CivilDocument.GetCivilDocument(db).Settings.GetSettings<Settings.SettingsCmdProjectObjectsToProf>().Styles.ProjectionStyle.Value;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                foreach (var id in points)
+                {
+                    var p = (DatabaseServices.CogoPoint)tr.GetObject(id, OpenMode.ForRead);
+                    double station = 0, offset = 0, x = 0, y = 0;
+                    try { alignment.StationOffset(p.Easting, p.Northing, ref station, ref offset); }
+                    catch (AcRuntimeException) { ed.WriteMessage("\nPoint " + p.PointNumber + " is off the alignment."); continue; }
+                    if (!view.FindXYAtStationAndElevation(station, p.Elevation, ref x, ref y)) { ed.WriteMessage("\nPoint " + p.PointNumber + " is outside the profile view."); continue; }
+                    var projection = new DatabaseServices.ProfileProjection
+                    {
+                        SourceId = id, ProfileViewId = view.ObjectId, Station = station, Elevation = p.Elevation,
+                        StyleName = style ?? "", Location = new Point3d(x, y, 0), Layer = view.Layer,
+                    };
+                    ApplicationServices.CivilDocument.ModelSpace(db).AppendEntity(projection);
+                    tr.AddNewlyCreatedDBObject(projection, true);
+                }
+                tr.Commit();
+            }
+        }
     }
 }
