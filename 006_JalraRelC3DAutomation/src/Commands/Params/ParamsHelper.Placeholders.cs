@@ -1,18 +1,21 @@
-// PHASE A PLACEHOLDER (issues 13 and 15): members that 005's callers of CommandResult (now
-// ParamsHelper) call and that its file lacks: GetNetworkFlags and the storm/gravity flags
-// (ListPipeNetworksCommand, GetNetworkPartsCommand; issue 13), GetConstructionFlags and GetId
-// (FindObjectsCommand; issue 15). Written only with the members called, so the assembly compiles
-// whole; each body throws until phase B. Never merged to main in this form.
-using System;
-using Autodesk.AutoCAD.DatabaseServices;
-
+// The members that 005's callers of CommandResult (now ParamsHelper) call and that its file lacks,
+// for the pipe networks (ListPipeNetworksCommand, GetNetworkPartsCommand): GetNetworkFlags and the
+// storm/gravity flags the callers read. Issue 15's members are written in ParamsHelper.Objects.cs.
 namespace JalraRel.C3D.Automation.Commands.Params
 {
     internal static partial class ParamsHelper
     {
-        public static NetworkStateFlags GetNetworkFlags(object network) => new NetworkStateFlags { IsStormNetwork = GetBoolProperty(network, "IsStormNetwork"), IsStormLateralNetwork = GetBoolProperty(network, "IsStormLateralNetwork"), IsStormMainNetwork = GetBoolProperty(network, "IsStormMainNetwork"), IsGravityNetwork = GetBoolProperty(network, "IsGravityNetwork") };
-        public static ConstructionFlags GetConstructionFlags(DBObject obj) => throw new NotImplementedException("phase B, issue 15");
-        public static string GetId(ObjectId id) => throw new NotImplementedException("phase B, issue 15");
+        /// <summary>
+        /// Like GetReferenceFlags: each flag is the network's own bool property of that name, and
+        /// stays null on a network that does not expose it.
+        /// </summary>
+        public static NetworkStateFlags GetNetworkFlags(object network) => new NetworkStateFlags
+        {
+            IsStormNetwork = GetBoolProperty(network, "IsStormNetwork"),
+            IsStormLateralNetwork = GetBoolProperty(network, "IsStormLateralNetwork"),
+            IsStormMainNetwork = GetBoolProperty(network, "IsStormMainNetwork"),
+            IsGravityNetwork = GetBoolProperty(network, "IsGravityNetwork"),
+        };
 
         public sealed partial class NetworkStateFlags
         {
@@ -20,14 +23,6 @@ namespace JalraRel.C3D.Automation.Commands.Params
             public bool? IsStormLateralNetwork;
             public bool? IsStormMainNetwork;
             public bool? IsGravityNetwork;
-        }
-
-        public sealed class ConstructionFlags
-        {
-            public bool? AutoDefined;
-            public bool? IsEditable;
-            public bool? IsGeometryEditable;
-            public bool? AllowsSmartRegen;
         }
     }
 }
