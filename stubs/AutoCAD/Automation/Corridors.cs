@@ -1,7 +1,9 @@
-// Stand-in for the Civil 3D .NET API (corridors, baselines, regions, targets, assemblies and
-// subassemblies, sites): not the real product. Corridors are not solved: the stand-in keeps the
-// baselines, regions and targets that are set, and Rebuild only counts rebuilds. Assemblies hold
-// groups of subassemblies; stock subassemblies are imported by name.
+// Stand-in for the Civil 3D .NET API (corridors, baselines, regions, targets, corridor surfaces,
+// sites): not the real product. Corridors are not solved: Rebuild lays each region's assembly
+// (CorridorsAssemblies.cs) across the baseline at the region's stations: the centre on the
+// alignment at the profile's elevation, each side's subassemblies one after the other at their
+// widths and slopes; a subassembly whose width target is set reaches out to where the target
+// crosses the section. Corridor surfaces are TIN surfaces of the points on their link codes.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -23,9 +25,11 @@ namespace Autodesk.Civil.ApplicationServices
     {
         private AssemblyCollection _assemblies;
         private SubassemblyCollection _subassemblies;
+        private CorridorCollection _corridors;
 
         public AssemblyCollection AssemblyCollection => _assemblies ?? (_assemblies = new AssemblyCollection(Database));
         public SubassemblyCollection SubassemblyCollection => _subassemblies ?? (_subassemblies = new SubassemblyCollection(Database));
+        public CorridorCollection CorridorCollection => _corridors ?? (_corridors = new CorridorCollection(Database));
 
         public ObjectIdCollection GetSiteIds()
         {
@@ -38,13 +42,55 @@ namespace Autodesk.Civil.ApplicationServices
 
 namespace Autodesk.Civil.DatabaseServices
 {
+    /// <summary>The drawing's corridors (entities of model space).</summary>
+    public sealed partial class CorridorCollection : IEnumerable<ObjectId>
+    {
+        private readonly Database _db;
+        internal CorridorCollection(Database db) { _db = db; }
+        private IEnumerable<Corridor> Items => ApplicationServices.CivilDocument.ModelSpace(_db).Entities.OfType<Corridor>();
+        public int Count => Items.Count();
+
+        /// <summary>A new corridor with one baseline along the alignment and profile, and no regions yet.</summary>
+        public ObjectId Add(string corridorName, string baselineName, ObjectId alignmentId, ObjectId profileId)
+        {
+            if (string.IsNullOrWhiteSpace(corridorName)) throw new ArgumentException("A corridor name is required.");
+            if (Items.Any(c => string.Equals(c.Name, corridorName, StringComparison.OrdinalIgnoreCase)))
+                throw new AcRuntimeException(ErrorStatus.DuplicateRecordName, "A corridor named '" + corridorName + "' already exists.");
+            if (!(alignmentId.Obj is Alignment)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "alignmentId is not an alignment.");
+            if (!(profileId.Obj is Profile p) || p.AlignmentId != alignmentId) throw new AcRuntimeException(ErrorStatus.InvalidInput, "profileId is not a profile of the alignment.");
+            var corridor = new Corridor { Name = corridorName };
+            var id = ApplicationServices.CivilDocument.ModelSpace(_db).AppendEntity(corridor);
+            corridor.Baselines.Add(baselineName, alignmentId, profileId);
+            return id;
+        }
+
+        public IEnumerator<ObjectId> GetEnumerator() => Items.Select(c => c.ObjectId).ToList().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
     /// <summary>A corridor: baselines along alignments/profiles, each cut into regions that apply an assembly.</summary>
     public sealed partial class Corridor : Entity
     {
         internal List<Baseline> BaselineList = new List<Baseline>();
+        internal List<CorridorSurface> SurfaceList = new List<CorridorSurface>();
         public BaselineCollection Baselines => new BaselineCollection(this);
+        public CorridorSurfaceCollection CorridorSurfaces => new CorridorSurfaceCollection(this);
+        public bool RebuildAutomatic { get; set; }
         public int StandInRebuildCount { get; private set; }
-        public void Rebuild() { Database?.TransactionManager.Touch(this); StandInRebuildCount++; }
+
+        /// <summary>Lays the sections of every region again, then remakes the corridor surfaces from them.</summary>
+        public void Rebuild()
+        {
+            Database?.TransactionManager.Touch(this);
+            StandInRebuildCount++;
+            foreach (var b in BaselineList) b.Build();
+            foreach (var s in SurfaceList) s.Build();
+        }
+
+        /// <summary>The point codes of the built sections, in the order first met.</summary>
+        public string[] GetPointCodes() => BaselineList.SelectMany(b => b.SectionList).SelectMany(s => s.Points).Select(p => p.Code).Distinct().ToArray();
+        public string[] GetLinkCodes() => BaselineList.SelectMany(b => b.SectionList).SelectMany(s => s.Links).Select(l => l.Code).Distinct().ToArray();
+
         public override Extents3d GeometricExtents
         {
             get
@@ -78,10 +124,25 @@ namespace Autodesk.Civil.DatabaseServices
     {
         internal Corridor Corridor;
         internal List<BaselineRegion> Regions = new List<BaselineRegion>();
+        internal List<CorridorSection> SectionList = new List<CorridorSection>();
         public string Name { get; set; } = "";
         public ObjectId AlignmentId { get; set; }
         public ObjectId ProfileId { get; set; }
         public BaselineRegionCollection BaselineRegions => new BaselineRegionCollection(this);
+        /// <summary>The sections of the last rebuild, in station order.</summary>
+        public IReadOnlyList<CorridorSection> Sections => SectionList.AsReadOnly();
+
+        internal void Build()
+        {
+            SectionList = new List<CorridorSection>();
+            if (!(AlignmentId.Obj is Alignment a) || a.IsErased) return;
+            var profile = ProfileId.Obj as Profile;
+            foreach (var r in Regions)
+                if (r.AssemblyId.Obj is Assembly asm && !asm.IsErased)
+                    foreach (var st in r.Stations(a))
+                        SectionList.Add(CorridorSection.Lay(a, profile, r, asm, st));
+            SectionList.Sort((x, y) => x.Station.CompareTo(y.Station));
+        }
     }
 
     public sealed partial class BaselineRegionCollection : IEnumerable<BaselineRegion>
@@ -92,6 +153,8 @@ namespace Autodesk.Civil.DatabaseServices
         public BaselineRegion this[int index] => _baseline.Regions[index];
         public BaselineRegion Add(string regionName, ObjectId assemblyId, double startStation, double endStation)
         {
+            if (!(assemblyId.Obj is Assembly)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "assemblyId is not an assembly.");
+            if (endStation <= startStation) throw new AcRuntimeException(ErrorStatus.InvalidInput, "A region must end after it starts.");
             _baseline.Corridor?.Database?.TransactionManager.Touch(_baseline.Corridor);
             var r = new BaselineRegion { Name = regionName, AssemblyId = assemblyId, StartStation = startStation, EndStation = endStation, Baseline = _baseline };
             _baseline.Regions.Add(r);
@@ -104,21 +167,52 @@ namespace Autodesk.Civil.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>A station range of a baseline that applies one assembly; its targets are kept as set.</summary>
+    /// <summary>A station range of a baseline that applies one assembly at a section every Frequency
+    /// stations (plus its ends); its targets are kept per subassembly and target parameter.</summary>
     public sealed partial class BaselineRegion
     {
         internal Baseline Baseline;
-        private List<SubassemblyTargetInfo> _targets = new List<SubassemblyTargetInfo>();
+        private double _start, _end, _frequency = 10.0;
+        private ObjectId _assemblyId;
+        private Dictionary<string, ObjectId[]> _targets = new Dictionary<string, ObjectId[]>(StringComparer.OrdinalIgnoreCase);
         public string Name { get; set; } = "";
-        public ObjectId AssemblyId { get; set; }
-        public double StartStation { get; set; }
-        public double EndStation { get; set; }
-        /// <summary>A copy of the region's targets; changes reach the region through SetTargets.</summary>
-        public SubassemblyTargetInfoCollection GetTargets() => new SubassemblyTargetInfoCollection(_targets.Select(t => t.Copy()).ToList());
+        public ObjectId AssemblyId { get => _assemblyId; set { Touch(); _assemblyId = value; } }
+        public double StartStation { get => _start; set { Touch(); _start = value; } }
+        public double EndStation { get => _end; set { Touch(); _end = value; } }
+        public double Frequency
+        {
+            get => _frequency;
+            set { if (!(value > 0)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "Frequency must be positive."); Touch(); _frequency = value; }
+        }
+
+        private void Touch() => Baseline?.Corridor?.Database?.TransactionManager.Touch(Baseline.Corridor);
+        private static string Key(string subassembly, string parameter) => subassembly + "\n" + parameter;
+
+        internal IEnumerable<double> Stations(Alignment a)
+        {
+            double s = Math.Max(_start, a.StartingStation), e = Math.Min(_end, a.EndingStation);
+            for (double st = s; st < e - 1e-6; st += _frequency) yield return st;
+            if (e >= s) yield return e;
+        }
+
+        internal ObjectId[] TargetsOf(string subassembly, string parameter) => _targets.TryGetValue(Key(subassembly, parameter), out var ids) ? ids : new ObjectId[0];
+
+        /// <summary>One entry per target parameter of each subassembly of the region's assembly, with the objects it targets.</summary>
+        public SubassemblyTargetInfoCollection GetTargets()
+        {
+            var list = new List<SubassemblyTargetInfo>();
+            if (AssemblyId.Obj is Assembly asm)
+                foreach (var sub in asm.Chain())
+                    foreach (var (display, type) in sub.Stock.Targets)
+                        list.Add(new SubassemblyTargetInfo { DisplayName = display, TargetType = type, SubassemblyName = sub.Name, TargetIds = new ObjectIdCollection(TargetsOf(sub.Name, display)) });
+            return new SubassemblyTargetInfoCollection(list);
+        }
+
         public void SetTargets(SubassemblyTargetInfoCollection targets)
         {
-            Baseline?.Corridor?.Database?.TransactionManager.Touch(Baseline.Corridor);
-            _targets = targets.Select(t => t.Copy()).ToList();
+            Touch();
+            foreach (var t in targets)
+                _targets[Key(t.SubassemblyName, t.DisplayName)] = (t.TargetIds ?? new ObjectIdCollection()).Cast<ObjectId>().ToArray();
         }
     }
 
@@ -132,96 +226,152 @@ namespace Autodesk.Civil.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>One target parameter of a subassembly in a region, and the objects it targets.</summary>
+    /// <summary>One target parameter of a subassembly in a region ("Offset", "Surface"), and the objects it targets.</summary>
     public sealed partial class SubassemblyTargetInfo
     {
         public string DisplayName { get; set; } = "";
         public string SubassemblyName { get; set; } = "";
+        public string TargetType { get; set; } = "";
         public ObjectIdCollection TargetIds { get; set; } = new ObjectIdCollection();
-        internal SubassemblyTargetInfo Copy() => new SubassemblyTargetInfo { DisplayName = DisplayName, SubassemblyName = SubassemblyName, TargetIds = new ObjectIdCollection(TargetIds.Cast<ObjectId>().ToArray()) };
     }
 
-    /// <summary>An assembly: a base point and groups of subassemblies attached to it.</summary>
-    public sealed partial class Assembly : Entity
+    /// <summary>One section of a baseline: the assembly's points and links laid at a station.</summary>
+    public sealed partial class CorridorSection
     {
-        internal List<AssemblyGroup> GroupList = new List<AssemblyGroup>();
-        public Point3d Location { get; set; }
-        public AssemblyGroupCollection Groups => new AssemblyGroupCollection(this);
+        public double Station { get; private set; }
+        public string RegionName { get; private set; } = "";
+        public IReadOnlyList<CorridorSectionPoint> Points { get; private set; }
+        public IReadOnlyList<CorridorSectionLink> Links { get; private set; }
 
-        /// <summary>Attaches a subassembly: to the last group, or to a new group when there is none.</summary>
-        public void AddSubassembly(ObjectId subassemblyId)
+        internal static CorridorSection Lay(Alignment a, Profile profile, BaselineRegion region, Assembly asm, double station)
         {
-            if (!(subassemblyId.Obj is Subassembly s)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "Not a subassembly.");
-            Database?.TransactionManager.Touch(this);
-            if (GroupList.Count == 0) GroupList.Add(new AssemblyGroup { Name = "(" + (GroupList.Count + 1) + ")" });
-            GroupList[GroupList.Count - 1].SubassemblyIds.Add(subassemblyId);
-            s.AssemblyId = ObjectId;
+            double cx = 0, cy = 0, rx = 0, ry = 0;
+            a.PointLocation(station, 0, ref cx, ref cy);
+            a.PointLocation(station, 1, ref rx, ref ry);
+            var right = new Vector3d(rx - cx, ry - cy, 0);
+            double z0 = 0;
+            if (profile != null) try { z0 = profile.ElevationAt(station); } catch (AcRuntimeException) { }
+            var points = new List<CorridorSectionPoint> { new CorridorSectionPoint("Crown", "Center", 0, z0, new Point3d(cx, cy, z0)) };
+            var links = new List<CorridorSectionLink>();
+            foreach (var g in asm.GroupList)
+            {
+                int sign = g.IsRight ? 1 : -1;
+                double off = 0, z = z0;
+                foreach (var sub in g.Subassemblies())
+                {
+                    var stock = sub.Stock;
+                    double width = sub.Width;
+                    var widthTargets = stock.Targets.Where(t => t.Type == "Offset").SelectMany(t => region.TargetsOf(sub.Name, t.Display)).ToArray();
+                    var reach = TargetOffset(widthTargets, new Point3d(cx, cy, 0), right, sign);
+                    if (reach.HasValue && reach.Value > off) width = reach.Value - off;
+                    double z1 = z + sub.Rise(width);
+                    var end = new Point3d(cx + right.X * sign * (off + width), cy + right.Y * sign * (off + width), z1);
+                    foreach (var sid in stock.Targets.Where(t => t.Type == "Surface").SelectMany(t => region.TargetsOf(sub.Name, t.Display)))
+                        if (sid.Obj is Surface s && !s.IsErased) try { z1 = s.FindElevationAtXY(end.X, end.Y); end = new Point3d(end.X, end.Y, z1); break; } catch (AcRuntimeException) { }
+                    var start = new Point3d(cx + right.X * sign * off, cy + right.Y * sign * off, z);
+                    string side = g.IsRight ? "Right" : "Left";
+                    points.Add(new CorridorSectionPoint(stock.InsideCode, side, sign * off, z, start));
+                    points.Add(new CorridorSectionPoint(stock.OutsideCode, side, sign * (off + width), z1, end));
+                    foreach (var code in stock.LinkCodes) links.Add(new CorridorSectionLink(code, side, start, end));
+                    off += width; z = z1;
+                }
+            }
+            return new CorridorSection { Station = station, RegionName = region.Name, Points = points, Links = links };
         }
 
-        public override Extents3d GeometricExtents => new Extents3d(Location, Location);
-        public override void TransformBy(Matrix3d transform) => Location = Location.TransformBy(transform);
+        /// <summary>Where the nearest target curve crosses the section line on one side, as a distance from the centre.</summary>
+        private static double? TargetOffset(ObjectId[] targets, Point3d centre, Vector3d right, int sign)
+        {
+            double? best = null;
+            var ray = new Line(centre, centre + right * (sign * 10000.0));
+            foreach (var id in targets)
+            {
+                if (!(id.Obj is Autodesk.AutoCAD.DatabaseServices.Entity e) || e.IsErased) continue;
+                var hits = new Point3dCollection();
+                e.IntersectWith(ray, Intersect.OnBothOperands, hits, IntPtr.Zero, IntPtr.Zero);
+                foreach (Point3d p in hits)
+                {
+                    double d = new Point3d(p.X, p.Y, 0).DistanceTo(centre);
+                    if (best == null || d < best) best = d;
+                }
+            }
+            return best;
+        }
     }
 
-    public sealed partial class AssemblyGroup
+    public sealed partial class CorridorSectionPoint
     {
-        internal List<ObjectId> SubassemblyIds = new List<ObjectId>();
-        public string Name { get; set; } = "";
-        public ObjectIdCollection GetSubassemblyIds() => new ObjectIdCollection(SubassemblyIds.Where(i => !i.IsErased).ToArray());
+        internal CorridorSectionPoint(string code, string side, double offset, double elevation, Point3d location) { Code = code; Side = side; Offset = offset; Elevation = elevation; Location = location; }
+        public string Code { get; }
+        /// <summary>"Left", "Right" or "Center".</summary>
+        public string Side { get; }
+        /// <summary>Signed distance from the baseline, right positive.</summary>
+        public double Offset { get; }
+        public double Elevation { get; }
+        public Point3d Location { get; }
     }
 
-    public sealed partial class AssemblyGroupCollection : IEnumerable<AssemblyGroup>
+    public sealed partial class CorridorSectionLink
     {
-        private readonly Assembly _assembly;
-        internal AssemblyGroupCollection(Assembly assembly) { _assembly = assembly; }
-        public int Count => _assembly.GroupList.Count;
-        public AssemblyGroup this[int index] => _assembly.GroupList[index];
-        public void Remove(AssemblyGroup group) { _assembly.Database?.TransactionManager.Touch(_assembly); _assembly.GroupList.Remove(group); }
-        public IEnumerator<AssemblyGroup> GetEnumerator() => _assembly.GroupList.ToList().GetEnumerator();
+        internal CorridorSectionLink(string code, string side, Point3d start, Point3d end) { Code = code; Side = side; Start = start; End = end; }
+        public string Code { get; }
+        public string Side { get; }
+        public Point3d Start { get; }
+        public Point3d End { get; }
+    }
+
+    public sealed partial class CorridorSurfaceCollection : IEnumerable<CorridorSurface>
+    {
+        private readonly Corridor _corridor;
+        internal CorridorSurfaceCollection(Corridor corridor) { _corridor = corridor; }
+        public int Count => _corridor.SurfaceList.Count;
+        public CorridorSurface this[string name] => _corridor.SurfaceList.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>A corridor surface with a TIN surface of that name in model space (empty until the corridor is rebuilt).</summary>
+        public CorridorSurface Add(string surfaceName)
+        {
+            if (string.IsNullOrWhiteSpace(surfaceName)) throw new ArgumentException("A surface name is required.");
+            var db = _corridor.Database;
+            if (ApplicationServices.CivilDocument.Of(db).GetSurfaceIds().Cast<ObjectId>().Any(id => string.Equals(((Surface)id.Obj).Name, surfaceName, StringComparison.OrdinalIgnoreCase)))
+                throw new AcRuntimeException(ErrorStatus.DuplicateRecordName, "A surface named '" + surfaceName + "' already exists.");
+            db.TransactionManager.Touch(_corridor);
+            var tin = new TinSurface(surfaceName) { Layer = _corridor.Layer };
+            var cs = new CorridorSurface { Name = surfaceName, SurfaceId = ApplicationServices.CivilDocument.ModelSpace(db).AppendEntity(tin), Corridor = _corridor };
+            _corridor.SurfaceList.Add(cs);
+            return cs;
+        }
+
+        public IEnumerator<CorridorSurface> GetEnumerator() => _corridor.SurfaceList.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>A subassembly: a named piece of an assembly made from a stock macro, with its parameters.</summary>
-    public sealed partial class Subassembly : Entity
+    /// <summary>A surface of a corridor: the section points on the links whose codes it holds.</summary>
+    public sealed partial class CorridorSurface
     {
-        public string StockKey { get; internal set; } = "";
-        public ObjectId AssemblyId { get; internal set; }
-        public Point3d Origin { get; set; }
-        public override Extents3d GeometricExtents => new Extents3d(Origin, Origin);
-        public override void TransformBy(Matrix3d transform) => Origin = Origin.TransformBy(transform);
-    }
+        internal Corridor Corridor;
+        internal List<string> Codes = new List<string>();
+        public string Name { get; internal set; } = "";
+        public ObjectId SurfaceId { get; internal set; }
+        public string[] LinkCodes => Codes.ToArray();
 
-    /// <summary>The drawing's assemblies (entities of model space), by name.</summary>
-    public sealed partial class AssemblyCollection : IEnumerable<ObjectId>
-    {
-        private readonly Database _db;
-        internal AssemblyCollection(Database db) { _db = db; }
-        private IEnumerable<Assembly> Items => ApplicationServices.CivilDocument.ModelSpace(_db).Entities.OfType<Assembly>();
-        public int Count => Items.Count();
-        public bool Contains(string name) => Items.Any(a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase));
-        public ObjectId this[string name] => Items.FirstOrDefault(a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase))?.ObjectId ?? throw new ArgumentException("Assembly '" + name + "' not found.");
-        public ObjectId Add(string name, AssemblyType type, Point3d location)
+        public void AddLinkCode(string linkCode)
         {
-            if (Contains(name)) throw new ArgumentException("An assembly named '" + name + "' already exists.");
-            return ApplicationServices.CivilDocument.ModelSpace(_db).AppendEntity(new Assembly { Name = name, Location = location });
+            if (string.IsNullOrWhiteSpace(linkCode)) throw new ArgumentException("A link code is required.");
+            if (!Codes.Contains(linkCode, StringComparer.OrdinalIgnoreCase)) Codes.Add(linkCode);
         }
-        public IEnumerator<ObjectId> GetEnumerator() => Items.Select(a => a.ObjectId).ToList().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
 
-    /// <summary>The drawing's subassemblies; stock ones are imported by their macro key.</summary>
-    public sealed partial class SubassemblyCollection : IEnumerable<ObjectId>
-    {
-        private readonly Database _db;
-        internal SubassemblyCollection(Database db) { _db = db; }
-        private IEnumerable<Subassembly> Items => ApplicationServices.CivilDocument.ModelSpace(_db).Entities.OfType<Subassembly>();
-        public int Count => Items.Count();
-        public ObjectId ImportStockSubassembly(string subassemblyName, string stockSubassemblyName, Point3d location)
+        internal void Build()
         {
-            if (string.IsNullOrWhiteSpace(stockSubassemblyName)) throw new ArgumentException("A stock subassembly name is required.");
-            return ApplicationServices.CivilDocument.ModelSpace(_db).AppendEntity(new Subassembly { Name = subassemblyName, StockKey = stockSubassemblyName, Origin = location });
+            if (!(SurfaceId.Obj is TinSurface tin) || tin.IsErased) return;
+            tin.Database?.TransactionManager.Touch(tin);
+            tin.Points.Clear();
+            foreach (var l in Corridor.BaselineList.SelectMany(b => b.SectionList).SelectMany(s => s.Links))
+                if (Codes.Contains(l.Code, StringComparer.OrdinalIgnoreCase))
+                {
+                    tin.AddPoint(l.Start.X, l.Start.Y, l.Start.Z);
+                    tin.AddPoint(l.End.X, l.End.Y, l.End.Z);
+                }
         }
-        public IEnumerator<ObjectId> GetEnumerator() => Items.Select(s => s.ObjectId).ToList().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>A site: the container of feature lines (and parcels) that interact with each other.</summary>
