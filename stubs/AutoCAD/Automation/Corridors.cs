@@ -270,8 +270,8 @@ namespace Autodesk.Civil.DatabaseServices
                         if (sid.Obj is Surface s && !s.IsErased) try { z1 = s.FindElevationAtXY(end.X, end.Y); end = new Point3d(end.X, end.Y, z1); break; } catch (AcRuntimeException) { }
                     var start = new Point3d(cx + right.X * sign * off, cy + right.Y * sign * off, z);
                     string side = g.IsRight ? "Right" : "Left";
-                    points.Add(new CorridorSectionPoint(stock.InsideCode, side, sign * off, z, start));
-                    points.Add(new CorridorSectionPoint(stock.OutsideCode, side, sign * (off + width), z1, end));
+                    points.Add(new CorridorSectionPoint(sub.InsideCode, side, sign * off, z, start));
+                    points.Add(new CorridorSectionPoint(sub.OutsideCode, side, sign * (off + width), z1, end));
                     foreach (var code in stock.LinkCodes) links.Add(new CorridorSectionLink(code, side, start, end));
                     off += width; z = z1;
                 }

@@ -217,7 +217,21 @@ namespace Autodesk.Civil.DatabaseServices
         public string StockKey { get; internal set; } = "";
         public ObjectId AssemblyId { get; internal set; }
         public Point3d Origin { get; set; }
+        private Dictionary<string, string> _renamedCodes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         internal StandInStock Stock => StandInStock.For(StockKey);
+        internal string InsideCode => _renamedCodes.TryGetValue(Stock.InsideCode, out var c) ? c : Stock.InsideCode;
+        internal string OutsideCode => _renamedCodes.TryGetValue(Stock.OutsideCode, out var c) ? c : Stock.OutsideCode;
+
+        /// <summary>Gives one of the subassembly's point codes another name.</summary>
+        public void RenameCode(string code, string newCode)
+        {
+            var stock = _renamedCodes.FirstOrDefault(p => string.Equals(p.Value, code, StringComparison.OrdinalIgnoreCase)).Key
+                ?? new[] { Stock.InsideCode, Stock.OutsideCode }.FirstOrDefault(c => string.Equals(c, code, StringComparison.OrdinalIgnoreCase) && !_renamedCodes.ContainsKey(c))
+                ?? throw new ArgumentException("The subassembly has no point code '" + code + "'.");
+            if (string.IsNullOrWhiteSpace(newCode)) throw new ArgumentException("A code is required.");
+            Database?.TransactionManager.Touch(this);
+            _renamedCodes[stock] = newCode;
+        }
 
         public SubassemblyParamCollection<double> ParamsDouble =>
             new SubassemblyParamCollection<double>(_doubles ?? (_doubles = Stock.Doubles.Select(d => new SubassemblyParam<double>(d.Name, d.Value)).ToList()));
@@ -246,8 +260,8 @@ namespace Autodesk.Civil.DatabaseServices
                 bool? right = g?.IsRight ?? Side != "Left";
                 return new[]
                 {
-                    new SubassemblyPoint(lay.Off0, lay.Z0, Stock.InsideCode) { Owner = this, Index = 0, IsConnected = g != null, RightSide = right },
-                    new SubassemblyPoint(lay.Off1, lay.Z1, Stock.OutsideCode) { Owner = this, Index = 1, IsConnected = !lay.Last, RightSide = right },
+                    new SubassemblyPoint(lay.Off0, lay.Z0, InsideCode) { Owner = this, Index = 0, IsConnected = g != null, RightSide = right },
+                    new SubassemblyPoint(lay.Off1, lay.Z1, OutsideCode) { Owner = this, Index = 1, IsConnected = !lay.Last, RightSide = right },
                 };
             }
         }
