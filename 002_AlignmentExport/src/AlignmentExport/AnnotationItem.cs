@@ -1,4 +1,4 @@
-namespace AlignmentExport
+namespace JalraRel.C3D.Automation.Commands.AssemblyLayout
 {
     /// <summary>
     /// One annotation entry: a titled item spanning a start/end offset, drawn on

@@ -1,4 +1,4 @@
-namespace AlignmentExport
+namespace JalraRel.C3D.Automation.Commands.AssemblyLayout
 {
     /// <summary>
     /// A collection of annotation entries with a shared spacing value.

@@ -4,11 +4,12 @@ using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
-using ProfileTools;
+using JalraRel.C3D.Automation.Commands.Params;
+using JalraRel.C3D.Automation.Config;
 using Curve = Autodesk.AutoCAD.DatabaseServices.Curve;
 using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 
-namespace AlignmentExport
+namespace JalraRel.C3D.Automation.Commands.AssemblyLayout
 {
     /// <summary>
     /// Samples model-space linework across an alignment centreline by casting a straight probe line
@@ -67,7 +68,7 @@ namespace AlignmentExport
                                 StartOffset = Math.Round(offset, 3),
                                 EndOffset = Math.Round(point.Z, 3),
                                 Layer = offset > 0.001 ? "left" : offset < -0.001 ? "right" : "center",
-                                Style = HandleConverter.ToHandleString(id),
+                                Style = ParamsHelper.HandleStr(id),
                                 Notes = entity.GetType().Name,
                             });
                         }
@@ -164,7 +165,7 @@ namespace AlignmentExport
                 return Array.Exists(expected, e => string.Equals(e, layer, StringComparison.OrdinalIgnoreCase));
             }
             return string.IsNullOrWhiteSpace(contains)
-                || ComponentCatalog.MatchesLayerPattern(layer, contains);
+                || LayerElementMap.LayerMatches(layer, contains);
         }
 
         private static Point3d GetPoint(Alignment alignment, double station)

@@ -7,7 +7,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
 using JalraRel.C3D.Automation.Config;
-using JalraRel.C3D.Automation.Geometry;
 using JalraRel.C3D.Automation.Pipes;
 using JalraRel.C3D.Automation.Signatures;
 using Newtonsoft.Json;
@@ -17,11 +16,11 @@ using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 namespace JalraRel.C3D.Automation.Commands.AssemblyLayout
 {
     /// <summary>
-    /// Reads a road's cross-section from the drawing's linework: at a station of an alignment, rays
-    /// to the left and right (scanRadius, default the automation's 50) meet the layers the layer
-    /// element map (layerMap, default LayerElementMap's rules) names; each crossing closes the
-    /// component that runs out to it from the one before. The components give the assembly signature
-    /// that create_assembly_from_signature takes.
+    /// Reads a road's cross-section from the drawing's linework: at a station of an alignment,
+    /// SectionSampler's probe (scanRadius each way, default the automation's 50) meets the linework;
+    /// the layers the layer element map (layerMap, default LayerElementMap's rules) names are kept,
+    /// and each crossing closes the component that runs out to it from the one before. The
+    /// components give the assembly signature that create_assembly_from_signature takes.
     /// </summary>
     internal static class CrossSectionLayoutCommand
     {
@@ -160,43 +159,29 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyLayout
 
         // ---- shared with RegionLayoutCompareCommand -------------------------------
 
-        /// <summary>The section at a station, or null when the station is off the alignment.</summary>
+        /// <summary>The section at a station (the linework SectionSampler meets), or null when the
+        /// station is off the alignment.</summary>
         internal static Cut Sample(Transaction tr, Database db, Alignment alignment, double station, double radius, List<LayerElementRule> rules)
         {
-            double x = 0, y = 0, rx = 0, ry = 0;
-            try
-            {
-                alignment.PointLocation(station, 0, ref x, ref y);
-                alignment.PointLocation(station, 1, ref rx, ref ry);
-            }
+            AnnotationSet set;
+            try { set = SectionSampler.SampleStation(tr, db, alignment, station, null, null, radius); }
             catch { return null; }
-            var centre = new Point3d(x, y, 0);
-            // The right normal is (Ty, -Tx), so the tangent is (-Ry, Rx).
-            var sample = new SectionSample(station, centre, new Vector3d(-(ry - y), rx - x, 0));
+            return FromHits(alignment, set, rules);
+        }
 
-            var layers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var ms = (BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace], OpenMode.ForRead);
-            foreach (ObjectId id in ms)
-                if (tr.GetObject(id, OpenMode.ForRead) is Entity e) layers.Add(e.Layer);
-
-            var cut = new Cut { Station = station, Centre = centre };
+        /// <summary>The sampler's hits (Title layer, StartOffset signed offset left positive, Layer the
+        /// side word) that the map names, per side from the centre outwards.</summary>
+        private static Cut FromHits(Alignment alignment, AnnotationSet set, List<LayerElementRule> rules)
+        {
+            double x = 0, y = 0;
+            alignment.PointLocation(set.Spacing, 0, ref x, ref y);
+            var cut = new Cut { Station = set.Spacing, Centre = new Point3d(x, y, 0) };
             foreach (var side in new[] { "Left", "Right" })
-            {
-                var (start, end) = sample.GetSectionRay(side == "Left", radius);
-                var hits = new List<(double, string, LayerElementRule)>();
-                foreach (var layer in layers)
-                {
-                    var rule = LayerElementMap.Match(layer, rules);
-                    if (rule == null || rule.Ignore) continue;
-                    if (!string.Equals(rule.Side, "both", StringComparison.OrdinalIgnoreCase) && !string.Equals(rule.Side, side, StringComparison.OrdinalIgnoreCase)) continue;
-                    foreach (var p in TargetFinder.FindIntersections(tr, db, start, end, layer))
-                    {
-                        double off = start.DistanceTo(p);
-                        if (off > 1e-6 && !hits.Any(h => h.Item2 == layer && Math.Abs(h.Item1 - off) < 1e-6)) hits.Add((off, layer, rule));
-                    }
-                }
-                cut.Sides[side] = hits.OrderBy(h => h.Item1).ToList();
-            }
+                cut.Sides[side] = set.Annotations
+                    .Where(a => string.Equals(a.Layer, side, StringComparison.OrdinalIgnoreCase))
+                    .Select(a => (Offset: Math.Abs(a.StartOffset), Layer: a.Title, Rule: LayerElementMap.Match(a.Title, rules)))
+                    .Where(h => h.Rule != null && !h.Rule.Ignore && (string.Equals(h.Rule.Side, "both", StringComparison.OrdinalIgnoreCase) || string.Equals(h.Rule.Side, side, StringComparison.OrdinalIgnoreCase)))
+                    .OrderBy(h => h.Offset).ToList();
             return cut;
         }
 
@@ -223,10 +208,9 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyLayout
             var rules = Rules(req);
             double radius = Radius(req);
             var regions = new List<StationRegion>();
-            foreach (var s in new SectionSampler(alignment, interval).Sample().Where(s => s.Station >= Math.Min(from, to) - 1e-6 && s.Station <= Math.Max(from, to) + 1e-6))
+            foreach (var set in SectionSampler.SampleRange(tr, db, alignment, Math.Min(from, to), Math.Max(from, to), interval, null, null, radius))
             {
-                var cut = Sample(tr, db, alignment, s.Station, radius, rules);
-                if (cut == null) continue;
+                var cut = FromHits(alignment, set, rules);
                 var last = regions.LastOrDefault();
                 if (last != null && last.SignatureHash == cut.Hash) { last.EndStation = cut.Station; last.StationCount++; continue; }
                 var comps = cut.Components().ToList();
