@@ -118,7 +118,6 @@ namespace C3DAutomation.Tests
             var inputs = Call("corridor_wizard", new { corridorAction = "list_profiles_and_assemblies", alignmentName = "Main St" });
             Assert.Equal(new[] { "FG" }, inputs["profiles"].Select(p => (string)p));
             Assert.Equal(new[] { "Urban" }, inputs["assemblies"].Select(a => (string)a));
-
             Assert.Equal("Profile 'XX' not found on alignment 'Main St'.", (string)Call("corridor_wizard", new { corridorAction = "create_corridor", alignmentName = "Main St", profileName = "XX", assemblyNames = new[] { "Urban" } })["errors"][0]);
         }
 
