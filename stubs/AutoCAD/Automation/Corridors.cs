@@ -153,7 +153,6 @@ namespace Autodesk.Civil.DatabaseServices
         public BaselineRegion this[int index] => _baseline.Regions[index];
         public BaselineRegion Add(string regionName, ObjectId assemblyId, double startStation, double endStation)
         {
-            if (!(assemblyId.Obj is Assembly)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "assemblyId is not an assembly.");
             if (endStation <= startStation) throw new AcRuntimeException(ErrorStatus.InvalidInput, "A region must end after it starts.");
             _baseline.Corridor?.Database?.TransactionManager.Touch(_baseline.Corridor);
             var r = new BaselineRegion { Name = regionName, AssemblyId = assemblyId, StartStation = startStation, EndStation = endStation, Baseline = _baseline };
