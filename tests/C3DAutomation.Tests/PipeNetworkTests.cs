@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.Civil.DatabaseServices;
 using HostStart;
 using JalraRel.C3D.Automation.Commands;
 using JalraRel.C3D.Automation.Pipes;
@@ -172,20 +171,11 @@ namespace C3DAutomation.Tests
         public void ClashMitigationOptionsAreShownFlaggedAndCleared()
         {
             BuildStorm();
-            using (var tr = Doc.Database.TransactionManager.StartTransaction())
-            {
-                // The user's corridor along Main St (no action here makes one).
-                var bt = (BlockTable)tr.GetObject(Doc.Database.BlockTableId, OpenMode.ForRead);
-                var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
-                var main = ms.Cast<ObjectId>().First(id => tr.GetObject(id, OpenMode.ForRead) is Alignment a && a.Name == "Main St");
-                var corridor = new Corridor { Name = "Main Corridor" };
-                ms.AppendEntity(corridor);
-                corridor.Baselines.Add("Baseline (1)", main, ObjectId.Null).BaselineRegions.Add("Region (1)", ObjectId.Null, 0, 300);
-                tr.Commit();
-            }
+            Assert.True((bool)Call("create_assembly", new { assemblyName = "Lane", components = new[] { new { subassemblyCode = "lane", width = 3.5 } } })["success"]);
+            Assert.True((bool)Call("corridor_wizard", new { corridorAction = "create_corridor", corridorName = "Main Corridor", alignmentName = "Main St", profileName = "FG", assemblyNames = new[] { "Lane" } })["success"]);
 
             var atCorridor = _pipe.Send("get_corridor_at_location", new { location = new { x = 120, y = -3 } });
-            Assert.Equal(new object[] { "Main Corridor", 120.0, 3.0, "Region (1)" },
+            Assert.Equal(new object[] { "Main Corridor", 120.0, 3.0, "Region-1" },
                          new object[] { (string)atCorridor["corridors"][0]["corridor_name"], (double)atCorridor["corridors"][0]["station"], (double)atCorridor["corridors"][0]["offset"], (string)atCorridor["corridors"][0]["region_name"] });
             Assert.Empty(_pipe.Send("get_corridor_at_location", new { location = new { x = 120, y = -30 } })["corridors"]);
 
