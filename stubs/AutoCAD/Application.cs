@@ -90,6 +90,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             var db = new Database(true, false);
             if (drawingFile != null) db.ReadDwgFile(drawingFile, FileOpenMode.OpenForReadAndAllShare, true, "");
+            else db.Filename = Path.GetFullPath(name); // a new drawing has a file name too, in the working folder
             var doc = new Document(name, db);
             Core.Application.DocumentManager.Add(doc);
             return doc;

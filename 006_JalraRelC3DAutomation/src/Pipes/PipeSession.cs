@@ -311,9 +311,9 @@ namespace JalraRel.C3D.Automation.Pipes
                         else
                         {
                             // The last resort: the whole request is treated as an AutomationConfig
-                            // and run through the engine. A request the dispatcher already refused
-                            // keeps that reply.
-                            if (reload != null) { response = reload; return; }
+                            // and run through the engine. A named action the dispatcher already
+                            // refused keeps that reply.
+                            if (reload != null && !string.IsNullOrWhiteSpace(rq.Action)) { response = reload; return; }
                             AutomationConfig config;
                             try
                             {
