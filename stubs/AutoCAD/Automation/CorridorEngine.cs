@@ -1,8 +1,7 @@
-// Stand-in for the Civil 3D .NET API (creating assemblies and corridors, as the corridor engine of
-// TT_CORRIDOR_AUTO / TT_CORRIDOR_AUTOCFG calls them, and the drawing's corridors as analyze_drawing
-// reads them): not the real product. A created assembly or corridor is a new model-space entity with
-// the given name; the corridor's baselines and regions are added afterwards (see Corridors.cs), and
-// nothing is solved.
+// Stand-in for the Civil 3D .NET API (creating an assembly, as the corridor engine of
+// TT_CORRIDOR_AUTO / TT_CORRIDOR_AUTOCFG calls it, and the drawing's corridors as analyze_drawing
+// reads them): not the real product. A created assembly is a new, empty model-space assembly with the
+// given name (its subassemblies: CorridorsAssemblies.cs; corridors: Corridors.cs).
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -23,12 +22,5 @@ namespace Autodesk.Civil.DatabaseServices
         /// <summary>A new, empty assembly named assemblyName with its base point at location.</summary>
         public static ObjectId Create(Database database, string assemblyName, Point3d location) =>
             ApplicationServices.CivilDocument.ModelSpace(database).AppendEntity(new Assembly { Name = assemblyName, Location = location });
-    }
-
-    public sealed partial class Corridor
-    {
-        /// <summary>A new corridor named corridorName, with no baselines yet.</summary>
-        public static ObjectId Create(Database database, string corridorName) =>
-            ApplicationServices.CivilDocument.ModelSpace(database).AppendEntity(new Corridor { Name = corridorName });
     }
 }
