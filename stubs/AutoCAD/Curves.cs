@@ -135,11 +135,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return result;
         }
 
-        /// <summary>Positive distances go to the left of the direction of travel (inside a counter-clockwise circle).</summary>
+        /// <summary>Positive distances go to the right of the direction of travel (outside a counter-clockwise circle), as the
+        /// automation's offset helpers take them (left negative, right positive).</summary>
         public virtual DBObjectCollection GetOffsetCurves(double offsetDist)
         {
             var result = new DBObjectCollection();
-            var segs = StandInCurveMath.OffsetChain(StandInSegs, offsetDist, IsClosedCurve);
+            var segs = StandInCurveMath.OffsetChain(StandInSegs, -offsetDist, IsClosedCurve);
             if (segs.Count == 0) return result;
             var c = FromSegs(segs, IsClosedCurve);
             c.CopyPropertiesFrom(this);

@@ -4,7 +4,7 @@ using Autodesk.Civil.DatabaseServices;
 using System;
 using System.Collections.Generic;
 
-namespace AlignmentExport
+namespace JalraRel.C3D.Automation.Commands
 {
     /// <summary>
     /// Builds a clean AutoCAD polyline from a Civil 3D alignment by walking the

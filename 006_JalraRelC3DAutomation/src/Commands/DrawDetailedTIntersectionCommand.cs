@@ -384,7 +384,7 @@ namespace JalraRel.C3D.Automation.Commands
                 -fullW, fullW,
                 d.StopWidthM,
                 stopLayer);
-            results.Add(new { leg = "stop_bar_minor", handle = stopHandle, layer = stopLayer, sta = stopSta, widthM = d.StopWidthM });
+            results.Add(new { role = "stop_bar_minor", leg = "stop_bar_minor", handle = stopHandle, layer = stopLayer, sta = stopSta, widthM = d.StopWidthM });
             return OkStep(
                 "draw_stop_bar",
                 new[] { "draw_curb_returns", "layerMap", "markings" },

@@ -285,8 +285,8 @@ namespace JalraRel.C3D.Automation.Commands
                         // "crosswalk" with id "north" is described as "crosswalk_north", while the
                         // stored id stays "north".
                         var role = JunctionSceneStore.DescribeRole(newId.StartsWith(family) ? newId : family + "_" + newId);
-                        var elements = scene["elements"] as JArray ?? new JArray();
-                        scene["elements"] = elements;
+                        var elements = scene["elements"] as JArray;
+                        if (elements == null) scene["elements"] = elements = new JArray();
                         // An existing element with the same id is left untouched, yet the op still
                         // queues its step or reports it unsupported.
                         if (JunctionSceneStore.FindElement(elements, newId) == null)

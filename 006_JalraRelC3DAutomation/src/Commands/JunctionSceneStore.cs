@@ -127,8 +127,9 @@ public static class JunctionSceneStore
             if (meta["junction"] != null) scene["junction"] = meta["junction"];
         }
 
-        var elements = (scene["elements"] as JArray) ?? new JArray();
-        scene["elements"] = elements;
+        // Set only when missing: assigning the array the scene already holds stores a copy.
+        var elements = scene["elements"] as JArray;
+        if (elements == null) scene["elements"] = elements = new JArray();
 
         // A null entity list still applies the meta merge above.
         if (entities == null) return scene;
