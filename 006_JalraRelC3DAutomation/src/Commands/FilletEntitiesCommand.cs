@@ -202,10 +202,11 @@ namespace JalraRel.C3D.Automation.Commands
                 tangentB = vertex + legB.DirIntoKeep * offset;
                 var bisector = (legA.DirIntoKeep + legB.DirIntoKeep).GetNormal();
                 double centerDist = radius / System.Math.Sin(angle / 2.0);
-                // Moving against the summed leg directions puts the centre on the side away from
-                // the legs, and centerOutside reports that as true for this branch. For example,
-                // at 90° with r = 10 the centre is about 14.14 m from the vertex.
-                center = vertex - bisector * centerDist;
+                // Moving along the summed leg directions puts the centre between the kept legs,
+                // r from each (so the arc meets both tangent points), and centerOutside reports
+                // that as true for this branch. For example, at 90° with r = 10 the centre is
+                // about 14.14 m from the vertex.
+                center = vertex + bisector * centerDist;
                 centerOutside = true;
             }
 
