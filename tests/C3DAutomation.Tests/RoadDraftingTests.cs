@@ -54,6 +54,8 @@ namespace C3DAutomation.Tests
         {
             var j = Call("find_plan_junctions")["junctions"].Single();
             Assert.Equal(("cross", 150.0, 0.0), ((string)j["kind"], (double)j["x"], (double)j["y"]));
+            var missing = Call("find_plan_junctions", new { alignmentNames = new[] { "Main St", "Elm St" } });
+            Assert.Equal((false, "Alignment 'Elm St' not found."), ((bool)missing["success"], (string)missing["errors"].Single()));
 
             Assert.Equal(150.0, (double)Step("resolve_junction")["majorStation"]);
             var bands = Step("draw_approach_bands");
