@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using JalraRel.C3D.Automation.Commands;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -9,9 +11,11 @@ namespace C3DAutomation.Tests
 {
     /// <summary>Road and intersection drafting (issue 12) on the stand-in drawing: Main St runs
     /// (0,0)-(300,0), Cross St (150,-100)-(150,100); offsets are right-positive, so Main St's right is -y.</summary>
-    public class RoadDraftingTests : Automation
+    public class RoadDraftingTests : Automation, IDisposable
     {
         public RoadDraftingTests() : base(true) { }
+
+        public void Dispose() => File.Delete(JunctionSceneStore.ScenePath(_junction));
 
         private static readonly object LayerMap = new
         {
