@@ -6,6 +6,7 @@
 //                 | {"type":"text","position","text","height","rotation"} ]   (each may have "layer"),
 //   "alignments": [ {"name","startStation","vertices":[{"x","y","bulge"}],"profiles":[{"name","pvis":[{"station","elevation"}]}]} ],
 //   "surfaces":   [ {"name","points":[{"x","y","z"}]} ] }
+// (blocks, layouts and view frames: see Automation/Sheets.cs)
 using System;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
@@ -15,7 +16,7 @@ using Ac = Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    internal static class StandInDrawingFile
+    internal static partial class StandInDrawingFile
     {
         public static void Read(Ac.Database db, string json)
         {
@@ -69,6 +70,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 foreach (JObject v in (JArray)s["points"]) surface.AddPoint((double)v["x"], (double)v["y"], (double)v["z"]);
                 ms.AppendEntity(surface);
             }
+            ReadSheets(db, root);
         }
 
         private static string EnsureLayer(Ac.Database db, string name)

@@ -444,6 +444,20 @@ namespace JalraRel.C3D.Automation.Commands
                 if (req.IsGetActiveSelection)
                     return JalraRel.C3D.Automation.Commands.Params.GetActiveSelectionCommand.Run(doc, db);
 
+                // The branches only 005's router held, in its order: point probe, xref repath (own
+                // lock and transaction), underlay list, DGN import (own lock and transactions).
+                if (req.Action == "select_at_point")
+                    return EntityProbe.FindEntitiesAtPoint(doc, db, req);
+
+                if (req.Action == "fix_xref_paths")
+                    return XrefPathCommands.FixXrefPaths(doc, db, req);
+
+                if (req.Action == "list_underlays")
+                    return InTx(doc, db, tr => UnderlayList.Build(tr, db, req));
+
+                if (req.Action == "dgn_import")
+                    return DgnImporter.ImportDgn(doc, db, req);
+
                 if (req.IsFindObjects)
                     return InTx(doc, db, tr => JalraRel.C3D.Automation.Commands.Params.FindObjectsCommand.Run(tr, db, req));
 

@@ -441,10 +441,15 @@ namespace JalraRel.C3D.Automation.Pipes
         [JsonProperty("timeoutMs")]
         public int? TimeoutMs { get; set; }
 
-        // PHASE A PLACEHOLDER (issue 14): the DGN model, mapping setup and units answers of
-        // dgn_import; which request keys carry them is decided with that job.
+        /// <summary>dgn_import's answers to -DGNIMPORT: the DGN model, the mapping setup and the units (the
+        /// keys its reply echoes them under).</summary>
+        [JsonProperty("model")]
         public string SourceName { get; set; }
+
+        [JsonProperty("mapping")]
         public string TargetName { get; set; }
+
+        [JsonProperty("units")]
         public string TextValue { get; set; }
 
         /// <summary>true for find_objects</summary>
@@ -723,6 +728,9 @@ namespace JalraRel.C3D.Automation.Pipes
             req.Reload = (bool?)jo["reload"];
             req.FilePath = (string)jo["filePath"];
             req.TimeoutMs = (int?)jo["timeoutMs"];
+            req.SourceName = (string)jo["model"];
+            req.TargetName = (string)jo["mapping"];
+            req.TextValue = (string)jo["units"];
             req.Regen = (bool?)jo["regen"];
 
             // Keys not read above are never copied; they are still available through RawJson.

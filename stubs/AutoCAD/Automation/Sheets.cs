@@ -1,13 +1,18 @@
-// Stand-in for the AutoCAD .NET API (layouts, the layout manager, paper space viewports, views, plot
-// settings, annotation scales, raster images): not the real product. A drawing starts with the
-// "Model" layout and one paper layout "Layout1"; each paper layout has its own paper space block.
+// Stand-in for the AutoCAD / Civil 3D .NET API (layouts, the layout manager, paper space viewports, views, plot
+// settings, annotation scales, raster images, plan production view frames): not the real product. A drawing
+// starts with the "Model" layout and one paper layout "Layout1"; each paper layout has its own paper space block.
 // Plotting and view display are not rebuilt: what is set is kept and read back.
+// The stand-in drawing file (DrawingFile.cs) may also hold, read here:
+//   "blocks":     [ {"name","attributes":[{"tag","text","position","height","invisible"}]} ]
+//   "layouts":    [ {"name","inserts":[{"block","position","attributes":{"TAG":"value"}}]} ]   (paper layouts, made when new)
+//   "viewFrames": [ {"name","alignment","startStation","endStation","height","layer"} ]   (along the alignment's chord)
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
+using Newtonsoft.Json.Linq;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
@@ -85,6 +90,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             { "ANSI_E_(34.00_x_44.00_Inches)", new Point2d(1117.6, 863.6) }, { "ISO_A4_(297.00_x_210.00_MM)", new Point2d(297, 210) },
             { "ISO_A3_(420.00_x_297.00_MM)", new Point2d(420, 297) }, { "ISO_A2_(594.00_x_420.00_MM)", new Point2d(594, 420) },
             { "ISO_A1_(841.00_x_594.00_MM)", new Point2d(841, 594) }, { "ISO_A0_(1189.00_x_841.00_MM)", new Point2d(1189, 841) },
+            { "ARCH_C_(24.00_x_18.00_Inches)", new Point2d(609.6, 457.2) }, { "ARCH_D_(36.00_x_24.00_Inches)", new Point2d(914.4, 609.6) },
+            { "ARCH_E_(48.00_x_36.00_Inches)", new Point2d(1219.2, 914.4) },
         };
 
         public void RefreshLists(PlotSettings settings) { }
@@ -148,9 +155,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>A new paper layout with its own (empty) paper space block, last in tab order.</summary>
-        public ObjectId CreateLayout(string newLayoutName)
+        public ObjectId CreateLayout(string newLayoutName) => CreateLayout(Db, newLayoutName);
+
+        internal static ObjectId CreateLayout(Database db, string newLayoutName)
         {
-            var db = Db;
             var d = Dict(db);
             if (string.IsNullOrWhiteSpace(newLayoutName) || d.Contains(newLayoutName)) throw new Runtime.Exception(ErrorStatus.DuplicateRecordName, "Layout '" + newLayoutName + "' exists or is not a valid name.");
             var bt = (BlockTable)db.BlockTableId.Obj;
@@ -328,5 +336,103 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public override void TransformBy(Matrix3d transform) =>
             Orientation = new CoordinateSystem3d(Orientation.Origin.TransformBy(transform), Orientation.Xaxis.TransformBy(transform), Orientation.Yaxis.TransformBy(transform));
+    }
+}
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    /// <summary>The sheet part of the stand-in drawing file: block definitions with attributes, inserts of them on
+    /// paper layouts (with their attribute references, as an insert makes them) and view frames.</summary>
+    internal static partial class StandInDrawingFile
+    {
+        static partial void ReadSheets(Database db, JObject root);
+        static partial void ReadSheets(Database db, JObject root)
+        {
+            var bt = (BlockTable)db.BlockTableId.Obj;
+            foreach (JObject b in root["blocks"] as JArray ?? new JArray())
+            {
+                var btr = new BlockTableRecord { Name = (string)b["name"] };
+                bt.Add(btr);
+                foreach (JObject a in b["attributes"] as JArray ?? new JArray())
+                    btr.AppendEntity(new AttributeDefinition { Tag = (string)a["tag"], TextString = (string)a["text"] ?? "", Position = P(a["position"]), Height = (double?)a["height"] ?? 2.5, Invisible = (bool?)a["invisible"] ?? false });
+            }
+
+            foreach (JObject l in root["layouts"] as JArray ?? new JArray())
+            {
+                string name = (string)l["name"];
+                var dict = (DBDictionary)db.LayoutDictionaryId.Obj;
+                var layout = (Layout)(dict.Contains(name) ? dict.GetAt(name) : LayoutManager.CreateLayout(db, name)).Obj;
+                var space = (BlockTableRecord)layout.BlockTableRecordId.Obj;
+                foreach (JObject i in l["inserts"] as JArray ?? new JArray())
+                {
+                    var def = (BlockTableRecord)bt[(string)i["block"]].Obj;
+                    var br = new BlockReference(P(i["position"]), def.ObjectId);
+                    space.AppendEntity(br);
+                    foreach (var ad in def.Entities.OfType<AttributeDefinition>().Where(d => !d.Invisible))
+                    {
+                        var ar = new AttributeReference();
+                        ar.SetAttributeFromBlock(ad, br.BlockTransform);
+                        ar.TextString = (string)i["attributes"]?[ad.Tag] ?? ar.TextString;
+                        br.AttributeCollection.AppendAttribute(ar);
+                    }
+                }
+            }
+
+            foreach (JObject f in root["viewFrames"] as JArray ?? new JArray())
+            {
+                var alignmentId = Civil.ApplicationServices.CivilDocument.Of(db).GetAlignmentIds().Cast<ObjectId>()
+                    .First(id => ((Civil.DatabaseServices.Alignment)id.Obj).Name == (string)f["alignment"]);
+                Civil.ApplicationServices.CivilDocument.ModelSpace(db).AppendEntity(
+                    Civil.DatabaseServices.ViewFrame.Along(alignmentId, (double)f["startStation"], (double)f["endStation"], (double?)f["height"] ?? 100, (string)f["name"], EnsureLayer(db, (string)f["layer"] ?? "0")));
+            }
+        }
+    }
+}
+
+namespace Autodesk.Civil.DatabaseServices
+{
+    using Autodesk.AutoCAD.DatabaseServices;
+
+    /// <summary>A plan production view frame: a Width x Height rectangle whose Ocs origin is its lower-left
+    /// corner and whose X axis runs along the alignment from StartStation to EndStation.</summary>
+    public sealed partial class ViewFrame : Entity
+    {
+        public ObjectId AlignmentId { get; internal set; }
+        public double StartStation { get; internal set; }
+        public double EndStation { get; internal set; }
+        public double Width { get; internal set; }
+        public double Height { get; internal set; }
+        public CoordinateSystem3d Ocs { get; internal set; }
+
+        /// <summary>The frame over the chord between the two stations, height across it, centred on the alignment.</summary>
+        internal static ViewFrame Along(ObjectId alignmentId, double startStation, double endStation, double height, string name, string layer)
+        {
+            var a = (Alignment)alignmentId.Obj;
+            double x1 = 0, y1 = 0, x2 = 0, y2 = 0;
+            a.PointLocation(startStation, 0, ref x1, ref y1);
+            a.PointLocation(endStation, 0, ref x2, ref y2);
+            var along = new Vector3d(x2 - x1, y2 - y1, 0);
+            var x = along.GetNormal();
+            var y = new Vector3d(-x.Y, x.X, 0);
+            return new ViewFrame
+            {
+                Name = name ?? "", Layer = layer, AlignmentId = alignmentId, StartStation = startStation, EndStation = endStation,
+                Width = along.Length, Height = height, Ocs = new CoordinateSystem3d(new Point3d(x1, y1, 0) - y * (height / 2), x, y),
+            };
+        }
+
+        private IEnumerable<Point3d> Corners
+        {
+            get
+            {
+                var o = Ocs.Origin; var u = Ocs.Xaxis * Width; var v = Ocs.Yaxis * Height;
+                return new[] { o, o + u, o + u + v, o + v };
+            }
+        }
+
+        public override Extents3d GeometricExtents => Extents3d.Of(Corners);
+
+        public override void TransformBy(Matrix3d transform) =>
+            Ocs = new CoordinateSystem3d(Ocs.Origin.TransformBy(transform), Ocs.Xaxis.TransformBy(transform).GetNormal(), Ocs.Yaxis.TransformBy(transform).GetNormal());
     }
 }
