@@ -373,10 +373,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public static partial class HostApplicationServices
     {
         private static Database _working;
+        private static object _workingIn;
+        /// <summary>A database set here stays the working one while the same drawing is active; another drawing
+        /// becoming active makes its database the working one.</summary>
         public static Database WorkingDatabase
         {
-            get => _working ?? Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database;
-            set => _working = value;
+            get { var active = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument; return _working != null && _workingIn == active ? _working : active?.Database; }
+            set { _working = value; _workingIn = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument; }
         }
     }
 

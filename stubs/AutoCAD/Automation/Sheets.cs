@@ -203,7 +203,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// (view center, view height, twist); its scale is paper height / view height.</summary>
     public sealed partial class Viewport : Entity
     {
-        private double? _customScale;
         public Point3d CenterPoint { get; set; }
         public double Width { get; set; } = 100;
         public double Height { get; set; } = 100;
@@ -228,11 +227,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        /// <summary>Setting the scale sets the view height (paper height / scale) and makes the scale custom.</summary>
+        /// <summary>Paper height over view height; setting it sets the view height and makes the scale custom.</summary>
         public double CustomScale
         {
-            get => _customScale ?? (ViewHeight > 0 ? Height / ViewHeight : 1);
-            set { _customScale = value; if (value > 0) ViewHeight = Height / value; StandardScale = StandardScaleType.CustomScale; }
+            get => ViewHeight > 0 ? Height / ViewHeight : 1;
+            set { if (value > 0) ViewHeight = Height / value; StandardScale = StandardScaleType.CustomScale; }
         }
 
         public override Extents3d GeometricExtents =>
