@@ -176,7 +176,7 @@ namespace C3D.Tests
         public void LayoutSampleAndXrefJobs()
         {
             var a = Draft("analyze_layout_sample", new { path = DrawingFile });
-            Assert.Equal(14, (int)a["entityCount"]);
+            Assert.Equal(17, (int)a["entityCount"]);
             var parcels = a["layers"].Single(l => (string)l["name"] == "C-PARCEL");
             Assert.Equal(2, (int)parcels["closedCount"]);
             Assert.Equal(900.0, (double)parcels["meanArea"]);
