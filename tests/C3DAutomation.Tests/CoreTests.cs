@@ -158,7 +158,11 @@ namespace C3DAutomation.Tests
                 try { Directory.Delete(deploy, true); } catch { }
             }
             Assert.Null(failure);
-            Assert.ThrowsAny<Exception>(() => PipeClient.Send("C3D_Styles_MCP", "{\"action\":\"ping\"}", timeoutMs: 500));
+            // Stopped: the pipe is gone, or (under Mono, while its socket closes) connects but never answers.
+            string afterStop;
+            try { afterStop = PipeClient.Send("C3D_Styles_MCP", "{\"action\":\"ping\"}", timeoutMs: 500); }
+            catch (Exception) { afterStop = ""; }
+            Assert.Equal("", afterStop);
         }
     }
 }
