@@ -289,8 +289,9 @@ namespace JalraRel.C3D.Automation.Commands
                         if (!string.IsNullOrWhiteSpace(req.AlignmentName))
                             req.AlignmentNames = new[] { req.AlignmentName };
                     }
-                    // Bridge raw JSON profileName → proposedProfileName if not already set
-                    if (string.IsNullOrWhiteSpace(req.ProposedProfileName) && !string.IsNullOrWhiteSpace(req.ProfileName))
+                    // Bridge raw JSON profileName → proposedProfileName if not already set (Parse
+                    // fills "FG" when the key is absent, so the raw key is what tells)
+                    if (string.IsNullOrWhiteSpace((string)JObject.Parse(req.RawJson)["proposedProfileName"]) && !string.IsNullOrWhiteSpace(req.ProfileName))
                         req.ProposedProfileName = req.ProfileName;
                     // Normalize MCP-style flat params into EditProfileCommand fields
                     if (string.IsNullOrWhiteSpace(req.EditAction))

@@ -1,8 +1,10 @@
 // Stand-in for the Civil 3D .NET API (alignments, profiles, profile views and their styles): not the
 // real product. Alignment geometry comes from the core's alignment (lines and arcs, stationed along
-// its length); profiles are PVI lists (tangents between them, symmetric parabolas where a curve
-// length is set); a profile view maps station/elevation linearly to drawing X/Y from its location.
-// Styles are named objects in per-kind collections; a new drawing has one "Standard" of each kind.
+// its length; directions are bearings, radians clockwise from north); new alignments are made
+// empty or from a polyline and grown by fixed lines and arcs. Profiles are PVI lists (tangents
+// between them, symmetric parabolas where a curve length is set); a profile view maps
+// station/elevation linearly to drawing X/Y from its location. Styles are named objects in
+// per-kind collections; a new drawing has one "Standard" of each kind.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -29,6 +31,14 @@ namespace Autodesk.Civil.DatabaseServices
     public enum AlignmentSubEntityType { Line = 1, Arc = 2, Spiral = 3 }
     public enum AlignmentEntityType { Line = 257, Arc = 258, Spiral = 259 }
     public enum ElevationRangeType { Automatic = 0, UserSpecified = 1 }
+    /// <summary>How a profile was made: laid out by PVIs, or sampled from a surface.</summary>
+    public enum ProfileType { Layout = 0, FromSurface = 1 }
+
+    /// <summary>The polyline a new alignment follows.</summary>
+    public sealed partial class PolylineOptions
+    {
+        public ObjectId PlineId { get; set; }
+    }
 
     public abstract partial class Entity
     {
@@ -37,6 +47,36 @@ namespace Autodesk.Civil.DatabaseServices
 
     public sealed partial class Alignment
     {
+        /// <summary>An alignment without geometry yet.</summary>
+        internal Alignment(string name) { Name = name; }
+
+        /// <summary>An empty alignment on the named layer with the named style ("" = the first style).</summary>
+        public static ObjectId Create(ApplicationServices.CivilDocument document, string alignmentName, string siteName, string layerName, string styleName, string labelSetName)
+            => StandInAdd(document, new Alignment(alignmentName), layerName, styleName);
+
+        /// <summary>A new alignment along the options' polyline (lines and arcs kept), by layer and style names.</summary>
+        public static ObjectId Create(ApplicationServices.CivilDocument document, PolylineOptions polylineOptions, string alignmentName, string siteName, string layerName, string styleName, string labelSetName)
+        {
+            if (!(polylineOptions.PlineId.Obj is Curve source) || source.IsErased || source.StandInSegs.Count == 0)
+                throw new AcRuntimeException(ErrorStatus.InvalidInput, "PlineId is not a polyline.");
+            return StandInAdd(document, new Alignment(alignmentName, source.StandInSegs), layerName, styleName);
+        }
+
+        private static ObjectId StandInAdd(ApplicationServices.CivilDocument document, Alignment alignment, string layerName, string styleName)
+        {
+            var db = document.Database;
+            if (document.GetAlignmentIds().Cast<ObjectId>().Any(id => string.Equals(((Alignment)id.Obj).Name, alignment.Name, StringComparison.OrdinalIgnoreCase)))
+                throw new AcRuntimeException(ErrorStatus.DuplicateRecordName, "An alignment named '" + alignment.Name + "' already exists.");
+            if (!string.IsNullOrEmpty(layerName))
+            {
+                if (!((LayerTable)db.LayerTableId.Obj).Has(layerName)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "No layer '" + layerName + "'.");
+                alignment.Layer = layerName;
+            }
+            var styles = document.Styles.AlignmentStyles;
+            alignment.StyleId = !string.IsNullOrEmpty(styleName) && styles.Contains(styleName) ? styles[styleName] : styles[0];
+            return ApplicationServices.CivilDocument.ModelSpace(db).AppendEntity(alignment);
+        }
+
         /// <summary>One entity per line or arc of the alignment, numbered from 1.</summary>
         public AlignmentEntityCollection Entities
         {
@@ -54,15 +94,21 @@ namespace Autodesk.Civil.DatabaseServices
             }
         }
 
-        /// <summary>Adds a straight piece; it continues the chain from its last point (a gap is closed by a straight join).</summary>
-        internal AlignmentEntity StandInAppendLine(Point3d start, Point3d end)
+        /// <summary>Adds a straight piece (bulge 0) or an arc; it continues the chain from its last point
+        /// (a gap is closed by a straight join).</summary>
+        internal AlignmentEntity StandInAppend(Point3d start, Point3d end, double bulge)
         {
             Database?.TransactionManager.Touch(this);
             if (_vertices.Count == 0 || Math.Abs(_vertices[_vertices.Count - 1].X - start.X) > 1e-9 || Math.Abs(_vertices[_vertices.Count - 1].Y - start.Y) > 1e-9)
                 _vertices.Add((start.X, start.Y, 0));
+            var last = _vertices[_vertices.Count - 1];
+            _vertices[_vertices.Count - 1] = (last.X, last.Y, bulge);
             _vertices.Add((end.X, end.Y, 0));
             return Entities[Entities.Count - 1];
         }
+
+        /// <summary>Bearing of a direction: radians clockwise from north (+Y), 0..2π.</summary>
+        internal static double Bearing(Vector3d d) => StandInCurveMath.Norm(Math.Atan2(d.X, d.Y));
     }
 
     public partial class AlignmentEntityCollection : IEnumerable<AlignmentEntity>
@@ -70,7 +116,30 @@ namespace Autodesk.Civil.DatabaseServices
         private readonly Alignment _owner;
         private readonly List<AlignmentEntity> _items;
         internal AlignmentEntityCollection(Alignment owner, List<AlignmentEntity> items) { _owner = owner; _items = items; }
-        public AlignmentLine AddFixedLine(Point3d startPoint, Point3d endPoint) => (AlignmentLine)_owner.StandInAppendLine(startPoint, endPoint);
+        public AlignmentLine AddFixedLine(Point3d startPoint, Point3d endPoint) => (AlignmentLine)_owner.StandInAppend(startPoint, endPoint, 0);
+
+        /// <summary>The arc from startPoint through passPoint to endPoint.</summary>
+        public AlignmentArc AddFixedCurve(Point3d startPoint, Point3d passPoint, Point3d endPoint)
+        {
+            double ax = startPoint.X, ay = startPoint.Y, bx = passPoint.X, by = passPoint.Y, cx = endPoint.X, cy = endPoint.Y;
+            double d = 2 * (ax * (by - cy) + bx * (cy - ay) + cx * (ay - by));
+            if (Math.Abs(d) < 1e-12) throw new AcRuntimeException(ErrorStatus.InvalidInput, "The three points are on one line.");
+            double ux = ((ax * ax + ay * ay) * (by - cy) + (bx * bx + by * by) * (cy - ay) + (cx * cx + cy * cy) * (ay - by)) / d;
+            double uy = ((ax * ax + ay * ay) * (cx - bx) + (bx * bx + by * by) * (ax - cx) + (cx * cx + cy * cy) * (bx - ax)) / d;
+            double a0 = Math.Atan2(ay - uy, ax - ux);
+            double sweep = StandInCurveMath.Norm(Math.Atan2(cy - uy, cx - ux) - a0);
+            if (StandInCurveMath.Norm(Math.Atan2(by - uy, bx - ux) - a0) > sweep) sweep -= 2 * Math.PI;
+            return (AlignmentArc)_owner.StandInAppend(startPoint, endPoint, Math.Tan(sweep / 4));
+        }
+
+        /// <summary>The shorter arc of the given radius from startPoint to endPoint, turning clockwise or not.</summary>
+        public AlignmentArc AddFixedCurve(Point3d startPoint, Point3d endPoint, double radius, bool isClockwise)
+        {
+            double chord = startPoint.DistanceTo(endPoint);
+            if (radius <= 0 || chord > 2 * radius + 1e-9 || chord < 1e-12) throw new AcRuntimeException(ErrorStatus.InvalidInput, "No arc of radius " + radius + " joins the points.");
+            double sweep = 2 * Math.Asin(Math.Min(1, chord / (2 * radius)));
+            return (AlignmentArc)_owner.StandInAppend(startPoint, endPoint, Math.Tan((isClockwise ? -sweep : sweep) / 4));
+        }
         public int Count => _items.Count;
         public AlignmentEntity this[int index] => _items[index];
         public IEnumerator<AlignmentEntity> GetEnumerator() => _items.GetEnumerator();
@@ -102,8 +171,8 @@ namespace Autodesk.Civil.DatabaseServices
         public double Length => _s.Length;
         public Point2d StartPoint => _s.P0.Convert2d();
         public Point2d EndPoint => _s.P1.Convert2d();
-        /// <summary>Direction of travel, radians from the X axis.</summary>
-        public double Direction => Math.Atan2(_s.P1.Y - _s.P0.Y, _s.P1.X - _s.P0.X);
+        /// <summary>Direction of travel, as a bearing.</summary>
+        public double Direction => Alignment.Bearing(_s.P1 - _s.P0);
         internal override AlignmentSubEntity Sub() => new AlignmentSubEntityLine(this);
     }
 
@@ -122,10 +191,10 @@ namespace Autodesk.Civil.DatabaseServices
         public Point2d StartPoint => _s.Start.Convert2d();
         public Point2d EndPoint => _s.End.Convert2d();
         public Point2d CenterPoint => _s.Center.Convert2d();
-        public double StartDirection { get { var d = _s.Derivative(0); return Math.Atan2(d.Y, d.X); } }
-        public double EndDirection { get { var d = _s.Derivative(1); return Math.Atan2(d.Y, d.X); } }
+        public double StartDirection => Alignment.Bearing(_s.Derivative(0));
+        public double EndDirection => Alignment.Bearing(_s.Derivative(1));
         public double ChordLength => _s.Start.DistanceTo(_s.End);
-        public double ChordDirection => Math.Atan2(_s.End.Y - _s.Start.Y, _s.End.X - _s.Start.X);
+        public double ChordDirection => Alignment.Bearing(_s.End - _s.Start);
         public double MidOrdinate => Radius * (1 - Math.Cos(Delta / 2));
         public double ExternalTangent => Radius * Math.Tan(Delta / 2);
         /// <summary>Station of the point where the two tangents meet.</summary>
@@ -178,11 +247,25 @@ namespace Autodesk.Civil.DatabaseServices
 
     public sealed partial class Profile
     {
-        // Curve length per PVI station (a symmetric parabola centred on the PVI); 0 = no curve.
-        internal Dictionary<double, double> CurveLengths = new Dictionary<double, double>();
+        // Curve length per PVI station (a symmetric parabola centred on the PVI); none = no curve.
+        internal List<(double Station, double Length)> CurveLengths = new List<(double, double)>();
 
+        public ProfileType ProfileType { get; internal set; }
+        public ObjectId LabelSetId { get; set; }
         public double StartingStation => Points.Count == 0 ? 0 : Points[0].Station;
         public double EndingStation => Points.Count == 0 ? 0 : Points[Points.Count - 1].Station;
+
+        internal double CurveLengthAt(double station)
+        {
+            foreach (var c in CurveLengths) if (Math.Abs(c.Station - station) < 1e-9) return c.Length;
+            return 0;
+        }
+
+        internal void SetCurveLength(double station, double length)
+        {
+            CurveLengths.RemoveAll(c => Math.Abs(c.Station - station) < 1e-9);
+            if (length > 0) CurveLengths.Add((station, length));
+        }
 
         /// <summary>Elevation on the tangents, or on the parabola of a PVI whose curve spans the station.</summary>
         public double ElevationAt(double station)
@@ -191,7 +274,7 @@ namespace Autodesk.Civil.DatabaseServices
                 throw new AcRuntimeException(ErrorStatus.OutOfRange, $"Station {station} is outside profile '{Name}'.");
             for (int i = 1; i + 1 < Points.Count; i++)
             {
-                double l = CurveLengths.TryGetValue(Points[i].Station, out var cl) ? cl : 0;
+                double l = CurveLengthAt(Points[i].Station);
                 if (l <= 0 || Math.Abs(station - Points[i].Station) > l / 2) continue;
                 double g1 = Grade(i - 1), g2 = Grade(i), bvc = Points[i].Station - l / 2;
                 double x = station - bvc, eBvc = Points[i].Elevation - g1 * l / 2;
@@ -210,15 +293,36 @@ namespace Autodesk.Civil.DatabaseServices
             return Points[i].Elevation + Grade(i) * (station - Points[i].Station);
         }
 
-        /// <summary>The tangents between consecutive PVIs.</summary>
-        public ProfileEntityCollection Entities =>
-            new ProfileEntityCollection(Enumerable.Range(0, Math.Max(0, Points.Count - 1)).Select(i => new ProfileEntity(Points[i], Points[i + 1])).ToList());
+        /// <summary>In station order: the tangents between the PVIs, and a parabola centred on each PVI with a curve.</summary>
+        public ProfileEntityCollection Entities
+        {
+            get
+            {
+                var list = new List<ProfileEntity>();
+                double from = StartingStation;
+                for (int i = 1; i < Points.Count; i++)
+                {
+                    bool interior = i + 1 < Points.Count;
+                    double half = interior ? CurveLengthAt(Points[i].Station) / 2 : 0;
+                    double to = Points[i].Station - half;
+                    if (to - from > 1e-9) list.Add(new ProfileEntity((from, ElevationAt(from)), (to, ElevationAt(to))));
+                    if (half > 0)
+                    {
+                        double evc = Points[i].Station + half;
+                        list.Add(new ProfileParabolaSymmetric((to, ElevationAt(to)), (evc, ElevationAt(evc)), Grade(i - 1), Grade(i)));
+                        to = evc;
+                    }
+                    from = to;
+                }
+                return new ProfileEntityCollection(list);
+            }
+        }
 
         /// <summary>An empty layout profile of the alignment.</summary>
         public static ObjectId CreateByLayout(string profileName, ObjectId alignmentId, ObjectId layerId, ObjectId styleId, ObjectId labelSetId)
         {
             if (!(alignmentId.Obj is Alignment a)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "alignmentId is not an alignment.");
-            var p = new Profile(profileName, alignmentId) { StyleId = styleId, Layer = layerId.Obj is LayerTableRecord l ? l.Name : a.Layer };
+            var p = new Profile(profileName, alignmentId) { StyleId = styleId, LabelSetId = labelSetId, Layer = layerId.Obj is LayerTableRecord l ? l.Name : a.Layer };
             return a.Database.Register(p, alignmentId);
         }
 
@@ -232,7 +336,7 @@ namespace Autodesk.Civil.DatabaseServices
             for (double st = a.StartingStation; st < a.EndingStation; st += 10) stations.Add(st);
             foreach (var e in a.Entities.Cast<AlignmentEntity>()) stations.Add(e is AlignmentLine l ? l.StartStation : ((AlignmentArc)e).StartStation);
             stations.Add(a.EndingStation);
-            var p = new Profile(profileName, alignmentId) { StyleId = styleId, Layer = layerId.Obj is LayerTableRecord lr ? lr.Name : a.Layer };
+            var p = new Profile(profileName, alignmentId) { ProfileType = ProfileType.FromSurface, StyleId = styleId, LabelSetId = labelSetId, Layer = layerId.Obj is LayerTableRecord lr ? lr.Name : a.Layer };
             foreach (var st in stations)
             {
                 double e = 0, n = 0;
@@ -257,9 +361,23 @@ namespace Autodesk.Civil.DatabaseServices
         public ProfilePVI AddPVISymParabola(double station, double elevation, double curveLength)
         {
             var pvi = AddPVI(station, elevation);
-            _profile.CurveLengths[station] = curveLength;
+            _profile.SetCurveLength(station, curveLength);
             return pvi;
         }
+
+        /// <summary>Removes the PVI (and its curve) at the index.</summary>
+        public void RemoveAt(int index)
+        {
+            if (index < 0 || index >= Count) throw new AcRuntimeException(ErrorStatus.OutOfRange);
+            _profile.SetCurveLength(_profile.Points[index].Station, 0);
+            _profile.Points.RemoveAt(index);
+        }
+    }
+
+    public sealed partial class ProfilePVI
+    {
+        /// <summary>Length of the symmetric parabola centred on this PVI (0: none).</summary>
+        public double CurveLength => _profile.CurveLengthAt(RawStation);
     }
 
     public sealed partial class ProfileEntityCollection : IEnumerable<ProfileEntity>
@@ -283,6 +401,17 @@ namespace Autodesk.Civil.DatabaseServices
         public double EndElevation { get; }
     }
 
+    /// <summary>A vertical curve: grades as fractions, K = length per percent of grade change.</summary>
+    public partial class ProfileParabolaSymmetric : ProfileEntity
+    {
+        internal ProfileParabolaSymmetric((double Station, double Elevation) a, (double Station, double Elevation) b, double startGrade, double endGrade)
+            : base(a, b) { StartGrade = startGrade; EndGrade = endGrade; }
+        public double StartGrade { get; }
+        public double EndGrade { get; }
+        public double Length => EndStation - StartStation;
+        public double KValue => Math.Abs(EndGrade - StartGrade) < 1e-12 ? 0 : Length / (Math.Abs(EndGrade - StartGrade) * 100);
+    }
+
     /// <summary>A profile view: the grid at Location shows StationStart..StationEnd across (1 unit per
     /// station unit) and ElevationMin..ElevationMax up (1 unit per elevation unit).</summary>
     public sealed partial class ProfileView : Entity
@@ -296,6 +425,8 @@ namespace Autodesk.Civil.DatabaseServices
         public double StationEnd { get; set; }
         public ElevationRangeType ElevationRangeMode { get; set; }
         public bool SplitProfileView { get; set; }
+        /// <summary>The band set style the view's bands come from.</summary>
+        public ObjectId BandSetStyleId { get; set; }
 
         /// <summary>Automatic range: the lowest and highest elevation of the alignment's profiles (0..10 without any).</summary>
         public double ElevationMin { get => ElevationRangeMode == ElevationRangeType.UserSpecified && _elevMin.HasValue ? _elevMin.Value : AutoRange().Item1; set { _elevMin = value; } }
@@ -323,7 +454,7 @@ namespace Autodesk.Civil.DatabaseServices
         public static ObjectId Create(ObjectId alignmentId, Point3d insertionPoint, string name, ObjectId bandSetId, ObjectId styleId)
         {
             if (!(alignmentId.Obj is Alignment a)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "alignmentId is not an alignment.");
-            var pv = new ProfileView { Name = name ?? "", AlignmentId = alignmentId, Location = insertionPoint, StationStart = a.StartingStation, StationEnd = a.EndingStation, StyleId = styleId, Layer = a.Layer };
+            var pv = new ProfileView { Name = name ?? "", AlignmentId = alignmentId, Location = insertionPoint, StationStart = a.StartingStation, StationEnd = a.EndingStation, StyleId = styleId, BandSetStyleId = bandSetId, Layer = a.Layer };
             return ApplicationServices.CivilDocument.ModelSpace(a.Database).AppendEntity(pv);
         }
     }
@@ -358,6 +489,7 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         public SurfaceStyleCollection SurfaceStyles => Get("SurfaceStyles", d => new SurfaceStyleCollection(d));
         public PointStyleCollection PointStyles => Get("PointStyles", d => new PointStyleCollection(d));
         public LabelSetStylesRoot LabelSetStyles => Get("LabelSetStyles", d => new LabelSetStylesRoot(this));
+        public LabelSetStylesRoot LabelSetStylesRoot => LabelSetStyles;
     }
 
     public sealed partial class LabelSetStylesRoot

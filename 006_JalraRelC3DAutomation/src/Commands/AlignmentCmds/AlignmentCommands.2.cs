@@ -302,9 +302,9 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
                 double northing = 0, easting = 0;
                 try
                 {
-                    // PointLocation returns northing and easting in that order; the results keep
-                    // both names explicit to avoid swapping X and Y.
-                    align.PointLocation(sta, off, ref northing, ref easting);
+                    // PointLocation returns easting (X) then northing (Y); the results keep both
+                    // names explicit to avoid swapping X and Y.
+                    align.PointLocation(sta, off, ref easting, ref northing);
                     results.Add(new { station=sta, offset=off,
                                       northing=northing, easting=easting });
                 }

@@ -292,8 +292,10 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
                     // A radius of 1e9 or more is treated as unusable, and 1000m is used instead.
                     double buffR = seg.r < 1e9 ? seg.r : 1000.0;
                     var midP  = subpts[subpts.Count / 2];
-                    // Orientation test in (E=X, N=Y) space
-                    bool isCCW = (eE - seE) * (midP.e - sn) - (nn - sn) * (midP.n - seE) < 0;
+                    // Orientation test in (E=X, N=Y) space: true when the middle point lies left
+                    // of the chord, i.e. the arc turns clockwise, which is how every use below
+                    // (the CW label, the centre side, AddFixedCurve's clockwise flag) reads it.
+                    bool isCCW = (eE - seE) * (midP.e - sn) - (nn - sn) * (midP.n - seE) > 0;
                     var def = PredictFixedArcCenter(seE, sn, eE, nn, buffR, isCCW);
                     // When PredictFixedArcCenter returns null, the chord midpoint is used as a
                     // placeholder centre.
