@@ -1,7 +1,7 @@
 // Stand-in for the Civil 3D .NET API (alignments, profiles, profile views and their styles): not the
 // real product. Alignment geometry comes from the core's alignment (lines and arcs, stationed along
-// its length; directions are bearings, radians clockwise from north); new alignments are made
-// empty or from a polyline and grown by fixed lines and arcs. Profiles are PVI lists (tangents
+// its length; directions are radians from the X axis); new alignments are made empty or from a
+// polyline and grown by fixed lines and arcs. Profiles are PVI lists (tangents
 // between them, symmetric parabolas where a curve length is set); a profile view maps
 // station/elevation linearly to drawing X/Y from its location. Styles are named objects in
 // per-kind collections; a new drawing has one "Standard" of each kind.
@@ -106,9 +106,6 @@ namespace Autodesk.Civil.DatabaseServices
             _vertices.Add((end.X, end.Y, 0));
             return Entities[Entities.Count - 1];
         }
-
-        /// <summary>Bearing of a direction: radians clockwise from north (+Y), 0..2π.</summary>
-        internal static double Bearing(Vector3d d) => StandInCurveMath.Norm(Math.Atan2(d.X, d.Y));
     }
 
     public partial class AlignmentEntityCollection : IEnumerable<AlignmentEntity>
@@ -171,8 +168,8 @@ namespace Autodesk.Civil.DatabaseServices
         public double Length => _s.Length;
         public Point2d StartPoint => _s.P0.Convert2d();
         public Point2d EndPoint => _s.P1.Convert2d();
-        /// <summary>Direction of travel, as a bearing.</summary>
-        public double Direction => Alignment.Bearing(_s.P1 - _s.P0);
+        /// <summary>Direction of travel, radians from the X axis.</summary>
+        public double Direction => Math.Atan2(_s.P1.Y - _s.P0.Y, _s.P1.X - _s.P0.X);
         internal override AlignmentSubEntity Sub() => new AlignmentSubEntityLine(this);
     }
 
@@ -191,10 +188,10 @@ namespace Autodesk.Civil.DatabaseServices
         public Point2d StartPoint => _s.Start.Convert2d();
         public Point2d EndPoint => _s.End.Convert2d();
         public Point2d CenterPoint => _s.Center.Convert2d();
-        public double StartDirection => Alignment.Bearing(_s.Derivative(0));
-        public double EndDirection => Alignment.Bearing(_s.Derivative(1));
+        public double StartDirection { get { var d = _s.Derivative(0); return Math.Atan2(d.Y, d.X); } }
+        public double EndDirection { get { var d = _s.Derivative(1); return Math.Atan2(d.Y, d.X); } }
         public double ChordLength => _s.Start.DistanceTo(_s.End);
-        public double ChordDirection => Alignment.Bearing(_s.End - _s.Start);
+        public double ChordDirection => Math.Atan2(_s.End.Y - _s.Start.Y, _s.End.X - _s.Start.X);
         public double MidOrdinate => Radius * (1 - Math.Cos(Delta / 2));
         public double ExternalTangent => Radius * Math.Tan(Delta / 2);
         /// <summary>Station of the point where the two tangents meet.</summary>
@@ -267,10 +264,11 @@ namespace Autodesk.Civil.DatabaseServices
             if (length > 0) CurveLengths.Add((station, length));
         }
 
-        /// <summary>Elevation on the tangents, or on the parabola of a PVI whose curve spans the station.</summary>
+        /// <summary>Elevation on the tangents, or on the parabola of a PVI whose curve spans the station;
+        /// up to 10 mm past an end PVI the end tangent runs on.</summary>
         public double ElevationAt(double station)
         {
-            if (Points.Count == 0 || station < StartingStation - 1e-6 || station > EndingStation + 1e-6)
+            if (Points.Count == 0 || station < StartingStation - 0.01 || station > EndingStation + 0.01)
                 throw new AcRuntimeException(ErrorStatus.OutOfRange, $"Station {station} is outside profile '{Name}'.");
             for (int i = 1; i + 1 < Points.Count; i++)
             {
