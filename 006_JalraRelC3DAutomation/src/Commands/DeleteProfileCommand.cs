@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.DatabaseServices;
 using JalraRel.C3D.Automation.Commands.AlignmentCmds;
@@ -23,20 +22,9 @@ namespace JalraRel.C3D.Automation.Commands
             var errors = new List<string>();
             string profileName = (req.ProfileName ?? "").Trim();
 
-            foreach (string rawName in req.AlignmentNames ?? Array.Empty<string>())
+            foreach (var (alignmentName, alignment) in AlignmentCommands.ResolveAlignments(tr, db, req.AlignmentNames, errors))
             {
-                string alignmentName = (rawName ?? "").Trim();
-                if (alignmentName.Length == 0) continue;
-                Alignment alignment = AlignmentCommands.ResolveAlignment(tr, db, alignmentName);
-                if (alignment == null)
-                {
-                    errors.Add($"Alignment '{alignmentName}' not found.");
-                    continue;
-                }
-
-                Profile profile = alignment.GetProfileIds().Cast<ObjectId>()
-                    .Select(id => tr.GetObject(id, OpenMode.ForRead) as Profile)
-                    .FirstOrDefault(p => p != null && !ListProfilesCommand.IsSurfaceProfile(p) && string.Equals(p.Name, profileName, StringComparison.OrdinalIgnoreCase));
+                Profile profile = AlignmentCommands.FindLayoutProfile(tr, alignment, profileName);
                 if (profile == null)
                 {
                     errors.Add($"Layout profile '{profileName}' not found on alignment '{alignmentName}'.");

@@ -52,19 +52,9 @@ namespace JalraRel.C3D.Automation.Commands
             if (surface == null)
                 return Fail(string.IsNullOrWhiteSpace(req.SurfaceName) ? "No surface in the drawing." : $"Surface '{req.SurfaceName}' not found.");
 
-            foreach (string rawName in alignmentNames)
+            foreach (var (alignmentName, alignment) in AlignmentCommands.ResolveAlignments(tr, db, alignmentNames, errors))
             {
-                string alignmentName = (rawName ?? "").Trim();
-                if (alignmentName.Length == 0) continue;
-                Alignment alignment = AlignmentCommands.ResolveAlignment(tr, db, alignmentName);
-                if (alignment == null)
-                {
-                    errors.Add($"Alignment '{alignmentName}' not found.");
-                    continue;
-                }
-                Profile profile = alignment.GetProfileIds().Cast<ObjectId>()
-                    .Select(id => tr.GetObject(id, OpenMode.ForRead) as Profile)
-                    .FirstOrDefault(p => p != null && !ListProfilesCommand.IsSurfaceProfile(p) && string.Equals(p.Name, profileName, StringComparison.OrdinalIgnoreCase));
+                Profile profile = AlignmentCommands.FindLayoutProfile(tr, alignment, profileName);
                 if (profile == null)
                 {
                     errors.Add($"Layout profile '{profileName}' not found on alignment '{alignmentName}'.");
