@@ -103,15 +103,21 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
 
         /// <summary>Runs a WinForms message loop on the calling thread (the main thread), raising Idle
-        /// from it every 50 ms, until stop is set.</summary>
+        /// from it every 50 ms, until stop is set. Each run may be on another thread: under Mono a loop with
+        /// no window of its thread never gets its timer (unattached until a window is activated) nor its quit
+        /// message (posted to the hidden window of the first thread that used WinForms), so it keeps a
+        /// hidden window of its own, never shown.</summary>
         public static void RunMainLoop(WaitHandle stop)
         {
             using (var context = new System.Windows.Forms.ApplicationContext())
+            using (var window = new System.Windows.Forms.Form { ShowInTaskbar = false })
             using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
             {
+                _ = window.Handle; // makes this thread's message queue, which the timer then joins
                 timer.Tick += (s, e) =>
                 {
-                    if (stop.WaitOne(0)) { timer.Stop(); context.ExitThread(); return; }
+                    // As the main form, the window is where ExitThread posts the quit message.
+                    if (stop.WaitOne(0)) { timer.Stop(); context.MainForm = window; context.ExitThread(); return; }
                     Core.Application.RaiseIdle();
                 };
                 timer.Start();
