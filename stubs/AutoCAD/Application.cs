@@ -86,6 +86,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// <summary>Where editor messages are echoed (null: kept only).</summary>
         public static TextWriter Output { get; set; }
 
+        /// <summary>Called on the prompting thread when a prompt finds no answer given ahead: the program that
+        /// plays the host may wait there for its user and give the answer with Editor.StandInAnswer.</summary>
+        public static Action<Editor> AnswerWanted { get; set; }
+
         public static Document OpenDrawing(string name, string drawingFile = null)
         {
             var db = new Database(true, false);

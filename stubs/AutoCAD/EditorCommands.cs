@@ -3,7 +3,8 @@
 //   FILLET ["R" radius] [options] handle1 handle2   - two lines meet with a tangent arc (radius 0: a corner)
 //   CHAMFER ["D" distance] [options] handle1 handle2 - two lines meet with a bevel line at that distance
 // Each line keeps its part away from where the two meet. Any other name runs the [CommandMethod]
-// of that name in the loaded assemblies' [CommandClass] types, as the host runs a plug-in's command
+// of that name in the loaded assemblies' [CommandClass] types (in an assembly that names none, its
+// public types), as the host runs a plug-in's command
 // (the stand-in's own host commands read their prompt answers from Running); a name nothing defines
 // is echoed as unknown.
 using System;
@@ -94,10 +95,16 @@ namespace Autodesk.AutoCAD.EditorInput
         private static MethodInfo FindCommand(string name)
         {
             foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-                foreach (Runtime.CommandClassAttribute cc in asm.GetCustomAttributes(typeof(Runtime.CommandClassAttribute), false))
-                    foreach (var m in cc.Type.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance))
+            {
+                var classes = Array.ConvertAll(asm.GetCustomAttributes(typeof(Runtime.CommandClassAttribute), false), cc => ((Runtime.CommandClassAttribute)cc).Type);
+                // An assembly of the API's users that names no command class has its commands in any of its public types.
+                if (classes.Length == 0 && !asm.IsDynamic && Array.Exists(asm.GetReferencedAssemblies(), r => r.Name == typeof(Editor).Assembly.GetName().Name))
+                    classes = asm.GetExportedTypes();
+                foreach (var type in classes)
+                    foreach (var m in type.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance))
                         foreach (Runtime.CommandMethodAttribute a in m.GetCustomAttributes(typeof(Runtime.CommandMethodAttribute), false))
                             if (string.Equals(a.GlobalName, name, StringComparison.OrdinalIgnoreCase)) return m;
+            }
             return null;
         }
 

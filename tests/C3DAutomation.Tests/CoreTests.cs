@@ -72,6 +72,20 @@ namespace C3DAutomation.Tests
             Assert.Contains("ERROR: File not found", Doc.Editor.StandInMessages);
         }
 
+        /// <summary>HostStart c3d's command line: a typed line runs as a command on the main thread, its prompt takes the next line.</summary>
+        [Fact]
+        public void TypedCommandTakesItsAnswerFromTheNextLine()
+        {
+            var stop = new ManualResetEvent(false);
+            var main = new Thread(() => { C3dStart.TypeCommands(new StringReader("TT_CORRIDOR_AUTO\nMain St\n")); StandInHost.RunMainLoop(stop); });
+            main.SetApartmentState(ApartmentState.STA);
+            main.Start();
+            for (int i = 0; i < 200 && !Doc.Editor.StandInMessages.Contains("Report:"); i++) Thread.Sleep(50);
+            stop.Set();
+            main.Join(TimeSpan.FromSeconds(20));
+            Assert.Equal("TT_CORR_Main St", (string)Call("analyze_drawing")["corridors"][0]);
+        }
+
         [Fact]
         public void DryRunReportsWithoutChangingTheDrawing()
         {

@@ -543,12 +543,16 @@ namespace Autodesk.AutoCAD.EditorInput
         private DatabaseServices.ViewTableRecord _view;
         private readonly Queue<string> _answers = new Queue<string>();
 
-        /// <summary>Answers the stand-in's user gives to the next prompts (none left: the prompt is cancelled).</summary>
+        /// <summary>Answers the stand-in's user gives to the next prompts (none left, even after StandInHost.AnswerWanted:
+        /// the prompt is cancelled).</summary>
         public void StandInAnswer(string answer) { lock (_answers) _answers.Enqueue(answer); }
 
         public PromptResult GetString(PromptStringOptions options)
         {
             WriteMessage("\n" + options.Message);
+            bool given;
+            lock (_answers) given = _answers.Count > 0;
+            if (!given) ApplicationServices.StandInHost.AnswerWanted?.Invoke(this);
             lock (_answers)
                 return _answers.Count == 0 ? new PromptResult(PromptStatus.Cancel, "") : new PromptResult(PromptStatus.OK, _answers.Dequeue());
         }
