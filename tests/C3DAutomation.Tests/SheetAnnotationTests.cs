@@ -100,7 +100,7 @@ namespace C3DAutomation.Tests
             // the 150 x 80 frame in the 34.488 x 11.496 plan window: 80 * 1.05
             Assert.Equal(84.0, (double)pp["planViewH"], 6);
             var plan = Ok("list_viewports", new { layoutName = "C-101" })["viewports"].Single(v => (string)v["handle"] == (string)pp["planVpHandle"]);
-            Assert.Equal(75.0, (double)plan["viewCenterX"]);
+            Assert.Equal(75.0, (double)plan["viewTarget"]["x"]);
             var layout = (Layout)LayoutManager.Current.GetLayoutId("C-101").GetObject(OpenMode.ForRead);
             Assert.Equal("ARCH_D_(36.00_x_24.00_Inches)", layout.CanonicalMediaName);
             var sheetText = ((BlockTableRecord)layout.BlockTableRecordId.GetObject(OpenMode.ForRead)).Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).OfType<MText>().Select(m => m.Contents).ToList();
@@ -114,6 +114,10 @@ namespace C3DAutomation.Tests
             Assert.Equal(18 + 25 * 11.496 / 84, (double)labels["labels"][1]["plan"]["x"], 3);
             Assert.Equal(JTokenType.Null, labels["labels"][3]["plan"].Type);
             Assert.Equal("0+300", ((MText)Get((string)labels["labels"][3]["profile"]["handle"])).Contents);
+            // VF-3 is turned 90°: its plan window, twisted level, shows Cross St's stations
+            var vf3 = Ok("create_pp_layout", new { sheetName = "C-103", viewFrameHandle = (string)frames[2]["handle"], sheetSize = "ARCH D", horizontalScale = "1:500", verticalScale = "1:50" });
+            var crossLabels = Ok("annotate_pp_sheet", new { sheetName = "C-103", planViewportHandle = (string)vf3["planVpHandle"], alignmentName = "Cross St" })["labels"];
+            Assert.Equal(new[] { "0+000", "0+100", "0+200" }, crossLabels.Where(l => l["plan"].Type == JTokenType.Object).Select(l => (string)l["text"]));
 
             Assert.Equal("[step:read-viewframe] ViewFrame handle FFFF not found in drawing.", Error(Call("create_pp_layout", new { sheetName = "C-102", viewFrameHandle = "FFFF", sheetSize = "ARCH D", horizontalScale = "1:500", verticalScale = "1:50" })));
             Assert.Equal("Layout 'Nope' not found.", Error(Call("annotate_pp_sheet", new { sheetName = "Nope", planViewportHandle = (string)pp["planVpHandle"] })));

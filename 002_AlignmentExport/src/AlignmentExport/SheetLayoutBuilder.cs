@@ -407,7 +407,7 @@ internal static class CreatePPLayoutCommand
         catch { } // page setup is best-effort; viewport geometry is what matters
     }
     /// <summary>
-    /// Sets a viewport's center, view height, and twist angle, then locks it.
+    /// Sets a viewport's view target (ViewCenter at the origin), view height, and twist angle, then locks it.
     /// </summary>
     private static void SetViewportView(Document doc, Database db,
         string layoutName, string vpHandleStr,
@@ -424,7 +424,8 @@ internal static class CreatePPLayoutCommand
             // and the viewport keeps its default view.
             var vp = tr.GetObject(vpId, OpenMode.ForWrite) as Viewport;
             if (vp is null) return;
-            vp.ViewCenter = new Point2d(centerX, centerY);
+            vp.ViewTarget = new Point3d(centerX, centerY, 0.0);
+            vp.ViewCenter = Point2d.Origin;
             vp.ViewHeight = viewHeight;
             vp.TwistAngle = twistAngle;
             vp.On = true;
