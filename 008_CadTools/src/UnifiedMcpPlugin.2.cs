@@ -463,6 +463,7 @@ namespace CadTools
                     "draw_ellipse" => _drafting.DrawEllipse(payload),
                     "draw_spline" => _drafting.DrawSpline(payload),
                     "draw_xline" => _drafting.DrawXline(payload),
+                    "draw_ray" => _drafting.DrawRay(payload),
                     "draw_point" => _drafting.DrawPoint(payload),
                     "move" => _draftingMod.Move(payload),
                     "copy" => _draftingMod.Copy(payload),
