@@ -40,7 +40,7 @@ namespace NavisworksBridge
                 // casing ever differs.
                 var byStatus = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 int unassigned = 0;
-                foreach (SavedItem child in test.Children)
+                foreach (SavedItem child in ResultsOf(test))
                 {
                     // Test children can include non-result saved items, which are skipped in the
                     // status counts.
@@ -60,7 +60,7 @@ namespace NavisworksBridge
                     status = test.Status.ToString(),
                     tolerance = test.Tolerance,
                     toleranceUnit = unitSymbol,
-                    resultCount = test.Children.Count,
+                    resultCount = ResultsOf(test).Count(),
                     byStatus,
                     unassigned,
                 });
@@ -112,7 +112,7 @@ namespace NavisworksBridge
 
             var nameCache = new Dictionary<Guid, string>();
             var results = new List<object>();
-            foreach (SavedItem child in test.Children)
+            foreach (SavedItem child in ResultsOf(test))
             {
                 if (child is not ClashResult r) continue;
 
@@ -208,7 +208,7 @@ namespace NavisworksBridge
                 testName = test.DisplayName,
                 testGuid = test.Guid.ToString(),
                 status = test.Status.ToString(),
-                resultCount = test.Children.Count,
+                resultCount = ResultsOf(test).Count(),
             });
         }
 
@@ -240,7 +240,7 @@ namespace NavisworksBridge
             }
 
             // Changes only this result's status; the test's own status is left as it is.
-            result.Status = parsed;
+            clash.TestsData.TestsEditResultStatus(result, parsed);
 
             return JsonConvert.SerializeObject(new
             {
@@ -336,7 +336,9 @@ namespace NavisworksBridge
             // A null author falls back to a fixed name; an empty string is kept as given.
             string author = msg["author"]?.ToString() ?? "JalraRel";
             var comment = new Comment(text, status, author);
-            result.Comments.Add(comment);
+            CommentCollection comments = result.Comments.CreateCopy();
+            comments.Add(comment);
+            clash.TestsData.TestsEditResultComments(result, comments);
 
             return JsonConvert.SerializeObject(new
             {
@@ -435,7 +437,7 @@ namespace NavisworksBridge
             ClashResult match = null;
             // Comparison uses instance GUID strings ignoring case, and pair order is irrelevant;
             // the first matching result wins.
-            foreach (SavedItem child in test.Children)
+            foreach (SavedItem child in ResultsOf(test))
             {
                 if (child is not ClashResult r) continue;
                 string a = r.CompositeItem1?.InstanceGuid.ToString();
@@ -505,8 +507,10 @@ namespace NavisworksBridge
             document.Models.ResetAllHidden();
             document.Models.SetHidden(document.Models.RootItemDescendantsAndSelf, true);
             // Unhiding happens after the blanket hide; reversing these two calls would leave the
-            // pair hidden.
-            document.Models.SetHidden(items, false);
+            // pair hidden. Ancestors are unhidden too so the pair is actually visible.
+            var visible = new ModelItemCollection();
+            foreach (ModelItem item in items) visible.AddRange(item.AncestorsAndSelf);
+            document.Models.SetHidden(visible, false);
             document.CurrentSelection.CopyFrom(items);
 
             return JsonConvert.SerializeObject(new
@@ -521,13 +525,25 @@ namespace NavisworksBridge
         // Internals
         // ---------------------------------------------------------------------
 
+        private static IEnumerable<SavedItem> ResultsOf(GroupItem group)
+        {
+            foreach (SavedItem child in group.Children)
+            {
+                if (child is ClashResult) yield return child;
+                else if (child is GroupItem sub)
+                {
+                    foreach (SavedItem nested in ResultsOf(sub)) yield return nested;
+                }
+            }
+        }
+
         private static ClashTest FindClashResult_Test(DocumentClash clash, ClashResult result)
         {
             // Linear scan over every result of every test; returns null if the result is no longer
             // present in any test.
             foreach (ClashTest test in clash.TestsData.Tests)
             {
-                foreach (SavedItem child in test.Children)
+                foreach (SavedItem child in ResultsOf(test))
                 {
                     if (child is ClashResult r && r.Guid == result.Guid)
                     {
@@ -640,7 +656,7 @@ namespace NavisworksBridge
         {
             foreach (ClashTest test in clash.TestsData.Tests)
             {
-                foreach (SavedItem child in test.Children)
+                foreach (SavedItem child in ResultsOf(test))
                 {
                     // A null or empty guid matches nothing, so null is returned.
                     if (child is ClashResult r

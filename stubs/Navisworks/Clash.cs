@@ -57,6 +57,16 @@ namespace Autodesk.Navisworks.Api.Clash
             test.Status = ClashTestStatus.Ok;
         }
 
+        public void TestsEditResultStatus(ClashResult result, ClashResultStatus status) => result.Status = status;
+
+        /// <summary>Replaces the result's comments with the given ones.</summary>
+        public void TestsEditResultComments(ClashResult result, CommentCollection comments)
+        {
+            var list = comments.ToList();
+            result.Comments.Clear();
+            foreach (var c in list) result.Comments.Add(c);
+        }
+
         private static List<ModelItem> Geometric(IEnumerable<ModelItem> items)
             => items.SelectMany(i => i.DescendantsAndSelf).Where(i => i.HasGeometry).Distinct().ToList();
     }
@@ -107,5 +117,13 @@ namespace Autodesk.Navisworks.Api.Clash
         internal string Author { get; }
     }
 
-    public class CommentCollection : Collection<Comment> { }
+    public class CommentCollection : Collection<Comment>
+    {
+        public CommentCollection CreateCopy()
+        {
+            var copy = new CommentCollection();
+            foreach (var c in this) copy.Add(c);
+            return copy;
+        }
+    }
 }

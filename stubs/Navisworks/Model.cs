@@ -48,6 +48,9 @@ namespace Autodesk.Navisworks.Api
 
         internal void AddCategory(PropertyCategory category) => _categories.Add(category);
 
+        /// <summary>The item, then its parent, up to the model's root item.</summary>
+        public IEnumerable<ModelItem> AncestorsAndSelf { get { for (var i = this; i != null; i = i.Parent) yield return i; } }
+
         internal IEnumerable<ModelItem> DescendantsAndSelf => new[] { this }.Concat(_children.SelectMany(c => c.DescendantsAndSelf));
 
         /// <summary>The item's own box and its descendants' boxes, moved by the transform overrides of the item and its ancestors.</summary>
@@ -71,6 +74,7 @@ namespace Autodesk.Navisworks.Api
 
     public class ModelItemCollection : Collection<ModelItem>
     {
+        public void AddRange(IEnumerable<ModelItem> items) { foreach (var i in items) Add(i); }
         public BoundingBox3D BoundingBox() => BoundingBox3D.Union(this.Select(i => i.BoundingBox())) ?? new BoundingBox3D();
     }
 
