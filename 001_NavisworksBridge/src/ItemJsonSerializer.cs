@@ -131,14 +131,13 @@ namespace NavisworksBridge
             ClashResult targetClash = null;
             ClashTest targetTest = null;
 
-            // Linear scan over every test's direct children; the first result whose guid matches
-            // (case-insensitively) wins, and both loops stop there. Results nested in groups below
-            // a test's children are not visited.
+            // Linear scan over every test's children, including results nested in groups; the
+            // first result whose guid matches (case-insensitively) wins, and both loops stop there.
             foreach (ClashTest test in clashMatrix.TestsData.Tests)
             {
                 foreach (SavedItem child in test.Children)
                 {
-                    var cr = child as ClashResult;
+                    var cr = child as ClashResult ?? FindResultInGroup(child as GroupItem, clashGuidStr);
                     if (cr != null && cr.Guid.ToString().Equals(clashGuidStr, System.StringComparison.OrdinalIgnoreCase))
                     {
                         targetClash = cr;
@@ -199,6 +198,18 @@ namespace NavisworksBridge
         }
 
         // --- Private helpers for payload construction --------------------------------
+
+        private static ClashResult FindResultInGroup(GroupItem group, string guid)
+        {
+            if (group == null) return null;
+            foreach (SavedItem child in group.Children)
+            {
+                var cr = child as ClashResult ?? FindResultInGroup(child as GroupItem, guid);
+                if (cr != null && cr.Guid.ToString().Equals(guid, StringComparison.OrdinalIgnoreCase))
+                    return cr;
+            }
+            return null;
+        }
 
         private static object BuildClashItem(Document doc, ModelItem item)
         {
