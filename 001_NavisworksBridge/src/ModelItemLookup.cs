@@ -52,7 +52,7 @@ namespace NavisworksBridge
             var topGuid = top.InstanceGuid;
             foreach (Model m in doc.Models)
             {
-                if (m.RootItem != null && m.RootItem.InstanceGuid == topGuid)
+                if (m.RootItem != null && (topGuid != Guid.Empty ? m.RootItem.InstanceGuid == topGuid : m.RootItem.Equals(top)))
                     return m;
             }
 
