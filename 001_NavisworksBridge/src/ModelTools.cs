@@ -109,11 +109,12 @@ namespace NavisworksBridge
             var maxResults = args["maxResults"]?.Value<int>() ?? 100;
 
             var search = new Search();
+            search.Selection.SelectAll();
 
             if (!string.IsNullOrEmpty(name))
             {
                 search.SearchConditions.Add(
-                    SearchCondition.HasPropertyByName("Item", "Name").DisplayStringContains(name));
+                    SearchCondition.HasPropertyByDisplayName("Item", "Name").DisplayStringContains(name));
             }
             if (!string.IsNullOrEmpty(className))
             {
@@ -126,7 +127,8 @@ namespace NavisworksBridge
             foreach (ModelItem item in found)
             {
                 // The API search doesn't match internal class names, so filter those here.
-                if (string.IsNullOrEmpty(className) || item.ClassName.IndexOf(className, System.StringComparison.OrdinalIgnoreCase) >= 0)
+                if (string.IsNullOrEmpty(className) || item.ClassName.IndexOf(className, System.StringComparison.OrdinalIgnoreCase) >= 0
+                    || (item.ClassDisplayName ?? string.Empty).IndexOf(className, System.StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     results.Add(ModelItemLookup.ToSummary(item));
                     if (results.Count >= maxResults)
@@ -232,7 +234,12 @@ namespace NavisworksBridge
             // Hide everything, then show only the requested items.
             doc.Models.ResetAllHidden();
             doc.Models.SetHidden(doc.Models.RootItemDescendantsAndSelf, true);
-            doc.Models.SetHidden(keep, false);
+            var visible = new ModelItemCollection();
+            foreach (ModelItem item in keep)
+            {
+                visible.AddRange(item.AncestorsAndSelf);
+            }
+            doc.Models.SetHidden(visible, false);
 
             // Also select them so the isolation is visually obvious.
             doc.CurrentSelection.CopyFrom(keep);

@@ -36,6 +36,8 @@ namespace Autodesk.Navisworks.Api
         public Guid InstanceGuid { get; }
         public string DisplayName { get; }
         public string ClassName { get; }
+        /// <summary>The stand-in keeps one class name, shown to users and used inside alike.</summary>
+        public string ClassDisplayName => ClassName;
         public bool HasGeometry => OwnBox != null;
         public bool IsHidden { get; internal set; }
         public ModelItem? Parent { get; }

@@ -104,6 +104,18 @@ namespace Navisworks.Tests
         }
 
         [Fact]
+        public void IsolateUnhidesAncestorsOfNestedItems()
+        {
+            bool Hidden(string text) => (bool)Call("search", "search_items", new { text })["items"]![0]!["isHidden"]!;
+            Call("model", "isolate_items", new { instanceIds = new[] { Beam } });
+            Assert.False(Hidden("Level 1"));
+            Assert.True(Hidden("Column C1"));
+            Call("clash", "isolate_clash", new { clashGuid = PipeClash() });
+            Assert.False(Hidden("Level 1"));
+            Assert.True(Hidden("Beam B1"));
+        }
+
+        [Fact]
         public void ViewpointsCreatedListedAndGoneTo()
         {
             Assert.False((bool)Call("model", "fit_to_selection")["success"]!);
