@@ -11,13 +11,25 @@ namespace NavisworksBridge
         private static IEnumerable<SavedItem> EnumerateSelectionSets(Document doc)
         {
             foreach (SavedItem item in doc.SelectionSets.Value)
-                yield return item;
+                foreach (SavedItem nested in EnumerateSavedItems(item))
+                    yield return nested;
+        }
+
+        private static IEnumerable<SavedItem> EnumerateSavedItems(SavedItem item)
+        {
+            yield return item;
+            GroupItem group = item as GroupItem;
+            if (group != null)
+                foreach (SavedItem child in group.Children)
+                    foreach (SavedItem nested in EnumerateSavedItems(child))
+                        yield return nested;
         }
 
         public static string FindModelItems(JObject p)
         {
             Document doc = DocumentAccess.Active();
             Search search = new Search();
+            search.Selection.SelectAll();
             JArray conditions = p["conditions"] as JArray;
             if (conditions != null)
             {
@@ -27,7 +39,7 @@ namespace NavisworksBridge
                     string property = condition["property"]?.ToString() ?? "Name";
                     string value = condition["value"]?.ToString() ?? "";
                     string op = condition["operator"]?.ToString()?.ToLowerInvariant() ?? "contains";
-                    SearchCondition baseCondition = SearchCondition.HasPropertyByName(category, property);
+                    SearchCondition baseCondition = SearchCondition.HasPropertyByDisplayName(category, property);
                     switch (op)
                     {
                         case "equals":
@@ -46,7 +58,7 @@ namespace NavisworksBridge
             {
                 string text = p["text"]?.ToString();
                 if (!string.IsNullOrEmpty(text))
-                    search.SearchConditions.Add(SearchCondition.HasPropertyByName("Item", "Name").DisplayStringContains(text));
+                    search.SearchConditions.Add(SearchCondition.HasPropertyByDisplayName("Item", "Name").DisplayStringContains(text));
             }
 
             int maxResults = p["maxResults"] != null ? p["maxResults"].Value<int>() : 100;

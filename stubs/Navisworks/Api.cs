@@ -239,7 +239,10 @@ namespace Autodesk.Navisworks.Api
     public class Selection
     {
         internal List<ModelItem> Items { get; private set; } = new List<ModelItem>();
-        public void CopyFrom(IEnumerable<ModelItem> items) { Items = items.ToList(); }
+        internal bool All { get; private set; }
+        public void CopyFrom(IEnumerable<ModelItem> items) { Items = items.ToList(); All = false; }
+        /// <summary>Selects every model of the document (the items are not listed).</summary>
+        public void SelectAll() { Items = new List<ModelItem>(); All = true; }
     }
 
     /// <summary>One grid level (a named elevation).</summary>

@@ -119,6 +119,7 @@ namespace Autodesk.Navisworks.Api
         private SearchCondition(string category, string property, Func<VariantData, bool> test) { _category = category; _property = property; _test = test; }
 
         public static SearchCondition HasPropertyByName(string category, string property) => new SearchCondition(category, property, _ => true);
+        public static SearchCondition HasPropertyByDisplayName(string category, string property) => new SearchCondition(category, property, _ => true);
 
         /// <summary>Case-insensitive substring of the value's text.</summary>
         public SearchCondition DisplayStringContains(string text)
@@ -146,12 +147,15 @@ namespace Autodesk.Navisworks.Api
     public class Search
     {
         public Collection<SearchCondition> SearchConditions { get; } = new Collection<SearchCondition>();
+        /// <summary>The items searched, with their descendants; empty until filled (SelectAll: every model).</summary>
+        public Selection Selection { get; } = new Selection();
 
-        /// <summary>Every item of the document, in tree order, that meets all the conditions.</summary>
+        /// <summary>Every item of the selection and below it, in tree order, that meets all the conditions.</summary>
         public ModelItemCollection FindAll(Document document, bool _)
         {
             var found = new ModelItemCollection();
-            foreach (var item in document.Models.RootItemDescendantsAndSelf)
+            var scope = Selection.All ? document.Models.RootItemDescendantsAndSelf : Selection.Items.SelectMany(i => i.DescendantsAndSelf).Distinct();
+            foreach (var item in scope)
                 if (SearchConditions.All(c => c.Matches(item))) found.Add(item);
             return found;
         }
