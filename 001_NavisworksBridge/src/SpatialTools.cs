@@ -256,7 +256,7 @@ namespace NavisworksBridge
             maxCandidates = p["maxCandidates"]?.Value<int>() ?? 25;
             maxScan = p["maxScan"]?.Value<int>() ?? 25000;
             // Guid.Empty is used when there is no source item, so no candidate is excluded as
-            // "self" unless its InstanceGuid equals Guid.Empty.
+            // "self".
             selfGuid = item?.InstanceGuid ?? Guid.Empty;
             var hits = ScanIntersections(doc, scanBbox, selfGuid, maxScan, maxCandidates);
             var (unitsName, unitsNorm) = UnitsHelper.GetUnitNames(doc);
@@ -391,9 +391,9 @@ namespace NavisworksBridge
                 {
                     continue;
                 }
-                // This excludes the source item itself, which would otherwise always intersect its
-                // own projected box.
-                if (candidate.InstanceGuid == selfGuid)
+                // This excludes the source item itself and its descendants, which would otherwise
+                // always intersect its own projected box.
+                if (selfGuid != Guid.Empty && candidate.AncestorsAndSelf.Any(a => a.InstanceGuid == selfGuid))
                 {
                     continue;
                 }
@@ -479,8 +479,7 @@ namespace NavisworksBridge
 
         /// <summary>
         /// Linear search across all tests and their direct children, with a case-insensitive GUID
-        /// string match. The first match wins, and results nested deeper than the direct children
-        /// are not visited.
+        /// string match. The first match wins, and results inside clash groups are also visited.
         /// </summary>
         private static bool TryFindClash(Document doc, string clashGuid, out ClashResult found, out ClashTest test)
         {
@@ -493,7 +492,7 @@ namespace NavisworksBridge
             var results = doc.GetClash();
             foreach (ClashTest ct in results.TestsData.Tests)
             {
-                foreach (SavedItem child in ct.Children)
+                foreach (SavedItem child in ct.Children.Cast<SavedItem>().SelectMany(c => c is ClashResultGroup g ? g.Children.Cast<SavedItem>() : new[] { c }))
                 {
                     // Test children can include saved items that are not clash results, and those
                     // are skipped here.

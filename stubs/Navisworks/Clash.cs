@@ -95,6 +95,9 @@ namespace Autodesk.Navisworks.Api.Clash
         }
     }
 
+    /// <summary>A group of results within a test.</summary>
+    public class ClashResultGroup : GroupItem { }
+
     public enum ClashResultStatus { New, Active, Reviewed, Approved, Resolved }
 
     public class ClashResult : SavedItem

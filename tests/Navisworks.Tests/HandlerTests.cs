@@ -220,6 +220,13 @@ namespace Navisworks.Tests
         }
 
         [Fact]
+        public void ScreeningACompositeSkipsItsOwnChildren()
+        {
+            var move = Call("clearance", "check_move", new { instanceId = "00000000-0000-0000-0000-000000000101", offset = new { dz = 0.1 }, margin = 0 });
+            Assert.Equal(new[] { "Duct D1", "Pipe P1" }, Names(move, "candidates"));
+        }
+
+        [Fact]
         public void SelectionSetsSavedListedAndSelected()
         {
             Assert.Equal(2, (int)Call("search", "create_selection_set", new { name = "Frame", instanceIds = new[] { Beam, Column } })["itemCount"]!);
