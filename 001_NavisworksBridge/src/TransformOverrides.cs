@@ -83,6 +83,8 @@ namespace NavisworksBridge
 
             if (dryRun)
             {
+                if (replace && PreviewRecords.TryGetValue(instanceGuid, out var prior))
+                    bboxAfter = BoundingBoxMath.Offset(bboxBefore, dx - prior.OffsetX, dy - prior.OffsetY, dz - prior.OffsetZ);
                 return JsonConvert.SerializeObject(new
                 {
                     found = true, applied = false, dryRun = true,

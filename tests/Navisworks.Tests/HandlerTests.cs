@@ -206,6 +206,18 @@ namespace Navisworks.Tests
         }
 
         [Fact]
+        public void DryRunReplaceExpectsOnlyTheNewOffset()
+        {
+            try
+            {
+                Call("clearance", "preview_move", new { instanceId = Pipe, offset = new { dz = -1.5 } });
+                var dry = Call("clearance", "preview_move", new { instanceId = Pipe, offset = new { dz = 1 }, dryRun = true, replace = true });
+                Assert.Equal(2.2, (double)dry["boundingBoxAfterExpected"]!["max"]!["z"]!, 9);
+            }
+            finally { Call("clearance", "reset_transform", new { resetAll = true }); }
+        }
+
+        [Fact]
         public void BoundsAndClearanceScans()
         {
             Assert.Equal(1.2, (double)Call("geometry", "get_item_bounds", new { instanceId = Pipe })["bbox"]!["max"]!["z"]!, 9);
