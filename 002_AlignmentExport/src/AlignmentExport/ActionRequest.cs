@@ -85,19 +85,19 @@ public class ActionRequest
             Title = b["title"]?.Value<string>() ?? b["name"]?.Value<string>(),
             PaperSize = b["paperSize"]?.Value<string>() ?? "ARCH_D",
             Orientation = b["orientation"]?.Value<string>() ?? "landscape",
-            Scale = b["scale"]?.Value<double>() ?? 50.0,
+            Scale = b["scale"]?.Value<double?>() ?? 50.0,
             SetName = b["setName"]?.Value<string>() ?? b["name"]?.Value<string>(),
             ProjectName = b["projectName"]?.Value<string>(),
             ProjectNumber = b["projectNumber"]?.Value<string>(),
             ClientName = b["clientName"]?.Value<string>(),
             OutputPath = b["outputPath"]?.Value<string>(),
-            CenterX = b["centerX"]?.Value<double>() ?? 0.0,
-            CenterY = b["centerY"]?.Value<double>() ?? 0.0,
-            Width = b["width"]?.Value<double>() ?? 8.0,
-            Height = b["height"]?.Value<double>() ?? 6.0,
-            ModelX = b["modelX"]?.Value<double>() ?? 0.0,
-            ModelY = b["modelY"]?.Value<double>() ?? 0.0,
-            ViewportScale = b["viewportScale"]?.Value<double>() ?? b["scale"]?.Value<double>() ?? 50.0
+            CenterX = b["centerX"]?.Value<double?>() ?? 0.0,
+            CenterY = b["centerY"]?.Value<double?>() ?? 0.0,
+            Width = b["width"]?.Value<double?>() ?? 8.0,
+            Height = b["height"]?.Value<double?>() ?? 6.0,
+            ModelX = b["modelX"]?.Value<double?>() ?? 0.0,
+            ModelY = b["modelY"]?.Value<double?>() ?? 0.0,
+            ViewportScale = b["viewportScale"]?.Value<double?>() ?? b["scale"]?.Value<double?>() ?? 50.0
         };
     }
 }
