@@ -52,6 +52,12 @@ namespace AlignmentExport
                         endStation = alignment.EndingStation;
                     }
 
+                    // An end left out of the request is taken from the alignment itself.
+                    if (!request.StationStart.HasValue)
+                        startStation = alignment.StartingStation;
+                    if (!request.StationEnd.HasValue)
+                        endStation = alignment.EndingStation;
+
                     // Horizontal alignment is the default; when on, any requested twist is
                     // replaced by the one computed from the station chord.
                     if (request.AlignHorizontal ?? true)
