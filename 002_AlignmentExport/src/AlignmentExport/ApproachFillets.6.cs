@@ -73,17 +73,16 @@ namespace AlignmentExport
             var placementArray = config["placements"] as JArray;
             if (placementArray is { Count: > 0 })
             {
-                // Non-object entries in placements are skipped. The station is 0.0 when any
-                // stationStart, stationMid or stationEnd key is present and null otherwise; the
-                // station values themselves are not read here.
+                // Non-object entries in placements are skipped. The station is the first of
+                // stationStart, stationMid or stationEnd that holds a value, and null otherwise.
                 corners = placementArray.OfType<JObject>().Select(c => new CornerSpec
                 {
                     role = c["role"]?.ToString() ?? "near_neg",
                     side = c["side"]?.ToString()?.ToLowerInvariant(),
                     index = c["index"]?.Value<int>() ?? 0,
-                    station = (c["stationStart"] != null || c["stationMid"] != null || c["stationEnd"] != null)
-                        ? (double?)0.0
-                        : null
+                    station = c["stationStart"]?.Value<double?>()
+                        ?? c["stationMid"]?.Value<double?>()
+                        ?? c["stationEnd"]?.Value<double?>()
                 }).ToArray();
             }
 
