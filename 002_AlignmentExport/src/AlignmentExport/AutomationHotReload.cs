@@ -54,7 +54,7 @@ namespace AlignmentExport
             catch (Exception ex)
             {
                 PipeListener.Log("AutomationHotReload failed: " + ex.Message);
-                return "{\"success\":false,\"message\":\"AutomationHotReload failed: " + ex.Message.Replace("\"", "'") + "\"}";
+                return "{\"success\":false,\"message\":\"AutomationHotReload failed: " + ex.Message.Replace("\\", "\\\\").Replace("\"", "'").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t") + "\"}";
             }
         }
 
