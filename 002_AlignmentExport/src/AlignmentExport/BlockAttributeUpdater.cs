@@ -104,9 +104,9 @@ namespace AlignmentExport
                     foreach (ObjectId defId in (BlockTableRecord)tr.GetObject(blockRef.BlockTableRecord, OpenMode.ForRead))
                     {
                         AttributeDefinition attDef = tr.GetObject(defId, OpenMode.ForRead) as AttributeDefinition;
-                        // Invisible definitions are skipped, so the created set can be smaller
+                        // Constant definitions are skipped, so the created set can be smaller
                         // than the definition's full attribute list.
-                        if (attDef == null || attDef.Invisible)
+                        if (attDef == null || attDef.Constant)
                         {
                             continue;
                         }
