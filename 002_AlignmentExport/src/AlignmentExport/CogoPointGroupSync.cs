@@ -66,7 +66,7 @@ namespace AlignmentExport
                         // A missing point number becomes 0, so such points all land in the include
                         // list as 0.
                         uint pointNumber = (uint)(GetPropertyValue(point, "PointNumber") ?? 0u);
-                        string key = GetGroupingKey(point, groupBy);
+                        string key = ToGroupName(GetGroupingKey(point, groupBy));
                         if (string.IsNullOrWhiteSpace(key))
                         {
                             // Points with a blank key share one group named "(no description)".
