@@ -185,8 +185,9 @@ namespace JalraRel.C3D.Automation.Commands
             Point2d peerTangentXY = keepCornerXY + dirKeepToPeer * peerRunM;
             Point2d ipTangentXY = keepCornerXY + dirKeepToIp * ipRunM;
             var arcCenter = new Point3d(arcCenterXY.X, arcCenterXY.Y, 0);
-            double arcCenterToIpM = arcCenter.DistanceTo(ipPoint);
-            double cornerToIpM = keepCorner.DistanceTo(ipPoint);
+            var ipPointFlat = new Point3d(ipPoint.X, ipPoint.Y, 0);
+            double arcCenterToIpM = arcCenter.DistanceTo(ipPointFlat);
+            double cornerToIpM = cornerToThroat.Length;
             const double TANGENT_PEER_INTRUSION_TOL_M = 0.05;
             // A centre more than 5 cm closer to the IP than the corner itself lies in the throat,
             // so the arc would bulge into the intersection.
@@ -264,8 +265,8 @@ namespace JalraRel.C3D.Automation.Commands
                 0.5 * (peerTangentXY.X + ipTangentXY.X),
                 0.5 * (peerTangentXY.Y + ipTangentXY.Y),
                 0);
-            double apexArcDist = apexArcMid.DistanceTo(ipPoint);
-            double apexChordDist = apexChordMidPeerIp.DistanceTo(ipPoint);
+            double apexArcDist = apexArcMid.DistanceTo(ipPointFlat);
+            double apexChordDist = apexChordMidPeerIp.DistanceTo(ipPointFlat);
 
             const double CHORD_TOL = 0.05;
             // A fillet bends toward the IP, so its midpoint must be no farther from the IP than
