@@ -187,6 +187,10 @@ namespace C3DAutomation.Tests
             var op = Call("draw_offsets_from_polyline", new { polylineHandle = cl, startDistanceM = 10, endDistanceM = 20, offsets = new[] { 2.0 } });
             Assert.Equal(new[] { (10.0, -2.0), (20.0, -2.0) }, ReadBack("C-ROAD-OFFSET", 5, -3, 25, -1).Single(e => (string)e["handle"] == (string)op["entities"][0]["handle"])["points"].Select(XY));
 
+            // a taper over 41 m ends at the range end
+            var tp = Call("draw_offsets_from_polyline", new { polylineHandle = cl, startDistanceM = 10, endDistanceM = 51, offsets = new[] { new { offsetFromM = 2.0, offsetToM = 4.0 } } });
+            Assert.Equal((51.0, -4.0), XY(ReadBack("C-ROAD-OFFSET", 5, -5, 55, -1).Single(e => (string)e["handle"] == (string)tp["entities"][0]["handle"])["points"].Last()));
+
             Assert.StartsWith("offsets[] required", (string)Call("draw_offsets_from_polyline", new { polylineHandle = cl })["errors"][0]);
             Assert.Equal("Alignment not found: Elm St", (string)Call("draw_road_bands", new { alignmentName = "Elm St" })["errors"][0]);
         }

@@ -499,9 +499,9 @@ namespace JalraRel.C3D.Automation.Commands
             System.Collections.Generic.List<Point3d> leftPoints = new System.Collections.Generic.List<Point3d>();
             System.Collections.Generic.List<Point3d> rightPoints = new System.Collections.Generic.List<Point3d>();
             double distance = startDistance;
-            // The 0.001 slack lets floating-point drift still include the last sample, and the Min
-            // clamps any overshoot to the range end.
-            while (distance <= endDistance + 0.001)
+            // The loop allows one step of overshoot, less 0.001 slack for floating-point drift, and
+            // the Min clamps that overshoot to the range end so the last sample lands there.
+            while (distance < endDistance + step - 0.001)
             {
                 double sampleDistance = System.Math.Min(distance, endDistance);
                 double ratio = (sampleDistance - startDistance) / span;
