@@ -137,6 +137,14 @@ namespace C3DAutomation.Tests
             Assert.Equal(18, ix["Entities"].Count());
             Assert.Equal("Intersection at (150.00, 0.00)", (string)ix["Log"][0]);
             Assert.Equal("layerMap is required. Run with probe:true first.", (string)Call("draw_intersection", new { road1Handle = main, road2Handle = cross })["Errors"][0]);
+            // the probe's example uses the keys the draw reads
+            var example = Call("draw_intersection", new { probe = true })["ExampleJson"];
+            Assert.Equal(("draw_intersection", "<pick from allLayers>"), ((string)example["action"], (string)example["layerMap"]?["stopBar"]));
+            // each stop bar sits past the crossing road's curb line: Main St's at x = 150 +/- (6 + 1), Cross St's at y = +/-(4.2 + 1)
+            var bars = Call("draw_intersection", new { road1Handle = main, road2Handle = cross, road2CurbOffset = 6.0, layerMap = new { stopBar = "C-ROAD-CL" } })["Entities"].Select(h => ((string)h).Trim('(', ')'));
+            var barMids = ReadBack("C-ROAD-CL", 100, -50, 200, 50).Where(e => bars.Contains((string)e["handle"]))
+                .Select(e => (XY(e["points"].First()).Item1 / 2 + XY(e["points"].Last()).Item1 / 2, XY(e["points"].First()).Item2 / 2 + XY(e["points"].Last()).Item2 / 2));
+            Assert.Equal(new[] { (143.0, 0.0), (150.0, -5.2), (150.0, 5.2), (157.0, 0.0) }, barMids.OrderBy(m => m));
 
             var dw = Call("draw_driveway", new { centerlineHandle = main, layerMap = new { outline = "C-ROAD-CL", dropCurb = "C-ROAD-CL", hatch = "C-ROAD-CL" }, driveways = new[] { new { stationM = 50.0, side = "right" } } });
             Assert.Equal(4, dw["handles"].Count());

@@ -56,21 +56,21 @@ internal static class DrawIntersectionCommand
             AllLayers  = layers,
             ExampleJson = new
             {
-                Action    = "draw_intersection",
-                Road1Handle = "<CL polyline handle>",
-                Road2Handle = "<CL polyline handle>",
-                Road1CurbOffset = 4.2,
-                Road2CurbOffset = 4.2,
-                CurbReturnRadius = 7.5,
-                DrawCrosswalk = true,
-                DrawPedRamps  = true,
-                LayerMap = new
+                action    = "draw_intersection",
+                road1Handle = "<CL polyline handle>",
+                road2Handle = "<CL polyline handle>",
+                road1CurbOffset = 4.2,
+                road2CurbOffset = 4.2,
+                curbReturnRadius = 7.5,
+                drawCrosswalk = true,
+                drawPedRamps  = true,
+                layerMap = new
                 {
-                    CurbReturn    = "<pick from allLayers>",
-                    StopBar       = "<pick from allLayers>",
-                    Crosswalk     = "<pick from allLayers>",
-                    PedRamp       = "<pick from allLayers>",
-                    NoseTriangle  = "<pick from allLayers or omit>"
+                    curbReturn    = "<pick from allLayers>",
+                    stopBar       = "<pick from allLayers>",
+                    crosswalk     = "<pick from allLayers>",
+                    pedRamp       = "<pick from allLayers>",
+                    noseTriangle  = "<pick from allLayers or omit>"
                 }
             }
         }, Formatting.Indented);
@@ -246,20 +246,20 @@ internal static class DrawIntersectionCommand
         // Stop bar is a line perpendicular to travel direction, offset upstream of the intersection
         var approaches = new[]
         {
-            ( dir1, perp1, off1, "Road1-ahead" ),
-            (-dir1, perp1, off1, "Road1-behind" ),
-            ( dir2, perp2, off2, "Road2-ahead" ),
-            (-dir2, perp2, off2, "Road2-behind" )
+            ( dir1, perp1, off1, off2, "Road1-ahead" ),
+            (-dir1, perp1, off1, off2, "Road1-behind" ),
+            ( dir2, perp2, off2, off1, "Road2-ahead" ),
+            (-dir2, perp2, off2, off1, "Road2-behind" )
         };
 
-        foreach (var (dir, perp, lateralOff, name) in approaches)
+        foreach (var (dir, perp, lateralOff, crossOff, name) in approaches)
         {
             try
             {
                 // The bar sits stopOff beyond the far curb line of the crossing road. Here
-                // lateralOff is this road's own offset, so with the defaults it is 4.2 + 1.0 = 5.2
+                // crossOff is the crossing road's offset, so with the defaults it is 4.2 + 1.0 = 5.2
                 // m from the intersection point.
-                Point3d barRef = ix + dir * (lateralOff + stopOff);
+                Point3d barRef = ix + dir * (crossOff + stopOff);
                 // The bar extends 1 m past the curb offset on each side. With the default 4.2 m it
                 // is 10.4 m long.
                 double halfW = lateralOff + 1.0;
