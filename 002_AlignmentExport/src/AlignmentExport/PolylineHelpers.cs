@@ -274,7 +274,7 @@ namespace AlignmentExport
                 double halfAngle = Math.Acos(Math.Max(-1, Math.Min(1, dirIn.DotProduct(dirOut)))) / 2;
                 // A half angle near zero means the legs fold back on each other, and Tan would be
                 // near zero in the next step.
-                if (halfAngle < 1e-06)
+                if (halfAngle < 1e-06 || (dirIn + dirOut).Length < 1e-09)
                 {
                     return null;
                 }
