@@ -124,7 +124,7 @@ namespace JalraRel.C3D.Automation.Pipes
                             {
                                 foreach (ObjectId g in f)
                                 {
-                                    if (g.ObjectClass.Name != "AeccDbProfileView") continue;
+                                    if (!g.ObjectClass.IsDerivedFrom(Autodesk.AutoCAD.Runtime.RXObject.GetClass(typeof(Autodesk.Civil.DatabaseServices.ProfileView)))) continue;
                                     var h = b.GetObject(g, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.ProfileView;
                                     if (h == null || string.IsNullOrEmpty(h.Name)) continue;
                                     d.Add(h.Name);
@@ -357,7 +357,7 @@ namespace JalraRel.C3D.Automation.Pipes
             {
                 foreach (ObjectId k in h)
                 {
-                    if (k.ObjectClass.Name != "AeccDbProfileView") continue;
+                    if (!k.ObjectClass.IsDerivedFrom(Autodesk.AutoCAD.Runtime.RXObject.GetClass(typeof(Autodesk.Civil.DatabaseServices.ProfileView)))) continue;
                     var l = d.GetObject(k, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.ProfileView;
                     if (l == null) continue;
                     if (!string.Equals(l.Name, a, StringComparison.OrdinalIgnoreCase)) continue;

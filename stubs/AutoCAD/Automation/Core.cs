@@ -92,8 +92,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         { { "TinSurface", "AeccDbSurfaceTin" }, { "TinVolumeSurface", "AeccDbSurfaceTinVolume" }, { "Profile", "AeccDbVAlignment" }, { "ProfileView", "AeccDbProfileView" } };
         internal static RXClass Of(Type t)
         {
-            if (CivilNames.TryGetValue(t.Name, out var n)) return new RXClass(n);
-            return new RXClass((t.Namespace ?? "").StartsWith("Autodesk.Civil") ? "AeccDb" + t.Name : t.Namespace != null && t.Namespace.StartsWith("Autodesk.Aec") ? "AecDb" + t.Name : "AcDb" + t.Name);
+            if (CivilNames.TryGetValue(t.Name, out var n)) return new RXClass(n) { Type = t };
+            return new RXClass((t.Namespace ?? "").StartsWith("Autodesk.Civil") ? "AeccDb" + t.Name : t.Namespace != null && t.Namespace.StartsWith("Autodesk.Aec") ? "AecDb" + t.Name : "AcDb" + t.Name) { Type = t };
         }
     }
 
