@@ -614,6 +614,7 @@ namespace AlignmentExport
             {
                 var corCol = civDoc.GetType().GetProperty("Corridors")?.GetValue(civDoc);
                 if (corCol == null) return;
+                var seenAssemblies = new HashSet<ObjectId>();
                 foreach (ObjectId id in (System.Collections.IEnumerable)corCol)
                 {
                     try
@@ -646,8 +647,9 @@ namespace AlignmentExport
                                         string asmName  = asm.GetType().GetProperty("Name")?.GetValue(asm)?.ToString() ?? "?";
                                         result.Assemblies.Add(asmName);
 
-                                        // Try to get component widths from assembly
-                                        ReadAssemblyComponents(asm, tr, result);
+                                        // Try to get component widths from assembly, once per assembly
+                                        if (seenAssemblies.Add(assemblyId))
+                                            ReadAssemblyComponents(asm, tr, result);
                                     }
                                     catch { }
                                 }
