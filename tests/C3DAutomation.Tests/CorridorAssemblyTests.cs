@@ -78,6 +78,8 @@ namespace C3DAutomation.Tests
             var regions = Call("scan_cross_sections", new { alignmentName = "Main St", stationInterval = 50 })["regions"];
             Assert.Equal(new[] { "0-100", "150-300" }, regions.Select(r => $"{r["startStation"]}-{r["endStation"]}"));
             Assert.Equal("Lane(4.50)", (string)regions[1]["right"][0]);
+            // an interval that does not divide the range still samples the end station
+            Assert.Equal(300.0, (double)Call("scan_cross_sections", new { alignmentName = "Main St", stationInterval = 70 })["regions"].Last()["endStation"]);
 
             var map = Call("list_layer_element_map", new { layerMap = new { C_EDGE = "Lane" } });
             Assert.Equal("BasicLane", (string)map["rules"].Single()["subassemblyCode"]);

@@ -103,6 +103,7 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyLayout
             double halfWidthM)
         {
             var result = new List<AnnotationSet>();
+            double last = double.NaN;
             // A reversed or empty range means "to the end of the alignment"; both ends are then
             // clamped to the alignment's own station range.
             if (toStation <= fromStation) toStation = alignment.EndingStation;
@@ -120,6 +121,11 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyLayout
                 // past it.
                 double current = Math.Min(station, toStation);
                 result.Add(SampleStation(tr, database, alignment, current, layers, layerContains, halfWidthM));
+                last = current;
+            }
+            if (!double.IsNaN(last) && last < toStation - 0.001)
+            {
+                result.Add(SampleStation(tr, database, alignment, toStation, layers, layerContains, halfWidthM));
             }
             return result;
         }
@@ -246,7 +252,8 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyLayout
                 Point3d nearest = probe.GetClosestPointTo(db.Position, false);
                 // Points count as on the section when they lie within 5 cm of the probe; the
                 // point's own position is reported, not its projection.
-                if (nearest.DistanceTo(db.Position) < 0.05) yield return db.Position;
+                if (new Point2d(nearest.X, nearest.Y).GetDistanceTo(
+                        new Point2d(db.Position.X, db.Position.Y)) < 0.05) yield return db.Position;
             }
         }
     }
