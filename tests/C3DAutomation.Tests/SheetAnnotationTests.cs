@@ -106,6 +106,9 @@ namespace C3DAutomation.Tests
             var sheetText = ((BlockTableRecord)layout.BlockTableRecordId.GetObject(OpenMode.ForRead)).Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).OfType<MText>().Select(m => m.Contents).ToList();
             Assert.Contains("MAIN ST", sheetText);
             Assert.Contains("C-101", sheetText);
+            // the scale cells take the requested scales when the attributes give none
+            Assert.Contains("1:500", sheetText);
+            Assert.Contains("1:50", sheetText);
 
             // no alignmentName: the one under the plan window; the plan window shows stations -51..201, the profile all of 0..300
             var labels = Ok("annotate_pp_sheet", new { sheetName = "C-101", planViewportHandle = (string)pp["planVpHandle"], profileViewportHandle = (string)pp["profileVpHandle"], stationInterval = 100 });

@@ -62,7 +62,9 @@ internal static class CreatePPLayoutCommand
             ?? throw new ArgumentException("sheetSize is required (e.g. \"ARCH D\", \"ANSI D\").");
         if (p.HorizontalScale == null) throw new ArgumentException("horizontalScale is required (e.g. \"1:600\").");
         if (p.VerticalScale == null) throw new ArgumentException("verticalScale is required (e.g. \"1:60\").");
-        var titleAttrs = p.Attributes;
+        var titleAttrs = p.Attributes?.DeepClone() as JObject ?? new JObject();
+        titleAttrs["SCALE_H"] ??= p.HorizontalScale.ToString();
+        titleAttrs["SCALE_V"] ??= p.VerticalScale.ToString();
         if (!SheetSizes.TryGetValue(sheetSizeName, out var sz))
             throw new ArgumentException($"Unknown sheetSize '{sheetSizeName}'. Valid: {string.Join(", ", SheetSizes.Keys)}");
         double W = sz.W, H = sz.H;
@@ -397,9 +399,10 @@ internal static class CreatePPLayoutCommand
                     }
                 }
             }
-            // Rotation 0 is set on purpose. The sizes in the table are already landscape, and the
-            // viewports are laid out for that width.
-            psv.SetPlotRotation(ps, PlotRotation.Degrees000);
+            // The sizes in the table are landscape, and the viewports are laid out for that width,
+            // so media that is stored portrait is rotated by 90 degrees.
+            psv.SetPlotRotation(ps, ps.PlotPaperSize.X < ps.PlotPaperSize.Y
+                ? PlotRotation.Degrees090 : PlotRotation.Degrees000);
             layout.CopyFrom(ps);
             tr.Commit();
         }
