@@ -36,7 +36,7 @@ namespace AlignmentExport
             // The 1e-06 slack and the clamp make sure the ending station is sampled even when the
             // interval does not divide the length evenly. Example: 0 to 25 at 10 samples 0, 10, 20
             // and 25.
-            for (double current = startStation; current <= endStation + 1e-06; current += interval)
+            for (double current = startStation; current < endStation + interval; current += interval)
             {
                 double station = Math.Min(current, endStation);
                 OffsetFrame frame = this.CreateFrame(station);
@@ -81,7 +81,8 @@ namespace AlignmentExport
                 // direction is taken backward instead.
                 if (Math.Abs(otherX - x) < 1e-09 && Math.Abs(otherY - y) < 1e-09)
                 {
-                    double previousStation = Math.Max(station - delta, alignment.StartingStation);
+                    double backDelta = Math.Min(0.01, (station - alignment.StartingStation) * 0.5);
+                    double previousStation = Math.Max(station - backDelta, alignment.StartingStation);
                     alignment.PointLocation(previousStation, 0d, ref otherX, ref otherY);
                     direction = new Vector3d(x - otherX, y - otherY, 0d).GetNormal();
                 }
