@@ -83,7 +83,7 @@ namespace AlignmentTools {
             // No segments in the request means the caller must first run the server's best-fit
             // segmentation and then call again. needsServerBestFit is true only when no
             // azimuthTolerance was given.
-            if (y==null) return SerializeToJson(new{success=true,operation="create_alignment_best_fit",status="awaiting_server_best_fit",message="Best-fit segmentation runs on the server. Call geometry op 'alignment.best_fit_segments' (or let MCP orchestrate), then re-run with serverSegments.",needsServerBestFit=!h.HasValue,azimuthTolerance=h,coords=w.Select(x=>new{x=x.X,y=x.Y}).ToList(),minPointsPerSegment=g,maxCurveRadius=k,connectionRadius=40.0,layer=e,deformations=nt});
+            if (y==null) return SerializeToJson(new{success=true,operation="create_alignment_best_fit",status="awaiting_server_best_fit",message="Best-fit segmentation runs on the server. Call geometry op 'alignment.best_fit_segments' (or let MCP orchestrate), then re-run with serverSegments.",needsServerBestFit=!h.HasValue,azimuthTolerance=h,coords=w.Select(x=>new{x=x.X,y=x.Y}).ToList(),minPointsPerSegment=g,maxCurveRadius=k,connectionRadius=40.0,layer=f,deformations=nt});
             var z = y;
             nt.Add($"Server azimuth profile → {z.Count} segment(s): {string.Join(" | ",z.Select((x,i)=>$"seg{i}:{(x.IsCurve?"C":"T")} pts{x.StartIdx}-{x.EndIdx} R={(x.Radius<1e9&&x.Radius>0?$"{x.Radius:F1}m":"∞")}"))}");
 
@@ -190,9 +190,9 @@ namespace AlignmentTools {
                     double rKasaInit = cs.Radius<1e9?cs.Radius:1000.0;
                     var gmMid = gm[gm.Count/2];
                     // The sign of the cross product of chord and mid-point decides the direction:
-                    // negative means the mid-point lies right of the chord, which gives a
+                    // positive means the mid-point lies left of the chord, which gives a
                     // clockwise arc.
-                    bool cwInit = (ex-fx)*(gmMid.Y-fy)-(ey-fy)*(gmMid.X-fx)<0;
+                    bool cwInit = (ex-fx)*(gmMid.Y-fy)-(ey-fy)*(gmMid.X-fx)>0;
                     var cInit = ComputeArcCenter(fx,fy,ex,ey,rKasaInit,cwInit);
                     // If no centre can be found for this radius and chord, the chord midpoint is
                     // used as the centre.
@@ -478,11 +478,11 @@ namespace AlignmentTools {
                     else if(fk.IsCurve&&ec!=null){fq=ec.Invoke(entities,new object[]{fl,fm,fk.Radius,fk.CW});fp=$"AddFixedCurveRad(R={fk.Radius:F1}m)";}
                     else {fq=entities.AddFixedLine(fl,fm);fp=fk.IsCurve?"AddFixedLine(no-curve-method!)":"AddFixedLine";}
                     fo=true;
-                }catch(Exception ex){ff++;nt.Add($"Fixed element[{fj}] failed: {ex.InnerException?.Message??ex.Message}");continue;}}
+                }catch(Exception ex){ff++;nt.Add($"Fixed element[{fj}] failed: {ex.InnerException?.Message??ex.Message}");fh=null;fi=-1;continue;}}
                 else if(!fk.IsCurve){
                     // Float tangent - tangency constraint to previous element
                     try{fq=ed.Invoke(entities,new object[]{fi,fm});fp=$"AddFloatingLine(end=({fm.X:F1},{fm.Y:F1}))";fo=true;}
-                    catch(Exception ex){ff++;nt.Add($"Float tangent[{fj}] failed: {ex.InnerException?.Message??ex.Message} — trying Fixed fallback.");try{fq=entities.AddFixedLine(fl,fm);fp="AddFixedLine(fallback)";fo=true;ff--;}catch(Exception ex2){nt.Add("Fixed tangent fallback failed: "+(ex2.InnerException?.Message??ex2.Message));continue;}}
+                    catch(Exception ex){ff++;nt.Add($"Float tangent[{fj}] failed: {ex.InnerException?.Message??ex.Message} — trying Fixed fallback.");try{fq=entities.AddFixedLine(fl,fm);fp="AddFixedLine(fallback)";fo=true;ff--;}catch(Exception ex2){nt.Add("Fixed tangent fallback failed: "+(ex2.InnerException?.Message??ex2.Message));fh=null;fi=-1;continue;}}
                 }
                 else {
                     // Curve after the first element: always Fixed
@@ -497,7 +497,7 @@ namespace AlignmentTools {
                         else {fq=entities.AddFixedLine(fl,fm);fp="AddFixedLine(no-curve-api)";}
                         fo=true;
                     }catch(Exception ex){ff++;nt.Add($"Fixed curve[{fj}] failed: {ex.InnerException?.Message??ex.Message} — trying Fixed line fallback.");
-                        try{fq=entities.AddFixedLine(fl,fm);fp="AddFixedLine(curve-fallback)";fo=true;ff--;}catch(Exception ex2){nt.Add("Fixed line fallback also failed: "+(ex2.InnerException?.Message??ex2.Message));continue;}}
+                        try{fq=entities.AddFixedLine(fl,fm);fp="AddFixedLine(curve-fallback)";fo=true;ff--;}catch(Exception ex2){nt.Add("Fixed line fallback also failed: "+(ex2.InnerException?.Message??ex2.Message));fh=null;fi=-1;continue;}}
                 }
                 if(fo) {
                     // The entity just added becomes the anchor for the next floating element.
