@@ -61,8 +61,8 @@ namespace AlignmentTools
         {
             var dirA = first.EndPoint - first.StartPoint; var dirB = second.EndPoint - second.StartPoint;
             // A piece shorter than 1e-6 has no usable direction, so it is treated as collinear and
-            // gets absorbed into its neighbour.
-            if (dirA.Length < 1e-6 || dirB.Length < 1e-6) return true;
+            // gets absorbed into its neighbour when the two are less than 0.5 apart end to start.
+            if (dirA.Length < 1e-6 || dirB.Length < 1e-6) return first.EndPoint.DistanceTo(second.StartPoint) < 0.5;
             dirA = dirA.GetNormal(); dirB = dirB.GetNormal();
             // Clamping the dot product to [-1, 1] stops Acos returning NaN when rounding pushes it
             // just past 1 for near-parallel unit vectors.
