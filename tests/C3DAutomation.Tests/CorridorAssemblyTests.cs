@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -45,6 +47,17 @@ namespace C3DAutomation.Tests
             Assert.Single(Call("remove_subassembly", new { assemblyName = "Urban", subassemblyName = "Daylight" })["removed"]);
             Assert.Equal(6, (int)Call("list_assembly_subassemblies", new { assemblyName = "Urban" })["subassemblyCount"]);
             Assert.Equal("CivilAssembly 'Nope' not found.", (string)Call("add_subassembly", new { assemblyName = "Nope", code = "lane" })["errors"][0]);
+        }
+
+        [Fact]
+        public void AssemblyLabelStaysOnItsLayer()
+        {
+            var created = Call("create_assembly", new { assemblyName = "Urban", components = Urban });
+            using (var tr = Doc.Database.TransactionManager.StartTransaction())
+            {
+                Assert.True(Doc.Database.TryGetObjectId(new Handle(Convert.ToInt64((string)created["assemblyLabel"], 16)), out var label));
+                Assert.Equal("C-ANNO-TEXT", ((Entity)tr.GetObject(label, OpenMode.ForRead)).Layer);
+            }
         }
 
         [Fact]

@@ -75,7 +75,7 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyCmds
             {
                 // If the surviving id is not an MText, the code falls through and creates a new
                 // label instead.
-                MText label = tr.GetObject(existing[0], OpenMode.ForWrite) as MText;
+                MText label = tr.GetObject(existing[0], OpenMode.ForWrite, false, true) as MText;
                 if (label != null)
                 {
                     // Skipping the rewrite when the id text is already present keeps a label that
@@ -115,9 +115,11 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyCmds
                     Layer = "C-ANNO-TEXT",
                     Width = 0.0
                 };
-                // SetDatabaseDefaults runs after the initializer but leaves the explicit layer,
-                // height and attachment set above in place.
+                // SetDatabaseDefaults runs after the initializer and resets the layer and height,
+                // so both are applied again right after it.
                 created.SetDatabaseDefaults(db);
+                created.Layer = "C-ANNO-TEXT";
+                created.TextHeight = LabelTextHeight;
                 // The tag is written before AppendEntity; the TT_ASSEMBLY_LABEL regapp was
                 // registered by EnsureRegApp at the start, which the XData requires.
                 WriteLabelTag(created, handle);
@@ -237,9 +239,10 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyCmds
                     if (string.Equals(label.Layer, "C-ANNO-TEXT", StringComparison.OrdinalIgnoreCase))
                     {
                         // Fallback match within MatchRadius of the anchor; it does not check the
-                        // id, so any Name-field MText on this layer near the anchor is claimed as
-                        // this assembly's label.
-                        if (label.Location.DistanceTo(anchor) <= MatchRadius
+                        // id, so any untagged Name-field MText on this layer near the anchor is
+                        // claimed as this assembly's label.
+                        if (fromXData == null
+                            && label.Location.DistanceTo(anchor) <= MatchRadius
                             && text.IndexOf("AcObjProp", StringComparison.OrdinalIgnoreCase) >= 0
                             && text.IndexOf(".Name", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
