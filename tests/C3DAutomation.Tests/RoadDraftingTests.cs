@@ -230,6 +230,21 @@ namespace C3DAutomation.Tests
         }
 
         [Fact]
+        public void IslandFilletsBowOutwardOnAClockwiseTriangle()
+        {
+            // Corners mirrored across Cross St run clockwise; each corner arc must bow toward its corner, not into the island.
+            var isl = Call("draw_channelized_island", new { majorAlignment = "Main St", minorAlignment = "Cross St", majorStationIp = 150, minorStationIp = 100, majorCurbFaceOffsetM = 3.5, minorCurbFaceOffsetM = 3.5, offsetFromCurbFaceM = 5, islandFilletRM = 0.5 });
+            var c = isl["islandCorners"].Select(XY).ToArray();
+            double turn = (c[1].Item1 - c[0].Item1) * (c[2].Item2 - c[0].Item2) - (c[2].Item1 - c[0].Item1) * (c[1].Item2 - c[0].Item2);
+            Assert.True(turn < 0);
+            using (var tr = Doc.Database.TransactionManager.StartTransaction())
+            {
+                var pl = (Polyline)tr.GetObject(Doc.Database.GetObjectId(false, new Handle(Convert.ToInt64((string)isl["handle"], 16)), 0), OpenMode.ForRead);
+                Assert.All(new[] { 0, 2, 4 }, i => Assert.True(pl.GetBulgeAt(i) < 0));
+            }
+        }
+
+        [Fact]
         public void RoadLayoutWithDashedLaneLines()
         {
             var r = Call("draw_road_layout", new { centerlineHandle = Polyline(0, 0, 120, 0), lanesEachSide = 2, sidewalkWidthM = 2 });

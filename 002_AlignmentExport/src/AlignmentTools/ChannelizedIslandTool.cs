@@ -97,8 +97,8 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
             if (!TryOffsetLineIntersection(spanMinCf.a, spanMinCf.b, spanMajFar.a, spanMajFar.b, out Point2d pMinorExtend))
                 throw new InvalidOperationException("Could not extend minor curb to meet offset major curb.");
 
-            // Checked before any flip, so the area reported in the result comes from the first
-            // attempt.
+            // Checked here and again after any flip, so the area reported in the result comes
+            // from the triangle actually drawn.
             double area = TriArea(pMajorExtend, pFar, pMinorExtend);
             if (area < 0.05)
                 throw new InvalidOperationException(
@@ -128,6 +128,10 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
                     || !TryOffsetLineIntersection(spanMinCf.a, spanMinCf.b, spanMajFar.a, spanMajFar.b, out pMinorExtend))
                     throw new InvalidOperationException(
                         "Island triangle still invalid after outbound-sign flip — pass majorOutboundSign/minorOutboundSign explicitly.");
+                area = TriArea(pMajorExtend, pFar, pMinorExtend);
+                if (area < 0.05)
+                    throw new InvalidOperationException(
+                        $"Channelized island triangle too small (area={area:F3} m²) — check offsetFromCurbFaceM / curb offsets.");
             }
 
             BlockTable btFillet = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
@@ -328,11 +332,11 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
                 Vector2d dirOut = new Vector2d(-toNextEdge.Y, toNextEdge.X);
                 if (dirOut.Length > 1e-12) dirOut = dirOut.GetNormal();
                 // The arc's middle bulges off the chord by R·(1 − cos(sweep/2)); probing that far
-                // to the chord's left and seeing it land farther from the centroid than the corner
-                // means a positive bulge would bow outward, so the sign is flipped.
+                // to the chord's left and seeing it land farther from the centroid than the chord
+                // midpoint means a positive bulge would bow away from the corner, so the sign is flipped.
                 double relax = filletR * (1.0 - Math.Cos(sweep * 0.5));
                 Point2d biasTest = mid + dirOut * relax;
-                if (biasTest.GetDistanceTo(centroid) > cur.GetDistanceTo(centroid))
+                if (biasTest.GetDistanceTo(centroid) > mid.GetDistanceTo(centroid))
                     bulge = -bulge;
 
                 vertices.Add(tPrev);
