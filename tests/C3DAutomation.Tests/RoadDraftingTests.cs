@@ -230,6 +230,13 @@ namespace C3DAutomation.Tests
         }
 
         [Fact]
+        public void PocketFollowsTheStationFlag()
+        {
+            var lt = Call("draw_left_turn_pocket", new { alignmentName = "Main St", stationPocketEnd = 130, taperLengthM = 30, storageLengthM = 40, throughLaneCount = 1, leftTurnLaneCount = 1, stationIncreasesTowardJunction = false });
+            Assert.Equal((170.0, 200.0), ((double)lt["storageEndStation"], (double)lt["pocketStartStation"]));
+        }
+
+        [Fact]
         public void IslandFilletsBowOutwardOnAClockwiseTriangle()
         {
             // Corners mirrored across Cross St run clockwise; each corner arc must bow toward its corner, not into the island.

@@ -627,8 +627,8 @@ internal static class DrawLeftTurnPocketCommand
     private static double ResolveUpstreamStationDirection(JObject ind)
     {
         string? dir = ind["upstreamStationDirection"]?.Value<string>()
-            ?? ind["upstreamDirection"]?.Value<string>() ?? "decreasing";
-        string d = dir.Trim().ToLowerInvariant();
+            ?? ind["upstreamDirection"]?.Value<string>();
+        string d = (dir ?? "").Trim().ToLowerInvariant();
         if (d is "increasing" or "up" or "+") return 1.0;
         if (d is "decreasing" or "down" or "-") return -1.0;
         bool? up = ind["stationIncreasesTowardJunction"]?.Value<bool?>();
