@@ -35,12 +35,14 @@ namespace ProfileTools
 
             // With no corridor name, the single range is the whole alignment from its starting to
             // its ending station.
-            List<StationRange> ranges = GetStationRanges(tr, db, target, corridorName);
+            List<StationRange> ranges = target == null
+                ? new List<StationRange>()
+                : GetStationRanges(tr, db, target, corridorName);
 
             return new StationFilter
             {
                 Alignment       = target,
-                AlignmentName   = target.Name,
+                AlignmentName   = target?.Name,
                 CorridorName    = corridorName,
                 Tolerance       = tolerance ?? DefaultTolerance,
                 StationRanges   = ranges
