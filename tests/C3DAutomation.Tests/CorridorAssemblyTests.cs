@@ -50,6 +50,13 @@ namespace C3DAutomation.Tests
         }
 
         [Fact]
+        public void UnmappedPieceKeepsTheChain()
+        {
+            Call("create_assembly", new { assemblyName = "Gap", components = new object[] { new { subassemblyCode = "lane", width = 3.5, side = "right" }, new { subassemblyCode = "nosuch", side = "right" }, new { subassemblyCode = "curb", width = 0.6, side = "right" } } });
+            Assert.Equal(new double?[] { 3.5, 0.6 }, Call("list_assembly_subassemblies", new { assemblyName = "Gap" })["subassemblies"].Select(s => (double?)s["width"]));
+        }
+
+        [Fact]
         public void AssemblyLabelStaysOnItsLayer()
         {
             var created = Call("create_assembly", new { assemblyName = "Urban", components = Urban });

@@ -241,7 +241,7 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyCmds
         }
 
         // Removes groups beyond the 2 side chains (one Right, one Left).
-        // Always removes the group at index 0 until exactly 2 remain.
+        // Always removes the last (newest) group until exactly 2 remain.
         private static void PruneExtraGroups(Assembly a, List<string> b)
         {
             try
@@ -254,10 +254,10 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyCmds
                                     m.GetParameters ().Length == 1 &&
                                     m.GetParameters ()[ 0 ].ParameterType == typeof ( ObjectId ) );
                 int f = 0;
-                // Loop removing first group until exactly 2 remain
+                // Loop removing last group until exactly 2 remain
                 while ( groups.Count > 2 )
                 {
-                    AssemblyGroup g = groups[ 0 ];
+                    AssemblyGroup g = groups[ groups.Count - 1 ];
                     foreach ( ObjectId id in g.GetSubassemblyIds () )
                     {
                         if ( id.IsNull ) continue;
@@ -391,15 +391,17 @@ namespace JalraRel.C3D.Automation.Commands.AssemblyCmds
             // advanced to this piece's 1-based number.
             foreach ( var (code, elem, w, cs, fs) in g ) {
                 i++;
-                lastAdded = AddChainedSubassembly ( a, b, c, code, elem, w, "right", i, lastAdded,
+                ObjectId nextRight = AddChainedSubassembly ( a, b, c, code, elem, w, "right", i, lastAdded,
                     ObjectId.Null, crownRightPt, methAddAtPos, pointClrType, ctor, fCivX, fCivY, e, f, cs, fs, i > 1 ? g[ i - 2 ].elem : null );
+                if ( !nextRight.IsNull ) lastAdded = nextRight;
             }
             int j = 0;
             ObjectId lastAddedLeft = ObjectId.Null;
             foreach ( var (code, elem, w, cs, fs) in h ) {
                 j++;
-                lastAddedLeft = AddChainedSubassembly ( a, b, c, code, elem, w, "left", j, lastAddedLeft,
+                ObjectId nextLeft = AddChainedSubassembly ( a, b, c, code, elem, w, "left", j, lastAddedLeft,
                     ObjectId.Null, crownLeftPt, methAddAtPos, pointClrType, ctor, fCivX, fCivY, e, f, cs, fs, j > 1 ? h[ j - 2 ].elem : null );
+                if ( !nextLeft.IsNull ) lastAddedLeft = nextLeft;
             }
             // Keep only the two side chains
             Assembly asmPrune = a.GetObject ( b, OpenMode.ForWrite ) as Assembly;
