@@ -60,7 +60,7 @@ namespace ProfileTools
                         int idx = m != null ? (int)m.Invoke(ps, new object[] { item.ParamName }) : -1;
                         if (idx < 0) throw new System.Exception($"field '{item.ParamName}' not found in '{item.SetName}'");
 
-                        ((DBObject)ps).UpgradeOpen();
+                        if (!((DBObject)ps).IsWriteEnabled) ((DBObject)ps).UpgradeOpen();
                         // The value is always passed as a string, even for numeric or true/false
                         // fields.
                         ps.SetAt(idx, item.Value);
