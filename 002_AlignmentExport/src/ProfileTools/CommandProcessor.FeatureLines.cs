@@ -89,11 +89,11 @@ namespace ProfileTools
             ObjectId caseStyleId = GetFirstStyleId(CivilDocument.GetCivilDocument(b), "FeatureLineStyles");
             EnsureLayer(b, a, caseLayer);
             ObjectId causerEntityId = GetObjectIdFromHandle(b, caseHandle);
+            if (!(a.GetObject(causerEntityId, OpenMode.ForRead) is Polyline)) throw new Exception("Handle " + caseHandle + " is not a Polyline.");
             ObjectId caseFlId = CreateFeatureLineObject(caseSiteId, caseName, caseStyleId);
             var caseFeatureLine = (FeatureLine)(object)a.GetObject(caseFlId, OpenMode.ForWrite);
             ((Entity)caseFeatureLine).Layer = caseLayer;
-                        // If the handle is not a lightweight Polyline, the feature line is still
-                        // created, empty, and success is reported.
+                        // The handle was checked above to refer to a lightweight Polyline.
                         if (a.GetObject(causerEntityId, OpenMode.ForRead) is Polyline poly)
             {
                 // Only vertices are copied, so arc bulges become straight segments between them.
