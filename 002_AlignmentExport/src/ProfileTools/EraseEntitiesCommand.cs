@@ -97,7 +97,15 @@ internal static class EraseEntitiesCommand
         if (!id.IsValid)
             return false;
 
-        Entity? ent = tr.GetObject(id, OpenMode.ForWrite) as Entity;
+        Entity? ent;
+        try
+        {
+            ent = tr.GetObject(id, OpenMode.ForWrite) as Entity;
+        }
+        catch
+        {
+            return false;
+        }
         // Non-entity objects and already erased entities count as failures, so repeating a handle
         // reports it once as erased and then as failed.
         if (ent == null || ent.IsErased)
