@@ -276,9 +276,9 @@ namespace ProfileTools
                 // wedge between the legs.
                 Vector3d normal = (legA.Direction + legB.Direction).GetNormal();
                 // The center is R / sin(φ/2) from the corner along the bisector. Example: φ = 90°
-                // and R = 5 give about 7.07. It is subtracted here, so the sign follows the
-                // direction the legs point.
-                center = ip - normal * (aRadius / Math.Sin(angle / 2.0));
+                // and R = 5 give about 7.07. It is added here, so the center lies inside the
+                // wedge between the legs.
+                center = ip + normal * (aRadius / Math.Sin(angle / 2.0));
                 centerOutside = true;
             }
             Arc arc = BuildArc(center, aRadius, tangentA, tangentB);
