@@ -721,14 +721,15 @@ namespace ProfileTools
 
                 try
                 {
-                    if (pv.AlignmentId == state.Alignment.ObjectId)
-                        state.Fallback = state.Fallback ?? pv;
+                    if (pv.AlignmentId == state.Alignment.ObjectId &&
+                        (state.Fallback == null || state.Fallback.AlignmentId != state.Alignment.ObjectId))
+                        state.Fallback = pv;
                 }
                 catch { }
 
                 // Matching on a name fragment applies only while no fallback exists, so it never
                 // replaces a view bound to the alignment that was found earlier in the scan. A
-                // view found later by id does not replace it either.
+                // view found later by id replaces a name-matched fallback.
                 if (state.Fallback == null && !string.IsNullOrWhiteSpace(state.NameFragment))
                 {
                     if ((pv.Name?.IndexOf(state.NameFragment, StringComparison.OrdinalIgnoreCase) ?? -1) >= 0)
@@ -854,13 +855,15 @@ namespace ProfileTools
 
         /// <summary>
         /// Used only on timeout. ESC is posted twice to the main window to cancel a nested prompt,
-        /// and every visible window whose title contains "Project" receives ESC and WM_CLOSE.
+        /// and every other visible window whose title matches the project-objects dialog receives
+        /// ESC and WM_CLOSE.
         /// </summary>
         private static void ForceEscapeDialogs()
         {
+            IntPtr mainHandle = IntPtr.Zero;
             try
             {
-                IntPtr mainHandle = acadApp.MainWindow.Handle;
+                mainHandle = acadApp.MainWindow.Handle;
                 if (mainHandle != IntPtr.Zero)
                 {
                     PostMessage(mainHandle, WM_KEYDOWN, new IntPtr(VK_ESCAPE), IntPtr.Zero);
@@ -869,13 +872,16 @@ namespace ProfileTools
             }
             catch { }
 
-            // The title test is broad, so any visible top-level window with "Project" in its title
-            // is also sent WM_CLOSE.
+            // Only visible top-level windows other than the main window whose title matches the
+            // project-objects dialog are sent WM_CLOSE.
             EnumWindows((h, lParam) =>
             {
-                if (!IsWindowVisible(h)) return true;
+                if (!IsWindowVisible(h) || h == mainHandle) return true;
                 var title = GetWindowTitle(h);
-                if (title != null && title.IndexOf("Project", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (title != null &&
+                    (title.IndexOf("Project Object", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                     (title.IndexOf("Profile View", StringComparison.OrdinalIgnoreCase) >= 0 &&
+                      title.IndexOf("Project", StringComparison.OrdinalIgnoreCase) >= 0)))
                 {
                     PostMessage(h, WM_KEYDOWN, new IntPtr(VK_ESCAPE), IntPtr.Zero);
                     PostMessage(h, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
