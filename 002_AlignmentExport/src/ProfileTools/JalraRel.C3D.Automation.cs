@@ -46,12 +46,14 @@ namespace ProfileTools
                     {
                         string txt = File.ReadAllText(p, Encoding.UTF8);
                         // The BOM is stripped by hand before parsing; an unreadable or malformed
-                        // file falls through to a fresh empty document, discarding what was
-                        // stored.
+                        // file raises an error instead of being replaced by an empty document.
                         if (txt.Length > 0 && txt[0] == '\uFEFF') txt = txt.Substring(1);
                         return JObject.Parse(txt);
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        throw new InvalidDataException("Junction file could not be read: " + p, ex);
+                    }
                 }
             }
             return CreateJunctionDocument(junctionId);
@@ -492,7 +494,7 @@ namespace ProfileTools
             if (low.Contains(":ep_") || low.Contains("ep_near") || low.Contains("ep_far") || low.Contains("ep_left") || low.Contains("ep_right"))
                 return Meta("band", HumanizeId(id), new[] { "edge of pavement", "ep", "lane edge", id.Replace('_', ' ').Replace(':', ' ') },
                     "draw_approach_bands", "offset_polyline", new[] { "laneWidthM", "lanesEachSide" },
-                    new[] { "*:cl", "*cl*" },
+                    new[] { "*:cl", "*:cl_*", "cl" },
                     new[] { "curb_return*", "sidewalk_return*", "*:curb*", "stop_bar*", "crosswalk*", "ped_ramp*", "closure*" });
             if (low.Contains("curb") || low.Contains(":sw") || low.Contains("sidewalk"))
                 return Meta("band", HumanizeId(id), new[] { id.Replace('_', ' ').Replace(':', ' ') },
