@@ -180,7 +180,7 @@ public static class JoinPolylinesCommand
             results.Add(new
             {
                 layerName = layer,
-                layerOutputs = layerOutputs.ToArray()
+                outputs = layerOutputs.ToArray()
             });
         }
 
