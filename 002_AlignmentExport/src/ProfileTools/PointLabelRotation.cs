@@ -31,10 +31,10 @@ namespace ProfileTools
         {
             UnitDetector.LengthUnit lengthUnit = UnitDetector.GetLengthUnit(db);
             string unitName = UnitDetector.UnitName(lengthUnit);
-            // A tolerance of zero or less falls back to 50 drawing units converted through
-            // UnitDetector. A positive request value is used exactly as given, with no unit
-            // conversion.
-            double maxDistanceMeters = request.OffsetTolerance > 0 ? request.OffsetTolerance : UnitDetector.ToMeters(50.0, lengthUnit);
+            // A tolerance of zero or less falls back to 50 drawing units, the same units as the
+            // offsets it is compared against. A positive request value is used exactly as given,
+            // with no unit conversion.
+            double maxDistanceMeters = request.OffsetTolerance > 0 ? request.OffsetTolerance : 50.0;
             string alignmentFilter = request.AlignmentNameForRotation;
             // An absent or empty list means no filter, so every point passes this check.
             HashSet<int> pointNumberFilter = request.PointNumbers != null && request.PointNumbers.Length > 0 ? new HashSet<int>(request.PointNumbers) : null;
@@ -189,8 +189,7 @@ namespace ProfileTools
                         // shared boundary the earlier entity in index order wins.
                         if (station < startStation.Value - 0.01 || station > endStation.Value + 0.01) continue;
                         // A single Direction, as on a tangent, is returned directly.
-                        // StartDirection stands in when Direction is absent.
-                        var directionProperty = entityType.GetProperty("Direction") ?? entityType.GetProperty("StartDirection");
+                        var directionProperty = entityType.GetProperty("Direction");
                         if (directionProperty != null)
                         {
                             object direction = directionProperty.GetValue(entity);
@@ -232,12 +231,12 @@ namespace ProfileTools
             double clampedStation = Math.Max(alignment.StartingStation, Math.Min(alignment.EndingStation, station));
             alignment.PointLocation(clampedStation, 0.0, ref startEasting, ref startNorthing);
             alignment.PointLocation(clampedStation, 1.0, ref endEasting, ref endNorthing);
-            // The 1-unit offset point lies perpendicular to the centreline. Negating the easting
-            // delta rotates that perpendicular by 90° to lie along the travel direction. Atan2
-            // with easting first gives an angle measured from north.
-            double eastingComponent = -(endEasting - startEasting);
-            double northingComponent = endNorthing - startNorthing;
-            return Math.Atan2(eastingComponent, northingComponent);
+            // The 1-unit offset point lies perpendicular to the centreline. Swapping the deltas
+            // and negating one rotates that perpendicular by 90° to lie along the travel
+            // direction. Atan2 with northing first gives an angle from the X axis, as Direction.
+            double eastingComponent = -(endNorthing - startNorthing);
+            double northingComponent = endEasting - startEasting;
+            return Math.Atan2(northingComponent, eastingComponent);
         }
 
         private static List<Alignment> FindAlignments(Transaction tr, Database db, string filter)
