@@ -74,7 +74,7 @@ namespace ProfileTools
                         // Values resolve with the "F3" format before being written as strings.
                         string v = Resolver.Resolve(obj, path, tr, "F3");
                         if (v == null) { errors.Add($"{fieldName}:could not resolve '{path}'"); continue; }
-                        ((DBObject)foundSet).UpgradeOpen();
+                        if (!foundSet.IsWriteEnabled) ((DBObject)foundSet).UpgradeOpen();
                         foundSet.SetAt(idx, v);
                         resolved[fieldName] = v;
                     }
