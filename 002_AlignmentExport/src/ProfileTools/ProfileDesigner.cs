@@ -276,8 +276,8 @@ namespace ProfileTools
                 .Select(p => (R(p.Station), R(p.Elevation)))
                 .ToList();
 
-            // When two or more PVIs fall in range, every PVI is added as a plain PVI with no
-            // curve, and curveLengths is used only in the else branch.
+            // When two or more PVIs fall in range, interior PVIs take the curve length computed
+            // above for their station, and the two ends are added as plain PVIs.
             if (designPvis.Count >= 2)
             {
                 // Ends are pulled just inside the alignment, because a PVI exactly on the rounded
@@ -293,12 +293,20 @@ namespace ProfileTools
                             ? SafeFinalDesignStation(startStation, endStation)
                             : R(designPvis[k].Station);
                     double elevation = R(designPvis[k].Elevation);
+                    double designStation = designPvis[k].Station;
+                    int sourceIndex = Array.FindIndex(stations, s => Math.Abs(s - designStation) < StationTolerance);
+                    double curveLength = k > 0 && k < designPvis.Count - 1 && sourceIndex > 0 && sourceIndex < pviCount - 1
+                        ? curveLengths[sourceIndex]
+                        : 0.0;
 
                     try
                     {
                         // A PVI that fails is counted and reported but does not stop the remaining
                         // PVIs; any failure makes success false.
-                        profile.PVIs.AddPVI(station, elevation);
+                        if (curveLength >= 1.0)
+                            profile.PVIs.AddPVISymParabola(station, elevation, curveLength);
+                        else
+                            profile.PVIs.AddPVI(station, elevation);
                     }
                     catch (Exception ex)
                     {
