@@ -182,6 +182,11 @@ namespace ProfileTools
             double el = x0.GetValueOrDefault();
             st = Round3(st);
             el = Round3(el);
+            if (st < s[0] || st > s[s.Length - 1])
+            {
+                throw new ArgumentException("stationAt must lie within the profile's first and last PVI stations for add_pvi.");
+            }
+
             var ls = s.ToList();
             var le = e.ToList();
             var lk = k.ToList();
@@ -447,6 +452,14 @@ namespace ProfileTools
                 sta0 = sta1;
                 sta1 = tmp;
             }
+
+            if (sta1 < s[0] || sta0 > s[s.Length - 1])
+            {
+                throw new ArgumentException("stationStart-stationEnd must overlap the profile for minimize_cut.");
+            }
+
+            sta0 = Math.Max(sta0, s[0]);
+            sta1 = Math.Min(sta1, s[s.Length - 1]);
 
             // When no surface name is given, the surface named "Surface1" is used.
             string surfName = d.SurfaceName ?? "Surface1";
