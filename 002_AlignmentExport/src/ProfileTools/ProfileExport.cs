@@ -277,10 +277,10 @@ public static class ListProfilesCommand
             if (!data.ContainsKey("kValue") && data.ContainsKey("length"))
             {
                 Double gradeChange = Math.Abs(endGrade - startGrade);
-                // K is computed as length divided by the grade change in the units the properties
-                // return. A zero grade change gives a K of 0 instead of infinity.
+                // K is computed as length divided by the grade change in percent, the properties
+                // returning fractions. A zero grade change gives a K of 0 instead of infinity.
                 data["kValue"] = gradeChange > 0.0001
-                    ? Round3((Double)data["length"] / gradeChange)
+                    ? Round3((Double)data["length"] / (gradeChange * 100))
                     : 0.0;
             }
         }
