@@ -161,6 +161,9 @@ namespace C3DAutomation.Tests
             // Cross St lies at x = 150 where EG is 100.6 everywhere: offset 0.5 gives a flat 101.1.
             var proposed = Ok("create_proposed_profile", new { alignmentNames = new[] { "Cross St" }, surfaceRelation = new { surface = "EG", offsetM = 0.5 } });
             Assert.Equal(new[] { 101.1, 101.1 }, proposed["pvis"]["Cross St"].Select(p => (double)p["elevation"]).ToArray());
+            // Past x = 320 there is no surface: those stations get no target, not an elevation of 0 + offset.
+            Ok("create_alignment_from_cogo_points", new { data = new { alignmentName = "Long", preservePointOrder = true, points = new[] { new { x = 200, y = 10 }, new { x = 400, y = 10 } } } });
+            Assert.All(Ok("create_proposed_profile", new { alignmentNames = new[] { "Long" }, surfaceRelation = new { surface = "EG", offsetM = 0.5 } })["pvis"]["Long"], p => Assert.True((double)p["elevation"] > 100));
 
             var design = Call("design_profile", new { alignmentNames = new[] { "Main St" }, proposedProfileName = "Design", surfaceName = "EG" });
             Assert.Equal("awaiting_server_pvis", (string)design["status"]);

@@ -215,8 +215,11 @@ namespace JalraRel.C3D.Automation.Commands
                             {
                                 try { ground = surface.FindElevationAtXY(x, y); } catch { }
                             }
-                            // A sample with no surface elevation uses 0 + offsetM as its target.
-                            double elevation = Round3(ground.GetValueOrDefault() + offsetM);
+                            // A sample with no surface elevation is skipped, which leaves a gap in
+                            // the targets.
+                            if (!ground.HasValue)
+                                continue;
+                            double elevation = Round3(ground.Value + offsetM);
                             targets.Add((Round3(station), elevation));
                         }
 
@@ -1785,7 +1788,7 @@ namespace JalraRel.C3D.Automation.Commands
                 {
                     foreach (ObjectId id in modelSpace)
                     {
-                        if (id.ObjectClass.Name == null || !id.ObjectClass.Name.Contains("AeccDbProfileView"))
+                        if (id.ObjectClass.Name == null || (!id.ObjectClass.Name.Contains("AeccDbProfileView") && !id.ObjectClass.Name.Contains("AeccDbGraphProfile")))
                             continue;
                         var view = tr.GetObject(id, OpenMode.ForRead) as ProfileView;
                         if (view == null)
