@@ -110,13 +110,17 @@ namespace JalraRel.C3D.Automation.Commands
 
                 // Pass 3: create profile views — each view placed at successively lower Y offset
                 double lastViewBottomY = 0;
+                bool viewAbove = false;
                 // Best effort only: if scanning existing views throws, stacking restarts at Y = 0
                 // and new views may overlap old ones.
                 try
                 {
                     double? lowestY = FindLowestProfileViewY(transaction, database);
                     if (lowestY.HasValue)
+                    {
                         lastViewBottomY = lowestY.Value - 500;
+                        viewAbove = true;
+                    }
                 }
                 catch { }
 
@@ -159,8 +163,17 @@ namespace JalraRel.C3D.Automation.Commands
                             pve = transaction.GetObject(pvId, OpenMode.ForRead) as Entity;
                             if (pve != null)
                             {
+                                // The view grows upward from its origin, so shift it down until
+                                // its top sits at the cursor below the previous view.
+                                double overlap = pve.GeometricExtents.MaxPoint.Y - lastViewBottomY;
+                                if (viewAbove && overlap > 0)
+                                {
+                                    pve.UpgradeOpen();
+                                    pve.TransformBy(Matrix3d.Displacement(new Vector3d(0, -overlap, 0)));
+                                }
                                 double actualBottom = pve.GeometricExtents.MinPoint.Y;
                                 lastViewBottomY = actualBottom - 500;
+                                viewAbove = true;
                             }
                             else
                                 lastViewBottomY -= 500;
