@@ -101,10 +101,10 @@ namespace ProfileTools
                             continue;
                         }
 
-                        // The view is opened for write before it is known to be wanted, because
-                        // its elevation range may be set further down.
+                        // The view is opened for read here and upgraded for write only when its
+                        // elevation range is set further down.
                         ProfileView profileViewRef = transaction.GetObject(
-                            objId, OpenMode.ForWrite) as ProfileView;
+                            objId, OpenMode.ForRead) as ProfileView;
                         if ((DisposableWrapper)profileViewRef == (DisposableWrapper)null)
                         {
                             continue;
@@ -258,6 +258,11 @@ namespace ProfileTools
                         {
                             // The mode is switched to user specified before min and max are
                             // written, so the values set here define the window.
+                            if (!profileViewRef.IsWriteEnabled)
+                            {
+                                profileViewRef.UpgradeOpen();
+                            }
+
                             profileViewRef.ElevationRangeMode = ElevationRangeType.UserSpecified;
                             profileViewRef.ElevationMin = doNotApplyMin;
                             profileViewRef.ElevationMax = doNotApplyMax;
