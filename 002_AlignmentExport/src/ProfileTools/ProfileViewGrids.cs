@@ -119,7 +119,8 @@ namespace ProfileTools
                         {
                             // If the copy returns an invalid id, nothing is skipped and the
                             // original style is edited in place.
-                            ObjectId cloned = ((StyleBase)style).CopyAsSibling(cloneName);
+                            var pvStyles = Autodesk.Civil.ApplicationServices.CivilDocument.GetCivilDocument(database).Styles.ProfileViewStyles;
+                            ObjectId cloned = pvStyles.Contains(cloneName) ? pvStyles[cloneName] : ((StyleBase)style).CopyAsSibling(cloneName);
                             if (cloned.IsValid)
                             {
                                 profileView.StyleId = cloned;
@@ -312,7 +313,7 @@ namespace ProfileTools
             }
 
             // The base style name is not used, so two clones for the same alignment and spacing
-            // get the same name, and the second CopyAsSibling may fail.
+            // get the same name, and a later run reuses the first one's style.
             return string.Format(
                 "TT Grid {0}m - {1}",
                 verticalMajorSpacingM.ToString("0.###"),
