@@ -60,6 +60,7 @@ namespace ProfileTools
                     // This creates the handle on the command's main thread. The server marshals
                     // drawing work back here through this form.
                     _hostForm.CreateControl();
+                    IntPtr hostHandle = _hostForm.Handle;
                     _hostForm.Visible = false;
 
                     _server = new SheetPipeServer(doc, _hostForm);
