@@ -17,7 +17,9 @@ namespace ProfileTools
     {
         public static string Run(DocumentEx doc, Database db, CommandRequest2 head)
         {
-            JObject body = head.GetRawJson() != null ? JObject.Parse(head.GetRawJson()) : new JObject();
+            JObject body;
+            try { body = head.GetRawJson() != null ? JObject.Parse(head.GetRawJson()) : new JObject(); }
+            catch (Exception ex) { return Fail(ex.Message); }
             string tool = (head.Action ?? "").ToLowerInvariant();
             // op wins over operation, and both over the default taken from the action name.
             string op = body["op"]?.ToString() ?? body["operation"]?.ToString()
