@@ -113,7 +113,7 @@ namespace RhinoBridge
                     worldPlane = new Plane(Point3d.Origin, -Vector3d.YAxis, Vector3d.ZAxis); planeName = "Left"; break;
                 case "bottom":
                     // Bottom flips the Y axis of WorldXY, so its normal points along negative Z.
-                    worldPlane = new Plane(Point3d.Origin, Vector3d.XAxis, -Vector3d.ZAxis); planeName = "Bottom"; break;
+                    worldPlane = new Plane(Point3d.Origin, Vector3d.XAxis, -Vector3d.YAxis); planeName = "Bottom"; break;
                 default:
                     // An unrecognized view name still gives WorldXY, but the plane takes the
                     // caller's name. Such a call therefore reports success under a name that
@@ -145,6 +145,8 @@ namespace RhinoBridge
             // Unitize fails on a zero-length vector, which happens when xPoint or yPoint coincides
             // with origin. Two vectors that are parallel but nonzero pass this check.
             if (!xVec.Unitize() || !yVec.Unitize())
+                return ResultFactory.Err("Origin, xPoint, and yPoint must define a valid plane.");
+            if (xVec.IsParallelTo(yVec) != 0)
                 return ResultFactory.Err("Origin, xPoint, and yPoint must define a valid plane.");
 
             // The plane uses xVec as its X axis. The Y axis is derived from yVec, so yPoint only

@@ -65,6 +65,14 @@ namespace Rhino.Geometry
             X /= l; Y /= l; Z /= l;
             return true;
         }
+        /// <summary>1 parallel, -1 antiparallel, 0 neither (within one degree), as RhinoCommon.</summary>
+        public int IsParallelTo(Vector3d other)
+        {
+            double ll = Length * other.Length;
+            if (ll <= 0) return 0;
+            double cos = (this * other) / ll, tol = Math.Cos(Math.PI / 180.0);
+            return cos >= tol ? 1 : cos <= -tol ? -1 : 0;
+        }
         public static Vector3d CrossProduct(Vector3d a, Vector3d b)
             => new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static Vector3d operator *(Vector3d v, double f) => new Vector3d(v.X * f, v.Y * f, v.Z * f);

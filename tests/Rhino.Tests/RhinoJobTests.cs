@@ -247,6 +247,9 @@ namespace Rhino.Tests
             Assert.True((bool)Call("command", "run_command", new { command = "_SelAll" })["ok"]!);
             Assert.Equal(3, (int)Call("selection", "get_selection")["count"]!);
             Assert.False((bool)Call("command", "run_command", new { command = "_Explode" })["ok"]!);
+            Call("cplane", "set_world", new { view = "bottom" });
+            Assert.Equal(-1.0, (double)Call("cplane", "get_cplane")["zAxis"]!["z"]!, 9);
+            Assert.Contains("valid plane", (string)Call("cplane", "set_3point", new { origin = P(0, 0), xPoint = P(1, 0), yPoint = P(2, 0) })["error"]!);
         }
 
         [Fact]
