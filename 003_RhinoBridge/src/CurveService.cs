@@ -88,7 +88,7 @@ namespace RhinoBridge
             // nearPoint0/nearPoint1 = pick hint points to determine which end fillets
             Point3d nearPoint0 = args["nearPoint0"] is JObject
                 ? ResultFactory.Pt3(args, "nearPoint0")
-                : (curve0.PointAtStart.DistanceTo(curve1.PointAtStart) < curve0.PointAtEnd.DistanceTo(curve1.PointAtStart)
+                : (Math.Min(curve0.PointAtStart.DistanceTo(curve1.PointAtStart), curve0.PointAtStart.DistanceTo(curve1.PointAtEnd)) < Math.Min(curve0.PointAtEnd.DistanceTo(curve1.PointAtStart), curve0.PointAtEnd.DistanceTo(curve1.PointAtEnd))
                     ? curve0.PointAtStart : curve0.PointAtEnd);
             Point3d nearPoint1 = args["nearPoint1"] is JObject
                 ? ResultFactory.Pt3(args, "nearPoint1")
@@ -209,7 +209,7 @@ namespace RhinoBridge
 
             // Joined curves own all source geometry — consume the individual
             // source objects so they don't linger as permanent duplicates.
-            RhinoObjectUtilities.DeleteObjects(doc, ids);
+            RhinoObjectUtilities.DeleteObjects(doc, ids.Where(i => RhinoObjectUtilities.FindCurve(doc, i) != null).ToArray());
 
             doc.Views.Redraw();
             return ResultFactory.Ok(new { ok = true, ids = idList, message = $"Join produced {idList.Count} curve(s) from {ids.Length} input(s)." });

@@ -128,6 +128,13 @@ namespace Rhino.Tests
             var extended = Geo(Id(Call("curve", "extend", new { objectId = ex, length = 2, end = "both" })));
             Assert.Equal(14.0, (double)extended["length"]!, 9);
             Assert.Equal(-2.0, (double)extended["start"]!["x"]!, 9);
+
+            string f0 = Line(P(0, 0), P(10, 0)), f1 = Line(P(0, 8), P(10, 0));
+            var corner = Geo(Id(Call("curve", "fillet", new { objectId0 = f0, objectId1 = f1, radius = 1 })));
+            Assert.Equal(0.0, (double)corner["start"]!["x"]! + (double)corner["end"]!["x"]!, 9);
+            string j3 = Line(P(0, 5), P(1, 5)), j4 = Line(P(1, 5), P(2, 5)), box = Box(5, 5, 5);
+            Assert.True((bool)Call("curve", "join", new { objectIds = new[] { j3, j4, box } })["ok"]!);
+            Assert.Equal(24.0, Num(Call("measure", "volume", new { objectId = box }), "volume"), 9);
         }
 
         [Fact]
