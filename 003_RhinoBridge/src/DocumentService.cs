@@ -110,6 +110,8 @@ namespace RhinoBridge
             if (IsUnsafeScriptPath(path))
                 return ResultFactory.Fail("'path' must not contain quotes or line breaks.");
 
+            int selected = 0;
+            bool ran;
             if (idStrings.Length > 0)
             {
                 // Select objects by ID for export
@@ -117,16 +119,30 @@ namespace RhinoBridge
                 foreach (var idStr in idStrings)
                 {
                     Guid id;
-                    if (Guid.TryParse(idStr, out id))
-                        doc.Objects.Select(id);
+                    if (Guid.TryParse(idStr, out id) && doc.Objects.Select(id))
+                        selected++;
                 }
-                RhinoApp.RunScript("-Export \"" + path + "\" _Enter", false);
+                ran = selected > 0 && RhinoApp.RunScript("-Export \"" + path + "\" _Enter", false);
                 doc.Objects.UnselectAll();
             }
             else
             {
-                RhinoApp.RunScript("-Export \"" + path + "\" _Enter", false);
+                // Select every object so the whole document is exported
+                doc.Objects.UnselectAll();
+                foreach (var obj in doc.Objects)
+                {
+                    if (obj.Select(true) != 0)
+                        selected++;
+                }
+                ran = selected > 0 && RhinoApp.RunScript("-Export \"" + path + "\" _Enter", false);
+                doc.Objects.UnselectAll();
             }
+
+            if (selected == 0)
+                return ResultFactory.Fail("No objects to export.");
+
+            if (!ran)
+                return ResultFactory.Fail("Export to '" + path + "' failed.");
 
             return ResultFactory.Ok(new
             {

@@ -108,6 +108,8 @@ namespace Rhino.DocObjects
         public bool Visible { get; internal set; } = true;
         public bool IsLocked { get; internal set; }
         public bool CommitChanges() { Doc.Modified = true; return true; }
+        /// <summary>1 when the object is selected afterwards, else 0.</summary>
+        public int Select(bool on) => Doc.Objects.Select(Id, on) && on ? 1 : 0;
     }
 
     public class ObjectEnumeratorSettings

@@ -353,6 +353,9 @@ namespace Rhino.Tests
             Assert.Equal(5.0, Num(Call("measure", "length", new { objectId = (string)Call("objects", "get_objects")["objects"]![0]!["id"]! }), "length"), 9);
             Call("", "import", new { path = saved });
             Assert.Equal(24.0, Num(Call("measure", "volume", new { objectId = (string)Call("objects", "get_objects", new { geoType = "brep" })["objects"]![0]!["id"]! }), "volume"), 9);
+            string none = Path.Combine(dir, "none.json");
+            Assert.False((bool)Call("document", "export", new { path = none, objectIds = new[] { Guid.NewGuid().ToString() } })["success"]!);
+            Assert.False(File.Exists(none));
             Assert.Equal(3, (int)Call("document", "doc_info")["objectCount"]!);
             Assert.Contains("File not found", (string)Call("document", "import", new { path = Path.Combine(dir, "none") })["error"]!);
             Assert.Contains("quotes", (string)Call("document", "export", new { path = "a\"b" })["error"]!);
