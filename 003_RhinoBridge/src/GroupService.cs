@@ -126,7 +126,7 @@ namespace RhinoBridge
                 // Get all groups this object belongs to and remove from each
                 var groupIndices = obj.Attributes.GetGroupList();
                 // Removes the object from every group it belongs to, not from one named group.
-                foreach (var gi in groupIndices)
+                foreach (var gi in groupIndices ?? Array.Empty<int>())
                     obj.Attributes.RemoveFromGroup(gi);
                 // Attribute edits stay local until committed; without this call the document keeps
                 // the old group membership.

@@ -88,7 +88,8 @@ namespace Rhino.DocObjects
             foreach (var kv in UserStrings) c[kv.Key] = kv.Value;
             return c;
         }
-        public int[] GetGroupList() => Groups.ToArray();
+        /// <summary>Null when the object is in no group, as RhinoCommon.</summary>
+        public int[] GetGroupList() => Groups.Count == 0 ? null : Groups.ToArray();
         public void RemoveFromGroup(int groupIndex) => Groups.Remove(groupIndex);
         internal ObjectAttributes Duplicate()
         {

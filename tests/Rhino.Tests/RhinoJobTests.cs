@@ -297,6 +297,7 @@ namespace Rhino.Tests
             Assert.Equal("G", (string)Call("groups", "list")["groups"]![0]!["name"]!);
             Call("groups", "ungroup", new { objectIds = new[] { a, b } });
             Assert.Equal(0, (int)Call("groups", "list")["count"]!);
+            Assert.Equal(2, (int)Call("groups", "ungroup", new { objectIds = new[] { a, b } })["removedFromGroups"]!);
             Assert.Contains("at least 2", (string)Call("groups", "create", new { objectIds = new[] { a } })["error"]!);
 
             Assert.True((bool)Call("materials", "create", new { name = "Oak", color = "#8B4513" })["ok"]!);
