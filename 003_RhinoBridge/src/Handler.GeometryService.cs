@@ -110,11 +110,10 @@ namespace RhinoBridge
                     double endAngle = ResultFactory.GetDouble(x, "endAngle") ?? 90.0;
                     var plane = Plane.WorldXY;
                     plane.Origin = center;
-                    // Only the angular span is used. An arc from 30 to 120 degrees gives the same
-                    // 90-degree sweep as one from 0 to 90, starting along the plane's X axis, so
-                    // startAngle does not rotate the arc.
-                    var arc = new Arc(plane, radius,
-                        Rhino.RhinoMath.ToRadians(endAngle - startAngle));
+                    // Angles are measured from the plane's X axis, so an arc from 30 to 120
+                    // degrees starts at 30 degrees and sweeps 90 degrees.
+                    var arc = new Arc(new Circle(plane, radius),
+                        new Interval(Rhino.RhinoMath.ToRadians(startAngle), Rhino.RhinoMath.ToRadians(endAngle)));
                     Guid id = doc.Objects.AddCurve(arc.ToNurbsCurve(), attrs);
                     if (id != Guid.Empty) { createdIds.Add(id); }
                     break;
@@ -284,9 +283,9 @@ namespace RhinoBridge
                     return ResultFactory.Error("Could not resolve at least 2 solid/surface objects from 'objectIds'.");
                 }
                 resultBreps = Brep.CreateBooleanUnion(breps, tolerance);
-                // For a union all listed ids are consumed. At least two must resolve, but extra
-                // ids that do not resolve are still passed on for deletion.
-                consumedIds = new List<string>(ids);
+                // For a union only the listed ids that resolve to a brep are consumed. Ids that
+                // do not resolve are left in the document.
+                consumedIds = ids.Where(s => RhinoObjectUtilities.FindBrep(doc, s) != null).ToList();
             }
             else if (op == "difference" || op == "intersection")
             {
@@ -327,9 +326,9 @@ namespace RhinoBridge
             // earlier return leaves the originals untouched, so a failed operation never removes
             // user geometry.
             List<Guid> newIds = RhinoObjectUtilities.AddBreps(doc, resultBreps, attrs);
-            // Every requested id is deleted, including ids that did not resolve to a brep. The
-            // consumed count in the message therefore reflects the ids supplied, not the breps
-            // used.
+            // Every consumed id is deleted. For difference and intersection this includes ids
+            // that did not resolve to a brep, so the consumed count there reflects the ids
+            // supplied, not the breps used.
             RhinoObjectUtilities.DeleteObjects(doc, consumedIds);
             doc.Views.Redraw();
 

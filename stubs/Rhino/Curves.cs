@@ -425,9 +425,9 @@ namespace Rhino.Geometry
 
     public struct Arc
     {
-        private readonly Plane plane; private readonly double radius, angle;
-        public Arc(Plane plane, double radius, double angleRadians) { this.plane = plane; this.radius = radius; angle = angleRadians; }
-        public NurbsCurve ToNurbsCurve() => new NurbsCurve { Segs = { Seg.Arc(plane.Origin, plane.XAxis * radius, plane.YAxis * radius, 0, angle) } };
+        private readonly Plane plane; private readonly double radius; private readonly Interval angles;
+        public Arc(Circle circle, Interval angleIntervalRadians) { plane = circle.Plane; radius = circle.Radius; angles = angleIntervalRadians; }
+        public NurbsCurve ToNurbsCurve() => new NurbsCurve { Segs = { Seg.Arc(plane.Origin, plane.XAxis * radius, plane.YAxis * radius, angles.T0, angles.Length) } };
     }
 
     public struct Ellipse

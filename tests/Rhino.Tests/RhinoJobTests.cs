@@ -60,6 +60,9 @@ namespace Rhino.Tests
             Assert.Equal(Math.PI, (double)Geo(made[11])["volume"]!, 9);
             Assert.Equal(2 * Math.PI * Math.PI * 2 * 0.25, (double)Geo(made[12])["volume"]!, 9);
             Assert.Contains("Unknown geometry type 'blob'", (string)Call("geometry", "create", new { type = "blob" })["error"]!);
+            var arc = Geo(Id(Call("geometry", "create", new { type = "arc", radius = 2.0, startAngle = 90.0, endAngle = 180.0 })));
+            Assert.Equal(0.0, (double)arc["start"]!["x"]!, 9);
+            Assert.Equal(-2.0, (double)arc["end"]!["x"]!, 9);
         }
 
         [Fact]
@@ -95,6 +98,9 @@ namespace Rhino.Tests
             var fil = Call("geometry", "fillet_edges", new { objectId = cube, radius = 1, edgeIndices = new[] { 0 } });
             Assert.Equal(1000 - (1 - Math.PI / 4) * 10, (double)Geo(Id(fil))["volume"]!, 9);
             Assert.Contains("positive", (string)Call("geometry", "fillet_edges", new { objectId = Id(fil), radius = 0 })["error"]!);
+            string s1 = Box(0, 0, 0, 2, 2, 2), s2 = Box(1, 1, 1, 2, 2, 2), edge = Line(P(0, 0, 9), P(3, 4, 9));
+            Assert.Contains("2 input object(s) consumed", (string)Call("geometry", "boolean", new { operation = "union", objectIds = new[] { s1, s2, edge } })["message"]!);
+            Assert.Equal(5.0, Num(Call("measure", "length", new { objectId = edge }), "length"), 9);
         }
 
         [Fact]
