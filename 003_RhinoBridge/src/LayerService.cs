@@ -123,6 +123,8 @@ namespace RhinoBridge
             // If the layer already exists it is reused and its properties are overwritten, yet the
             // reply still says "created".
             var layerIndex = EnsureLayerPath(doc, name);
+            if (layerIndex < 0)
+                return ResultFactory.Err($"Could not create layer '{name}'.");
             var layer = doc.Layers[layerIndex];
 
             var color = ResultFactory.GetString(body, "color");
