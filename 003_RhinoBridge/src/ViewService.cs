@@ -137,7 +137,7 @@ internal sealed class ViewService
         }
 
         viewport.SetCameraLocation(location, true);
-        viewport.SetCameraTarget(target, true);
+        viewport.SetCameraTarget(target, false);
         // Lens length changes only when "lens" is given; a text value such as "50" is accepted
         // because Double also parses strings.
         if (lens.HasValue)
