@@ -62,8 +62,7 @@ namespace Support
         {
             _running = false;
             _cts?.Cancel();
-            // A loop blocked in WaitForConnection ignores cancellation, so the join may time out
-            // and leave the old thread running.
+            // Cancelling also disposes the pipe a waiting loop listens on, so the join need not time out.
             _thread?.Join(TimeSpan.FromSeconds(3));
             _thread = null;
             _cts = null;
@@ -83,15 +82,20 @@ namespace Support
                     // Allows up to four server instances of this name; buffers are 64 KB each way.
                     pipe = new NamedPipeServerStream(
                         _pipeName, PipeDirection.InOut, 4,
-                        PipeTransmissionMode.Byte, PipeOptions.None, 64 << 10, 64 << 10);
+                        PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 64 << 10, 64 << 10);
                     AppendLog($"{_label}: waiting for connection on {_pipeName}...");
-                    pipe.WaitForConnection();
+                    using (ct.Register(pipe.Dispose))
+                        pipe.WaitForConnectionAsync(ct).GetAwaiter().GetResult();
                     // A connection may arrive after Stop was called; it is dropped without being
                     // served.
                     if (ct.IsCancellationRequested) break;
                     AppendLog($"{_label}: client connected on {_pipeName}");
                     HandleClient(pipe);
                 } 
+                catch (Exception) when (ct.IsCancellationRequested)
+                {
+                    break;
+                }
                 catch (Exception ex) when (!ct.IsCancellationRequested)
                 {
                     AppendLog($"{_label}: ERROR {_pipeName}: {ex.Message}");
@@ -105,7 +109,7 @@ namespace Support
                     try { pipe?.Dispose(); } catch { }
                 }
             }
-            _running = false;
+            if (_thread == Thread.CurrentThread) _running = false;
             AppendLog($"{_label}: ListenLoop exited for {_pipeName}");
         }
 
