@@ -37,7 +37,7 @@ public static class ClearMitigationOptionsCommand
                     // Handles are hex strings; unparsable ones are skipped without error.
                     if (!long.TryParse(h, System.Globalization.NumberStyles.HexNumber, null, out var l)) continue;
                     // Handles that resolve to no object in this database are skipped.
-                    var id = db.GetObjectId(false, new Handle(l), 0);
+                    if (!db.TryGetObjectId(new Handle(l), out var id)) continue;
                     if (!id.IsValid) continue;
                     if (idx == chosenIndex)
                     {
@@ -48,7 +48,7 @@ public static class ClearMitigationOptionsCommand
                     }
                     else
                     {
-                        var ent = tr.GetObject(id, OpenMode.ForWrite) as Entity;
+                        var ent = tr.GetObject(id, OpenMode.ForWrite, true) as Entity;
                         // Handles already erased, or objects that are not entities, are not
                         // counted.
                         if (ent != null && !ent.IsErased)
