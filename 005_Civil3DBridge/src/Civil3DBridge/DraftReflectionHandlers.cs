@@ -76,11 +76,12 @@ namespace JalraRel.C3D.Automation.Commands.Params
                 );
             }
 
-            // Convert.ChangeType only converts to IConvertible types such as numbers, strings,
-            // bool and DateTime. Enums, structs like Point3d and nullable types throw here. A
-            // missing value becomes null, which fails for value types. It parses with the current
-            // culture, so "1,5" and "1.5" depend on the machine's locale.
-            object converted = Convert.ChangeType(payload.Value?.ToString(), property.PropertyType);
+            // The value is converted through Json.NET, which handles numbers, strings, bool,
+            // enums (by name or number) and nullable types independent of the machine's locale. A
+            // missing value becomes null, which fails for value types.
+            object? converted = payload.Value == null
+                ? null
+                : JToken.FromObject(payload.Value).ToObject(property.PropertyType);
             property.SetValue(dbObj, converted);
 
             // Reports the raw string from the request, not the value read back after conversion.
