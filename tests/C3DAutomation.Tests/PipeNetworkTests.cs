@@ -125,7 +125,7 @@ namespace C3DAutomation.Tests
             var held = Call("set_invert_elevations", new { networkName = "Storm", pipeHandle = pipe, slope = -1.0, anchorEnd = "start", dryRun = false });
             Assert.Equal(97.5, (double)preview["afterEnd"]["z"], 9);
             Assert.Equal(97.5, (double)held["afterEnd"]["z"], 9);
-            Assert.Equal(-2.0, (double)held["beforeSlope"], 9);
+            Assert.Equal(-0.02, (double)held["beforeSlope"], 9);
             Assert.Contains("Provide exactly one of", (string)Call("set_invert_elevations", new { networkName = "Storm", pipeHandle = pipe, slope = 1.0, anchorEnd = "end", startInvertElevation = 98.0, endInvertElevation = 97.0 })["error"]);
             Assert.Contains("belongs to network", (string)Call("set_invert_elevations", new { networkName = "Water", pipeHandle = pipe, slope = 1.0, anchorEnd = "end" })["error"]);
 

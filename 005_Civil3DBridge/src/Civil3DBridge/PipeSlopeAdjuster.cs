@@ -96,11 +96,11 @@ public static class SetInvertElevationsCommand
                 }
                 else if (anchor == "start")
                 {
-                    pipeW.SetSlopeHoldStart(r.Slope.Value);
+                    pipeW.SetSlopeHoldStart(r.Slope.Value / 100.0);
                 }
                 else
                 {
-                    pipeW.SetSlopeHoldEnd(r.Slope.Value);
+                    pipeW.SetSlopeHoldEnd(r.Slope.Value / 100.0);
                 }
                 // After a write, the reported points are read back from the pipe, replacing the
                 // estimate.

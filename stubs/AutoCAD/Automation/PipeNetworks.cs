@@ -123,13 +123,13 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectId StartStructureId { get; set; }
         public ObjectId EndStructureId { get; set; }
         public double Length2D => new Point2d(StartPoint.X, StartPoint.Y).GetDistanceTo(new Point2d(EndPoint.X, EndPoint.Y));
-        /// <summary>Rise from start to end over the plan length, in percent (negative when the pipe falls towards its end).</summary>
-        public double Slope => Length2D > 1e-12 ? (EndPoint.Z - StartPoint.Z) / Length2D * 100 : 0;
+        /// <summary>Rise from start to end over the plan length, as a ratio (negative when the pipe falls towards its end).</summary>
+        public double Slope => Length2D > 1e-12 ? (EndPoint.Z - StartPoint.Z) / Length2D : 0;
 
-        /// <summary>Keeps the start invert and moves the end invert to the slope (percent).</summary>
-        public void SetSlopeHoldStart(double slope) { Database?.TransactionManager.Touch(this); EndPoint = new Point3d(EndPoint.X, EndPoint.Y, StartPoint.Z + slope / 100 * Length2D); }
-        /// <summary>Keeps the end invert and moves the start invert to the slope (percent).</summary>
-        public void SetSlopeHoldEnd(double slope) { Database?.TransactionManager.Touch(this); StartPoint = new Point3d(StartPoint.X, StartPoint.Y, EndPoint.Z - slope / 100 * Length2D); }
+        /// <summary>Keeps the start invert and moves the end invert to the slope (a ratio).</summary>
+        public void SetSlopeHoldStart(double slope) { Database?.TransactionManager.Touch(this); EndPoint = new Point3d(EndPoint.X, EndPoint.Y, StartPoint.Z + slope * Length2D); }
+        /// <summary>Keeps the end invert and moves the start invert to the slope (a ratio).</summary>
+        public void SetSlopeHoldEnd(double slope) { Database?.TransactionManager.Touch(this); StartPoint = new Point3d(StartPoint.X, StartPoint.Y, EndPoint.Z - slope * Length2D); }
 
         public override Extents3d GeometricExtents => Extents3d.Of(new[] { StartPoint, EndPoint });
         public override void TransformBy(Matrix3d transform) { StartPoint = StartPoint.TransformBy(transform); EndPoint = EndPoint.TransformBy(transform); }
@@ -210,8 +210,8 @@ namespace Autodesk.Civil.DatabaseServices
         public Point3d EndPoint { get; set; }
         public PressurePartConnection StartConnection { get; internal set; } = new PressurePartConnection();
         public PressurePartConnection EndConnection { get; internal set; } = new PressurePartConnection();
-        /// <summary>In percent, as the gravity pipe's.</summary>
-        public double Slope { get { double l = new Point2d(StartPoint.X, StartPoint.Y).GetDistanceTo(new Point2d(EndPoint.X, EndPoint.Y)); return l > 1e-12 ? (EndPoint.Z - StartPoint.Z) / l * 100 : 0; } }
+        /// <summary>A ratio, as the gravity pipe's.</summary>
+        public double Slope { get { double l = new Point2d(StartPoint.X, StartPoint.Y).GetDistanceTo(new Point2d(EndPoint.X, EndPoint.Y)); return l > 1e-12 ? (EndPoint.Z - StartPoint.Z) / l : 0; } }
         public override Point3d Position { get => new Point3d((StartPoint.X + EndPoint.X) / 2, (StartPoint.Y + EndPoint.Y) / 2, (StartPoint.Z + EndPoint.Z) / 2); set { var d = value - Position; StartPoint += d; EndPoint += d; } }
         public override Extents3d GeometricExtents => Extents3d.Of(new[] { StartPoint, EndPoint });
     }
