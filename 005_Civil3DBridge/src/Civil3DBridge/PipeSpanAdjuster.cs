@@ -510,7 +510,7 @@ public static class PipeSpanAdjuster
     {
         try
         {
-            return pipe.Slope;
+            return pipe.Slope * 100.0;
         }
         catch
         {
