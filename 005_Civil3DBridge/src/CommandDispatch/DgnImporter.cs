@@ -242,6 +242,8 @@ namespace JalraRel.C3D.Automation.Commands
             private static extern bool EnumWindows(EnumWindowsProc cb, IntPtr lParam);
             [System.Runtime.InteropServices.DllImport("user32.dll")]
             private static extern bool IsWindowVisible(IntPtr h);
+            [System.Runtime.InteropServices.DllImport("user32.dll")]
+            private static extern uint GetWindowThreadProcessId(IntPtr h, out uint processId);
 
             private const uint WM_CLOSE = 0x0010;
             private const uint WM_KEYDOWN = 0x0100;
@@ -269,7 +271,8 @@ namespace JalraRel.C3D.Automation.Commands
             private static System.Collections.Generic.HashSet<IntPtr> SnapshotWindows()
             {
                 var set = new System.Collections.Generic.HashSet<IntPtr>();
-                EnumWindows((h, _) => { if (IsWindowVisible(h)) set.Add(h); return true; }, IntPtr.Zero);
+                uint self = (uint)System.Diagnostics.Process.GetCurrentProcess().Id;
+                EnumWindows((h, _) => { uint pid; GetWindowThreadProcessId(h, out pid); if (pid == self && IsWindowVisible(h)) set.Add(h); return true; }, IntPtr.Zero);
                 return set;
             }
 
