@@ -122,7 +122,7 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
             }
             catch (Exception srex) { notes?.Add($"PolylineOptions string overload failed: {srex.InnerException?.Message ?? srex.Message}"); }
 
-            // Overload B: (CivilDocument, PolylineOptions, string name, ObjectId gsInfo, ObjectId style, ObjectId labelSet, ObjectId curveTable)
+            // Overload B: (CivilDocument, PolylineOptions, string name, ObjectId site, ObjectId layer, ObjectId style, ObjectId labelSet)
             try
             {
                 var m = typeof(Autodesk.Civil.DatabaseServices.Alignment).GetMethod("Create",
@@ -133,7 +133,14 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
                 {
                     // Overload B uses the ObjectIds supplied by the caller rather than the names
                     // resolved above.
-                    var alId = (ObjectId)m.Invoke(null, new object[] { civDoc, opt, name, ObjectId.Null, styleId, labelSetId, ObjectId.Null });
+                    ObjectId layerId = ObjectId.Null;
+                    try
+                    {
+                        var lt = (LayerTable)polyId.Database.LayerTableId.GetObject(OpenMode.ForRead);
+                        if (!string.IsNullOrEmpty(layer) && lt.Has(layer)) layerId = lt[layer];
+                    }
+                    catch { }
+                    var alId = (ObjectId)m.Invoke(null, new object[] { civDoc, opt, name, ObjectId.Null, layerId, styleId, labelSetId });
                     notes?.Add("Created via PolylineOptions ObjectId overload.");
                     return alId;
                 }
