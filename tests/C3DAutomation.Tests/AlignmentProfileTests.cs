@@ -94,7 +94,9 @@ namespace C3DAutomation.Tests
             var pts = Enumerable.Range(0, 11).Select(i => new { x = 10.0 * i, y = 0.0 })
                 .Concat(Enumerable.Range(1, 16).Select(k => { double a = -Math.PI / 2 + Math.PI / 2 * k / 16; return new { x = 100 + 100 * Math.Cos(a), y = 100 + 100 * Math.Sin(a) }; }))
                 .Concat(Enumerable.Range(1, 10).Select(k => new { x = 200.0, y = 100 + 10.0 * k })).ToArray();
-            Assert.Equal("awaiting_server_best_fit", (string)Call("create_alignment_best_fit", new { data = new { alignmentName = "BF", points = pts } })["status"]);
+            var awaiting = Call("create_alignment_best_fit", new { data = new { alignmentName = "BF", points = pts } });
+            Assert.Equal("awaiting_server_best_fit", (string)awaiting["status"]);
+            Assert.Contains(awaiting["points"], p => (double)p["easting"] == 10 && (double)p["northing"] == 0);
             var segments = new object[] { new { type = "Tangent", start = 0, end = 10 }, new { type = "Curve", start = 10, end = 26, radius = 100 }, new { type = "Tangent", start = 26, end = 36 } };
             var fit = Call("create_alignment_best_fit", new { data = new { alignmentName = "BF", points = pts, serverSegments = segments } });
             Assert.True((bool)fit["updated"], fit.ToString());

@@ -123,7 +123,7 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
                     status = "awaiting_server_best_fit",
                     details = "Best-fit segmentation runs on the server. Call geometry op 'alignment.best_fit_segments' (or let MCP orchestrate), then re-run with serverSegments.",
                     forceMinimal = !azimuthTolerance.HasValue,
-                    azimuthTolerance, points = northings.Select(p => new { northing = p.n, easting = p.e }).ToList(),
+                    azimuthTolerance, points = northings.Select(p => new { northing = p.e, easting = p.n }).ToList(),
                     minPointsPerSegment, maxCurveRadius, tangentSpacing = 40.0,
                     referenceAlignment, diagnostics = extraDiag,
                 });
