@@ -284,7 +284,7 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
             {
                 // pline was opened for write when it was appended. Erasing it is best effort, and
                 // a failure leaves the polyline in place without a warning.
-                try { pline.UpgradeOpen(); pline.Erase(); } catch { }
+                try { if (!pline.IsWriteEnabled) pline.UpgradeOpen(); pline.Erase(); } catch { }
             }
 
             var al = (Alignment)tr.GetObject(alId, OpenMode.ForRead);
