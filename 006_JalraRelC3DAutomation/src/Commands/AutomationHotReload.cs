@@ -66,8 +66,8 @@ namespace JalraRel.C3D.Automation.Commands
             {
                 PipeServer.Log("AutomationHotReload failed: " + ex.Message);
                 // Double quotes become single quotes so the message cannot end the hand-built JSON
-                // string early; backslashes and control characters are left as they are.
-                return "{\"success\":false,\"message\":\"AutomationHotReload failed: " + ex.Message.Replace("\"", "'") + "\"}";
+                // string early; backslashes, newlines and tabs are escaped.
+                return "{\"success\":false,\"message\":\"AutomationHotReload failed: " + ex.Message.Replace("\\", "\\\\").Replace("\"", "'").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t") + "\"}";
             }
         }
 
