@@ -942,30 +942,23 @@ namespace JalraRel.C3D.Automation.Commands.Cogo
                 return !clicked;
             }, IntPtr.Zero);
 
-            // When no dialog matched, Enter is posted to the AutoCAD main window on every poll, so
-            // each 120 ms tick sends another Enter to whatever prompt is active.
-            if (!clicked)
-            {
-                try
-                {
-                    var mainHwnd = Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow.Handle;
-                    PostMessage(mainHwnd, WM_KEYDOWN, new IntPtr(VK_RETURN), IntPtr.Zero);
-                }
-                catch { }
-            }
+            // When no dialog matched, nothing is posted to the AutoCAD main window, so the active
+            // prompt is left alone.
             return clicked;
         }
 
         /// <summary>
         /// Called once at the timeout: two ESC keys go to the main window to back out of nested
-        /// prompts, then ESC and WM_CLOSE go to every visible window whose title contains
-        /// "Project".
+        /// prompts, then ESC and WM_CLOSE go to every visible window, other than the main window,
+        /// whose title looks like the Project Objects dialog.
         /// </summary>
         private static void PostEscapeToAcad()
         {
+            IntPtr acadHwnd = IntPtr.Zero;
             try
             {
                 var mainHwnd = Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow.Handle;
+                acadHwnd = mainHwnd;
                 if (mainHwnd != IntPtr.Zero)
                 {
                     PostMessage(mainHwnd, WM_KEYDOWN, new IntPtr(VK_ESCAPE), IntPtr.Zero);
@@ -978,9 +971,12 @@ namespace JalraRel.C3D.Automation.Commands.Cogo
             {
                 if (!IsWindowVisible(hWnd)) return true;
                 string title = GetWindowTitle(hWnd);
-                // This title test is broader than the dismiss test; any visible top-level window
-                // with "Project" in its title gets closed.
-                if (title != null && title.IndexOf("Project", StringComparison.OrdinalIgnoreCase) >= 0)
+                // This title test matches the dismiss test, and the AutoCAD main window is never
+                // closed.
+                if (title != null && hWnd != acadHwnd
+                    && (title.IndexOf("Project Object", StringComparison.OrdinalIgnoreCase) >= 0
+                        || (title.IndexOf("Profile View", StringComparison.OrdinalIgnoreCase) >= 0
+                            && title.IndexOf("Project", StringComparison.OrdinalIgnoreCase) >= 0)))
                 {
                     PostMessage(hWnd, WM_KEYDOWN, new IntPtr(VK_ESCAPE), IntPtr.Zero);
                     PostMessage(hWnd, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
@@ -1293,6 +1289,7 @@ namespace JalraRel.C3D.Automation.Commands.Cogo
         {
             ProfileView named = null;
             ProfileView byAlign = null;
+            ProfileView byName = null;
 
             var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
             foreach (ObjectId btrId in bt)
@@ -1322,17 +1319,17 @@ namespace JalraRel.C3D.Automation.Commands.Cogo
                         }
                         catch { }
 
-                        if (byAlign == null && !string.IsNullOrWhiteSpace(alignName)
+                        if (byName == null && !string.IsNullOrWhiteSpace(alignName)
                             && pv.Name?.IndexOf(alignName, StringComparison.OrdinalIgnoreCase) >= 0)
                         {
-                            byAlign = pv;
+                            byName = pv;
                         }
                     }
                     catch { }
                 }
             }
 
-            return named ?? byAlign;
+            return named ?? byAlign ?? byName;
         }
 
         /// <summary>
