@@ -297,10 +297,10 @@ namespace JalraRel.C3D.Automation.Commands
                 ? raw["sidewalkOuterOffsetM"].Value<double>()
                 : (drawCurbBack ? curbBackOff + swW : epOff + swW);
 
-            // Fillet radii grow with each band's distance from the edge of pavement so the
+            // Fillet radii shrink with each band's distance from the edge of pavement so the
             // returns stay concentric with the EP return.
-            double rBack = Math.Max(0.5, radius + Math.Abs(curbBackOff - epOff));
-            double rSw = Math.Max(0.5, radius + Math.Abs(swOuter - epOff));
+            double rBack = Math.Max(0.5, radius - Math.Abs(curbBackOff - epOff));
+            double rSw = Math.Max(0.5, radius - Math.Abs(swOuter - epOff));
 
             string defaultsFrom = raw["defaultsFrom"]?.ToString();
             if (string.IsNullOrWhiteSpace(defaultsFrom))
