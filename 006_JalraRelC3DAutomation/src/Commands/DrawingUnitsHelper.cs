@@ -21,7 +21,7 @@ namespace JalraRel.C3D.Automation.Commands
             | System.Reflection.BindingFlags.NonPublic
             | System.Reflection.BindingFlags.Instance;
 
-        public enum UnitType { Meter, Foot, USSurveyFoot }
+        public enum UnitType { Meter, Foot, USSurveyFoot, Millimeter, Centimeter }
 
         /// <summary>Works out the drawing's units through three-way detection.</summary>
         public static UnitType GetUnitType(Database db)
@@ -48,14 +48,16 @@ namespace JalraRel.C3D.Automation.Commands
             {
                 case UnitType.Foot: return "ft";
                 case UnitType.USSurveyFoot: return "us-ft";
+                case UnitType.Millimeter: return "mm";
+                case UnitType.Centimeter: return "cm";
                 default: return "m";
             }
         }
 
         /// <summary>
-        /// Both foot kinds count as imperial; only Meter is treated as metric.
+        /// Both foot kinds count as imperial; Meter, Millimeter and Centimeter are treated as metric.
         /// </summary>
-        public static bool IsImperial(UnitType u) => u != UnitType.Meter;
+        public static bool IsImperial(UnitType u) => u == UnitType.Foot || u == UnitType.USSurveyFoot;
 
         /// <summary>Scale one metric value into drawing units.</summary>
         public static double Scale(double metricValue, UnitType u)
@@ -67,6 +69,8 @@ namespace JalraRel.C3D.Automation.Commands
                 // The survey foot is 1200/3937 m, about 0.3048006096 m, so 1.0 m becomes about
                 // 3.280833 us-ft; this differs from the international figure by about 2 ppm.
                 case UnitType.USSurveyFoot: return metricValue / 0.3048006096;
+                case UnitType.Millimeter: return metricValue * 1000.0;
+                case UnitType.Centimeter: return metricValue * 100.0;
                 // Meter and any other value pass through unchanged, so Scale never fails on an
                 // unknown unit.
                 default: return metricValue;
@@ -157,9 +161,10 @@ namespace JalraRel.C3D.Automation.Commands
                 // feet, not yards.
                 if (insu == 10) { trace = "Insunits=" + insu + "(Yards)"; return UnitType.Foot; }
                 if (insu == 6) { trace = "Insunits=" + insu + "(Meters)"; return UnitType.Meter; }
-                // Millimetre and centimetre drawings are reported as Meter, so Scale leaves values
-                // unconverted for them.
-                if (insu == 4 || insu == 5) { trace = "Insunits=" + insu + "(mm/cm)"; return UnitType.Meter; }
+                // Millimetre and centimetre drawings are reported with their own units, so Scale
+                // converts values for them.
+                if (insu == 4) { trace = "Insunits=" + insu + "(mm/cm)"; return UnitType.Millimeter; }
+                if (insu == 5) { trace = "Insunits=" + insu + "(mm/cm)"; return UnitType.Centimeter; }
                 trace = "Insunits=" + insu + "(unresolved)→default:m";
             }
             catch (System.Exception ex)
@@ -187,6 +192,9 @@ namespace JalraRel.C3D.Automation.Commands
             if (s.IndexOf("Foot", StringComparison.OrdinalIgnoreCase) >= 0
                 || s.IndexOf("Feet", StringComparison.OrdinalIgnoreCase) >= 0)
                 return UnitType.Foot;
+            // Millimetre and centimetre must be checked before Meter, which both contain.
+            if (s.IndexOf("Millimet", StringComparison.OrdinalIgnoreCase) >= 0) return UnitType.Millimeter;
+            if (s.IndexOf("Centimet", StringComparison.OrdinalIgnoreCase) >= 0) return UnitType.Centimeter;
             if (s.IndexOf("Meter", StringComparison.OrdinalIgnoreCase) >= 0
                 || s.IndexOf("Metre", StringComparison.OrdinalIgnoreCase) >= 0)
                 return UnitType.Meter;
