@@ -180,6 +180,7 @@ namespace C3DAutomation.Tests
             Assert.Equal(4, (int)Ok("edit_profile", new { alignmentName = "Main St", profileName = "FG", addPVI = new { station = 50, elevation = 100.9 } })["pviCount"]);
             Ok("edit_profile", new { alignmentName = "Main St", profileName = "FG", movePVI = new { station = 50, elevation = 100.7 } });
             Assert.Equal(new[] { 101.0, 100.7, 100.0, 101.5 }, Pvis(Ok("list_profiles", new { alignmentNames = new[] { "Main St" } }), "FG"));
+            Assert.Equal("Edit failed: stationAt must lie between the first and last PVI stations for add_pvi.", Error(Call("edit_profile", new { alignmentName = "Main St", profileName = "FG", addPVI = new { station = 350, elevation = 102 } })));
 
             Assert.Equal("Main St/FG -> FG copy (4 PVIs)", (string)Ok("copy_profile", new { alignmentNames = new[] { "Main St" }, profileName = "FG", newProfileName = "FG copy" })["copied"][0]);
             // profileName names the profile edited; FG stays as it was.

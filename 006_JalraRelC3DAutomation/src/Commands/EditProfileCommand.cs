@@ -164,6 +164,10 @@ namespace JalraRel.C3D.Automation.Commands
             double elevAt = req.ElevationAt.Value;
             at = Mm(at);
             elevAt = Mm(elevAt);
+            if (at < sta[0] || at > sta[sta.Length - 1])
+            {
+                throw new ArgumentException("stationAt must lie between the first and last PVI stations for add_pvi.");
+            }
 
             var lsta = sta.ToList();
             var lelev = elev.ToList();
@@ -586,6 +590,10 @@ namespace JalraRel.C3D.Automation.Commands
             // 4. 保证坡度不小于 minGrade（过平则按 minGrade 反推下一点高程）
             for (int i = 0; i < sta.Length - 1; i++)
             {
+                if (sta[i + 1] < s0 - 0.001 || sta[i + 1] > s1 + 0.001)
+                {
+                    continue;
+                }
                 double dx = sta[i + 1] - sta[i];
                 if (dx < 0.001)
                 {
