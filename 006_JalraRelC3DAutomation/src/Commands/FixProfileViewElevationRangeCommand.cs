@@ -73,7 +73,7 @@ namespace JalraRel.C3D.Automation.Commands
                         if (!id.ObjectClass.Name.Contains("AeccDbProfileView") &&
                             !id.ObjectClass.Name.Contains("AeccDbGraphProfile")) continue;
 
-                        var pv = tr.GetObject(id, OpenMode.ForWrite) as ProfileView;
+                        var pv = tr.GetObject(id, OpenMode.ForRead) as ProfileView;
                         if (pv == null) continue;
 
                         string alignName = null;
@@ -156,9 +156,18 @@ namespace JalraRel.C3D.Automation.Commands
                                 {
                                     // The mode must be UserSpecified, or the min and max just set
                                     // would not be used by the view.
+                                    pv.UpgradeOpen();
                                     pv.ElevationRangeMode = ElevationRangeType.UserSpecified;
-                                    pv.ElevationMin = newMin;
-                                    pv.ElevationMax = newMax;
+                                    if (newMin > pv.ElevationMax)
+                                    {
+                                        pv.ElevationMax = newMax;
+                                        pv.ElevationMin = newMin;
+                                    }
+                                    else
+                                    {
+                                        pv.ElevationMin = newMin;
+                                        pv.ElevationMax = newMax;
+                                    }
                                     TryRefreshProfileView(pv);
                                     applied.Add(alignName);
                                     // Ranges are keyed by alignment name, so a second view on the
@@ -268,9 +277,8 @@ namespace JalraRel.C3D.Automation.Commands
 
                 double step = Math.Max(0.5, SampleStepM);
                 // The 0.001 tolerance lets the last sample reach the end when floating steps fall
-                // just short; the end itself is sampled only if a step lands within that
-                // tolerance.
-                for (double sta = from; sta <= to + 0.001; sta += step)
+                // just short; a step that would pass the end lands on it.
+                for (double sta = from; sta <= to + 0.001; sta = sta < to && sta + step > to ? to : sta + step)
                 {
                     try
                     {
