@@ -91,12 +91,19 @@ namespace JalraRel.C3D.Automation.Commands
                 return false;
             }
             if (!id.IsValid) return false;
-            var ent = tr.GetObject(id, OpenMode.ForWrite) as Entity;
-            // Objects that are not entities, such as dictionary entries, are refused here, and so
-            // are entities already erased.
-            if (ent == null || ent.IsErased) return false;
-            ent.Erase();
-            return true;
+            try
+            {
+                var ent = tr.GetObject(id, OpenMode.ForWrite) as Entity;
+                // Objects that are not entities, such as dictionary entries, are refused here, and so
+                // are entities already erased.
+                if (ent == null || ent.IsErased) return false;
+                ent.Erase();
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
         }
 
         private static string Err(string msg) => JsonConvert.SerializeObject(new { success = false, error = msg });
