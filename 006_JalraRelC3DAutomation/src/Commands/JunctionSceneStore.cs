@@ -79,7 +79,7 @@ public static class JunctionSceneStore
                     if (json.Length > 0 && json[0] == '\uFEFF') json = json.Substring(1);
                     return JObject.Parse(json);
                 }
-                catch { /* corrupt file: fall through to fresh scene */ }
+                catch (JsonReaderException) { /* corrupt file: fall through to fresh scene */ }
             }
         }
         // This is reached both for a missing file and for an unparseable one. The unparseable file
@@ -518,7 +518,7 @@ public static class JunctionSceneStore
                      new[] { "edge of pavement", "ep", "lane edge", role.Replace('_', ' ').Replace(':', ' ') },
                      "draw_approach_bands", "offset_polyline",
                      new[] { "laneWidthM", "lanesEachSide" },
-                     new[] { "*:cl", "*cl*" },
+                     new[] { "*:cl", "*:cl_*", "cl" },
                      new[] { "curb_return*", "sidewalk_return*", "*:curb*", "stop_bar*", "crosswalk*", "ped_ramp*", "closure*" });
 
         if (lower.Contains("curb") || lower.Contains(":sw") || lower.Contains("sidewalk"))
