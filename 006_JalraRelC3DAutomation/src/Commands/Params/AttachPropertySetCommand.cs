@@ -57,6 +57,7 @@ namespace JalraRel.C3D.Automation.Commands.Params
 
                     if (already) { alreadyHas.Add(handle); continue; }
 
+                    entity.UpgradeOpen();
                     PropertyDataServices.AddPropertySet(entity, defId);
                     attached.Add(handle);
                 }
