@@ -134,7 +134,7 @@ namespace C3DAutomation.Tests
             Assert.Equal("structure", (string)shift["spanEndShoulder"]["kind"]);
             Assert.True((bool)shift["spanEndShoulder"]["newInvertBelowSump"]);
             Assert.True((bool)shift["validationFailed"]);
-            Assert.Equal(97.7, (double)Call("get_pipe_at_location", new { location = new { x = 75, y = 0, z = 97.45 } })["pipes"][0]["start_invert"], 9);
+            Assert.Equal(97.55, (double)Call("get_pipe_at_location", new { location = new { x = 75, y = 0, z = 97.45 } })["pipes"][0]["start_invert"], 9);
             Assert.Equal("Network 'Nope' not found.", (string)Call("shift_gravity_run", new { networkName = "Nope", pipeHandles = new[] { pipe }, deltaZ = 1.0 })["message"]);
         }
 

@@ -63,8 +63,8 @@ namespace JalraRel.C3D.Automation.Commands.PipeNetwork
                             distance_from_point = Math.Round(dist, 4),
                             start_point = PointToObj(start),
                             end_point = PointToObj(end),
-                            start_invert = Math.Round(pipe.StartPoint.Z, 4),
-                            end_invert = Math.Round(pipe.EndPoint.Z, 4),
+                            start_invert = Math.Round(pipe.StartPoint.Z - pipe.InnerDiameterOrWidth / 2, 4),
+                            end_invert = Math.Round(pipe.EndPoint.Z - pipe.InnerDiameterOrWidth / 2, 4),
                             pipe_diameter_mm = Math.Round(pipe.InnerDiameterOrWidth * 1000, 1),
                             alignment_name = alignName,
                             pipe_id = pipeId.Handle.ToString()
