@@ -238,13 +238,12 @@ namespace JalraRel.C3D.Automation.Commands
                         // shared boundary takes the earlier segment.
                         if (station < staStart.Value - 0.01 || station > staEnd.Value + 0.01) continue;
 
-                        // Try Direction / StartDirection
-                        var dirProp = entType.GetProperty("Direction") ??
-                                      entType.GetProperty("StartDirection");
+                        // Try Direction
+                        var dirProp = entType.GetProperty("Direction");
                         if (dirProp != null)
                         {
                             var dir = dirProp.GetValue(ent);
-                            // A Direction or StartDirection value is used as is, whether a plain
+                            // A Direction value is used as is, whether a plain
                             // double or an object exposing Radians.
                             if (dir is double d) return d;
                             // Otherwise try .Radians
@@ -299,8 +298,9 @@ namespace JalraRel.C3D.Automation.Commands
 
             // Perpendicular offset vector at +1m
             double dx_tang = ox - cx, dy_tang = oy - cy;
-            // Bearing: atan2(-dx_perp, dy_perp) where (dx_perp, dy_perp) is +1m offset
-            double bearing = Math.Atan2(-dx_tang, dy_tang);
+            // Bearing: atan2(dx_perp, -dy_perp) where (dx_perp, dy_perp) is the +1m offset to the
+            // right; turned 90 degrees left it runs along the line, e.g. eastbound gives 0.
+            double bearing = Math.Atan2(dx_tang, -dy_tang);
             return bearing;
         }
 
