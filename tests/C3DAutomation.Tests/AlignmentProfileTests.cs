@@ -227,6 +227,8 @@ namespace C3DAutomation.Tests
             var grid = Ok("set_profile_view_grid", new { alignmentNames = new[] { "Cross St" }, verticalMajorSpacingM = 5 })["grids"]["Cross St"];
             // The profiles (EG 100.6) rounded out to the 5 m grid.
             Assert.Equal(new[] { 100.0, 105.0 }, new[] { (double)grid["minElevation"], (double)grid["maxElevation"] });
+            // Run again, the view takes the style made the first time.
+            Ok("set_profile_view_grid", new { alignmentNames = new[] { "Cross St" }, verticalMajorSpacingM = 5 });
             Ok("apply_profile_view_band_set", new { alignmentNames = new[] { "Cross St" }, styleName = "standard" });
             Ok("set_profile_style", new { alignmentNames = new[] { "Cross St" }, profileName = "EG - Cross St", styleName = "Standard" });
             Ok("set_profile_label_set_style", new { alignmentNames = new[] { "Cross St" }, profileName = "EG - Cross St", styleName = "Standard" });

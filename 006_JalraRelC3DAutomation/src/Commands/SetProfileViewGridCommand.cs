@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using JalraRel.C3D.Automation.Pipes;
 using Newtonsoft.Json;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.DatabaseServices.Styles;
 
@@ -103,12 +104,15 @@ namespace JalraRel.C3D.Automation.Commands
                     if (cloneStyle)
                     {
                         // The clone name comes from alignment and spacing only, so a rerun with
-                        // the same values asks for a name that may already exist; if the copy
+                        // the same values reuses the existing style of that name; if the copy
                         // throws, the view is skipped.
                         var cloneName = BuildSiblingStyleName(name, major, styleRead.Name);
+                        var pvStyles = CivilDocument.GetCivilDocument(db).Styles.ProfileViewStyles;
                         try
                         {
-                            var cloned = styleRead.CopyAsSibling(cloneName);
+                            var cloned = pvStyles.Contains(cloneName)
+                                ? pvStyles[cloneName]
+                                : styleRead.CopyAsSibling(cloneName);
                             // An invalid clone id leaves the original style in place; its grid is
                             // then edited and styleName stays null.
                             if (cloned.IsValid)
