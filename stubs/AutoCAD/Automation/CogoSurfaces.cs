@@ -31,7 +31,7 @@ namespace Autodesk.Civil.DatabaseServices
         }
 
         public SurfaceDefinitionBreaklines BreaklinesDefinition => new SurfaceDefinitionBreaklines(this);
-        public SurfaceStatistics Statistics => new SurfaceStatistics(Points.Count, Points.Count == 0 ? 0 : Points.Min(p => p.Z), Points.Count == 0 ? 0 : Points.Max(p => p.Z));
+        public GeneralSurfaceProperties GetGeneralProperties() => new GeneralSurfaceProperties(Points.Count, Points.Count == 0 ? 0 : Points.Min(p => p.Z), Points.Count == 0 ? 0 : Points.Max(p => p.Z));
         internal int StandInTriangleCount => Triangles().Count;
 
         /// <summary>The triangles, each as its three corners.</summary>
@@ -72,10 +72,10 @@ namespace Autodesk.Civil.DatabaseServices
     }
 
     /// <summary>What a surface's points span.</summary>
-    public sealed partial class SurfaceStatistics
+    public sealed partial class GeneralSurfaceProperties
     {
-        internal SurfaceStatistics(int points, double min, double max) { PointsCount = points; MinimumElevation = min; MaximumElevation = max; }
-        public int PointsCount { get; }
+        internal GeneralSurfaceProperties(long points, double min, double max) { NumberOfPoints = points; MinimumElevation = min; MaximumElevation = max; }
+        public long NumberOfPoints { get; }
         public double MinimumElevation { get; }
         public double MaximumElevation { get; }
     }
@@ -128,7 +128,7 @@ namespace Autodesk.Civil.DatabaseServices
             ((Surface)ComparisonSurfaceId.Obj).FindElevationAtXY(x, y) - ((Surface)BaseSurfaceId.Obj).FindElevationAtXY(x, y);
 
         /// <summary>Cut, fill and net (fill - cut), integrated exactly over each pair of overlapping triangles.</summary>
-        public VolumeSurfaceProperties GetGeneralVolumeProperties()
+        public VolumeSurfaceProperties GetVolumeProperties()
         {
             double cut = 0, fill = 0;
             var baseTris = ((TinSurface)BaseSurfaceId.Obj).StandInTriangles();
@@ -200,9 +200,9 @@ namespace Autodesk.Civil.DatabaseServices
 
     public sealed partial class VolumeSurfaceProperties
     {
-        internal VolumeSurfaceProperties(double cut, double fill) { Cut = cut; Fill = fill; }
-        public double Cut { get; }
-        public double Fill { get; }
-        public double Net => Fill - Cut;
+        internal VolumeSurfaceProperties(double cut, double fill) { UnadjustedCutVolume = cut; UnadjustedFillVolume = fill; }
+        public double UnadjustedCutVolume { get; }
+        public double UnadjustedFillVolume { get; }
+        public double UnadjustedNetVolume => UnadjustedFillVolume - UnadjustedCutVolume;
     }
 }

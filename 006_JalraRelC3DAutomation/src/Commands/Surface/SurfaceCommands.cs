@@ -82,15 +82,15 @@ namespace JalraRel.C3D.Automation.Commands.Surface
             int? tris = null;
             try
             {
-                // Statistics is looked up by reflection and read dynamically; each field is read
+                // General properties are looked up by reflection and read dynamically; each field is read
                 // separately so one missing member leaves only that value at 0.
-                var stats = s.GetType().GetProperty("Statistics");
+                var stats = s.GetType().GetMethod("GetGeneralProperties", Type.EmptyTypes);
                 if (stats != null)
                 {
-                    dynamic st = stats.GetValue(s);
+                    dynamic st = stats.Invoke(s, null);
                     try { min = (double)st.MinimumElevation; } catch { }
                     try { max = (double)st.MaximumElevation; } catch { }
-                    try { points = (long)st.PointsCount; } catch { }
+                    try { points = (long)st.NumberOfPoints; } catch { }
                 }
                 // trianglesCount stays null for non-TIN surfaces or when the count cannot be read.
                 if (tin != null) tris = tin.Triangles.Count;
@@ -284,13 +284,13 @@ namespace JalraRel.C3D.Automation.Commands.Surface
             double cut = 0.0, fill = 0.0, net = 0.0;
             try
             {
-                var genProp = vol.GetType().GetMethod("GetGeneralVolumeProperties");
+                var genProp = vol.GetType().GetMethod("GetVolumeProperties", Type.EmptyTypes);
                 if (genProp != null)
                 {
                     dynamic gp = genProp.Invoke(vol, null);
-                    try { cut = (double)gp.Cut; } catch { }
-                    try { fill = (double)gp.Fill; } catch { }
-                    try { net = (double)gp.Net; } catch { }
+                    try { cut = (double)gp.UnadjustedCutVolume; } catch { }
+                    try { fill = (double)gp.UnadjustedFillVolume; } catch { }
+                    try { net = (double)gp.UnadjustedNetVolume; } catch { }
                 }
                 else
                 {
