@@ -134,6 +134,8 @@ namespace C3DAutomation.Tests
             Assert.Equal(2, (int)r["attributesUpdated"]);
             var insert = (BlockReference)Get((string)r["blockHandle"]);
             Assert.Equal(Math.PI / 2, insert.Rotation, 9);
+            // The attributes turn with the block.
+            Assert.All(insert.AttributeCollection.Cast<ObjectId>(), id => Assert.Equal(Math.PI / 2, ((AttributeReference)id.GetObject(OpenMode.ForRead)).Rotation, 9));
             var values = insert.AttributeCollection.Select(id => (AttributeReference)id.GetObject(OpenMode.ForRead)).ToDictionary(a => a.Tag, a => a.TextString);
             Assert.Equal("C-101", values["SHEET_NO"]);
             Assert.Equal("MAIN ST PLAN AND PROFILE", values["TITLE"]);

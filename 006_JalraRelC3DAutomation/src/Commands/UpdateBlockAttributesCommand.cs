@@ -63,7 +63,13 @@ namespace JalraRel.C3D.Automation.Commands
 
             // Update rotation if provided
             if (req.Rotation.HasValue)
-                blkRef.Rotation = req.Rotation.Value * Math.PI / 180.0;
+            {
+                var newRotation = req.Rotation.Value * Math.PI / 180.0;
+                var rotate = Matrix3d.Rotation(newRotation - blkRef.Rotation, blkRef.Normal, blkRef.Position);
+                blkRef.Rotation = newRotation;
+                foreach (ObjectId aid in blkRef.AttributeCollection)
+                    ((AttributeReference)tr.GetObject(aid, OpenMode.ForWrite)).TransformBy(rotate);
+            }
 
             int attributesUpdated = 0;
             bool attributesCreated = false;
@@ -93,6 +99,7 @@ namespace JalraRel.C3D.Automation.Commands
                     blkRef = tr.GetObject(blkRef.ObjectId, OpenMode.ForWrite) as BlockReference;
 
                     var sourceAttributes = new System.Collections.Generic.Dictionary<string, AttributeReference>(System.StringComparer.OrdinalIgnoreCase);
+                    var sourceToTarget = Matrix3d.Identity;
                     if (!string.IsNullOrWhiteSpace(req.SourceBlockHandle))
                     {
                         var sourceHandle = new Handle(Convert.ToInt64(req.SourceBlockHandle.Trim(), 16));
@@ -100,6 +107,7 @@ namespace JalraRel.C3D.Automation.Commands
                         {
                             if (tr.GetObject(sourceId, OpenMode.ForRead) is BlockReference sourceRef)
                             {
+                                sourceToTarget = blkRef.BlockTransform * sourceRef.BlockTransform.Inverse();
                                 foreach (ObjectId sid in sourceRef.AttributeCollection)
                                 {
                                     var sourceAttRef = (AttributeReference)tr.GetObject(sid, OpenMode.ForRead);
@@ -112,9 +120,9 @@ namespace JalraRel.C3D.Automation.Commands
                     foreach (ObjectId aid in (BlockTableRecord)tr.GetObject(blkRef.BlockTableRecord, OpenMode.ForRead))
                     {
                         var attDef = tr.GetObject(aid, OpenMode.ForRead) as AttributeDefinition;
-                        // Invisible definitions are skipped, so those attributes are never
+                        // Constant definitions are skipped, so those attributes are never
                         // created.
-                        if (attDef == null || attDef.Invisible) continue;
+                        if (attDef == null || attDef.Constant) continue;
 
                         var attRef = new AttributeReference();
                         if (sourceAttributes.TryGetValue(attDef.Tag, out var template))
@@ -122,7 +130,7 @@ namespace JalraRel.C3D.Automation.Commands
                             // Sets up the defaults from the definition first; the template values
                             // then replace placement and text.
                             attRef.SetAttributeFromBlock(attDef, blkRef.BlockTransform);
-                            attRef.Position = template.Position;
+                            attRef.Position = template.Position.TransformBy(sourceToTarget);
                             attRef.TextString = template.TextString;
                             attRef.Height = template.Height;
                             attRef.Rotation = template.Rotation;
@@ -132,7 +140,7 @@ namespace JalraRel.C3D.Automation.Commands
                             // The alignment point applies only to text that is not left and
                             // baseline aligned, so it is copied only then.
                             if (template.HorizontalMode != TextHorizontalMode.TextLeft || template.VerticalMode != TextVerticalMode.TextBase)
-                                attRef.AlignmentPoint = template.AlignmentPoint;
+                                attRef.AlignmentPoint = template.AlignmentPoint.TransformBy(sourceToTarget);
                         }
                         else
                         {

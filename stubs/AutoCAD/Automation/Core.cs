@@ -227,6 +227,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private AttributeCollection _attributes;
         public AttributeCollection AttributeCollection => _attributes ?? (_attributes = new AttributeCollection(this));
+        public Geometry.Vector3d Normal => Geometry.Vector3d.ZAxis;
     }
 
     /// <summary>The attributes of one block reference.</summary>
@@ -272,6 +273,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed partial class AttributeDefinition : AttributeText
     {
         public bool Invisible { get; set; }
+        public bool Constant { get; set; }
     }
 
     public sealed partial class AttributeReference : AttributeText
