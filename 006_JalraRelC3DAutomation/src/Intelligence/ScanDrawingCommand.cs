@@ -440,6 +440,7 @@ namespace JalraRel.C3D.Automation.Intelligence
             {
                 var corridors = civDoc.GetType().GetProperty("Corridors")?.GetValue(civDoc);
                 if (corridors is null) return;
+                var seenAsm = new HashSet<ObjectId>();
 
                 foreach (ObjectId cId in (System.Collections.IEnumerable)corridors)
                 {
@@ -479,7 +480,8 @@ namespace JalraRel.C3D.Automation.Intelligence
                                         r.Assemblies.Add(asmName);
 
                                         // Read subassemblies of this assembly
-                                        ReadSubassemblies(asmObj, tr, r);
+                                        if (seenAsm.Add(asmId))
+                                            ReadSubassemblies(asmObj, tr, r);
                                     } catch {}
                                 }
                             } catch { }
