@@ -148,6 +148,7 @@ namespace C3DAutomation.Tests
 
             var dw = Call("draw_driveway", new { centerlineHandle = main, layerMap = new { outline = "C-ROAD-CL", dropCurb = "C-ROAD-CL", hatch = "C-ROAD-CL" }, driveways = new[] { new { stationM = 50.0, side = "right" } } });
             Assert.Equal(4, dw["handles"].Count());
+            Assert.All(dw["handles"], h => Assert.Matches("^[0-9A-F]+$", (string)h));
             Assert.Equal("Layer 'NOPE' (for 'outline') not found in drawing.", (string)Call("draw_driveway", new { centerlineHandle = main, layerMap = new { outline = "NOPE" }, driveways = new[] { new { stationM = 50.0 } } })["errors"][0]);
         }
 

@@ -310,7 +310,7 @@ namespace JalraRel.C3D.Automation.Roads
                 outline.ColorIndex = 256;
 
                 ObjectId oid = RoadGeomHelper.AppendToModelSpace(tr, db, outline);
-                handles.Add(oid.ToString());
+                handles.Add(oid.Handle.ToString());
 
                 // ─── Hatch fill ───
                 if (!string.IsNullOrWhiteSpace(hatchLayer))
@@ -335,7 +335,7 @@ namespace JalraRel.C3D.Automation.Roads
                         // and evaluated. Keep this order so the loop can reference the outline by
                         // ObjectId within the same transaction.
                         ObjectId hid = RoadGeomHelper.AppendToModelSpace(tr, db, hatch);
-                        handles.Add(hid.ToString());
+                        handles.Add(hid.Handle.ToString());
 
                         ObjectIdCollection loop = new ObjectIdCollection { oid };
                         hatch.AppendLoop(HatchLoopTypes.Default, loop);
@@ -374,7 +374,7 @@ namespace JalraRel.C3D.Automation.Roads
             ln.Layer = layer;
             ln.ColorIndex = 256;
             ObjectId id = RoadGeomHelper.AppendToModelSpace(tr, db, ln);
-            handles.Add(id.ToString());
+            handles.Add(id.Handle.ToString());
         }
 
         private static string Err(string msg)
