@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
 using HostStart;
 using JalraRel.Tekla.UnifiedMcp;
 using Newtonsoft.Json.Linq;
@@ -27,6 +28,18 @@ namespace Tekla.Tests
                 Assert.Equal("PipeModel", (string)info["modelName"]!);
             }
             finally { TeklaUnifiedMcpPlugin.Stop(); }
+        }
+
+        [Fact]
+        public void StopEndsTheWaitingListener()
+        {
+            StandInHost.OpenModel("PipeModel", Path.GetTempPath());
+            TeklaUnifiedMcpPlugin.Run();
+            Assert.True(JObject.Parse(PipeClient.Send(TeklaUnifiedMcpPlugin.MainPipeName, "{\"action\":\"ping\"}"))["ok"]!.Value<bool>());
+            System.Threading.Thread.Sleep(300); // the listener is back in its wait for the next client
+            TeklaUnifiedMcpPlugin.Stop();
+            using (var pipe = new NamedPipeClientStream(".", TeklaUnifiedMcpPlugin.MainPipeName, PipeDirection.InOut))
+                Assert.Throws<TimeoutException>(() => pipe.Connect(500));
         }
     }
 }

@@ -80,15 +80,20 @@ namespace Hosting
                         PipeDirection.InOut,
                         maxNumberOfServerInstances: 4,
                         transmissionMode: PipeTransmissionMode.Byte,
-                        options: PipeOptions.None,
+                        options: PipeOptions.Asynchronous,
                         inBufferSize: 65536,
                         outBufferSize: 65536);
 
                     AppendLog($"{_label}: waiting for connection on {_pipeName}...");
-                    pipe.WaitForConnection();
+                    using (token.Register(pipe.Dispose))
+                        pipe.WaitForConnectionAsync(token).GetAwaiter().GetResult();
                     if (token.IsCancellationRequested) break;
                     AppendLog($"{_label}: client connected on {_pipeName}");
                     HandleClient(pipe);
+                }
+                catch (Exception) when (token.IsCancellationRequested)
+                {
+                    break;
                 }
                 catch (Exception ex) when (!token.IsCancellationRequested)
                 {
