@@ -133,10 +133,12 @@ namespace CadTools
                 if (start == null)
                     return "Profiles: start method not found — rebuild Automation.dll.";
 
-                // A static start method is given the document. The instance StartServer fallback
-                // takes no arguments.
+                // A static start method is given the document, with any further parameters left at
+                // their defaults. The instance StartServer fallback takes no arguments.
                 if (start.IsStatic)
-                    start.Invoke(null, new object[] { doc });
+                    start.Invoke(null, start.GetParameters()
+                        .Select((p, i) => i == 0 ? (object)doc : (p.HasDefaultValue ? p.DefaultValue : null))
+                        .ToArray());
                 else
                     start.Invoke(Activator.CreateInstance(serverType), null);
 
