@@ -145,8 +145,8 @@ namespace CadTools
             Transaction tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction();
             try
             {
-                Autodesk.AutoCAD.DatabaseServices.Spline spline = new Autodesk.AutoCAD.DatabaseServices.Spline(points, new Vector3d (0, 0, 1), new Vector3d (0, 0, 1), closed
-                    ? 1 : 0, 0);
+                Autodesk.AutoCAD.DatabaseServices.Spline spline = new Autodesk.AutoCAD.DatabaseServices.Spline(points, closed,
+                    KnotParameterizationEnum.Chord, 3, 0.0);
                 ObjectId id = AddToModelSpace(tr, spline, layer);
                 tr.Commit();
                 return new { success = true, entityId = AcadHelpers.HandleFromId(id), type = "draw_spline" };

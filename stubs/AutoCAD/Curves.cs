@@ -444,15 +444,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Spline() { }
         public Spline(Point3dCollection fitPoints, Vector3d startTangent, Vector3d endTangent, int order, double fitTolerance)
         { _fitPoints = fitPoints.Items.ToList(); }
+        /// <summary>Through the fit points; a periodic spline closes back to the first point.</summary>
+        public Spline(Point3dCollection fitPoints, bool periodic, KnotParameterizationEnum knotParam, int degree, double fitTolerance)
+        { _fitPoints = fitPoints.Items.ToList(); _periodic = periodic; }
+        private bool _periodic;
         public int NumFitPoints => _fitPoints.Count;
         public Point3d GetFitPointAt(int index) => _fitPoints[index];
-        internal override bool IsClosedCurve => _fitPoints.Count > 2 && _fitPoints[0].DistanceTo(_fitPoints[_fitPoints.Count - 1]) < 1e-9;
+        internal override bool IsClosedCurve => _periodic || _fitPoints.Count > 2 && _fitPoints[0].DistanceTo(_fitPoints[_fitPoints.Count - 1]) < 1e-9;
         internal override List<StandInSeg> StandInSegs
         {
             get
             {
                 var segs = new List<StandInSeg>();
                 for (int i = 0; i + 1 < _fitPoints.Count; i++) segs.Add(new StandInLineSeg(_fitPoints[i], _fitPoints[i + 1]));
+                if (_periodic && _fitPoints.Count > 1) segs.Add(new StandInLineSeg(_fitPoints[_fitPoints.Count - 1], _fitPoints[0]));
                 return segs;
             }
         }

@@ -181,4 +181,7 @@ namespace Autodesk.AutoCAD.Geometry
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
         internal List<Point3d> Items => _items;
     }
+
+    /// <summary>How a spline's knots are spaced between its fit points.</summary>
+    public enum KnotParameterizationEnum { Chord = 0 }
 }

@@ -25,6 +25,7 @@ namespace C3D.Tests
             Assert.Equal(103.0, (double)ellipse["bounds"]["maxX"], 6);
             Assert.Equal(1.5, (double)ellipse["bounds"]["maxY"], 6);
             Assert.Equal("Spline", (string)Geometry((string)Draft("draw_spline", new { fitPoints = new[] { Pt(0, 0), Pt(5, 5), Pt(10, 0) } })["entityId"])["type"]);
+            Assert.True((bool)Draft("measure_area", new { handle = (string)Draft("draw_spline", new { fitPoints = new[] { Pt(0, 0), Pt(5, 5), Pt(10, 0) }, closed = true })["entityId"] })["closed"]);
             Assert.Equal("Xline", (string)Geometry((string)Draft("draw_xline", new { point1 = Pt(0, 0), point2 = Pt(3, 4) })["entityId"])["type"]);
             var ray = Draft("list_objects", new { handles = new[] { (string)Draft("draw_ray", new { @base = Pt(0, 0), through = Pt(3, 4), layer = "C-RAY" })["entityId"] } })["objects"][0];
             Assert.Equal(new[] { "Ray", "C-RAY" }, new[] { (string)ray["type"], (string)ray["layer"] });
