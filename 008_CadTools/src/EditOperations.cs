@@ -14,7 +14,6 @@ namespace CadTools
         // ----- trim ---------------------------------------------------
         public object Trim(JObject p)
         {
-            var cutters = GetCurves(JsonArgs.Arr(p, "cuttingEdges"));
             var targetIds = JsonArgs.Arr(p, "objectsToTrim");
             var nearRaw = JsonArgs.Pt(p, "nearPoint");
 
@@ -23,6 +22,7 @@ namespace CadTools
 
             using (var tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction())
             {
+                var cutters = GetCurves(JsonArgs.Arr(p, "cuttingEdges"));
                 var bt = (BlockTable)tr.GetObject(AcadHelpers.ActiveDatabase().BlockTableId, OpenMode.ForRead);
                 var btr = (BlockTableRecord)tr.GetObject(
                     bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
@@ -162,13 +162,13 @@ namespace CadTools
         // ----- extend -------------------------------------------------
         public object Extend(JObject p)
         {
-            var boundary = GetCurves(JsonArgs.Arr(p, "boundaryEdges"));
             var targetIds = JsonArgs.Arr(p, "objectsToExtend");
             var extended = new List<string>();
             var skipped = new List<object>();
 
             using (var tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction())
             {
+                var boundary = GetCurves(JsonArgs.Arr(p, "boundaryEdges"));
                 foreach (var rawId in targetIds)
                 {
                     if (string.IsNullOrWhiteSpace(rawId)) continue;
@@ -265,7 +265,8 @@ namespace CadTools
 
             // The radius is set first and then both objects are passed by handle. A missing radius
             // becomes 0.
-            AcadHelpers.ActiveEditor().Command("FILLET", "R", radius, "P", h1, h2);
+            AcadHelpers.ActiveEditor().Command("FILLET", "R", radius,
+                AcadHelpers.IdFromHandle(h1), AcadHelpers.IdFromHandle(h2));
             return new { ok = true, op = "fillet", radius };
         }
 
@@ -278,7 +279,8 @@ namespace CadTools
             var dist = JsonArgs.Num(p, "distance") ?? 0;
 
             // The distance is set before the two handles are passed. A missing distance becomes 0.
-            AcadHelpers.ActiveEditor().Command("CHAMFER", "D", dist, "P", h1, h2);
+            AcadHelpers.ActiveEditor().Command("CHAMFER", "D", dist, dist,
+                AcadHelpers.IdFromHandle(h1), AcadHelpers.IdFromHandle(h2));
             return new { ok = true, op = "chamfer", distance = dist };
         }
 
@@ -305,8 +307,21 @@ namespace CadTools
                     pts.Add(AcadHelpers.ToPoint3d(p1.Value));
                     pts.Add(AcadHelpers.ToPoint3d(p2.Value));
                     var split = pick.GetSplitCurves(pts);
-                    // The original is erased after its pieces are computed, and each piece is then
-                    // added to model space under a new handle.
+                    // The piece running between the two break points is the gap to remove.
+                    var q1 = crv.GetClosestPointTo(pts[0], false);
+                    var q2 = crv.GetClosestPointTo(pts[1], false);
+                    Entity gap = null;
+                    double gapScore = double.MaxValue;
+                    foreach (Entity e in split)
+                    {
+                        var c = e as Curve;
+                        if (c == null) continue;
+                        var s = Math.Min(c.StartPoint.DistanceTo(q1) + c.EndPoint.DistanceTo(q2),
+                                         c.StartPoint.DistanceTo(q2) + c.EndPoint.DistanceTo(q1));
+                        if (s < gapScore) { gapScore = s; gap = e; }
+                    }
+                    // The original is erased after its pieces are computed, and each piece other
+                    // than the gap is then added to model space under a new handle.
                     crv.Erase();
                     var bt = (BlockTable)tr.GetObject(AcadHelpers.ActiveDatabase().BlockTableId, OpenMode.ForRead);
                     var btr = (BlockTableRecord)tr.GetObject(
@@ -314,6 +329,7 @@ namespace CadTools
                     var created = new List<string>();
                     foreach (Entity e in split)
                     {
+                        if (ReferenceEquals(e, gap)) { e.Dispose(); continue; }
                         var added = btr.AppendEntity(e);
                         tr.AddNewlyCreatedDBObject(e, true);
                         created.Add(AcadHelpers.HandleFromId(added));
@@ -330,12 +346,12 @@ namespace CadTools
         // ----- join ---------------------------------------------------
         public object Join(JObject p)
         {
-            var curves = GetCurves(JsonArgs.Arr(p, "handles"));
-            // At least two curves must resolve. Blank handles and handles that do not resolve to
-            // curves do not count toward this.
-            if (curves.Count < 2) throw new ArgumentException("join requires 2+ curves");
             using (var tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction())
             {
+                var curves = GetCurves(JsonArgs.Arr(p, "handles"));
+                // At least two curves must resolve. Blank handles and handles that do not resolve to
+                // curves do not count toward this.
+                if (curves.Count < 2) throw new ArgumentException("join requires 2+ curves");
                 var first = curves[0];
                 first.UpgradeOpen();
                 for (int i = 1; i < curves.Count; ++i)

@@ -1,7 +1,8 @@
 // Stand-in for the AutoCAD .NET API (Editor.Command): not the real product.
 // The commands the stand-in knows, run on the active drawing with their prompt answers:
 //   FILLET ["R" radius] [options] handle1 handle2   - two lines meet with a tangent arc (radius 0: a corner)
-//   CHAMFER ["D" distance] [options] handle1 handle2 - two lines meet with a bevel line at that distance
+//   CHAMFER ["D" distance [distance2]] [options] handle1 handle2 - two lines meet with a bevel line at those distances
+// A selection is an ObjectId or, as typed at the console, a hex handle; the Polyline option ("P") is not served.
 // Each line keeps its part away from where the two meet. Any other name runs the [CommandMethod]
 // of that name in the loaded assemblies' [CommandClass] types (in an assembly that names none, its
 // public types), as the host runs a plug-in's command
@@ -35,7 +36,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 finally { Running = null; }
                 return;
             }
-            double size = 0;
+            double size = 0, size2 = double.NaN;
             var picked = new List<Line>();
             var db = ed.Document.Database;
             for (int i = 1; i < args.Length; i++)
@@ -44,6 +45,17 @@ namespace Autodesk.AutoCAD.EditorInput
                 if ((token.Equals("R", StringComparison.OrdinalIgnoreCase) || token.Equals("D", StringComparison.OrdinalIgnoreCase)) && i + 1 < args.Length)
                 {
                     size = Convert.ToDouble(args[++i], CultureInfo.InvariantCulture);
+                    // CHAMFER's Distance option asks for a second distance next (default: the first).
+                    if (token.Equals("D", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length && !(args[i + 1] is ObjectId)
+                        && double.TryParse(Convert.ToString(args[i + 1], CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out double d2))
+                    { size2 = d2; i++; }
+                    continue;
+                }
+                // The Polyline option takes one 2D polyline; the stand-in fillets and chamfers lines only.
+                if (token.Equals("P", StringComparison.OrdinalIgnoreCase)) { ed.WriteMessage("\n*Invalid selection*: the Polyline option takes a 2D polyline."); return; }
+                if (args[i] is ObjectId id)
+                {
+                    if (id.Obj is Line line && !line.IsErased) picked.Add(line); else { ed.WriteMessage("\n*Invalid selection*"); return; }
                     continue;
                 }
                 if (token.Length > 1 && long.TryParse(token, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long h))
@@ -78,7 +90,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 }
                 else
                 {
-                    Point3d ca = x + ua * size, cb = x + ub * size;
+                    Point3d ca = x + ua * size, cb = x + ub * (double.IsNaN(size2) ? size : size2);
                     Trim(a, x, ca); Trim(b, x, cb);
                     if (size > 0) added = new Line(ca, cb);
                 }

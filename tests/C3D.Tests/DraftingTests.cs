@@ -88,7 +88,7 @@ namespace C3D.Tests
             Draft("chamfer", new { handle1 = c1, handle2 = c2, distance = 2 });
             Assert.Equal(10.0, (double)Geometry(c1)["end"]["x"], 9);
 
-            Assert.Equal(3, Draft("break", new { handle = Line(0, 120, 10, 120), breakPoint = Pt(3, 120), breakPoint2 = Pt(6, 120) })["createdHandles"].Count());
+            Assert.Equal(2, Draft("break", new { handle = Line(0, 120, 10, 120), breakPoint = Pt(3, 120), breakPoint2 = Pt(6, 120) })["createdHandles"].Count());
             string pl = (string)Draft("draw_polyline", new { vertices = new[] { Pt(0, 140), Pt(10, 140) } })["entityId"];
             Assert.Equal(pl, (string)Draft("join", new { handles = new[] { pl, Line(10, 140, 10, 150) } })["newHandle"]);
             Assert.Equal(20.0, (double)Geometry(pl)["length"], 9);
