@@ -34,7 +34,7 @@ namespace CadTools
                 cut_volume_m3 = Math.Round(result.CutVolume, 2),
                 fill_volume_m3 = Math.Round(result.FillVolume, 2),
                 net_volume_m3 = Math.Round(result.NetVolume, 2),
-                balance_required = result.NetVolume > 0.0,
+                balance_required = Math.Abs(result.NetVolume) > 0.0,
                 sample_stations = result.Samples.Count,
                 volume_breakdown = Enumerable.Select(Enumerable.Take(result.Samples, 50), (SectionSample m) => new {
                     station = Math.Round(m.Station, 3),
@@ -202,8 +202,8 @@ namespace CadTools
                         Station = station,
                         DesignElevation = designElevation,
                         GroundElevation = surfaceElevation.Value,
-                        CutDepth = Math.Max(0.0, designElevation - surfaceElevation.Value),
-                        FillDepth = Math.Max(0.0, surfaceElevation.Value - designElevation)
+                        CutDepth = Math.Max(0.0, surfaceElevation.Value - designElevation),
+                        FillDepth = Math.Max(0.0, designElevation - surfaceElevation.Value)
                     });
             }
             double cutVolume = 0.0;

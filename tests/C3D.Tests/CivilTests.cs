@@ -110,8 +110,8 @@ namespace C3D.Tests
         public void GradingJobs()
         {
             var cf = Call("grading", "analyze_cut_fill", new { alignmentName = "Main St", profileName = "FG", surfaceName = "EG", sampleIntervalM = 50 });
-            Assert.Equal(670.0, (double)cf["cut_volume_m3"], 6);
-            Assert.Equal(580.0, (double)cf["fill_volume_m3"], 6);
+            Assert.Equal(580.0, (double)cf["cut_volume_m3"], 6);
+            Assert.Equal(670.0, (double)cf["fill_volume_m3"], 6);
             Assert.Equal(7, (int)cf["sample_stations"]);
             var first = Call("grading", "optimize_grading", new { alignmentName = "Main St", surfaceName = "EG", sampleIntervalM = 150 });
             Assert.Equal("awaiting_server_shift", (string)first["status"]);
