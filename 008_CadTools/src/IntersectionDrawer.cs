@@ -597,14 +597,14 @@ namespace CadTools
                 // at 2 m regardless of any sampling argument.
                 Polyline outline = new Polyline();
                 int index = 0;
-                for (double s = startStation; s <= endStation + 0.001; s += step)
+                for (double s = startStation; s - step < endStation - 0.001; s += step)
                 {
                     double sta = Math.Min(s, endStation);
                     double x = 0d, y = 0d;
                     alignment.PointLocation(sta, innerOffset, ref x, ref y);
                     outline.AddVertexAt(index++, new Point2d(x, y), 0d, 0d, 0d);
                 }
-                for (double s = endStation; s >= startStation - 0.001; s -= step)
+                for (double s = endStation; s + step > startStation + 0.001; s -= step)
                 {
                     double sta = Math.Max(s, startStation);
                     double x = 0d, y = 0d;
@@ -872,7 +872,7 @@ namespace CadTools
             double length = endStation - startStation;
             Polyline polyline = new Polyline();
             int index = 0;
-            for (double s = startStation; s <= endStation + 0.001; s += interval)
+            for (double s = startStation; s - interval < endStation - 0.001; s += interval)
             {
                 double sta = Math.Min(s, endStation);
                 double ratio = (sta - startStation) / length;
@@ -898,9 +898,9 @@ namespace CadTools
         }
 
         /// <summary>
-        /// Samples at startStation plus whole multiples of the interval, up to endStation + 0.001.
-        /// The end is reached only when the span is close to a whole number of steps. Example: 0–5
-        /// with a step of 2 gives 0, 2 and 4. Example: 0–4.0005 gives 0, 2 and a clamped 4.0005.
+        /// Samples at startStation plus whole multiples of the interval, then one sample clamped
+        /// to endStation unless the previous sample already lies within 0.001 of it. Example: 0–5
+        /// with a step of 2 gives 0, 2, 4 and 5. Example: 0–4.0005 gives 0, 2 and 4.
         /// </summary>
         private static Polyline SampleOffset(Alignment alignment, double offset, double startStation, double endStation, double interval)
         {
@@ -909,17 +909,16 @@ namespace CadTools
             RequireStep(interval, startStation, endStation);
             Polyline polyline = new Polyline();
             int index = 0;
-            for (double s = startStation; s <= endStation + 0.001; s += interval)
+            for (double s = startStation; s - interval < endStation - 0.001; s += interval)
             {
-                // The clamp only pulls a sample that overshoots by at most 0.001 back onto
+                // The clamp pulls the final sample, which may overshoot, back onto
                 // endStation.
                 double sta = Math.Min(s, endStation);
                 double x = 0d, y = 0d;
                 alignment.PointLocation(sta, offset, ref x, ref y);
                 polyline.AddVertexAt(index++, new Point2d(x, y), 0d, 0d, 0d);
             }
-            // A span shorter than the interval yields only the start vertex and ends here.
-            // Example: the 0.5 m minimum leg span with the default 2 m interval throws.
+            // A span of 0.001 or less yields only the start vertex and ends here.
             if (polyline.NumberOfVertices < 2)
                 throw new InvalidOperationException($"Could not sample alignment {alignment.Name} over STA {startStation}ΓÇô{endStation}.");
             return polyline;
