@@ -245,7 +245,8 @@ internal sealed class SiteLayoutTools
                     // The name is checked against existing alignments case-insensitively before
                     // Create is called.
                     string name = UniqueAlignmentName($"{prefix}-{index}");
-                    ObjectId alignmentId = Autodesk.Civil.DatabaseServices.Alignment.Create(civilDoc, name, plineId, ObjectId.Null, ObjectId.Null, ObjectId.Null);
+                    var plineOptions = new Autodesk.Civil.DatabaseServices.PolylineOptions { PlineId = plineId, AddCurvesBetweenTangents = false, EraseExistingEntities = false };
+                    ObjectId alignmentId = Autodesk.Civil.DatabaseServices.Alignment.Create(civilDoc, plineOptions, name, ObjectId.Null, ObjectId.Null, ObjectId.Null, ObjectId.Null);
                     var alignment = (Autodesk.Civil.DatabaseServices.Alignment)tr.GetObject(alignmentId, OpenMode.ForRead);
                     alignments.Add(new
                     {

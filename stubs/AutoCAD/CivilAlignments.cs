@@ -129,14 +129,14 @@ namespace Autodesk.Civil.DatabaseServices
             return ids;
         }
 
-        /// <summary>A new alignment along a polyline's (or line's) geometry, in model space; the source stays.</summary>
-        public static ObjectId Create(ApplicationServices.CivilDocument document, string alignmentName, ObjectId polylineId, ObjectId layerId, ObjectId styleId, ObjectId labelSetId)
+        /// <summary>A new, empty alignment in model space; siteId must be null or a site.</summary>
+        public static ObjectId Create(ApplicationServices.CivilDocument document, string alignmentName, ObjectId siteId, ObjectId layerId, ObjectId styleId, ObjectId labelSetId)
         {
             var db = document.Database;
             if (document.GetAlignmentIds().Cast<ObjectId>().Any(id => string.Equals(((Alignment)id.Obj).Name, alignmentName, StringComparison.OrdinalIgnoreCase)))
                 throw new AcRuntimeException(ErrorStatus.DuplicateRecordName, "An alignment named '" + alignmentName + "' already exists.");
-            if (!(polylineId.Obj is Curve source) || source.IsErased) throw new AcRuntimeException(ErrorStatus.InvalidInput, "polylineId is not a curve.");
-            var alignment = new Alignment(alignmentName, source.StandInSegs);
+            if (!siteId.IsNull && !(siteId.Obj is Site)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "siteId is not a site.");
+            var alignment = new Alignment(alignmentName);
             if (!layerId.IsNull) alignment.LayerId = layerId;
             return ApplicationServices.CivilDocument.ModelSpace(db).AppendEntity(alignment);
         }

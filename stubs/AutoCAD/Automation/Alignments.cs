@@ -38,6 +38,8 @@ namespace Autodesk.Civil.DatabaseServices
     public sealed partial class PolylineOptions
     {
         public ObjectId PlineId { get; set; }
+        public bool AddCurvesBetweenTangents { get; set; }
+        public bool EraseExistingEntities { get; set; }
     }
 
     public abstract partial class Entity
@@ -60,6 +62,19 @@ namespace Autodesk.Civil.DatabaseServices
             if (!(polylineOptions.PlineId.Obj is Curve source) || source.IsErased || source.StandInSegs.Count == 0)
                 throw new AcRuntimeException(ErrorStatus.InvalidInput, "PlineId is not a polyline.");
             return StandInAdd(document, new Alignment(alignmentName, source.StandInSegs), layerName, styleName);
+        }
+
+        /// <summary>A new alignment along the options' polyline (lines and arcs kept), by layer and style ids
+        /// (null = none, the first style); siteId must be null or a site.</summary>
+        public static ObjectId Create(ApplicationServices.CivilDocument document, PolylineOptions polylineOptions, string alignmentName, ObjectId siteId, ObjectId layerId, ObjectId styleId, ObjectId labelSetId)
+        {
+            if (!siteId.IsNull && !(siteId.Obj is Site)) throw new AcRuntimeException(ErrorStatus.InvalidInput, "siteId is not a site.");
+            var id = Create(document, polylineOptions, alignmentName, "", "", "", "");
+            var alignment = (Alignment)id.Obj;
+            if (!layerId.IsNull) alignment.LayerId = layerId;
+            if (!styleId.IsNull) alignment.StyleId = styleId;
+            if (polylineOptions.EraseExistingEntities) polylineOptions.PlineId.Obj.Erase();
+            return id;
         }
 
         private static ObjectId StandInAdd(ApplicationServices.CivilDocument document, Alignment alignment, string layerName, string styleName)
