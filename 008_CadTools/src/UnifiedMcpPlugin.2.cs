@@ -89,6 +89,7 @@ namespace CadTools
                         WriteLog($"{_threadLabel}: CreateServer attempt {retries + 1} failed (pipe busy) — retrying in 500ms");
                         System.Threading.Thread.Sleep(500);
                     }
+                    catch (System.IO.IOException) { break; }
                 }
                 if (prearmed == null)
                 {
@@ -403,14 +404,14 @@ namespace CadTools
                 string request = PipeMessenger.Read(server);
                 if (string.IsNullOrWhiteSpace(request)) return;
 
-                string response;
-                var doc = AcApp.DocumentManager.MdiActiveDocument;
-                if (doc == null) { response = JsonArgs.Error("No active Civil 3D drawing.", null); }
-                else
+                string response = MainThreadHost.RunOnMainThread(() =>
                 {
+                    var doc = AcApp.DocumentManager.MdiActiveDocument;
+                    if (doc == null) { return JsonArgs.Error("No active Civil 3D drawing.", null); }
+
                     using (doc.LockDocument())
-                        response = _core.Route(request);
-                }
+                        return _core.Route(request);
+                });
 
                 PipeMessenger.Write(server, response);
             }
