@@ -42,7 +42,8 @@ namespace JalraRel.ORD.Automation.Services
             var issues    = new List<object>();
 
             // Visits ordered pairs, so each pair of corridors is tested both as (A,B) and as
-            // (B,A). The three end pairings below, run over both orders, also cover start-to-end.
+            // (B,A) for end-to-start, which also covers start-to-end. Start-to-start and
+            // end-to-end are symmetric and are tested once per pair.
             // Cost grows with the square of the corridor count.
             for (int i = 0; i < corridors.Count; i++)
             {
@@ -55,13 +56,13 @@ namespace JalraRel.ORD.Automation.Services
                     // Check: end of A within planTol of start of B
                     CheckJunction(a, b, "end", "start",  planToleranceM, elevToleranceM, junctions, issues);
                     // Check: start of A within planTol of start of B (parallel / offset starts)
-                    CheckJunction(a, b, "start", "start", planToleranceM, elevToleranceM, junctions, issues);
+                    if (j > i) CheckJunction(a, b, "start", "start", planToleranceM, elevToleranceM, junctions, issues);
                     // Check: end of A within planTol of end of B (parallel ends)
-                    CheckJunction(a, b, "end", "end", planToleranceM, elevToleranceM, junctions, issues);
+                    if (j > i) CheckJunction(a, b, "end", "end", planToleranceM, elevToleranceM, junctions, issues);
                 }
             }
 
-            // Deduplicate junctions (same pair appears twice for A→B and B→A)
+            // Deduplicate junctions by key
             var seen    = new HashSet<string>();
             var deduped = new List<object>();
             // Keeps the first junction seen for each junctionKey. A key that cannot be read falls
@@ -223,10 +224,10 @@ namespace JalraRel.ORD.Automation.Services
             double? bGrade = bEnd == "start" ? b.StartGrade : b.EndGrade;
 
             double? elevDiff   = (aElev.HasValue && bElev.HasValue) ? aElev.Value - bElev.Value : (double?)null;
-            // Grades are added, not subtracted. The code treats a sum near zero as a smooth
-            // tie-in. Example: +2.0% and −1.5% sum to 0.5 (no issue); +2.0% and +2.5% sum to 4.5
-            // (ERROR).
-            double? gradeDiff  = (aGrade.HasValue && bGrade.HasValue) ? aGrade.Value + bGrade.Value : (double?)null;
+            // At end-to-start the grades are subtracted; at start-to-start or end-to-end they are
+            // added, as the stationings run in opposite directions. A result near zero is a smooth
+            // tie-in. Example: end +2.0% to start +2.5% differ by −0.5 (no issue).
+            double? gradeDiff  = (aGrade.HasValue && bGrade.HasValue) ? (aEnd == bEnd ? aGrade.Value + bGrade.Value : aGrade.Value - bGrade.Value) : (double?)null;
 
             // Every junction is added, including the mirror from the reversed pair; duplicates are
             // removed later by key.
@@ -265,10 +266,10 @@ namespace JalraRel.ORD.Automation.Services
                 });
             }
 
-            // Grade discontinuity (grades should sum to zero for a smooth tie-in)
+            // Grade discontinuity (combined grade should be near zero for a smooth tie-in)
             if (gradeDiff.HasValue && Math.Abs(gradeDiff.Value) > 1.0)
             {
-                // Flagged when the grade sum exceeds 1.0 percentage points; an ERROR above 3.0.
+                // Flagged when the combined grade exceeds 1.0 percentage points; an ERROR above 3.0.
                 issues.Add(new
                 {
                     issueType  = "GRADE_DISCONTINUITY",
