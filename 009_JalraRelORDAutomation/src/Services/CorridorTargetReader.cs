@@ -130,21 +130,18 @@ namespace JalraRel.ORD.Automation.Services
             }
 
             var nameMatches = TargetNameAttr.Matches(scoped);
-            var typeMatches = TargetTypeAttr.Matches(scoped);
-            var dpMatches   = DatumPointAttr.Matches(scoped);
 
-            // Name, type and datum matches are paired by position. Any attribute missing on one
-            // target shifts the pairing for every later row.
+            // Type and datum point are read from the same element that carries the target name.
             for (var i = 0; i < nameMatches.Count; i++)
             {
                 var name = nameMatches[i].Groups[1].Value.Trim();
                 if (string.IsNullOrWhiteSpace(name))
                     continue;
 
-                // A target with no type at its position is reported as "unknown", and one with no
+                // A target with no type on its element is reported as "unknown", and one with no
                 // datum point gets "".
-                var type = i < typeMatches.Count ? typeMatches[i].Groups[1].Value.Trim() : "";
-                var dp   = i < dpMatches.Count ? dpMatches[i].Groups[1].Value.Trim() : "";
+                var type = AttrInElement(TargetTypeAttr, scoped, nameMatches[i].Index);
+                var dp   = AttrInElement(DatumPointAttr, scoped, nameMatches[i].Index);
 
                 rows.Add(new
                 {
@@ -158,6 +155,16 @@ namespace JalraRel.ORD.Automation.Services
             }
 
             return rows;
+        }
+
+        private static string AttrInElement(Regex attr, string text, int pos)
+        {
+            var start = text.LastIndexOf('<', pos);
+            var end = text.IndexOf('>', pos);
+            if (start < 0) start = 0;
+            if (end < 0) end = text.Length;
+            var m = attr.Match(text.Substring(start, end - start));
+            return m.Success ? m.Groups[1].Value.Trim() : "";
         }
 
         public static int CountTargets(IEnumerable<object> targets)
