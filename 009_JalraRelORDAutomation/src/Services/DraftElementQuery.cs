@@ -299,12 +299,12 @@ namespace JalraRel.ORD.Automation.Services
             // Units are reported only as "ft" or "m"; any label that is not imperial is reported
             // as "m".
             string units = LooksImperial(masterLabel) ? "ft" : "m";
-            // Warns only when the label is neither metre-like nor imperial, because that label was
-            // mapped to "m" without a real match.
+            // Warns when the label is neither metre-like nor imperial, or when it names a scaled
+            // unit such as millimetres or inches, because the reported unit is then not exact.
             if (!string.IsNullOrEmpty(masterLabel)
                 && !string.Equals(masterLabel, units, StringComparison.OrdinalIgnoreCase)
-                && !LooksMetre(masterLabel)
-                && !LooksImperial(masterLabel))
+                && (LooksScaledUnit(masterLabel)
+                    || (!LooksMetre(masterLabel) && !LooksImperial(masterLabel))))
             {
                 warnings.Add(Warning(
                     "units",
@@ -510,6 +510,25 @@ namespace JalraRel.ORD.Automation.Services
                 || normalized == "'"
                 || normalized.Contains("feet")
                 || normalized.Contains("foot")
+                || normalized.Contains("inch");
+        }
+
+        private static bool LooksScaledUnit(string label)
+        {
+            if (string.IsNullOrWhiteSpace(label))
+            {
+                return false;
+            }
+            string normalized = label.Trim().ToLowerInvariant();
+            return normalized == "mm"
+                || normalized == "cm"
+                || normalized == "km"
+                || normalized == "in"
+                || normalized == "\""
+                || normalized.Contains("milli")
+                || normalized.Contains("centi")
+                || normalized.Contains("kilo")
+                || normalized.Contains("micro")
                 || normalized.Contains("inch");
         }
 
