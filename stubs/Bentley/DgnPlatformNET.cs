@@ -131,6 +131,9 @@ namespace Bentley.DgnPlatformNET
         }
 
         public bool IsLevelUsedInFile(LevelId id) => _file.Models.Any(m => m.Elements.Any(e => e.LevelId == id));
+
+        /// <summary>Saves the level table to the file; the file lives in memory, so the table already holds it.</summary>
+        public void Write() { }
     }
 
     public class ElementPropertiesSetter

@@ -98,6 +98,8 @@ namespace JalraRel.ORD.Automation.Services
                 handle.SetByLevelColor(levelColor);
             }
 
+            cache.Write();
+
             // colorIndex is reported as -1 when no colour was requested.
             return new
             {
