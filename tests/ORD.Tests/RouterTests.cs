@@ -92,7 +92,7 @@ namespace ORD.Tests
         public void ProfilesFromTerrainAndEdits()
         {
             var sample = Ok("sample_terrain_profile", new { alignmentName = "ML", terrainName = "EG", sampleIntervalM = 100 });
-            Assert.Equal(4, (int)sample["pointCount"]!);
+            Assert.Equal(5, (int)sample["pointCount"]!);
             Assert.Equal(98.945, (double)sample["points"]![0]!["elevation"]!);
 
             Ok("create_best_fit_profile", new { alignmentName = "ML", terrainName = "EG", newProfileName = "BF" });
@@ -123,6 +123,9 @@ namespace ORD.Tests
             Ok("edit_profile", new { alignmentName = "ML", proposedProfileName = "FG2", editAction = "balance_cut_fill" });
             Assert.Contains("Unknown editAction", (string)Call("edit_profile", new { alignmentName = "ML", editAction = "bend" })["message"]!);
             Assert.Contains("Cannot remove endpoint VPI", (string)Call("edit_profile", new { alignmentName = "ML", proposedProfileName = "FG", editAction = "remove_pvi", stationAt = 0 })["message"]!);
+            Ok("edit_profile", new { alignmentName = "ML", proposedProfileName = "FG", editAction = "minimize_cut", stationStart = 100, stationEnd = 200 });
+            var kept = Ok("get_profile_vpis", new { alignmentName = "ML", profileName = "FG" })["vpis"]!;
+            Assert.Equal(new[] { 1000.0, 1357.08 }, new[] { (double)kept.First()!["station"]!, (double)kept.Last()!["station"]! });
 
             Ok("delete_profile", new { alignmentName = "ML", profileName = "MF" });
             Assert.DoesNotContain("MF", Ok("list_profiles", new { alignmentName = "ML" })["profiles"]!.Select(p => (string)p["name"]!));

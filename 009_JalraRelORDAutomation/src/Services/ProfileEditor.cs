@@ -91,7 +91,7 @@ namespace JalraRel.ORD.Automation.Services
             var floor = new List<DPoint3d>();
             // The 0.001 slack makes sure the end station is sampled even when floating-point steps
             // fall just short of it. Math.Min clamps the last sample to the exact end.
-            for (double station = 0.0; station <= stationEnd + 0.001; station += interval)
+            for (double station = 0.0; station < stationEnd + interval - 0.001; station += interval)
             {
                 double stFloor = Math.Min(station, stationEnd);
                 var pt = GetPlanPoint(linear, stFloor);
@@ -161,7 +161,7 @@ namespace JalraRel.ORD.Automation.Services
             double? prevZ = null;
             double totalVariation = 0;
 
-            for (double station = 0.0; station <= stationEnd + 0.001; station += step)
+            for (double station = 0.0; station < stationEnd + step - 0.001; station += step)
             {
                 double s = Math.Min(station, stationEnd);
                 var pt = GetPlanPoint(linear, s);
@@ -223,7 +223,7 @@ namespace JalraRel.ORD.Automation.Services
             double sampleInterval = 5.0;
 
             var terrainSurface = new List<DPoint3d>();
-            for (double station = 0.0; station <= stationEnd + 0.001; station += sampleInterval)
+            for (double station = 0.0; station < stationEnd + sampleInterval - 0.001; station += sampleInterval)
             {
                 double s = Math.Min(station, stationEnd);
                 var pt = GetPlanPoint(linear, s);
@@ -826,9 +826,14 @@ namespace JalraRel.ORD.Automation.Services
                     // With no terrain given, the first terrain from the list is used, then a fixed
                     // default name.
                     var tn = terrainName ?? _terrains.ListTerrainNames(true).FirstOrDefault() ?? "Terrain Model 1";
-                    // Only the requested station range is sampled, so VPIs outside it are replaced
-                    // rather than kept.
-                    vpis = BuildTerrainFollowingVpis(alignment, tn, ss, se, offset, preserveEnds: true);
+                    // Only the requested station range is sampled, so VPIs outside it are kept
+                    // and merged with the new samples.
+                    var rebuilt = BuildTerrainFollowingVpis(alignment, tn, ss, se, offset, preserveEnds: true);
+                    double lo = rebuilt[0].X, hi = rebuilt[rebuilt.Count - 1].X;
+                    vpis = DeduplicateByStation(vpis
+                        .Where(v => v.X < lo - 0.001 || v.X > hi + 0.001)
+                        .Concat(rebuilt)
+                        .ToList());
                     break;
                 }
                 case "raise_between":
