@@ -192,7 +192,7 @@ namespace JalraRel.ORD.Automation.Services
             var samples = new List<(double Station, double Existing, double Designed, double CutFill)>();
             // The 1e-6 slack and the clamp to totalLength add a final sample at the alignment end.
             // Example: length 12 with interval 5 samples at 0, 5, 10 and 12.
-            for (double d = 0; d <= totalLength + 1e-6; d += sampleIntervalM)
+            for (double d = 0; d < totalLength + sampleIntervalM - 1e-6; d += sampleIntervalM)
             {
                 double dist = Math.Min(d, totalLength);
                 LinearPoint cl = geom.GetPointAtDistanceOffset(dist, 0);
