@@ -219,7 +219,7 @@ namespace ORD.Tests
         {
             var drawn = Ok("draw_alignment_offsets", new { alignmentName = "ML", offsets = new[] { new { offsetM = 3.5, side = "both", levelName = "Road", label = "ETW" } }, sampleIntervalM = 50 });
             Assert.Equal(2, (int)drawn["offsetsDrawn"]!);
-            Assert.Equal(8, (int)drawn["elements"]![0]!["pointCount"]!);
+            Assert.Equal(9, (int)drawn["elements"]![0]!["pointCount"]!);
             Assert.Equal(1, (int)Ok("draw_typical_section", new { alignmentName = "SR", sections = new[] { new { offsetM = 2, side = "right" } } })["offsetsDrawn"]!);
             var scan = Ok("scan_alignment_section", new { alignmentName = "ML", intervalM = 50, levelPattern = "Surv*" });
             Assert.Equal(12.0, (double)scan["stations"]![0]!["hits"]![0]!["offsetM"]!);

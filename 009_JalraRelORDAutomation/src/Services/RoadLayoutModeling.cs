@@ -162,7 +162,7 @@ namespace JalraRel.ORD.Automation.Services
             }
 
             var sampleResults = new List<object>();
-            for (double d = startDist; d <= endDist + 1e-6; d += intervalM)
+            for (double d = startDist; d < endDist + intervalM - 1e-6; d += intervalM)
             {
                 double dist = Math.Min(d, endDist);
                 LinearPoint cl = geom.GetPointAtDistanceOffset(dist, 0);
@@ -410,7 +410,7 @@ namespace JalraRel.ORD.Automation.Services
             var pts = new List<DPoint2d>();
             // Points the geometry cannot place are skipped, so the sampled line can have fewer
             // points than stations.
-            for (double d = startDist; d <= endDist + 1e-6; d += interval)
+            for (double d = startDist; d < endDist + interval - 1e-6; d += interval)
             {
                 double dist = Math.Min(d, endDist);
                 LinearPoint p = geom.GetPointAtDistanceOffset(dist, offsetM);
