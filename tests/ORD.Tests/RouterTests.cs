@@ -255,6 +255,11 @@ namespace ORD.Tests
             Assert.Equal(1.0, (double)check["flaggedPoints"]![0]!["nearestSurveyDist"]!);
             Assert.Equal("warn", (string)check["flaggedPoints"]![0]!["status"]!);
             Assert.False((bool)Call("check_alignment_offset_vs_survey", new { alignmentName = "ML", surveyLevelName = "None" })["success"]!);
+            // Far from the origin, as in a projected coordinate system: a fence 15 m right of a 14 m offset is not encroached.
+            Ok("create_alignment_from_polyline", new { name = "Far", points = new[] { new[] { 100000.0, 100000 }, new[] { 100100.0, 100000 } } });
+            Ok("create_level", new { levelName = "Edge" });
+            Ok("draw_polyline", new { points = new[] { new[] { 100000.0, 99985 }, new[] { 100050.0, 99985 }, new[] { 100100.0, 99985 } }, levelName = "Edge" });
+            Assert.Equal("WARN", (string)Ok("check_alignment_offset_vs_survey", new { alignmentName = "Far", offsetM = 14, side = "right", surveyLevelName = "Edge", toleranceM = 2, sampleIntervalM = 50 })["passFail"]!);
         }
 
         [Fact]

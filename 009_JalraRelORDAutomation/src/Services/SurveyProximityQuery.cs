@@ -79,7 +79,7 @@ namespace JalraRel.ORD.Automation.Services
 
                 // The epsilon keeps the last sample when floating accumulation lands just past
                 // sampleEnd; clamping then pins that sample to the end.
-                for (double distAlong = sampleStart; distAlong <= sampleEnd + 0.000001; distAlong += sampleIntervalM)
+                for (double distAlong = sampleStart; distAlong < sampleEnd + sampleIntervalM - 0.000001; distAlong += sampleIntervalM)
                 {
                     double clampedDist = Math.Min(distAlong, sampleEnd);
                     LinearPoint pt = linearGeom.GetPointAtDistanceOffset(clampedDist, signedOffset);
@@ -94,7 +94,9 @@ namespace JalraRel.ORD.Automation.Services
 
                     // An encroachment outranks the tolerance check, so a point beyond the survey
                     // is flagged even when it is far away.
-                    bool beyondSurvey = IsBeyondSurvey(alignX, alignY, nearX, nearY, signedOffset);
+                    LinearPoint centre = linearGeom.GetPointAtDistanceOffset(clampedDist, 0);
+                    bool beyondSurvey = centre != null && IsBeyondSurvey(alignX - centre.Coordinates.X, alignY - centre.Coordinates.Y,
+                        nearX - centre.Coordinates.X, nearY - centre.Coordinates.Y, signedOffset);
                     string status = beyondSurvey ? "encroach" : (nearest < toleranceM ? "warn" : "ok");
 
                     var sample = new
@@ -371,9 +373,9 @@ namespace JalraRel.ORD.Automation.Services
         }
 
         /// <summary>
-        /// Direction is taken from the vector from the coordinate origin to the point, not from the
-        /// alignment normal. A point is "beyond" when its nearest survey lies more than 0.5 units
-        /// of projected distance on the opposite side.
+        /// Coordinates are relative to the centreline point at the same distance, so the direction
+        /// is the alignment normal pointing outward on the sampled side. A point is "beyond" when
+        /// its nearest survey lies more than 0.5 units of projected distance on the opposite side.
         /// </summary>
         private static bool IsBeyondSurvey(double px, double py, double nearX, double nearY, double signedOffset)
         {
@@ -382,14 +384,14 @@ namespace JalraRel.ORD.Automation.Services
             double dist = Math.Sqrt(dx * dx + dy * dy);
             if (dist < 0.001) return false;
 
-            // Distance of the point from the origin
+            // Distance of the point from the centreline
             double R = Math.Sqrt(px * px + py * py);
-            // Coordinates within 1 unit of the origin give no stable radial direction.
-            if (R < 1.0) return false; // too close to origin to determine direction
+            // A point on the centreline gives no side direction.
+            if (R < 0.001) return false; // on the centreline, no side direction
 
-            // Unit vector from the origin, flipped for the left side
-            double ox = signedOffset > 0 ? px / R : -px / R;
-            double oy = signedOffset > 0 ? py / R : -py / R;
+            // Unit normal from the centreline outward on the sampled side
+            double ox = px / R;
+            double oy = py / R;
 
             double dot = dx * ox + dy * oy;
             return dot < -0.5;
