@@ -254,7 +254,7 @@ namespace Bentley.CifNET.LinearGeometry
 
 namespace Bentley.TerrainModelNET
 {
-    public enum DTMDrapedPointCode { Void, Triangle }
+    public enum DTMDrapedPointCode { Void, Triangle, External }
 
     public class DTMDrapedPoint
     {
@@ -262,7 +262,7 @@ namespace Bentley.TerrainModelNET
         public DPoint3d Coordinates { get; internal set; }
     }
 
-    /// <summary>Triangulated terrain: a point inside a triangle gets the plane's elevation there; outside is void.</summary>
+    /// <summary>Triangulated terrain: a point inside a triangle gets the plane's elevation there; outside is external.</summary>
     public class DTM
     {
         internal readonly List<DPoint3d> Points = new List<DPoint3d>();
@@ -281,7 +281,7 @@ namespace Bentley.TerrainModelNET
                 if (l1 < -1e-9 || l2 < -1e-9 || l3 < -1e-9) continue;
                 return new DTMDrapedPoint { Code = DTMDrapedPointCode.Triangle, Coordinates = new DPoint3d(p.X, p.Y, l1 * a.Z + l2 * b.Z + l3 * c.Z) };
             }
-            return new DTMDrapedPoint { Code = DTMDrapedPointCode.Void, Coordinates = p };
+            return new DTMDrapedPoint { Code = DTMDrapedPointCode.External, Coordinates = p };
         }
     }
 }

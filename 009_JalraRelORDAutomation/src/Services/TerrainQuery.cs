@@ -150,7 +150,7 @@ namespace JalraRel.ORD.Automation.Services
         }
 
         /// <summary>
-        /// Returns null when there is no DTM, no drape result, or the point falls in a void. Only
+        /// Returns null when there is no DTM, no drape result, or the point falls in a void or outside the terrain. Only
         /// the plan X and Y of the input point matter, and the Z of the draped point is returned.
         /// </summary>
         public double? GetElevationAt(TerrainSurface terrain, Bentley.GeometryNET.DPoint3d planXY)
@@ -166,7 +166,8 @@ namespace JalraRel.ORD.Automation.Services
             {
                 return null;
             }
-            if (result.Code == Bentley.TerrainModelNET.DTMDrapedPointCode.Void)
+            if (result.Code == Bentley.TerrainModelNET.DTMDrapedPointCode.Void
+                || result.Code == Bentley.TerrainModelNET.DTMDrapedPointCode.External)
             {
                 return null;
             }
