@@ -50,14 +50,18 @@ namespace Automation.Bridge
         /// <summary>Marshal a func onto the AutoCAD UI thread via the form handle; blocks caller until done, returns its string.</summary>
         public static string RunOnUiThread(Func<string> handler)
         {
-            EnsureForm();
+            // The form is only created on the UI thread; a pipe thread never builds it.
+            System.Windows.Forms.Form form;
+            lock (SyncRoot) { form = _form; }
+            if (form == null || !form.IsHandleCreated)
+                return JsonArgs.Error("Main thread host not ready.", null);
             string result = null;
             System.Exception error = null;
             try
             {
                 // Invoke blocks the pipe thread until the delegate has run on the UI thread, so
                 // result and error are set before they are read below.
-                _form.Invoke(new System.Windows.Forms.MethodInvoker(delegate
+                form.Invoke(new System.Windows.Forms.MethodInvoker(delegate
                 {
                     // Handler exceptions are caught inside the delegate so they come back as a
                     // JSON error rather than escaping through Invoke.
@@ -273,9 +277,9 @@ namespace Automation.Bridge
 
             // force: true always disposes and recreates both listeners, even ones that are still
             // listening.
+            UiThreadHost.EnsureForm();
             StartMainListener(force: true);
             StartSheetListener(force: true);
-            UiThreadHost.EnsureForm();
 
             // Runs after EnsureForm, so the form exists on the UI thread before the automation
             // pipe can receive work.
