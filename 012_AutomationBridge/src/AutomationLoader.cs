@@ -90,10 +90,19 @@ namespace Automation.Bridge
                 if (m == null)
                     return "Profiles: start method not found — rebuild Automation.dll.";
 
-                // A static start method is given the document; an instance StartServer is called
-                // with no arguments on a new instance.
+                // A static start method is given the document first, with default values for any
+                // further parameters; an instance StartServer is called with no arguments on a new instance.
                 if (m.IsStatic)
-                    m.Invoke(null, new object[] { doc });
+                {
+                    ParameterInfo[] ps = m.GetParameters();
+                    object[] args = new object[ps.Length];
+                    if (args.Length > 0)
+                        args[0] = doc;
+                    for (int i = 1; i < ps.Length; i++)
+                        args[i] = ps[i].HasDefaultValue ? ps[i].DefaultValue
+                            : (ps[i].ParameterType.IsValueType ? Activator.CreateInstance(ps[i].ParameterType) : null);
+                    m.Invoke(null, args);
+                }
                 else
                     m.Invoke(Activator.CreateInstance(t), null);
 
