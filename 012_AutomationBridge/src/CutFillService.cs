@@ -37,7 +37,7 @@ namespace Automation.Bridge
 				cutVolumeM3 = Math.Round(result.CutVolume, 2),
 				fillVolumeM3 = Math.Round(result.FillVolume, 2),
 				netVolumeM3 = Math.Round(result.NetVolume, 2),
-				needsBalancing = result.NetVolume > 0.0,
+				needsBalancing = Math.Abs(result.NetVolume) > 0.0,
 				sampleCount = result.Samples.Count,
 				samples = from g in result.Samples.Take(50)
 				select new
@@ -219,8 +219,8 @@ namespace Automation.Bridge
 							Station = num,
 							DesignElevation = num2,
 							GroundElevation = num3.Value,
-							CutDepth = Math.Max(0.0, num2 - num3.Value),
-							FillDepth = Math.Max(0.0, num3.Value - num2)
+							CutDepth = Math.Max(0.0, num3.Value - num2),
+							FillDepth = Math.Max(0.0, num2 - num3.Value)
 						});
 					}
 				}
