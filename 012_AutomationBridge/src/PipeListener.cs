@@ -147,8 +147,8 @@ namespace Automation.Bridge {
             NamedPipeServerStream? server = null;
             try {
                 // A pipe left by a previous listener may still hold the name. The loop makes 10
-                // tries spaced 500 ms apart (about 5 s) before it gives up. A cancelled token lets
-                // the IOException escape instead of retrying.
+                // tries spaced 500 ms apart (about 5 s) before it gives up. A cancelled token ends
+                // the tries at once instead of retrying.
                 for (int attempt = 0; attempt < 10; attempt++) {
                     try {
                         server = this.CreateServer();
@@ -156,6 +156,8 @@ namespace Automation.Bridge {
                     } catch (IOException) when (!token.IsCancellationRequested) {
                         AppendLog(string.Format("{0}: CreateServer attempt {1} failed (pipe busy) — retrying in 500ms", threadName, attempt + 1));
                         Thread.Sleep(500);
+                    } catch (IOException) {
+                        break;
                     }
                 }
                 if (server == null) {
