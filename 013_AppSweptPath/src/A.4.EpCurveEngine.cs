@@ -15,9 +15,11 @@ namespace App.SweptPath
             Point2D apex = IntersectLines(first, second);
             Point2D towardFirst = ChooseBisectorDirection(first, apex, reference);
             Point2D towardSecond = ChooseBisectorDirection(second, apex, reference);
-            // The center is stepped off the apex by radius along each line's chosen perpendicular,
-            // so both perpendiculars must already point to the same side of their lines.
-            Point2D center = apex + towardFirst * radius + towardSecond * radius;
+            // The center is where both lines meet once each is offset by radius along its chosen
+            // perpendicular, so both perpendiculars must already point to the same side of their lines.
+            Point2D center = IntersectLines(
+                new DirectedLine(first.Origin + towardFirst * radius, first.Direction),
+                new DirectedLine(second.Origin + towardSecond * radius, second.Direction));
             Point2D tangentA = ProjectOntoLine(center, first);
             Point2D tangentB = ProjectOntoLine(center, second);
             double startAngle = Math.Atan2(tangentA.Y - center.Y, tangentA.X - center.X);
@@ -163,7 +165,7 @@ namespace App.SweptPath
                 },
                 Clearance = clearance,
                 Radius = radius,
-                Angle = baseRadius
+                Angle = firstBisector.TurnAngleDegrees
             };
         }
 
