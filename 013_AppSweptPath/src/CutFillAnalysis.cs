@@ -40,7 +40,7 @@ namespace App.SweptPath
                 cutVolumeM3 = Math.Round(stats.TotalCut, 2),
                 fillVolumeM3 = Math.Round(stats.TotalFill, 2),
                 netVolumeM3 = Math.Round(stats.NetVolume, 2),
-                isNetCut = stats.NetVolume > 0,
+                isNetCut = stats.NetVolume < 0,
                 sampleCount = stats.Samples.Count,
                 samples = stats.Samples.Take(50).Select(s => new
                 {
@@ -196,16 +196,16 @@ namespace App.SweptPath
 
             foreach (var sta in stations)
             {
-                // A positive profile minus surface height is stored as cut and a negative one as
-                // fill, so the sign here decides which total each station feeds.
+                // Ground above the profile is stored as cut and ground below it as fill, so the
+                // sign here decides which total each station feeds.
                 double fgElev = GetProfileElevationAtStation(profile, sta) + fgShiftM;
                 double? tinElev = SampleSurfaceElevation(alignment, surface, sta);
                 // Stations off the surface are dropped. The trapezoid below then bridges the gap
                 // with the neighbouring samples' heights across the full station distance.
                 if (tinElev == null) continue;
 
-                double cut = Math.Max(0, fgElev - tinElev.Value);
-                double fill = Math.Max(0, tinElev.Value - fgElev);
+                double cut = Math.Max(0, tinElev.Value - fgElev);
+                double fill = Math.Max(0, fgElev - tinElev.Value);
                 samples.Add(new StationSample { Station = sta, ProfileElevation = fgElev, SurfaceElevation = tinElev.Value, CutHeight = cut, FillHeight = fill });
             }
 
