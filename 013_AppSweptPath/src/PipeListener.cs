@@ -230,8 +230,7 @@ namespace App.SweptPath
             try
             {
                 // Up to 10 attempts 500 ms apart (about 5 s) to cover a previous instance still
-                // releasing the pipe; the filter lets an IOException escape once cancellation is
-                // requested.
+                // releasing the pipe; retrying stops once cancellation is requested.
                 for (int i = 0; i < 10; i++)
                 {
                     try
@@ -239,8 +238,12 @@ namespace App.SweptPath
                         namedPipeServerStream = CreateServer();
                         break;
                     }
-                    catch (IOException) when (!token.IsCancellationRequested)
+                    catch (IOException)
                     {
+                        if (token.IsCancellationRequested)
+                        {
+                            break;
+                        }
                         WriteLog($"{label}: CreateServer attempt {i + 1} failed (pipe busy) — retrying in 500ms");
                         Thread.Sleep(500);
                     }
