@@ -150,9 +150,9 @@ namespace App.SweptPath
             Transaction T = DrawingContext.GetDatabase().TransactionManager.StartTransaction();
             try
             {
-                // The start and end tangents given here are both +Z, and the closed flag is passed
-                // as 1 or 0.
-                var o = AppendToModelSpace(T, new Spline(pc, new Vector3d(0, 0, 1), new Vector3d(0, 0, 1), c ? 1 : 0, 0), l);
+                // A cubic spline through the fit points with chord parameterization; the closed
+                // flag makes it periodic.
+                var o = AppendToModelSpace(T, new Spline(pc, c, KnotParameterizationEnum.Chord, 3, 0), l);
                 T.Commit();
                 return new CommandResult<bool, string, string>(true, DrawingContext.ToHandleString(o), "draw_spline");
             }
