@@ -274,7 +274,13 @@ namespace App.SweptPath
                         // adds another copy.
                         ObjectId polyId = EnsurePolyline(t, lineEnt);
                         string aliName = SafeAlignmentName($"{namePrefix}-{idx}");
-                        ObjectId alId = Alignment.Create(doc, aliName, polyId, ObjectId.Null,
+                        var plops = new PolylineOptions
+                        {
+                            PlineId = polyId,
+                            AddCurvesBetweenTangents = false,
+                            EraseExistingEntities = false
+                        };
+                        ObjectId alId = Alignment.Create(doc, plops, aliName, ObjectId.Null, ObjectId.Null,
                             ObjectId.Null, ObjectId.Null);
                         Alignment ali = (Alignment)t.GetObject(alId, OpenMode.ForRead);
                         created.Add(new
