@@ -288,7 +288,8 @@ namespace CadTools
             if (!string.IsNullOrWhiteSpace(layerPattern) && e.Layer.IndexOf(layerPattern, StringComparison.OrdinalIgnoreCase) < 0) return false;
             if (win != null)
             {
-                var ext = e.GeometricExtents;
+                Extents3d ext;
+                try { ext = e.GeometricExtents; } catch { return false; }
                 double minX = win["minX"]?.Value<double>() ?? double.MinValue;
                 double minY = win["minY"]?.Value<double>() ?? double.MinValue;
                 double maxX = win["maxX"]?.Value<double>() ?? double.MaxValue;
@@ -306,7 +307,8 @@ namespace CadTools
     {
         public static object DescribeEntity(Entity e, ObjectId id, bool includeVertices, int maxVertices)
         {
-            Point3d c = GetAnchorPoint(e);
+            Point3d c;
+            try { c = GetAnchorPoint(e); } catch { c = Point3d.Origin; }
             Extents3d ext;
             // Some entities throw when their extents are read. They fall back to a zero-size box
             // at the anchor point so one object cannot abort the whole listing.

@@ -144,6 +144,9 @@ namespace C3D.Tests
             Assert.Equal("LOT 1", (string)Draft("find_entities", new { textContains = "lot" })["entities"].Single()["text"]);
             Assert.Single(Draft("find_entities", new { layerPattern = "parcel", nearPoint = Pt(50, 21), radius = 2 })["entities"]);
             Assert.Equal(1, (int)Draft("scan_model_space", new { window = new { minX = 60, minY = 30, maxX = 70, maxY = 40 }, layers = new[] { "C-PARCEL" } })["count"]);
+            // A window skips over an entity without extents (an xline) instead of failing.
+            Draft("draw_xline", new { point1 = Pt(0, 0), point2 = Pt(3, 4), layer = "C-PARCEL" });
+            Assert.Equal(1, (int)Draft("scan_model_space", new { window = new { minX = 60, minY = 30, maxX = 70, maxY = 40 }, layers = new[] { "C-PARCEL" } })["count"]);
             var g = Draft("get_object_geometry", new { handle = (string)parcels["entities"][0]["handle"], maxVertices = 2 })["entities"][0];
             Assert.Equal(2, g["vertices"].Count());
             Assert.True((bool)g["verticesTruncated"]);
