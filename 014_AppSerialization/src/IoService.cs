@@ -97,6 +97,8 @@ namespace App.Serialization
             if (!archive.ExtractObject(newDoc, "Definition"))
                 return JsonArgs.Failure("Archive does not contain a valid Grasshopper definition.", null);
 
+            newDoc.FilePath = path;
+
             // Swap into the running canvas
             var canvas = Grasshopper.Instances.ActiveCanvas;
             if (canvas == null)

@@ -112,6 +112,7 @@ namespace Rhino.Tests
             Assert.True((bool)Call("io", "new_canvas")["success"]!);
             Assert.Equal(0, (int)Call("canvas", "get_canvas")["componentCount"]!);
             Assert.Equal(4, (int)Call("file", "open_definition", new { path = path + ".gh" })["objectCount"]!);
+            Assert.EndsWith("def.gh", (string)Call("io", "save_definition")["path"]!);
             Assert.Equal("5", (string)Call("canvas", "get_component", new { id = add })["component"]!["outputs"]![0]!["value"]!);
             Assert.Equal("a = 2", (string)Call("canvas", "get_component", new { id = sid })["component"]!["outputs"]![0]!["value"]!);
             Assert.Contains("File not found", (string)Call("io", "open_definition", new { path = path + ".ghx" })["error"]!);
