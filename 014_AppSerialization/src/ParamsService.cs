@@ -280,6 +280,17 @@ namespace App.Serialization
                 targetParam.AddVolatileData(new GH_Path(0), 0, new GH_String(valueToken.ToString()));
             }
 
+            // Persistent parameters also keep the value as persistent data, so a later recompute
+            // keeps it; the parameter and its owner are expired so the solution picks it up.
+            var setPersistent = targetParam.GetType().GetMethod("SetPersistentData", new[] { typeof(object[]) });
+            var stored = targetParam.VolatileData.AllData(false).FirstOrDefault();
+            if (setPersistent != null && stored != null)
+            {
+                setPersistent.Invoke(targetParam, new object[] { new object[] { stored } });
+                targetParam.ExpireSolution(false);
+                obj.ExpireSolution(false);
+            }
+
             doc.NewSolution(false);
             return JsonArgs.Serialize(new
             {

@@ -128,13 +128,13 @@ namespace Grasshopper.Kernel
         string NickName { get; set; }
         IGH_Attributes Attributes { get; }
         void CreateAttributes();
+        void ExpireSolution(bool recompute);
     }
 
     public interface IGH_ActiveObject : IGH_DocumentObject
     {
         GH_RuntimeMessageLevel RuntimeMessageLevel { get; }
         IList<string> RuntimeMessages(GH_RuntimeMessageLevel level);
-        void ExpireSolution(bool recompute);
     }
 
     public interface IGH_Param : IGH_ActiveObject
@@ -180,6 +180,7 @@ namespace Grasshopper.Kernel
         public string NickName { get; set; }
         public IGH_Attributes Attributes { get; internal set; }
         public virtual void CreateAttributes() => Attributes = new GH_Attributes(this, null);
+        public void ExpireSolution(bool recompute) { if (recompute) Owner?.NewSolution(false); }
     }
 
     public abstract class GH_ActiveObject : GH_DocumentObject, IGH_ActiveObject
@@ -190,7 +191,6 @@ namespace Grasshopper.Kernel
         public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level) => messages.Where(m => m.Item1 == level).Select(m => m.Item2).ToList();
         internal void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text) => messages.Add((level, text));
         internal void ClearRuntimeMessages() => messages.Clear();
-        public void ExpireSolution(bool recompute) { if (recompute) Owner?.NewSolution(false); }
         /// <summary>Computes this object's data from its inputs (sources already computed).</summary>
         internal abstract void Compute();
         internal abstract IEnumerable<IGH_Param> Inputs { get; }
@@ -212,6 +212,12 @@ namespace Grasshopper.Kernel
         public IGH_Structure VolatileData => Data;
         public int VolatileDataCount => Data.DataCount;
         public void AddVolatileData(GH_Path path, int index, object data) { Data.Set(path, index, data as IGH_Goo); if (Sources.Count == 0) Own = Data; }
+        /// <summary>The items at {0} become its own data, what it holds while nothing is wired in.</summary>
+        public void SetPersistentData(params object[] values)
+        {
+            Own = new GH_Structure();
+            for (int i = 0; i < values.Length; i++) Own.Set(new GH_Path(0), i, values[i] as IGH_Goo);
+        }
 
         /// <summary>Gathers the sources' data, branch by branch, in wire order (its own data when nothing is wired in).</summary>
         public void CollectData()
@@ -400,6 +406,7 @@ namespace Grasshopper.Kernel.Data
         IList get_Branch(GH_Path path);
         int PathCount { get; }
         int DataCount { get; }
+        IEnumerable<IGH_Goo> AllData(bool skipNulls);
     }
 
     /// <summary>Branches of items by path, paths kept in sorted order.</summary>
@@ -410,6 +417,7 @@ namespace Grasshopper.Kernel.Data
         public IList get_Branch(GH_Path path) => branches.TryGetValue(path, out var b) ? b : null;
         public int PathCount => branches.Count;
         public int DataCount => branches.Values.Sum(b => b.Count);
+        public IEnumerable<IGH_Goo> AllData(bool skipNulls) => branches.Values.SelectMany(b => b).Where(g => !skipNulls || g != null).ToList();
 
         internal void Append(GH_Path path, IGH_Goo item) => Branch(path).Add(item);
 
