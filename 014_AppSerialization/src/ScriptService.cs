@@ -107,11 +107,15 @@ namespace App.Serialization
             // until then.
             newObj.CreateAttributes();
             newObj.Attributes.Pivot = new PointF((float)x, (float)y);
-            // The object is added before its code is set. The result of TrySetScriptCode is not
-            // checked here, so the component stays in the document and the response reports ok
-            // even when no code member was found.
+            // The object is added before its code is set. If no code member is found, the
+            // component is removed from the document again and the call fails.
             doc.AddObject(newObj, false, int.MaxValue);
-            TrySetScriptCode(newObj, code, lang);
+            if (!TrySetScriptCode(newObj, code, lang))
+            {
+                doc.RemoveObject(newObj, false);
+                return JsonArgs.Failure(
+                    $"Created component ({newObj.GetType().Name}) does not appear to be a Script component.", null);
+            }
             doc.NewSolution(false);
 
             return JsonArgs.Serialize(new
