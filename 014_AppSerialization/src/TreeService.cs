@@ -206,6 +206,7 @@ namespace App.Serialization
             DataTreeConverter.FromJson(p, treeToken);
             // A solution is started after the data changes so downstream objects pick up the new
             // values.
+            p.ExpireDownStreamObjects();
             doc.NewSolution(false);
 
             return JsonArgs.Serialize(new
@@ -242,6 +243,7 @@ namespace App.Serialization
                 if (goo != null) snap.Add((path, goo));
             }
             StuffTree(p, snap);
+            p.ExpireDownStreamObjects();
             doc.NewSolution(false);
 
             return JsonArgs.Serialize(new
@@ -279,6 +281,7 @@ namespace App.Serialization
                 // still reports every requested item as appended.
                 if (goo != null) p.AddVolatileData(path, baseIdx + i, goo);
             }
+            p.ExpireDownStreamObjects();
             doc.NewSolution(false);
 
             return JsonArgs.Serialize(new
@@ -300,6 +303,7 @@ namespace App.Serialization
             // Clearing is allowed on wired parameters too, though the next solution may refill
             // them from their sources.
             p.ClearData();
+            p.ExpireDownStreamObjects();
             doc.NewSolution(false);
 
             return JsonArgs.Serialize(new
@@ -327,6 +331,7 @@ namespace App.Serialization
                 i++;
             }
             StuffTree(p, flat);
+            p.ExpireDownStreamObjects();
             doc.NewSolution(false);
 
             // The doubled braces print a literal {0} in the message.
@@ -350,6 +355,7 @@ namespace App.Serialization
                 grafted.Add((new GH_Path(p0++), goo));
             }
             StuffTree(p, grafted);
+            p.ExpireDownStreamObjects();
             doc.NewSolution(false);
 
             return JsonArgs.Serialize(new { success = true, count = grafted.Count, message = "Tree grafted." });
@@ -384,6 +390,7 @@ namespace App.Serialization
                 simplified.Add((uniquePaths[path], goo));
             }
             StuffTree(p, simplified);
+            p.ExpireDownStreamObjects();
             doc.NewSolution(false);
 
             return JsonArgs.Serialize(new { success = true, message = "Tree simplified." });

@@ -148,6 +148,7 @@ namespace Grasshopper.Kernel
         void AddVolatileData(GH_Path path, int index, object data);
         IGH_Structure VolatileData { get; }
         int VolatileDataCount { get; }
+        void ExpireDownStreamObjects();
     }
 
     public class GH_ComponentParamServer
@@ -212,6 +213,8 @@ namespace Grasshopper.Kernel
         public IGH_Structure VolatileData => Data;
         public int VolatileDataCount => Data.DataCount;
         public void AddVolatileData(GH_Path path, int index, object data) { Data.Set(path, index, data as IGH_Goo); if (Sources.Count == 0) Own = Data; }
+        /// <summary>The stand-in's solution computes every object, so nothing downstream needs marking.</summary>
+        public void ExpireDownStreamObjects() { }
         /// <summary>The items at {0} become its own data, what it holds while nothing is wired in.</summary>
         public void SetPersistentData(params object[] values)
         {
