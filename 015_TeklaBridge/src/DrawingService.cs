@@ -182,8 +182,12 @@ namespace TeklaBridge
                     {
                         Name = $"SD-{part.Name}-{id}"
                     };
-                    spd.Insert();
-                    // The name is recorded only after Insert returns without throwing.
+                    if (!spd.Insert())
+                    {
+                        errors.Add($"Object {id}: drawing insert failed");
+                        continue;
+                    }
+                    // The name is recorded only after Insert succeeds.
                     created.Add(spd.Name);
                 }
                 catch (Exception ex)
