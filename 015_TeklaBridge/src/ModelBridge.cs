@@ -378,7 +378,8 @@ internal static class ModelBridge
                 throw new ArgumentException($"Unknown property '{propName}'. Supported: name, class, finish, profile, material.");
         }
 
-        part.Modify();
+        if (!part.Modify())
+            throw new InvalidOperationException($"Part.Modify() failed for object {raw} — check the '{propName}' value.");
         model.CommitChanges();
 
         return JsonConvert.SerializeObject(new
@@ -474,7 +475,8 @@ internal static class ModelBridge
         if (payload["name"] != null)
             beam.Name = payload["name"]!.ToString();
 
-        beam.Modify();
+        if (!beam.Modify())
+            throw new InvalidOperationException("Beam.Modify() failed — check profile/material in the Tekla catalog.");
         model.CommitChanges();
 
         return JsonConvert.SerializeObject(new
@@ -545,7 +547,8 @@ internal static class ModelBridge
             existing.Name = name;
             existing.Profile.ProfileString = profile;
             existing.Material.MaterialString = material;
-            existing.Modify();
+            if (!existing.Modify())
+                throw new InvalidOperationException("Beam.Modify() failed — check profile/material in the Tekla catalog.");
             model.CommitChanges();
 
             return JsonConvert.SerializeObject(new
@@ -612,8 +615,8 @@ internal static class ModelBridge
         return JsonConvert.SerializeObject(new { success = true, count = results.Count, objects = results });
     }
 
-    // CreateContourPlate: if a part with the GUID exists, delete it (so the publish
-    // replaces wholesale), then create.
+    // CreateContourPlate: create the plate, then, if a part with the GUID exists, delete it
+    // (so the publish replaces wholesale).
 
     public static string CreateContourPlate(JObject payload)
     {
@@ -627,14 +630,6 @@ internal static class ModelBridge
             ?? throw new ArgumentException("'contourPoints' is required.");
 
         var existing = FindPartByRhinoGuid(model, rhinoGuid);
-        if (existing != null)
-        {
-            // The old part is deleted and committed before the new plate is built. If Insert below
-            // fails, the old part is already gone and nothing replaces it. The new plate always
-            // gets a new identifier.
-            existing.Delete();
-            model.CommitChanges();
-        }
 
         var plate = new ContourPlate();
         var contour = plate.Contour;
@@ -655,6 +650,13 @@ internal static class ModelBridge
 
         if (!plate.Insert())
             throw new InvalidOperationException("ContourPlate.Insert() failed — check profile/material.");
+
+        if (existing != null)
+        {
+            // The old part is deleted only after the new plate is inserted, so a failed Insert
+            // leaves it in place. The new plate always gets a new identifier.
+            existing.Delete();
+        }
 
         // The GUID is written only after Insert succeeds, because a UDA needs an inserted object.
         // Modify then stores it.

@@ -147,6 +147,9 @@ namespace Tekla.Structures.Model
             return true;
         }
 
+        public override bool Modify()
+            => !string.IsNullOrWhiteSpace(Profile.ProfileString) && !string.IsNullOrWhiteSpace(Material.MaterialString) && base.Modify();
+
         public override bool Delete()
         {
             if (!base.Delete()) return false;

@@ -140,6 +140,20 @@ namespace Tekla.Tests
         }
 
         [Fact]
+        public void FailedChangesReportFailureAndKeepTheLinkedPart()
+        {
+            string id = CreateBeam("m-1");
+            Assert.False((bool)Call("model", "set_object_property", new { identifier = id, propertyName = "profile", value = "" })["success"]!);
+            Assert.False((bool)Call("model", "update_beam", new { identifier = id, material = "" })["success"]!);
+            Assert.False((bool)Call("model", "sync_beam_from_rhino", new { rhinoGuid = "m-1", startPoint = new { x = 0, y = 0, z = 0 }, endPoint = new { x = 1, y = 0, z = 0 }, profile = "" })["success"]!);
+
+            var pts = new[] { new { x = 0, y = 0, z = 0 }, new { x = 1000, y = 0, z = 0 }, new { x = 1000, y = 1000, z = 0 } };
+            Call("model", "sync_contour_plate_from_rhino", new { rhinoGuid = "p-2", contourPoints = pts });
+            Assert.False((bool)Call("model", "sync_contour_plate_from_rhino", new { rhinoGuid = "p-2", contourPoints = new[] { pts[0], pts[1] } })["success"]!);
+            Assert.True((bool)Call("model", "delete_by_rhino_guid", new { rhinoGuid = "p-2" })["found"]!);
+        }
+
+        [Fact]
         public void ValidatePush()
         {
             var bad = Call("model", "validate_push", new { profile = "HEA300", startPoint = new { x = 0, y = 0, z = 0 }, endPoint = new { x = 50, y = 0, z = 0 } });
