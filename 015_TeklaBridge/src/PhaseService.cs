@@ -49,8 +49,7 @@ namespace TeklaBridge
                 if (!int.TryParse(idStr, out var id)) { errors.Add($"Invalid identifier '{idStr}'"); continue; }
                 var obj = model.SelectModelObject(new Identifier(id));
                 if (obj == null) { errors.Add($"Object {id} not found"); continue; }
-                obj.SetPhase(targetPhase);
-                obj.Modify();
+                if (!obj.SetPhase(targetPhase) || !obj.Modify()) { errors.Add($"Failed to set phase for object {id}"); continue; }
                 updated++;
             }
             if (updated > 0) model.CommitChanges();
