@@ -67,6 +67,7 @@ namespace TeklaBridge
             }
             Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
 
+            bool created;
             if (identifiers != null && identifiers.Count > 0)
             {
                 var objects = new System.Collections.ArrayList();
@@ -79,12 +80,15 @@ namespace TeklaBridge
                     }
                 }
                 new Tekla.Structures.Model.UI.ModelObjectSelector().Select(objects);
-                Operation.CreateReportFromSelected(templateName, outputPath, " ", " ", " ");
+                created = Operation.CreateReportFromSelected(templateName, outputPath, " ", " ", " ");
             }
             else
             {
-                Operation.CreateReportFromAll(templateName, outputPath, " ", " ", " ");
+                created = Operation.CreateReportFromAll(templateName, outputPath, " ", " ", " ");
             }
+
+            if (!created)
+                throw new InvalidOperationException($"Report creation failed for template '{templateName}'.");
 
             return JsonConvert.SerializeObject(new { success = true, templateName, outputPath, outputFormat });
         }
