@@ -105,9 +105,9 @@ var mid=(box.Min+box.Max)/2.0;
 // direction runs along world X.
 var width=(box.Max.X-box.Min.X);
 var alongWall=hand.Normalize();var worldUp=Autodesk.Revit.DB.XYZ.BasisZ;
-// The offset direction is horizontal and perpendicular to facing; when facing is vertical the
+// The offset direction is horizontal and perpendicular to the hand direction; when hand is vertical the
 // cross product vanishes and BasisY is used instead.
-var perp=facing.CrossProduct(worldUp).Normalize();
+var perp=worldUp.CrossProduct(alongWall).Normalize();
 if(perp.GetLength()<1e-9)perp=Autodesk.Revit.DB.XYZ.BasisY;
 // Example: mid (0,0,0), hand (1,0,0), width 4, perp (0,1,0), offset 2 gives a line from (-2,2,0)
 // to (2,2,0).
@@ -140,8 +140,10 @@ var doc=DocumentResolver.FindTargetDocument(app);
 if(doc==null)return JsonHelper.SerializeResult(StringTable.GetString287());
 var dimensionId=(args[StringTable.GetString579()])?.ToObject<long>();
 if(!dimensionId.HasValue)return JsonHelper.SerializeResult(StringTable.GetString580());
-// No existence check and no catch are present: the result reports success for whatever id was
-// given, unless Delete throws.
+// An existing element that is not a dimension is refused; no catch is present, so an exception
+// from Delete, e.g. for an unknown id, propagates.
+var target=doc.GetElement(new Autodesk.Revit.DB.ElementId(dimensionId.Value));
+if(target!=null && !(target is Autodesk.Revit.DB.Dimension))return JsonHelper.SerializeResult($"{StringTable.GetString559()}{dimensionId}{StringTable.GetString560()}");
 using(var transaction=new Autodesk.Revit.DB.Transaction(doc,StringTable.GetString581())){transaction.Start();doc.Delete(new Autodesk.Revit.DB.ElementId(dimensionId.Value));transaction.Commit();}
 return JsonHelper.SerializeObject(new DeletionResult<bool,long?,string>(true,dimensionId,$"{StringTable.GetString582()}{dimensionId}{StringTable.GetString583()}"));}
 
@@ -184,11 +186,11 @@ static bool IsGridVisible(Autodesk.Revit.DB.Grid grid,Autodesk.Revit.DB.View vie
 try{if(!grid.CanBeVisibleInView(view))return false;var options=new Autodesk.Revit.DB.Options{View=view,ComputeReferences=true};var geometry=grid.get_Geometry(options);return geometry!=null && geometry.Any();}catch{return false;}
 }
 /// <summary>
-/// Grids are ordered by the midpoint X for the first orientation group and by the midpoint Y
+/// Grids are ordered by the midpoint Y for the first orientation group and by the midpoint X
 /// otherwise, so references are appended in spatial order along the dimension line.
 /// </summary>
 static List<Autodesk.Revit.DB.Grid>SortGrids(List<Autodesk.Revit.DB.Grid>grids,string orientation)
-=>(orientation==StringTable.GetString591()||orientation==StringTable.GetString592())?grids.OrderBy(g=>(g.Curve.GetEndPoint(0).X+g.Curve.GetEndPoint(1).X)/2.0).ToList():grids.OrderBy(g=>(g.Curve.GetEndPoint(0).Y+g.Curve.GetEndPoint(1).Y)/2.0).ToList();
+=>(orientation==StringTable.GetString591()||orientation==StringTable.GetString592())?grids.OrderBy(g=>(g.Curve.GetEndPoint(0).Y+g.Curve.GetEndPoint(1).Y)/2.0).ToList():grids.OrderBy(g=>(g.Curve.GetEndPoint(0).X+g.Curve.GetEndPoint(1).X)/2.0).ToList();
 
 static Autodesk.Revit.DB.Reference?GetGridReference(Autodesk.Revit.DB.Grid grid,Autodesk.Revit.DB.View view)
 {
@@ -203,10 +205,11 @@ try{return new Autodesk.Revit.DB.Reference(grid);}catch{return null;}
 static Autodesk.Revit.DB.Line?BuildGridDimensionLine(List<Autodesk.Revit.DB.Grid>grids,string orientation,Autodesk.Revit.DB.View view,Newtonsoft.Json.Linq.JObject args)
 {
 var offset=(args[StringTable.GetString572()])?.ToObject<double>()??3.0;
+var horizontal=orientation==StringTable.GetString591()||orientation==StringTable.GetString592();
 var minAlong=double.MaxValue;var maxAlong=double.MinValue;var heightSum=0.0;var count=0;
 // Scans both endpoints of every grid in view coordinates; minAlong and maxAlong become the extent
 // of the dimension line, and heightSum accumulates for an average.
-foreach(var grid in grids){var curve=grid.Curve;var start=curve.GetEndPoint(0);var end=curve.GetEndPoint(1);foreach(var pt in new[]{start,end}){var (along,height)=ProjectToView(view,pt);minAlong=Math.Min(minAlong,along);maxAlong=Math.Max(maxAlong,along);heightSum+=height;count++;}}
+foreach(var grid in grids){var curve=grid.Curve;var start=curve.GetEndPoint(0);var end=curve.GetEndPoint(1);foreach(var pt in new[]{start,end}){var (along,height)=ProjectToView(view,pt);if(horizontal)(along,height)=(height,along);minAlong=Math.Min(minAlong,along);maxAlong=Math.Max(maxAlong,along);heightSum+=height;count++;}}
 // Averages the endpoint heights; Math.Max guards against dividing by zero when no points were
 // seen. Example: four endpoints at heights 10, 10, 30, 30 give 20.
 heightSum/=Math.Max(count,1);
@@ -215,8 +218,8 @@ heightSum/=Math.Max(count,1);
 // default 3.0 and an average of 20 it lands at 17.
 var h=heightSum-offset;
 var origin=view.Origin;
-var right=view.RightDirection;
-var up=view.UpDirection;
+var right=horizontal?view.UpDirection:view.RightDirection;
+var up=horizontal?view.RightDirection:view.UpDirection;
 
 // Rebuilds model points from view coordinates as origin + right*along + up*height, the inverse of
 // ProjectToView.
@@ -288,6 +291,7 @@ var types=new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Aut
 // caller.
 if(types.Count==0)throw new InvalidOperationException(StringTable.GetString608());
 // A name matches as a case-insensitive substring; an empty or absent name, or no match, falls back
-// to the first type in collector order.
-return string.IsNullOrWhiteSpace(typeName)?types.First():(types.FirstOrDefault(t=>t.Name.IndexOf(typeName,StringComparison.OrdinalIgnoreCase)>=0)?? types.First());
+// to the first angular type, or the first type in collector order when none is angular.
+var fallback=types.FirstOrDefault(t=>t.StyleType==Autodesk.Revit.DB.DimensionStyleType.Angular)??types.First();
+return string.IsNullOrWhiteSpace(typeName)?fallback:(types.FirstOrDefault(t=>t.Name.IndexOf(typeName,StringComparison.OrdinalIgnoreCase)>=0)?? fallback);
 }}

@@ -241,7 +241,12 @@ namespace Autodesk.Revit.DB
 
     // ── Annotation ──────────────────────────────────────────────────────────
 
-    public class DimensionType : ElementType { }
+    public enum DimensionStyleType { Linear, Angular }
+
+    public class DimensionType : ElementType
+    {
+        public DimensionStyleType StyleType { get; internal set; }
+    }
 
     /// <summary>A dimension measures the span of its references along its line.</summary>
     public class Dimension : Element
@@ -309,6 +314,7 @@ namespace Autodesk.Revit.DB
         public static AngularDimension Create(Document document, View view, Arc arc, IList<Reference> references, DimensionType dimensionStyle)
         {
             if (references.Count != 2) throw new ArgumentException("An angular dimension takes two references.");
+            if (dimensionStyle.StyleType != DimensionStyleType.Angular) throw new ArgumentException("The dimension type is not an angular style.");
             var dimension = Place(document, view, new AngularDimension { Arc = arc }, references);
             dimension.TypeId = dimensionStyle.Id;
             return dimension;

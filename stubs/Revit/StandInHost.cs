@@ -135,7 +135,7 @@ namespace Autodesk.Revit.StandIn
                 case nameof(ViewFamilyType): return new ViewFamilyType { ViewFamily = (ViewFamily)Enum.Parse(typeof(ViewFamily), (string)t["viewFamily"]!) };
                 case nameof(WallType): return new WallType { Kind = Enum.TryParse((string?)t["kind"], out WallKind k) ? k : WallKind.Basic, Width = (double?)t["width"] ?? 0.5, CategoryValue = BuiltInCategory.OST_Walls };
                 case nameof(WallFoundationType): return new WallFoundationType { CategoryValue = BuiltInCategory.OST_StructuralFoundation };
-                case nameof(DimensionType): return new DimensionType { CategoryValue = BuiltInCategory.OST_Dimensions };
+                case nameof(DimensionType): return new DimensionType { StyleType = Enum.TryParse((string?)t["styleType"], out DimensionStyleType st) ? st : DimensionStyleType.Linear, CategoryValue = BuiltInCategory.OST_Dimensions };
                 case nameof(DuctType): return new DuctType { CategoryValue = BuiltInCategory.OST_DuctCurves };
                 case nameof(PipeType): return new PipeType { CategoryValue = BuiltInCategory.OST_PipeCurves };
                 case nameof(ConduitType): return new ConduitType { CategoryValue = BuiltInCategory.OST_Conduit };

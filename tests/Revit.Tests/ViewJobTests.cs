@@ -135,6 +135,19 @@ namespace Revit.Tests
         }
 
         [Fact]
+        public void HorizontalGridDimensionAndDeletingANonDimension()
+        {
+            long top = Grid(0, 40, 30, 40), bottom = Grid(0, 0, 30, 0), middle = Grid(0, 20, 30, 20);
+            var grid = Ok("eel", "getstring532", new { getstring519 = Plan, getstring544 = "getstring591" });
+            Assert.Equal(new[] { bottom, middle, top }, grid["grids"]!.Select(g => (long)g["id"]!));
+            Assert.Equal(40.0, (double)Ok("eel", "getstring536", new { getstring519 = Plan })["dimensions"]![0]!["value"]!);
+
+            long wall = (long)Ok("eet", "createwall", new { getstring298 = Level1, getstring302 = P(0, 0), getstring303 = P(30, 0) })["wallId"]!;
+            Assert.Equal($"getstring559{wall}getstring560", (string)Call("eel", "getstring537", new { getstring579 = wall })["error"]!);
+            Assert.NotNull(Doc.GetElement(new ElementId(wall)));
+        }
+
+        [Fact]
         public void GeometryAndSelection()
         {
             long duct = Duct(10);
