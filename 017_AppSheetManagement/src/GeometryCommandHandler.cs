@@ -231,15 +231,15 @@ internal sealed class GeometryCommandHandler
         int maxMeshes = request["maxMeshes"]?.ToObject<int>() ?? 50;
         bool includeReferences = request["includeReferences"]?.ToObject<bool>() ?? false;
 
-        // Setting View means DetailLevel is taken from the view instead; both are set, and the
-        // view wins when present.
+        // Setting View means DetailLevel is taken from the view instead; DetailLevel is set only
+        // when there is no view.
         var geoOptions = new Options
         {
-            View = view,
             ComputeReferences = includeReferences,
-            IncludeNonVisibleObjects = false,
-            DetailLevel = ViewDetailLevel.Medium
+            IncludeNonVisibleObjects = false
         };
+        if (view != null) geoOptions.View = view;
+        else geoOptions.DetailLevel = ViewDetailLevel.Medium;
 
         GeometryElement geomElem;
         try

@@ -217,7 +217,13 @@ namespace Autodesk.Revit.DB
         public View? View { get; set; }
         public bool ComputeReferences { get; set; }
         public bool IncludeNonVisibleObjects { get; set; }
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Undefined;
+        private ViewDetailLevel _detailLevel = ViewDetailLevel.Undefined;
+        /// <summary>Once a view is set the detail level is the view's, and setting it throws.</summary>
+        public ViewDetailLevel DetailLevel
+        {
+            get => _detailLevel;
+            set { if (View != null) throw new InvalidOperationException("The detail level cannot be set once a view is set."); _detailLevel = value; }
+        }
     }
 
     public class Reference
