@@ -200,6 +200,7 @@ namespace App.SheetManagement
             var document = DocumentResolver.FindTargetDocument(app); if (document == null) return JsonHelper.SerializeResult(StringTable.GetString287());
             long? viewportId = parameters[StringTable.GetString986()]?.ToObject<long>();
             if (!viewportId.HasValue) return JsonHelper.SerializeResult(StringTable.GetString987());
+            if (document.GetElement(new ElementId(viewportId.Value)) is not Viewport) return JsonHelper.SerializeResult(StringTable.GetString989() + viewportId.Value + StringTable.GetString301());
             using (var transaction = new Transaction(document, StringTable.GetString992())) { transaction.Start(); document.Delete(new ElementId(viewportId.Value)); transaction.Commit(); }
             return JsonHelper.SerializeObject(new ViewportRemovedResult<bool, long, string>(true, viewportId.Value, StringTable.GetString993()));
         }

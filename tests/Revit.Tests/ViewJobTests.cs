@@ -102,6 +102,8 @@ namespace Revit.Tests
             // Hidden strings: the viewport type family name and the PDF file extension.
             Assert.Empty(Ok("eei", "getstring934")["types"]!);
             Assert.Equal("getstring1015Titlegetstring1016", (string)Call("eei", "getstring929", new { getstring986 = viewport, getstring654 = "Title" })["error"]!);
+            Assert.Equal($"getstring989{sheet}getstring301", (string)Call("eei", "getstring938", new { getstring986 = sheet })["error"]!);
+            Assert.NotNull(Doc.GetElement(new ElementId(sheet)));
             Ok("djq", "getstring938", new { getstring986 = viewport });
             Assert.Empty(Ok("eei", "getstring924", new { getstring942 = sheet })["getstring945"]!);
             string folder = Path.Combine(Path.GetTempPath(), "revit-tests", "pdf");
