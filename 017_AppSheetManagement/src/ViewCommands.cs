@@ -698,7 +698,7 @@ namespace App.SheetManagement
         {
             try
             {
-                if (category.Id.Value < 0) return null;
+                if (category.Id.Value >= 0) return null;
                 return ((BuiltInCategory)category.Id.Value).ToString();
             }
             catch { return null; }
@@ -857,7 +857,7 @@ namespace App.SheetManagement
                     else if (parameter.StorageType == StorageType.Double)
                         rule = ParameterFilterRuleFactory.CreateEqualsRule(parameter.Id, double.Parse(ruleValue, CultureInfo.InvariantCulture), 1e-6);
                     else if (parameter.StorageType == StorageType.Integer)
-                        rule = ParameterFilterRuleFactory.CreateEqualsRule(parameter.Id, (double)int.Parse(ruleValue), 0.0);
+                        rule = ParameterFilterRuleFactory.CreateEqualsRule(parameter.Id, int.Parse(ruleValue, CultureInfo.InvariantCulture));
                     else
                         rule = ParameterFilterRuleFactory.CreateEqualsRule(parameter.Id, ruleValue);
                     filter.SetElementFilter(new ElementParameterFilter(new List<FilterRule> { rule }));

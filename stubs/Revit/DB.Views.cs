@@ -496,6 +496,7 @@ namespace Autodesk.Revit.DB
     {
         public static FilterRule CreateContainsRule(ElementId parameter, string value) => new ParameterRule(parameter, p => (p.AsString() ?? "").IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0);
         public static FilterRule CreateEqualsRule(ElementId parameter, string value) => new ParameterRule(parameter, p => string.Equals(p.AsString(), value, StringComparison.OrdinalIgnoreCase));
+        public static FilterRule CreateEqualsRule(ElementId parameter, int value) => new ParameterRule(parameter, p => p.AsInteger() == value);
         public static FilterRule CreateEqualsRule(ElementId parameter, double value, double epsilon) => new ParameterRule(parameter, p => Math.Abs(Number(p) - value) <= epsilon);
         public static FilterRule CreateGreaterRule(ElementId parameter, double value, double epsilon) => new ParameterRule(parameter, p => Number(p) > value + epsilon);
         public static FilterRule CreateLessRule(ElementId parameter, double value, double epsilon) => new ParameterRule(parameter, p => Number(p) < value - epsilon);

@@ -56,6 +56,7 @@ namespace Revit.Tests
             Assert.Null(Doc.GetElement(new ElementId(duct))!.get_BoundingBox(Doc.GetElement(new ElementId(Plan)) as View));
             var categories = Ok("eee", "getstring1332", new { getstring519 = Plan, getstring711 = "DuctCurves" });
             Assert.False((bool)categories["categories"]![0]!["hidden"]!);
+            Assert.Equal("OST_DuctCurves", (string)Ok("eee", "getstring1332", new { getstring519 = Plan, getstring1185 = "ductcurves" })["categories"]![0]!["built_in"]!);
             Ok("eee", "getstring1333", new { getstring519 = copy, getstring711 = "DuctCurves", getstring1427 = false });
             Assert.True((bool)Ok("eee", "getstring1332", new { getstring519 = copy, getstring711 = "DuctCurves" })["categories"]![0]!["hidden"]!);
             long pipe = (long)Ok("eex", "getstring716", new { getstring298 = Level1, getstring302 = P(0, 0, 8), getstring303 = P(0, 12, 8) })["pipeId"]!;
