@@ -634,7 +634,7 @@ namespace App.SheetManagement
             using (var transaction = new Transaction(doc, StringTable.dwo()))
             {
                 transaction.Start();
-                TransactionFailures.ApplyFailureHandling(transaction);
+                TransactionFailures.FailurePreprocessor failures = TransactionFailures.ApplyFailureHandling(transaction);
                 try
                 {
                     foreach (ElementId id in ids)
@@ -657,6 +657,8 @@ namespace App.SheetManagement
                         transaction.RollBack();
                     return JsonHelper.SerializeResult(StringTable.dwp() + ex.Message);
                 }
+                if (failures.GetHasError() || transaction.GetStatus() != TransactionStatus.Committed)
+                    return JsonHelper.SerializeResult(StringTable.dwp() + (failures.GetErrorDescription() ?? string.Empty));
             }
 
             return JsonHelper.SerializeObject(new
@@ -715,7 +717,7 @@ namespace App.SheetManagement
             using (var transaction = new Transaction(doc, StringTable.dwx()))
             {
                 transaction.Start();
-                TransactionFailures.ApplyFailureHandling(transaction);
+                TransactionFailures.FailurePreprocessor failures = TransactionFailures.ApplyFailureHandling(transaction);
                 try
                 {
                     foreach (ElementId id in ids)
@@ -738,6 +740,8 @@ namespace App.SheetManagement
                         transaction.RollBack();
                     return JsonHelper.SerializeResult(StringTable.dwy() + ex.Message);
                 }
+                if (failures.GetHasError() || transaction.GetStatus() != TransactionStatus.Committed)
+                    return JsonHelper.SerializeResult(StringTable.dwy() + (failures.GetErrorDescription() ?? string.Empty));
             }
 
             return JsonHelper.SerializeObject(new
