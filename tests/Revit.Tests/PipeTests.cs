@@ -51,6 +51,9 @@ namespace Revit.Tests
                 main.Join();
                 plugin.OnShutdown(StandInHost.UIControlledApplication);
             }
+            // Shutdown ends the listener that waits for the next client.
+            using (var client = new System.IO.Pipes.NamedPipeClientStream(".", Pipe, System.IO.Pipes.PipeDirection.InOut))
+                Assert.Throws<System.TimeoutException>(() => client.Connect(500));
         }
     }
 }

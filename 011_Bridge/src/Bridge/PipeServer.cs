@@ -71,8 +71,7 @@ namespace Bridge
         {
             _running = false;
             _cancellationToken?.Cancel();
-            // Waits at most 3 s. A thread blocked in WaitForConnection does not see cancellation
-            // until a client connects, so it may outlive Stop.
+            // Waits at most 3 s; cancellation also disposes the pipe a waiting thread listens on.
             _listeningThread?.Join(TimeSpan.FromSeconds(3));
             _listeningThread = null;
             _cancellationToken = null;
@@ -98,11 +97,12 @@ namespace Bridge
                         PipeDirection.InOut,
                         4,
                         PipeTransmissionMode.Byte,
-                        PipeOptions.None,
+                        PipeOptions.Asynchronous,
                         65536,
                         65536);
                     Log(_extraName + StringTable.GetString81() + _mainPipeName + StringTable.GetString82());
-                    pipeServer.WaitForConnection();
+                    using (cancellationToken.Register(pipeServer.Dispose))
+                        pipeServer.WaitForConnectionAsync(cancellationToken).GetAwaiter().GetResult();
                     if (cancellationToken.IsCancellationRequested)
                         break;
                     Log(_extraName + StringTable.GetString83() + _mainPipeName);
@@ -135,6 +135,10 @@ namespace Bridge
                         }
                     });
                 }
+                catch (Exception) when (cancellationToken.IsCancellationRequested)
+                {
+                    break;
+                }
                 catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                 {
                     Log(_extraName + StringTable.GetString84() + _mainPipeName + StringTable.GetString85() + ex.Message);
@@ -157,7 +161,7 @@ namespace Bridge
                 }
             }
 
-            _running = false;
+            if (_listeningThread == Thread.CurrentThread) _running = false;
             Log(_extraName + StringTable.GetString86() + _mainPipeName);
         }
 
