@@ -93,9 +93,7 @@ namespace RhinoMcp.Internal
         {
             running = false;
             cancellation?.Cancel();
-            // Bounded join: WaitForConnection is blocking and ignores the token, so the thread may
-            // still be waiting after 3 s. It is a background thread, so it does not keep the
-            // process alive.
+            // Bounded join: cancelling disposes the pipe a waiting thread listens on, so it ends.
             thread?.Join(TimeSpan.FromSeconds(3.0));
             thread = null;
             cancellation = null;
@@ -113,14 +111,20 @@ namespace RhinoMcp.Internal
                     // A new instance is created for each client, and at most 4 instances can exist
                     // for this name. The security descriptor is built fresh on each iteration.
                     pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 4, PipeTransmissionMode.Byte, PipeOptions.None, 65536, 65536, CreatePipeSecurity());
-                    // Cancellation is only noticed after this returns, when a client connects.
-                    pipe.WaitForConnection();
+                    using (token.Register(pipe.Dispose))
+                    {
+                        pipe.WaitForConnection();
+                    }
                     if (token.IsCancellationRequested)
                     {
                         break;
                     }
                     HandleClient(pipe);
                     continue;
+                }
+                catch (Exception) when (token.IsCancellationRequested)
+                {
+                    break;
                 }
                 catch (Exception ex) when (!token.IsCancellationRequested)
                 {
@@ -146,7 +150,7 @@ namespace RhinoMcp.Internal
                     }
                 }
             }
-            running = false;
+            if (thread == Thread.CurrentThread) running = false;
         }
 
         private static PipeSecurity CreatePipeSecurity()
