@@ -54,6 +54,7 @@ namespace ProfileTools
                     // The handle is created on the main thread so the server can marshal work back
                     // through Control.Invoke.
                     _hostForm.CreateControl();
+                    IntPtr hostHandle = _hostForm.Handle;
                     _hostForm.Visible = false;
 
                     _server = new StylesPipeServer(doc, _hostForm);
