@@ -427,7 +427,7 @@ namespace JalraRel.C3D.Automation.Commands.PipeNetwork
         /// report.
         /// </summary>
         private static string SafeName(Part part) { try { return part.Name; } catch { return null; } }
-        private static double? SafeSlope(Pipe p) { try { return p.Slope; } catch { return null; } }
+        private static double? SafeSlope(Pipe p) { try { return p.Slope * 100.0; } catch { return null; } }
         private static double? SafeGet(Func<double> fn) { try { return fn(); } catch { return null; } }
 
         private static string Fail(string message) =>
