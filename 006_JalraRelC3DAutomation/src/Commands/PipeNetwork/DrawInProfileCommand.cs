@@ -59,7 +59,7 @@ namespace JalraRel.C3D.Automation.Commands.PipeNetwork
                         {
                             handle = ParamsHelper.HandleStr(id), name = pipe.Name, kind = "pipe", alreadyDisplayed = shown,
                             startStation = Station(alignment, pipe.StartPoint), endStation = Station(alignment, pipe.EndPoint),
-                            startInvert = pipe.StartPoint.Z, endInvert = pipe.EndPoint.Z,
+                            startInvert = pipe.StartPoint.Z - pipe.InnerDiameterOrWidth / 2, endInvert = pipe.EndPoint.Z - pipe.InnerDiameterOrWidth / 2,
                         });
                     else if (part is Structure structure)
                         drawn.Add(new
