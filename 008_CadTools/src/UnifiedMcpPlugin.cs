@@ -163,11 +163,11 @@ namespace JalraRel.C3D.UnifiedMcp
             var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             var ed = doc?.Editor;
 
+            CadTools.MainThreadHost.EnsureHostForm();
             // force: true always disposes and recreates both listeners, even when they are
             // running. Start and restart therefore follow the same path.
             EnsureMainListener(force: true);
             EnsureSheetListener(force: true);
-            CadTools.MainThreadHost.EnsureHostForm();
             string profiles = CadTools.AutomationLoader.StartProfilePipe(doc);
 
             if (silent) return;
