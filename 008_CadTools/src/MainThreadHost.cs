@@ -39,14 +39,18 @@ namespace CadTools
 
         public static string RunOnMainThread(Func<string> handler)
         {
-            EnsureHostForm();
+            // The form is only created on the main thread; a pipe thread never builds it.
+            Form form;
+            lock (s_lock) { form = s_hostForm; }
+            if (form == null || !form.IsHandleCreated)
+                return JsonArgs.Error("Main thread host not ready.", null);
             string result = null;
             Exception error = null;
             try
             {
                 // Invoke blocks until the delegate finishes. Handler exceptions are caught inside
                 // it and returned as JSON errors, and a null result becomes an error too.
-                s_hostForm.Invoke(new MethodInvoker(() =>
+                form.Invoke(new MethodInvoker(() =>
                 {
                     try { result = handler(); }
                     catch (Exception ex) { error = ex; }
