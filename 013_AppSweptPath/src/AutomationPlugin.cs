@@ -156,12 +156,11 @@ namespace App.SweptPath
             var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             var ed = doc?.Editor;
 
+            MainThreadHost.EnsureHostForm();
             // force: true always disposes and recreates both listeners, even when they are
             // running.
             StartMcpServer(force: true);
             StartSheetServer(force: true);
-
-            MainThreadHost.EnsureHostForm();
 
             // Runs after the host form exists so automation started here can marshal onto the main
             // thread.
