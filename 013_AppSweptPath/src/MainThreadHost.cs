@@ -46,10 +46,14 @@ namespace App.SweptPath
             string result = null;
             Exception exception = null;
 
-            EnsureHostForm();
+            // The form is only created on the main thread; a pipe thread never builds it.
+            Form form;
+            lock (_sync) { form = _form; }
+            if (form == null || !form.IsHandleCreated)
+                return JsonArgs.Fail("Main thread host not ready.", null);
             try
             {
-                _form.Invoke(new MethodInvoker(() =>
+                form.Invoke(new MethodInvoker(() =>
                 {
                     try { result = fn(); }
                     catch (Exception ex) { exception = ex; }
