@@ -679,9 +679,9 @@ namespace CadTools
             // First side — sweep along one offset
             double sPos = sta0;
             double pointX = 0, pointY = 0;
-            // This sweeps forward along one face. The 0.001 tolerance lets a station that lands on
-            // sta1 through accumulated additions still be sampled.
-            while (sPos <= sta1 + 0.001)
+            // This sweeps forward along one face; the last sample, clamped to sta1, is taken
+            // unless the one before already lies within 0.001 of it.
+            while (sPos - step < sta1 - 0.001)
             {
                 double sClamped = Math.Min(sPos, sta1);
                 pointX = 0; pointY = 0;
@@ -694,7 +694,7 @@ namespace CadTools
             double sNegStart = sta1;
             // This sweeps back along the other face from sta1, so the vertices run around the
             // outline and the closed polyline does not cross itself.
-            while (sNegStart >= sta0 - 0.001)
+            while (sNegStart + step > sta0 + 0.001)
             {
                 double sClamped = Math.Max(sNegStart, sta0);
                 pointX = 0; pointY = 0;

@@ -51,6 +51,8 @@ namespace C3D.Tests
             Assert.Equal(4, (int)Draft("draw_pedestrian_crossing", new { alignmentName = "Main St", station = 136.5 })["stripeCount"]);
             var island = Draft("draw_channelizing_island", new { alignmentName = "Main St", stationTip = 100, stationBase = 110 });
             Assert.Equal(15.0, (double)Draft("measure_area", new { handle = (string)island["handle"] })["area"], 6);
+            var oddIsland = Draft("draw_channelizing_island", new { alignmentName = "Main St", stationTip = 100, stationBase = 105 });
+            Assert.Equal(7.5, (double)Draft("measure_area", new { handle = (string)oddIsland["handle"] })["area"], 6);
             var balance = Draft("analyze_lane_balance", new { approaches = new[] { new { label = "W", lanesIn = 2, lanesOut = 1 }, new { label = "E", lanesIn = 1, lanesOut = 1 } } });
             Assert.False((bool)balance["balanced"]);
         }
