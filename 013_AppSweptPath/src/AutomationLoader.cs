@@ -157,11 +157,13 @@ namespace App.SweptPath
                 if (mi == null)
                     return "Profiles: start method not found — rebuild Automation.dll.";
 
-                // A static start method receives the document; an instance start method is called
-                // with no arguments on a fresh instance.
+                // A static start method receives the document, with any further parameters left at
+                // their defaults; an instance start method is called with no arguments on a fresh instance.
                 object target = mi.IsStatic ? null : Activator.CreateInstance(type);
                 if (mi.IsStatic)
-                    mi.Invoke(null, new object[] { doc });
+                    mi.Invoke(null, mi.GetParameters()
+                        .Select((p, i) => i == 0 ? (object)doc : (p.HasDefaultValue ? p.DefaultValue : null))
+                        .ToArray());
                 else
                     mi.Invoke(target, null);
 
@@ -300,8 +302,7 @@ namespace App.SweptPath
 
         /// <summary>
         /// Order of preference: AgentOsStartProfilePipe(1 arg), StartServerCore(2 args), then
-        /// public instance StartServer(). Only the first is invoked with a matching argument count
-        /// by EnsurePipeStarted.
+        /// public instance StartServer().
         /// </summary>
         private static MethodInfo ResolveStartMethod(Type type)
         {
