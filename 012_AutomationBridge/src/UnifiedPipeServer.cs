@@ -69,17 +69,16 @@ namespace Automation.Bridge {
                 if (!IsAuthorized(request)) {
                     return;
                 }
-                string response;
-                // The document is read and locked on the listener thread, not marshalled to the UI
-                // thread.
-                Autodesk.AutoCAD.ApplicationServices.Document mdiActiveDocument = CadApp.DocumentManager.MdiActiveDocument;
-                if (mdiActiveDocument == null) {
-                    response = JsonArgs.Error("No active Civil 3D drawing.", null);
-                } else {
-                    using (mdiActiveDocument.LockDocument()) {
-                        response = router.Route(request);
+                // The document is read and locked on the UI thread.
+                string response = UiThreadHost.RunOnUiThread(() => {
+                    Autodesk.AutoCAD.ApplicationServices.Document mdiActiveDocument = CadApp.DocumentManager.MdiActiveDocument;
+                    if (mdiActiveDocument == null) {
+                        return JsonArgs.Error("No active Civil 3D drawing.", null);
                     }
-                }
+                    using (mdiActiveDocument.LockDocument()) {
+                        return router.Route(request);
+                    }
+                });
                 PipeMessenger.WriteMessage(stream, response);
             } catch (Exception ex) {
                 try {
