@@ -81,21 +81,19 @@ namespace App.SweptPath
                 {
                     return;
                 }
-                Document mdiActiveDocument = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                string value;
-                if (mdiActiveDocument == null)
+                // Runs the router on the AutoCAD main thread, as the other listener does.
+                string value = MainThreadHost.InvokeOnMainThread(() =>
                 {
-                    value = JsonArgs.asz("No active Civil 3D drawing.", null);
-                }
-                else
-                {
-                    // Runs the router on the listener thread, not marshalled to the AutoCAD main
-                    // thread as the other listener does.
+                    Document mdiActiveDocument = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                    if (mdiActiveDocument == null)
+                    {
+                        return JsonArgs.asz("No active Civil 3D drawing.", null);
+                    }
                     using (mdiActiveDocument.LockDocument())
                     {
-                        value = router.Route(text);
+                        return router.Route(text);
                     }
-                }
+                });
                 PipeFraming.asy(stream, value);
             }
             catch (Exception ex)
