@@ -64,19 +64,19 @@ namespace JalraRel.C3D.Automation.Sheets
                 SheetTitle = (string)obj["title"] ?? (string)obj["name"],
                 PaperSize = (string)obj["paperSize"] ?? "ARCH_D",
                 Orientation = (string)obj["orientation"] ?? "landscape",
-                Scale = obj["scale"]?.Value<double>() ?? 50.0,
+                Scale = obj["scale"]?.Value<double?>() ?? 50.0,
                 SetName = (string)obj["setName"] ?? (string)obj["name"],
                 ProjectName = (string)obj["projectName"],
                 ProjectNumber = (string)obj["projectNumber"],
                 ClientName = (string)obj["clientName"],
                 OutputPath = (string)obj["outputPath"],
-                CenterX = obj["centerX"]?.Value<double>() ?? 0,
-                CenterY = obj["centerY"]?.Value<double>() ?? 0,
-                Width = obj["width"]?.Value<double>() ?? 8.0,
-                Height = obj["height"]?.Value<double>() ?? 6.0,
-                ModelX = obj["modelX"]?.Value<double>() ?? 0,
-                ModelY = obj["modelY"]?.Value<double>() ?? 0,
-                ViewportScale = obj["viewportScale"]?.Value<double>() ?? obj["scale"]?.Value<double>() ?? 50.0
+                CenterX = obj["centerX"]?.Value<double?>() ?? 0,
+                CenterY = obj["centerY"]?.Value<double?>() ?? 0,
+                Width = obj["width"]?.Value<double?>() ?? 8.0,
+                Height = obj["height"]?.Value<double?>() ?? 6.0,
+                ModelX = obj["modelX"]?.Value<double?>() ?? 0,
+                ModelY = obj["modelY"]?.Value<double?>() ?? 0,
+                ViewportScale = obj["viewportScale"]?.Value<double?>() ?? obj["scale"]?.Value<double?>() ?? 50.0
             };
         }
     }
