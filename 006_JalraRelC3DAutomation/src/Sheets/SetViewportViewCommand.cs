@@ -42,6 +42,9 @@ namespace JalraRel.C3D.Automation.Sheets
                         stStart = al.StartingStation;
                         stEnd   = al.EndingStation;
                     }
+                    // A single end left out of the request is taken from the alignment itself.
+                    if (!req.StationStart.HasValue) stStart = al.StartingStation;
+                    if (!req.StationEnd.HasValue) stEnd = al.EndingStation;
                     // Unless AlignHorizontal is false, the computed alignment twist replaces any
                     // TwistDegrees from the request.
                     if (req.AlignHorizontal ?? true)
