@@ -65,6 +65,10 @@ namespace C3DAutomation.Tests
             Assert.Equal(new[] { "MH (1 pts)", "TREE (2 pts)" }, grouped["created"].ToObject<string[]>());
             Assert.Equal(new uint[] { 1, 2 }, Ok("get_point_group", new { name = "TREE" })["pointNumbers"].ToObject<uint[]>());
             Assert.Equal("TREE (2 pts)", (string)Ok("create_point_groups")["updated"][1]);
+            // A description with a trailing space names the same group, so its point joins it.
+            Ok("create_cogo_point", new { x = 50, y = 5, description = "TREE " });
+            Assert.Equal("TREE (3 pts)", (string)Ok("create_point_groups")["updated"].Last);
+            Assert.Equal(new uint[] { 1, 2, 11 }, Ok("get_point_group", new { name = "TREE" })["pointNumbers"].ToObject<uint[]>());
         }
 
         [Fact]

@@ -61,7 +61,7 @@ namespace JalraRel.C3D.Automation.Commands
                         // A missing PointNumber becomes 0 and that point is still added to its
                         // bucket.
                         var ptNum = (uint)(GetProp(dbObj, "PointNumber") ?? 0u);
-                        var key   = GetGroupKey(dbObj, groupByField);
+                        var key   = SanitiseName(GetGroupKey(dbObj, groupByField));
                         // Points with a blank key share one group named "(no description)".
                         if (string.IsNullOrWhiteSpace(key)) key = "(no description)";
 
@@ -109,8 +109,7 @@ namespace JalraRel.C3D.Automation.Commands
                 // Buckets are processed in key order, so output lists are stable between runs.
                 foreach (var kv in buckets.OrderBy(k => k.Key))
                 {
-                    // Two keys that are the same in their first 200 characters map to one name;
-                    // the later bucket then writes over the earlier group's numbers.
+                    // Keys were cut to the group name when bucketed, so each name has one bucket.
                     var pgName  = SanitiseName(kv.Key);
                     // This builds a comma list of point numbers, for example "1,5,12". It replaces
                     // any numbers the group already had.
