@@ -259,8 +259,8 @@ namespace JalraRel.C3D.Automation.Roads
                 // that range, where Math.Acos returns NaN.
                 double halfAngle = Math.Acos(Math.Max(-1, Math.Min(1, v0.DotProduct(v1)))) / 2.0;
                 // Legs pointing the same way give a zero half angle, and Math.Tan(0) would make
-                // dist infinite.
-                if (halfAngle < 1e-6) return null;
+                // dist infinite. Opposite legs (a straight-through vertex) have no bisector.
+                if (halfAngle < 1e-6 || (v0 + v1).Length < 1e-9) return null;
                 // With legs at 90 degrees the half angle is 45 degrees. A radius of 10 then gives
                 // tangent points 10 from the vertex and a centre 10 / sin 45° ≈ 14.14 along the
                 // bisector.
