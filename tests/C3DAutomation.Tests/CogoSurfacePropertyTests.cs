@@ -201,6 +201,9 @@ namespace C3DAutomation.Tests
 
             Assert.Equal("Surface 'Nope' not found.", Error(Call("set_feature_line_elevations", new { handle, surface = "Nope" })));
             Assert.Equal($"Handle {(string)parcel[1]["handle"]} is not a FeatureLine.", Error(Call("set_feature_line_elevations", new { handle = (string)parcel[1]["handle"], elevation = 1 })));
+            // A handle that is no polyline creates no feature line.
+            Assert.Equal($"Handle {handle} is not a Polyline.", Error(Call("create_feature_line_from_polyline", new { polylineHandle = handle })));
+            Assert.Equal(2, (int)Ok("list_feature_lines")["count"]);
         }
 
         [Fact]

@@ -112,12 +112,12 @@ namespace JalraRel.C3D.Automation.Commands.FeatureLine
             EnsureLayer(db, tr, layName);
 
             ObjectId polyId = ParseHandle(db, polyHandle);
+            if (!(tr.GetObject(polyId, OpenMode.ForRead) is Polyline)) throw new Exception($"Handle {polyHandle} is not a Polyline.");
             ObjectId flId = CreateFeatureLine(siteId, flName, styleId);
             Autodesk.Civil.DatabaseServices.FeatureLine fl = (Autodesk.Civil.DatabaseServices.FeatureLine)tr.GetObject(flId, OpenMode.ForWrite);
             fl.Layer = layName;
 
-            // If the handle does not refer to a Polyline, the feature line is still created and
-            // returned, just without any PIs.
+            // The handle was checked above to refer to a Polyline.
             Polyline poly = tr.GetObject(polyId, OpenMode.ForRead) as Polyline;
             if (poly != null)
             {
