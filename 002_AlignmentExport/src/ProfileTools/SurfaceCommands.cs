@@ -110,15 +110,15 @@ namespace ProfileTools
             int? trianglesCount = null;
             try
             {
-                // Statistics is read through reflection and dynamic so that missing members do not
+                // General properties are read through reflection and dynamic so that missing members do not
                 // break the command. Each value falls back to 0 or null independently.
-                PropertyInfo statisticsProperty = surface.GetType().GetProperty("Statistics");
+                MethodInfo statisticsProperty = surface.GetType().GetMethod("GetGeneralProperties", Type.EmptyTypes);
                 if (statisticsProperty != null)
                 {
-                    object statistics = statisticsProperty.GetValue(surface);
+                    object statistics = statisticsProperty.Invoke(surface, null);
                     try { minElevation = ((dynamic)statistics).MinimumElevation; } catch { }
                     try { maxElevation = ((dynamic)statistics).MaximumElevation; } catch { }
-                    try { pointsCount = ((dynamic)statistics).PointsCount; } catch { }
+                    try { pointsCount = ((dynamic)statistics).NumberOfPoints; } catch { }
                 }
                 // The triangle count is filled in only for TIN surfaces. Other surface types
                 // report null.
@@ -293,16 +293,16 @@ namespace ProfileTools
             double cut = 0, fill = 0, net = 0;
             try
             {
-                // Volume figures come from GetGeneralVolumeProperties when it exists, otherwise
+                // Volume figures come from GetVolumeProperties when it exists, otherwise
                 // from Statistics. Any member that cannot be read stays 0, so a 0 in the reply may
                 // mean "unavailable".
-                MethodInfo propertiesMethod = volumeSurface.GetType().GetMethod("GetGeneralVolumeProperties");
+                MethodInfo propertiesMethod = volumeSurface.GetType().GetMethod("GetVolumeProperties", Type.EmptyTypes);
                 if (propertiesMethod != null)
                 {
                     object properties = propertiesMethod.Invoke(volumeSurface, null);
-                    try { cut = ((dynamic)properties).Cut; } catch { }
-                    try { fill = ((dynamic)properties).Fill; } catch { }
-                    try { net = ((dynamic)properties).Net; } catch { }
+                    try { cut = ((dynamic)properties).UnadjustedCutVolume; } catch { }
+                    try { fill = ((dynamic)properties).UnadjustedFillVolume; } catch { }
+                    try { net = ((dynamic)properties).UnadjustedNetVolume; } catch { }
                 }
                 else
                 {
