@@ -183,9 +183,10 @@ namespace JalraRel.C3D.Automation.Sheets
             // The step is at least 0.5 units, so short ranges give fewer than the requested
             // samples. A 10-unit range with 40 samples uses 20 steps of 0.5, not 40.
             double step = Math.Max(0.5, (hi - lo) / samples);
-            // The 0.001 tolerance keeps floating-point drift in s from skipping the sample at hi.
-            // An inverted range (hi < lo) produces no points and ends in the exception below.
-            for (double s = lo; s <= hi + 0.001; s += step)
+            // The 0.001 tolerance keeps floating-point drift in s from skipping the sample at hi; a
+            // step that would pass hi lands on it. An inverted range (hi < lo) produces no points
+            // and ends in the exception below.
+            for (double s = lo; s <= hi + 0.001; s = s < hi && s + step > hi ? hi : s + step)
             {
                 double x = 0, y = 0;
                 al.PointLocation(s, 0.0, ref x, ref y);
