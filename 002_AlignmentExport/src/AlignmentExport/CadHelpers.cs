@@ -183,8 +183,8 @@ namespace AlignmentExport
             double step = Math.Max(0.5, (to - from) / samples);
 
             // The 0.001 tolerance lets the end station be sampled despite floating point drift in
-            // the running sum.
-            for (double station = from; station <= to + 0.001; station += step)
+            // the running sum; a step that would pass the end lands on it.
+            for (double station = from; station <= to + 0.001; station = station < to && station + step > to ? to : station + step)
             {
                 double x = 0, y = 0;
                 alignment.PointLocation(station, 0, ref x, ref y);
