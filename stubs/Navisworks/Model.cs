@@ -36,6 +36,8 @@ namespace Autodesk.Navisworks.Api
         public Guid InstanceGuid { get; }
         public string DisplayName { get; }
         public string ClassName { get; }
+        /// <summary>The stand-in keeps one class name, shown to users and used inside alike.</summary>
+        public string ClassDisplayName => ClassName;
         public bool HasGeometry => OwnBox != null;
         public bool IsHidden { get; internal set; }
         public ModelItem? Parent { get; }
@@ -47,6 +49,9 @@ namespace Autodesk.Navisworks.Api
         internal Color? OverrideColor { get; set; }
 
         internal void AddCategory(PropertyCategory category) => _categories.Add(category);
+
+        /// <summary>The item, then its parent, up to the model's root item.</summary>
+        public IEnumerable<ModelItem> AncestorsAndSelf { get { for (var i = this; i != null; i = i.Parent) yield return i; } }
 
         internal IEnumerable<ModelItem> DescendantsAndSelf => new[] { this }.Concat(_children.SelectMany(c => c.DescendantsAndSelf));
 
@@ -71,6 +76,7 @@ namespace Autodesk.Navisworks.Api
 
     public class ModelItemCollection : Collection<ModelItem>
     {
+        public void AddRange(IEnumerable<ModelItem> items) { foreach (var i in items) Add(i); }
         public BoundingBox3D BoundingBox() => BoundingBox3D.Union(this.Select(i => i.BoundingBox())) ?? new BoundingBox3D();
     }
 
@@ -113,6 +119,7 @@ namespace Autodesk.Navisworks.Api
         private SearchCondition(string category, string property, Func<VariantData, bool> test) { _category = category; _property = property; _test = test; }
 
         public static SearchCondition HasPropertyByName(string category, string property) => new SearchCondition(category, property, _ => true);
+        public static SearchCondition HasPropertyByDisplayName(string category, string property) => new SearchCondition(category, property, _ => true);
 
         /// <summary>Case-insensitive substring of the value's text.</summary>
         public SearchCondition DisplayStringContains(string text)
@@ -140,12 +147,15 @@ namespace Autodesk.Navisworks.Api
     public class Search
     {
         public Collection<SearchCondition> SearchConditions { get; } = new Collection<SearchCondition>();
+        /// <summary>The items searched, with their descendants; empty until filled (SelectAll: every model).</summary>
+        public Selection Selection { get; } = new Selection();
 
-        /// <summary>Every item of the document, in tree order, that meets all the conditions.</summary>
+        /// <summary>Every item of the selection and below it, in tree order, that meets all the conditions.</summary>
         public ModelItemCollection FindAll(Document document, bool _)
         {
             var found = new ModelItemCollection();
-            foreach (var item in document.Models.RootItemDescendantsAndSelf)
+            var scope = Selection.All ? document.Models.RootItemDescendantsAndSelf : Selection.Items.SelectMany(i => i.DescendantsAndSelf).Distinct();
+            foreach (var item in scope)
                 if (SearchConditions.All(c => c.Matches(item))) found.Add(item);
             return found;
         }

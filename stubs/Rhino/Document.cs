@@ -88,7 +88,8 @@ namespace Rhino.DocObjects
             foreach (var kv in UserStrings) c[kv.Key] = kv.Value;
             return c;
         }
-        public int[] GetGroupList() => Groups.ToArray();
+        /// <summary>Null when the object is in no group, as RhinoCommon.</summary>
+        public int[] GetGroupList() => Groups.Count == 0 ? null : Groups.ToArray();
         public void RemoveFromGroup(int groupIndex) => Groups.Remove(groupIndex);
         internal ObjectAttributes Duplicate()
         {
@@ -108,6 +109,8 @@ namespace Rhino.DocObjects
         public bool Visible { get; internal set; } = true;
         public bool IsLocked { get; internal set; }
         public bool CommitChanges() { Doc.Modified = true; return true; }
+        /// <summary>1 when the object is selected afterwards, else 0.</summary>
+        public int Select(bool on) => Doc.Objects.Select(Id, on) && on ? 1 : 0;
     }
 
     public class ObjectEnumeratorSettings

@@ -25,6 +25,7 @@ namespace C3D.Tests
             Assert.Equal(103.0, (double)ellipse["bounds"]["maxX"], 6);
             Assert.Equal(1.5, (double)ellipse["bounds"]["maxY"], 6);
             Assert.Equal("Spline", (string)Geometry((string)Draft("draw_spline", new { fitPoints = new[] { Pt(0, 0), Pt(5, 5), Pt(10, 0) } })["entityId"])["type"]);
+            Assert.True((bool)Draft("measure_area", new { handle = (string)Draft("draw_spline", new { fitPoints = new[] { Pt(0, 0), Pt(5, 5), Pt(10, 0) }, closed = true })["entityId"] })["closed"]);
             Assert.Equal("Xline", (string)Geometry((string)Draft("draw_xline", new { point1 = Pt(0, 0), point2 = Pt(3, 4) })["entityId"])["type"]);
             var ray = Draft("list_objects", new { handles = new[] { (string)Draft("draw_ray", new { @base = Pt(0, 0), through = Pt(3, 4), layer = "C-RAY" })["entityId"] } })["objects"][0];
             Assert.Equal(new[] { "Ray", "C-RAY" }, new[] { (string)ray["type"], (string)ray["layer"] });
@@ -87,7 +88,7 @@ namespace C3D.Tests
             Draft("chamfer", new { handle1 = c1, handle2 = c2, distance = 2 });
             Assert.Equal(10.0, (double)Geometry(c1)["end"]["x"], 9);
 
-            Assert.Equal(3, Draft("break", new { handle = Line(0, 120, 10, 120), breakPoint = Pt(3, 120), breakPoint2 = Pt(6, 120) })["createdHandles"].Count());
+            Assert.Equal(2, Draft("break", new { handle = Line(0, 120, 10, 120), breakPoint = Pt(3, 120), breakPoint2 = Pt(6, 120) })["createdHandles"].Count());
             string pl = (string)Draft("draw_polyline", new { vertices = new[] { Pt(0, 140), Pt(10, 140) } })["entityId"];
             Assert.Equal(pl, (string)Draft("join", new { handles = new[] { pl, Line(10, 140, 10, 150) } })["newHandle"]);
             Assert.Equal(20.0, (double)Geometry(pl)["length"], 9);
@@ -142,6 +143,9 @@ namespace C3D.Tests
             Assert.Equal(900.0, (double)Draft("measure_area", new { handle = (string)parcels["entities"][0]["handle"] })["area"], 9);
             Assert.Equal("LOT 1", (string)Draft("find_entities", new { textContains = "lot" })["entities"].Single()["text"]);
             Assert.Single(Draft("find_entities", new { layerPattern = "parcel", nearPoint = Pt(50, 21), radius = 2 })["entities"]);
+            Assert.Equal(1, (int)Draft("scan_model_space", new { window = new { minX = 60, minY = 30, maxX = 70, maxY = 40 }, layers = new[] { "C-PARCEL" } })["count"]);
+            // A window skips over an entity without extents (an xline) instead of failing.
+            Draft("draw_xline", new { point1 = Pt(0, 0), point2 = Pt(3, 4), layer = "C-PARCEL" });
             Assert.Equal(1, (int)Draft("scan_model_space", new { window = new { minX = 60, minY = 30, maxX = 70, maxY = 40 }, layers = new[] { "C-PARCEL" } })["count"]);
             var g = Draft("get_object_geometry", new { handle = (string)parcels["entities"][0]["handle"], maxVertices = 2 })["entities"][0];
             Assert.Equal(2, g["vertices"].Count());

@@ -94,7 +94,9 @@ namespace C3DAutomation.Tests
             var pts = Enumerable.Range(0, 11).Select(i => new { x = 10.0 * i, y = 0.0 })
                 .Concat(Enumerable.Range(1, 16).Select(k => { double a = -Math.PI / 2 + Math.PI / 2 * k / 16; return new { x = 100 + 100 * Math.Cos(a), y = 100 + 100 * Math.Sin(a) }; }))
                 .Concat(Enumerable.Range(1, 10).Select(k => new { x = 200.0, y = 100 + 10.0 * k })).ToArray();
-            Assert.Equal("awaiting_server_best_fit", (string)Call("create_alignment_best_fit", new { data = new { alignmentName = "BF", points = pts } })["status"]);
+            var awaiting = Call("create_alignment_best_fit", new { data = new { alignmentName = "BF", points = pts } });
+            Assert.Equal("awaiting_server_best_fit", (string)awaiting["status"]);
+            Assert.Contains(awaiting["points"], p => (double)p["easting"] == 10 && (double)p["northing"] == 0);
             var segments = new object[] { new { type = "Tangent", start = 0, end = 10 }, new { type = "Curve", start = 10, end = 26, radius = 100 }, new { type = "Tangent", start = 26, end = 36 } };
             var fit = Call("create_alignment_best_fit", new { data = new { alignmentName = "BF", points = pts, serverSegments = segments } });
             Assert.True((bool)fit["updated"], fit.ToString());
@@ -161,6 +163,9 @@ namespace C3DAutomation.Tests
             // Cross St lies at x = 150 where EG is 100.6 everywhere: offset 0.5 gives a flat 101.1.
             var proposed = Ok("create_proposed_profile", new { alignmentNames = new[] { "Cross St" }, surfaceRelation = new { surface = "EG", offsetM = 0.5 } });
             Assert.Equal(new[] { 101.1, 101.1 }, proposed["pvis"]["Cross St"].Select(p => (double)p["elevation"]).ToArray());
+            // Past x = 320 there is no surface: those stations get no target, not an elevation of 0 + offset.
+            Ok("create_alignment_from_cogo_points", new { data = new { alignmentName = "Long", preservePointOrder = true, points = new[] { new { x = 200, y = 10 }, new { x = 400, y = 10 } } } });
+            Assert.All(Ok("create_proposed_profile", new { alignmentNames = new[] { "Long" }, surfaceRelation = new { surface = "EG", offsetM = 0.5 } })["pvis"]["Long"], p => Assert.True((double)p["elevation"] > 100));
 
             var design = Call("design_profile", new { alignmentNames = new[] { "Main St" }, proposedProfileName = "Design", surfaceName = "EG" });
             Assert.Equal("awaiting_server_pvis", (string)design["status"]);
@@ -175,6 +180,7 @@ namespace C3DAutomation.Tests
             Assert.Equal(4, (int)Ok("edit_profile", new { alignmentName = "Main St", profileName = "FG", addPVI = new { station = 50, elevation = 100.9 } })["pviCount"]);
             Ok("edit_profile", new { alignmentName = "Main St", profileName = "FG", movePVI = new { station = 50, elevation = 100.7 } });
             Assert.Equal(new[] { 101.0, 100.7, 100.0, 101.5 }, Pvis(Ok("list_profiles", new { alignmentNames = new[] { "Main St" } }), "FG"));
+            Assert.Equal("Edit failed: stationAt must lie between the first and last PVI stations for add_pvi.", Error(Call("edit_profile", new { alignmentName = "Main St", profileName = "FG", addPVI = new { station = 350, elevation = 102 } })));
 
             Assert.Equal("Main St/FG -> FG copy (4 PVIs)", (string)Ok("copy_profile", new { alignmentNames = new[] { "Main St" }, profileName = "FG", newProfileName = "FG copy" })["copied"][0]);
             // profileName names the profile edited; FG stays as it was.
@@ -221,6 +227,8 @@ namespace C3DAutomation.Tests
             var grid = Ok("set_profile_view_grid", new { alignmentNames = new[] { "Cross St" }, verticalMajorSpacingM = 5 })["grids"]["Cross St"];
             // The profiles (EG 100.6) rounded out to the 5 m grid.
             Assert.Equal(new[] { 100.0, 105.0 }, new[] { (double)grid["minElevation"], (double)grid["maxElevation"] });
+            // Run again, the view takes the style made the first time.
+            Ok("set_profile_view_grid", new { alignmentNames = new[] { "Cross St" }, verticalMajorSpacingM = 5 });
             Ok("apply_profile_view_band_set", new { alignmentNames = new[] { "Cross St" }, styleName = "standard" });
             Ok("set_profile_style", new { alignmentNames = new[] { "Cross St" }, profileName = "EG - Cross St", styleName = "Standard" });
             Ok("set_profile_label_set_style", new { alignmentNames = new[] { "Cross St" }, profileName = "EG - Cross St", styleName = "Standard" });

@@ -65,6 +65,10 @@ namespace C3DAutomation.Tests
             Assert.Equal(new[] { "MH (1 pts)", "TREE (2 pts)" }, grouped["created"].ToObject<string[]>());
             Assert.Equal(new uint[] { 1, 2 }, Ok("get_point_group", new { name = "TREE" })["pointNumbers"].ToObject<uint[]>());
             Assert.Equal("TREE (2 pts)", (string)Ok("create_point_groups")["updated"][1]);
+            // A description with a trailing space names the same group, so its point joins it.
+            Ok("create_cogo_point", new { x = 50, y = 5, description = "TREE " });
+            Assert.Equal("TREE (3 pts)", (string)Ok("create_point_groups")["updated"].Last);
+            Assert.Equal(new uint[] { 1, 2, 11 }, Ok("get_point_group", new { name = "TREE" })["pointNumbers"].ToObject<uint[]>());
         }
 
         [Fact]
@@ -197,6 +201,9 @@ namespace C3DAutomation.Tests
 
             Assert.Equal("Surface 'Nope' not found.", Error(Call("set_feature_line_elevations", new { handle, surface = "Nope" })));
             Assert.Equal($"Handle {(string)parcel[1]["handle"]} is not a FeatureLine.", Error(Call("set_feature_line_elevations", new { handle = (string)parcel[1]["handle"], elevation = 1 })));
+            // A handle that is no polyline creates no feature line.
+            Assert.Equal($"Handle {handle} is not a Polyline.", Error(Call("create_feature_line_from_polyline", new { polylineHandle = handle })));
+            Assert.Equal(2, (int)Ok("list_feature_lines")["count"]);
         }
 
         [Fact]

@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -48,6 +50,24 @@ namespace C3DAutomation.Tests
         }
 
         [Fact]
+        public void UnmappedPieceKeepsTheChain()
+        {
+            Call("create_assembly", new { assemblyName = "Gap", components = new object[] { new { subassemblyCode = "lane", width = 3.5, side = "right" }, new { subassemblyCode = "nosuch", side = "right" }, new { subassemblyCode = "curb", width = 0.6, side = "right" } } });
+            Assert.Equal(new double?[] { 3.5, 0.6 }, Call("list_assembly_subassemblies", new { assemblyName = "Gap" })["subassemblies"].Select(s => (double?)s["width"]));
+        }
+
+        [Fact]
+        public void AssemblyLabelStaysOnItsLayer()
+        {
+            var created = Call("create_assembly", new { assemblyName = "Urban", components = Urban });
+            using (var tr = Doc.Database.TransactionManager.StartTransaction())
+            {
+                Assert.True(Doc.Database.TryGetObjectId(new Handle(Convert.ToInt64((string)created["assemblyLabel"], 16)), out var label));
+                Assert.Equal("C-ANNO-TEXT", ((Entity)tr.GetObject(label, OpenMode.ForRead)).Layer);
+            }
+        }
+
+        [Fact]
         public void ManageSubassembliesListsRenamesAndUpdatesParameters()
         {
             Call("create_assembly", new { assemblyName = "Urban", components = Urban });
@@ -78,6 +98,8 @@ namespace C3DAutomation.Tests
             var regions = Call("scan_cross_sections", new { alignmentName = "Main St", stationInterval = 50 })["regions"];
             Assert.Equal(new[] { "0-100", "150-300" }, regions.Select(r => $"{r["startStation"]}-{r["endStation"]}"));
             Assert.Equal("Lane(4.50)", (string)regions[1]["right"][0]);
+            // an interval that does not divide the range still samples the end station
+            Assert.Equal(300.0, (double)Call("scan_cross_sections", new { alignmentName = "Main St", stationInterval = 70 })["regions"].Last()["endStation"]);
 
             var map = Call("list_layer_element_map", new { layerMap = new { C_EDGE = "Lane" } });
             Assert.Equal("BasicLane", (string)map["rules"].Single()["subassemblyCode"]);

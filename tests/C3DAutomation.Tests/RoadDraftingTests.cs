@@ -137,9 +137,18 @@ namespace C3DAutomation.Tests
             Assert.Equal(18, ix["Entities"].Count());
             Assert.Equal("Intersection at (150.00, 0.00)", (string)ix["Log"][0]);
             Assert.Equal("layerMap is required. Run with probe:true first.", (string)Call("draw_intersection", new { road1Handle = main, road2Handle = cross })["Errors"][0]);
+            // the probe's example uses the keys the draw reads
+            var example = Call("draw_intersection", new { probe = true })["ExampleJson"];
+            Assert.Equal(("draw_intersection", "<pick from allLayers>"), ((string)example["action"], (string)example["layerMap"]?["stopBar"]));
+            // each stop bar sits past the crossing road's curb line: Main St's at x = 150 +/- (6 + 1), Cross St's at y = +/-(4.2 + 1)
+            var bars = Call("draw_intersection", new { road1Handle = main, road2Handle = cross, road2CurbOffset = 6.0, layerMap = new { stopBar = "C-ROAD-CL" } })["Entities"].Select(h => ((string)h).Trim('(', ')'));
+            var barMids = ReadBack("C-ROAD-CL", 100, -50, 200, 50).Where(e => bars.Contains((string)e["handle"]))
+                .Select(e => (XY(e["points"].First()).Item1 / 2 + XY(e["points"].Last()).Item1 / 2, XY(e["points"].First()).Item2 / 2 + XY(e["points"].Last()).Item2 / 2));
+            Assert.Equal(new[] { (143.0, 0.0), (150.0, -5.2), (150.0, 5.2), (157.0, 0.0) }, barMids.OrderBy(m => m));
 
             var dw = Call("draw_driveway", new { centerlineHandle = main, layerMap = new { outline = "C-ROAD-CL", dropCurb = "C-ROAD-CL", hatch = "C-ROAD-CL" }, driveways = new[] { new { stationM = 50.0, side = "right" } } });
             Assert.Equal(4, dw["handles"].Count());
+            Assert.All(dw["handles"], h => Assert.Matches("^[0-9A-F]+$", (string)h));
             Assert.Equal("Layer 'NOPE' (for 'outline') not found in drawing.", (string)Call("draw_driveway", new { centerlineHandle = main, layerMap = new { outline = "NOPE" }, driveways = new[] { new { stationM = 50.0 } } })["errors"][0]);
         }
 
@@ -187,6 +196,10 @@ namespace C3DAutomation.Tests
             var op = Call("draw_offsets_from_polyline", new { polylineHandle = cl, startDistanceM = 10, endDistanceM = 20, offsets = new[] { 2.0 } });
             Assert.Equal(new[] { (10.0, -2.0), (20.0, -2.0) }, ReadBack("C-ROAD-OFFSET", 5, -3, 25, -1).Single(e => (string)e["handle"] == (string)op["entities"][0]["handle"])["points"].Select(XY));
 
+            // a taper over 41 m ends at the range end
+            var tp = Call("draw_offsets_from_polyline", new { polylineHandle = cl, startDistanceM = 10, endDistanceM = 51, offsets = new[] { new { offsetFromM = 2.0, offsetToM = 4.0 } } });
+            Assert.Equal((51.0, -4.0), XY(ReadBack("C-ROAD-OFFSET", 5, -5, 55, -1).Single(e => (string)e["handle"] == (string)tp["entities"][0]["handle"])["points"].Last()));
+
             Assert.StartsWith("offsets[] required", (string)Call("draw_offsets_from_polyline", new { polylineHandle = cl })["errors"][0]);
             Assert.Equal("Alignment not found: Elm St", (string)Call("draw_road_bands", new { alignmentName = "Elm St" })["errors"][0]);
         }
@@ -214,6 +227,28 @@ namespace C3DAutomation.Tests
                 var isl = Call(action, new { majorAlignment = "Main St", minorAlignment = "Cross St", majorStationIp = 150, minorStationIp = 100, majorCurbFaceOffsetM = 3.5, minorCurbFaceOffsetM = -3.5, offsetFromCurbFaceM = 5, islandFilletRM = 0.5 });
                 Assert.Equal(12.5, (double)isl["islandAreaM2"], 6);
                 Assert.Equal(new[] { (141.5, -3.5), (141.5, -8.5), (146.5, -8.5) }, isl["islandCorners"].Select(XY));
+            }
+        }
+
+        [Fact]
+        public void PocketFollowsTheStationFlag()
+        {
+            var lt = Call("draw_left_turn_pocket", new { alignmentName = "Main St", stationPocketEnd = 130, taperLengthM = 30, storageLengthM = 40, throughLaneCount = 1, leftTurnLaneCount = 1, stationIncreasesTowardJunction = false });
+            Assert.Equal((170.0, 200.0), ((double)lt["storageEndStation"], (double)lt["pocketStartStation"]));
+        }
+
+        [Fact]
+        public void IslandFilletsBowOutwardOnAClockwiseTriangle()
+        {
+            // Corners mirrored across Cross St run clockwise; each corner arc must bow toward its corner, not into the island.
+            var isl = Call("draw_channelized_island", new { majorAlignment = "Main St", minorAlignment = "Cross St", majorStationIp = 150, minorStationIp = 100, majorCurbFaceOffsetM = 3.5, minorCurbFaceOffsetM = 3.5, offsetFromCurbFaceM = 5, islandFilletRM = 0.5 });
+            var c = isl["islandCorners"].Select(XY).ToArray();
+            double turn = (c[1].Item1 - c[0].Item1) * (c[2].Item2 - c[0].Item2) - (c[2].Item1 - c[0].Item1) * (c[1].Item2 - c[0].Item2);
+            Assert.True(turn < 0);
+            using (var tr = Doc.Database.TransactionManager.StartTransaction())
+            {
+                var pl = (Polyline)tr.GetObject(Doc.Database.GetObjectId(false, new Handle(Convert.ToInt64((string)isl["handle"], 16)), 0), OpenMode.ForRead);
+                Assert.All(new[] { 0, 2, 4 }, i => Assert.True(pl.GetBulgeAt(i) < 0));
             }
         }
 

@@ -106,6 +106,9 @@ namespace C3DAutomation.Tests
             var sheetText = ((BlockTableRecord)layout.BlockTableRecordId.GetObject(OpenMode.ForRead)).Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).OfType<MText>().Select(m => m.Contents).ToList();
             Assert.Contains("MAIN ST", sheetText);
             Assert.Contains("C-101", sheetText);
+            // the scale cells take the requested scales when the attributes give none
+            Assert.Contains("1:500", sheetText);
+            Assert.Contains("1:50", sheetText);
 
             // no alignmentName: the one under the plan window; the plan window shows stations -51..201, the profile all of 0..300
             var labels = Ok("annotate_pp_sheet", new { sheetName = "C-101", planViewportHandle = (string)pp["planVpHandle"], profileViewportHandle = (string)pp["profileVpHandle"], stationInterval = 100 });
@@ -131,6 +134,8 @@ namespace C3DAutomation.Tests
             Assert.Equal(2, (int)r["attributesUpdated"]);
             var insert = (BlockReference)Get((string)r["blockHandle"]);
             Assert.Equal(Math.PI / 2, insert.Rotation, 9);
+            // The attributes turn with the block.
+            Assert.All(insert.AttributeCollection.Cast<ObjectId>(), id => Assert.Equal(Math.PI / 2, ((AttributeReference)id.GetObject(OpenMode.ForRead)).Rotation, 9));
             var values = insert.AttributeCollection.Select(id => (AttributeReference)id.GetObject(OpenMode.ForRead)).ToDictionary(a => a.Tag, a => a.TextString);
             Assert.Equal("C-101", values["SHEET_NO"]);
             Assert.Equal("MAIN ST PLAN AND PROFILE", values["TITLE"]);

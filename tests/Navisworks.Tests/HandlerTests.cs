@@ -104,6 +104,18 @@ namespace Navisworks.Tests
         }
 
         [Fact]
+        public void IsolateUnhidesAncestorsOfNestedItems()
+        {
+            bool Hidden(string text) => (bool)Call("search", "search_items", new { text })["items"]![0]!["isHidden"]!;
+            Call("model", "isolate_items", new { instanceIds = new[] { Beam } });
+            Assert.False(Hidden("Level 1"));
+            Assert.True(Hidden("Column C1"));
+            Call("clash", "isolate_clash", new { clashGuid = PipeClash() });
+            Assert.False(Hidden("Level 1"));
+            Assert.True(Hidden("Beam B1"));
+        }
+
+        [Fact]
         public void ViewpointsCreatedListedAndGoneTo()
         {
             Assert.False((bool)Call("model", "fit_to_selection")["success"]!);
@@ -194,6 +206,18 @@ namespace Navisworks.Tests
         }
 
         [Fact]
+        public void DryRunReplaceExpectsOnlyTheNewOffset()
+        {
+            try
+            {
+                Call("clearance", "preview_move", new { instanceId = Pipe, offset = new { dz = -1.5 } });
+                var dry = Call("clearance", "preview_move", new { instanceId = Pipe, offset = new { dz = 1 }, dryRun = true, replace = true });
+                Assert.Equal(2.2, (double)dry["boundingBoxAfterExpected"]!["max"]!["z"]!, 9);
+            }
+            finally { Call("clearance", "reset_transform", new { resetAll = true }); }
+        }
+
+        [Fact]
         public void BoundsAndClearanceScans()
         {
             Assert.Equal(1.2, (double)Call("geometry", "get_item_bounds", new { instanceId = Pipe })["bbox"]!["max"]!["z"]!, 9);
@@ -205,6 +229,13 @@ namespace Navisworks.Tests
             var move = Call("clearance", "check_move", new { instanceId = Duct2, offset = new { dy = -2 }, margin = 0 });
             Assert.Equal(new[] { "Column C1" }, Names(move, "candidates"));
             Assert.Contains("non-zero", (string)Call("clearance", "check_move", new { instanceId = Duct2, offset = new { dx = 0 } })["error"]!);
+        }
+
+        [Fact]
+        public void ScreeningACompositeSkipsItsOwnChildren()
+        {
+            var move = Call("clearance", "check_move", new { instanceId = "00000000-0000-0000-0000-000000000101", offset = new { dz = 0.1 }, margin = 0 });
+            Assert.Equal(new[] { "Duct D1", "Pipe P1" }, Names(move, "candidates"));
         }
 
         [Fact]

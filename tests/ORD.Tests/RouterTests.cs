@@ -92,7 +92,7 @@ namespace ORD.Tests
         public void ProfilesFromTerrainAndEdits()
         {
             var sample = Ok("sample_terrain_profile", new { alignmentName = "ML", terrainName = "EG", sampleIntervalM = 100 });
-            Assert.Equal(4, (int)sample["pointCount"]!);
+            Assert.Equal(5, (int)sample["pointCount"]!);
             Assert.Equal(98.945, (double)sample["points"]![0]!["elevation"]!);
 
             Ok("create_best_fit_profile", new { alignmentName = "ML", terrainName = "EG", newProfileName = "BF" });
@@ -123,6 +123,9 @@ namespace ORD.Tests
             Ok("edit_profile", new { alignmentName = "ML", proposedProfileName = "FG2", editAction = "balance_cut_fill" });
             Assert.Contains("Unknown editAction", (string)Call("edit_profile", new { alignmentName = "ML", editAction = "bend" })["message"]!);
             Assert.Contains("Cannot remove endpoint VPI", (string)Call("edit_profile", new { alignmentName = "ML", proposedProfileName = "FG", editAction = "remove_pvi", stationAt = 0 })["message"]!);
+            Ok("edit_profile", new { alignmentName = "ML", proposedProfileName = "FG", editAction = "minimize_cut", stationStart = 100, stationEnd = 200 });
+            var kept = Ok("get_profile_vpis", new { alignmentName = "ML", profileName = "FG" })["vpis"]!;
+            Assert.Equal(new[] { 1000.0, 1357.08 }, new[] { (double)kept.First()!["station"]!, (double)kept.Last()!["station"]! });
 
             Ok("delete_profile", new { alignmentName = "ML", profileName = "MF" });
             Assert.DoesNotContain("MF", Ok("list_profiles", new { alignmentName = "ML" })["profiles"]!.Select(p => (string)p["name"]!));
@@ -216,7 +219,7 @@ namespace ORD.Tests
         {
             var drawn = Ok("draw_alignment_offsets", new { alignmentName = "ML", offsets = new[] { new { offsetM = 3.5, side = "both", levelName = "Road", label = "ETW" } }, sampleIntervalM = 50 });
             Assert.Equal(2, (int)drawn["offsetsDrawn"]!);
-            Assert.Equal(8, (int)drawn["elements"]![0]!["pointCount"]!);
+            Assert.Equal(9, (int)drawn["elements"]![0]!["pointCount"]!);
             Assert.Equal(1, (int)Ok("draw_typical_section", new { alignmentName = "SR", sections = new[] { new { offsetM = 2, side = "right" } } })["offsetsDrawn"]!);
             var scan = Ok("scan_alignment_section", new { alignmentName = "ML", intervalM = 50, levelPattern = "Surv*" });
             Assert.Equal(12.0, (double)scan["stations"]![0]!["hits"]![0]!["offsetM"]!);
@@ -252,6 +255,11 @@ namespace ORD.Tests
             Assert.Equal(1.0, (double)check["flaggedPoints"]![0]!["nearestSurveyDist"]!);
             Assert.Equal("warn", (string)check["flaggedPoints"]![0]!["status"]!);
             Assert.False((bool)Call("check_alignment_offset_vs_survey", new { alignmentName = "ML", surveyLevelName = "None" })["success"]!);
+            // Far from the origin, as in a projected coordinate system: a fence 15 m right of a 14 m offset is not encroached.
+            Ok("create_alignment_from_polyline", new { name = "Far", points = new[] { new[] { 100000.0, 100000 }, new[] { 100100.0, 100000 } } });
+            Ok("create_level", new { levelName = "Edge" });
+            Ok("draw_polyline", new { points = new[] { new[] { 100000.0, 99985 }, new[] { 100050.0, 99985 }, new[] { 100100.0, 99985 } }, levelName = "Edge" });
+            Assert.Equal("WARN", (string)Ok("check_alignment_offset_vs_survey", new { alignmentName = "Far", offsetM = 14, side = "right", surveyLevelName = "Edge", toleranceM = 2, sampleIntervalM = 50 })["passFail"]!);
         }
 
         [Fact]

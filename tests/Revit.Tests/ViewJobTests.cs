@@ -56,6 +56,7 @@ namespace Revit.Tests
             Assert.Null(Doc.GetElement(new ElementId(duct))!.get_BoundingBox(Doc.GetElement(new ElementId(Plan)) as View));
             var categories = Ok("eee", "getstring1332", new { getstring519 = Plan, getstring711 = "DuctCurves" });
             Assert.False((bool)categories["categories"]![0]!["hidden"]!);
+            Assert.Equal("OST_DuctCurves", (string)Ok("eee", "getstring1332", new { getstring519 = Plan, getstring1185 = "ductcurves" })["categories"]![0]!["built_in"]!);
             Ok("eee", "getstring1333", new { getstring519 = copy, getstring711 = "DuctCurves", getstring1427 = false });
             Assert.True((bool)Ok("eee", "getstring1332", new { getstring519 = copy, getstring711 = "DuctCurves" })["categories"]![0]!["hidden"]!);
             long pipe = (long)Ok("eex", "getstring716", new { getstring298 = Level1, getstring302 = P(0, 0, 8), getstring303 = P(0, 12, 8) })["pipeId"]!;
@@ -102,6 +103,8 @@ namespace Revit.Tests
             // Hidden strings: the viewport type family name and the PDF file extension.
             Assert.Empty(Ok("eei", "getstring934")["types"]!);
             Assert.Equal("getstring1015Titlegetstring1016", (string)Call("eei", "getstring929", new { getstring986 = viewport, getstring654 = "Title" })["error"]!);
+            Assert.Equal($"getstring989{sheet}getstring301", (string)Call("eei", "getstring938", new { getstring986 = sheet })["error"]!);
+            Assert.NotNull(Doc.GetElement(new ElementId(sheet)));
             Ok("djq", "getstring938", new { getstring986 = viewport });
             Assert.Empty(Ok("eei", "getstring924", new { getstring942 = sheet })["getstring945"]!);
             string folder = Path.Combine(Path.GetTempPath(), "revit-tests", "pdf");
@@ -132,6 +135,19 @@ namespace Revit.Tests
             Ok("eel", "getstring537", new { getstring579 = angular });
             Assert.Equal(5, (int)Ok("eel", "getstring536")["count"]!);
             Assert.StartsWith("edw", (string)Call("eel", "getstring537", new { getstring579 = angular })["error"]!);
+        }
+
+        [Fact]
+        public void HorizontalGridDimensionAndDeletingANonDimension()
+        {
+            long top = Grid(0, 40, 30, 40), bottom = Grid(0, 0, 30, 0), middle = Grid(0, 20, 30, 20);
+            var grid = Ok("eel", "getstring532", new { getstring519 = Plan, getstring544 = "getstring591" });
+            Assert.Equal(new[] { bottom, middle, top }, grid["grids"]!.Select(g => (long)g["id"]!));
+            Assert.Equal(40.0, (double)Ok("eel", "getstring536", new { getstring519 = Plan })["dimensions"]![0]!["value"]!);
+
+            long wall = (long)Ok("eet", "createwall", new { getstring298 = Level1, getstring302 = P(0, 0), getstring303 = P(30, 0) })["wallId"]!;
+            Assert.Equal($"getstring559{wall}getstring560", (string)Call("eel", "getstring537", new { getstring579 = wall })["error"]!);
+            Assert.NotNull(Doc.GetElement(new ElementId(wall)));
         }
 
         [Fact]

@@ -60,6 +60,9 @@ namespace Rhino.Tests
             Assert.Equal(Math.PI, (double)Geo(made[11])["volume"]!, 9);
             Assert.Equal(2 * Math.PI * Math.PI * 2 * 0.25, (double)Geo(made[12])["volume"]!, 9);
             Assert.Contains("Unknown geometry type 'blob'", (string)Call("geometry", "create", new { type = "blob" })["error"]!);
+            var arc = Geo(Id(Call("geometry", "create", new { type = "arc", radius = 2.0, startAngle = 90.0, endAngle = 180.0 })));
+            Assert.Equal(0.0, (double)arc["start"]!["x"]!, 9);
+            Assert.Equal(-2.0, (double)arc["end"]!["x"]!, 9);
         }
 
         [Fact]
@@ -95,6 +98,9 @@ namespace Rhino.Tests
             var fil = Call("geometry", "fillet_edges", new { objectId = cube, radius = 1, edgeIndices = new[] { 0 } });
             Assert.Equal(1000 - (1 - Math.PI / 4) * 10, (double)Geo(Id(fil))["volume"]!, 9);
             Assert.Contains("positive", (string)Call("geometry", "fillet_edges", new { objectId = Id(fil), radius = 0 })["error"]!);
+            string s1 = Box(0, 0, 0, 2, 2, 2), s2 = Box(1, 1, 1, 2, 2, 2), edge = Line(P(0, 0, 9), P(3, 4, 9));
+            Assert.Contains("2 input object(s) consumed", (string)Call("geometry", "boolean", new { operation = "union", objectIds = new[] { s1, s2, edge } })["message"]!);
+            Assert.Equal(5.0, Num(Call("measure", "length", new { objectId = edge }), "length"), 9);
         }
 
         [Fact]
@@ -128,6 +134,13 @@ namespace Rhino.Tests
             var extended = Geo(Id(Call("curve", "extend", new { objectId = ex, length = 2, end = "both" })));
             Assert.Equal(14.0, (double)extended["length"]!, 9);
             Assert.Equal(-2.0, (double)extended["start"]!["x"]!, 9);
+
+            string f0 = Line(P(0, 0), P(10, 0)), f1 = Line(P(0, 8), P(10, 0));
+            var corner = Geo(Id(Call("curve", "fillet", new { objectId0 = f0, objectId1 = f1, radius = 1 })));
+            Assert.Equal(0.0, (double)corner["start"]!["x"]! + (double)corner["end"]!["x"]!, 9);
+            string j3 = Line(P(0, 5), P(1, 5)), j4 = Line(P(1, 5), P(2, 5)), box = Box(5, 5, 5);
+            Assert.True((bool)Call("curve", "join", new { objectIds = new[] { j3, j4, box } })["ok"]!);
+            Assert.Equal(24.0, Num(Call("measure", "volume", new { objectId = box }), "volume"), 9);
         }
 
         [Fact]
@@ -247,6 +260,9 @@ namespace Rhino.Tests
             Assert.True((bool)Call("command", "run_command", new { command = "_SelAll" })["ok"]!);
             Assert.Equal(3, (int)Call("selection", "get_selection")["count"]!);
             Assert.False((bool)Call("command", "run_command", new { command = "_Explode" })["ok"]!);
+            Call("cplane", "set_world", new { view = "bottom" });
+            Assert.Equal(-1.0, (double)Call("cplane", "get_cplane")["zAxis"]!["z"]!, 9);
+            Assert.Contains("valid plane", (string)Call("cplane", "set_3point", new { origin = P(0, 0), xPoint = P(1, 0), yPoint = P(2, 0) })["error"]!);
         }
 
         [Fact]
@@ -287,6 +303,7 @@ namespace Rhino.Tests
             Assert.Equal("G", (string)Call("groups", "list")["groups"]![0]!["name"]!);
             Call("groups", "ungroup", new { objectIds = new[] { a, b } });
             Assert.Equal(0, (int)Call("groups", "list")["count"]!);
+            Assert.Equal(2, (int)Call("groups", "ungroup", new { objectIds = new[] { a, b } })["removedFromGroups"]!);
             Assert.Contains("at least 2", (string)Call("groups", "create", new { objectIds = new[] { a } })["error"]!);
 
             Assert.True((bool)Call("materials", "create", new { name = "Oak", color = "#8B4513" })["ok"]!);
@@ -343,6 +360,9 @@ namespace Rhino.Tests
             Assert.Equal(5.0, Num(Call("measure", "length", new { objectId = (string)Call("objects", "get_objects")["objects"]![0]!["id"]! }), "length"), 9);
             Call("", "import", new { path = saved });
             Assert.Equal(24.0, Num(Call("measure", "volume", new { objectId = (string)Call("objects", "get_objects", new { geoType = "brep" })["objects"]![0]!["id"]! }), "volume"), 9);
+            string none = Path.Combine(dir, "none.json");
+            Assert.False((bool)Call("document", "export", new { path = none, objectIds = new[] { Guid.NewGuid().ToString() } })["success"]!);
+            Assert.False(File.Exists(none));
             Assert.Equal(3, (int)Call("document", "doc_info")["objectCount"]!);
             Assert.Contains("File not found", (string)Call("document", "import", new { path = Path.Combine(dir, "none") })["error"]!);
             Assert.Contains("quotes", (string)Call("document", "export", new { path = "a\"b" })["error"]!);

@@ -92,8 +92,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         { { "TinSurface", "AeccDbSurfaceTin" }, { "TinVolumeSurface", "AeccDbSurfaceTinVolume" }, { "Profile", "AeccDbVAlignment" }, { "ProfileView", "AeccDbProfileView" } };
         internal static RXClass Of(Type t)
         {
-            if (CivilNames.TryGetValue(t.Name, out var n)) return new RXClass(n);
-            return new RXClass((t.Namespace ?? "").StartsWith("Autodesk.Civil") ? "AeccDb" + t.Name : t.Namespace != null && t.Namespace.StartsWith("Autodesk.Aec") ? "AecDb" + t.Name : "AcDb" + t.Name);
+            if (CivilNames.TryGetValue(t.Name, out var n)) return new RXClass(n) { Type = t };
+            return new RXClass((t.Namespace ?? "").StartsWith("Autodesk.Civil") ? "AeccDb" + t.Name : t.Namespace != null && t.Namespace.StartsWith("Autodesk.Aec") ? "AecDb" + t.Name : "AcDb" + t.Name) { Type = t };
         }
     }
 
@@ -227,6 +227,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private AttributeCollection _attributes;
         public AttributeCollection AttributeCollection => _attributes ?? (_attributes = new AttributeCollection(this));
+        public Geometry.Vector3d Normal => Geometry.Vector3d.ZAxis;
     }
 
     /// <summary>The attributes of one block reference.</summary>
@@ -272,6 +273,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed partial class AttributeDefinition : AttributeText
     {
         public bool Invisible { get; set; }
+        public bool Constant { get; set; }
     }
 
     public sealed partial class AttributeReference : AttributeText
