@@ -44,7 +44,7 @@ namespace AlignmentExport
             return unit != LengthUnit.Meters;
         }
 
-        public static double ToMeters(double value, LengthUnit unit)
+        public static double MetersToDrawingUnits(double value, LengthUnit unit)
         {
             if (unit == LengthUnit.Feet) return value / 0.3048;
             if (unit == LengthUnit.UsSurveyFeet) return value / 0.3048006096;

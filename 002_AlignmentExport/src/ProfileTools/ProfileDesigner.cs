@@ -34,17 +34,17 @@ namespace ProfileTools
             if (string.IsNullOrEmpty(surfaceName))
                 return CreateProfileErrorResponse("surfaceName is required.");
 
-            // Every length input below goes through ToMeters with the drawing's detected unit, so
+            // Every length input below goes through MetersToDrawingUnits with the drawing's detected unit, so
             // the defaults (0.3, 0.5, 5.0, 30.0) are converted the same way as caller values.
             UnitDetector.LengthUnit unit = UnitDetector.GetLengthUnit(db);
-            double minOffset = UnitDetector.ToMeters(request.MinOffsetM ?? 0.3, unit);
+            double minOffset = UnitDetector.MetersToDrawingUnits(request.MinOffsetM ?? 0.3, unit);
 
             // A null maxOffset turns off the upper cover limit: no max envelope is sampled and no
             // above_max violation is reported.
             double? maxOffset;
             if (request.MaxOffsetM.HasValue)
             {
-                maxOffset = UnitDetector.ToMeters(request.MaxOffsetM.Value, unit);
+                maxOffset = UnitDetector.MetersToDrawingUnits(request.MaxOffsetM.Value, unit);
                 // A zero or negative max offset from the caller means "no upper limit", not an
                 // error.
                 if (maxOffset.Value <= 0.0)
@@ -54,19 +54,19 @@ namespace ProfileTools
             {
                 // With no max given, the band defaults to half a unit above the minimum. For
                 // example, min 0.3 gives max 0.8 before conversion.
-                maxOffset = minOffset + UnitDetector.ToMeters(0.5, unit);
+                maxOffset = minOffset + UnitDetector.MetersToDrawingUnits(0.5, unit);
             }
 
             // A caller interval is floored at 1.0 so the check loop cannot be asked for an
             // extremely dense spacing. The 200-sample floor further down can still make spacing
             // finer than this.
             double checkInterval = request.CheckIntervalM.HasValue
-                ? Math.Max(UnitDetector.ToMeters(request.CheckIntervalM.Value, unit), 1.0)
-                : UnitDetector.ToMeters(5.0, unit);
+                ? Math.Max(UnitDetector.MetersToDrawingUnits(request.CheckIntervalM.Value, unit), 1.0)
+                : UnitDetector.MetersToDrawingUnits(5.0, unit);
             double maxGrade = request.MaxGradePercent ?? 8.0;
             double kCrest = request.KCrest ?? 30.0;
             double kSag = request.KSag ?? 45.0;
-            double minCurveLength = UnitDetector.ToMeters(request.MinCurveLengthM ?? 30.0, unit);
+            double minCurveLength = UnitDetector.MetersToDrawingUnits(request.MinCurveLengthM ?? 30.0, unit);
 
             // Reached only when a usable max exists; an equal or inverted band would make every
             // station a violation.
