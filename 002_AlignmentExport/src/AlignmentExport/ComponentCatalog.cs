@@ -164,11 +164,11 @@ namespace AlignmentExport
                 return (from component in DefaultComponents
                         select Clone(component)).ToList();
             List<DefaultSettings> list = new List<DefaultSettings>();
-            foreach (JProperty item2 in json.Properties())
+            foreach (JProperty property in json.Properties())
             {
                 // Property values that are neither strings nor objects (numbers, arrays) are
                 // skipped without error.
-                JToken value = item2.Value;
+                JToken value = property.Value;
                 if (value == null)
                 {
                     continue;
@@ -179,7 +179,7 @@ namespace AlignmentExport
                 {
                     list.Add(new DefaultSettings
                     {
-                        Label = item2.Name,
+                        Label = property.Name,
                         Suffix = value.ToString(),
                         Notes = InferSubassembly(value.ToString()),
                         Side = "both",
@@ -193,33 +193,25 @@ namespace AlignmentExport
                 {
                     continue;
                 }
-                List<DefaultSettings> list2 = list;
-                DefaultSettings obj = new DefaultSettings();
-                string text = item2.Name;
-                obj.Label = text;
-                DefaultSettings obj2 = obj;
-                JToken jToken = jObject["element"];
+                DefaultSettings entry = new DefaultSettings();
+                entry.Label = property.Name;
+                JToken elementToken = jObject["element"];
                 // "element" takes precedence over "Element". If both are missing, the suffix is
                 // "Unknown".
-                text = jToken != null ? jToken.ToString() : (jObject["Element"]?.ToString() ?? "Unknown");
-                obj2.Suffix = text;
-                DefaultSettings obj3 = obj;
-                JToken jToken2 = jObject["subassemblyCode"];
+                entry.Suffix = elementToken != null ? elementToken.ToString() : (jObject["Element"]?.ToString() ?? "Unknown");
+                JToken subassemblyToken = jObject["subassemblyCode"];
                 // "subassemblyCode" takes precedence over "subassembly". If both are missing,
                 // Notes is empty rather than inferred.
-                text = jToken2 != null ? jToken2.ToString() : (jObject["subassembly"]?.ToString() ?? "");
-                obj3.Notes = text;
-                obj.Side = jObject["side"]?.ToString() ?? "both";
-                obj.Mode = jObject["targetType"]?.ToString() ?? "none";
-                DefaultSettings obj4 = obj;
-                JToken jToken3 = jObject["ignore"];
-                obj4.Enabled = (jToken3 != null) && jToken3.Value<bool>();
-                DefaultSettings obj5 = obj;
-                JToken jToken4 = jObject["orderHint"];
+                entry.Notes = subassemblyToken != null ? subassemblyToken.ToString() : (jObject["subassembly"]?.ToString() ?? "");
+                entry.Side = jObject["side"]?.ToString() ?? "both";
+                entry.Mode = jObject["targetType"]?.ToString() ?? "none";
+                JToken ignoreToken = jObject["ignore"];
+                entry.Enabled = (ignoreToken != null) && ignoreToken.Value<bool>();
+                JToken orderHintToken = jObject["orderHint"];
                 // A missing "orderHint" sorts at 50, level with the retaining-wall default.
                 // Value<int>() throws if the token is not convertible.
-                obj5.Priority = ((jToken4 != null) ? jToken4.Value<int>() : 50);
-                list2.Add(obj);
+                entry.Priority = ((orderHintToken != null) ? orderHintToken.Value<int>() : 50);
+                list.Add(entry);
             }
             // If every property was skipped, the caller still gets the defaults rather than an
             // empty list.
@@ -268,24 +260,24 @@ namespace AlignmentExport
                 // The first piece must be a prefix. Later pieces must appear in order, each
                 // searched after the end of the previous one. The last piece is not tied to the
                 // end of the name, so "C-ROAD-*-N" also matches "C-ROAD-X-NORTH".
-                string[] array = pattern.Split('*');
-                if (!layer.StartsWith(array[0], StringComparison.OrdinalIgnoreCase))
+                string[] pieces = pattern.Split('*');
+                if (!layer.StartsWith(pieces[0], StringComparison.OrdinalIgnoreCase))
                 {
                     return false;
                 }
-                string text = layer.Substring(array[0].Length);
-                for (int i = 1; i < array.Length; i++)
+                string rest = layer.Substring(pieces[0].Length);
+                for (int i = 1; i < pieces.Length; i++)
                 {
-                    string text2 = array[i];
+                    string piece = pieces[i];
                     // Empty pieces come from leading, trailing or doubled '*' and match anything.
-                    if (!string.IsNullOrEmpty(text2))
+                    if (!string.IsNullOrEmpty(piece))
                     {
-                        int num = text.IndexOf(text2, StringComparison.OrdinalIgnoreCase);
-                        if (num < 0)
+                        int index = rest.IndexOf(piece, StringComparison.OrdinalIgnoreCase);
+                        if (index < 0)
                         {
                             return false;
                         }
-                        text = text.Substring(num + text2.Length);
+                        rest = rest.Substring(index + piece.Length);
                     }
                 }
                 return true;

@@ -187,16 +187,16 @@ namespace ProfileTools
 			{
 				using (BlockTableRecord blockTableRecord = (BlockTableRecord)transaction.GetObject(((SymbolTable)blockTable)[BlockTableRecord.ModelSpace], OpenMode.ForRead))
 				{
-					foreach (ObjectId item2 in blockTableRecord)
+					foreach (ObjectId entityId in blockTableRecord)
 					{
-						if (!(item2.ObjectClass.Name != "AeccDbAlignment"))
+						if (!(entityId.ObjectClass.Name != "AeccDbAlignment"))
 						{
 							try
 							{
-								Alignment alignment2 = transaction.GetObject(item2, OpenMode.ForRead) as Alignment;
-								if (alignment2 != null && string.Equals(alignment2.Name, name, StringComparison.OrdinalIgnoreCase))
+								Alignment alignment = transaction.GetObject(entityId, OpenMode.ForRead) as Alignment;
+								if (alignment != null && string.Equals(alignment.Name, name, StringComparison.OrdinalIgnoreCase))
 								{
-									return item2;
+									return entityId;
 								}
 							}
 							catch
