@@ -16,18 +16,13 @@ namespace AlignmentExport
         /// </summary>
         private static string BuildStepJson(string step, string[] dependsOn, string[] produces, object payload)
         {
-            JObject result = new JObject { ["success"] = (JToken)true, ["step"] = (JToken)step };
-            JObject target = result;
-            string dependsOnKey = "dependsOn";
-            target[dependsOnKey] = new JArray((object[])dependsOn);
-            JObject producesTarget = result;
-            string producesKey = "produces";
-            producesTarget[producesKey] = new JArray((object[])(produces ?? Array.Empty<string>()));
-            target = result;
+            JObject result = new JObject { ["success"] = true, ["step"] = step };
+            result["dependsOn"] = new JArray((object[])dependsOn);
+            result["produces"] = new JArray((object[])(produces ?? Array.Empty<string>()));
             // Payload properties are copied after the fixed keys, so a payload member named
             // "step", "success", "dependsOn" or "produces" replaces the value set above.
-            foreach (var property in JObject.FromObject(payload).Properties()) target[property.Name] = property.Value;
-            return ((JToken)(object)target).ToString(Formatting.Indented, Array.Empty<JsonConverter>());
+            foreach (var property in JObject.FromObject(payload).Properties()) result[property.Name] = property.Value;
+            return result.ToString(Formatting.Indented);
         }
 
         /// <summary>
