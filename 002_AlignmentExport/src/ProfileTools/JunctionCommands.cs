@@ -198,7 +198,7 @@ namespace ProfileTools
                             }
 
                             var patched = JunctionStore.CollectInvalidatedIds(scene, impacted, false);
-                            erased.AddRange(EraseIds2(tr, db, scene, patched));
+                            erased.AddRange(EraseIds(tr, db, scene, patched));
                             foreach (string id0 in patched)
                             {
                                 string step = JunctionStore.FindElementById(scene["elements"] as JArray, id0)?["step"]?.ToString();
@@ -223,7 +223,7 @@ namespace ProfileTools
                             // pass false, so the two can collect different dependent sets; only
                             // removal marks elements removed.
                             var cascade = JunctionStore.CollectInvalidatedIds(scene, plan, true);
-                            erased.AddRange(EraseIds2(tr, db, scene, cascade));
+                            erased.AddRange(EraseIds(tr, db, scene, cascade));
                             JunctionStore.MarkElementsRemoved(scene, cascade);
                             results.Add(new { op = opName, erasedIds = plan.ToArray(), cascade = cascade.ToArray(), erasedTotal = erased.Count });
                             break;
@@ -235,7 +235,7 @@ namespace ProfileTools
                             List<string> plan = ResolveTargets(scene, jo, body, out string redrawMsg);
                             if (plan.Count == 0) { results.Add(new { op = opName, success = false, message = redrawMsg }); break; }
                             var affected = JunctionStore.CollectInvalidatedIds(scene, plan, false);
-                            erased.AddRange(EraseIds2(tr, db, scene, affected));
+                            erased.AddRange(EraseIds(tr, db, scene, affected));
                             // Reset after erase so the redrawn steps see these elements as planned
                             // and rewrite their handles through UpsertElements.
                             JunctionStore.ResetElementsToPlanned(scene, affected);
@@ -496,7 +496,7 @@ namespace ProfileTools
             return pattern == id;
         }
 
-        private static List<string> EraseIds2(Transaction tr, Database db, JObject scene, IEnumerable<string> ids)
+        private static List<string> EraseIds(Transaction tr, Database db, JObject scene, IEnumerable<string> ids)
         {
             var list = JunctionStore.CollectHandles(scene, ids);
             var cascade = new List<string>();
