@@ -17,7 +17,7 @@ namespace AlignmentExport
         /// viewport on the sheet, then writes the view back in the layout, each in its own
         /// transaction.
         /// </summary>
-        public static string SetViewportView(Document doc, Database db, CommandRequest2 request)
+        public static string SetViewportView(Document doc, Database db, PipeRequest request)
         {
             // The sheet name is sanitized before use, so a name containing characters such as ':'
             // or '/' reaches the layout lookups with those replaced by '_'.

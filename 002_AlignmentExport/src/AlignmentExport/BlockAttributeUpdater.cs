@@ -11,7 +11,7 @@ namespace AlignmentExport
     /// </summary>
     internal static class BlockAttributeUpdater
     {
-        public static string UpdateBlockAttributes(Transaction tr, Database db, CommandRequest2 request)
+        public static string UpdateBlockAttributes(Transaction tr, Database db, PipeRequest request)
         {
             string layoutName = request.SheetName?.Trim();
             DBDictionary layouts = (DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead);
@@ -153,7 +153,7 @@ namespace AlignmentExport
             return JsonConvert.SerializeObject(new BlockAttributeResult<bool, string, string, string, string, int, bool, bool>(true, "update_block_attributes", layoutName, blockRef.Handle.ToString(), blockName, updatedCount, request.Rotation.HasValue, attributesCreated));
         }
 
-        private static string GetAttributeValue(CommandRequest2 request, string tag)
+        private static string GetAttributeValue(PipeRequest request, string tag)
         {
             // Looks up the tag as written, then upper-cased, as a fallback for requests keyed in
             // upper case.

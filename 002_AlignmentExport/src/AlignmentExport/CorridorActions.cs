@@ -19,7 +19,7 @@ namespace AlignmentExport
     /// </summary>
     public static class CorridorActions
     {
-        public static string ExecuteCorridorAction(Transaction tx, Database db, CommandRequest2 q)
+        public static string ExecuteCorridorAction(Transaction tx, Database db, PipeRequest q)
         {
             // Actions are matched after trimming and lower-casing, so " List_Alignments " is
             // accepted.
@@ -139,7 +139,7 @@ namespace AlignmentExport
             });
         }
 
-        private static string CreateCorridor(Transaction tx, Database db, CommandRequest2 q)
+        private static string CreateCorridor(Transaction tx, Database db, PipeRequest q)
         {
             List<string> errors = new List<string>();
             if (string.IsNullOrWhiteSpace(q.AlignmentName))
@@ -604,7 +604,7 @@ namespace AlignmentExport
         // Region target assignment
         // ---------------------------
 
-        private static string AssignTargets(Transaction tx, Database db, CommandRequest2 q)
+        private static string AssignTargets(Transaction tx, Database db, PipeRequest q)
         {
             if (string.IsNullOrWhiteSpace(q.CorridorName))
             {
@@ -645,7 +645,7 @@ namespace AlignmentExport
             });
         }
 
-        private static string ListRegionTargets(Transaction tx, Database db, CommandRequest2 q)
+        private static string ListRegionTargets(Transaction tx, Database db, PipeRequest q)
         {
             if (string.IsNullOrWhiteSpace(q.CorridorName))
             {
@@ -753,7 +753,7 @@ namespace AlignmentExport
             }
         }
 
-        private static string ListCorridorRegions(Transaction tx, Database db, CommandRequest2 q)
+        private static string ListCorridorRegions(Transaction tx, Database db, PipeRequest q)
         {
             if (string.IsNullOrWhiteSpace(q.CorridorName))
             {

@@ -8,7 +8,7 @@ namespace AlignmentExport {
         /// Curb ramp pass-through into draw_detailed_t_intersection.
         /// Merges curbRamps (or pedRamps) payload and runs the detailed worker with step draw_curb_ramps.
         /// </summary>
-        public static string DrawCurbRamps(Document doc, Database db, CommandRequest2 request) {
+        public static string DrawCurbRamps(Document doc, Database db, PipeRequest request) {
             var payload = request.GetRawJson() != null ? JObject.Parse(request.GetRawJson()) : new JObject();
             if (request.Data != null) {
                 payload.Merge(request.Data, new JsonMergeSettings {
@@ -54,7 +54,7 @@ namespace AlignmentExport {
             // These are set after merging, so they always override values sent by the caller.
             payload["step"] = "draw_curb_ramps";
             payload["drawPedRamps"] = true;
-            var sub = new CommandRequest2 { Action = "draw_detailed_t_intersection" };
+            var sub = new PipeRequest { Action = "draw_detailed_t_intersection" };
             sub.SetRawJson(payload.ToString());
             return ApproachFillets.RunStep(doc, db, sub);
         }

@@ -25,7 +25,7 @@ namespace AlignmentExport
     {
         // Thread-static: each concurrent worker has its own parsed request.
         [ThreadStatic]
-        static CommandRequest2 _commandData;
+        static PipeRequest _commandData;
 
         public static string Dispatch(Document doc, string jsonParams)
         {
@@ -35,10 +35,10 @@ namespace AlignmentExport
 
             PipeListener.Log("DirectDispatch: " + jsonParams?.Length + " chars");
 
-            CommandRequest2 requestData;
+            PipeRequest requestData;
             try
             {
-                requestData = CommandRequest2.FromJson(jsonParams);
+                requestData = PipeRequest.FromJson(jsonParams);
             }
             catch (System.Exception ex)
             {

@@ -86,9 +86,9 @@ namespace AlignmentExport
                     return;
                 }
 
-                // Routing checks the CommandRequest2 flags first, in this order. A request
+                // Routing checks the PipeRequest flags first, in this order. A request
                 // matching more than one flag is handled by the first branch that matches.
-                var request = CommandRequest2.FromJson(json);
+                var request = PipeRequest.FromJson(json);
                 PipeListener.Log($"Parsed request: IsPing={request.IsPing}, IsListAlignments={request.IsListAlignments}");
 
                 if (request.IsPing)
@@ -141,7 +141,7 @@ namespace AlignmentExport
                 else
                 {
                     // The same JSON is parsed a second time as an ActionRequest, but only when no
-                    // CommandRequest2 flag matched.
+                    // PipeRequest flag matched.
                     var pipeRequest = ActionRequest.FromJson(json);
                     if (pipeRequest.IsListNetworks || pipeRequest.IsListParts || pipeRequest.IsGetNetworkParts
                         || pipeRequest.IsCreateNetwork || pipeRequest.IsCreateNetworkFromObject || pipeRequest.IsAddStructure
@@ -423,7 +423,7 @@ namespace AlignmentExport
             return result ?? SerializeError("No result from add_surfaces_to_profile_view.");
         }
 
-        private string SerializeCreateProposedProfileResult(CommandRequest2 request, CancellationToken cancellationToken)
+        private string SerializeCreateProposedProfileResult(PipeRequest request, CancellationToken cancellationToken)
         {
             string result = null;
             Exception exception = null;
@@ -531,7 +531,7 @@ namespace AlignmentExport
             return result ?? SerializeError("No result from list_profile_styles.");
         }
 
-        private string SerializeAddVerticalCurvesResult(CommandRequest2 request, CancellationToken cancellationToken)
+        private string SerializeAddVerticalCurvesResult(PipeRequest request, CancellationToken cancellationToken)
         {
             string result = null;
             Exception exception = null;
@@ -570,7 +570,7 @@ namespace AlignmentExport
             return result ?? SerializeError("No result from add_vertical_curves.");
         }
 
-        private string SerializeSetProfileViewStyleResult(CommandRequest2 request, CancellationToken cancellationToken)
+        private string SerializeSetProfileViewStyleResult(PipeRequest request, CancellationToken cancellationToken)
         {
             string result = null;
             Exception exception = null;
@@ -605,7 +605,7 @@ namespace AlignmentExport
             return result ?? SerializeError("No result from set_profile_view_style.");
         }
 
-        private string SerializeApplyProfileViewBandSetResult(CommandRequest2 request, CancellationToken cancellationToken)
+        private string SerializeApplyProfileViewBandSetResult(PipeRequest request, CancellationToken cancellationToken)
         {
             string result = null;
             Exception exception = null;
@@ -640,7 +640,7 @@ namespace AlignmentExport
             return result ?? SerializeError("No result from apply_profile_view_band_set.");
         }
 
-        private string SerializeSetProfileViewStationLimitsResult(CommandRequest2 request, CancellationToken cancellationToken)
+        private string SerializeSetProfileViewStationLimitsResult(PipeRequest request, CancellationToken cancellationToken)
         {
             string result = null;
             Exception exception = null;
@@ -675,7 +675,7 @@ namespace AlignmentExport
             return result ?? SerializeError("No result from set_profile_view_station_limits.");
         }
 
-        private string SerializeSetProfileViewGridResult(CommandRequest2 request, CancellationToken cancellationToken)
+        private string SerializeSetProfileViewGridResult(PipeRequest request, CancellationToken cancellationToken)
         {
             string result = null;
             Exception exception = null;
@@ -710,7 +710,7 @@ namespace AlignmentExport
             return result ?? SerializeError("No result from set_profile_view_grid.");
         }
 
-        private string SerializeEditProfileResult(CommandRequest2 request, CancellationToken cancellationToken)
+        private string SerializeEditProfileResult(PipeRequest request, CancellationToken cancellationToken)
         {
             string result = null;
             Exception exception = null;
@@ -749,7 +749,7 @@ namespace AlignmentExport
             return result ?? SerializeError("No result from edit_profile.");
         }
 
-        private string SerializeSetProfileStyleResult(CommandRequest2 request, CancellationToken cancellationToken)
+        private string SerializeSetProfileStyleResult(PipeRequest request, CancellationToken cancellationToken)
         {
             string result = null;
             Exception exception = null;
@@ -785,7 +785,7 @@ namespace AlignmentExport
         }
 
 
-        private string SerializeConsolidateProfilesResult(CommandRequest2 request, CancellationToken cancellationToken)
+        private string SerializeConsolidateProfilesResult(PipeRequest request, CancellationToken cancellationToken)
         {
             string result = null;
             Exception exception = null;
@@ -820,7 +820,7 @@ namespace AlignmentExport
             return result ?? SerializeError("No result from consolidate_profiles.");
         }
 
-        private string SerializeSetProfileLabelSetStyleResult(CommandRequest2 request, CancellationToken cancellationToken)
+        private string SerializeSetProfileLabelSetStyleResult(PipeRequest request, CancellationToken cancellationToken)
         {
             string result = null;
             Exception exception = null;
@@ -855,7 +855,7 @@ namespace AlignmentExport
             return result ?? SerializeError("No result from set_profile_label_set_style.");
         }
 
-        private string SerializeManageSubassembliesResult(CommandRequest2 request, CancellationToken cancellationToken)
+        private string SerializeManageSubassembliesResult(PipeRequest request, CancellationToken cancellationToken)
         {
             string result = null;
             Exception exception = null;
@@ -890,7 +890,7 @@ namespace AlignmentExport
             return result ?? SerializeError("No result from manage_subassemblies.");
         }
 
-        private string SerializeCorridorWizardResult(CommandRequest2 request, CancellationToken cancellationToken)
+        private string SerializeCorridorWizardResult(PipeRequest request, CancellationToken cancellationToken)
         {
             string result = null;
             Exception exception = null;
@@ -1230,7 +1230,7 @@ namespace AlignmentExport
             return result ?? SerializeError("No result from clear_mitigation_options.");
         }
 
-        private string SerializeListProfilesResult(CommandRequest2 request, CancellationToken cancellationToken)
+        private string SerializeListProfilesResult(PipeRequest request, CancellationToken cancellationToken)
         {
             string result = null;
             Exception exception = null;
@@ -1265,7 +1265,7 @@ namespace AlignmentExport
             return result ?? SerializeError("No result from list_profiles.");
         }
 
-        private string SerializeCheckProfileTieinsResult(CommandRequest2 request, CancellationToken cancellationToken)
+        private string SerializeCheckProfileTieinsResult(PipeRequest request, CancellationToken cancellationToken)
         {
             string result = null;
             Exception exception = null;
@@ -1501,12 +1501,12 @@ namespace AlignmentExport
 
             try
             {
-                CommandRequest2 request;
+                PipeRequest request;
                 try
                 {
                     // A request that cannot be parsed here is not an error. It just means this
                     // path does not apply.
-                    request = CommandRequest2.FromJson(requestJson);
+                    request = PipeRequest.FromJson(requestJson);
                 }
                 catch
                 {

@@ -47,7 +47,7 @@ namespace AlignmentExport
         public static object SetViewportDirect(
             Document doc,
             Database targetDatabase,
-            CommandRequest2 request)
+            PipeRequest request)
         {
             string sheetName = ResolveSheetId(request.SheetName);
             RequireSheetExists(targetDatabase, sheetName);

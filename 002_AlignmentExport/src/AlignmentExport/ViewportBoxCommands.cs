@@ -12,7 +12,7 @@ namespace AlignmentExport
         /// Handles zoom_viewport_to_box: fits the viewport to a drawn box, optionally anchoring on
         /// an alignment named by the request or by the box.
         /// </summary>
-        public static string ZoomViewportToBox(Document doc, Database db, CommandRequest2 request)
+        public static string ZoomViewportToBox(Document doc, Database db, PipeRequest request)
         {
             string sheetName = CadHelpers.SanitizeFileName(request.SheetName ?? throw new ArgumentException("sheetName required"));
             string viewportHandle = request.ViewportHandle

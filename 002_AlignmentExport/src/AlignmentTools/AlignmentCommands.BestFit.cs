@@ -16,7 +16,7 @@ namespace AlignmentTools {
         /// drawing. Every snap, split and tangent-point move is logged to the returned deformations
         /// list; failures in optional steps are logged rather than thrown.
         /// </summary>
-        public static string CreateBestFitAlignment(Transaction a, Database b, CommandRequest2 c) {
+        public static string CreateBestFitAlignment(Transaction a, Database b, PipeRequest c) {
             string d = c.Data?["alignmentName"]?.Value<string>() ?? throw new Exception("alignmentName required.");
             string e = c.Data?["referenceAlignment"]?.Value<string>();
             string f = c.Data?["layer"]?.Value<string>() ?? "C-ROAD-CNTR";

@@ -13,7 +13,7 @@ namespace AlignmentTools
     internal static partial class AlignmentCommands
     {
         // --- List Alignment Geometry (returns actual radii for curves) ---
-        public static string GetAlignmentGeometry(Transaction tr, Database db, CommandRequest2 cmd)
+        public static string GetAlignmentGeometry(Transaction tr, Database db, PipeRequest cmd)
         {
             string name = cmd.Data?["alignmentName"]?.Value<string>() ?? cmd.AlignmentName
                 ?? throw new Exception("alignmentName required.");
@@ -534,7 +534,7 @@ namespace AlignmentTools
                 tr.AddNewlyCreatedDBObject(rec,true);
             }
         }
-        private static List<(bool IsCurve, int Start, int End, double Radius)> ParseSegments(CommandRequest2 cmd)
+        private static List<(bool IsCurve, int Start, int End, double Radius)> ParseSegments(PipeRequest cmd)
         {
             // The list is taken from serverSegments, then segments, first in Data, then in the raw
             // JSON. An unparseable raw body is ignored.
@@ -565,7 +565,7 @@ namespace AlignmentTools
             // Null rather than an empty list means no segments were given.
             return segs.Count>0?segs:null;
         }
-        private static List<(double X,double Y,double Z)> ParseSimplifiedVertices(CommandRequest2 cmd)
+        private static List<(double X,double Y,double Z)> ParseSimplifiedVertices(PipeRequest cmd)
         {
             var arr=cmd.Data?["serverSimplifiedVertices"] as JArray;
             // Fewer than two vertices is treated as no input and gives null. Missing coordinates

@@ -225,7 +225,7 @@ namespace AlignmentTools
         // Station/offset queries and alignment listing
         // ------------------------------------------------------------------
 
-        public static string GetStationOffsets(Transaction a, Database b, CommandRequest2 c)
+        public static string GetStationOffsets(Transaction a, Database b, PipeRequest c)
         {
             var aln = FindAlignmentByName(a, b, c.AlignmentName) ?? throw new Exception($"Alignment '{c.AlignmentName}' not found.");
             // A points array takes precedence. A single x/y pair is read only when no points were
@@ -257,7 +257,7 @@ namespace AlignmentTools
                             alignment = aln.Name, results });
         }
 
-        public static string GetPointsAtStations(Transaction a, Database b, CommandRequest2 c)
+        public static string GetPointsAtStations(Transaction a, Database b, PipeRequest c)
         {
             var aln = FindAlignmentByName(a, b, c.AlignmentName) ?? throw new Exception($"Alignment '{c.AlignmentName}' not found.");
             var qs = c.Data?["queries"] as JArray;
@@ -295,7 +295,7 @@ namespace AlignmentTools
                             alignment = aln.Name, results });
         }
 
-        public static string ListAlignments(Transaction a, Database b, CommandRequest2 c)
+        public static string ListAlignments(Transaction a, Database b, PipeRequest c)
         {
             var results = new List<object>();
             using (var bt = (BlockTable)a.GetObject(b.BlockTableId, OpenMode.ForRead))

@@ -22,7 +22,7 @@ namespace ProfileTools
     public static class AssemblyEditor
     {
         public static string ExecuteAction(
-            Transaction tr, Database db, CommandRequest2 request)
+            Transaction tr, Database db, PipeRequest request)
         {
             string action = (request.Action ?? string.Empty).Trim()
                 .ToLowerInvariant();
@@ -45,7 +45,7 @@ namespace ProfileTools
         // ================ list_assembly_subassemblies ================
 
         private static string ListSubassemblies(
-            Transaction tr, Database db, CommandRequest2 request)
+            Transaction tr, Database db, PipeRequest request)
         {
             string assemblyName = request.Data?["assemblyName"]
                 ?.Value<string>()?.Trim();
@@ -79,7 +79,7 @@ namespace ProfileTools
         // ================ add_subassembly ================
 
         private static string AddSubassembly(
-            Transaction tr, Database db, CommandRequest2 request)
+            Transaction tr, Database db, PipeRequest request)
         {
             string assemblyName = request.Data?["assemblyName"]
                 ?.Value<string>()?.Trim();
@@ -324,7 +324,7 @@ namespace ProfileTools
         // ================ remove_subassembly ================
 
         private static string RemoveSubassembly(
-            Transaction tr, Database db, CommandRequest2 request)
+            Transaction tr, Database db, PipeRequest request)
         {
             string assemblyName = request.Data?["assemblyName"]
                 ?.Value<string>()?.Trim();
@@ -432,7 +432,7 @@ namespace ProfileTools
         // ================ set_subassembly_param ================
 
         private static string SetSubassemblyParam(
-            Transaction tr, Database db, CommandRequest2 request)
+            Transaction tr, Database db, PipeRequest request)
         {
             // The handle key wins over subassemblyId only when it is present. An empty string
             // there is still a non-null value and blocks the fallback.

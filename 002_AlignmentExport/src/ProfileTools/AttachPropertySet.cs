@@ -19,7 +19,7 @@ namespace ProfileTools
         /// <summary>
         /// Attach a custom property set (by set definition name) to elements.
         /// </summary>
-        public static string AttachToEntities(Transaction tr, Database db, CommandRequest2 req)
+        public static string AttachToEntities(Transaction tr, Database db, PipeRequest req)
         {
             if (string.IsNullOrWhiteSpace(req.SetName))
                 return HandleConverter.Error("'setName' is required.");

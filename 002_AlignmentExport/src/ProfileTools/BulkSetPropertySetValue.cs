@@ -19,7 +19,7 @@ namespace ProfileTools
         /// {"updates":[{"handle":"A","setName":"X","paramName":"Y","value":42},...]}
         /// or top-level "handles"/"setName"/"paramName"/"value" if all entities share the same property.
         /// </summary>
-        public static string ApplyUpdates(Transaction tr, Database db, CommandRequest2 req)
+        public static string ApplyUpdates(Transaction tr, Database db, PipeRequest req)
         {
             // An empty item list is the only case that returns an error instead of a per-handle
             // report.
@@ -93,7 +93,7 @@ namespace ProfileTools
         /// Precedence: an "updates" array wins over top-level handles, which win over a single
         /// top-level handle; anything else gives an empty list.
         /// </summary>
-        private static List<BulkUpdateItem> CollectItems(CommandRequest2 req)
+        private static List<BulkUpdateItem> CollectItems(PipeRequest req)
         {
             var list = new List<BulkUpdateItem>();
             var arr = req.Data?["updates"] as JArray;

@@ -54,7 +54,7 @@ namespace ProfileTools
         /// maxResults defaults to 500. Points that fail to load or don't match are not counted, so
         /// the limit caps returned points, not scanned ones.
         /// </summary>
-        public static string ListCogoPoints(Transaction tr, Database db, CommandRequest2 req)
+        public static string ListCogoPoints(Transaction tr, Database db, PipeRequest req)
         {
             var args = req.Data;
             string? descFilter = (string?)args?["descriptionFilter"];
@@ -158,7 +158,7 @@ namespace ProfileTools
         // description|rawDescription?, pointNumber|number? }, ...].
         // `pointNumber` is optional; omitting it lets Civil 3D pick the next
         // free number (Civil will reject manually-set numbers that collide).
-        public static string CreateCogoPoint(Transaction tr, Database db, CommandRequest2 req)
+        public static string CreateCogoPoint(Transaction tr, Database db, PipeRequest req)
         {
             var civilDoc = CivilDocument.GetCivilDocument(db);
             var requestedPts = GetCreateCogoPointPoints(req.Data);
@@ -236,7 +236,7 @@ namespace ProfileTools
         // ==================== project_cogo_to_profile ====================
         // Native Civil 3D Project Objects to Profile View: AECCPROJECTOBJECTSTOPROF on existing
         // COGO selections.
-        public static string ProjectCogoToProfile(Autodesk.AutoCAD.ApplicationServices.Document doc, Database db, CommandRequest2 req)
+        public static string ProjectCogoToProfile(Autodesk.AutoCAD.ApplicationServices.Document doc, Database db, PipeRequest req)
         {
             if (doc == null)
                 throw new System.Exception("No active document.");
@@ -538,7 +538,7 @@ namespace ProfileTools
             public string NameFragment;
         }
 
-        private static List<string> CollectAlignmentNames(CommandRequest2 req, JObject args)
+        private static List<string> CollectAlignmentNames(PipeRequest req, JObject args)
         {
             var names = new List<string>();
             if (req.AlignmentNames != null)
@@ -1330,7 +1330,7 @@ namespace ProfileTools
         /// Reuses an existing group with the same name, ignoring case, or adds a new one. Its query
         /// is then rewritten, and the request never fails because a group already exists.
         /// </summary>
-        public static string CreatePointGroup(Transaction tr, Database db, CommandRequest2 req)
+        public static string CreatePointGroup(Transaction tr, Database db, PipeRequest req)
         {
             var args = req.Data;
             string? groupNameArg = (string?)args?["name"] ?? (string?)args?["groupName"];
@@ -1425,7 +1425,7 @@ namespace ProfileTools
                 querySet });
         }
 
-        public static string GetPointGroup(Transaction tr, Database db, CommandRequest2 req)
+        public static string GetPointGroup(Transaction tr, Database db, PipeRequest req)
         {
             var args = req.Data;
             string? pgNameArg = (string?)args?["name"];
@@ -1449,7 +1449,7 @@ namespace ProfileTools
             throw new System.Exception($"Point group '{pgName}' not found.");
         }
 
-        public static string ListPointGroups(Transaction tr, Database db, CommandRequest2 req)
+        public static string ListPointGroups(Transaction tr, Database db, PipeRequest req)
         {
             var civilDoc = CivilDocument.GetCivilDocument(db);
             var groups = new List<object?>();

@@ -20,7 +20,7 @@ namespace ProfileTools
     /// </summary>
     internal static class CreatePropertySetDefinition
     {
-        public static string CreateDefinition(Transaction tr, Database db, CommandRequest2 req)
+        public static string CreateDefinition(Transaction tr, Database db, PipeRequest req)
         {
             if (string.IsNullOrWhiteSpace(req.SetName))
                 return HandleConverter.Error("'setName' is required.");

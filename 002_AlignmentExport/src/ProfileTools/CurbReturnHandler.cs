@@ -10,7 +10,7 @@ namespace ProfileTools
 {
     internal static class CurbReturnHandler
     {
-        public static string SolveCurbReturnJson(CommandRequest2 commandBatch)
+        public static string SolveCurbReturnJson(PipeRequest commandBatch)
         {
             // Parsed Data wins; raw JSON is parsed only when Data is null, and missing raw text
             // becomes an empty object so every lookup below falls through to its failure reply.

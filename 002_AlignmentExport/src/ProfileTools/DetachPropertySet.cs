@@ -12,7 +12,7 @@ namespace ProfileTools
     /// </summary>
     internal static class DetachPropertySet
     {
-        public static string DetachFromEntities(Transaction tr, Database db, CommandRequest2 req)
+        public static string DetachFromEntities(Transaction tr, Database db, PipeRequest req)
         {
             if (string.IsNullOrWhiteSpace(req.SetName))
                 return HandleConverter.Error("'setName' is required.");

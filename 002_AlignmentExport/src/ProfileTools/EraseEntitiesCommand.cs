@@ -16,7 +16,7 @@ namespace ProfileTools;
 /// </summary>
 internal static class EraseEntitiesCommand
 {
-    public static string Execute(Document doc, Database db, CommandRequest2 cmd)
+    public static string Execute(Document doc, Database db, PipeRequest cmd)
     {
         // A missing request body parses as an empty object, so the call ends in the "handles[]
         // required" error instead of throwing.

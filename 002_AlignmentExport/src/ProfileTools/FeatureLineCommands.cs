@@ -17,7 +17,7 @@ namespace ProfileTools
     {
         // ── H.1  list ──────────────────────────────────────────────────────────
 
-        public static string ListFeatureLines(Transaction a, Database b, CommandRequest2 c)
+        public static string ListFeatureLines(Transaction a, Database b, PipeRequest c)
         {
             CivilDocument caseCivilDocument = CivilDocument.GetCivilDocument(b);
             var caseList = new List<object>();
@@ -51,7 +51,7 @@ namespace ProfileTools
 
         // ── H.2  create ────────────────────────────────────────────────────────
 
-        public static string CreateFeatureLine(Transaction a, Database b, CommandRequest2 c)
+        public static string CreateFeatureLine(Transaction a, Database b, PipeRequest c)
         {
             string caseName = c.Data?["name"]?.Value<string>() ?? "Feature Line",  caseSite = c.Data?["site"]?.Value<string>() ?? "Site 1",  caseLayer = c.Data?["layer"]?.Value<string>() ?? "C-TOPO-FEAT";
             ObjectId caseSiteId = GetOrCreateSite(a, b, caseSite);
@@ -78,7 +78,7 @@ namespace ProfileTools
 
         // ── H.3  create_from_polyline ──────────────────────────────────────────
 
-        public static string CreateFeatureLineFromPolyline(Transaction a, Database b, CommandRequest2 c)
+        public static string CreateFeatureLineFromPolyline(Transaction a, Database b, PipeRequest c)
         {
             string caseHandle = c.Data?["polylineHandle"]?.Value<string>() ?? throw new Exception("'polylineHandle' is required.");
             string caseName = c.Data?["name"]?.Value<string>() ?? "Feature Line";
@@ -107,7 +107,7 @@ namespace ProfileTools
 
         // ── H.4  set_elevations ────────────────────────────────────────────────
 
-        public static string SetFeatureLineElevations(Transaction a, Database b, CommandRequest2 c)
+        public static string SetFeatureLineElevations(Transaction a, Database b, PipeRequest c)
         {
             // The request-level Handle takes precedence over data.handle.
             string caseHandle = c.Handle ?? c.Data?["handle"]?.Value<string>() ?? throw new Exception("'handle' is required.");

@@ -33,7 +33,7 @@ namespace ProfileTools
         private const double Tolerance = 1e-06;
 
         /// <summary>Tool <c>fillet_entities</c> — handles from the active drawing.</summary>
-        public static string FilletFromJson(Document aDoc, Database aDb, CommandRequest2 aRequest)
+        public static string FilletFromJson(Document aDoc, Database aDb, PipeRequest aRequest)
         {
             // Uses the already-parsed Data when present, otherwise parses the raw text; a missing
             // body reads as an empty object, so every field falls back to its default.

@@ -21,7 +21,7 @@ public static class JoinPolylinesCommand
     /// Joins the polylines on each requested layer inside the alignment's station range into one
     /// polyline per connected chain, or only reports the chains when preview is set.
     /// </summary>
-    public static string Execute(Transaction transaction, Database db, CommandRequest2 cmd)
+    public static string Execute(Transaction transaction, Database db, PipeRequest cmd)
     {
         JObject parsed = PolylineJoiner.ParseRequestBody(cmd);
         string jobName = (cmd.AlignmentName

@@ -15,7 +15,7 @@ namespace ProfileTools
     /// </summary>
     public static class JunctionCommands
     {
-        public static string Run(DocumentEx doc, Database db, CommandRequest2 head)
+        public static string Run(DocumentEx doc, Database db, PipeRequest head)
         {
             JObject body;
             try { body = head.GetRawJson() != null ? JObject.Parse(head.GetRawJson()) : new JObject(); }

@@ -5,7 +5,7 @@ namespace ProfileTools
 {
     internal static class ListPropertySets
     {
-        public static string Query(Transaction tr, Database db, CommandRequest2 req)
+        public static string Query(Transaction tr, Database db, PipeRequest req)
         {
             // Needs a single handle; a non-entity handle throws instead of returning an error
             // result.

@@ -27,7 +27,7 @@ namespace ProfileTools
         /// offset tolerance, and writes the alignment direction at that station into the point's
         /// LabelRotation.
         /// </summary>
-        public static string ApplyLabelRotations(Transaction tr, Database db, CommandRequest2 request)
+        public static string ApplyLabelRotations(Transaction tr, Database db, PipeRequest request)
         {
             UnitDetector.LengthUnit lengthUnit = UnitDetector.GetLengthUnit(db);
             string unitName = UnitDetector.UnitName(lengthUnit);

@@ -15,7 +15,7 @@ namespace ProfileTools
     /// </summary>
     internal static class PopulatePropertySets
     {
-        public static string PopulateValues(Transaction tr, Database db, CommandRequest2 req)
+        public static string PopulateValues(Transaction tr, Database db, PipeRequest req)
         {
             if (req.Handles == null || req.Handles.Length == 0)
                 return HandleConverter.Error("'handles' array is required.");

@@ -20,7 +20,7 @@ namespace ProfileTools
         private const double MinStationDelta = 1e-09;
         private const double StationTolerance = 0.001;
 
-        public static string CreateProfileDesign(Transaction trans, Database db, CommandRequest2 request)
+        public static string CreateProfileDesign(Transaction trans, Database db, PipeRequest request)
         {
             List<string> warnings = new List<string>();
             string alignmentName = request.AlignmentNames?.FirstOrDefault()?.Trim() ?? "";
@@ -414,7 +414,7 @@ namespace ProfileTools
             });
         }
 
-        private static List<(double Station, double Elevation)> ParseServerPvis(CommandRequest2 request)
+        private static List<(double Station, double Elevation)> ParseServerPvis(PipeRequest request)
         {
             // Returns null unless at least two PVIs parse, and the caller treats null as the first
             // phase of the protocol.

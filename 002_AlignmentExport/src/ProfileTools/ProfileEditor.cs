@@ -36,7 +36,7 @@ namespace ProfileTools
         /// success is true only when no error was collected, so a non-fatal warning also makes
         /// success false.
         /// </summary>
-        public static string RunProfileEdit(MAPTransaction trans, Database db, CommandRequest2 data)
+        public static string RunProfileEdit(MAPTransaction trans, Database db, PipeRequest data)
         {
             var errors = new List<string>();
             var successes = new List<string>();
@@ -137,7 +137,7 @@ namespace ProfileTools
         /// Only the lower-case, trimmed action names below are accepted. Any other name throws, and
         /// the caller reports that as "Edit failed".
         /// </summary>
-        private static string ApplyEdit(string action, CommandRequest2 d, ObjectId alignId, MAPTransaction trans, Database db, ref double[] s, ref double[] e, ref double[] k, List<string> errors)
+        private static string ApplyEdit(string action, PipeRequest d, ObjectId alignId, MAPTransaction trans, Database db, ref double[] s, ref double[] e, ref double[] k, List<string> errors)
         {
             switch (action)
             {
@@ -164,7 +164,7 @@ namespace ProfileTools
         /// Inserts a new PVI with no curve, keeping stations in ascending order. A station equal to
         /// an existing one goes after it: with stations 0, 50, 100, adding 50 gives 0, 50, 50, 100.
         /// </summary>
-        private static string AddPvi(CommandRequest2 d, ref double[] s, ref double[] e, ref double[] k)
+        private static string AddPvi(PipeRequest d, ref double[] s, ref double[] e, ref double[] k)
         {
             double? x0 = d.StationAt;
             if (!x0.HasValue)
@@ -214,7 +214,7 @@ namespace ProfileTools
         /// Changes only the elevation of the PVI nearest to stationAt, never its station. An
         /// absolute elevationAt takes precedence over deltaElevation when both are given.
         /// </summary>
-        private static string MovePvi(CommandRequest2 d, ref double[] s, ref double[] e, ref double[] k, List<string> errors)
+        private static string MovePvi(PipeRequest d, ref double[] s, ref double[] e, ref double[] k, List<string> errors)
         {
             double? x0 = d.StationAt;
             if (!x0.HasValue)
@@ -245,7 +245,7 @@ namespace ProfileTools
         /// Adds deltaElevation to every PVI whose station lies in the range, endpoints included. A
         /// reversed range is swapped first, so 200 to 100 behaves like 100 to 200.
         /// </summary>
-        private static string RaiseBetween(CommandRequest2 d, ref double[] s, ref double[] e, ref double[] k, List<string> errors)
+        private static string RaiseBetween(PipeRequest d, ref double[] s, ref double[] e, ref double[] k, List<string> errors)
         {
             double? xa = d.StationStart;
             if (!xa.HasValue)
@@ -295,7 +295,7 @@ namespace ProfileTools
         /// Removes one interior PVI nearest stationAt. The first and last PVIs are never removed
         /// because the rebuild keeps the profile's own endpoints.
         /// </summary>
-        private static string RemovePvi(CommandRequest2 d, ref double[] s, ref double[] e, ref double[] k, List<string> errors)
+        private static string RemovePvi(PipeRequest d, ref double[] s, ref double[] e, ref double[] k, List<string> errors)
         {
             double? x0 = d.StationAt;
             if (!x0.HasValue)
@@ -349,7 +349,7 @@ namespace ProfileTools
         }
 
         /// <summary>Set elevation of PVI at station to achieve target grade (% slope) into or out of this vertex.</summary>
-        private static string SetGradeAt(CommandRequest2 d, ref double[] s, ref double[] e, ref double[] k, List<string> errors)
+        private static string SetGradeAt(PipeRequest d, ref double[] s, ref double[] e, ref double[] k, List<string> errors)
         {
             double? x0 = d.StationAt;
             if (!x0.HasValue)
@@ -427,7 +427,7 @@ namespace ProfileTools
         /// Replaces every PVI inside the station range with a simplified copy of the ground line
         /// raised by minOffsetM (default 0.3). PVIs outside the range are kept with their curves.
         /// </summary>
-        private static string MinimizeCut(CommandRequest2 d, ObjectId alignId, MAPTransaction trans, Database db, ref double[] s, ref double[] e, ref double[] k, List<string> errors)
+        private static string MinimizeCut(PipeRequest d, ObjectId alignId, MAPTransaction trans, Database db, ref double[] s, ref double[] e, ref double[] k, List<string> errors)
         {
             double offsetM = 0.3;
             double? x0 = d.StationStart;
@@ -582,7 +582,7 @@ namespace ProfileTools
         /// Shifts PVIs in the range by one amount so that the length-weighted mean of design minus
         /// ground is zero. It then enforces a minimum grade (default 0.3 %) segment by segment.
         /// </summary>
-        private static string BalanceCutFill(CommandRequest2 d, ObjectId alignId, MAPTransaction trans, Database db, ref double[] s, ref double[] e, ref double[] k, List<string> errors)
+        private static string BalanceCutFill(PipeRequest d, ObjectId alignId, MAPTransaction trans, Database db, ref double[] s, ref double[] e, ref double[] k, List<string> errors)
         {
             string surfaceName = d.SurfaceName ?? "Surface1";
             double minGrade = d.MinGradePercent ?? 0.3;

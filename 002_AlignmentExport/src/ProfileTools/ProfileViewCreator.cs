@@ -17,7 +17,7 @@ namespace ProfileTools
 	/// </summary>
 	public static class ProfileViewCreator
     {
-		public static string CreateProfileViewFromRequest(Transaction transaction, Database database, CommandRequest2 request)
+		public static string CreateProfileViewFromRequest(Transaction transaction, Database database, PipeRequest request)
         {
 			// AlignmentName wins when it has text; otherwise the first entry of AlignmentNames is
 			// used, and a null list or null first entry yields an empty name.

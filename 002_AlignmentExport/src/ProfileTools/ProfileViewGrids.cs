@@ -23,7 +23,7 @@ namespace ProfileTools
         public static string ApplyGridSettings(
             Autodesk.AutoCAD.DatabaseServices.Transaction transaction,
             Autodesk.AutoCAD.DatabaseServices.Database database,
-            AlignmentExport.CommandRequest2 annotation)
+            AlignmentExport.PipeRequest annotation)
         {
             var appliedAlignments = new System.Collections.Generic.List<string>();
             var skippedReasons = new System.Collections.Generic.List<string>();

@@ -15,7 +15,7 @@ namespace ProfileTools
     /// </summary>
     public static class ProfileViewStyleService
     {
-        public static string ApplyProfileViewStyles(Transaction transaction, Database database, CommandRequest2 request)
+        public static string ApplyProfileViewStyles(Transaction transaction, Database database, PipeRequest request)
         {
             List<string> applied = new List<string>();
             List<string> errors = new List<string>();

@@ -14,7 +14,7 @@ namespace ProfileTools
     /// </summary>
     internal static class SetPropertySetValue
     {
-        public static string WriteValue(Transaction tr, Database db, CommandRequest2 req, Autodesk.AutoCAD.ApplicationServices.Document doc = null)
+        public static string WriteValue(Transaction tr, Database db, PipeRequest req, Autodesk.AutoCAD.ApplicationServices.Document doc = null)
         {
             var id   = HandleConverter.GetObjectId(db, req.Handle);
             var obj  = tr.GetObject(id, OpenMode.ForRead) as Entity

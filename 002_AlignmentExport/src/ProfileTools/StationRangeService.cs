@@ -14,7 +14,7 @@ namespace ProfileTools
     /// </summary>
     public static class StationRangeService
     {
-        public static string SetStationRangeForAlignments(Transaction transaction, Database database, CommandRequest2 request)
+        public static string SetStationRangeForAlignments(Transaction transaction, Database database, PipeRequest request)
         {
             List<string> applied = new List<string>();
             List<string> errors = new List<string>();

@@ -18,7 +18,7 @@ namespace ProfileTools
     /// </summary>
     internal static class SurfaceCommands
     {
-        public static string ListSurfaces(Transaction transaction, Database database, CommandRequest2 request)
+        public static string ListSurfaces(Transaction transaction, Database database, PipeRequest request)
         {
             CivilDocument civilDocument = CivilDocument.GetCivilDocument(database);
             List<object> surfaces = new List<object>();
@@ -51,7 +51,7 @@ namespace ProfileTools
             });
         }
 
-        public static string GetSurfaceElevation(Transaction transaction, Database database, CommandRequest2 request)
+        public static string GetSurfaceElevation(Transaction transaction, Database database, PipeRequest request)
         {
             ObjectId surfaceId = FindSurfaceId(transaction, database, request.SurfaceName);
             if (surfaceId.IsNull) { throw new Exception("Surface '" + request.SurfaceName + "' not found."); }
@@ -97,7 +97,7 @@ namespace ProfileTools
             });
         }
 
-        public static string GetSurfaceStats(Transaction transaction, Database database, CommandRequest2 request)
+        public static string GetSurfaceStats(Transaction transaction, Database database, PipeRequest request)
         {
             ObjectId surfaceId = FindSurfaceId(transaction, database, request.SurfaceName);
             if (surfaceId.IsNull) { throw new Exception("Surface '" + request.SurfaceName + "' not found."); }
@@ -139,7 +139,7 @@ namespace ProfileTools
             });
         }
 
-        public static string CreateTinSurface(Transaction transaction, Database database, CommandRequest2 request)
+        public static string CreateTinSurface(Transaction transaction, Database database, PipeRequest request)
         {
             if (string.IsNullOrWhiteSpace(request.SurfaceName)) { throw new Exception("'surfaceName' is required."); }
             // Surfaces go to the "C-TOPO" layer when no filter is given. The layer is created
@@ -205,7 +205,7 @@ namespace ProfileTools
             });
         }
 
-        public static string AddSurfaceBreaklines(Transaction transaction, Database database, CommandRequest2 request)
+        public static string AddSurfaceBreaklines(Transaction transaction, Database database, PipeRequest request)
         {
             ObjectId surfaceId = FindSurfaceId(transaction, database, request.SurfaceName);
             if (surfaceId.IsNull) { throw new Exception("TIN surface '" + request.SurfaceName + "' not found."); }
@@ -251,7 +251,7 @@ namespace ProfileTools
             });
         }
 
-        public static string ComputeVolumeBetweenSurfaces(Transaction transaction, Database database, CommandRequest2 request)
+        public static string ComputeVolumeBetweenSurfaces(Transaction transaction, Database database, PipeRequest request)
         {
             // The base surface falls back to SurfaceName, but compSurface is required and throws
             // before any lookup.

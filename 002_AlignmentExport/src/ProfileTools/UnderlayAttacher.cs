@@ -14,7 +14,7 @@ internal static class UnderlayAttacher
     /// Places an image in model space so that it fills the view rectangle given by viewExtents: a
     /// centre, a width and height in model units, and a twist.
     /// </summary>
-    public static string AttachImageUnderlay(Document doc, Database db, CommandRequest2 request)
+    public static string AttachImageUnderlay(Document doc, Database db, PipeRequest request)
     {
         if (doc == null)
             return OverlayError("No active document.");

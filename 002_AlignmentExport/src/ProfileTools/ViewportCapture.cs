@@ -30,7 +30,7 @@ namespace ProfileTools
         [DllImport("user32.dll")]
         private static extern bool GetWindowRect(IntPtr hWnd, out WindowRect lpRect);
 
-        public static string CaptureViewport(Document a, Database b, CommandRequest2 c)
+        public static string CaptureViewport(Document a, Database b, PipeRequest c)
         {
             if (a == null) return Fail("No active document.");
 
@@ -116,7 +116,7 @@ namespace ProfileTools
 
         // ===== optional region-of-interest support =====
 
-        private static void ApplyRegionOfInterest(Document a, CommandRequest2 b)
+        private static void ApplyRegionOfInterest(Document a, PipeRequest b)
         {
             try
             {

@@ -8,7 +8,7 @@ namespace AlignmentExport
     /// This is one command request. FromJson fills it from the JSON text, and each Is... predicate
     /// reports both the requested action and whether that action's required fields are present.
     /// </summary>
-    public class CommandRequest2
+    public class PipeRequest
     {
         private string rawJson;
 
@@ -140,16 +140,16 @@ namespace AlignmentExport
         public void SetRawJson(string value) { rawJson = value; }
 
         /// <summary>
-        /// Tolerant deserializer for CommandRequest2.
+        /// Tolerant deserializer for PipeRequest.
         ///
         /// Manual parse keeps the wire format self-describing while
         /// staying readable. Unknown fields are ignored.
         /// </summary>
-        public static CommandRequest2 FromJson(string json)
+        public static PipeRequest FromJson(string json)
         {
             // The original text is stored first, so GetRawJson returns exactly what was passed in,
             // including keys that no property maps.
-            var r = new CommandRequest2 { rawJson = json };
+            var r = new PipeRequest { rawJson = json };
             // Text that is not valid JSON, or whose root is not an object, throws here before any
             // field is read. Since rawJson is already set on r, the partly built request is
             // discarded together with the exception.
