@@ -9,7 +9,7 @@ using Xunit;
 
 namespace C3DAutomation.Tests
 {
-    /// <summary>Issue 10's jobs through HandleRequestDirect: alignments, profiles and profile views, on the
+    /// <summary>Jobs through HandleRequestDirect: alignments, profiles and profile views, on the
     /// drawing file (Main St along y = 0 from x 0 to 300 with profile FG 101 / 100 / 101.5 at 0 / 150 / 300,
     /// Cross St along x = 150 from y -100 to 100, surface EG with z = 100 + 0.004 x).</summary>
     public class AlignmentProfileTests : Automation

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace C3DAutomation.Tests
 {
-    /// <summary>Issue 15's jobs through HandleRequestDirect: COGO points and groups, surfaces, feature lines,
+    /// <summary>Jobs through HandleRequestDirect: COGO points and groups, surfaces, feature lines,
     /// objects and their parameters, property sets and entity data, on the drawing file (alignments Main St
     /// along y = 0 from x 0 to 300 and Cross St along x = 150, surface EG with z = 100 + 0.004 x, two parcels).</summary>
     public class CogoSurfacePropertyTests : Automation

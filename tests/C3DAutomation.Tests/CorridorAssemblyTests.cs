@@ -6,7 +6,7 @@ using Xunit;
 
 namespace C3DAutomation.Tests
 {
-    /// <summary>Corridors, targets and assemblies (issue 11) on the drawing file: Main St (0,0)-(300,0) with
+    /// <summary>Corridors, targets and assemblies on the drawing file: Main St (0,0)-(300,0) with
     /// profile FG, edge-of-pavement polylines at ±3.5 (the right one in two pieces that do not meet),
     /// curb lines at ±4.1 and sidewalk lines at ±6.1 up to station 100.</summary>
     public class CorridorAssemblyTests : Automation

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace C3DAutomation.Tests
 {
-    /// <summary>Road and intersection drafting (issue 12) on the stand-in drawing: Main St runs
+    /// <summary>Road and intersection drafting on the stand-in drawing: Main St runs
     /// (0,0)-(300,0), Cross St (150,-100)-(150,100); offsets are right-positive, so Main St's right is -y.</summary>
     public class RoadDraftingTests : Automation, IDisposable
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace C3DAutomation.Tests
 {
-    /// <summary>Issue 14: layouts, sheets, viewports, annotation, xrefs and underlays, on the stand-in drawing
+    /// <summary>Layouts, sheets, viewports, annotation, xrefs and underlays, on the stand-in drawing
     /// (c3d-drawing.json: view frames VF-1/VF-2 along Main St and VF-3 along Cross St, a TITLE block on Layout1).</summary>
     public class SheetAnnotationTests : Automation
     {

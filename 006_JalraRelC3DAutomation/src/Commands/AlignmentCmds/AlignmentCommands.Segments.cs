@@ -15,7 +15,7 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
 {
     internal static partial class AlignmentCommands
     {
-        // P1: read serverBestFit segments from request. Supports both {segments:[...]} nested
+        // Read serverBestFit segments from request. Supports both {segments:[...]} nested
         // and legacy {serverSegments:[...]} wrappers. Returns null if absent/invalid.
         private static List<(bool isCurve, int startIdx, int endIdx, double r)> ReadServerBestFitSegments(PipeRequest req)
         {

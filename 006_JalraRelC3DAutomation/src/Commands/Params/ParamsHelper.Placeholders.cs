@@ -1,6 +1,6 @@
 // The members that 005's callers of CommandResult (now ParamsHelper) call and that its file lacks,
 // for the pipe networks (ListPipeNetworksCommand, GetNetworkPartsCommand): GetNetworkFlags and the
-// storm/gravity flags the callers read. Issue 15's members are written in ParamsHelper.Objects.cs.
+// storm/gravity flags the callers read. The members for objects and parameters are in ParamsHelper.Objects.cs.
 namespace JalraRel.C3D.Automation.Commands.Params
 {
     internal static partial class ParamsHelper
