@@ -215,7 +215,7 @@ namespace JalraRel.C3D.Automation.Commands.AlignmentCmds
 
         private static string Ok(object data) => JsonConvert.SerializeObject(data);
 
-        internal static int dox(object ent)
+        internal static int ReadEntityId(object ent)
         {
             // "EntityId" is tried before "Id"; with a null object or neither property the result
             // is -1.
