@@ -116,7 +116,7 @@ namespace JalraRel.C3D.Automation.Commands.Params
                 var civil = CivilApplication.ActiveDocument;
 
                 // Despite its name, this searches alignments, surfaces and pipe networks.
-                FindCivilAlignments(
+                FindCivilObjects(
                     transaction,
                     civil,
                     name,
@@ -142,7 +142,7 @@ namespace JalraRel.C3D.Automation.Commands.Params
             );
         }
 
-        private static void FindCivilAlignments(
+        private static void FindCivilObjects(
             Transaction transaction,
             CivilDocument civil,
             string typeFilter,
