@@ -13,11 +13,11 @@ namespace JalraRel.C3D.Automation.Commands.Params
     {
         public static string Run(
             Transaction transaction,
-            Database doc,
+            Database db,
             PipeRequest? payload
         )
         {
-            ObjectId entityId = ParamsHelper.ParseHandle(doc, payload!.Handle!);
+            ObjectId entityId = ParamsHelper.ParseHandle(db, payload!.Handle!);
             DBObject dbObj = transaction.GetObject(entityId, OpenMode.ForRead);
             // PropertyName is passed through as given; GetParameters decides how a null name is
             // handled.
@@ -41,11 +41,11 @@ namespace JalraRel.C3D.Automation.Commands.Params
     {
         public static string Run(
             Transaction transaction,
-            Database doc,
+            Database db,
             PipeRequest? payload
         )
         {
-            ObjectId entityId = ParamsHelper.ParseHandle(doc, payload!.Handle!);
+            ObjectId entityId = ParamsHelper.ParseHandle(db, payload!.Handle!);
             // Opened for write before the property is found, so an unknown property still needs a
             // writable object and fails through the exception below.
             DBObject dbObj = transaction.GetObject(entityId, OpenMode.ForWrite);

@@ -13,11 +13,11 @@ namespace JalraRel.C3D.Automation.Commands.Params
         /// <summary>
         /// Read generic custom data (category:tag) from any entity.
         /// </summary>
-        public static string Get(Transaction transaction, Database doc, PipeRequest? payload)
+        public static string Get(Transaction transaction, Database db, PipeRequest? payload)
         {
             // The object id in the payload is required; the null-forgiving operators mean a
             // missing id fails inside the lookup rather than here.
-            ObjectId entityId = ParamsHelper.ParseHandle(doc, payload!.Handle!);
+            ObjectId entityId = ParamsHelper.ParseHandle(db, payload!.Handle!);
             DBObject obj = transaction.GetObject(entityId, OpenMode.ForRead);
 
             // Categories narrows which category:tag entries come back; how a null list is treated
@@ -36,9 +36,9 @@ namespace JalraRel.C3D.Automation.Commands.Params
         /// <summary>
         /// Write generic custom data (category:tag) to any entity.
         /// </summary>
-        public static string Set(Transaction transaction, Database doc, PipeRequest? payload)
+        public static string Set(Transaction transaction, Database db, PipeRequest? payload)
         {
-            ObjectId entityId = ParamsHelper.ParseHandle(doc, payload!.Handle!);
+            ObjectId entityId = ParamsHelper.ParseHandle(db, payload!.Handle!);
             // Opened for read only; SetCustomData is handed the transaction and must upgrade or
             // reopen the object itself if writing needs it.
             DBObject obj = transaction.GetObject(entityId, OpenMode.ForRead);
