@@ -126,10 +126,10 @@ public static class SetInvertElevationsCommand
                 networkName = r.NetworkName,
                 pipeHandle = ParamsHelper.HandleStr(pipeId),
                 structureName = TryGetPartName(pipe),
-                beforeStart = P(before),
-                beforeEnd = P(beforeEnd),
-                afterStart = P(predictedStart),
-                afterEnd = P(predictedEnd),
+                beforeStart = Xyz(before),
+                beforeEnd = Xyz(beforeEnd),
+                afterStart = Xyz(predictedStart),
+                afterEnd = Xyz(predictedEnd),
                 beforeSlope,
                 beforeComputedSlope,
                 predictedSlope,
@@ -173,7 +173,7 @@ public static class SetInvertElevationsCommand
         return (dz / len) * 100.0;
     }
 
-    private static object P(Point3d p) => new { x = p.X, y = p.Y, z = p.Z };
+    private static object Xyz(Point3d p) => new { x = p.X, y = p.Y, z = p.Z };
 
     private static string Err(string m) =>
         Newtonsoft.Json.JsonConvert.SerializeObject(new { success = false, error = m });

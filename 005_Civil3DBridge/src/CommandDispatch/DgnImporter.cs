@@ -27,14 +27,14 @@ namespace JalraRel.C3D.Automation.Commands
         /// </summary>
         public static string ImportDgn(Document doc, Database db, PipeRequest action)
         {
-            if (doc == null) return E("No active document.");
+            if (doc == null) return Err("No active document.");
 
             string path = action.FilePath;
             // A relative path is resolved against the drawing's folder; db.Filename yields no
             // directory for an unsaved drawing, so "." is used then.
             try { if (!Path.IsPathRooted(path)) path = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(db.Filename) ?? ".", path)); }
-            catch (Exception ex) { return E("Could not resolve filePath: " + ex.Message); }
-            if (!File.Exists(path)) return E("DGN file not found: " + path);
+            catch (Exception ex) { return Err("Could not resolve filePath: " + ex.Message); }
+            if (!File.Exists(path)) return Err("DGN file not found: " + path);
 
             // Empty model or mapping answers fall back to "Default" and "Master"; units is passed
             // as an empty answer when absent.
@@ -213,7 +213,7 @@ namespace JalraRel.C3D.Automation.Commands
             });
         }
 
-        private static string E(string msg)
+        private static string Err(string msg)
         {
             return JsonConvert.SerializeObject(new { ok = false, error = msg });
         }
