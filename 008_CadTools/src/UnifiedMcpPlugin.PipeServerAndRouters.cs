@@ -31,7 +31,7 @@ namespace CadTools
         public string PipePath() => "\\\\.\\pipe\\" + _pipeName;
         public bool IsRunning() => _listening && (_thread?.IsAlive ?? false);
 
-        public void Start2()
+        public void Start()
         {
             if (IsRunning()) return;
             _cts = new System.Threading.CancellationTokenSource();

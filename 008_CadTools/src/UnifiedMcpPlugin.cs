@@ -184,7 +184,7 @@ namespace JalraRel.C3D.UnifiedMcp
             if (!force && (s_main?.IsRunning() ?? false)) return;
             s_main?.Dispose();
             s_main = new CadTools.PipeServer(MainPipeName, "C3D-Unified-MCP", s_mainRouter.Route);
-            s_main.Start2();
+            s_main.Start();
             CadTools.PipeServer.WriteLog("Main pipe listener (re)started");
         }
 
@@ -194,7 +194,7 @@ namespace JalraRel.C3D.UnifiedMcp
             s_sheet?.Dispose();
             // The sheet pipe shares the main router, so both pipe names accept the same commands.
             s_sheet = new CadTools.PipeServer(SheetPipeName, "C3D-Sheet-MCP", s_mainRouter.Route);
-            s_sheet.Start2();
+            s_sheet.Start();
             CadTools.PipeServer.WriteLog("Sheet pipe listener (re)started");
         }
 

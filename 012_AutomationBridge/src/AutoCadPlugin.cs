@@ -305,7 +305,7 @@ namespace Automation.Bridge
                 _server.Dispose();
             }
             _server = new PipeListener(MainPipeName, "C3D-Unified-MCP", Router.Route);
-            _server.Start2();
+            _server.Start();
             PipeListener.AppendLog("Main pipe listener (re)started");
         }
 
@@ -318,7 +318,7 @@ namespace Automation.Bridge
                 _sheetServer.Dispose();
             }
             _sheetServer = new PipeListener(SheetPipeName, "C3D-Sheet-MCP", Router.Route);
-            _sheetServer.Start2();
+            _sheetServer.Start();
             PipeListener.AppendLog("Sheet pipe listener (re)started");
         }
 

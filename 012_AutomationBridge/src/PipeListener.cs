@@ -107,7 +107,7 @@ namespace Automation.Bridge {
         /// Returns without doing anything while a live loop is running, so a repeated call does not
         /// start a second thread on the same pipe.
         /// </summary>
-        public void Start2() {
+        public void Start() {
             if (this.IsListening) {
                 return;
             }
@@ -141,7 +141,7 @@ namespace Automation.Bridge {
         }
         private void ListenLoop() {
             listening = true;
-            // Start2 sets cancellation before it starts the thread, so the value is non-null here.
+            // Start sets cancellation before it starts the thread, so the value is non-null here.
             CancellationToken token = cancellation!.Token;
             AppendLog(threadName + ": ListenLoop started on " + pipeName + " " + string.Format("(instances={0}, verbose={1}, timing={2})", MaxInstances, verbose, timing));
             NamedPipeServerStream? server = null;

@@ -180,7 +180,7 @@ namespace App.SweptPath
 
             _alignmentServer?.Dispose();
             _alignmentServer = new PipeListener(MainPipeName, "C3D-Unified-MCP", _router.Route);
-            _alignmentServer.Start2();
+            _alignmentServer.Start();
             PipeListener.WriteLog("Main pipe listener (re)started");
         }
 
@@ -190,7 +190,7 @@ namespace App.SweptPath
 
             _sheetServer?.Dispose();
             _sheetServer = new PipeListener(SheetPipeName, "C3D-Sheet-MCP", _router.Route);
-            _sheetServer.Start2();
+            _sheetServer.Start();
             PipeListener.WriteLog("Sheet pipe listener (re)started");
         }
 

@@ -153,7 +153,7 @@ namespace App.SweptPath
         private const int MaxServerInstances = -1;
 
         /// <summary>Start the background accept loop. Safe to call once per instance.</summary>
-        public void Start2()
+        public void Start()
         {
             // Guards against launching a second listen thread while the first is still alive.
             if (this.IsRunning())
@@ -221,7 +221,7 @@ namespace App.SweptPath
 
         private void ListenLoop()
         {
-            // Set here rather than in Start2 so IsRunning only turns true once the thread is
+            // Set here rather than in Start so IsRunning only turns true once the thread is
             // actually executing.
             running = true;
             CancellationToken token = cancellation.Token;
