@@ -475,7 +475,7 @@ namespace CadTools
                     "array_rect" => _modify.ArrayRectangular(payload),
                     "array_polar" => _modify.ArrayPolar(payload),
                     "stretch" => _modify.Stretch(payload),
-                    "erase" => _modify.Erase2(payload),
+                    "erase" => _modify.Erase(payload),
                     "explode" => _modify.Explode(payload),
                     "trim" => _edit.Trim(payload),
                     "extend" => _edit.Extend(payload),

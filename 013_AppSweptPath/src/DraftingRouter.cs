@@ -88,7 +88,7 @@ namespace App.SweptPath
                         value = edits.Stretch(jobject);
                         break;
                     case "erase":
-                        value = edits.Erase2(jobject);
+                        value = edits.Erase(jobject);
                         break;
                     case "explode":
                         value = edits.Explode(jobject);
