@@ -55,14 +55,14 @@ namespace CadTools
         {
             SectionRequest request = ResolveRequest(e);
             // A missing target defaults to 0.0, which asks for balanced cut and fill.
-            double targetNet = JsonArgs.asq(e, "targetNetVolumeM3").GetValueOrDefault();
-            double maxShift = JsonArgs.asq(e, "maxVerticalShiftM").GetValueOrDefault(5.0);
-            bool apply = JsonArgs.asp(e, "apply", false);
-            double tolerance = JsonArgs.asq(e, "volumeToleranceM3").GetValueOrDefault(1.0);
+            double targetNet = JsonArgs.GetDouble(e, "targetNetVolumeM3").GetValueOrDefault();
+            double maxShift = JsonArgs.GetDouble(e, "maxVerticalShiftM").GetValueOrDefault(5.0);
+            bool apply = JsonArgs.GetBool(e, "apply", false);
+            double tolerance = JsonArgs.GetDouble(e, "volumeToleranceM3").GetValueOrDefault(1.0);
             // Measured before any early return so the result reflects the drawing before any shift
             // is written.
             VolumeResult before = ComputeVolumes(request, 0.0);
-            double? serverShift = JsonArgs.asq(e, "serverShiftM");
+            double? serverShift = JsonArgs.GetDouble(e, "serverShiftM");
             // No shift is computed here; the envelope below is what the server needs to choose
             // one.
             if (!serverShift.HasValue)
@@ -237,9 +237,9 @@ namespace CadTools
         {
             // Only the alignment name is mandatory; the profile and surface fall back to the
             // defaults given here.
-            string alignmentName = JsonArgs.asp(e, "alignmentName") ?? throw new ArgumentException("alignmentName required");
-            string profileName = JsonArgs.asp(e, "profileName") ?? JsonArgs.asp(e, "proposedProfileName") ?? "FG";
-            string surfaceName = JsonArgs.asp(e, "surfaceName") ?? JsonArgs.asp(e, "existingGroundSurface") ?? "Surface1";
+            string alignmentName = JsonArgs.GetString(e, "alignmentName") ?? throw new ArgumentException("alignmentName required");
+            string profileName = JsonArgs.GetString(e, "profileName") ?? JsonArgs.GetString(e, "proposedProfileName") ?? "FG";
+            string surfaceName = JsonArgs.GetString(e, "surfaceName") ?? JsonArgs.GetString(e, "existingGroundSurface") ?? "Surface1";
             using Transaction transaction = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction();
             CivilDocument activeDocument = CivilApplication.ActiveDocument;
             ObjectId alignmentId = ObjectId.Null;
@@ -278,9 +278,9 @@ namespace CadTools
             }
             if (surfaceId.IsNull)
                 throw new InvalidOperationException("Surface '" + surfaceName + "' not found.");
-            double? stationArg = JsonArgs.asq(e, "stationStart");
+            double? stationArg = JsonArgs.GetDouble(e, "stationStart");
             double stationStart = stationArg.HasValue ? stationArg.GetValueOrDefault() : alignment.StartingStation;
-            stationArg = JsonArgs.asq(e, "stationEnd");
+            stationArg = JsonArgs.GetDouble(e, "stationEnd");
             double stationEnd = stationArg.HasValue ? stationArg.GetValueOrDefault() : alignment.EndingStation;
             // A zero-length or reversed range is rejected, so BuildStations always receives start
             // < end.
@@ -297,8 +297,8 @@ namespace CadTools
                 SurfaceId = surfaceId,
                 StationStart = stationStart,
                 StationEnd = stationEnd,
-                SampleInterval = Math.Max(1.0, JsonArgs.asq(e, "sampleIntervalM").GetValueOrDefault(10.0)),
-                SwathWidth = Math.Max(1.0, JsonArgs.asq(e, "swathWidthM").GetValueOrDefault(12.0))
+                SampleInterval = Math.Max(1.0, JsonArgs.GetDouble(e, "sampleIntervalM").GetValueOrDefault(10.0)),
+                SwathWidth = Math.Max(1.0, JsonArgs.GetDouble(e, "swathWidthM").GetValueOrDefault(12.0))
             };
         }
 

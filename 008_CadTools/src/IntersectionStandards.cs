@@ -12,10 +12,10 @@ namespace CadTools
 	{
 		public object BuildIntersectionStandards(JObject e)
 		{
-			string standard = JsonArgs.asp(e, "standard") ?? "AASHTO";
-			string context = JsonArgs.asp(e, "context") ?? "urban";
-			double designSpeed = JsonArgs.asq(e, "designSpeedKmh") ?? 50.0;
-			double angle = JsonArgs.asq(e, "intersectionAngleDeg") ?? 90.0;
+			string standard = JsonArgs.GetString(e, "standard") ?? "AASHTO";
+			string context = JsonArgs.GetString(e, "context") ?? "urban";
+			double designSpeed = JsonArgs.GetDouble(e, "designSpeedKmh") ?? 50.0;
+			double angle = JsonArgs.GetDouble(e, "intersectionAngleDeg") ?? 90.0;
 			// Substring tests on context: a value containing neither "urban" nor "rural" gets the
 			// non-urban widths in the speed bands but the non-rural values elsewhere.
 			bool isUrban = context.IndexOf("urban", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -154,12 +154,12 @@ namespace CadTools
 		/// </summary>
 		public object AssessChannelizingIsland(JObject e)
 		{
-			double angle = JsonArgs.asq(e, "intersectionAngleDeg") ?? 90.0;
-			bool hasExclusiveRight = JsonArgs.asp(e, "hasExclusiveRightTurn", false);
-			bool hasExclusiveLeft = JsonArgs.asp(e, "hasExclusiveLeftTurn", false);
-			int turnLaneCount = JsonArgs.asr(e, "exclusiveTurnLaneCount") ?? 0;
-			bool hasSlipLane = JsonArgs.asp(e, "hasSlipLane", false);
-			bool highTurningVolume = JsonArgs.asp(e, "highTurningVolume", false);
+			double angle = JsonArgs.GetDouble(e, "intersectionAngleDeg") ?? 90.0;
+			bool hasExclusiveRight = JsonArgs.GetBool(e, "hasExclusiveRightTurn", false);
+			bool hasExclusiveLeft = JsonArgs.GetBool(e, "hasExclusiveLeftTurn", false);
+			int turnLaneCount = JsonArgs.GetInt(e, "exclusiveTurnLaneCount") ?? 0;
+			bool hasSlipLane = JsonArgs.GetBool(e, "hasSlipLane", false);
+			bool highTurningVolume = JsonArgs.GetBool(e, "highTurningVolume", false);
 			List<string> reasons = new List<string>();
 			bool required = false;
 			if (angle < 70.0 || angle > 110.0)
