@@ -32,7 +32,7 @@ namespace App.SweptPath
                 string text = ((object)jobject["action"])?.ToString();
                 if (string.IsNullOrWhiteSpace(text))
                 {
-                    return JsonArgs.asz("Missing 'action' field", null);
+                    return JsonArgs.Error("Missing 'action' field", null);
                 }
                 // Shell diagnostic — reports which file the host's dispatcher is actually
                 // running, so a stale DLL is identifiable in one round-trip.
@@ -40,7 +40,7 @@ namespace App.SweptPath
                 {
                     string shellPath = typeof(AutomationPlugin).Assembly.Location;
                     string shellDir = Path.GetDirectoryName(shellPath) ?? "";
-                    return JsonArgs.asz(new
+                    return JsonArgs.Ok(new
                     {
                         success = true,
                         shellAssemblyPath = shellPath,
@@ -57,7 +57,7 @@ namespace App.SweptPath
                         Thread.Sleep(150);
                         AutomationPlugin.StopPipesSilently();
                     });
-                    return JsonArgs.asz(new
+                    return JsonArgs.Ok(new
                     {
                         success = true,
                         action = "__shutdown__"
@@ -94,7 +94,7 @@ namespace App.SweptPath
             }
             catch (Exception ex)
             {
-                return JsonArgs.asz(ex.Message, null);
+                return JsonArgs.Error(ex.Message, null);
             }
         }
 
@@ -132,7 +132,7 @@ namespace App.SweptPath
         {
             string arg = (routedViaShell ? ("the shell '" + domain + "' domain router and the automation DLL") : ("the automation DLL (domain '" + domain + "' has no shell router)"));
             string text = $"Unknown action '{action}' for domain '{domain}': no handler found in {arg}. " + "Either the MCP tool declares the wrong domain, or no handler is deployed for it.";
-            return JsonArgs.asz(text, action);
+            return JsonArgs.Error(text, action);
         }
 
         private readonly DraftingRouter drafting = new DraftingRouter();

@@ -24,10 +24,10 @@ namespace App.SweptPath
             try
             {
                 JObject jobject = JObject.Parse(jsonRequest);
-                string text = JsonArgs.asz(jobject, "action");
+                string text = JsonArgs.GetString(jobject, "action");
                 if (string.IsNullOrWhiteSpace(text))
                 {
-                    return JsonArgs.asz("Missing 'action' field", null);
+                    return JsonArgs.Error("Missing 'action' field", null);
                 }
                 object value;
                 // Action names match exactly and case-sensitively.
@@ -258,10 +258,10 @@ namespace App.SweptPath
                         value = standards.AssessChannelizingIsland(jobject);
                         break;
                     case "attach_xref":
-                        value = xrefs.ary(jobject);
+                        value = xrefs.AttachXref(jobject);
                         break;
                     case "list_xrefs":
-                        value = xrefs.arz(jobject);
+                        value = xrefs.ListXrefs(jobject);
                         break;
                     // Answers a ping only when the drafting domain is explicitly requested;
                     // CommandRouter sends domain-less pings and any ping to the automation loader.
@@ -278,7 +278,7 @@ namespace App.SweptPath
                     default:
                         throw new UnknownActionException(text, "drafting");
                 }
-                return JsonArgs.asz(value);
+                return JsonArgs.Ok(value);
             }
             catch (UnknownActionException)
             {
@@ -288,7 +288,7 @@ namespace App.SweptPath
             }
             catch (Exception ex)
             {
-                return JsonArgs.asz(ex.Message, null);
+                return JsonArgs.Error(ex.Message, null);
             }
         }
 

@@ -73,10 +73,10 @@ namespace App.SweptPath
         {
             try
             {
-                PipeFraming.asy(stream, PipeFraming.asy());
+                PipeFraming.Write(stream, PipeFraming.Ready());
                 // Exactly one request per connection; the stream is disposed after the single
                 // reply.
-                string text = PipeFraming.asy(stream);
+                string text = PipeFraming.Read(stream);
                 if (string.IsNullOrWhiteSpace(text))
                 {
                     return;
@@ -87,20 +87,20 @@ namespace App.SweptPath
                     Document mdiActiveDocument = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                     if (mdiActiveDocument == null)
                     {
-                        return JsonArgs.asz("No active Civil 3D drawing.", null);
+                        return JsonArgs.Error("No active Civil 3D drawing.", null);
                     }
                     using (mdiActiveDocument.LockDocument())
                     {
                         return router.Route(text);
                     }
                 });
-                PipeFraming.asy(stream, value);
+                PipeFraming.Write(stream, value);
             }
             catch (Exception ex)
             {
                 try
                 {
-                    PipeFraming.asy(stream, JsonArgs.asz(ex.Message, null));
+                    PipeFraming.Write(stream, JsonArgs.Error(ex.Message, null));
                 }
                 catch
                 {

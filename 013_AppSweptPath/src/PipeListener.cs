@@ -350,7 +350,7 @@ namespace App.SweptPath
         {
             try
             {
-                string text = JsonArgs.asz(JObject.Parse(request), "action");
+                string text = JsonArgs.GetString(JObject.Parse(request), "action");
                 return string.Equals(text, "ping", StringComparison.OrdinalIgnoreCase);
             }
             catch
@@ -421,7 +421,7 @@ namespace App.SweptPath
             {
                 // The ready handshake goes out before any token check, so every connecting client
                 // receives it.
-                PipeFraming.asy(stream, PipeFraming.asy());
+                PipeFraming.Write(stream, PipeFraming.Ready());
                 WriteVerbose(label + ": ready handshake sent");
                 // Read once per connection; a token rewritten mid-session is not picked up until
                 // the client reconnects.
@@ -434,7 +434,7 @@ namespace App.SweptPath
                     string requestLine;
                     try
                     {
-                        requestLine = PipeFraming.asy(stream);
+                        requestLine = PipeFraming.Read(stream);
                     }
                     catch (EndOfStreamException)
                     {
@@ -452,7 +452,7 @@ namespace App.SweptPath
                     if (!IsPing(requestLine)) // ping skips token check (fast-path handshake)
                     {
                         string providedToken = null;
-                        try { providedToken = JsonArgs.asz(JObject.Parse(requestLine), "sessionToken"); }
+                        try { providedToken = JsonArgs.GetString(JObject.Parse(requestLine), "sessionToken"); }
                         catch { }
                         // With a token on disk, a missing or different sessionToken closes the
                         // connection; the comparison is ordinal and case-sensitive.
@@ -472,7 +472,7 @@ namespace App.SweptPath
                     }
                     string responseLine = Dispatch(requestLine);
                     long mark1 = stopwatch?.ElapsedMilliseconds ?? 0;
-                    PipeFraming.asy(stream, responseLine);
+                    PipeFraming.Write(stream, responseLine);
                     WriteVerbose(label + ": response sent");
                     if (stopwatch != null)
                     {
@@ -489,7 +489,7 @@ namespace App.SweptPath
                 {
                     // Best-effort error reply; the stream may already be broken, so a second
                     // failure is ignored and the connection closes.
-                    PipeFraming.asy(stream, JsonArgs.asz(ex.Message, null));
+                    PipeFraming.Write(stream, JsonArgs.Error(ex.Message, null));
                 }
                 catch
                 {
@@ -516,7 +516,7 @@ namespace App.SweptPath
                 Document mdiActiveDocument = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 if (mdiActiveDocument == null)
                 {
-                    return JsonArgs.asz("No active Civil 3D drawing.", null);
+                    return JsonArgs.Error("No active Civil 3D drawing.", null);
                 }
                 // The lock is held only for the dispatcher call and released before the response
                 // is written back on the listener thread.
@@ -534,7 +534,7 @@ namespace App.SweptPath
         {
             try
             {
-                return JsonArgs.asz(JObject.Parse(request), "action") ?? "?";
+                return JsonArgs.GetString(JObject.Parse(request), "action") ?? "?";
             }
             catch
             {

@@ -24,10 +24,10 @@ namespace App.SweptPath
             try
             {
                 JObject jobject = JObject.Parse(jsonRequest);
-                string text = JsonArgs.asz(jobject, "action");
+                string text = JsonArgs.GetString(jobject, "action");
                 if (string.IsNullOrWhiteSpace(text))
                 {
-                    return JsonArgs.asz("Missing 'action' field", null);
+                    return JsonArgs.Error("Missing 'action' field", null);
                 }
                 object value;
                 // Only these three actions; anything else throws so CommandRouter can fall back to
@@ -46,7 +46,7 @@ namespace App.SweptPath
                     default:
                         throw new UnknownActionException(text, "vehicle");
                 }
-                return JsonArgs.asz(value);
+                return JsonArgs.Ok(value);
             }
             catch (UnknownActionException)
             {
@@ -54,7 +54,7 @@ namespace App.SweptPath
             }
             catch (Exception ex)
             {
-                return JsonArgs.asz(ex.Message, null);
+                return JsonArgs.Error(ex.Message, null);
             }
         }
 
