@@ -59,14 +59,14 @@ namespace Automation.Bridge
 		public object OptimizeGrading(Newtonsoft.Json.Linq.JObject x)
 		{
 			CutFillService.AnalysisRequest request = CutFillService.ResolveRequest(x);
-			double num = JsonArgs.ath(x, "targetNetVolumeM3").GetValueOrDefault();
-			double num2 = JsonArgs.ath(x, "maxVerticalShiftM").GetValueOrDefault(5.0);
-			bool b1 = JsonArgs.atg(x, "apply", false);
-			double num3 = JsonArgs.ath(x, "volumeToleranceM3").GetValueOrDefault(1.0);
+			double num = JsonArgs.GetDouble(x, "targetNetVolumeM3").GetValueOrDefault();
+			double num2 = JsonArgs.GetDouble(x, "maxVerticalShiftM").GetValueOrDefault(5.0);
+			bool b1 = JsonArgs.GetBool(x, "apply", false);
+			double num3 = JsonArgs.GetDouble(x, "volumeToleranceM3").GetValueOrDefault(1.0);
 			// The baseline is taken before any write, so "before" always reflects the stored
 			// profile.
 			CutFillService.VolumeResult baseline = CutFillService.ComputeVolumes(request, 0.0);
-			double? num4 = JsonArgs.ath(x, "serverShiftM");
+			double? num4 = JsonArgs.GetDouble(x, "serverShiftM");
 			// Without a shift nothing is modified. The caller gets the sampled envelope to compute
 			// the shift elsewhere.
 			if (num4 == null)
@@ -93,7 +93,7 @@ namespace Automation.Bridge
 			// shift.
 			if (b1 && Math.Abs(num5) > 1E-06)
 			{
-				using (Transaction transaction = AutoCadHost.aip().TransactionManager.StartTransaction())
+				using (Transaction transaction = AutoCadHost.ActiveDatabase().TransactionManager.StartTransaction())
 				{
 					CutFillService.ShiftProfile((Profile)transaction.GetObject(request.ProfileId, OpenMode.ForWrite), num5);
 					transaction.Commit();
@@ -150,7 +150,7 @@ namespace Automation.Bridge
 		private static object BuildEnvelope(CutFillService.AnalysisRequest x)
 		{
 			object result;
-			using (Transaction transaction = AutoCadHost.aip().TransactionManager.StartTransaction())
+			using (Transaction transaction = AutoCadHost.ActiveDatabase().TransactionManager.StartTransaction())
 			{
 				Alignment alignment = (Alignment)transaction.GetObject(x.AlignmentId, OpenMode.ForRead);
 				Profile profile = (Profile)transaction.GetObject(x.ProfileId, OpenMode.ForRead);
@@ -199,7 +199,7 @@ namespace Automation.Bridge
 		private static CutFillService.VolumeResult ComputeVolumes(CutFillService.AnalysisRequest x, double y)
 		{
 			CutFillService.VolumeResult result;
-			using (Transaction transaction = AutoCadHost.aip().TransactionManager.StartTransaction())
+			using (Transaction transaction = AutoCadHost.ActiveDatabase().TransactionManager.StartTransaction())
 			{
 				Alignment alignment = (Alignment)transaction.GetObject(x.AlignmentId, OpenMode.ForRead);
 				Profile profile = (Profile)transaction.GetObject(x.ProfileId, OpenMode.ForRead);
@@ -259,10 +259,10 @@ namespace Automation.Bridge
 		/// </summary>
 		private static CutFillService.AnalysisRequest ResolveRequest(Newtonsoft.Json.Linq.JObject x)
 		{
-			string text = JsonArgs.atg(x, "alignmentName") ?? throw new ArgumentException("alignmentName required");
-			string text2 = JsonArgs.atg(x, "profileName") ?? JsonArgs.atg(x, "proposedProfileName") ?? "FG";
-			string text3 = JsonArgs.atg(x, "surfaceName") ?? JsonArgs.atg(x, "existingGroundSurface") ?? "Surface1";
-			using (Transaction transaction = AutoCadHost.aip().TransactionManager.StartTransaction())
+			string text = JsonArgs.GetString(x, "alignmentName") ?? throw new ArgumentException("alignmentName required");
+			string text2 = JsonArgs.GetString(x, "profileName") ?? JsonArgs.GetString(x, "proposedProfileName") ?? "FG";
+			string text3 = JsonArgs.GetString(x, "surfaceName") ?? JsonArgs.GetString(x, "existingGroundSurface") ?? "Surface1";
+			using (Transaction transaction = AutoCadHost.ActiveDatabase().TransactionManager.StartTransaction())
 			{
 				CivilDocument activeDocument = CivilApplication.ActiveDocument;
 				ObjectId objectId = ObjectId.Null;
@@ -310,8 +310,8 @@ namespace Automation.Bridge
 				}
 				// The station range defaults to the full alignment. The end must be strictly
 				// greater than the start, so an empty or reversed range throws.
-				double num = JsonArgs.ath(x, "stationStart") ?? alignment2.StartingStation;
-				double num2 = JsonArgs.ath(x, "stationEnd") ?? alignment2.EndingStation;
+				double num = JsonArgs.GetDouble(x, "stationStart") ?? alignment2.StartingStation;
+				double num2 = JsonArgs.GetDouble(x, "stationEnd") ?? alignment2.EndingStation;
 				if (num2 <= num)
 				{
 					throw new InvalidOperationException(string.Format("Invalid station range {0}ΓÇô{1}.", num, num2));
@@ -328,8 +328,8 @@ namespace Automation.Bridge
 				request.StationEnd = num2;
 				// Interval and swath are clamped to at least 1 m. This keeps the station loop
 				// finite and the volume non-zero. Example: 0 or a negative value becomes 1.
-				request.SampleInterval = Math.Max(1.0, JsonArgs.ath(x, "sampleIntervalM") ?? 10.0);
-				request.SwathWidth = Math.Max(1.0, JsonArgs.ath(x, "swathWidthM") ?? 12.0);
+				request.SampleInterval = Math.Max(1.0, JsonArgs.GetDouble(x, "sampleIntervalM") ?? 10.0);
+				request.SwathWidth = Math.Max(1.0, JsonArgs.GetDouble(x, "swathWidthM") ?? 12.0);
 				return request;
 			}
 		}

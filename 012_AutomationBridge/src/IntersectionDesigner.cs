@@ -10,10 +10,10 @@ namespace Automation.Bridge
 	{
 		public object GetDesignStandards(Newtonsoft.Json.Linq.JObject x)
 		{
-			string text = JsonArgs.atg(x, "standard") ?? "AASHTO";
-			string text2 = JsonArgs.atg(x, "context") ?? "urban";
-			double num = JsonArgs.ath(x, "designSpeedKmh").GetValueOrDefault(50.0);
-			double num2 = JsonArgs.ath(x, "intersectionAngleDeg").GetValueOrDefault(90.0);
+			string text = JsonArgs.GetString(x, "standard") ?? "AASHTO";
+			string text2 = JsonArgs.GetString(x, "context") ?? "urban";
+			double num = JsonArgs.GetDouble(x, "designSpeedKmh").GetValueOrDefault(50.0);
+			double num2 = JsonArgs.GetDouble(x, "intersectionAngleDeg").GetValueOrDefault(90.0);
 			// Context is matched by case-insensitive substring, so "suburban" also counts as
 			// urban.
 			bool flag = text2.IndexOf("urban", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -157,14 +157,14 @@ namespace Automation.Bridge
 		/// </summary>
 		public object AssessChannelizingIsland(Newtonsoft.Json.Linq.JObject x)
 		{
-			double num = JsonArgs.ath(x, "intersectionAngleDeg").GetValueOrDefault(90.0);
-			bool flag = JsonArgs.atg(x, "hasExclusiveRightTurn", false);
-			bool flag2 = JsonArgs.atg(x, "hasExclusiveLeftTurn", false);
+			double num = JsonArgs.GetDouble(x, "intersectionAngleDeg").GetValueOrDefault(90.0);
+			bool flag = JsonArgs.GetBool(x, "hasExclusiveRightTurn", false);
+			bool flag2 = JsonArgs.GetBool(x, "hasExclusiveLeftTurn", false);
 			// A missing lane count defaults to 0, so this check triggers only when 2 or more lanes
 			// are supplied.
-			int num2 = JsonArgs.ati(x, "exclusiveTurnLaneCount").GetValueOrDefault();
-			bool flag3 = JsonArgs.atg(x, "hasSlipLane", false);
-			bool flag4 = JsonArgs.atg(x, "highTurningVolume", false);
+			int num2 = JsonArgs.GetInt(x, "exclusiveTurnLaneCount").GetValueOrDefault();
+			bool flag3 = JsonArgs.GetBool(x, "hasSlipLane", false);
+			bool flag4 = JsonArgs.GetBool(x, "highTurningVolume", false);
 			System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
 			bool flag5 = false;
 			if (num < 70.0 || num > 110.0)
