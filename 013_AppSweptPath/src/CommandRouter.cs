@@ -26,17 +26,17 @@ namespace App.SweptPath
         {
             try
             {
-                JObject jobject = JObject.Parse(request);
+                JObject payload = JObject.Parse(request);
                 // The action is read with ToString here, unlike the domain routers, so a
                 // non-string value still counts as present.
-                string text = ((object)jobject["action"])?.ToString();
-                if (string.IsNullOrWhiteSpace(text))
+                string action = payload["action"]?.ToString();
+                if (string.IsNullOrWhiteSpace(action))
                 {
                     return JsonArgs.Error("Missing 'action' field", null);
                 }
                 // Shell diagnostic — reports which file the host's dispatcher is actually
                 // running, so a stale DLL is identifiable in one round-trip.
-                if (text == "__shell_diag__")
+                if (action == "__shell_diag__")
                 {
                     string shellPath = typeof(AutomationPlugin).Assembly.Location;
                     string shellDir = Path.GetDirectoryName(shellPath) ?? "";
@@ -49,7 +49,7 @@ namespace App.SweptPath
                     });
                 }
                 // Soft unload on a worker thread, shortly after the reply has been sent.
-                if (text == "__shutdown__")
+                if (action == "__shutdown__")
                 {
                     // The 150 ms delay lets the reply be written before the pipes are stopped.
                     ThreadPool.QueueUserWorkItem(_ =>
@@ -65,31 +65,31 @@ namespace App.SweptPath
                 }
                 // The document may be null; it is passed to the automation loader as is.
                 Document mdiActiveDocument = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager?.MdiActiveDocument;
-                string text2 = ((object)jobject["domain"])?.ToString();
+                string domain = payload["domain"]?.ToString();
                 // Pings always go to the automation loader, even when a domain is declared.
-                if (string.IsNullOrWhiteSpace(text2) || text == "ping")
+                if (string.IsNullOrWhiteSpace(domain) || action == "ping")
                 {
                     return AutomationLoader.DispatchRequest(mdiActiveDocument, request);
                 }
-                Func<string, string> func = GetDomainHandler(text2);
-                if (func == null)
+                Func<string, string> router = GetDomainHandler(domain);
+                if (router == null)
                 {
                     // Unknown domain — delegate to the automation loader; fail fast if it
                     // does not handle this action either.
-                    string text3 = AutomationLoader.DispatchRequest(mdiActiveDocument, request);
+                    string outcome = AutomationLoader.DispatchRequest(mdiActiveDocument, request);
                     // Unknown-action detection is a substring match on the loader's reply text.
-                    return IsUnknownAction(text3) ? BuildUnknownActionError(text, text2, routedViaShell: false) : text3;
+                    return IsUnknownAction(outcome) ? BuildUnknownActionError(action, domain, routedViaShell: false) : outcome;
                 }
                 try
                 {
-                    return func(request);
+                    return router(request);
                 }
                 catch (UnknownActionException)
                 {
                     // Unknown action within the declared domain. Try the automation loader;
                     // if it doesn't handle the action either, fail fast.
-                    string text4 = AutomationLoader.DispatchRequest(mdiActiveDocument, request);
-                    return IsUnknownAction(text4) ? BuildUnknownActionError(text, text2, routedViaShell: true) : text4;
+                    string outcome = AutomationLoader.DispatchRequest(mdiActiveDocument, request);
+                    return IsUnknownAction(outcome) ? BuildUnknownActionError(action, domain, routedViaShell: true) : outcome;
                 }
             }
             catch (Exception ex)
@@ -130,9 +130,9 @@ namespace App.SweptPath
         /// </summary>
         private static string BuildUnknownActionError(string action, string domain, bool routedViaShell)
         {
-            string arg = (routedViaShell ? ("the shell '" + domain + "' domain router and the automation DLL") : ("the automation DLL (domain '" + domain + "' has no shell router)"));
-            string text = $"Unknown action '{action}' for domain '{domain}': no handler found in {arg}. " + "Either the MCP tool declares the wrong domain, or no handler is deployed for it.";
-            return JsonArgs.Error(text, action);
+            string routed = (routedViaShell ? ("the shell '" + domain + "' domain router and the automation DLL") : ("the automation DLL (domain '" + domain + "' has no shell router)"));
+            string message = $"Unknown action '{action}' for domain '{domain}': no handler found in {routed}. " + "Either the MCP tool declares the wrong domain, or no handler is deployed for it.";
+            return JsonArgs.Error(message, action);
         }
 
         private readonly DraftingRouter drafting = new DraftingRouter();

@@ -82,10 +82,10 @@ namespace App.SweptPath
         
         private static string ResolveLogPath()
         {
-            string text = Environment.GetEnvironmentVariable("JALRAREL_C3D_LOG");
-            if (!string.IsNullOrWhiteSpace(text))
+            string envPath = Environment.GetEnvironmentVariable("JALRAREL_C3D_LOG");
+            if (!string.IsNullOrWhiteSpace(envPath))
             {
-                return text;
+                return envPath;
             }
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JalraRel", "logs", "UnifiedMcpPipe.log");
         }
@@ -97,30 +97,30 @@ namespace App.SweptPath
         {
             try
             {
-                string text = Path.GetDirectoryName(LogPath);
-                if (!string.IsNullOrEmpty(text))
+                string dir = Path.GetDirectoryName(LogPath);
+                if (!string.IsNullOrEmpty(dir))
                 {
-                    Directory.CreateDirectory(text);
+                    Directory.CreateDirectory(dir);
                 }
                 FileInfo fileInfo = new FileInfo(LogPath);
                 // Rotation keeps at most two files: once the current log passes 8 MB it replaces
                 // the single ".1" backup, capping disk use near 16 MB.
                 if (fileInfo.Exists && fileInfo.Length > 8388608)
                 {
-                    string text2 = LogPath + ".1";
+                    string rotated = LogPath + ".1";
                     try
                     {
                         // The backup is deleted first because File.Move fails if the target
                         // exists; each step swallows errors so a locked file never stops the
                         // append below.
-                        File.Delete(text2);
+                        File.Delete(rotated);
                     }
                     catch
                     {
                     }
                     try
                     {
-                        File.Move(LogPath, text2);
+                        File.Move(LogPath, rotated);
                     }
                     catch
                     {
@@ -350,8 +350,8 @@ namespace App.SweptPath
         {
             try
             {
-                string text = JsonArgs.GetString(JObject.Parse(request), "action");
-                return string.Equals(text, "ping", StringComparison.OrdinalIgnoreCase);
+                string action = JsonArgs.GetString(JObject.Parse(request), "action");
+                return string.Equals(action, "ping", StringComparison.OrdinalIgnoreCase);
             }
             catch
             {
