@@ -10,117 +10,117 @@ namespace Automation.Bridge
 	{
 		public object GetDesignStandards(Newtonsoft.Json.Linq.JObject x)
 		{
-			string text = JsonArgs.GetString(x, "standard") ?? "AASHTO";
-			string text2 = JsonArgs.GetString(x, "context") ?? "urban";
-			double num = JsonArgs.GetDouble(x, "designSpeedKmh").GetValueOrDefault(50.0);
-			double num2 = JsonArgs.GetDouble(x, "intersectionAngleDeg").GetValueOrDefault(90.0);
+			string standard = JsonArgs.GetString(x, "standard") ?? "AASHTO";
+			string context = JsonArgs.GetString(x, "context") ?? "urban";
+			double designSpeed = JsonArgs.GetDouble(x, "designSpeedKmh").GetValueOrDefault(50.0);
+			double angle = JsonArgs.GetDouble(x, "intersectionAngleDeg").GetValueOrDefault(90.0);
 			// Context is matched by case-insensitive substring, so "suburban" also counts as
 			// urban.
-			bool flag = text2.IndexOf("urban", StringComparison.OrdinalIgnoreCase) >= 0;
-			bool flag2 = text2.IndexOf("rural", StringComparison.OrdinalIgnoreCase) >= 0;
-			double num3;
-			double num4;
+			bool isUrban = context.IndexOf("urban", StringComparison.OrdinalIgnoreCase) >= 0;
+			bool isRural = context.IndexOf("rural", StringComparison.OrdinalIgnoreCase) >= 0;
+			double recommendedRadius;
+			double minimumRadius;
 			// Speed bands are up to 40, up to 60, up to 80 and above 80 km/h. Above 80 km/h the
 			// minimum radius is 25 m whatever the context. Example: 50 km/h in an urban context
 			// gives a recommended 8 m and a minimum 10 m.
-			if (num <= 40.0)
+			if (designSpeed <= 40.0)
 			{
-				num3 = 6.0;
-				num4 = flag ? 8 : 10;
+				recommendedRadius = 6.0;
+				minimumRadius = isUrban ? 8 : 10;
 			}
-			else if (num <= 60.0)
+			else if (designSpeed <= 60.0)
 			{
-				num3 = 8.0;
-				num4 = flag ? 10 : 15;
+				recommendedRadius = 8.0;
+				minimumRadius = isUrban ? 10 : 15;
 			}
-			else if (num <= 80.0)
+			else if (designSpeed <= 80.0)
 			{
-				num3 = 12.0;
-				num4 = flag ? 15 : 20;
+				recommendedRadius = 12.0;
+				minimumRadius = isUrban ? 15 : 20;
 			}
 			else
 			{
-				num3 = 15.0;
-				num4 = 25.0;
+				recommendedRadius = 15.0;
+				minimumRadius = 25.0;
 			}
 			// Rural applies only when the context contains "rural". Any other non-urban context
 			// takes the non-rural values here but the non-urban radii above.
-			double num5 = flag2 ? 2.0 : 1.5;
-			double num6 = (num <= 60.0) ? 4.0 : 5.0;
-			double num7 = 0.5;
-			double num8 = 0.5;
-			double num9 = flag2 ? 3.7 : 3.3;
-			double num10 = flag2 ? 3.7 : 3.5;
-			double num11 = 3.3;
+			double stopLineWidth = isRural ? 2.0 : 1.5;
+			double crosswalkWidth = (designSpeed <= 60.0) ? 4.0 : 5.0;
+			double strokeWidth = 0.5;
+			double gap = 0.5;
+			double turnLaneWidth = isRural ? 3.7 : 3.3;
+			double nearStopLineWidth = isRural ? 3.7 : 3.5;
+			double additionalLaneWidth = 3.3;
 			// An angle counts as skewed when it is outside 70 to 110 degrees inclusive, matching
 			// the island assessment below.
-			bool flag3 = num2 < 70.0 || num2 > 110.0;
-			double num12 = 7.5;
-			int num13 = 2;
+			bool isSkewed = angle < 70.0 || angle > 110.0;
+			double vehicleLength = 7.5;
+			int queuedVehicles = 2;
 			// Storage length is vehicle length times queued vehicles: 7.5 * 2 = 15 m.
-			double num14 = num12 * num13;
-			double num15 = flag2 ? 30 : 20;
+			double storageLength = vehicleLength * queuedVehicles;
+			double slipLaneRadius = isRural ? 30 : 20;
 			// A slip lane is always reported as channelized.
-			bool b = true;
-			System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
-			if (num2 < 70.0)
+			bool slipLaneChannelized = true;
+			System.Collections.Generic.List<string> notes = new System.Collections.Generic.List<string>();
+			if (angle < 70.0)
 			{
-				list.Add(string.Format("Intersection angle {0:F1}┬░ < 70┬░ ΓÇö channelizing island and sight distance check required.", num2));
+				notes.Add(string.Format("Intersection angle {0:F1}┬░ < 70┬░ ΓÇö channelizing island and sight distance check required.", angle));
 			}
-			if (num > 80.0)
+			if (designSpeed > 80.0)
 			{
-				list.Add("High-speed intersection ΓÇö evaluate free-flow right turn lanes (slip lanes).");
+				notes.Add("High-speed intersection ΓÇö evaluate free-flow right turn lanes (slip lanes).");
 			}
-			if (flag2)
+			if (isRural)
 			{
-				list.Add("Rural context ΓÇö wider lanes, larger radii, flared approaches for trucks.");
+				notes.Add("Rural context ΓÇö wider lanes, larger radii, flared approaches for trucks.");
 			}
 			return new
 			{
 				ok = true,
 				tool = "get_intersection_design_standards",
-				standard = text.ToUpperInvariant(),
-				context = text2,
-				designSpeedKmh = num,
-				intersectionAngleDeg = num2,
+				standard = standard.ToUpperInvariant(),
+				context = context,
+				designSpeedKmh = designSpeed,
+				intersectionAngleDeg = angle,
 				cornerRadius = new
 				{
-					recommendedM = num3,
-					minimumM = num4,
-					note = string.Format("Use {0} m for {1} at {2} km/h. Larger if WB-67 turning movement required.", num4, text2, num)
+					recommendedM = recommendedRadius,
+					minimumM = minimumRadius,
+					note = string.Format("Use {0} m for {1} at {2} km/h. Larger if WB-67 turning movement required.", minimumRadius, context, designSpeed)
 				},
 				stopLine = new
 				{
-					recommendedWidthM = num5,
+					recommendedWidthM = stopLineWidth,
 					markingLayer = "C-ROAD-MARK",
 					placement = "Stop line perpendicular to travel lane, across full approach width."
 				},
 				crosswalk = new
 				{
-					recommended = (num <= 80.0),
-					recommendedWidthM = num6,
-					strokeWidthM = num7,
-					gapM = num8,
+					recommended = (designSpeed <= 80.0),
+					recommendedWidthM = crosswalkWidth,
+					strokeWidthM = strokeWidth,
+					gapM = gap,
 					recommendedOffsetM = 0.5,
 					markingLayer = "C-ROAD-MARK",
 					placement = "Place immediately behind (farther from intersection) the stop line."
 				},
 				turnLane = new
 				{
-					recommendedWidthM = num9,
-					additionalNearstopLineWidthM = num10,
-					additionalLaneWidthM = num11,
+					recommendedWidthM = turnLaneWidth,
+					additionalNearstopLineWidthM = nearStopLineWidth,
+					additionalLaneWidthM = additionalLaneWidth,
 					storage = new
 					{
-						storageLengthM = num14,
-						vehicleLengthM = num12,
-						queuedVehicles = num13,
+						storageLengthM = storageLength,
+						vehicleLengthM = vehicleLength,
+						queuedVehicles = queuedVehicles,
 						note = "Add 15ΓÇô20 m taper at each end. Right-turn bay similar but shorter taper."
 					}
 				},
 				channelizingIsland = new
 				{
-					recommendedWhenSkewedDeg = flag3,
+					recommendedWhenSkewedDeg = isSkewed,
 					minimumEdgeWidthM = 1.2,
 					maximumWidthM = 1.5,
 					layer = "C-ROAD-ISLAND",
@@ -134,11 +134,11 @@ namespace Automation.Bridge
 				},
 				slipLane = new
 				{
-					radiusM = num15,
-					channelized = b,
+					radiusM = slipLaneRadius,
+					channelized = slipLaneChannelized,
 					note = "Use channelizing island between slip lane and through lane."
 				},
-				guidance = list,
+				guidance = notes,
 				surfaceLayers = new
 				{
 					centerline = "C-ROAD-CL",
@@ -157,55 +157,55 @@ namespace Automation.Bridge
 		/// </summary>
 		public object AssessChannelizingIsland(Newtonsoft.Json.Linq.JObject x)
 		{
-			double num = JsonArgs.GetDouble(x, "intersectionAngleDeg").GetValueOrDefault(90.0);
-			bool flag = JsonArgs.GetBool(x, "hasExclusiveRightTurn", false);
-			bool flag2 = JsonArgs.GetBool(x, "hasExclusiveLeftTurn", false);
+			double angle = JsonArgs.GetDouble(x, "intersectionAngleDeg").GetValueOrDefault(90.0);
+			bool hasExclusiveRight = JsonArgs.GetBool(x, "hasExclusiveRightTurn", false);
+			bool hasExclusiveLeft = JsonArgs.GetBool(x, "hasExclusiveLeftTurn", false);
 			// A missing lane count defaults to 0, so this check triggers only when 2 or more lanes
 			// are supplied.
-			int num2 = JsonArgs.GetInt(x, "exclusiveTurnLaneCount").GetValueOrDefault();
-			bool flag3 = JsonArgs.GetBool(x, "hasSlipLane", false);
-			bool flag4 = JsonArgs.GetBool(x, "highTurningVolume", false);
-			System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
-			bool flag5 = false;
-			if (num < 70.0 || num > 110.0)
+			int turnLaneCount = JsonArgs.GetInt(x, "exclusiveTurnLaneCount").GetValueOrDefault();
+			bool hasSlipLane = JsonArgs.GetBool(x, "hasSlipLane", false);
+			bool highTurningVolume = JsonArgs.GetBool(x, "highTurningVolume", false);
+			System.Collections.Generic.List<string> reasons = new System.Collections.Generic.List<string>();
+			bool required = false;
+			if (angle < 70.0 || angle > 110.0)
 			{
-				flag5 = true;
-				list.Add(string.Format("Skewed intersection ({0:F1}┬░) ΓÇö island guides turning traffic.", num));
+				required = true;
+				reasons.Add(string.Format("Skewed intersection ({0:F1}┬░) ΓÇö island guides turning traffic.", angle));
 			}
-			if (num2 >= 2)
+			if (turnLaneCount >= 2)
 			{
-				flag5 = true;
-				list.Add(string.Format("{0} exclusive turn lanes require physical separation.", num2));
+				required = true;
+				reasons.Add(string.Format("{0} exclusive turn lanes require physical separation.", turnLaneCount));
 			}
-			if (flag3)
+			if (hasSlipLane)
 			{
-				flag5 = true;
-				list.Add("Slip lane requires channelizing island between slip and through lane.");
+				required = true;
+				reasons.Add("Slip lane requires channelizing island between slip and through lane.");
 			}
 			// Requires both turn types to be exclusive. Either one alone does not trigger this
 			// check.
-			if (flag && flag2)
+			if (hasExclusiveRight && hasExclusiveLeft)
 			{
-				flag5 = true;
-				list.Add("Both left and right turn lanes are exclusive ΓÇö island improves driver path clarity.");
+				required = true;
+				reasons.Add("Both left and right turn lanes are exclusive ΓÇö island improves driver path clarity.");
 			}
-			if (flag4)
+			if (highTurningVolume)
 			{
-				flag5 = true;
-				list.Add("High turning volumes benefit from physical channelization.");
+				required = true;
+				reasons.Add("High turning volumes benefit from physical channelization.");
 			}
-			if (!flag5)
+			if (!required)
 			{
-				list.Add("No channelizing island required for this configuration.");
+				reasons.Add("No channelizing island required for this configuration.");
 			}
 			return new
 			{
 				ok = true,
 				tool = "assess_channelizing_island_need",
-				needs_island = flag5,
-				reasons = list,
-				minimumEdgeWidthM = flag5 ? new double?(1.2) : null,
-				recommendedTool = (flag5 ? "Use draw_channelizing_island then create_hatch to fill. Ensure kerbed edge is ΓëÑ 1.2 m wide." : "Optional if future traffic growth expected; discuss with user.")
+				needs_island = required,
+				reasons = reasons,
+				minimumEdgeWidthM = required ? new double?(1.2) : null,
+				recommendedTool = (required ? "Use draw_channelizing_island then create_hatch to fill. Ensure kerbed edge is ΓëÑ 1.2 m wide." : "Optional if future traffic growth expected; discuss with user.")
 			};
 		}
 	}
