@@ -357,7 +357,7 @@ namespace CadTools
             _core = core;
             _pipeName = pipeName
                 ?? Environment.GetEnvironmentVariable("C3D_PIPE_NAME")
-                ?? "JalraRel_C3D";
+                ?? DefaultPipeName;
         }
 
         public string GetPipePath() => "\\\\.\\pipe\\" + _pipeName;

@@ -23,7 +23,7 @@ namespace Automation.Bridge {
             this.router = router;
             // Name precedence: constructor argument, then the C3D_PIPE_NAME variable, then the
             // default.
-            this.pipeName = (pipeName ?? System.Environment.GetEnvironmentVariable("C3D_PIPE_NAME")) ?? "JalraRel_C3D";
+            this.pipeName = (pipeName ?? System.Environment.GetEnvironmentVariable("C3D_PIPE_NAME")) ?? DefaultPipeName;
         }
         public string PipePath {
             get {

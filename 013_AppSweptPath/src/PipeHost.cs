@@ -18,7 +18,7 @@ namespace App.SweptPath
         {
             this.router = router;
             // Explicit argument wins, then the C3D_PIPE_NAME variable, then the default name.
-            this.pipeName = pipeName ?? Environment.GetEnvironmentVariable("C3D_PIPE_NAME") ?? "JalraRel_C3D";
+            this.pipeName = pipeName ?? Environment.GetEnvironmentVariable("C3D_PIPE_NAME") ?? DefaultPipeName;
         }
 
         public string GetPipePath()
