@@ -273,8 +273,8 @@ namespace NavisworksBridge
             return JsonConvert.SerializeObject(new { success = true, zoomedItemCount = selection.Count });
         }
 
-        // clash.run
-        public static string RunClashTest(JObject args)
+        // item.search
+        public static string SearchItems(JObject args)
         {
             return SelectionSetHandlers.FindModelItems(args);
         }

@@ -57,7 +57,7 @@ namespace NavisworksBridge
                             case "set_selection": return ModelTools.SetSelection(request);
                             case "clear_selection": return ModelTools.ClearSelection();
                             case "find_items": return ModelTools.FindItems(request);
-                            case "search_items": return ModelTools.RunClashTest(request);
+                            case "search_items": return ModelTools.SearchItems(request);
                             case "get_item_properties": return ModelTools.GetItemProperties(request);
                             case "list_property_categories": return ModelTools.GetItemDetails(request);
                             case "set_item_visibility": return ModelTools.HideItems(request);
