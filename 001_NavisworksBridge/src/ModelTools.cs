@@ -12,7 +12,7 @@ namespace NavisworksBridge
         public static string GetDocumentStatus()
         {
             var doc = DocumentAccess.Active();
-            var (docType, activeTool) = UnitsHelper.GetUnitNames(doc);
+            var (unitsName, unitLabel) = UnitsHelper.GetUnitNames(doc);
             return JsonConvert.SerializeObject(new
             {
                 success = true,
@@ -21,8 +21,8 @@ namespace NavisworksBridge
                 isClear = doc.IsClear,
                 modelCount = doc.Models.Count,
                 selectedItemCount = doc.CurrentSelection.SelectedItems.Count,
-                documentType = docType,
-                activeTool = activeTool,
+                documentType = unitsName,
+                activeTool = unitLabel,
             });
         }
 
