@@ -54,7 +54,7 @@ namespace Support
             catch { }
 
             // A missing DLL is allowed here; the watcher below picks it up once it is built.
-            TryLoadOrRecompileCurrent(handlerDir);
+            TryLoadHandler(handlerDir);
             StartWatcher(handlerDir);
 
             PipeServer.AppendLog(_handleMethod != null
@@ -70,7 +70,7 @@ namespace Support
         public static string InvokeHandler(string requestJson)
         {
             // Check for new DLL on every call — enables hot-reload without Navisworks restart
-            TryLoadOrRecompileCurrent();
+            ReloadIfChanged();
             // Copied to a local so a reload on another thread cannot swap the method mid-call.
             var method = _handleMethod;
             if (method == null)
@@ -79,7 +79,7 @@ namespace Support
                 if (dir != null)
                 {
                     try { Directory.CreateDirectory(dir); } catch { }
-                    if (TryLoadOrRecompileCurrent(dir))
+                    if (TryLoadHandler(dir))
                     {
                         StartWatcher(dir);
                         PipeServer.AppendLog("HandlerHost: lazy-loaded handler.");
@@ -117,7 +117,7 @@ namespace Support
 
         #region Hot-Reload
 
-        private static void TryLoadOrRecompileCurrent()
+        private static void ReloadIfChanged()
         {
             try
             {
@@ -136,7 +136,7 @@ namespace Support
                     return; // No change detected
 
                 PipeServer.AppendLog($"HandlerHost: new build detected — reloading...");
-                if (TryLoadOrRecompileCurrent(handlerDir))
+                if (TryLoadHandler(handlerDir))
                     PipeServer.AppendLog("HandlerHost: hot-reload complete.");
                 else
                     PipeServer.AppendLog("HandlerHost: hot-reload FAILED.");
@@ -187,14 +187,14 @@ namespace Support
                     && currentTime == _loadedDllTimeUtc) return;
 
                 PipeServer.AppendLog("HandlerHost: watcher detected new build — hot-reloading...");
-                if (TryLoadOrRecompileCurrent(handlerDir))
+                if (TryLoadHandler(handlerDir))
                     PipeServer.AppendLog("HandlerHost: hot-reload complete.");
                 else
                     PipeServer.AppendLog("HandlerHost: hot-reload FAILED.");
             });
         }
 
-        private static bool TryLoadOrRecompileCurrent(string handlerDir)
+        private static bool TryLoadHandler(string handlerDir)
         {
             try
             {
