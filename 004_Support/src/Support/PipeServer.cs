@@ -173,7 +173,7 @@ namespace Support
 
         #region Per-Client
 
-        private static bool IsReadyHandshake(string msg)
+        private static bool IsPingRequest(string msg)
         {
             try
             {
@@ -198,7 +198,7 @@ namespace Support
 
                 // Ping requests skip the token check so a client can learn the pipe is up before
                 // authenticating.
-                if (!IsReadyHandshake(msg))
+                if (!IsPingRequest(msg))
                 {
                     var expectedToken = LoadSessionToken();
                     // The token is compared with ordinal, case-sensitive matching; a missing or
@@ -228,7 +228,7 @@ namespace Support
                 }
 
                 string response;
-                if (IsReadyHandshake(msg))
+                if (IsPingRequest(msg))
                 {
                     response = JsonHelper.SerializeJson(new
                     {

@@ -111,7 +111,7 @@ namespace Hosting
             AppendLog($"{_label}: ListenLoop exited for {_pipeName}");
         }
 
-        private static bool IsPingBytes(string json)
+        private static bool IsPingRequest(string json)
         {
             try
             {
@@ -138,7 +138,7 @@ namespace Hosting
 
                 string response;
                 // Fast ping — reply immediately without waiting for handler queue
-                if (IsPingBytes(request))
+                if (IsPingRequest(request))
                 {
                     response = JsonHelper.Serialize(new
                     {
