@@ -42,7 +42,7 @@ namespace Hosting
         public static void AppendLog(string m)
         { try { File.AppendAllText(logPath, $"[{DateTime.Now:HH:mm:ss.fff}] {m}\r\n"); } catch { } }
 
-        public void Start2(long generation)
+        public void Start(long generation)
         {
             if (IsListening() && _generation == generation) return;
 

@@ -32,7 +32,7 @@ namespace JalraRel.Tekla.UnifiedMcp
                 HandlerHost.Initialize();
 
                 _teklaServer = new PipeServer(MainPipeName, "Tekla-MCP");
-                _teklaServer.Start2(GenerationCounter.GetGeneration());
+                _teklaServer.Start(GenerationCounter.GetGeneration());
 
                 string msg = $"JalraRel Tekla MCP v{VersionInfo.Current} started. Pipe: {_teklaServer.GetPipePath()}";
                 PipeServer.AppendLog(msg);
