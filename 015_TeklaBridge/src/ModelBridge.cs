@@ -116,10 +116,10 @@ internal static class ModelBridge
         });
     }
 
-    // ── GetSelectedObjects2 ───────────────────────────────────────────────
+    // ── GetSelectedObjects ────────────────────────────────────────────────
     // {} -> {"success":true,"count":N,"objects":[ {identifier, name, profile, material, class, objectType, ...} ]}
 
-    public static string GetSelectedObjects2()
+    public static string GetSelectedObjects()
     {
         // The connection check is all that is needed here. The selection comes from the UI
         // selector, not from the model instance.
@@ -285,12 +285,12 @@ internal static class ModelBridge
         return JsonConvert.SerializeObject(outObj);
     }
 
-    // ── SetUserProperty2 ──────────────────────────────────────────────────
+    // ── SetUda ────────────────────────────────────────────────────────────
     // { identifier, udaName, value } -> { success: true }
     //
     // value type is inferred from JToken.Type — Integer, Float; anything else is written as a string.
 
-    public static string SetUserProperty2(JObject payload)
+    public static string SetUda(JObject payload)
     {
         var model = Open();
         string idStr = payload["identifier"]?.ToString() ?? throw new ArgumentException("'identifier' is required.");
@@ -334,7 +334,7 @@ internal static class ModelBridge
     // ── SetPartProperty ───────────────────────────────────────────────────
     // { identifier, propertyName, value } -> { success: true }
     //
-    // First-class part properties, unlike SetUserProperty2 (which writes UDAs).
+    // First-class part properties, unlike SetUda (which writes UDAs).
     // Supported propertyName values (case-insensitive): name, class, finish, profile, material.
     // The setters call Modify() + CommitChanges() so the change persists.
 

@@ -29,10 +29,10 @@ namespace TeklaBridge
                     "model" => action switch
                     {
                         "get_model_info"              => ModelBridge.GetModelInfo(),
-                        "get_selected_objects"         => ModelBridge.GetSelectedObjects2(),
+                        "get_selected_objects"         => ModelBridge.GetSelectedObjects(),
                         "find_objects"                => ModelBridge.ListObjects(req),
                         "get_object_properties"       => ModelBridge.GetObjectDetails(req),
-                        "set_uda"                     => ModelBridge.SetUserProperty2(req),
+                        "set_uda"                     => ModelBridge.SetUda(req),
                         "set_object_property"         => ModelBridge.SetPartProperty(req),
                         "create_beam"                 => ModelBridge.CreateBeam(req),
                         "update_beam"                 => ModelBridge.UpdateBeam(req),
