@@ -6,9 +6,9 @@ namespace JalraRel.Tekla.Handler
         /// The text is passed unchanged to the dispatcher, and the dispatcher's reply is returned
         /// as is.
         /// </summary>
-        public static string Handle(string name)
+        public static string Handle(string requestJson)
         {
-            return TeklaBridge.RequestDispatcher.HandleRequest(name);
+            return TeklaBridge.RequestDispatcher.HandleRequest(requestJson);
         }
     }
 }
