@@ -400,7 +400,7 @@ namespace NavisworksBridge
                 item2Id = lookup.CompositeItem2?.InstanceGuid.ToString();
                 // The original test is used only to fill testName or testGuid that the caller left
                 // null.
-                ClashTest lookupTest = FindClashResult_Test(clash, lookup);
+                ClashTest lookupTest = FindTestOfResult(clash, lookup);
                 if (lookupTest != null)
                 {
                     testName ??= lookupTest.DisplayName;
@@ -537,7 +537,7 @@ namespace NavisworksBridge
             }
         }
 
-        private static ClashTest FindClashResult_Test(DocumentClash clash, ClashResult result)
+        private static ClashTest FindTestOfResult(DocumentClash clash, ClashResult result)
         {
             // Linear scan over every result of every test; returns null if the result is no longer
             // present in any test.
