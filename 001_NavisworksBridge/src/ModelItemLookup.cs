@@ -60,7 +60,7 @@ namespace NavisworksBridge
             var itemGuid = item.InstanceGuid;
             foreach (Model m in doc.Models)
             {
-                if (FindModelItem(m.RootItem, itemGuid)) return m;
+                if (SubtreeContains(m.RootItem, itemGuid)) return m;
             }
             return null;
         }
@@ -155,12 +155,12 @@ namespace NavisworksBridge
             return null;
         }
 
-        private static bool FindModelItem(ModelItem item, Guid guid)
+        private static bool SubtreeContains(ModelItem item, Guid guid)
         {
             if (item.InstanceGuid == guid) return true;
             foreach (ModelItem child in item.Children)
             {
-                if (FindModelItem(child, guid)) return true;
+                if (SubtreeContains(child, guid)) return true;
             }
             return false;
         }
