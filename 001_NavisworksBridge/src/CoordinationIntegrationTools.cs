@@ -137,7 +137,7 @@ namespace NavisworksBridge
 
     internal static class SwitchBackTools
     {
-        private const string OmTrackbackPropertyName = "RoamerGUI_OM_TRACKBACK";
+        private const string OmTrackbackCommandId = "RoamerGUI_OM_TRACKBACK";
 
         public static string ExecuteSwitchBack(JObject p)
         {
@@ -165,7 +165,7 @@ namespace NavisworksBridge
             List<NativeSwitchBack.MessageRecord> results = NativeSwitchBack.RunWithMessages(() =>
             {
                 string error;
-                if (!NativeSwitchBack.TryExecuteCommand(OmTrackbackPropertyName, out error))
+                if (!NativeSwitchBack.TryExecuteCommand(OmTrackbackCommandId, out error))
                     innerError = error;
             });
             List<object> eventRows = results.Select(r => r.ToPayload()).ToList();
@@ -366,7 +366,7 @@ namespace NavisworksBridge
 
         private static object BuildOmTrackbackPayload()
         {
-            return NativeSwitchBack.DescribeSwitchBack(OmTrackbackPropertyName);
+            return NativeSwitchBack.DescribeSwitchBack(OmTrackbackCommandId);
         }
 
         private static string SwitchbackNote(string inferred, bool hasIds)
