@@ -306,10 +306,10 @@ namespace NavisworksBridge
 
         private static string InferAuthoringApplication(Document doc, ModelItem item)
         {
-            string aspect = ItemJsonSerializer.GetSourceType(item);
-            if (aspect == "civil3d") return "civil3d";
-            if (aspect == "revit") return "revit";
-            if (aspect == "autocad_generic") return "autocad";
+            string sourceApp = ItemJsonSerializer.GetSourceType(item);
+            if (sourceApp == "civil3d") return "civil3d";
+            if (sourceApp == "revit") return "revit";
+            if (sourceApp == "autocad_generic") return "autocad";
             var owner = ModelItemLookup.FindOwningModel(doc, item);
             string fileName = (owner != null ? owner.FileName : "");
             string lower = (fileName == null ? "" : fileName.ToLowerInvariant());
@@ -328,9 +328,9 @@ namespace NavisworksBridge
             return normalized;
         }
 
-        private static bool HasElementOrUniqueId(Dictionary<string, object> keys, string uniqueId)
+        private static bool HasElementOrUniqueId(Dictionary<string, object> keys, string autocadHandle)
         {
-            if (!string.IsNullOrWhiteSpace(uniqueId))
+            if (!string.IsNullOrWhiteSpace(autocadHandle))
                 return true;
             string elementId;
             if (keys.TryGetValue("elementId", out object value))
@@ -339,9 +339,9 @@ namespace NavisworksBridge
                 if (elementId != null && !string.IsNullOrWhiteSpace(elementId))
                     return true;
             }
-            if (keys.TryGetValue("uniqueId", out object value2))
+            if (keys.TryGetValue("uniqueId", out object uniqueIdValue))
             {
-                string id = value2 as string;
+                string id = uniqueIdValue as string;
                 if (id != null && !string.IsNullOrWhiteSpace(id))
                     return true;
             }
