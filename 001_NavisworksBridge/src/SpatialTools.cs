@@ -225,7 +225,7 @@ namespace NavisworksBridge
                 var xyMargin = p["xyMargin"]?.Value<double>() ?? 0.5;
                 // The scan box runs from depth below the item's bottom face up to that bottom
                 // face, widened in X and Y by xyMargin.
-                var vertical = new Point3D(
+                var dropBottom = new Point3D(
                     sourceBbox.Min.X - xyMargin,
                     sourceBbox.Min.Y - xyMargin,
                     sourceBbox.Min.Z - depth);
@@ -233,7 +233,7 @@ namespace NavisworksBridge
                     sourceBbox.Max.X + xyMargin,
                     sourceBbox.Max.Y + xyMargin,
                     sourceBbox.Min.Z);
-                scanBbox = new BoundingBox3D(vertical, dropTop);
+                scanBbox = new BoundingBox3D(dropBottom, dropTop);
             }
             else
             {
@@ -344,10 +344,10 @@ namespace NavisworksBridge
             {
                 // When neither composite item exists, the view frames a fixed 4-unit cube centred
                 // on the clash point.
-                var p1 = clash.Center;
+                var center = clash.Center;
                 var box = new BoundingBox3D(
-                    new Point3D(p1.X - 2, p1.Y - 2, p1.Z - 2),
-                    new Point3D(p1.X + 2, p1.Y + 2, p1.Z + 2));
+                    new Point3D(center.X - 2, center.Y - 2, center.Z - 2),
+                    new Point3D(center.X + 2, center.Y + 2, center.Z + 2));
                 viewpoint.ZoomBox(box);
             }
             doc.CurrentViewpoint.CopyFrom(viewpoint);
@@ -489,8 +489,8 @@ namespace NavisworksBridge
             {
                 return false;
             }
-            var results = doc.GetClash();
-            foreach (ClashTest ct in results.TestsData.Tests)
+            var documentClash = doc.GetClash();
+            foreach (ClashTest ct in documentClash.TestsData.Tests)
             {
                 foreach (SavedItem child in ct.Children.Cast<SavedItem>().SelectMany(c => c is ClashResultGroup g ? g.Children.Cast<SavedItem>() : new[] { c }))
                 {
