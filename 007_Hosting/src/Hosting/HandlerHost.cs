@@ -56,8 +56,8 @@ namespace Hosting
                 }
             }
 
-            var h = _handleMethod;
-            if (h == null)
+            var method = _handleMethod;
+            if (method == null)
                 return "{\"success\":false,\"error\":\"Handler not loaded. Run build-handler.ps1 first.\"}";
 
             // Serialise all handler invocations.
@@ -65,7 +65,7 @@ namespace Hosting
             {
                 try
                 {
-                    return (string?)h.Invoke(null, new object[] { json })
+                    return (string?)method.Invoke(null, new object[] { json })
                         ?? "{\"success\":false,\"error\":\"Handler returned null.\"}";
                 }
                 catch (TargetInvocationException tie)
@@ -108,11 +108,11 @@ namespace Hosting
                 Thread.Sleep(DebounceMs);
                 _reloadPending = false;
 
-                string p = Path.Combine(dir, HandlerFile);
-                if (!File.Exists(p)) return;
+                string dllPath = Path.Combine(dir, HandlerFile);
+                if (!File.Exists(dllPath)) return;
 
-                DateTime mtime = File.GetLastWriteTimeUtc(p);
-                if (string.Equals(p, _loadedHandlerPath, StringComparison.OrdinalIgnoreCase) && mtime == _loadedHandlerMtime)
+                DateTime mtime = File.GetLastWriteTimeUtc(dllPath);
+                if (string.Equals(dllPath, _loadedHandlerPath, StringComparison.OrdinalIgnoreCase) && mtime == _loadedHandlerMtime)
                     return;  // Already loaded this exact file+write, skip redundant reload
 
                 PipeServer.AppendLog("HandlerHost: new build detected — hot-reloading...");
@@ -127,25 +127,25 @@ namespace Hosting
         {
             try
             {
-                string p = Path.Combine(dir, HandlerFile);
-                if (!File.Exists(p)) { PipeServer.AppendLog($"HandlerHost: {HandlerFile} not found in {dir}"); return false; }
+                string dllPath = Path.Combine(dir, HandlerFile);
+                if (!File.Exists(dllPath)) { PipeServer.AppendLog($"HandlerHost: {HandlerFile} not found in {dir}"); return false; }
 
-                DateTime mtime = File.GetLastWriteTimeUtc(p);
-                if (string.Equals(p, _loadedHandlerPath, StringComparison.OrdinalIgnoreCase) && mtime == _loadedHandlerMtime)
+                DateTime mtime = File.GetLastWriteTimeUtc(dllPath);
+                if (string.Equals(dllPath, _loadedHandlerPath, StringComparison.OrdinalIgnoreCase) && mtime == _loadedHandlerMtime)
                     return true;  // Already loaded this exact file+write, avoid redundant IO
 
-                byte[] raw = File.ReadAllBytes(p);
+                byte[] raw = File.ReadAllBytes(dllPath);
                 Assembly asm = Assembly.Load(raw);
 
-                MethodInfo? m = asm.GetType(HandlerType, throwOnError: false)
+                MethodInfo? method = asm.GetType(HandlerType, throwOnError: false)
                                    ?.GetMethod(HandlerMethod,
                                        BindingFlags.Public | BindingFlags.Static,
                                        null, new[] { typeof(string) }, null);
 
-                if (m == null) { PipeServer.AppendLog($"HandlerHost: {HandlerType}.{HandlerMethod}(string) not found in {p}"); return false; }
+                if (method == null) { PipeServer.AppendLog($"HandlerHost: {HandlerType}.{HandlerMethod}(string) not found in {dllPath}"); return false; }
 
-                _handleMethod       = m;
-                _loadedHandlerPath  = p;
+                _handleMethod       = method;
+                _loadedHandlerPath  = dllPath;
                 _loadedHandlerMtime = mtime;
                 return true;
             }
