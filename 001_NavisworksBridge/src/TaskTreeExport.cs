@@ -38,10 +38,10 @@ namespace NavisworksBridge
                     name = node.DisplayName,
                     status = node.TaskStatus.ToString(),
                     taskType = node.SimulationTaskTypeName,
-                    plannedStart = (string)(node.PlannedStartDate.HasValue ? node.PlannedStartDate.Value.ToString("o") : null),
-                    plannedEnd = (string)(node.PlannedEndDate.HasValue ? node.PlannedEndDate.Value.ToString("o") : null),
-                    actualStart = (string)(node.ActualStartDate.HasValue ? node.ActualStartDate.Value.ToString("o") : null),
-                    actualEnd = (string)(node.ActualEndDate.HasValue ? node.ActualEndDate.Value.ToString("o") : null),
+                    plannedStart = node.PlannedStartDate.HasValue ? node.PlannedStartDate.Value.ToString("o") : null,
+                    plannedEnd = node.PlannedEndDate.HasValue ? node.PlannedEndDate.Value.ToString("o") : null,
+                    actualStart = node.ActualStartDate.HasValue ? node.ActualStartDate.Value.ToString("o") : null,
+                    actualEnd = node.ActualEndDate.HasValue ? node.ActualEndDate.Value.ToString("o") : null,
                     isGroup = children.Count > 0,
                     childCount = children.Count
                 });
