@@ -50,7 +50,7 @@ internal static class ModelBridge
 
     private static object BriefAny(ModelObject o) => o is Part p
         ? Brief(p)
-        : (object)new { identifier = Id(o), objectType = Kind(o) };
+        : new { identifier = Id(o), objectType = Kind(o) };
 
     private static Point ParsePoint(JToken? tok, string name)
     {
