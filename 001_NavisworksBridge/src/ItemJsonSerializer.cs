@@ -49,7 +49,7 @@ namespace NavisworksBridge
             // Taken from the item itself; the center is sent alongside min and max so the client
             // need not compute it.
             var bbox = item.BoundingBox();
-            var source = GetSourceKind(model);
+            var source = GetSourceFileInfo(model);
             return JsonConvert.SerializeObject(new
             {
                 success = true,
@@ -81,7 +81,7 @@ namespace NavisworksBridge
 
             var model = ModelItemLookup.FindOwningModel(doc, item);
             var keys = GetItemKeys(item);
-            var source = GetSourceKind(model);
+            var source = GetSourceFileInfo(model);
             // A present but non-object serverCorrelation (e.g. a string) reads as null and takes
             // the awaiting path.
             var parentCorrelation = jObj["serverCorrelation"] as JObject;
@@ -218,7 +218,7 @@ namespace NavisworksBridge
 
             var model = ModelItemLookup.FindOwningModel(doc, item);
             var keys = GetItemKeys(item);
-            var source = GetSourceKind(model);
+            var source = GetSourceFileInfo(model);
             return new
             {
                 instanceGuid = item.InstanceGuid.ToString(),
@@ -247,7 +247,7 @@ namespace NavisworksBridge
 
             var model = ModelItemLookup.FindOwningModel(doc, item);
             var keys = GetItemKeys(item);
-            var source = GetSourceKind(model);
+            var source = GetSourceFileInfo(model);
             return new
             {
                 instanceGuid = item.InstanceGuid.ToString(),
@@ -271,10 +271,10 @@ namespace NavisworksBridge
 
         internal static SourceFileInfo GetModelSource(Model model)
         {
-            return GetSourceKind(model);
+            return GetSourceFileInfo(model);
         }
 
-        private static SourceFileInfo GetSourceKind(Model model)
+        private static SourceFileInfo GetSourceFileInfo(Model model)
         {
             // A null model yields an empty info whose fields stay at their defaults, so payloads
             // still serialize.
