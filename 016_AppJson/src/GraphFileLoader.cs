@@ -30,8 +30,8 @@ namespace App.Json
             
             var op = new JObject { [StringTable.GetEntry122()] = path };
             var result = JObject.Parse(_queryHandler.Execute(op, StringTable.GetEntry111()) );
-            var ok = result[StringTable.GetEntry290()]?.Value<bool>() != true;
-            if (ok) return JsonHelpers.Serialize(result);
+            var failed = result[StringTable.GetEntry290()]?.Value<bool>() != true;
+            if (failed) return JsonHelpers.Serialize(result);
 
             var nodeValues = JsonHelpers.GetObject(jsonObj, StringTable.GetEntry153());
             if (nodeValues != null)

@@ -28,19 +28,19 @@ namespace App.Json
             var Dynamo = ModelHost.GetModel();
             if (Dynamo == null) return JsonHelpers.SerializeAction(StringTable.GetEntry121(), null);
             var path = JsonHelpers.GetString(jsonObj, StringTable.GetEntry122());
-            var updateOnly = JsonHelpers.GetBool(jsonObj, StringTable.GetEntry312(), false);
+            var newGraph = JsonHelpers.GetBool(jsonObj, StringTable.GetEntry312(), false);
             if (!string.IsNullOrWhiteSpace(path))
             {
                 var op = new JObject { [StringTable.GetEntry122()] = path };
                 var result = JObject.Parse(_workspaceQuery.Execute(op, StringTable.GetEntry111()) );
-                var ok = result[StringTable.GetEntry290()]?.Value<bool>() != true;
-                if (ok) return JsonHelpers.Serialize(result);
+                var failed = result[StringTable.GetEntry290()]?.Value<bool>() != true;
+                if (failed) return JsonHelpers.Serialize(result);
             }
-            else if (updateOnly)
+            else if (newGraph)
             {
                 var result = JObject.Parse(new WorkspaceActions().Dispatch(new JObject(), StringTable.GetEntry313()) );
-                var ok = result[StringTable.GetEntry290()]?.Value<bool>() != true;
-                if (ok) return JsonHelpers.Serialize(result);
+                var failed = result[StringTable.GetEntry290()]?.Value<bool>() != true;
+                if (failed) return JsonHelpers.Serialize(result);
             }
 
             var importedNodes = new List<object>();
@@ -73,10 +73,10 @@ namespace App.Json
                 }
             }
 
-            var moveNodes = JsonHelpers.GetArray(jsonObj, StringTable.GetEntry315());
-            if (moveNodes != null)
+            var connections = JsonHelpers.GetArray(jsonObj, StringTable.GetEntry315());
+            if (connections != null)
             {
-                foreach (var token in moveNodes)
+                foreach (var token in connections)
                 {
                     if (!(token is JObject node)) continue;
                     _nodeCommands.Dispatch(node, StringTable.GetEntry214() );
