@@ -28,8 +28,8 @@ namespace App.Json
             if (string.IsNullOrWhiteSpace(path)) return JsonHelpers.SerializeAction(StringTable.GetEntry123(), StringTable.GetEntry288() );
             if (!System.IO.File.Exists(path)) return JsonHelpers.SerializeAction(StringTable.GetEntry124() + path, StringTable.GetEntry288() );
             
-            var op = new JObject { [StringTable.GetEntry122()] = path };
-            var result = JObject.Parse(_queryHandler.Execute(op, StringTable.GetEntry111()) );
+            var openRequest = new JObject { [StringTable.GetEntry122()] = path };
+            var result = JObject.Parse(_queryHandler.Execute(openRequest, StringTable.GetEntry111()) );
             var failed = result[StringTable.GetEntry290()]?.Value<bool>() != true;
             if (failed) return JsonHelpers.Serialize(result);
 
@@ -49,9 +49,9 @@ namespace App.Json
                 }
             }
 
-            var delay = JsonHelpers.GetInt(jsonObj, StringTable.GetEntry128()) ?? 120;
-            var after = new JObject { [StringTable.GetEntry128()] = delay };
-            return _queryHandler.Execute(after, StringTable.GetEntry113() );
+            var timeoutSeconds = JsonHelpers.GetInt(jsonObj, StringTable.GetEntry128()) ?? 120;
+            var runRequest = new JObject { [StringTable.GetEntry128()] = timeoutSeconds };
+            return _queryHandler.Execute(runRequest, StringTable.GetEntry113() );
         }
     }
 }

@@ -31,8 +31,8 @@ namespace App.Json
             var newGraph = JsonHelpers.GetBool(jsonObj, StringTable.GetEntry312(), false);
             if (!string.IsNullOrWhiteSpace(path))
             {
-                var op = new JObject { [StringTable.GetEntry122()] = path };
-                var result = JObject.Parse(_workspaceQuery.Execute(op, StringTable.GetEntry111()) );
+                var openRequest = new JObject { [StringTable.GetEntry122()] = path };
+                var result = JObject.Parse(_workspaceQuery.Execute(openRequest, StringTable.GetEntry111()) );
                 var failed = result[StringTable.GetEntry290()]?.Value<bool>() != true;
                 if (failed) return JsonHelpers.Serialize(result);
             }
@@ -108,13 +108,13 @@ namespace App.Json
                 }
             }
 
-            var wait = JsonHelpers.GetBool(jsonObj, StringTable.GetEntry317(),true);
+            var runGraph = JsonHelpers.GetBool(jsonObj, StringTable.GetEntry317(),true);
             JObject afterResult = null;
-            if (wait)
+            if (runGraph)
             {
-                var delay = JsonHelpers.GetInt(jsonObj, StringTable.GetEntry128()) ?? 60;
-                var delayObj = new JObject { [StringTable.GetEntry128()] = delay };
-                afterResult = JObject.Parse(_workspaceQuery.Execute(delayObj, StringTable.GetEntry113() ));
+                var timeoutSeconds = JsonHelpers.GetInt(jsonObj, StringTable.GetEntry128()) ?? 60;
+                var runRequest = new JObject { [StringTable.GetEntry128()] = timeoutSeconds };
+                afterResult = JObject.Parse(_workspaceQuery.Execute(runRequest, StringTable.GetEntry113() ));
             }
 
             var ws = NodeHelpers.GetCurrentWorkspace();
@@ -127,8 +127,8 @@ namespace App.Json
             JObject saveResult = null;
             if (!string.IsNullOrWhiteSpace(savePath))
             {
-                var so = new JObject { [StringTable.GetEntry122()] = savePath };
-                saveResult = JObject.Parse(_workspaceQuery.Execute(so, StringTable.GetEntry114()) );
+                var saveRequest = new JObject { [StringTable.GetEntry122()] = savePath };
+                saveResult = JObject.Parse(_workspaceQuery.Execute(saveRequest, StringTable.GetEntry114()) );
             }
 
             return JsonHelpers.Serialize(new Tuple6<bool, List<object>,
