@@ -122,7 +122,7 @@ namespace RhinoMcp.Internal
                 {
                     return;
                 }
-                String path = Path.Combine(directory, "JalraRel.RhinoMcp.Handler.dll");
+                String path = Path.Combine(directory, HandlerFileName);
                 if (!File.Exists(path))
                 {
                     return;
@@ -154,7 +154,7 @@ namespace RhinoMcp.Internal
                 // Disposes the previous watcher so repeated calls from Dispatch do not pile up
                 // duplicate event sources.
                 watcher?.Dispose();
-                watcher = new FileSystemWatcher(directory, "JalraRel.RhinoMcp.Handler.dll");
+                watcher = new FileSystemWatcher(directory, HandlerFileName);
                 watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite;
                 // Event handlers run on thread-pool threads. They only invalidate the timestamp,
                 // and the actual reload happens later on the dispatch path.
@@ -178,7 +178,7 @@ namespace RhinoMcp.Internal
         {
             try
             {
-                String path = Path.Combine(directory, "JalraRel.RhinoMcp.Handler.dll");
+                String path = Path.Combine(directory, HandlerFileName);
                 if (!File.Exists(path))
                 {
                     PipeServer.Log("HandlerHost: JalraRel.RhinoMcp.Handler.dll not found.");
@@ -194,8 +194,8 @@ namespace RhinoMcp.Internal
                 // Loading from bytes leaves the file unlocked, so the build can overwrite it. Each
                 // reload adds a new assembly to the AppDomain, and old ones are never unloaded.
                 Byte[] assemblyBytes = File.ReadAllBytes(path);
-                Type entryType = Assembly.Load(assemblyBytes).GetType("JalraRel.RhinoMcp.Handler.HandlerEntry", false);
-                MethodInfo method = entryType != null ? entryType.GetMethod("Handle", BindingFlags.Static | BindingFlags.Public, null, new Type[] { typeof(String) }, null) : null;
+                Type entryType = Assembly.Load(assemblyBytes).GetType(HandlerTypeName, false);
+                MethodInfo method = entryType != null ? entryType.GetMethod(HandlerMethodName, BindingFlags.Static | BindingFlags.Public, null, new Type[] { typeof(String) }, null) : null;
                 if (method == null)
                 {
                     PipeServer.Log("HandlerHost: JalraRel.RhinoMcp.Handler.HandlerEntry.Handle not found.");
@@ -206,7 +206,7 @@ namespace RhinoMcp.Internal
                 handleMethod = method;
                 loadedPath = path;
                 loadedWriteTime = writeTime;
-                PipeServer.Log(String.Format("HandlerHost: loaded {0} (wt: {1:HH:mm:ss.fff})", "JalraRel.RhinoMcp.Handler.dll", writeTime));
+                PipeServer.Log(String.Format("HandlerHost: loaded {0} (wt: {1:HH:mm:ss.fff})", HandlerFileName, writeTime));
                 return true;
             }
             catch (Exception ex)
