@@ -72,7 +72,7 @@ namespace RhinoBridge
             if (view == null)
                 return ResultFactory.Fail("No active viewport.");
 
-            string mode = ResultFactory.RequireStringParam(request, "mode")?.ToLowerInvariant();
+            string mode = ResultFactory.GetString(request, "mode")?.ToLowerInvariant();
             if (string.IsNullOrEmpty(mode))
                 return ResultFactory.Fail("'mode' is required.");
 
@@ -130,28 +130,28 @@ namespace RhinoBridge
         {
             if (request["gridSnap"] != null)
                 Rhino.ApplicationSettings.ModelAidSettings.GridSnap =
-                    ResultFactory.RequireBoolParam(request, "gridSnap", false);
+                    ResultFactory.GetBool(request, "gridSnap", false);
 
             if (request["ortho"] != null)
                 Rhino.ApplicationSettings.ModelAidSettings.Ortho =
-                    ResultFactory.RequireBoolParam(request, "ortho", false);
+                    ResultFactory.GetBool(request, "ortho", false);
 
             if (request["planar"] != null)
                 Rhino.ApplicationSettings.ModelAidSettings.Planar =
-                    ResultFactory.RequireBoolParam(request, "planar", false);
+                    ResultFactory.GetBool(request, "planar", false);
 
             if (request["osnap"] != null)
                 Rhino.ApplicationSettings.ModelAidSettings.Osnap =
-                    ResultFactory.RequireBoolParam(request, "osnap", false);
+                    ResultFactory.GetBool(request, "osnap", false);
 
             if (request["project"] != null)
                 Rhino.ApplicationSettings.ModelAidSettings.ProjectSnapToCPlane =
-                    ResultFactory.RequireBoolParam(request, "project", false);
+                    ResultFactory.GetBool(request, "project", false);
 
             // showGrid controls visibility of the grid plane in the viewport
             if (request["showGrid"] != null)
             {
-                bool showGrid = ResultFactory.RequireBoolParam(request, "showGrid", false);
+                bool showGrid = ResultFactory.GetBool(request, "showGrid", false);
                 RhinoApp.RunScript(showGrid ? "_ShowGrid" : "_HideGrid", false);
             }
 

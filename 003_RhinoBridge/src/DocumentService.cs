@@ -101,8 +101,8 @@ namespace RhinoBridge
             if (doc == null)
                 return ResultFactory.Fail("No active Rhino document.");
 
-            string path       = ResultFactory.RequireStringParam(request, "path");
-            string[] idStrings = ResultFactory.RequireStringArray(request, "objectIds");
+            string path       = ResultFactory.GetString(request, "path");
+            string[] idStrings = ResultFactory.GetStringArray(request, "objectIds");
 
             if (string.IsNullOrEmpty(path))
                 return ResultFactory.Fail("'path' is required.");
@@ -162,7 +162,7 @@ namespace RhinoBridge
             if (doc == null)
                 return ResultFactory.Fail("No active Rhino document.");
 
-            string path = ResultFactory.RequireStringParam(request, "path");
+            string path = ResultFactory.GetString(request, "path");
             if (string.IsNullOrEmpty(path))
                 return ResultFactory.Fail("'path' is required.");
 
@@ -226,7 +226,7 @@ namespace RhinoBridge
             if (doc == null)
                 return ResultFactory.Fail("No active Rhino document.");
 
-            string path = ResultFactory.RequireStringParam(request, "path");
+            string path = ResultFactory.GetString(request, "path");
             if (string.IsNullOrEmpty(path))
                 return ResultFactory.Fail("'path' is required for save_as.");
 

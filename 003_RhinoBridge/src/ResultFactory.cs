@@ -133,7 +133,6 @@ internal static class ResultFactory
     public static string Serialize(object payload) => Ok(payload);
     public static string? GetString(JObject root, string key) => String(root, key);
     public static string? Str(JObject root, string key) => String(root, key);
-    public static string? RequireStringParam(JObject root, string key) => String(root, key);
     public static string? Optional(JObject root, string key) => String(root, key);
     public static bool Optional(JObject root, string key, bool fallback) => Bool(root, key, fallback);
     public static Point3d Optional(JObject root, string key, Point3d fallback) => Point(root, key, fallback);
@@ -141,11 +140,9 @@ internal static class ResultFactory
     public static int? GetInt(JObject root, string key) => Int(root, key);
     public static int? OptionalInt(JObject root, string key) => Int(root, key);
     public static bool GetBool(JObject root, string key, bool fallback = false) => Bool(root, key, fallback);
-    public static bool RequireBoolParam(JObject root, string key, bool fallback = false) => Bool(root, key, fallback);
     public static string[] GetStringArray(JObject root, string key) => StringArray(root, key);
     public static string[] CollectStringArray(JObject root, string key) => StringArray(root, key);
     public static string[] ParseStringArray(JObject root, string key) => StringArray(root, key);
-    public static string[] RequireStringArray(JObject root, string key) => StringArray(root, key);
     public static string[] OptionalStringArray(JObject root, string key) => StringArray(root, key);
     public static Point3d GetPoint3d(JObject root, string key, Point3d fallback = default) => Point(root, key, fallback);
     public static Point3d Pt3(JObject root, string key) => Point(root, key);
