@@ -387,7 +387,7 @@ internal sealed class NodeCommandHandler
         if (typeName.IndexOf(StringTable.GetEntry168(), StringComparison.OrdinalIgnoreCase) < 0)
             return JsonHelpers.SerializeAction($"{StringTable.GetEntry226()}{node.Name}{StringTable.GetEntry271()}{typeName}{StringTable.GetEntry106()}", StringTable.GetEntry216());
 
-        NodeHelpers.SetNodeGeometry(node, min.Value, max.Value, step);
+        NodeHelpers.SetSliderLimits(node, min.Value, max.Value, step);
         NodeHelpers.MarkWorkspaceModified(workspace);
 
         const bool success = true;

@@ -336,15 +336,15 @@ namespace App.Json
         }
 
         /// <summary>
-        /// 写节点的尺寸类属性（反射，可写时才写）。
+        /// 写滑块节点的最小值、最大值与步长属性（反射，可写时才写）。
         /// </summary>
-        public static void SetNodeGeometry(NodeModel node, double x, double y, double? width)
+        public static void SetSliderLimits(NodeModel node, double minimum, double maximum, double? step)
         {
-            SetDoubleProperty(node, StringTable.GetEntry196(), x);
-            SetDoubleProperty(node, StringTable.GetEntry197(), y);
-            if (width.HasValue)
+            SetDoubleProperty(node, StringTable.GetEntry196(), minimum);
+            SetDoubleProperty(node, StringTable.GetEntry197(), maximum);
+            if (step.HasValue)
             {
-                SetDoubleProperty(node, StringTable.GetEntry198(), width.Value);
+                SetDoubleProperty(node, StringTable.GetEntry198(), step.Value);
             }
         }
 
