@@ -277,11 +277,9 @@ internal sealed class NodeCommandHandler
         const bool success = true;
         var guid = node.GUID.ToString();
         var name = node.Name;
-        double newX = x;
-        double newY = y;
         string message = $"{StringTable.GetEntry251()}{node.Name}{StringTable.GetEntry252()}{x}{StringTable.GetEntry253()}{y}{StringTable.GetEntry106()}";
 
-        return JsonHelpers.Serialize(new NodeMoveResult<bool, string, string, double, double, string>(success, guid, name, newX, newY, message));
+        return JsonHelpers.Serialize(new NodeMoveResult<bool, string, string, double, double, string>(success, guid, name, x, y, message));
     }
 
     private static string LayoutNodes(Newtonsoft.Json.Linq.JObject args)
@@ -297,12 +295,10 @@ internal sealed class NodeCommandHandler
 
         var placed = NodePositioning.LayoutWorkspaceNodes(workspace, layout);
         const bool success = true;
-        string layoutName = layout;
-        var nodes = placed;
         var count = placed.Count;
         string message = $"{StringTable.GetEntry256()}{placed.Count}{StringTable.GetEntry257()}{layout}{StringTable.GetEntry106()}";
 
-        return JsonHelpers.Serialize(new NodeSearchResult<bool, string, List<object>, int, string>(success, layoutName, nodes, count, message));
+        return JsonHelpers.Serialize(new NodeSearchResult<bool, string, List<object>, int, string>(success, layout, placed, count, message));
     }
 
     private static string SetLacing(Newtonsoft.Json.Linq.JObject args)
@@ -328,10 +324,9 @@ internal sealed class NodeCommandHandler
         const bool success = true;
         var guid = node.GUID.ToString();
         var name = node.Name;
-        var lacingValue = appliedLacing;
         string message = $"{StringTable.GetEntry262()}{appliedLacing}{StringTable.GetEntry263()}{node.Name}{StringTable.GetEntry59()}";
 
-        return JsonHelpers.Serialize(new LacingResult<bool, string, string, string, string>(success, guid, name, lacingValue, message));
+        return JsonHelpers.Serialize(new LacingResult<bool, string, string, string, string>(success, guid, name, appliedLacing, message));
     }
 
     private static string SetCodeBlock(Newtonsoft.Json.Linq.JObject args)
@@ -393,14 +388,12 @@ internal sealed class NodeCommandHandler
         const bool success = true;
         var guid = node.GUID.ToString();
         var name = node.Name;
-        var minValue = min.Value;
-        var maxValue = max.Value;
         // With no step given, the response reports a fixed string from the table instead of a
         // number, which is why the field is typed object.
         var stepValue = step.HasValue ? (object)step.Value : StringTable.GetEntry272();
         string message = $"{StringTable.GetEntry273()}{min.Value}{StringTable.GetEntry253()}{max.Value}{StringTable.GetEntry274()}{node.Name}{StringTable.GetEntry59()}";
 
-        return JsonHelpers.Serialize(new SliderResult<bool, string, string, double, double, object, string>(success, guid, name, minValue, maxValue, stepValue, message));
+        return JsonHelpers.Serialize(new SliderResult<bool, string, string, double, double, object, string>(success, guid, name, min.Value, max.Value, stepValue, message));
     }
 
     private static string RenameNode(Newtonsoft.Json.Linq.JObject args)
@@ -426,9 +419,8 @@ internal sealed class NodeCommandHandler
         const bool success = true;
         var guid = node.GUID.ToString();
         var name = node.Name;
-        var previousName = oldName;
         string message = $"{StringTable.GetEntry276()}{oldName}{StringTable.GetEntry247()}{node.Name}{StringTable.GetEntry59()}";
 
-        return JsonHelpers.Serialize(new RenameResult<bool, string, string, string, string>(success, guid, name, previousName, message));
+        return JsonHelpers.Serialize(new RenameResult<bool, string, string, string, string>(success, guid, name, oldName, message));
     }
 }
