@@ -29,9 +29,9 @@ namespace App.Serialization
                 var branchItems = new List<object>();
                 for (int i = 0; i < branch.Count; i++)
                 {
-                    var igh_goo = branch[i] as IGH_Goo;
-                    if (igh_goo != null)
-                        branchItems.Add(GooToSerializable(igh_goo));
+                    var goo = branch[i] as IGH_Goo;
+                    if (goo != null)
+                        branchItems.Add(GooToSerializable(goo));
                 }
                 branches.Add(new
                 {
