@@ -25,8 +25,8 @@ namespace App.Json
         /// </summary>
         public static WorkspaceModel? GetCurrentWorkspace()
         {
-            var dm = ModelHost.GetModel();
-            return dm?.CurrentWorkspace;
+            var model = ModelHost.GetModel();
+            return model?.CurrentWorkspace;
         }
 
         /// <summary>
@@ -38,16 +38,15 @@ namespace App.Json
             {
                 if (Guid.TryParse(nodeId, out var g))
                 {
-                    var nn = ws.Nodes.FirstOrDefault(x => x.GUID == g);
-                    if (nn != null) return nn;
+                    var match = ws.Nodes.FirstOrDefault(x => x.GUID == g);
+                    if (match != null) return match;
                 }
             }
 
-            var n = nodeName;
-            if (!string.IsNullOrWhiteSpace(n))
+            if (!string.IsNullOrWhiteSpace(nodeName))
             {
-                var nn = ws.Nodes.FirstOrDefault(x => x.Name != null && x.Name.IndexOf(n, StringComparison.OrdinalIgnoreCase) >= 0);
-                if (nn != null) return nn;
+                var match = ws.Nodes.FirstOrDefault(x => x.Name != null && x.Name.IndexOf(nodeName, StringComparison.OrdinalIgnoreCase) >= 0);
+                if (match != null) return match;
             }
 
             return null;
