@@ -24,7 +24,7 @@ namespace App.SheetManagement
         private readonly ViewCommands _viewCommands = new ViewCommands();
         private readonly SheetCommands _sheetCommands = new SheetCommands();
         private readonly DimensionCommands _dimensionCommands = new DimensionCommands();
-        private readonly ElementCommands2 _elementCommands2 = new ElementCommands2();
+        private readonly PlaceAndTagCommands _placeAndTagCommands = new PlaceAndTagCommands();
         private readonly GeometryCommandHandler _geometryCommandHandler = new GeometryCommandHandler();
         private readonly ElementCommands _elementCommands = new ElementCommands();
         private readonly ElementRequestHandler _elementRequestHandler = new ElementRequestHandler();
@@ -171,7 +171,7 @@ namespace App.SheetManagement
                 }
                 if (_elementActions2.Contains(action.ToLowerInvariant()))
                 {
-                    return _elementCommands2.Dispatch(json, commandId, app);
+                    return _placeAndTagCommands.Dispatch(json, commandId, app);
                 }
                 if (_geometryActions.Contains(action.ToLowerInvariant()))
                 {

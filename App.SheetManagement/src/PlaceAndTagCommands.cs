@@ -8,7 +8,7 @@ using System;
 namespace App.SheetManagement
 {
     /// <summary>Family instances by type id, hosted in a wall or free on a level, and tags of elements in a view.</summary>
-    internal sealed class ElementCommands2
+    internal sealed class PlaceAndTagCommands
     {
         public string Dispatch(JObject data, string command, UIApplication uiapp)
         {
