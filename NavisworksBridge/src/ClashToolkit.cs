@@ -525,7 +525,7 @@ namespace NavisworksBridge
         // Internals
         // ---------------------------------------------------------------------
 
-        private static IEnumerable<SavedItem> ResultsOf(GroupItem group)
+        internal static IEnumerable<SavedItem> ResultsOf(GroupItem group)
         {
             foreach (SavedItem child in group.Children)
             {

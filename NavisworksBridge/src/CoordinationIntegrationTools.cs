@@ -275,7 +275,7 @@ namespace NavisworksBridge
             ClashTestsData data = doc.GetClash().TestsData;
             foreach (SavedItem test in data.Tests)
             {
-                foreach (SavedItem child in EnumerateClashChildren((ClashTest)test))
+                foreach (SavedItem child in ClashToolkit.ResultsOf((ClashTest)test))
                 {
                     ClashResult clashResult = child as ClashResult;
                     if (clashResult == null) continue;
@@ -287,21 +287,6 @@ namespace NavisworksBridge
                 }
             }
             return false;
-        }
-
-        private static IEnumerable<SavedItem> EnumerateClashChildren(GroupItem group)
-        {
-            foreach (SavedItem child in group.Children)
-            {
-                GroupItem nested = child as GroupItem;
-                if (nested != null)
-                {
-                    foreach (SavedItem inner in EnumerateClashChildren(nested))
-                        yield return inner;
-                }
-                else
-                    yield return child;
-            }
         }
 
         private static string InferAuthoringApplication(Document doc, ModelItem item)

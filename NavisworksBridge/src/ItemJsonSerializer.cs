@@ -135,9 +135,9 @@ namespace NavisworksBridge
             // first result whose guid matches (case-insensitively) wins, and both loops stop there.
             foreach (ClashTest test in clashMatrix.TestsData.Tests)
             {
-                foreach (SavedItem child in test.Children)
+                foreach (SavedItem child in ClashToolkit.ResultsOf(test))
                 {
-                    var cr = child as ClashResult ?? FindResultInGroup(child as GroupItem, clashGuidStr);
+                    var cr = child as ClashResult;
                     if (cr != null && cr.Guid.ToString().Equals(clashGuidStr, System.StringComparison.OrdinalIgnoreCase))
                     {
                         targetClash = cr;
@@ -198,18 +198,6 @@ namespace NavisworksBridge
         }
 
         // --- Private helpers for payload construction --------------------------------
-
-        private static ClashResult FindResultInGroup(GroupItem group, string guid)
-        {
-            if (group == null) return null;
-            foreach (SavedItem child in group.Children)
-            {
-                var cr = child as ClashResult ?? FindResultInGroup(child as GroupItem, guid);
-                if (cr != null && cr.Guid.ToString().Equals(guid, StringComparison.OrdinalIgnoreCase))
-                    return cr;
-            }
-            return null;
-        }
 
         private static object BuildClashItem(Document doc, ModelItem item)
         {
