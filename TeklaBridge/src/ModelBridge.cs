@@ -540,13 +540,16 @@ internal static class ModelBridge
         var existing = FindBeamByRhinoGuid(model, rhinoGuid);
         if (existing != null)
         {
-            // The update path overwrites every field. An omitted profile, material or name is
-            // reset to the defaults read above rather than kept.
+            // The update path sets the points and each given field; an omitted profile, material
+            // or name keeps the beam's own value, and the defaults read above serve creation only.
             existing.StartPoint = start;
             existing.EndPoint = end;
-            existing.Name = name;
-            existing.Profile.ProfileString = profile;
-            existing.Material.MaterialString = material;
+            if (payload["name"] != null)
+                existing.Name = name;
+            if (payload["profile"] != null)
+                existing.Profile.ProfileString = profile;
+            if (payload["material"] != null)
+                existing.Material.MaterialString = material;
             if (!existing.Modify())
                 throw new InvalidOperationException("Beam.Modify() failed — check profile/material in the Tekla catalog.");
             model.CommitChanges();
@@ -558,9 +561,9 @@ internal static class ModelBridge
                 updated = true,
                 identifier = Id(existing),
                 rhinoGuid,
-                name,
-                profile,
-                material,
+                name = existing.Name,
+                profile = existing.Profile.ProfileString,
+                material = existing.Material.MaterialString,
                 startPoint = BriefPoint(start),
                 endPoint = BriefPoint(end),
             });

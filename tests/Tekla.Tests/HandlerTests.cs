@@ -122,6 +122,11 @@ namespace Tekla.Tests
             var updated = Call("model", "sync_beam_from_rhino", new { rhinoGuid = "r-1", startPoint = new { x = 0, y = 0, z = 0 }, endPoint = new { x = 0, y = 9000, z = 0 }, name = "BEAM_Y" });
             Assert.True((bool)updated["updated"]!);
             Assert.Equal((string)created["identifier"]!, (string)updated["identifier"]!);
+            // An update keeps the profile, material and name it is not given.
+            string girder = CreateBeam("r-2", name: "GIRDER");
+            Call("model", "sync_beam_from_rhino", new { rhinoGuid = "r-2", startPoint = new { x = 0, y = 0, z = 0 }, endPoint = new { x = 3000, y = 0, z = 0 }, material = "S275" });
+            var kept = Call("model", "get_object_properties", new { identifier = girder });
+            Assert.Equal(("GIRDER", "HEA300", "S275"), ((string)kept["name"]!, (string)kept["profile"]!, (string)kept["material"]!));
 
             var byGuid = Call("model", "find_by_rhino_guid", new { rhinoGuid = "r-1" });
             Assert.Equal(9000.0, (double)byGuid["endPoint"]!["y"]!);
