@@ -108,7 +108,7 @@ internal sealed class NodeCommandHandler
 
         // A false result means the value could not be applied to this node. The error names the
         // node's type so the caller can see which kind of node refused it.
-        var applied = NodeHelpers.SetNodeName(node, value);
+        var applied = NodeHelpers.ApplyJsonValue(node, value);
         if (!applied)
         {
             var typeName = node.GetType().Name;

@@ -107,6 +107,9 @@ namespace Dynamo.Tests
             Assert.True((bool)run["ok"]!);
             Assert.Empty(run["problems"]!);
             Assert.Equal(7.0, (double)Output(watch)!);
+            Assert.True((bool)Call(NodeTool, 209, (Id, a), (Code, "5;"))["success"]!);
+            Call(QueryTool, 113);
+            Assert.Equal(9.0, (double)Output(watch)!);
 
             // set_values: one entry per node, by id or name; a bad entry is reported, the rest applied.
             var values = Call(InputsTool, 143, (153, new object[] { new JObject { [E(Id)] = a, [E(Value)] = 10 }, new JObject { [E(Name)] = "nothing", [E(Value)] = 1 } }));
