@@ -43,8 +43,9 @@ namespace App.SheetManagement
                 BuiltInCategory.OST_Grids,
             }),
             ("硬挂 (房间/区域/空间)", new[] {
-                BuiltInCategory.OST_RoomTags,
-                BuiltInCategory.OST_AreaTags,
+                BuiltInCategory.OST_Rooms,
+                BuiltInCategory.OST_Areas,
+                BuiltInCategory.OST_MEPSpaces,
             }),
             ("依赖父级 (墙/放置构件/管件等)", new[] {
                 BuiltInCategory.OST_Doors,
@@ -430,8 +431,7 @@ namespace App.SheetManagement
             var levels = new List<object>();
             int total = 0;
             // Counts use the same filters as copying, so the preview matches what each level would
-            // copy. The total can count an element twice when a category is in more than one
-            // level.
+            // copy. No category is in more than one level, so the total counts each element once.
             for (int i = 0; i < DependencyLevels.Length; i++)
             {
                 var group = DependencyLevels[i];

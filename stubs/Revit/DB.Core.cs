@@ -34,7 +34,7 @@ namespace Autodesk.Revit.DB
     public enum BuiltInCategory
     {
         INVALID = -1,
-        OST_AreaSchemeLines = -1000001, OST_AreaTags, OST_CLines, OST_Cameras, OST_Casework, OST_Ceilings, OST_Columns,
+        OST_AreaSchemeLines = -1000001, OST_AreaTags, OST_Areas, OST_CLines, OST_Cameras, OST_Casework, OST_Ceilings, OST_Columns,
         OST_Cornices, OST_CurtaSystem, OST_CurtainWallMullions, OST_CurtainWallPanels, OST_DetailComponents, OST_Doors,
         OST_DuctFitting, OST_ElectricalEquipment, OST_ElectricalFixtures, OST_Elev, OST_FabricationContainment,
         OST_FabricationContainmentTags, OST_FabricationDuctworkTags, OST_FabricationHangerTags, OST_FabricationHangers,

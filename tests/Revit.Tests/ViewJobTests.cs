@@ -184,6 +184,7 @@ namespace Revit.Tests
             var preview = Ok("eed", "dtq", new { ctg = Plan, dty = true, dtz = true });
             Assert.Equal(1, (int)preview["levels"]![0]!["count"]!);
             Assert.Equal(4, (int)preview["level_count"]!);
+            Assert.Equal(new[] { "OST_Rooms", "OST_Areas", "OST_MEPSpaces" }, preview["levels"]![1]!["categories"]!.Select(c => (string)c!));
 
             var tags = Ok("dvm", "dtu", new { ctg = Plan, dxc = new[] { new { dvs = duct, dvt = copy } } });
             Assert.Equal(1, (int)tags["created_count"]!);
