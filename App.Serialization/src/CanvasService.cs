@@ -81,7 +81,7 @@ namespace App.Serialization
                 { "Decompose Point",         "Deconstruct" },
                 { "Reverse Vector",          "Reverse" },
                 { "Flip Vector",             "Reverse" },
-                { "Deconstruct Vector",      "Decompose" },
+                { "Deconstruct Vector",      "Deconstruct Vector" },
 
                 // Curves
                 { "Line 2Pt",                "Line" },

@@ -1,7 +1,7 @@
 // Stand-in for Grasshopper (Grasshopper.dll) and GH_IO: not the real product. A canvas holding one
 // document of components and parameters joined by wires; solving computes each object from its inputs
 // in wire order. The stand-in's components: Number Slider, Panel, Boolean Toggle, Value List, Number,
-// Point, Addition, Construct Point and the Python 3 / C# Script components (which keep their code and
+// Point, Addition, Construct Point, Deconstruct Vector and the Python 3 / C# Script components (which keep their code and
 // output it as text: no script runs). Definitions are saved as the stand-in's own JSON.
 using System;
 using System.Collections;
@@ -97,6 +97,7 @@ namespace Grasshopper.Kernel
             P("Point", "Pt", "Params", "Geometry", "Contains a collection of three-dimensional points", () => new GH_Param("Point", "Pt")),
             P("Addition", "A+B", "Maths", "Operators", "Mathematical addition", () => new StandInComponent.Addition()),
             P("Construct Point", "Pt", "Vector", "Point", "Construct a point from {xyz} coordinates.", () => new StandInComponent.ConstructPoint()),
+            P("Deconstruct Vector", "DeVec", "Vector", "Vector", "Deconstruct a vector into its component parts.", () => new StandInComponent.DeconstructVector()),
             P("Python 3 Script", "Py3", "Maths", "Script", "A Python 3 script component", () => new StandInComponent.Script("Python 3 Script", "Py3")),
             P("C# Script", "C#", "Maths", "Script", "A C# script component", () => new StandInComponent.Script("C# Script", "C#")),
         };
@@ -321,6 +322,17 @@ namespace Grasshopper.Kernel
         {
             public ConstructPoint() : base("Construct Point", "Pt") { Input("X coordinate", "X", new GH_Number(0)); Input("Y coordinate", "Y", new GH_Number(0)); Input("Z coordinate", "Z", new GH_Number(0)); Output("Point", "Pt"); }
             internal override IGH_Goo[] Solve(IList<IGH_Goo> i) => Number(i[0], out var x) && Number(i[1], out var y) && Number(i[2], out var z) ? new IGH_Goo[] { new GH_Point(new Point3d(x, y, z)) } : null;
+        }
+
+        internal sealed class DeconstructVector : GH_Component
+        {
+            public DeconstructVector() : base("Deconstruct Vector", "DeVec") { Input("Vector", "V", new GH_Vector(new Vector3d(0, 0, 0))); Output("X component", "X"); Output("Y component", "Y"); Output("Z component", "Z"); }
+            internal override IGH_Goo[] Solve(IList<IGH_Goo> i)
+            {
+                if (i[0] is GH_Vector v) return new IGH_Goo[] { new GH_Number(v.Value.X), new GH_Number(v.Value.Y), new GH_Number(v.Value.Z) };
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Data conversion failed from {i[0]?.TypeName ?? "Null"} to Vector");
+                return null;
+            }
         }
 
         /// <summary>Keeps its code and outputs it as text; the stand-in runs no script.</summary>

@@ -49,6 +49,7 @@ namespace Rhino.Tests
             Assert.Contains("No component type matching", (string)Call("canvas", "add_component", new { typeName = "Teleport" })["error"]!);
             Call("canvas", "delete_component", new { id = panel });
             Assert.Equal(2, (int)Call("canvas", "get_canvas")["componentCount"]!);
+            Assert.Equal("Deconstruct Vector", (string)Call("canvas", "add_component", new { typeName = "Deconstruct Vector" })["name"]!);
         }
 
         [Fact]
