@@ -260,6 +260,15 @@ namespace Bentley.DgnPlatformNET.Elements
             IsDeleted = true;
         }
 
+        /// <summary>A template element gives a new element its level, color and weight.</summary>
+        internal void CopySymbology(Element? template)
+        {
+            if (template == null) return;
+            LevelId = template.LevelId;
+            Color = template.Color;
+            Weight = template.Weight;
+        }
+
         /// <summary>Writes this element in place of the stored element with the same id.</summary>
         public void ReplaceInModel(Element original)
         {
@@ -280,7 +289,7 @@ namespace Bentley.DgnPlatformNET.Elements
     public class LineElement : DisplayableElement
     {
         internal readonly DSegment3d Segment;
-        public LineElement(DgnModel model, Element? template, DSegment3d segment) : base(model) { Segment = segment; }
+        public LineElement(DgnModel model, Element? template, DSegment3d segment) : base(model) { Segment = segment; CopySymbology(template); }
         public override ElementType ElementType => ElementType.Line;
         public CurveVector GetCurveVector() => CurveVector.Of(new CurvePrimitive { Line = Segment });
         internal override IEnumerable<DPoint3d> RangePoints() => new[] { Segment.StartPoint, Segment.EndPoint };
@@ -296,7 +305,7 @@ namespace Bentley.DgnPlatformNET.Elements
 
     public class LineStringElement : LineStringBaseElement
     {
-        public LineStringElement(DgnModel model, Element? template, DPoint3d[] points) : base(model, points) { }
+        public LineStringElement(DgnModel model, Element? template, DPoint3d[] points) : base(model, points) { CopySymbology(template); }
         public override ElementType ElementType => ElementType.LineString;
     }
 

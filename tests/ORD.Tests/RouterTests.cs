@@ -296,6 +296,8 @@ namespace ORD.Tests
             var movedLine = Ok("select_elements", new { levelName = "Road", elementType = "line" })["elements"]![0]!;
             Assert.Equal(11.0, (double)movedLine["endPoint"]!["x"]!);
             Assert.Equal(7.0, (double)movedLine["endPoint"]!["y"]!);
+            // The moved line keeps its id.
+            Assert.Equal(line, (string)movedLine["elementId"]!);
 
             var erased = Call("erase_elements", new { elementIds = new[] { poly, poly } });
             Assert.Equal(1, (int)erased["deletedCount"]!);

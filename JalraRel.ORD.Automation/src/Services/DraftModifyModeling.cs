@@ -98,33 +98,31 @@ namespace JalraRel.ORD.Automation.Services
                             .Select(p => new DPoint3d(p.X + dx, p.Y + dy, p.Z + dz))
                             .ToArray();
                         // A shape with fewer than two points can't be rebuilt, so it is rejected
-                        // before anything is deleted.
+                        // before anything is replaced.
                         if (points.Length < 2)
                         {
                             throw new System.InvalidOperationException("Element geometry not supported for move.");
                         }
 
-                        // The level name is read before the delete, because the replacement has to
-                        // be put back on the same level.
+                        // The replacement has to be put back on the same level as the original.
                         string levelName = DraftContext.ResolveLevelName(model, element.LevelId);
-                        // The original is deleted before the replacement is added, so a failure in
-                        // ApplyLevel or AddToModel leaves the element removed with nothing in its
-                        // place.
-                        element.DeleteFromModel();
                         Element replacement;
                         // Two points give a plain line and three or more give a linestring, so a
-                        // two-vertex linestring comes back as a line element with a new id.
+                        // two-vertex linestring comes back as a line element. The original is the
+                        // template, so its color, weight and style carry over.
                         if (points.Length == 2)
                         {
-                            replacement = new LineElement(model, null, new DSegment3d(points[0], points[1]));
+                            replacement = new LineElement(model, element, new DSegment3d(points[0], points[1]));
                         }
                         else
                         {
-                            replacement = new LineStringElement(model, null, points);
+                            replacement = new LineStringElement(model, element, points);
                         }
 
                         DraftContext.ApplyLevel(replacement, model, levelName);
-                        replacement.AddToModel();
+                        // The replacement takes the original's place and id in one step, so a
+                        // failure above leaves the original untouched and callers keep its id.
+                        replacement.ReplaceInModel(element);
                         moved++;
                     }
                     else
