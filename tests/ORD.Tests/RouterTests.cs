@@ -133,6 +133,18 @@ namespace ORD.Tests
         }
 
         [Fact]
+        public void ProfileNamedByTheEndOfAnother()
+        {
+            // "G" is the end of "FG": creating, reading and deleting "G" leave "FG" alone.
+            Ok("create_profile_from_existing", new { alignmentName = "ML", sourceProfileName = "FG", newProfileName = "G", verticalOffsetM = 2 });
+            Assert.Equal(new[] { "FG", "G" }, Ok("list_profiles", new { alignmentName = "ML" })["profiles"]!.Select(p => (string)p["name"]!));
+            Assert.Equal("G", (string)Ok("get_profile_vpis", new { alignmentName = "ML", profileName = "G" })["profile"]!);
+            Assert.Equal(100.0, (double)Ok("get_profile_vpis", new { alignmentName = "ML", profileName = "FG" })["vpis"]![0]!["elevation"]!);
+            Ok("delete_profile", new { alignmentName = "ML", profileName = "G" });
+            Assert.Equal(new[] { "FG" }, Ok("list_profiles", new { alignmentName = "ML" })["profiles"]!.Select(p => (string)p["name"]!));
+        }
+
+        [Fact]
         public void CorridorsAndTemplates()
         {
             Assert.Equal("roads.itl", (string)Ok("list_template_libraries")["libraries"]![0]!["fileName"]!);

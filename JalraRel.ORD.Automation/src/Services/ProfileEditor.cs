@@ -1115,22 +1115,24 @@ namespace JalraRel.ORD.Automation.Services
 
         private Profile FindProfile(Alignment alignment, string profileName)
         {
-            var p = FindProfileOrNull(alignment, profileName);
+            // With no exact match, a name that merely ends with the requested name is taken, the
+            // first in alignment order.
+            var p = FindProfileOrNull(alignment, profileName)
+                ?? alignment.Profiles.FirstOrDefault(x => x.Name != null && x.Name.EndsWith(profileName, StringComparison.OrdinalIgnoreCase));
             if (p == null)
                 throw new InvalidOperationException($"Profile '{profileName}' not found on alignment '{alignment.Name}'.");
             return p;
         }
 
+        /// <summary>
+        /// Only an exact (case-insensitive) name matches, so creating or deleting a profile never
+        /// reaches another profile whose name merely ends with the requested one.
+        /// </summary>
         private static Profile? FindProfileOrNull(Alignment alignment, string profileName)
         {
             foreach (var p in alignment.Profiles)
             {
                 if (string.Equals(p.Name, profileName, StringComparison.OrdinalIgnoreCase))
-                    return p;
-                // A name that merely ends with the requested name also matches, so the first
-                // profile in alignment order wins. That may be a different profile from an exact
-                // match that appears later in the list.
-                if (p.Name != null && p.Name.EndsWith(profileName, StringComparison.OrdinalIgnoreCase))
                     return p;
             }
             return null;

@@ -295,8 +295,8 @@ namespace JalraRel.ORD.Automation.Services
         }
 
         /// <summary>
-        /// An exact case-insensitive match or a name that merely ends with profileName is accepted,
-        /// in profile order. An earlier suffix match can therefore win over a later exact match.
+        /// An exact case-insensitive match wins wherever it is in profile order; only without one
+        /// is the first name that merely ends with profileName accepted.
         /// </summary>
         private Profile FindProfile(Alignment alignment, string profileName)
         {
@@ -304,6 +304,9 @@ namespace JalraRel.ORD.Automation.Services
             {
                 if (string.Equals(p.Name, profileName, StringComparison.OrdinalIgnoreCase))
                     return p;
+            }
+            foreach (Profile p in alignment.Profiles)
+            {
                 if (p.Name != null && p.Name.EndsWith(profileName, StringComparison.OrdinalIgnoreCase))
                     return p;
             }
