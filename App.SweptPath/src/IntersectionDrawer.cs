@@ -496,9 +496,12 @@ namespace CadTools
             double rightOffset = JsonArgs.Dbl(x, "rightOffsetM") ?? 7.30;
             double setbackFromCurbReturn = JsonArgs.Dbl(x, "setbackFromCurbReturnM") ?? 1.5;
             string layer     = JsonArgs.Str(x, "layer") ?? "C-ROAD-MARK";
+            // Upstream is away from intersectionStation (the crossing's station on this alignment,
+            // as find_alignment_intersection reports it); without it, toward lower stations.
+            double upstream  = JsonArgs.Dbl(x, "intersectionStation") < station ? 1.0 : -1.0;
 
             // Apply setback: pull stop line back from curb return tangent point
-            station -= setbackFromCurbReturn;
+            station += upstream * setbackFromCurbReturn;
 
             var db    = AcadHelpers.ActiveDatabase();
             var tm    = db.TransactionManager;
@@ -556,15 +559,18 @@ namespace CadTools
             double stripeGap    = JsonArgs.Dbl(x, "stripeGapM")  ?? 0.5;
             string layer        = JsonArgs.Str(x, "layer") ?? "C-ROAD-MARK";
             double setbackFromStopLine = JsonArgs.Dbl(x, "setbackFromStopLineM") ?? 0.5;
+            // Upstream is away from intersectionStation, as in draw_stop_line; without it, toward
+            // lower stations.
+            double upstream = JsonArgs.Dbl(x, "intersectionStation") < station ? 1.0 : -1.0;
 
             // Offset crossing stripes UPSTREAM (toward the arm) so they never
             // overlap the intersection box.
-            station -= setbackFromStopLine;
+            station += upstream * setbackFromStopLine;
 
             // The band runs upstream from the already shifted station. Example: station 100,
             // setback 0.5 and width 4 give a band from 95.5 to 99.5. With 0.5 m stripes and 0.5 m
             // gaps that is four stripes, starting at 95.5, 96.5, 97.5 and 98.5.
-            var stationEnd = station - crossingWidth;
+            var stationEnd = station + upstream * crossingWidth;
             var step = stripeWidth + stripeGap;
             // If the step is so small next to the station that adding it leaves the value
             // unchanged, the stripe loop below would never advance. This rejects that case as well
@@ -589,11 +595,11 @@ namespace CadTools
             double leftExtent  = leftOffset;
             double rightExtent = rightOffset;
 
-            // Draw successive stripe rectangles from stationEnd up to the stop-line side
-            double staPos = stationEnd;
-            // A stripe starts only while its leading edge is below the band end. Its full
-            // stripeWidth is drawn even if that carries it past the stop-line side.
-            while (staPos < station)
+            // Draw successive stripe rectangles from the band's lower station to its higher one
+            double staPos = Math.Min(stationEnd, station);
+            // A stripe starts only while its leading edge is below the band's higher station. Its
+            // full stripeWidth is drawn even if that carries it past that end.
+            while (staPos < Math.Max(stationEnd, station))
             {
                 // Stripe: rectangle perpendicular to approach, from left edge to right edge
                 // This makes each stripe run ACROSS the approach width, not along it

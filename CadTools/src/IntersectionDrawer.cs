@@ -383,15 +383,16 @@ namespace CadTools
         public object DrawStopLine(JObject args)
         {
             string alignmentName = JsonArgs.GetString(args, "alignmentName") ?? throw new ArgumentException("alignmentName required");
-            // The setback is subtracted, so the stop line lies at a lower station than the one
-            // given. This places it correctly only for traffic moving in the direction of
-            // increasing station.
+            // The setback runs upstream, away from intersectionStation (the crossing's station on
+            // this alignment, as find_alignment_intersection reports it); without it, the stop line
+            // lies at a lower station than the one given.
             double station = JsonArgs.GetDouble(args, "station") ?? throw new ArgumentException("station required ΓÇö typically tangentPoint station minus setback");
             double leftOffset = JsonArgs.GetDouble(args, "leftOffsetM") ?? DefaultLaneWidthM;
             double rightOffset = JsonArgs.GetDouble(args, "rightOffsetM") ?? 7.3;
             double setback = JsonArgs.GetDouble(args, "setbackFromCurbReturnM") ?? 1.5;
             string layer = JsonArgs.GetString(args, "layer") ?? "C-ROAD-MARK";
-            station -= setback;
+            double upstream = JsonArgs.GetDouble(args, "intersectionStation") < station ? 1d : -1d;
+            station += upstream * setback;
 
             using (Transaction tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction())
             {
@@ -434,9 +435,11 @@ namespace CadTools
             double stripeGap = JsonArgs.GetDouble(args, "stripeGapM") ?? 0.5;
             string layer = JsonArgs.GetString(args, "layer") ?? "C-ROAD-MARK";
             double setback = JsonArgs.GetDouble(args, "setbackFromStopLineM") ?? 0.5;
-            // The crossing extends from the near station toward lower stations by crossingWidth.
-            station -= setback;
-            double farStation = station - crossingWidth;
+            // The crossing extends from the near station upstream by crossingWidth: away from
+            // intersectionStation, as in DrawStopLine, or toward lower stations without it.
+            double upstream = JsonArgs.GetDouble(args, "intersectionStation") < station ? 1d : -1d;
+            station += upstream * setback;
+            double farStation = station + upstream * crossingWidth;
 
             using (Transaction tr = AcadHelpers.ActiveDatabase().TransactionManager.StartTransaction())
             {
@@ -450,10 +453,10 @@ namespace CadTools
                 if (pitch > 0d)
                 {
                     RequireStep(pitch, farStation, station);
-                    // Stripes start at farStation and step by the pitch while they start below the
-                    // near station. Example: a width of 4 and a pitch of 1.0 give 4 stripes, the
-                    // last one ending 0.5 m short of the near station.
-                    for (double s = farStation; s < station; s += pitch)
+                    // Stripes start at the band's lower station and step by the pitch while they
+                    // start below its higher one. Example: a width of 4 and a pitch of 1.0 give 4
+                    // stripes, the last one ending 0.5 m short of the higher station.
+                    for (double s = Math.Min(farStation, station); s < Math.Max(farStation, station); s += pitch)
                     {
                         double x1 = 0d, y1 = 0d, x2 = 0d, y2 = 0d;
                         alignment.PointLocation(s, -leftOffset, ref x1, ref y1);

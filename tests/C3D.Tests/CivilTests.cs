@@ -49,6 +49,11 @@ namespace C3D.Tests
             Assert.Equal(136.5, (double)stop["start"]["x"], 6);
             Assert.Equal(3.65, (double)stop["start"]["y"], 6);
             Assert.Equal(4, (int)Draft("draw_pedestrian_crossing", new { alignmentName = "Main St", station = 136.5 })["stripeCount"]);
+            // Past the crossing at 150 the stations rise away from it, so upstream is toward higher stations.
+            Assert.Equal(163.5, (double)Draft("draw_stop_line", new { alignmentName = "Main St", station = 162, intersectionStation = 150 })["start"]["x"], 6);
+            var eastCrossing = Draft("draw_pedestrian_crossing", new { alignmentName = "Main St", station = 163.5, intersectionStation = 150 });
+            Assert.Equal(168.0, (double)eastCrossing["stationEnd"], 6);
+            Assert.Equal(4, (int)eastCrossing["stripeCount"]);
             var island = Draft("draw_channelizing_island", new { alignmentName = "Main St", stationTip = 100, stationBase = 110 });
             Assert.Equal(15.0, (double)Draft("measure_area", new { handle = (string)island["handle"] })["area"], 6);
             var oddIsland = Draft("draw_channelizing_island", new { alignmentName = "Main St", stationTip = 100, stationBase = 105 });
