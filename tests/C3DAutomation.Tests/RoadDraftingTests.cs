@@ -91,6 +91,17 @@ namespace C3DAutomation.Tests
         }
 
         [Fact]
+        public void JunctionToleranceDefaultIsTwoMetresInTheDrawingUnits()
+        {
+            foreach (var (units, label, tolerance) in new[] { (UnitsValue.Feet, "ft", 6.562), (UnitsValue.Yards, "yd", 2.187) })
+            {
+                Doc.Database.Insunits = units;
+                var r = Call("find_plan_junctions");
+                Assert.Equal((label, tolerance), ((string)r["units"], (double)r["toleranceModelM"]));
+            }
+        }
+
+        [Fact]
         public void ExecuteAllThenCurbRampsReplacedOnRerun()
         {
             var all = Step("execute_all");

@@ -30,12 +30,13 @@ namespace AlignmentExport
         }
 
         /// <summary>
-        /// Any unit other than the two feet kinds is shown as "m".
+        /// Any unit other than the two feet kinds and yards is shown as "m".
         /// </summary>
         public static string UnitName(LengthUnit unit)
         {
             if (unit == LengthUnit.Feet) return "ft";
             if (unit == LengthUnit.UsSurveyFeet) return "us-ft";
+            if (unit == LengthUnit.Yards) return "yd";
             return "m";
         }
 
@@ -48,6 +49,7 @@ namespace AlignmentExport
         {
             if (unit == LengthUnit.Feet) return value / 0.3048;
             if (unit == LengthUnit.UsSurveyFeet) return value / 0.3048006096;
+            if (unit == LengthUnit.Yards) return value / 0.9144;
             return value;
         }
 
@@ -148,7 +150,7 @@ namespace AlignmentExport
                 if (insunits == 10)
                 {
                     source = $"Insunits={insunits}(Yards)";
-                    return LengthUnit.Feet;
+                    return LengthUnit.Yards;
                 }
                 if (insunits == 6)
                 {
@@ -234,6 +236,7 @@ namespace AlignmentExport
             Meters = 0,
             Feet = 1,
             UsSurveyFeet = 2,
+            Yards = 3,
         }
     }
 }

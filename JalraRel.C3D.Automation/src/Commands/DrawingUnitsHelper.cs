@@ -21,7 +21,7 @@ namespace JalraRel.C3D.Automation.Commands
             | System.Reflection.BindingFlags.NonPublic
             | System.Reflection.BindingFlags.Instance;
 
-        public enum UnitType { Meter, Foot, USSurveyFoot, Millimeter, Centimeter }
+        public enum UnitType { Meter, Foot, USSurveyFoot, Millimeter, Centimeter, Yard }
 
         /// <summary>Works out the drawing's units through three-way detection.</summary>
         public static UnitType GetUnitType(Database db)
@@ -50,14 +50,16 @@ namespace JalraRel.C3D.Automation.Commands
                 case UnitType.USSurveyFoot: return "us-ft";
                 case UnitType.Millimeter: return "mm";
                 case UnitType.Centimeter: return "cm";
+                case UnitType.Yard: return "yd";
                 default: return "m";
             }
         }
 
         /// <summary>
-        /// Both foot kinds count as imperial; Meter, Millimeter and Centimeter are treated as metric.
+        /// Both foot kinds and yards count as imperial; Meter, Millimeter and Centimeter are treated
+        /// as metric.
         /// </summary>
-        public static bool IsImperial(UnitType u) => u == UnitType.Foot || u == UnitType.USSurveyFoot;
+        public static bool IsImperial(UnitType u) => u == UnitType.Foot || u == UnitType.USSurveyFoot || u == UnitType.Yard;
 
         /// <summary>Scale one metric value into drawing units.</summary>
         public static double Scale(double metricValue, UnitType u)
@@ -71,6 +73,8 @@ namespace JalraRel.C3D.Automation.Commands
                 case UnitType.USSurveyFoot: return metricValue / 0.3048006096;
                 case UnitType.Millimeter: return metricValue * 1000.0;
                 case UnitType.Centimeter: return metricValue * 100.0;
+                // The yard is exactly 0.9144 m.
+                case UnitType.Yard: return metricValue / 0.9144;
                 // Meter and any other value pass through unchanged, so Scale never fails on an
                 // unknown unit.
                 default: return metricValue;
@@ -157,9 +161,7 @@ namespace JalraRel.C3D.Automation.Commands
                 // else falls back to metres.
                 int insu = (int)db.Insunits;
                 if (insu == 2) { trace = "Insunits=" + insu + "(Feet)"; return UnitType.Foot; }
-                // Yards map to Foot because the enum has no yard member; Scale will then give
-                // feet, not yards.
-                if (insu == 10) { trace = "Insunits=" + insu + "(Yards)"; return UnitType.Foot; }
+                if (insu == 10) { trace = "Insunits=" + insu + "(Yards)"; return UnitType.Yard; }
                 if (insu == 6) { trace = "Insunits=" + insu + "(Meters)"; return UnitType.Meter; }
                 // Millimetre and centimetre drawings are reported with their own units, so Scale
                 // converts values for them.
