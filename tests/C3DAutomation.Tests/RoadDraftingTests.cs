@@ -132,6 +132,9 @@ namespace C3DAutomation.Tests
             var removed = Call("junction_mutate", new { junctionId = _junction, mutateOp = "remove", query = "stop bar" });
             Assert.Equal((string)stop["handle"], (string)removed["erased"].Single());
             Assert.DoesNotContain(ReadBack("C-ROAD-STOP", 0, -200, 300, 200), e => (string)e["handle"] == (string)stop["handle"]);
+            // Ops that all fail (an unknown op, a remove that finds nothing) change nothing and say so.
+            var failed = Call("junction_mutate", new { junctionId = _junction, ops = new object[] { new { op = "rename" }, new { op = "remove", query = "bus stop" } } });
+            Assert.Equal((false, "Nothing changed: every op failed."), ((bool)failed["success"], (string)failed["message"]));
 
             // A larger radius redraws the curb returns it feeds (and what they feed) at that radius.
             var patched = Call("junction_mutate", new { junctionId = _junction, paramPatch = new { curbReturnRadiusM = 8 } });

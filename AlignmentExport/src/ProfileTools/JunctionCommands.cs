@@ -401,9 +401,11 @@ namespace ProfileTools
             }
 
             JunctionStore.SaveJunction(scene);
+            // When every op failed (success false), nothing was changed and there is no success.
+            bool anyApplied = results.Any(r => (bool?)JObject.FromObject(r)["success"] != false);
             return JsonConvert.SerializeObject(new
             {
-                success = unsupportedFamily.Count == 0 || mutatedSteps.Count > 0 || erased.Count > 0,
+                success = anyApplied && (unsupportedFamily.Count == 0 || mutatedSteps.Count > 0 || erased.Count > 0),
                 op = "mutate",
                 junctionId = id,
                 sceneVersion = JunctionStore.GetJunctionFilePath(id),
@@ -412,7 +414,8 @@ namespace ProfileTools
                 redrawn = mutatedSteps.ToArray(),
                 unsupportedFamily = unsupportedFamily.Count > 0 ? unsupportedFamily : null,
                 scene = JunctionStore.SummarizeElements(scene),
-                message = unsupportedFamily.Count > 0
+                message = !anyApplied ? "Nothing changed: every op failed."
+                    : unsupportedFamily.Count > 0
                     ? "Mutate applied with unsupportedFamily items — junction was NOT fully wiped."
                     : "Mutate applied to subgraph only."
             }, Formatting.Indented);

@@ -423,8 +423,10 @@ namespace JalraRel.C3D.Automation.Commands
 
             JunctionSceneStore.Save(scene);
 
-            // Partial success: full stepsToRedraw ran, but some ops hit unsupported families.
-            bool success = unsupported.Count == 0 || stepsToRedraw.Count > 0 || erased.Count > 0;
+            // Partial success: full stepsToRedraw ran, but some ops hit unsupported families. When
+            // every op failed (ok false), nothing was changed and there is no success.
+            bool anyApplied = applied.Any(a => (bool?)JObject.FromObject(a)["ok"] != false);
+            bool success = anyApplied && (unsupported.Count == 0 || stepsToRedraw.Count > 0 || erased.Count > 0);
 
             return JsonConvert.SerializeObject(new
             {
@@ -437,7 +439,8 @@ namespace JalraRel.C3D.Automation.Commands
                 redrawSteps = stepsToRedraw.ToArray(),
                 unsupported = unsupported.Count > 0 ? unsupported : null,
                 summary = JunctionSceneStore.Summary(scene),
-                message = unsupported.Count > 0
+                message = !anyApplied ? "Nothing changed: every op failed."
+                    : unsupported.Count > 0
                     ? "Mutate applied with unsupportedFamily items — junction was NOT fully wiped."
                     : "Mutate applied to subgraph only.",
             }, Formatting.Indented);
