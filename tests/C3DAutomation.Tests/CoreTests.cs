@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using HostStart;
 using JalraRel.C3D.Automation.Commands;
 using Newtonsoft.Json.Linq;
@@ -43,6 +45,28 @@ namespace C3DAutomation.Tests
             var first = Call("read_scene", new { maxResults = 1 });
             Assert.True((bool)first["truncated"]);
             Assert.Single(first["elements"]);
+        }
+
+        [Fact]
+        public void DashedLaneLinesCountOncePerLine()
+        {
+            // Two dashed lines (y = 3.5 and y = -3.5), six 3 m dashes each: three lanes.
+            var db = Doc.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+                for (int x = 10; x < 80; x += 12)
+                    foreach (double y in new[] { 3.5, -3.5 })
+                    {
+                        var dash = new Polyline { Layer = "C-ROAD-MARK" };
+                        dash.AddVertexAt(0, new Point2d(x, y), 0, 0, 0);
+                        dash.AddVertexAt(1, new Point2d(x + 3, y), 0, 0, 0);
+                        ms.AppendEntity(dash);
+                    }
+                tr.Commit();
+            }
+            var analysis = Call("analyze_drawing");
+            Assert.Equal((12, 3, 3), ((int)analysis["laneMarkCount"], (int)analysis["inferredLaneCountFromMarkings"], (int)analysis["laneCount"]));
         }
 
         [Fact]

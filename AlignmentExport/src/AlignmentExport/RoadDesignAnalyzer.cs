@@ -325,9 +325,14 @@ namespace AlignmentExport
             result.RowLineCount  = rowLines.Count;
             result.LaneMarkCount = markingLines.Count;
 
-            // Each marking polyline is counted as one lane divider, so n markings give n + 1
-            // lanes; a single marking gives 2.
-            if (markingLines.Count >= 1) result.InferredLaneCountFromMarkings = markingLines.Count + 1;
+            // Each line between lanes is one lane divider, so n dividers give n + 1 lanes; a single
+            // divider gives 2. A dashed divider comes as many short polylines, so a piece with both
+            // ends within 0.5 of the line through a divider already counted is part of it.
+            var dividers = new List<Polyline>();
+            foreach (var marking in markingLines)
+                if (!dividers.Any(d => DistanceFromLine(d, marking.StartPoint) < 0.5 && DistanceFromLine(d, marking.EndPoint) < 0.5))
+                    dividers.Add(marking);
+            if (dividers.Count >= 1) result.InferredLaneCountFromMarkings = dividers.Count + 1;
 
             if (curbLines.Count >= 2)
             {
@@ -379,6 +384,12 @@ namespace AlignmentExport
                 return (ext.MinPoint.X + ext.MaxPoint.X) / 2.0;
             }
             catch { return 0; }
+        }
+
+        private static double DistanceFromLine(Polyline line, Point3d point)
+        {
+            Vector3d direction = line.EndPoint - line.StartPoint;
+            return Math.Abs(direction.X * (point.Y - line.StartPoint.Y) - direction.Y * (point.X - line.StartPoint.X)) / direction.Length;
         }
 
         // ------------------------------------------------------------------ //

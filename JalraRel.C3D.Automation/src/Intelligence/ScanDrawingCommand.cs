@@ -280,10 +280,15 @@ namespace JalraRel.C3D.Automation.Intelligence
             r.RowLineCount  = row.Count;
             r.LaneMarkCount = laneMarkings.Count;
 
-            // N lane-marking polylines are read as N+1 lanes. For example, 3 markings give 4
-            // lanes. This assumes one polyline per line between lanes.
-            if (laneMarkings.Count >= 1)
-                r.InferredLaneCountFromMarkings = laneMarkings.Count + 1;
+            // N lines between lanes are read as N+1 lanes. For example, 3 lines give 4 lanes. A
+            // dashed line comes as many short polylines, so a piece with both ends within 0.5 of
+            // the line through a piece already counted is part of that line, not a new one.
+            var laneLines = new List<Polyline>();
+            foreach (var mark in laneMarkings)
+                if (!laneLines.Any(l => OffLine(l, mark.StartPoint) < 0.5 && OffLine(l, mark.EndPoint) < 0.5))
+                    laneLines.Add(mark);
+            if (laneLines.Count >= 1)
+                r.InferredLaneCountFromMarkings = laneLines.Count + 1;
 
             // Carriageway width: distance between left and right curb faces (centre X)
             if (curbFace.Count >= 2)
@@ -918,6 +923,13 @@ namespace JalraRel.C3D.Automation.Intelligence
                 return (ext.MinPoint.X + ext.MaxPoint.X) / 2;
             }
             catch { return 0; }
+        }
+
+        /// <summary>Distance of a point from the unbounded line through a polyline's two ends.</summary>
+        private static double OffLine(Polyline p, Point3d pt)
+        {
+            Vector3d dir = p.EndPoint - p.StartPoint;
+            return Math.Abs(dir.X * (pt.Y - p.StartPoint.Y) - dir.Y * (pt.X - p.StartPoint.X)) / dir.Length;
         }
 
         private static List<(double Average, List<double> Values)> Cluster(List<double> vals, double tolerance)
