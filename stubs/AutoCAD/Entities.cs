@@ -43,7 +43,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Layer { get; set; } = "";
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         public int ColorIndex { get => Color.ColorIndex; set => Color = Color.FromColorIndex(ColorMethod.ByAci, (short)value); }
-        public string Linetype { get; set; } = "ByLayer";
+        private string _linetype = "ByLayer";
+        /// <summary>A name the linetype table lacks (the entity's database, else the working one) throws,
+        /// as the host does.</summary>
+        public string Linetype
+        {
+            get => _linetype;
+            set
+            {
+                var table = (Database ?? HostApplicationServices.WorkingDatabase)?.LinetypeTableId.Obj as LinetypeTable;
+                if (table != null && !table.Has(value)) throw new Runtime.Exception(ErrorStatus.KeyNotFound, "eKeyNotFound: " + value);
+                _linetype = value;
+            }
+        }
         public double LinetypeScale { get; set; } = 1.0;
         public bool Visible { get; set; } = true;
 

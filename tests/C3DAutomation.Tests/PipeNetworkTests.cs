@@ -191,6 +191,9 @@ namespace C3DAutomation.Tests
                 options = new object[] { new { index = 1, direction = "lower_z", displacementM = 0.5, verdict = "apply" }, new { index = 2, direction = "east_x", displacementM = 1.0, verdict = "blocked" } },
             });
             Assert.Equal(2, (int)shown["drawnCount"]);
+            // The drawing holds no DASHED linetype: the lower_z option's connector loads it.
+            Assert.Equal("DASHED", ((BlockTableRecord)SymbolUtilityServices.GetBlockModelSpaceId(Doc.Database).GetObject(OpenMode.ForRead)).Cast<ObjectId>()
+                .Select(id => id.GetObject(OpenMode.ForRead)).OfType<Line>().Single(l => l.Layer == "TT_CLASH_OPT_1").Linetype);
             // The options shown are handed back as they came: the chosen one stays, the other's marker and label go.
             var cleared = _pipe.Send("clear_mitigation_options", new { chosenIndex = 1, handles = shown["options"] });
             Assert.Equal(new[] { 2, 2 }, new[] { (int)cleared["removed"], (int)cleared["chosenObjectsRecolored"] });

@@ -250,9 +250,9 @@ namespace JalraRel.C3D.Automation.Commands.PipeNetwork
             Line line = new Line(from, to);
             line.Layer = layerName;
             line.ColorIndex = colorIndex;
-            // This assumes the DASHED linetype is already loaded in the drawing; it is not loaded
-            // here.
-            line.Linetype = "DASHED";
+            // DASHED is loaded from the linetype file when the drawing lacks it; where it cannot be
+            // loaded the connector keeps its layer's linetype.
+            if (!Roads.RoadGeomHelper.EnsureLinetype(transaction, database, "DASHED").IsNull) line.Linetype = "DASHED";
             GetModelSpace(transaction, database).AppendEntity(line);
             transaction.AddNewlyCreatedDBObject(line, true);
         }
