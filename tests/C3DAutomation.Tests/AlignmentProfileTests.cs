@@ -145,6 +145,10 @@ namespace C3DAutomation.Tests
             Assert.Equal(100.0, (double)tieIn["side1"]["junctionStation"]);
             Assert.Equal("end", (string)tieIn["side2"]["endpoint"]);
             Assert.Equal(0.167, (double)tieIn["elevGap"]);
+            // Spur starts where Main St ends: the passes over both orders find that one tie-in.
+            Ok("create_alignment_from_cogo_points", new { data = new { alignmentName = "Spur", preservePointOrder = true, points = new[] { new { x = 300, y = 0 }, new { x = 300, y = 60 } } } });
+            var joined = Ok("check_profile_tieins", new { alignmentNames = new[] { "Main St", "Spur" } })["results"].Single();
+            Assert.Equal(new[] { 300.0, 0.0 }, new[] { (double)joined["side1"]["junctionStation"], (double)joined["side2"]["junctionStation"] });
         }
 
         [Fact]

@@ -233,14 +233,13 @@ namespace JalraRel.C3D.Automation.Commands
                         // a single alignment that touches another at two different locations
                         // is reported twice.
                         string pA = names[i], pB = names[j];
-                        // The name half of the key is order-independent, but the station half is
-                        // not. When A's end meets B's start, the pass projecting B onto A and the
-                        // pass projecting A onto B give the stations in swapped positions, so the
-                        // same tie-in can be added twice.
+                        double kA = sA, kB = sB;
+                        // Each station goes with its alignment's name, so the pass projecting B onto A
+                        // and the pass projecting A onto B give one key for the same tie-in.
                         if (string.Compare(pA, pB, StringComparison.OrdinalIgnoreCase) > 0)
-                        { var tmp = pA; pA = pB; pB = tmp; }
+                        { var tmp = pA; pA = pB; pB = tmp; kA = sB; kB = sA; }
                         // Round stations to one decimal for dedup grouping
-                        string dupKey = $"{pA}|{pB}|{Math.Round(sA,1)}|{Math.Round(sB,1)}";
+                        string dupKey = $"{pA}|{pB}|{Math.Round(kA,1)}|{Math.Round(kB,1)}";
                         if (seenKeys.Add(dupKey))
                         {
                             results.Add(new JunctionPair
