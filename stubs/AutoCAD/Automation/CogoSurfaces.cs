@@ -14,8 +14,6 @@ using AcRuntimeException = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.Civil.DatabaseServices
 {
-    public enum SurfaceBreaklineType { Standard = 1 }
-
     public sealed partial class TinSurface
     {
         internal int StandInBreaklineCount;
@@ -88,9 +86,9 @@ namespace Autodesk.Civil.DatabaseServices
         public int Count => _surface.StandInBreaklineCount;
 
         /// <summary>One breakline of the entities (lines, polylines, 3-D polylines, feature lines): every
-        /// vertex, at its elevation, joins the surface. The two distances (points left out closer than
-        /// the first, added along pieces longer than the second) are not followed: 0 means none.</summary>
-        public void AddStandardBreaklines(ObjectIdCollection entities, string name, SurfaceBreaklineType type, double weedingDistance, double supplementingDistance)
+        /// vertex, at its elevation, joins the surface. The distances and the angle (arcs' chords, points
+        /// added along longer pieces, points left out by weeding) are not followed: 0 means none.</summary>
+        public void AddStandardBreaklines(ObjectIdCollection entities, double midOrdinateDistance, double maximumDistance, double weedingDistance, double weedingAngle)
         {
             var vertices = new List<Point3d>();
             foreach (ObjectId id in entities)

@@ -204,20 +204,16 @@ namespace JalraRel.C3D.Automation.Commands.Surface
 
             var def = tin.BreaklinesDefinition;
             var method = def.GetType().GetMethod("AddStandardBreaklines",
-                BindingFlags.Public | BindingFlags.Instance);
+                new[] { typeof(ObjectIdCollection), typeof(double), typeof(double), typeof(double), typeof(double) });
             if (method == null)
                 throw new Exception("AddStandardBreaklines not available.");
 
-            // The breakline type enum is read from the third parameter of the reflected method so
-            // the value parses against whatever enum that method declares; "Standard" must be a
-            // member of it or Enum.Parse throws.
-            var brType = method.GetParameters()[2].ParameterType;
-            var brValue = Enum.Parse(brType, "Standard");
             try
             {
-                // The two trailing zeros fill the remaining parameters positionally; the argument
-                // count must match the reflected signature exactly or Invoke throws.
-                method.Invoke(def, new object[] { ids, bName, brValue, 0.0, 0.0 });
+                // After the entities: the mid-ordinate distance for arcs, then the maximum distance
+                // between points, the weeding distance and the weeding angle, where zero adds and
+                // weeds no points.
+                method.Invoke(def, new object[] { ids, 1.0, 0.0, 0.0, 0.0 });
             }
             catch (TargetInvocationException tie) when (tie.InnerException != null)
             {
