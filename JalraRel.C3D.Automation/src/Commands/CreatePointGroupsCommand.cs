@@ -183,12 +183,12 @@ namespace JalraRel.C3D.Automation.Commands
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 ?? pg.GetType().GetProperty("StandardQuery",
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            // When no query property is found, nothing is set and no error is raised.
-            if (qProp == null) return;
-            var q = qProp.GetValue(pg);
-            if (q == null) return;
-            q.GetType().GetProperty("IncludeNumbers",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(q, numbers);
+            // When no query takes the numbers, the group would stay empty: that is an error.
+            var q = qProp?.GetValue(pg);
+            var numbersProp = q?.GetType().GetProperty("IncludeNumbers",
+                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            if (numbersProp == null) throw new InvalidOperationException("The point group's query cannot be set.");
+            numbersProp.SetValue(q, numbers);
         }
 
         // Sanitise a group name: trim and limit to 200 characters

@@ -527,9 +527,10 @@ namespace JalraRel.C3D.Automation.Commands.Cogo
                 catch { }
             }
 
-            // The description query is applied only when the number list was not taken, so the
-            // numbers and the description filter are never both applied.
-            if (!included)
+            // The description query is applied only when no numbers were given, so the numbers
+            // and the description filter are never both applied.
+            bool described = false;
+            if (pointNumbers == null || pointNumbers.Length == 0)
             {
                 try
                 {
@@ -539,8 +540,8 @@ namespace JalraRel.C3D.Automation.Commands.Cogo
                     if (settingsObj != null)
                     {
                         dynamic qs = settingsObj.GetValue(pg);
-                        try { qs.FullDescriptionMatchString = descFilter; } catch { }
-                        try { qs.RawDescriptionMatchString = rawFilter; } catch { }
+                        try { qs.FullDescriptionMatchString = descFilter; described = true; } catch { }
+                        try { qs.RawDescriptionMatchString = rawFilter; described = true; } catch { }
                         try { qs.UseRawDescriptionMatch = true; } catch { }
                         try { qs.UseFullDescriptionMatch = true; } catch { }
                         try { qs.IncludeRawDescriptionMatch = true; } catch { }
@@ -548,6 +549,8 @@ namespace JalraRel.C3D.Automation.Commands.Cogo
                 }
                 catch { }
             }
+            if (!included && !described)
+                throw new Exception($"Point group '{name}': its query could not be set.");
 
             // Update is also invoked through reflection because a failure of the direct call is
             // swallowed silently.
